@@ -1,0 +1,413 @@
+using System;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace CyteRel.Native {
+    public partial class DashboardView {
+        private sealed partial class GroupMessageFlow {
+            private const string Campaigns = "communications/campaigns";
+            /// <summary>
+            /// Limit is the maximum number of distinct patients in one send. It is checked when
+            /// selecting and again before the preview request.
+            /// </summary>
+            private const int Limit = 500;
+            private readonly DashboardView view;
+            private readonly System.Collections.Generic.IList<System.Linq.IGrouping<string, AgendaVisit>> audience;
+            /// <summary>
+            /// Patient ids are compared ordinally, so ids that differ only in case or culture count
+            /// as different patients.
+            /// </summary>
+            private readonly System.Collections.Generic.HashSet<string> selected = new System.Collections.Generic.HashSet<string>((System.Collections.Generic.IEqualityComparer<string>)System.StringComparer.Ordinal);
+            private System.Collections.Generic.List<DayRow> templates = new System.Collections.Generic.List<DayRow>();
+            private DayRow metadata;
+            private DayRow identity;
+            private string channel = "";
+            private DayRow model;
+            private string action = "none";
+            private bool scheduled;
+            private string localSchedule = "";
+            private DayRow record;
+            private bool reopening;
+            private string[] savedAppointments = new string[0];
+            private System.Windows.Controls.Panel Body {
+                get {
+                    return view.PaneBody;
+                }
+            }
+            private System.Windows.Controls.Panel Footer {
+                get {
+                    // Reading Footer also makes the footer box visible, so any screen that adds
+                    // buttons shows the footer.
+                    view.PaneFooterBox.Visibility = System.Windows.Visibility.Visible;
+                    return view.PaneFooter;
+                }
+            }
+            internal GroupMessageFlow(DashboardView view, AgendaVisit[] appointments) {
+                this.view = view;
+                // Groups the calendar visits by patient id, so a patient with several appointments
+                // is one recipient. Groups are ordered by the first visit's patient name, ignoring
+                // case, and each group's first visit supplies the name, time and practitioner
+                // shown.
+                audience = System.Linq.Enumerable.ToArray((System.Collections.Generic.IEnumerable<System.Linq.IGrouping<string, AgendaVisit>>)
+                    System.Linq.Enumerable.OrderBy(
+                        System.Linq.Enumerable.GroupBy(appointments, (AgendaVisit visit) => visit.Data.Text("patientId"), StringComparer.Ordinal),
+                        (System.Linq.IGrouping<string, AgendaVisit> patient) => System.Linq.Enumerable.First(patient).Patient,
+                        StringComparer.CurrentCultureIgnoreCase));
+            }
+            private void Screen(string title, string step = null) {
+                view.ResetDrawer();
+                view.PaneTitle.Text = title;
+                if (step != null)
+                    view.Note(Body, step);
+            }
+            private System.Windows.Controls.Button Button(System.Windows.Controls.Panel panel, string text, System.Action click, bool primary = false) {
+                return view.ActionButton(panel, text, click, primary);
+            }
+            private void Info(string text) {
+                var note = view.Note(Body, text);
+                // A polite live region lets screen readers announce the status text without
+                // interrupting the user.
+                System.Windows.Automation.AutomationProperties.SetLiveSetting(note, System.Windows.Automation.AutomationLiveSetting.Polite);
+            }
+            internal void Audience() {
+                Screen(NativeLanguage.Text("Contacter plusieurs"), NativeLanguage.Text("Destinataires"));
+                view.Note(Body, NativeLanguage.Text("Le groupe respecte la période et les filtres affichés dans le calendrier."));
+                var allPatients = Tile(Body, NativeLanguage.Text("Tous les patients affichés"), RecipientCount(audience.Count), delegate {
+                    selected.Clear();
+                    selected.UnionWith(System.Linq.Enumerable.Select(audience, (System.Linq.IGrouping<string, AgendaVisit> patient) => patient.Key));
+                    LoadComposer();
+                });
+                // Sending to everyone shown is disabled when there are no patients or more than
+                // Limit. Choosing patients one by one stays available up to the limit.
+                allPatients.IsEnabled = audience.Count > 0 && audience.Count <= Limit;
+                var choosePatients = Tile(Body, NativeLanguage.Text("Choisir les patients"), NativeLanguage.Text("Cochez les patients à contacter parmi les rendez-vous affichés."), delegate { SelectPatients(); });
+                choosePatients.IsEnabled = audience.Count > 0;
+                if (audience.Count > Limit)
+                    Info(NativeLanguage.Text("Sélectionnez jusqu’à 500 patients ou réduisez la période du calendrier."));
+                if (audience.Count == 0)
+                    Info(NativeLanguage.Text("Aucun patient à contacter avec les filtres actuels."));
+                Button(Footer, NativeLanguage.Text("Brouillons et envois"), delegate { History(); });
+            }
+            private void SelectPatients() {
+                Screen(NativeLanguage.Text("Contacter plusieurs"), NativeLanguage.Text("Destinataires · Choisir les patients"));
+                var search = view.Input(NativeLanguage.Text("Rechercher dans la sélection du calendrier"), "", 120);
+                var summary = new WrapPanel(); Body.Children.Add(summary);
+                var count = view.Note(Body, ""); System.Windows.Automation.AutomationProperties.SetLiveSetting(count, System.Windows.Automation.AutomationLiveSetting.Polite);
+                var list = new StackPanel(); Body.Children.Add(list);
+                Button(Footer, NativeLanguage.Text("Retour"), delegate { Audience(); });
+                var next = Button(Footer, NativeLanguage.Text("Choisir un modèle"), delegate { LoadComposer(); }, true);
+                System.Collections.Generic.List<System.Linq.IGrouping<string, AgendaVisit>> visible = null;
+                var sync = new System.Action(() => {
+                    count.Text = RecipientCount(selected.Count);
+                    next.IsEnabled = selected.Count > 0;
+                });
+                var render = new System.Action(() => {
+                    var query = CabinetPage.Clean(search.Text);
+                    visible = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(audience, (System.Linq.IGrouping<string, AgendaVisit> item) => CabinetPage.Clean(System.Linq.Enumerable.First(item).Patient).Contains(query)));
+                    list.Children.Clear();
+                    foreach (var patient in visible) {
+                        var row = System.Linq.Enumerable.First(patient);
+                        var details = view.Line(list, row.Patient, string.Join(" · ", System.Linq.Enumerable.Where(new[] { row.DayTime, row.Practitioner }, (string value) => value != "")));
+                        // The checkbox starts from the shared selection, so ticks survive
+                        // re-renders while searching.
+                        var choice = new System.Windows.Controls.CheckBox { Content = NativeLanguage.Text("Sélectionner"), IsChecked = selected.Contains(patient.Key), Margin = new System.Windows.Thickness(0, 4, 0, 7) };
+                        System.Windows.Automation.AutomationProperties.SetName(choice, NativeLanguage.Text("Sélectionner ") + row.Patient);
+                        choice.Checked += delegate {
+                            // Reaching the limit unticks the box again instead of adding it, so
+                            // the set never grows past Limit through single clicks. The Unchecked
+                            // handler then runs and removes a key that was never added.
+                            if (selected.Count >= Limit) { choice.IsChecked = false; view.PaneError.Text = NativeLanguage.Text("La sélection est limitée à 500 patients."); return; }
+                            selected.Add(patient.Key); sync();
+                        };
+                        choice.Unchecked += delegate { selected.Remove(patient.Key); sync(); };
+                        details.Children.Add(choice);
+                    }
+                    if (visible.Count == 0) view.Note(list, NativeLanguage.Text("Aucun patient ne correspond à cette recherche."));
+                    sync();
+                });
+                Button(summary, NativeLanguage.Text("Sélectionner les résultats"), delegate {
+                    // Adds only unselected search results, and only as many as still fit under the
+                    // limit. For example, with 480 selected and 50 unselected matches, just the
+                    // first 20 matches in list order are added.
+                    selected.UnionWith(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(visible, (System.Linq.IGrouping<string, AgendaVisit> patient) => !selected.Contains(patient.Key)).Take(Limit - selected.Count), (System.Linq.IGrouping<string, AgendaVisit> patient) => patient.Key));
+                    render();
+                });
+                Button(summary, NativeLanguage.Text("Effacer la sélection"), delegate { selected.Clear(); render(); });
+                search.TextChanged += delegate { render(); };
+                render();
+                search.Focus();
+            }
+            private void LoadComposer() {
+                Screen(NativeLanguage.Text("Contacter plusieurs"), NativeLanguage.Text("Message · Choisir un modèle"));
+                Info(NativeLanguage.Text("Chargement des modèles du cabinet…"));
+                Button(Footer, NativeLanguage.Text("Réessayer"), delegate { LoadComposer(); });
+                // Back returns to History when a saved send was reopened, and to patient selection
+                // otherwise.
+                Button(Footer, NativeLanguage.Text("Retour"), reopening ? new System.Action(History) : SelectPatients);
+                Run(async token => {
+                    metadata = await view.Client.Get("communications/campaigns/metadata", token);
+                    // The first campaign returned supplies the id used for the metadata and
+                    // template requests.
+                    var campaign = (await view.Rows(await view.Client.Get(Campaigns + "?limit=1", token)))[0];
+                    identity = await view.Client.Get(Campaigns + "/" + campaign.Id + "/metadata", token);
+                    // Only provider templates with status APPROVED that pass ValidModel are
+                    // offered, whatever channel each one declares.
+                    templates = (await view.Rows(await view.Client.Get(Campaigns + "/" + campaign.Id + "/provider-templates?channel=whatsapp&take=100&includeInactive=false", token))).Where(row => row.Text("status") == "APPROVED" && ValidModel(row)).ToList();
+                    // WhatsApp becomes the default channel only when none is set yet and metadata
+                    // reports it as enabled. An existing choice, such as one from a reopened
+                    // draft, is kept.
+                    if (channel == "" && Enabled(metadata.Child("channels"), "whatsapp")) channel = "whatsapp";
+                    Composer();
+                });
+            }
+            /// <summary>
+            /// Server templates for the current channel come first, followed by built-in models for
+            /// every medium and language pair. WhatsApp reuses the sms medium, so a built-in
+            /// WhatsApp model is named like "sms_fr_whatsapp". The body is the localized markdown
+            /// resource for that medium and language.
+            /// </summary>
+            private System.Collections.Generic.IEnumerable<DayRow> AvailableModels() {
+                foreach (var item in templates) {
+                    if (item.Text("channel") == channel)
+                        yield return item;
+                }
+                string[] mediums = null; switch (channel) { case "email": mediums = new[] { "email" }; break; case "phone": mediums = new[] { "phone" }; break; case "sms": case "whatsapp": mediums = new[] { "sms" }; break; }
+                var languages = Strings(metadata.Get("languages"));
+                foreach (var item in System.Linq.Enumerable.SelectMany(mediums, delegate (string medium) { return System.Linq.Enumerable.Select(languages, language => ((System.Func<DayRow>)delegate { var row = new DayRow(); row.Fields["name"] = medium + "_" + language + "_" + channel; row.Fields["channel"] = channel; row.Fields["medium"] = medium; row.Fields["language"] = language; row.Fields["body"] = NativeLanguage.Text(new[] { "email", "phone", "sms" }.Contains(medium) ? "campaign.editor.medium." + medium + "." + language + ".md" : "campaign.editor.mail." + language + ".md"); return row; })()); }))
+                    yield return item;
+            }
+            private void Composer() { Composer("", focusChannel: false); }
+            private void Composer(string notice, bool focusChannel = false) {
+                Screen(NativeLanguage.Text("Contacter plusieurs"), NativeLanguage.Text("Message · ") + RecipientCount(selected.Count));
+                if (notice != "") Info(notice);
+                Body.Children.Add(CabinetPage.Label(NativeLanguage.Text("Canal d’envoi"), 16, true));
+                var channels = new System.Windows.Controls.Primitives.UniformGrid { Columns = 3, Margin = new System.Windows.Thickness(0, 4, 0, 10) };
+                System.Windows.Automation.AutomationProperties.SetName(channels, NativeLanguage.Text("Canal d’envoi"));
+                Body.Children.Add(channels);
+                foreach (var entry in Channels) {
+                    var key = entry.Key;
+                    var chosen = NativeLanguage.Text(entry.Value);
+                    var radio = new System.Windows.Controls.RadioButton {
+                        Content = chosen, Tag = view.FindResource("GroupChannel." + key), Style = (Style)view.FindResource("DentalRadioTile"), ContentTemplate = (DataTemplate)view.FindResource("GroupChannelContent"), Margin = new System.Windows.Thickness(3, 0, 3, 0), IsChecked = key == channel
+                    };
+                    System.Windows.Automation.AutomationProperties.SetName(radio, chosen);
+                    System.Windows.Automation.AutomationProperties.SetAutomationId(radio, "GroupChannel-" + key);
+                    System.Windows.Automation.AutomationProperties.SetItemStatus(radio, NativeLanguage.Text(Enabled(metadata.Child("channels"), key) ? "Prêt" : "À configurer"));
+                    channels.Children.Add(radio);
+                    radio.Checked += delegate {
+                        // Re-checking the current channel does nothing. Switching channel discards
+                        // the chosen model and action, because models are tied to one channel.
+                        if (key == channel) return;
+                        channel = key; model = null; action = "none"; Composer("", focusChannel: true);
+                    };
+                    if (focusChannel && key == channel) radio.Focus();
+                }
+                if (!Enabled(metadata.Child("channels"), channel))
+                    Info(NativeLanguage.Text("Ce canal n’est pas configuré sur ce poste. Tu peux enregistrer le brouillon."));
+                Body.Children.Add(CabinetPage.Label(NativeLanguage.Text("Choisir un modèle"), 16, true));
+                var tiles = new System.Windows.Controls.Primitives.UniformGrid { Columns = 2 }; Body.Children.Add(tiles);
+                // Below 420 pixels of width the model tiles stack into a single column.
+                tiles.SizeChanged += (sender, e) => tiles.Columns = e.NewSize.Width >= 420 ? 2 : 1;
+                foreach (var item in AvailableModels()) {
+                    var language = LanguageName(item);
+                    var selectedModel = MatchesModel(item);
+                    var tile = Tile(tiles, item.Text("name"), language, delegate {
+                        // Composer rebuilds the whole pane, so the clicked tile no longer exists.
+                        // The new tile is found again by its "Modèle sélectionné" item status.
+                        model = item; action = DefaultAction(item); Composer();
+                        // Restore keyboard focus to the newly selected model tile
+                        var focusTarget = Body.Children.OfType<System.Windows.Controls.Primitives.UniformGrid>()
+                            .SelectMany(grid => grid.Children.OfType<System.Windows.Controls.Button>())
+                            .FirstOrDefault(button => System.Windows.Automation.AutomationProperties.GetItemStatus(button) == NativeLanguage.Text("Modèle sélectionné"));
+                        if (focusTarget != null) focusTarget.Focus();
+                    }, selectedModel);
+                    if (selectedModel) { System.Windows.Automation.AutomationProperties.SetItemStatus(tile, NativeLanguage.Text("Modèle sélectionné")); }
+                }
+                if (tiles.Children.Count == 0) Info(NativeLanguage.Text("Aucun modèle compatible. Les modèles WhatsApp approuvés se configurent dans le Centre de documents."));
+                if (model != null) {
+                    var preview = Example(model.Text("body"));
+                    view.Line(Body, channel == "email" ? Example(model.Text("subject")) : NativeLanguage.Text("Aperçu du modèle"), preview);
+                    var actions = System.Linq.Enumerable.Select(Actions, (System.Collections.Generic.KeyValuePair<string, string> pair) => CabinetPage.Pair(pair.Key, NativeLanguage.Text(pair.Value)));
+                    // recall_offer is not in the standard list. It is appended only when it is
+                    // already the current action, so a draft using it still shows that action as
+                    // selected.
+                    if (action == "recall_offer") actions = System.Linq.Enumerable.Concat(actions, new[] { CabinetPage.Pair("recall_offer", NativeLanguage.Text("Proposer un créneau en rappel")) });
+                    var chooseAction = Choices(actions, action);
+                    view.Field(NativeLanguage.Text("Action demandée au patient"), chooseAction);
+                    chooseAction.SelectionChanged += delegate { action = Choice(chooseAction); };
+                }
+                var plan = new System.Windows.Controls.CheckBox { Content = NativeLanguage.Text("Programmer l’envoi"), IsChecked = scheduled, Margin = new System.Windows.Thickness(0, 13, 0, 5), MinHeight = 36 }; Body.Children.Add(plan);
+                // localSchedule has the form "yyyy-MM-ddTHH:mm". Splitting on T gives the date
+                // part and, if present, the time part.
+                var currentTime = localSchedule.Split('T');
+                var hasDate = DateTime.TryParseExact(currentTime[0], "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var chosenDate);
+                var date = new System.Windows.Controls.DatePicker { SelectedDate = hasDate ? new DateTime?(chosenDate.Date) : null }; view.Field(NativeLanguage.Text("Date d’envoi"), date);
+                var time = view.Input(NativeLanguage.Text("Heure d’envoi (HH:mm)"), currentTime.Length > 1 ? currentTime[1] : "", 5); time.FlowDirection = System.Windows.FlowDirection.LeftToRight;
+                var zone = view.Note(Body, NativeLanguage.Text("Fuseau horaire du cabinet · ") + metadata.Text("timezone"));
+                var updateSchedule = new System.Action(() => {
+                    scheduled = plan.IsChecked == true;
+                    // The labels attached to the date and time fields are hidden or shown together
+                    // with the fields and the timezone note.
+                    foreach (var element in System.Linq.Enumerable.Concat(new System.Windows.UIElement[] { date, time, zone }, System.Linq.Enumerable.Where(Body.Children.OfType<System.Windows.Controls.Label>(), label => label.Target == date || label.Target == time))) element.Visibility = Show(scheduled);
+                    // The schedule string is kept even while the box is unchecked, so unticking
+                    // and ticking again restores what was typed.
+                    localSchedule = date.SelectedDate.HasValue ? date.SelectedDate.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + "T" + time.Text.Trim() : "";
+                });
+                plan.Checked += delegate { updateSchedule(); }; plan.Unchecked += delegate { updateSchedule(); };
+                date.SelectedDateChanged += delegate { updateSchedule(); }; time.TextChanged += delegate { updateSchedule(); };
+                updateSchedule();
+                Button(Footer, NativeLanguage.Text("Retour"), reopening ? new System.Action(History) : SelectPatients);
+                Button(Footer, NativeLanguage.Text("Enregistrer le brouillon"), delegate { Save(false); }).IsEnabled = model != null;
+                Button(Footer, NativeLanguage.Text("Vérifier avant l’envoi"), delegate { Save(true); }, true).IsEnabled = model != null && selected.Count > 0;
+            }
+            private bool MatchesModel(DayRow candidate) {
+                return model != null && candidate.Text("name") == model.Text("name") && candidate.Text("body") == model.Text("body") && candidate.Text("subject") == model.Text("subject") && (model.Id == "" || model.Id == candidate.Id);
+            }
+            private string Example(string text) {
+                return SmsMessageCard.RenderDraft(text, SmsMessageCard.CampaignSamples(identity), null);
+            }
+            private void Save(bool review) {
+                Run(token => Preview(token));
+            }
+            private async System.Threading.Tasks.Task Preview(System.Threading.CancellationToken token) {
+                if (model == null || selected.Count == 0) return;
+                // A complete schedule is exactly 16 characters: 10 for the date, 1 for "T" and 5
+                // for HH:mm. Anything shorter means the date or the time is missing.
+                if (scheduled && localSchedule.Length < 16) { view.PaneError.Text = NativeLanguage.Text("Indiquez une date et une heure d’envoi."); return; }
+                var patients = System.Linq.Enumerable.Where(audience, (System.Linq.IGrouping<string, AgendaVisit> patient) => selected.Contains(patient.Key)).ToArray();
+                if (patients.Length > Limit) throw new InvalidOperationException(NativeLanguage.Text("La sélection est limitée à 500 patients."));
+                var campaign = (await view.Rows(await view.Client.Get(Campaigns + "?limit=1", token)))[0];
+                var recipients = new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>>();
+                foreach (var patient in patients) {
+                    // identity is replaced for each patient in turn. After the loop it holds the
+                    // last selected patient's metadata, and that is what supplies the timezone for
+                    // scheduled_at and the sample values in the preview text.
+                    identity = await view.Client.Get(Campaigns + "/" + campaign.Id + "/patients/" + Uri.EscapeDataString(patient.Key) + "/metadata?kind=recall", token);
+                    var recipient = new System.Collections.Generic.Dictionary<string, object>();
+                    recipient["patient_id"] = patient.Key;
+                    recipient["channel"] = channel;
+                    recipient["hl7_appointment_id"] = System.Linq.Enumerable.First(patient).Data.Text("patientAppointmentId");
+                    // Recipients whose patient id appears in the reopened draft's appointment_ids
+                    // are flagged as retained. The list is empty unless a draft was reopened.
+                    if (savedAppointments.Contains(patient.Key)) recipient["retained"] = true;
+                    recipients.Add(recipient);
+                }
+                // request_id is a new GUID on every preview, so repeating a preview never reuses
+                // an id. Built-in models have no Id and send an empty model_ids list.
+                // replace_legacy_emails is true only for a server template.
+                var request = new System.Collections.Generic.Dictionary<string, object> { { "channel", channel }, { "recipients", recipients }, { "model_ids", model.Id != "" ? new[] { model.Id } : new string[0] }, { "replace_legacy_emails", model.Id != "" }, { "request_id", Guid.NewGuid().ToString("N") } };
+                // The action is sent only when staff changed it from the model's default.
+                // Otherwise the server applies its own default.
+                if (DefaultAction(model) != action) request["action"] = action;
+                // The wall-clock time typed by staff is taken as practice-local time. The offset
+                // comes from the practice timezone at that moment, so daylight saving is
+                // respected. For example, 09:30 at +01:00 is sent as "…T09:30:00.0000000+01:00".
+                // When the zone is not found, the offset is zero.
+                if (scheduled && localSchedule.Length >= 16 && DateTime.TryParseExact(localSchedule, "yyyy-MM-dd'T'HH:mm", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var localTime)) {
+                    var externalTime = PracticeClock.Find(identity.Text("timezone"));
+                    var offset = externalTime == null ? TimeSpan.Zero : externalTime.GetUtcOffset(localTime);
+                    request["scheduled_at"] = new DateTimeOffset(localTime, offset).ToString("O", System.Globalization.CultureInfo.InvariantCulture);
+                }
+                var planned = await view.Client.Post(Campaigns + "/" + campaign.Id + "/preview", request, token);
+                var text = SmsMessageCard.RenderDraft(model.Text("body"), SmsMessageCard.CampaignSamples(identity), null);
+                Screen(NativeLanguage.Text("Contacter plusieurs"), NativeLanguage.Text("Message · Vérifier"));
+                var window = (System.Windows.Window)view.FindResource("WindowGroupPreview");
+                var phone = (SmsPhone)window.FindName("PhonePreview");
+                var terms = (System.Windows.Controls.StackPanel)window.FindName("TextLegend");
+                phone.IsEmail = channel == "email"; phone.SenderName = model.Text("app_tag"); phone.SubjectText = channel == "email" ? Example(model.Text("subject")) : ""; phone.MessageText = text; phone.Terms = terms;
+                SmsDocuments.RenderTerms((System.Windows.Controls.StackPanel)window.FindName("DocumentList"), text);
+                var totals = planned.Child("totals");
+                var report = channel == "email" ? NativeLanguage.Text("Les destinataires sans e-mail valide sont exclus.") : (channel == "phone" ? NativeLanguage.Text("Deux tentatives au maximum seront planifiées pour les patients joignables.") : NativeLanguage.Text("Les numéros absents, manuels ou impossibles à contrôler sont exclus avant l’envoi."));
+                Info(string.Format(NativeLanguage.Text("{0} prêts · {1} exclus"), totals.Int("ready"), totals.Int("skipped")) + Environment.NewLine + report + Environment.NewLine + NativeLanguage.Text("Copie pour suivi."));
+                window.ShowDialog();
+            }
+            private void Confirm(string reviewToken) {
+                Run(async token => {
+                    await view.Client.Post(Campaigns + "/" + record.Id + "/confirm", new System.Collections.Generic.Dictionary<string, object> { { "review_token", reviewToken } }, token);
+                    History();
+                });
+            }
+            private void History() {
+                Screen(NativeLanguage.Text("Contacter plusieurs"), NativeLanguage.Text("Brouillons et envois"));
+                Button(Footer, NativeLanguage.Text("Actualiser"), delegate { History(); });
+                // Starting a new message clears every piece of composer state, including the
+                // reopened record, so nothing carries over from a previous send.
+                Button(Footer, NativeLanguage.Text("Nouveau message"), delegate { selected.Clear(); model = record = null; reopening = scheduled = false; channel = ""; action = "none"; localSchedule = ""; Audience(); }, true);
+                Run(async token => {
+                    var rows = await view.Rows(await view.Client.Get(Campaigns + "?limit=50", token));
+                    foreach (var row in rows) {
+                        var line = Button(view.PaneBody, DescribeCampaign(row), async delegate {
+                            Footer.Children.Clear(); Body.Children.Clear(); Info(NativeLanguage.Text("Chargement des informations de deuxième niveau de l’envoi…"));
+                            var detail = await view.Client.Get(Campaigns + "/" + row.Id + "?summaryBuckets=14", token);
+                            // A send counts as already sent once any recipient has been executed.
+                            // Only unsent entries offer Back and Reopen.
+                            var sent = detail.Child("summary").Int("executed") > 0;
+                            Body.Children.Clear(); Info(CampaignSummary(detail));
+                            var occurredAt = detail.Text("occurredAt");
+                            if (occurredAt != "") view.Line(Body, NativeLanguage.Text("Date d’envoi"), CabinetPage.Date(occurredAt));
+                            var schedule = LocalSchedule(detail.Text("occurredAt"));
+                            // Unsent entries show their schedule, or "Immédiat" when none can be
+                            // derived from occurredAt.
+                            if (!sent) view.Line(Body, NativeLanguage.Text("Date d’envoi"), schedule == "" ? NativeLanguage.Text("Immédiat") : schedule);
+                            else if (DateTime.TryParse(detail.Text("occurredAt"), out var scheduledAt) && scheduledAt.ToUniversalTime() > DateTime.UtcNow) { }
+                            else view.Line(Body, NativeLanguage.Text("Suivi de l’envoi"), NativeLanguage.Text("Les destinataires sont passés par les fenêtres autorisées puis, si nécessaire, par l’opérateur SMS ou le service téléphonique du cabinet."));
+                            if (!sent) { Button(Footer, NativeLanguage.Text("Retour"), delegate { History(); }); Button(Footer, NativeLanguage.Text("Modifier ou relancer"), delegate { Reopen(row); }); }
+                            Button(Footer, NativeLanguage.Text("Fermer"), delegate { view.ResetDrawer(); }, true);
+                        });
+                    }
+                    if (rows.Count == 0) Info(NativeLanguage.Text("Aucun envoi enregistré pour le moment."));
+                });
+            }
+            /// <summary>
+            /// Loads a saved send back into the composer: recipients, channel, default action and
+            /// saved appointment ids. A stored scheduled_at is converted to practice-local
+            /// wall-clock time so it can be edited in the same form it was typed.
+            /// </summary>
+            private void Reopen(DayRow saved) { record = saved; model = saved; reopening = true; channel = saved.Text("channel"); action = DefaultAction(saved); selected.Clear(); selected.UnionWith(Strings(saved.Get("patient_ids"))); var config = saved.Get("event_config") as System.Collections.Generic.IDictionary<string, object>; savedAppointments = config != null && config.TryGetValue("appointment_ids", out var ids) ? Strings(ids) : new string[0]; scheduled = DateTimeOffset.TryParse(saved.Text("scheduled_at"), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var occurredAt); localSchedule = scheduled ? TimeZoneInfo.ConvertTime(occurredAt, PracticeClock.Find(saved.Text("timezone"))).ToString("yyyy-MM-dd'T'HH:mm", System.Globalization.CultureInfo.InvariantCulture) : ""; LoadComposer(); }
+            /// <summary>
+            /// Each request takes a new generation from the view. Cancellations are ignored
+            /// silently, and an error is shown only if no newer request has started since, so
+            /// results from a pane that was left do not surface.
+            /// </summary>
+            private async void Run(System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task> work) {
+                var generation = view.StartRequest();
+                try {
+                    await work(view.Cancellation.Token);
+                } catch (OperationCanceledException) when (!view.Cancellation.IsCancellationRequested) {
+                } catch (OperationCanceledException) {
+                } catch (Exception exception) {
+                    if (!view.IsCurrent(generation)) return;
+                    new CabinetPage(view).ShowError(exception);
+                }
+            }
+            private System.Windows.Controls.Button Tile(System.Windows.Controls.Panel parent, string title, string detail, System.Action open, bool active = false) {
+                var button = Button(parent, title, open);
+                var content = new System.Windows.Controls.StackPanel();
+                content.Children.Add(CabinetPage.Label(title, 14, true));
+                if (detail != "") content.Children.Add(CabinetPage.Label(detail, 12, muted: true));
+                button.Content = content; button.Padding = new System.Windows.Thickness(13, 8, 13, 8); button.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch; button.HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch;
+                System.Windows.Automation.AutomationProperties.SetName(button, title);
+                // The active tile takes the accent colours through resource references, so a theme
+                // change updates it.
+                if (active) { button.SetResourceReference(System.Windows.Controls.Control.BackgroundProperty, "PatientAccentSurface"); button.SetResourceReference(System.Windows.Controls.Control.BorderBrushProperty, "PatientAccent"); }
+                return button;
+            }
+            /// <summary>
+            /// Every model needs a name and a body. Email models also need a subject, and WhatsApp
+            /// models need a provider template with both a name and a language. Other channels pass
+            /// once name and body are present.
+            /// </summary>
+            private static bool ValidModel(DayRow item) {
+                if (item.Text("name") == "" || item.Text("body") == "") return false;
+                if (item.Text("channel") == "email") return item.Text("subject") != "";
+                if (item.Text("channel") != "whatsapp") return true;
+                var provider = item.Child("provider_template"); return provider != null && provider.Text("name") != "" && provider.Text("language") != "";
+            }
+            /// <summary>
+            /// Language codes without an entry are labelled as a predefined model.
+            /// </summary>
+            private static string LanguageName(DayRow row) { switch (row.Text("language")) { case "fr": return NativeLanguage.Text("Français"); case "ar": return NativeLanguage.Text("Arabe"); case "en": return NativeLanguage.Text("Anglais"); case "es": return NativeLanguage.Text("Espagnol"); case "de": return NativeLanguage.Text("Allemand"); default: return NativeLanguage.Text("Modèle prédéfini"); } }
+        }
+    }
+}

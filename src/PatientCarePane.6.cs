@@ -1,0 +1,347 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+
+namespace CyteRel.Native
+{
+    internal sealed partial class PatientCarePane : StackPanel
+    {
+        /// <summary>
+        /// Shows a loading line, runs the tab's loader and, on failure, swaps in an error text and
+        /// a retry button that calls this method again with the same loader.
+        /// </summary>
+        private async Task LoadSessionTab(StackPanel content, Func<StackPanel, Task> load)
+        {
+            content.Children.Clear();
+            TextBlock loading = PatientCarePane.Text(content, NativeLanguage.Text("Chargement…"), false);
+            try
+            {
+                try
+                {
+                    await load(content);
+                }
+                catch (UnauthorizedAccessException)
+                {
+                    // An expired session is reported once through expired() unless the pane is
+                    // already shutting down; the loading line is then removed and nothing else is
+                    // shown.
+                    if (!lifetime.IsCancellationRequested)
+                    {
+                        expired();
+                    }
+                }
+                catch (Exception error)
+                {
+                    // After the pane's lifetime is cancelled, failures are expected teardown noise
+                    // and must not draw an error or retry button into a discarded panel.
+                    if (lifetime.IsCancellationRequested)
+                    {
+                        return;
+                    }
+
+                    content.Children.Clear();
+                    // Only InvalidOperationException messages reach the user verbatim; any other
+                    // exception gets a generic text so raw exception details are not shown.
+                    PatientCarePane.Text(content, error is InvalidOperationException ? error.Message : NativeLanguage.Text("Impossible de charger cette rubrique."), false);
+                    ActionButton(content, NativeLanguage.Text("Réessayer"), new Func<Task>(() => LoadSessionTab(content, load)));
+                }
+            }
+            finally
+            {
+                // Runs on every exit path, including the early return on cancellation, so the
+                // loading line never stays behind; on the error path it was already cleared and
+                // the remove does nothing.
+                content.Children.Remove(loading);
+            }
+        }
+
+        private sealed class LazyTab
+        {
+            public StackPanel content;
+            public TabItem tab;
+            public PatientCarePane pane;
+            public TabControl tabs;
+            public Func<StackPanel, Task> load;
+        }
+
+        private sealed class LazyTabLoader
+        {
+            public LazyTab state;
+            public bool started;
+
+            public async void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
+            {
+                // SelectionChanged bubbles up from nested selectors such as combo boxes inside the
+                // tab, so only events raised by this TabControl itself count.
+                if (e.OriginalSource != (object)state.tabs || !state.tab.IsSelected || started)
+                {
+                    return;
+                }
+
+                // Set before awaiting so a second selection during the load cannot start a
+                // parallel load; the flag is never reset, so later reloads go through the retry
+                // button only.
+                started = true;
+                await state.pane.LoadSessionTab(state.content, state.load);
+            }
+        }
+
+        private sealed class SessionDetail
+        {
+            public PatientWorkspace workspace;
+            public PatientCarePane pane;
+            public IDictionary<string, object> ctx;
+            public IDictionary<string, object> source;
+            public IDictionary<string, object> @record;
+            public bool closed;
+
+            public Task FinishSession()
+            {
+                return pane.Confirm(NativeLanguage.Text("Terminer la séance"), NativeLanguage.Text("La séance passera en consultation seule. Vous pourrez ensuite choisir les documents à envoyer."), new Func<Task>(Finalize));
+            }
+
+            public Task EditSession()
+            {
+                // A session backed by a treatment record is edited as a step of that record;
+                // otherwise it is edited as a standalone encounter.
+                return @record != null ? pane.PlanStepForm(@record, null, source, false) : pane.EditEncounter(source);
+            }
+
+            public async Task LoadFiles(StackPanel detail)
+            {
+                PatientFilesPane files = new PatientFilesPane(PatientWorkspace.Owner(pane), pane.api, pane.patientId, pane.access, pane.setStatus, pane.expired, ctx, closed);
+                detail.Children.Add(files);
+                await files.LoadAsync(pane.lifetime);
+            }
+
+            public Task LoadStock(StackPanel detail)
+            {
+                return pane.Stock(detail, ctx, closed);
+            }
+
+            public async Task LoadBilling(StackPanel detail)
+            {
+                PatientBillingPane billing = new PatientBillingPane(pane.api, pane.patientId, pane.access, pane.setStatus, pane.expired, ctx, closed);
+                detail.Children.Add(billing);
+                await billing.LoadAsync(pane.lifetime);
+            }
+
+            public Task SendReport()
+            {
+                workspace.SendCareReport(ctx);
+                return pane.Done();
+            }
+
+            public Task SendDocuments()
+            {
+                workspace.SendSessionDocuments(ctx);
+                return pane.Done();
+            }
+
+            public Task Finalize()
+            {
+                return pane.Change(new Func<Task>(WriteFinalize), new Func<Task>(AfterFinalize));
+            }
+
+            public Task WriteFinalize()
+            {
+                return pane.Write(pane.patientPath + "/sessions/finalize", new lz<IDictionary<string, object>>(ctx), null);
+            }
+
+            /// <summary>
+            /// The document sending step only follows finalizing when a workspace is attached and
+            /// the user holds CLINICAL_MANAGE; otherwise the pane just completes.
+            /// </summary>
+            public Task AfterFinalize()
+            {
+                if (workspace != null && pane.access.Can("CLINICAL_MANAGE"))
+                {
+                    workspace.SendSessionDocuments(ctx);
+                }
+
+                return pane.Done();
+            }
+        }
+
+        private sealed class ClinicalNoteEditor
+        {
+            public TextBox title;
+            public TextBox note;
+            public PatientCarePane pane;
+            public IDictionary<string, object> entry;
+
+            public async Task Save()
+            {
+                PatientCarePane.Require(!string.IsNullOrWhiteSpace(note.Text), NativeLanguage.Text("Renseignez une note clinique."));
+                // Drafts are discarded only after the write succeeds; a failing Change leaves them
+                // so the typed text is not lost.
+                await pane.Change(new Func<Task>(WriteNote), null);
+                pane.drafts.Remove(PatientCarePane.Str(entry, "id") + "-title");
+                pane.drafts.Remove(PatientCarePane.Str(entry, "id") + "-note");
+            }
+
+            public Task WriteNote()
+            {
+                return pane.Write(pane.clinicalPath + "/" + PatientCarePane.Enc(entry), new mf<md<string, string>>(new md<string, string>(note.Text.Trim(), title.Text.Trim())), HttpMethod.Put);
+            }
+        }
+
+        private sealed partial class mj
+        {
+            public TextBox term;
+            public ComboBox picker;
+            public TextBox quantity;
+            public Guid key;
+            public string attempted;
+            public PatientCarePane pane;
+            public StackPanel p;
+            public IDictionary<string, object> ctx;
+            public bool closed;
+
+            public bool HasContext(string k)
+            {
+                // A key counts as present only when its string value is non-empty.
+                return PatientCarePane.Str(ctx, k) != "";
+            }
+
+            public string ContextParameter(string k)
+            {
+                return "&" + k + "=" + Uri.EscapeDataString(PatientCarePane.Str(ctx, k));
+            }
+        }
+
+        private sealed partial class lp
+        {
+            public async Task SaveStepAsync()
+            {
+                lq save = new lq();
+                save.ejk = this;
+                PatientCarePane.Require(!string.IsNullOrWhiteSpace(title.Text), NativeLanguage.Text("Indiquez le nom de la séance."));
+                save.minutes = 0;
+                if (duration != null && duration.Text.Trim() != "")
+                {
+                    // Duration is optional; an empty box keeps minutes at 0, which ApplyStep
+                    // treats as "no duration" and removes the field.
+                    PatientCarePane.Require(int.TryParse(duration.Text, out save.minutes) && save.minutes >= 1 && save.minutes <= 1440, NativeLanguage.Text("Indiquez une durée entre 1 et 1 440 minutes."));
+                }
+
+                save.linked = null;
+                if (!planning && linkChart.IsChecked == true)
+                {
+                    // The chart link is resolved before the save, so a missing saved chart version
+                    // aborts with a message and nothing is written.
+                    object latest = await eji.Read("patient/" + Uri.EscapeDataString(eji.patientId) + "/odontogram/latest");
+                    save.linked = PatientCarePane.Map(latest);
+                    PatientCarePane.Require(PatientCarePane.Str(save.linked, "id") != "", NativeLanguage.Text("Enregistrez d’abord une version dans l’onglet Odontogramme."));
+                }
+
+                // New steps get a fresh id here, outside ApplyStep, so the same id is used if
+                // SaveRecord applies the change more than once.
+                save.stepId = step == null ? Guid.NewGuid().ToString() : PatientCarePane.Str(step, "id");
+                await eji.Change(new Func<Task>(save.SaveStep), null);
+                eji.drafts.Remove(key + "-title");
+                eji.drafts.Remove(key + "-note");
+            }
+
+            internal sealed partial class lq
+            {
+                public Task SaveStep()
+                {
+                    return ejk.eji.SaveRecord(ejk.record, new Action<IDictionary<string, object>>(ApplyStep));
+                }
+
+                public void ApplyStep(IDictionary<string, object> r)
+                {
+                    // Planned sessions and performed steps live in separate lists on the record;
+                    // the same upsert below works on either.
+                    string a = ejk.planning ? "plannedSessions" : "steps";
+                    List<IDictionary<string, object>> b = PatientCarePane.Rows(PatientCarePane.Get(r, a));
+                    // Editing starts from a copy of the existing step so fields this form does not
+                    // manage are kept.
+                    Dictionary<string, object> c = ejk.step != null ? new Dictionary<string, object>(ejk.step) : new Dictionary<string, object> { { "id", stepId } };
+                    c["title"] = ejk.title.Text.Trim();
+                    c["description"] = ejk.note.Text.Trim();
+                    if (!ejk.planning)
+                    {
+                        if (minutes > 0)
+                        {
+                            c["durationMinutes"] = minutes;
+                        }
+                        else
+                        {
+                            c.Remove("durationMinutes");
+                        }
+
+                        if (linked != null)
+                        {
+                            c["odontogramId"] = PatientCarePane.Str(linked, "id");
+                            c["odontogramVersion"] = PatientCarePane.Get(linked, "version");
+                        }
+                    }
+
+                    // Planned entries get no duration or chart link; performed entries get them.
+                    if (ejk.planning)
+                    {
+                        c["status"] = "prévue";
+                        DateTime? d = ejk.date.SelectedDate;
+                        if (d.HasValue)
+                        {
+                            c["scheduledAt"] = ejk.date.SelectedDate.Value.ToString("yyyy-MM-dd");
+                        }
+                    }
+                    else if (ejk.step == null)
+                    {
+                        c["date"] = DateTime.UtcNow.ToString("o");
+                        c["quantity"] = 1;
+                        if (ejk.pending != null)
+                        {
+                            c["plannedSessionId"] = PatientCarePane.Str(ejk.pending, "id");
+                            if (PatientCarePane.Str(ejk.pending, "appointmentId") != "")
+                            {
+                                c["appointmentId"] = PatientCarePane.Str(ejk.pending, "appointmentId");
+                            }
+
+                            List<IDictionary<string, object>> l = PatientCarePane.Rows(PatientCarePane.Get(r, "plannedSessions"));
+                            // Marks the planned session this step fulfils as done; copies are made
+                            // so the original row dictionaries are not mutated.
+                            r["plannedSessions"] = l.Select<IDictionary<string, object>, IDictionary<string, object>>(s =>
+                            {
+                                if (PatientCarePane.Str(s, "id") != PatientCarePane.Str(ejk.pending, "id"))
+                                {
+                                    return s;
+                                }
+
+                                Dictionary<string, object> n = new Dictionary<string, object>(s);
+                                n["status"] = "réalisée";
+                                return n;
+                            }).ToArray();
+                        }
+
+                        // Recording a new performed step puts the whole record back into the
+                        // in-progress state.
+                        r["statut"] = "en cours";
+                    }
+
+                    // Upsert by id: a step whose id is not in the list is appended, an existing
+                    // one is replaced in place, keeping its position.
+                    int g = b.FindIndex(s => PatientCarePane.Str(s, "id") == stepId);
+                    if (g < 0)
+                    {
+                        b.Add(c);
+                    }
+                    else
+                    {
+                        b[g] = c;
+                    }
+
+                    r[a] = b.ToArray();
+                }
+            }
+        }
+    }
+}

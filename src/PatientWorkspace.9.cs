@@ -1,0 +1,151 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Net.Http;
+using System.Runtime.CompilerServices;
+using System.Speech.Synthesis;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Markup;
+using System.Windows.Media.TextFormatting;
+using System.Windows.Threading;
+
+namespace CyteRel.Native
+{
+    public partial class PatientWorkspace : UserControl
+    {
+        async void LoadFeedback(string id, CancellationToken token)
+        {
+            // Each load claims a new revision; a reply is applied only while its revision is still
+            // the latest, so a slower earlier request cannot overwrite the badge set by a newer
+            // one.
+            var revision = ++feedbackRevision;
+            try
+            {
+                var result = await ReadFeedback(id, 1, 1, true, token);
+                if (token.IsCancellationRequested || feedbackRevision != revision) return;
+                SetFeedbackBadge(DayRow.List(result.Get("items")).FirstOrDefault());
+            }
+            catch (UnauthorizedAccessException failure)
+            {
+                // Only access failures are reported, and only for the current request; every other
+                // failure leaves the badge unchanged.
+                if (!token.IsCancellationRequested && feedbackRevision == revision) Fail(failure);
+            }
+            catch { }
+        }
+        async Task<DayRow> ReadFeedback(string id, int page, int pageSize, bool answers = false, CancellationToken token = default(CancellationToken))
+        {
+            // The answers flag picks between responded feedback and invitations; page and pageSize
+            // are appended after either query, so both variants already end in a query string.
+            return new DayRow(await api.DashboardReadAsync(FeedbackPath(id) + (answers ? "?feedback=responded&includeCabinet=1" : "?feedback=") + "&page=" + page + "&pageSize=" + pageSize, token));
+        }
+        async Task SaveFeedback(string id, string chosen, string comment, string requestId, CancellationToken token)
+        {
+            var result = new DayRow(await api.DashboardWriteAsync(HttpMethod.Post, FeedbackPath(id), new { score = chosen, comment = comment.Trim(), request_id = requestId }, token));
+            // Anything other than a literal true for "recorded" counts as a failed save, so the
+            // form shows its retry notice instead of the thank-you message.
+            if (!object.Equals(result.Get("recorded"), true)) throw new InvalidOperationException(NativeLanguage.Text("Le retour n’a pas été enregistré."));
+        }
+        async Task OpenFeedback(string id, int page, StackPanel body, CancellationToken token)
+        {
+            var revision = ++feedbackRevision;
+            var result = await ReadFeedback(id, page, 20, true, token);
+            var rows = DayRow.List(result.Get("items"));
+            var latest = rows.FirstOrDefault();
+            // On later pages the first row is not the newest entry, so the badge needs a separate
+            // one-item read of page 1.
+            if (page != 1) latest = DayRow.List((await ReadFeedback(id, 1, 1, true, token)).Get("items")).FirstOrDefault();
+            token.ThrowIfCancellationRequested();
+            // The summary is still built when a newer load took over; only the badge update is
+            // skipped.
+            if (feedbackRevision == revision) SetFeedbackBadge(latest);
+            body.Children.Add(latest == null ? (UIElement)Text(NativeLanguage.Text("Aucun retour de satisfaction enregistré."), 14, false) : FeedbackSummary(latest));
+            if (access.Can("PATIENT_MANAGE"))
+            {
+                var actions = new WrapPanel{Margin=new Thickness(0,0,0,9)};
+                actions.Children.Add(ActionButton(NativeLanguage.Text("Ajouter un retour"), delegate{Dismiss();OpenFeedbackForm();}));
+                actions.Children.Add(ActionButton(NativeLanguage.Text("Ouvrir l’écran patient"), OpenPatientFeedbackScreen));
+                body.Children.Add(actions);
+            }
+            if (rows.Count > 0)
+            {
+                body.Children.Add(Text(NativeLanguage.Text("Historique des retours"), 18, true));
+                ShowFeedbackRows(body, rows);
+            }
+            AddFeedbackPagination(body, result, ShowFeedback);
+            var summary = result.Get("summary") as IDictionary<string, object>;
+            // The "cabinet_feedback" group is left out; the invitations button appears only if
+            // another group has more invitations than responses, for example 3 invitations against
+            // 2 responses.
+            if (summary != null && summary.Where(
+            (KeyValuePair<string, object> group) => group.Key != "cabinet_feedback").Select((KeyValuePair<string, object> group) => new DayRow(group.Value)).Any(
+            (DayRow group) => group.Number("invitations") > group.Number("responses"))) body.Children.Add(ActionButton(NativeLanguage.Text("Voir les invitations"), delegate{ShowFeedbackInvitations(1);}));
+        }
+        async Task OpenFeedbackInvitations(string id, int page, StackPanel body, CancellationToken token)
+        {
+            var result = await ReadFeedback(id, page, 20, false, token);
+            token.ThrowIfCancellationRequested();
+            var rows = DayRow.List(result.Get("items"));
+            // An empty page shows the notice, and the pagination below is still added.
+            if (rows.Count == 0) body.Children.Add(Text(NativeLanguage.Text("Aucune invitation enregistrée."), 14, false));
+            ShowFeedbackRows(body, rows);
+            AddFeedbackPagination(body, result, ShowFeedbackInvitations);
+        }
+        sealed class FeedbackForm
+        {
+            public string id;
+            public string requestId;
+            public CancellationToken token;
+            public Window window;
+            public Button close;
+            public Border host;
+            public StackPanel form;
+            public TextBox comment;
+            public RadioButton[] options;
+            public TextBlock notice;
+            public bool sending;
+            public bool saved;
+            public PatientWorkspace workspace;
+
+            public async void Save()
+            {
+                // The sending flag blocks a second submission while the first is in flight;
+                // disabling the form and the close button keeps the input from changing during the
+                // save.
+                if (sending || token.IsCancellationRequested) return;sending = true;form.IsEnabled = close.IsEnabled = false;notice.Text = "";
+                try
+                {
+                    await workspace.SaveFeedback(id, SelectedFeedback(options), comment.Text, requestId, token);
+                    // After cancellation the thank-you screen is skipped; the finally block then
+                    // closes the window.
+                    if (token.IsCancellationRequested) return;
+                    saved = true;
+                    var thanks = Text(NativeLanguage.Text("Merci pour votre retour"), 34, true); var received = Text(NativeLanguage.Text("Votre réponse a été transmise au cabinet."), 18, false);
+                    thanks.TextAlignment = received.TextAlignment = TextAlignment.Center;host.Child = new StackPanel{Margin=new Thickness(0,24,0,24),Children={thanks,received}};close.Content = NativeLanguage.Text("Terminer");close.Focus();
+                }
+                catch (UnauthorizedAccessException failure){if(!token.IsCancellationRequested)workspace.Fail(failure);}catch{if(!token.IsCancellationRequested)notice.Text=NativeLanguage.Text("Votre retour n’a pas pu être envoyé. Réessayez.");}
+                finally { sending=false;close.IsEnabled=form.IsEnabled=true;if(token.IsCancellationRequested&&window.IsVisible)window.Close(); }
+            }
+            public void KeepOpenWhileSending(object sender, CancelEventArgs args)
+            {
+                // Closing is refused while a save is running, so the window cannot disappear
+                // before the outcome is known.
+                args.Cancel = sending;
+            }
+            public void CloseWhenSafe()
+            {
+                // The close is queued on the dispatcher and checked again when it runs, so a save
+                // that has started by then keeps the window open.
+                window.Dispatcher.BeginInvoke((System.Action)delegate{if(window.IsVisible&&!sending)window.Close();});
+            }
+        }
+    }
+}

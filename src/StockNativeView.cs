@@ -1,0 +1,1110 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace CyteRel.Native;
+
+/// <summary>
+/// Stock-management surface of <see cref="CabinetPage"/>.
+/// </summary>
+public sealed partial class StockNativeView : CabinetPage
+{
+    private const string InventoryPath = "stock/inventories";
+    private const string ProviderPath = "stock/providers";
+    private const string OrderPath = "stock/purchase-orders";
+
+    private WorkspacePage section;
+    private string replenishmentId;
+
+    internal event Action<WorkspacePage> Navigate;
+    internal event Action<string> OpenProduct;
+    internal event Action<string> OpenCatalogue;
+
+    internal void Open(ClinicApi api, DayProfile access, WorkspacePage page, string productId = null)
+    {
+        section = page;
+        // A null product id keeps the reorder page on its list.
+        replenishmentId = productId;
+        Start(api, access);
+    }
+
+    internal override Task LoadPage()
+    {
+        switch (section)
+        {
+            case WorkspacePage.Stock:
+                return StockSummary();
+            case WorkspacePage.Providers:
+                return Providers();
+            case WorkspacePage.Usage:
+                return Usage();
+            case WorkspacePage.Orders:
+                return Orders();
+            case WorkspacePage.Lots:
+                return Lots();
+            case WorkspacePage.Inventories:
+                return Inventories();
+            case WorkspacePage.Consumption:
+                return Consumption();
+            case WorkspacePage.Reorder:
+                // With a product id given, the reorder page shows that product's figures instead
+                // of the suggestion list.
+                if (replenishmentId != null)
+                {
+                    return ProductReplenishment(replenishmentId);
+                }
+                return Reorder();
+            default:
+                // Any page not listed here, including the advanced entry itself, opens the links
+                // page.
+                return Advanced();
+        }
+    }
+
+    private void Home(string title, Func<Task> refresh)
+    {
+        Screen(title, null, "Retour");
+        // Refresh reruns the loader passed in, not the whole page.
+        Button(Actions, NativeLanguage.Text("Actualiser"), () => Run(refresh), false, true);
+        SetNotice(NativeLanguage.Text("Chargement…"));
+    }
+
+    private void Link(Panel parent, string caption, WorkspacePage target, bool primary = false)
+    {
+        var module = WebModule.Find(target);
+        // A link appears only when its module exists and the user holds that module's permission.
+        // Otherwise nothing is added.
+        if (module != null && Can(module.Permission))
+        {
+            Button(parent, caption, () => Navigate?.Invoke(target), primary, false);
+        }
+    }
+
+    private void Product(string id)
+    {
+        // An empty id never opens a product card, and neither does a missing stock view right.
+        if (Can("STOCK_VIEW") && id != "")
+        {
+            OpenProduct?.Invoke(id);
+        }
+    }
+
+    /// <summary>
+    /// Links to the management pages: lots, counts, consumption and reordering.
+    /// </summary>
+    private Task Advanced()
+    {
+        Screen(NativeLanguage.Text("Stock avancé"), null, "Retour");
+        var links = new WrapPanel();
+        Body.Children.Add(links);
+        Link(links, NativeLanguage.Text("Lots et péremption"), WorkspacePage.Lots);
+        Link(links, NativeLanguage.Text("Inventaire guidé"), WorkspacePage.Inventories);
+        Link(links, NativeLanguage.Text("Rapport de consommation"), WorkspacePage.Consumption);
+        Link(links, NativeLanguage.Text("Réapprovisionnement"), WorkspacePage.Reorder);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>All batches, with the product they belong to, ordered by expiry.</summary>
+    private Task Lots() => Lots(1, "");
+
+    private async Task Lots(int page, string productId)
+    {
+        Screen("Lots et péremption", null, "Retour");
+        Body.Children.Add(Notice("Chargement…"));
+        var result = await api.ReadObject(StockNativeView.InventoryPath + "/lots",
+            Query(("page", page.ToString(CultureInfo.InvariantCulture)), ("productId", productId)));
+        var items = Items(result);
+        var container = new StackPanel();
+        Table(container, items, new[] { NativeLanguage.Text("Lot"), NativeLanguage.Text("Code"), "reçu", NativeLanguage.Text("Expire le"), NativeLanguage.Text("Disponible"), NativeLanguage.Text("Réservé"), NativeLanguage.Text("Périmé"), NativeLanguage.Text("Non vendable"), "" },
+            Row => new object[] { Row.Text("productName"), Row.Text("code"), Row.Text("receivedQuantity"),
+                Row.Text("expiryDate"), Row.Text("availableQuantity"), Row.Text("reservedQuantity"),
+                Row.Text("expiredQuantity"), Row.Text("unsellableQuantity"),
+                Status(Row.Text("status")) + (DateTime.TryParse(Row.Text("expiryDate"), CultureInfo.InvariantCulture, DateTimeStyles.None, out var expiry) && expiry < DateTime.Today ? " · expiré" : "") },
+            null, NativeLanguage.Text("Aucun lot."));
+        Body.Children.Add(Card(container, productId == "" ? NativeLanguage.Text("Lots reçus") : "Lots du produit", items.Count));
+        // Page buttons appear only when there is more than one page.
+        if (Take<int>(result, "pageCount") > 1)
+        {
+            foreach (var (npage, file) in PageRanges(Take<int>(result, "pageCount")))
+            {
+                Button(
+                    "Lots " + npage.First().ToString(CultureInfo.InvariantCulture) + "–" + npage.Last().ToString(CultureInfo.InvariantCulture),
+                    () => Navigation().Go(file));
+            }
+        }
+    }
+
+    /// <summary>Opens the new-lot form for <paramref name="id"/>, or the blocking notice.</summary>
+    private async Task LotFormPage(string id)
+    {
+        var item = await api.ReadObject(StockNativeView.InventoryPath + "/lots/" + Segment(id));
+        Screen(LotForm(item), () => Run(Lots), Text(item, "productName"));
+        var card = Card(Body, null);
+        Fact(card, NativeLanguage.Text("Réceptionné le"), Text(item, "receivedDate"));
+        LotFormWith(card, id, item, new Action(() => Run(() => LotFormPage(id))));
+    }
+
+    /// <summary>List of physical counts.</summary>
+    private async Task Inventories()
+    {
+        Screen(NativeLanguage.Text("Inventaires physiques"), () => Run(Advanced), NativeLanguage.Text("Retour"));
+        Button(Actions, NativeLanguage.Text("Préparer un inventaire"), NewInventory, true);
+        Body.Children.Add(Notice("Chargement…"));
+        var inventories = await api.ReadList(StockNativeView.InventoryPath);
+        Body.Children.Clear();
+        Table(Body, inventories, new[] { NativeLanguage.Text("Intitulé"), NativeLanguage.Text("Statut"), NativeLanguage.Text("Créé le") },
+            Row => new object[] { Row.Text("name"), Status(Row.Text("status")), Timestamp(Row.Text("createdAt")) },
+            Row => Run(() => InventoryDetails(Row.Text("id"))), NativeLanguage.Text("Aucun inventaire."));
+    }
+
+    /// <summary>Opens a blank form to prepare a new inventory.</summary>
+    private void NewInventory()
+    {
+        Screen(NativeLanguage.Text("Nouvel inventaire"), () => Run(Inventories), NativeLanguage.Text("Inventaires"));
+        // The default name carries today's date in day/month/year form. The name is limited to 180
+        // characters.
+        var name = Input(Card(Body), NativeLanguage.Text("Intitulé"), NativeLanguage.Text("Inventaire du ") + DateTime.Today.ToString("dd/MM/yyyy", DayLabels.French));
+        name.MaxLength = 180;
+        Track(name);
+        Button(Actions, NativeLanguage.Text("Créer l’inventaire"), async () =>
+            {
+                // A new request id is generated on every press, so each press is a separate
+                // creation request.
+                var saved = await api.Send("stock/inventories", HttpMethod.Post, new
+                {
+                    client_request_id = System.Guid.NewGuid().ToString(),
+                    name = name.Text,
+                }, task => DayStateCommon.FirstErrorMessage(task.Result));
+                RunOnUi(() =>
+                {
+                    if (!saved.Ok)
+                    {
+                        Notify(saved.Failure, true);
+                        return;
+                    }
+
+                    Run(() => InventoryDetails(saved.Result.Text("id")));
+                });
+            }, true);
+    }
+
+    /// <summary>
+    /// Count lines of one inventory; lines can be counted while it is a draft.
+    /// </summary>
+    private async Task InventoryDetails(string id)
+    {
+        var inventory = await api.ReadObject(StockNativeView.InventoryPath + "/" + Segment(id));
+        Screen(Text(inventory, "name"), () => Run(Inventories), NativeLanguage.Text("Inventaires"));
+        Auto(NativeLanguage.Text("Stock"));
+        var lines = Items(inventory, "counts");
+        // Count lines are clickable only while the inventory is a draft. In any other status the
+        // table is read-only.
+        var ready = Text(inventory, "status") == "draft";
+        Table(Body, lines, new[] { NativeLanguage.Text("Produit"), NativeLanguage.Text("Compté le"), "théorique", NativeLanguage.Text("Compté"), NativeLanguage.Text("Écart"), NativeLanguage.Text("Statut") },
+            Row => new object[] { Row.Text("productName"), Row.Text("countedAt"), Row.Text("expectedQuantity"), Row.Optional("countedQuantity") ?? NativeLanguage.Text("non compté"), Row.Optional("variance") ?? "—", Status(Row.Text("status")) },
+            ready ? line => Run(() => CountInventory(inventory, line)) : null, NativeLanguage.Text("Aucun article."));
+    }
+
+    /// <summary>Records one count.</summary>
+    private void CountInventory(DayRow inventory, DayRow line)
+    {
+        Screen(line.Text("productName"), () => Run(() => InventoryDetails(inventory.Text("id"))), NativeLanguage.Text("Comptage"));
+        var card = Card(Body);
+        Fact(card, NativeLanguage.Text("Quantité théorique"), line.Text("expectedQuantity"));
+        var value = Input(card, NativeLanguage.Text("Quantité comptée"), line.Text("countedQuantity"));
+        Track(value);
+        Button(Actions, NativeLanguage.Text("Enregistrer le comptage"), async () =>
+            {
+                var saved = await api.Send(StockNativeView.InventoryPath + "/" + Segment(inventory.Text("id")) + "/counts", HttpMethod.Post, new
+                    {
+                        product_id = line.Text("productId"),
+                        counted_quantity = Count(value, NativeLanguage.Text("Quantité comptée")),
+                    }, task => Taken<string>(task.Result, "message", ""));
+                RunOnUi(() => Notify(saved.Ok ? NativeLanguage.Text("Comptage enregistré.") : saved.Failure, !saved.Ok));
+            }, true);
+    }
+
+    /// <summary>Consumption over the last days.</summary>
+    private Task Consumption() => Consumption(30);
+
+    private async Task Consumption(int days)
+    {
+        Screen("Consommation de stock", () => Run(Advanced), NativeLanguage.Text("Retour"));
+        Body.Children.Add(Notice("Chargement…"));
+        var result = await api.ReadList("stock/consumption?days=" + days.ToString(CultureInfo.InvariantCulture));
+        Body.Children.Clear();
+        // The report covers the last given number of days, 30 by default.
+        Card(Body, NativeLanguage.Text("Produits consommés"), result, false, new DayCartItem("Produit", "Consommation", "Jours couverts", "Moyenne quotidienne", "Stock restant", "Disponibilité estimée"));
+    }
+
+    /// <summary>Products helping to decide what to reorder, with a purchase-order draft.</summary>
+    private Task Reorder() => Reorder(1);
+
+    private async Task Reorder(int page)
+    {
+        Screen("Réapprovisionnement", () => Run(Advanced));
+        Body.Children.Add(Notice("Chargement…"));
+        var result = await api.ReadObject(StockNativeView.OrderPath + "/suggestions", Query(("page", page.ToString(CultureInfo.InvariantCulture))));
+        var items = Items(result);
+        Body.Children.Clear();
+        Card(Body, NativeLanguage.Text("Commander"), items, false, new DayCartItem("Produit", "Disponible", "Minimum", "Déjà commandé", "Périmé", "Suggestion"));
+        if (Take<int>(result, "pageCount") > 1)
+        {
+            foreach (var (npage, file) in PageRanges(Take<int>(result, "pageCount")))
+            {
+                Button(
+                    "Suggestions " + npage.First().ToString(CultureInfo.InvariantCulture) + "–" + npage.Last().ToString(CultureInfo.InvariantCulture),
+                    () => Navigation().Go(file));
+            }
+        }
+    }
+
+    /// <summary>The suggestion's figures and the draft purchase order it can start.</summary>
+    private void Suggestion(DayRow row)
+    {
+        Screen(row.Text("name"), () => Run(Reorder), NativeLanguage.Text("Réapprovisionnement"));
+        var card = Card(Body);
+        Fact(card, NativeLanguage.Text("Disponible"), row.Text("availableQuantity"));
+        Fact(card, NativeLanguage.Text("Seuil minimal"), row.Text("minimumQuantity"));
+        Fact(card, NativeLanguage.Text("Déjà commandé"), row.Text("pendingQuantity"));
+        // The expired quantity is shown only when it is above zero.
+        if (row.Number("expiredQuantity") > 0m)
+        {
+            Fact(card, NativeLanguage.Text("Quantité périmée"), row.Text("expiredQuantity"));
+        }
+        Fact(card, NativeLanguage.Text("Quantité suggérée"), row.Text("suggestedQuantity"));
+        Button(Actions, NativeLanguage.Text("Fiche produit"), () => Run(() => ProductReplenishment(row.Text("productId"))));
+        // The draft actions need the ordering rights and a positive suggested quantity. Otherwise
+        // only the product link remains.
+        if (!CanOrder || row.Number("suggestedQuantity") <= 0m)
+        {
+            return;
+        }
+
+        // Without a known provider, the editor starts with just the suggested quantity.
+        if (row.Text("providerId") == "")
+        {
+            // A purchase order is addressed to one provider, so the buyer picks
+            // one in the editor.
+            Button(Actions, NativeLanguage.Text("Choisir un fournisseur"), () => Run(() => OrderEditor(new DayRow { Stores =
+            {
+                ["quantity"] = row.Text("suggestedQuantity"),
+            }, }, "create", "", row.Number("suggestedQuantity"), true)), true);
+            return;
+        }
+        var operation = new StockOperation();
+        // The draft is prefilled with the provider, one line for this product at the suggested
+        // quantity, and the request id.
+        Button(Actions, NativeLanguage.Text("Préparer le brouillon"), () => Run(() => OrderEditor(new DayRow { Stores =
+        {
+            ["provider"] = new DayRow { Stores =
+            {
+                ["id"] = row.Text("providerId"),
+            }, },
+            ["purchaseOrderLines"] = new[]
+            {
+                new DayRow { Stores =
+                {
+                    ["product"] = new DayRow { Stores =
+                    {
+                        ["id"] = row.Text("productId"),
+                        ["name"] = row.Text("name"),
+                    }, },
+                    ["requestedQuantity"] = row.Text("suggestedQuantity"),
+                }, },
+            },
+        }, }, "create", row.Text("requestId"), row.Number("suggestedQuantity"))), true);
+    }
+
+    /// <summary>One product's replenishment figures.</summary>
+    private async Task ProductReplenishment(string id)
+    {
+        var product = await api.ReadObject("stock/products/" + Segment(id));
+        Screen(Text(product, "name"), () => Run(Advanced), "Réapprovisionnement");
+        var structure = Card(Body);
+        Fact(structure, NativeLanguage.Text("Disponible"), Text(product, "availableQuantity"));
+        Fact(structure, NativeLanguage.Text("Seuil minimal"), Text(product, "minimumQuantity"));
+        Fact(structure, NativeLanguage.Text("Déjà commandé"), Text(product, "pendingQuantity"));
+        if (product.Number("expiredQuantity") > 0m)
+        {
+            Fact(structure, NativeLanguage.Text("Quantité périmée"), Text(product, "expiredQuantity"));
+        }
+        Fact(structure, NativeLanguage.Text("Quantité suggérée"), Text(product, "suggestedQuantity"));
+        Button(Actions, NativeLanguage.Text("Fiche produit"), () => Run(() => ProductCard(id)));
+        if (!CanOrder || product.Number("suggestedQuantity") <= 0m)
+        {
+            return;
+        }
+
+        // The product's figures are copied into a suggestion row, so drafting goes through the
+        // same path as a listed suggestion. That row carries no provider, so the buyer then picks
+        // one in the editor.
+        Button(Actions, "Préparer le brouillon", () => Run(() => Suggestion(new DayRow { Stores =
+        {
+            ["productId"] = id,
+            ["name"] = Text(product, "name"),
+            ["availableQuantity"] = Text(product, "availableQuantity"),
+            ["minimumQuantity"] = Text(product, "minimumQuantity"),
+            ["pendingQuantity"] = Text(product, "pendingQuantity"),
+            ["expiredQuantity"] = Text(product, "expiredQuantity"),
+            ["suggestedQuantity"] = Text(product, "suggestedQuantity"),
+        }, })), true);
+    }
+
+    /// <summary>Stock evolution with the before/after quantity of every movement.</summary>
+    private async Task StockChart()
+    {
+        var first = DateTime.Today.AddDays(-6);
+        var path = "stock/movements";
+        Screen(NativeLanguage.Text("Évolution des stocks"), () => Run(Chart), NativeLanguage.Text("Statistiques"));
+        var filters = new WrapPanel();
+        Body.Children.Add(filters);
+        var from = Date(filters, NativeLanguage.Text("Du"), first.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+        var to = Date(filters, NativeLanguage.Text("Au"), DateTime.Today.ToString("yyyy-MM-dd"));
+        var types = new ComboBox();
+        foreach (var option in new[]
+        {
+            new { value = "", label = NativeLanguage.Text("Tous les mouvements") },
+            new { value = "in", label = NativeLanguage.Text("Entrées") },
+            new { value = "out", label = NativeLanguage.Text("Sorties") },
+            new { value = "inventory", label = NativeLanguage.Text("Inventaire") },
+            new { value = "adjustment", label = NativeLanguage.Text("Ajustement") },
+            new { value = "return", label = NativeLanguage.Text("Retour") },
+        })
+        {
+            types.Items.Add(new ComboBoxItem { Content = option.label, Tag = option.value });
+        }
+        types.SelectedIndex = 0;
+        WithField(filters, NativeLanguage.Text("Type"), types);
+        Track(from, to, types);
+        Button(Actions, NativeLanguage.Text("Actualiser"), async () =>
+            {
+                // The filters are applied by navigating to the filtered address. When the query
+                // adds nothing to the path, the page reloads in place instead.
+                var destination = path + Query(("fromDate", from.Text.Trim()), ("toDate", to.Text.Trim()), ("type", (types.SelectedItem as ComboBoxItem)?.Tag as string ?? ""));
+                if (destination != path)
+                {
+                    Navigation().Go(destination);
+                    return;
+                }
+                await Load(path);
+            }, true);
+        var result = await api.ReadObject(path + Query(("fromDate", from.Text.Trim()), ("toDate", to.Text.Trim()), ("type", (types.SelectedItem as ComboBoxItem)?.Tag as string ?? "")));
+        var lines = Items(result);
+        var container = new StackPanel();
+        Table(container, lines, new[] { NativeLanguage.Text("Produit"), NativeLanguage.Text("Lot"), NativeLanguage.Text("Type"), NativeLanguage.Text("Quantité"), "avant", "après", "opération", NativeLanguage.Text("Origine"), "" },
+            Row => new object[] { Row.Text("productName"), Row.Text("lotCode"), MovementLabel(Row.Text("type")), Row.Text("quantity"), Row.Text("quantityBefore") ?? "—", Row.Text("quantityAfter") ?? "—", Row.Text("operationId").Length > 12 ? Row.Text("operationId").Substring(0, 12) : Row.Text("operationId"), Row.Text("sourceType") == "" ? "—" : Row.Text("sourceType") + " #" + (Row.Text("sourceId").Length > 8 ? Row.Text("sourceId").Substring(0, 8) : Row.Text("sourceId")), Timestamp(Row.Text("createdAt")) },
+            null, NativeLanguage.Text("Aucun mouvement."));
+        Body.Children.Add(Card(container, NativeLanguage.Text("Mouvements sur la période"), lines.Count));
+    }
+
+    private Task<List<DayRow>> ActiveProducts() => ReadList("stock/products");
+
+    // --- Suppliers: address book with contacts -------------------------------
+
+    /// <summary>Addresses, used to name providers on orders and to receive them.</summary>
+    private async Task Providers() => await ProviderList("");
+
+    private async Task ProviderList(string query)
+    {
+        Screen("Fournisseurs", () => Run(Advanced), NativeLanguage.Text("Retour"));
+        Button(Actions, NativeLanguage.Text("Ajouter un fournisseur"), () => Run(() => ProviderForm(null)), true);
+        var search = Input(Body, NativeLanguage.Text("Rechercher un fournisseur"), query);
+        search.Tag = true;
+        Track(search);
+        search.KeyDown += (_, key) =>
+        {
+            if (key.Key == System.Windows.Input.Key.Enter)
+            {
+                Run(() => ProviderList(search.Text.Trim()));
+            }
+        };
+        Button(NativeLanguage.Text("Rechercher"), () => Run(() => ProviderList(search.Text.Trim())));
+        Body.Children.Add(Notice("Chargement…"));
+        var providers = await api.ReadList(ProviderPath + "?q=" + Uri.EscapeDataString(query));
+        Body.Children.Clear();
+        if (providers.Count == 0)
+        {
+            Card(Body, NativeLanguage.Text("Aucun fournisseur."));
+            return;
+        }
+        Card(Body, NativeLanguage.Text("Fournisseurs"), providers, new DayCartItem("Fournisseur", "Contact", "E-mail", "Téléphone", "Ville", "Actif"));
+    }
+
+    /// <summary>One provider with its details and contact people.</summary>
+    private async Task ProviderDetails(DayRow provider)
+    {
+        Screen(provider.Text("name"), () => Run(Providers), "Retour");
+        var details = Card(Body);
+        foreach (var (field, label) in new[]
+        {
+            ("contactName", "Contact"), ("email", NativeLanguage.Text("E-mail")), ("phone", NativeLanguage.Text("Téléphone")),
+            ("city", "Ville"), ("address", "Adresse"), ("description", NativeLanguage.Text("Description")),
+        })
+        {
+            // Empty provider fields are left out rather than shown blank.
+            if (provider.Text(field) != "")
+            {
+                Fact(details, label, provider.Text(field));
+            }
+        }
+        Fact(details, NativeLanguage.Text("Statut"), provider.Text("status") == "active" ? NativeLanguage.Text("Actif") : NativeLanguage.Text("Archivé"));
+        if (Can("PROVIDER_MANAGE"))
+        {
+            Button(Actions, "Modifier", () => Run(() => ProviderForm(provider)));
+        }
+        Body.Children.Add(Notice("Chargement…"));
+        // Contacts are loaded only for active providers and only with the management right.
+        // Otherwise an empty list is used, and the table shows its empty message.
+        var people = provider.Text("status") == "active" && Can("PROVIDER_MANAGE") ? await api.ReadList(StockNativeView.ProviderPath + "/" + Uri.EscapeDataString(provider.Text("id")) + "/persons") : new List<DayRow>();
+        // The loading notice is the last child added just above, so removing the last child takes
+        // it away.
+        Body.Children.RemoveAt(Body.Children.Count - 1);
+        Table(Body, people, new[] { NativeLanguage.Text("Personne"), NativeLanguage.Text("Fonction"), "E-mail", NativeLanguage.Text("Téléphone"), NativeLanguage.Text("Actif") },
+            Row => new object[] { Row.Text("fullName"), Row.Text("role"), Row.Text("email"), Row.Text("phone"), Row.Text("active") == "1" },
+            null, NativeLanguage.Text("Aucun contact renseigné."));
+        Back(() => Run(Providers));
+    }
+
+    /// <summary>Create/edit form for a provider and its contacts.</summary>
+    private void ProviderForm(DayRow? provider)
+    {
+        Screen(provider is null ? "Ajouter un fournisseur" : "Modifier le fournisseur", () => Run(Providers), NativeLanguage.Text("Fournisseurs"));
+        var form = Card(Body);
+        var (keys, labels) = (new[] { "name", "contactName", "email", "phone", "city", "address", "description" },
+            new[] { "Nom du fournisseur", "Contact", "E-mail", "Téléphone", "Ville", "Adresse", "Description" });
+        var inputs = keys.Select((key, index) => Input(form, labels[index], provider?.Text(key) ?? "")).ToArray();
+        Track(inputs);
+        Button(Actions, NativeLanguage.Text("Enregistrer"), () => Run(async () =>
+            {
+                var body = new
+                {
+                    name = inputs[0].Text.Trim(),
+                    contact_name = Optional(inputs[1].Text),
+                    email = Optional(inputs[2].Text),
+                    phone = Optional(inputs[3].Text),
+                    city = Optional(inputs[4].Text),
+                    address = Optional(inputs[5].Text),
+                    description = Optional(inputs[6].Text),
+                };
+                // Only creation carries a client request id. An edit sends the fields with PATCH
+                // to the provider's own address.
+                var saved = provider is null
+                    ? await api.Send(ProviderPath, HttpMethod.Post, new { client_request_id = Guid.NewGuid().ToString(), body.name, body.contact_name, body.email, body.phone, body.city, body.address, body.description }, task => Taken<string>(task.Result, "message", ""))
+                    : await api.Send(ProviderPath + "/" + Uri.EscapeDataString(provider.Text("id")), new HttpMethod("PATCH"), body, task => Taken<string>(task.Result, "message", ""));
+                if (!saved.Ok)
+                {
+                    Notify(saved.Failure, true);
+                    return;
+                }
+                // A new provider's id comes from the server response, while an edited one keeps
+                // its known id. The details are then read again so the screen shows the saved
+                // values.
+                var id = provider is null ? saved.Result.Text("id") : provider.Text("id");
+                await ProviderDetails(await api.ReadObject(ProviderPath + "/" + Uri.EscapeDataString(id)));
+            }), true);
+        if (provider is not null)
+        {
+            Button(Actions, NativeLanguage.Text("Archiver"), () => Run(async () =>
+                {
+                    var saved = await api.Send(ProviderPath + "/" + Uri.EscapeDataString(provider.Text("id")), HttpMethod.Delete, null, task => Taken<string>(task.Result, "message", NativeLanguage.Text("Suppression impossible.")));
+                    RunOnUi(() =>
+                    {
+                        Notify(saved.Ok ? "Fournisseur archivé." : saved.Failure, !saved.Ok);
+                        if (saved.Ok)
+                        {
+                            Run(Providers);
+                        }
+                    });
+                }), false, true);
+        }
+    }
+
+    /// <summary>
+    /// Unknown movement types are shown as they are received.
+    /// </summary>
+    private static string MovementLabel(string type) => type switch
+    {
+        "in" => "Entrée",
+        "out" => "Sortie",
+        "return" => "Retour",
+        "adjustment" => "Ajustement",
+        "inventory" => "Inventaire",
+        _ => type,
+    };
+
+    // --- Consumption of non-marketed supplies -------------------------------
+
+    /// <summary>Recorded usages of disposables and office supplies.</summary>
+    private Task Usage() => Usage(1, "out", "");
+
+    private async Task Usage(int page, string type, string productId)
+    {
+        Screen(NativeLanguage.Text("Fournitures"), () => Run(Advanced), NativeLanguage.Text("Retour"));
+        Button(Actions, NativeLanguage.Text("Consigner une utilisation"), () => Run(() => UsageForm()), true);
+        var filters = new WrapPanel();
+        Body.Children.Add(filters);
+        var kinds = new ComboBox();
+        foreach (var option in new[]
+        {
+            new { value = "out", label = NativeLanguage.Text("Consommation") },
+            new { value = "adjustment", label = NativeLanguage.Text("Ajustement") },
+            new { value = "return", label = NativeLanguage.Text("Retour fournisseur") },
+        })
+        {
+            kinds.Items.Add(new ComboBoxItem { Content = option.label, Tag = option.value });
+        }
+        kinds.SelectedIndex = 0;
+        WithField(filters, NativeLanguage.Text("Type"), kinds);
+        Track(kinds);
+        Body.Children.Add(Notice("Chargement…"));
+        var query = Query(("page", page.ToString(CultureInfo.InvariantCulture)), ("type", type), ("productId", productId));
+        var result = await api.ReadObject(StockNativeView.InventoryPath + "/movements/supplies" + query);
+        var items = Items(result);
+        Body.Children.Clear();
+        var container = new StackPanel();
+        Table(container, items, new[] { NativeLanguage.Text("Utilisateur"), NativeLanguage.Text("Produit"), "#", NativeLanguage.Text("Avant"), NativeLanguage.Text("Après"), NativeLanguage.Text("Opération"), NativeLanguage.Text("Date") },
+            Row => new object[] { Row.Text("userName"), Row.Text("productName"), Row.Text("quantity"), Row.Text("quantityBefore"), Row.Text("quantityAfter"), Row.Text("operationId"), Timestamp(Row.Text("createdAt")) },
+            null, NativeLanguage.Text("Aucun mouvement sur la période."));
+        Body.Children.Add(Card(container, NativeLanguage.Text("Utilisations"), items.Count));
+        var pages = PageCount(result);
+        // Page buttons appear only when there is more than one page.
+        if (pages > 1)
+        {
+            foreach (var (npage, file) in PageRanges(pages))
+            {
+                Button(Page(npage),
+                    () => Navigation().Go(file));
+            }
+        }
+    }
+
+    /// <summary>Supply requests made by staff, within the listed movements.</summary>
+    private Task SupplyRequests() => SupplyRequestList(1, "");
+
+    private async Task SupplyRequestList(int page, string state)
+    {
+        Screen(NativeLanguage.Text("Fournitures"), () => Run(Advanced), NativeLanguage.Text("Retour"));
+        Button(Actions, NativeLanguage.Text("Nouvelle demande"), () => Run(() => SupplyRequestForm()), true);
+        var filters = new WrapPanel();
+        Body.Children.Add(filters);
+        // The choice is shown in French, while the value stays the server state.
+        var states = new ComboBox();
+        foreach (var option in new[]
+        {
+            new { value = "", label = NativeLanguage.Text("Toutes les demandes") },
+            new { value = "requested", label = NativeLanguage.Text("Demandées") },
+            new { value = "ordered", label = NativeLanguage.Text("Commandées") },
+        })
+        {
+            states.Items.Add(new ComboBoxItem { Content = option.label, Tag = option.value });
+        }
+        // FindIndex gives -1 for a state not in the list, which leaves the combo box with no
+        // selection. The array must keep the same order as the options above.
+        states.SelectedIndex = Array.FindIndex(new[] { "", "requested", "ordered" }, value => value == state);
+        WithField(filters, NativeLanguage.Text("État"), states);
+        Track(states);
+        Body.Children.Add(Notice("Chargement…"));
+        var query = Query(("page", page.ToString(CultureInfo.InvariantCulture)), ("state", state));
+        var result = await api.ReadObject(StockNativeView.InventoryPath + "/supplies/requests" + query);
+        var items = Items(result);
+        Body.Children.Clear();
+        var container = new StackPanel();
+        Table(container, items, new[] { NativeLanguage.Text("Demandé par"), "Produit", "Quantité", NativeLanguage.Text("État"), NativeLanguage.Text("Motif"), NativeLanguage.Text("Date") },
+            Row => new object[] { Row.Text("userName") == "" ? Row.Text("requestedBy") : Row.Text("userName"), Row.Text("productName"), Row.Text("quantity"), Row.Text("state") == "ordered" ? "Commandé" : NativeLanguage.Text("Demandé"), Row.Text("reason"), Timestamp(Row.Text("createdAt")) },
+            Row => Run(() => SupplyRequest(Row)), NativeLanguage.Text("Aucune demande."));
+        // The request card is added only when the list has items.
+        if (Items(result).Count > 0)
+        {
+            Body.Children.Add(Card(container, NativeLanguage.Text("Demandes"), items.Count));
+        }
+        if (PageCount(result) > 1)
+        {
+            foreach (var (npage, file) in PageRanges(PageCount(result)))
+            {
+                Button(Page(npage),
+                    () => Navigation().Go(file));
+            }
+        }
+    }
+
+    /// <summary>
+    /// Every state other than ordered or received, including an empty one, reads as requested.
+    /// </summary>
+    private static string SupplyState(string state) => state switch
+    {
+        "ordered" => "Commandé",
+        "received" => "Reçu",
+        _ => NativeLanguage.Text("Demandé"),
+    };
+
+    /// <summary>One supply request, which can be converted to orders or fulfilled from stock.</summary>
+    private async Task SupplyRequest(DayRow row)
+    {
+        Screen(NativeLanguage.Text("Demande de fourniture"), () => Run(SupplyRequests), NativeLanguage.Text("Fournitures"));
+        var request = await api.ReadObject(StockNativeView.InventoryPath + "/supplies/requests/" + Segment(Text(row, "id")));
+        var fields = Card(Body);
+        foreach (var (field, value) in new[]
+        {
+            (Key: "Produit", row.Text("productName")), (Key: "client_request_id", row.Text("clientRequestId")), (Key: "Quantité", row.Text("quantity")), (Key: "État", SupplyState(row.Text("state"))),
+            (Key: "Demandé par", row.Text("requestedBy")), (Key: "Date", Timestamp(row.Text("createdAt"))), ("Motif", row.Text("reason")),
+        })
+        {
+            if (value != "")
+            {
+                Fact(fields, field, value);
+            }
+        }
+        Body.Children.Add(Section(NativeLanguage.Text("Commandes liées")));
+        var orders = Card(Body);
+        Table(orders, Items(request, "orders"), new[] { NativeLanguage.Text("Commande"), NativeLanguage.Text("Fournisseur"), NativeLanguage.Text("Quantité"), NativeLanguage.Text("État") },
+            line => new object[] { line.Text("reference"), ChildText(line, "provider", "name"), line.Text("quantity"), OrderStatus(line.Text("status")) },
+            line => Run(() => OrderDetails(line.Text("orderId"))), NativeLanguage.Text("Aucune commande liée."));
+        Body.Children.Add(Section(NativeLanguage.Text("Recevoir du stock")));
+        var receipts = Card(Body);
+        Table(receipts, Items(request, "receipts"), new[] { NativeLanguage.Text("Reçu par"), "Lot", NativeLanguage.Text("Quantité"), NativeLanguage.Text("Date") },
+            line => new object[] { line.Text("userName") == "" ? line.Text("receivedBy") : line.Text("userName"), line.Text("lotCode"), line.Text("quantity"), Timestamp(line.Text("createdAt")) }, null, NativeLanguage.Text("Aucune réception de stock."));
+        // Converting a request to an order needs the purchase-order right plus either the
+        // stock-order or the stock-manage right. The request must also still be in the requested
+        // state.
+        if (row.Text("state") == "requested" && Can("PURCHASE_ORDER_MANAGE") && (Can("STOCK_ORDER") || Can("STOCK_MANAGE")))
+        {
+            Button(Actions, NativeLanguage.Text("Commander"), () => Run(async () =>
+                {
+                    var saved = await api.Send(StockNativeView.InventoryPath + "/supplies/requests/" + Segment(row.Text("id")) + "/purchase", HttpMethod.Post, new { client_request_id = Guid.NewGuid().ToString() }, task => Taken<string>(task.Result, "message", NativeLanguage.Text("Commande impossible.")));
+                    RunOnUi(() =>
+                    {
+                        if (!saved.Ok)
+                        {
+                            Notify(saved.Failure, true);
+                            return;
+                        }
+
+                        // The created order is read from the purchaseOrder child of the response,
+                        // and its details open next.
+                        var order = saved.Result.Child("purchaseOrder");
+                        Run(() => OrderDetails(order.Text("id")));
+                    });
+                }), true);
+        }
+        if (row.Text("state") == "ordered" && Can("STOCK_MANAGE"))
+        {
+            Button(Actions, NativeLanguage.Text("Réceptionner"), () => Run(async () =>
+                {
+                    var saved = await api.Send(StockNativeView.InventoryPath + "/supplies/requests/" + Segment(row.Text("id")) + "/receive", HttpMethod.Post, new { client_request_id = Guid.NewGuid().ToString() }, task => Taken<string>(task.Result, "message", NativeLanguage.Text("Réception impossible.")));
+                    RunOnUi(() =>
+                    {
+                        Notify(saved.Ok ? NativeLanguage.Text("Produit approvisionné.") : saved.Failure, !saved.Ok);
+                        if (saved.Ok)
+                        {
+                            Run(SupplyRequests);
+                        }
+                    });
+                }), Actions.Children.Count == 0);
+        }
+        // Usage can be recorded only while the request has not yet been ordered.
+        if (row.Text("state") == "requested" && Can("USAGE_RECORD"))
+        {
+            Button(Actions, NativeLanguage.Text("Consigner l’utilisation"), () => Run(() => UsageForm(Text(row, "productId"))), true);
+        }
+    }
+
+    /// <summary>Opens a blank usage form, optionally for a known product.</summary>
+    private async Task UsageForm() => await UsageForm("");
+
+    private async Task UsageForm(string presetProductId)
+    {
+        Screen(NativeLanguage.Text("Fournitures"), () => Run(Usage), NativeLanguage.Text("Retour"));
+        var card = Card(Body);
+        var reason = Input(card, NativeLanguage.Text("Motif (facultatif)"), NativeLanguage.Text("Consommation"));
+        reason.MaxLength = 255;
+        Track(reason);
+        Body.Children.Add(Notice("Chargement…"));
+        var products = await ActiveProducts();
+        // Removes the loading notice, which is the last child at this point.
+        Body.Children.RemoveAt(Body.Children.Count - 1);
+        // Without any product there is nothing to consume, so the form stops after showing the
+        // notice.
+        if (products.Count == 0)
+        {
+            Fact(card, NativeLanguage.Text("Produit"), NativeLanguage.Text("Aucun produit consommable."));
+            return;
+        }
+
+        var first = new ComboBox { MinWidth = 220 };
+        foreach (var candidate in products)
+        {
+            var item = new ComboBoxItem { Content = Text(candidate, "name"), Tag = Text(candidate, "id") };
+            first.Items.Add(item);
+            // The preset product is selected only when it is among the loaded products. Otherwise
+            // no item starts selected.
+            if (presetProductId != "" && Text(candidate, "id") == presetProductId)
+            {
+                first.SelectedItem = item;
+            }
+        }
+        WithField(card, NativeLanguage.Text("Produit"), first);
+        var quantity = Input(card, NativeLanguage.Text("Quantité à consommer"), "1");
+        quantity.MaxLength = 10;
+        Track(first, quantity);
+        var operation = new StockOperation();
+        Button(Actions, NativeLanguage.Text("Valider l’utilisation"), async () =>
+            {
+                // The request id comes from the operation, not from a fresh Guid, so the same
+                // operation object supplies it on every press of this button.
+                var body = new
+                {
+                    client_request_id = operation.Start(),
+                    products = new[]
+                    {
+                        new
+                        {
+                            // With no product selected, an empty id is sent.
+                            product_id = (first.SelectedItem as ComboBoxItem)?.Tag as string ?? "",
+                            quantity = Count(quantity, NativeLanguage.Text("Quantité à consommer"), 1),
+                        },
+                    },
+                    reason = reason.Text.Trim(),
+                };
+                var saved = await api.Send(StockNativeView.InventoryPath + "/usages", HttpMethod.Post, body, task => Taken<string>(task.Result, "message", NativeLanguage.Text("Utilisation impossible.")));
+                RunOnUi(() =>
+                {
+                    if (!saved.Ok)
+                    {
+                        Notify(saved.Failure, true);
+                        return;
+                    }
+                    // The operation is finished only after the usage is accepted. A failed send
+                    // leaves it open for the next press.
+                    operation.Finish();
+                    Run(Usage);
+                });
+            }, true);
+    }
+
+    /// <summary>
+    /// Ordering needs both the purchase-order management right and the stock view right.
+    /// </summary>
+    private bool CanOrder => Can("PURCHASE_ORDER_MANAGE") && Can("STOCK_VIEW");
+
+    /// <summary>
+    /// Unknown statuses are shown as they are received.
+    /// </summary>
+    private static string OrderStatus(string status) => status switch
+    {
+        "draft" => "Brouillon",
+        "sending" => "Envoi en cours",
+        "sent" => "Envoyée",
+        "partially_received" => NativeLanguage.Text("Réception partielle"),
+        "received" => "Reçue",
+        "cancelled" => "Annulée",
+        _ => status,
+    };
+
+    /// <summary>Purchase orders, most advanced first.</summary>
+    private async Task Orders()
+    {
+        Screen(NativeLanguage.Text("Commandes fournisseur"), () => Run(Advanced), NativeLanguage.Text("Retour"));
+        if (CanOrder)
+        {
+            Button(Actions, NativeLanguage.Text("Nouvelle commande"), () => Run(() => OrderEditor(new DayRow { Stores = { ["lines"] = new[] { new DayRow() } } })), true);
+        }
+        Body.Children.Add(Notice("Chargement…"));
+        var orders = await api.ReadList("stock/purchase-orders");
+        Body.Children.Clear();
+        Card(Body, NativeLanguage.Text("Commandes"), orders, new DayCartItem("Référence", "Fournisseur", "Produit", "Prévu le", "Marchandise reçue", "Total"));
+    }
+
+    /// <summary>One order with its lines and what has been received against it.</summary>
+    private async Task OrderDetails(string id)
+    {
+        var order = await api.ReadObject(OrderPath + "/" + Segment(id));
+        Screen(Text(order, "reference"), () => Run(Orders), NativeLanguage.Text("Retour"));
+        var card = Card(Body);
+        Fact(card, NativeLanguage.Text("Fournisseur"), Text(order, "providerName"));
+        if (Text(order, "notes") != "")
+        {
+            Fact(card, "Notes", Text(order, "notes"));
+        }
+        var total = Money(Text(order, "totalAmount"), Text(order, "currency"));
+        if (total != "")
+        {
+            Fact(card, "Total", total);
+        }
+        Fact(card, NativeLanguage.Text("Statut"), OrderStatus(Text(order, "status")));
+        Fact(card, NativeLanguage.Text("Créée le"), Timestamp(Text(order, "createdAt")));
+        Fact(card, NativeLanguage.Text("Prévue le"), Text(order, "expectedAt"));
+        Fact(card, NativeLanguage.Text("Envoyée le"), Text(order, "sentAt"));
+        Fact(card, NativeLanguage.Text("Reçue le"), Text(order, "receivedAt"));
+        if (Text(order, "cancelReason") != "")
+        {
+            Fact(card, NativeLanguage.Text("Annulation"), Text(order, "cancelReason"));
+        }
+        var lines = Items(order, "lines");
+        Body.Children.Add(Section(NativeLanguage.Text("Articles commandés")));
+        var linesCard = Card(Body);
+        Table(linesCard, lines, new[] { NativeLanguage.Text("Produit"), NativeLanguage.Text("Quantité"), NativeLanguage.Text("Reçu"), NativeLanguage.Text("Reste"), NativeLanguage.Text("Prix unitaire") },
+            Row => new object[] { Row.Text("productName"), Row.Text("requestedQuantity"), Row.Text("receivedQuantity"), Row.Text("remainingQuantity"), Row.Text("unitPrice") == "" ? "" : $"{Text(Row, "unitPrice")} {Text(order, "currency")}" },
+            null, NativeLanguage.Text("Aucun article."));
+        var receipts = Items(order, "receipts");
+        Body.Children.Add(Section(NativeLanguage.Text("Réceptions")));
+        var receiptsCard = Card(Body);
+        Table(receiptsCard, receipts, new[] { NativeLanguage.Text("Reçu"), NativeLanguage.Text("Par"), NativeLanguage.Text("Produits"), NativeLanguage.Text("Dépense") },
+            Row => new object[] { Timestamp(Row.Text("createdAt")), Row.Text("receivedBy"), Row.Text("lineCount") + " " + NativeLanguage.Text("ligne(s)"), Row.Text("expenseId") == "" ? NativeLanguage.Text("à traiter") : NativeLanguage.Text("dépense enregistrée") },
+            Row => Run(() => ReceiptDetails(order, Row)), NativeLanguage.Text("Aucune réception pour le moment."));
+
+        // Only a draft can be edited.
+        if (Text(order, "status") == "draft" && Can("PURCHASE_ORDER_MANAGE"))
+        {
+            Button(Actions, NativeLanguage.Text("Modifier le brouillon"), () => Run(() => OrderEditor(order)), true);
+        }
+        // A delivery can be recorded only once the order has left the draft and sending states and
+        // is not cancelled. At least one line must also still have a positive remaining quantity.
+        var receivable = !(new[] { "draft", "sending", "cancelled" } as ICollection<string>).Contains(Text(order, "status")) && lines.Any(Line => Line.Number("remainingQuantity") > 0);
+        if (receivable && Can("STOCK_ORDER") && Can("STOCK_MANAGE"))
+        {
+            Button(Actions, NativeLanguage.Text("Réceptionner la commande"), () => Run(() => ReceiveOrder(order, lines)), true);
+        }
+        // Cancelling is offered until the order is fully received or already cancelled.
+        if (!new[] { "received", "cancelled" }.Contains(Text(order, "status")) && CanOrder)
+        {
+            Button(Actions, NativeLanguage.Text("Annuler la commande"), () => Run(() => CancelOrder(order)));
+        }
+    }
+
+    /// <summary>
+    /// An empty amount gives an empty string, so the total fact is skipped. Trim drops the trailing
+    /// space when the currency is empty; for example, "12.00" with no currency gives "12.00".
+    /// </summary>
+    private static string Money(string value, string currency) => value == "" ? "" : (value + " " + currency).Trim();
+
+    /// <summary>Formatted copy of an order, in a window the user prints from.</summary>
+    private async Task PrintOrder(DayRow order, List<DayRow> items)
+    {
+        var clinic = await api.ReadObject("public/site-info");
+        ShowPrintDocument(
+            "Imprimer la commande " + Text(order, "reference"),
+            CabinetApi.PublicUrl + OrderPath + "/" + Segment(Text(order, "id")) + "/print");
+    }
+
+    /// <summary>
+    /// Creates a draft order or saves the editable part of an existing one.
+    /// </summary>
+    private async Task OrderEditor(DayRow order, string prefill = "", string requestId = "", decimal quantity = 1m, bool replenishment = false)
+    {
+        var editor = new PurchaseOrderEditor(this, order)
+        {
+            Prefill = prefill,
+            RequestId = requestId,
+            Quantity = quantity,
+            Replenishment = replenishment,
+        };
+        await editor.OpenAsync();
+    }
+
+    /// <summary>Opens the cancellation form of an order.</summary>
+    private void CancelOrder(DayRow order)
+    {
+        Screen("Annuler " + order.Text("reference"), () => Run(() => OrderDetails(order.Text("id"))), NativeLanguage.Text("Commande"));
+        var reason = Input(Card(Body), NativeLanguage.Text("Motif (facultatif)"), "", true);
+        // The reason is optional. A blank one is sent as null.
+        reason.MaxLength = 2000;
+        Track(reason);
+        Button(Actions, NativeLanguage.Text("Confirmer l’annulation"), async () =>
+            {
+                var saved = await api.Send(StockNativeView.OrderPath + "/" + Segment(order.Text("id")) + "/cancel", HttpMethod.Post, new { reason = Optional(reason.Text) }, task => Taken<string>(task.Result, "message", NativeLanguage.Text("Annulation impossible.")));
+                RunOnUi(() =>
+                {
+                    if (!saved.Ok)
+                    {
+                        Notify(saved.Failure, true);
+                        return;
+                    }
+
+                    Run(() => OrderDetails(order.Text("id")));
+                });
+            }, true);
+    }
+
+    /// <summary>
+    /// Records a delivery against the order's lines that still have a remaining quantity.
+    /// </summary>
+    private void ReceiveOrder(DayRow order, List<DayRow> lines)
+    {
+        Screen(NativeLanguage.Text("Réceptionner ") + order.Text("reference"),
+            () => Run(() => OrderDetails(order.Text("id"))), NativeLanguage.Text("Commande"));
+        var form = new List<ReceiptForm>();
+        // Only lines with something left to receive get a card. The request body is built from
+        // this same list, so fully received lines are never sent.
+        foreach (var line in lines.Where(Line => Line.Number("remainingQuantity") > 0))
+        {
+            var card = Card(Body, line.Text("productName"));
+            var entry = new ReceiptForm
+            {
+                Line = line,
+                Quantity = Input(card, NativeLanguage.Text("Quantité reçue · reste ") + line.Text("remainingQuantity"), "0"),
+            };
+            form.Add(entry);
+            Track(entry.Quantity);
+            var lots = new StackPanel();
+            card.Children.Add(lots);
+            Button(card, NativeLanguage.Text("Ajouter un lot"), () => AddLotLine(entry, lots), false, true);
+        }
+        var operation = new StockOperation();
+        Button(Actions, NativeLanguage.Text("Enregistrer la réception"), async () =>
+            {
+                // Each entry becomes one receipt line. Its lots are whatever lot rows were added
+                // under that card, which may be none.
+                var body = new
+                {
+                    client_request_id = operation.Start(),
+                    lines = form.Select(entry => new
+                    {
+                        purchase_order_line_id = Text(entry.Line, "id"),
+                        quantity = Decimal(entry.Quantity, NativeLanguage.Text("Quantité reçue") + " — ligne " + Text(entry.Line, "productName")),
+                        lots = entry.Lots.Select(Lot => new
+                                {
+                                    code = Lot.Code.Text.Trim(),
+                                    expiry_date = Lot.Expiry.Text.Trim(),
+                                    quantity = Decimal(Lot.Quantity, NativeLanguage.Text("Quantité du lot") + " — ligne " + Text(entry.Line, "productName")),
+                                    unit_cost = Price(Lot.Cost),
+                                }).ToArray(),
+                    }).ToArray(),
+                };
+                var saved = await api.Send(StockNativeView.OrderPath + "/" + Segment(order.Text("id")) + "/receive", HttpMethod.Post, body,
+                    task => Taken<string>(task.Result, "message", ""));
+                RunOnUi(() =>
+                {
+                    if (!saved.Ok)
+                    {
+                        Notify(saved.Failure, true);
+                        return;
+                    }
+                    // The operation is finished only after the server accepts the receipt. After a
+                    // failure it stays open for the next attempt.
+                    operation.Finish();
+                    var result = saved.Result.Child("result");
+                    var receipt = result.Child("receipt");
+                    Screen(NativeLanguage.Text("Réception enregistrée"), () => Run(() => OrderDetails(order.Text("id"))), NativeLanguage.Text("Commande"));
+                    var sent = Card(Body);
+                    Fact(sent, NativeLanguage.Text("Commande"), Text(receipt, "purchaseOrderReference"));
+                    Fact(sent, NativeLanguage.Text("Date"), Text(receipt, "createdAt"));
+                    // The expense draft is mentioned only when the receipt came back with an
+                    // expense id.
+                    if (Text(receipt, "expenseId") != "")
+                    {
+                        Fact(sent, NativeLanguage.Text("Dépense"), NativeLanguage.Text("Brouillon comptable préparé"));
+                    }
+                    foreach (var lot in Items(result, "createdLots"))
+                    {
+                        // Each created lot is listed with its quantity, code and product. The
+                        // expiry date is appended only when present.
+                        Fact(sent, lot.Text("receivedQuantity"), lot.Text("code") + " · " + lot.Text("productName") + (lot.Text("expiryDate") != "" ? " · " + lot.Text("expiryDate") : ""));
+                    }
+                });
+            }, true);
+    }
+
+    /// <summary>Detail of one reception, with the expense it produced when there is one.</summary>
+    private void ReceiptDetails(DayRow order, DayRow receipt)
+    {
+        Screen(NativeLanguage.Text("Réception · ") + Timestamp(receipt.Text("createdAt")), () => Run(() => OrderDetails(order.Text("id"))), NativeLanguage.Text("Commande"));
+        var lines = Items(receipt, "lines");
+        Table(Card(Body), lines, new[] { "Produit", "Quantité reçue", "Prix unitaire", "Lots" },
+            Row => new object[] { Row.Text("productName"), Row.Text("receivedQuantity"), Row.Text("unitPrice") == "" ? "" : $"{Text(Row, "unitPrice")} {Text(receipt, "currency")}", string.Join(", ", Items(Row, "lots").Select(lot => lot.Text("code"))) }, null, "Aucun résultat.");
+        // An existing expense is only reported. Preparing one needs both the accounting record and
+        // the accounting view rights.
+        if (receipt.Text("expenseId") != "")
+        {
+            Fact(Body, NativeLanguage.Text("Dépense"), NativeLanguage.Text("Brouillon comptable préparé"));
+        }
+        else if (Can("ACCOUNTING_RECORD") && Can("ACCOUNTING_VIEW"))
+        {
+            var card = Card(Body, NativeLanguage.Text("Préparer la dépense"));
+            var amount = Input(card, "Montant " + receipt.Text("currency"), receipt.Text("suggestedAmount"));
+            var date = Date(card, NativeLanguage.Text("Date"), receipt.Text("createdAt"));
+            Track(amount, date);
+            Button(Actions, NativeLanguage.Text("Préparer le brouillon"), async () =>
+                {
+                    // The amount and date are checked before sending. A new request id is
+                    // generated on each press.
+                    var saved = await api.Send(OrderPath + "/" + Segment(order.Text("id")) + "/receipts/" + Segment(receipt.Text("id")) + "/expense", HttpMethod.Post, new { client_request_id = Guid.NewGuid().ToString(), amount = Decimal(amount, NativeLanguage.Text("Montant")), expense_date = Date(date, NativeLanguage.Text("Date")) }, task => Taken<string>(task.Result, "message", NativeLanguage.Text("Dépense impossible.")));
+                    RunOnUi(() =>
+                    {
+                        Notify(saved.Ok ? NativeLanguage.Text("Dépense préparée.") : saved.Failure, !saved.Ok);
+                        if (saved.Ok)
+                        {
+                            Run(() => ReceiptDetails(order, receipt));
+                        }
+                    });
+                }, true);
+        }
+    }
+
+    /// <summary>
+    /// Each id is escaped as a single path segment, so slashes or spaces in it cannot change the
+    /// route.
+    /// </summary>
+    private static string Segment(string value) => Uri.EscapeDataString(value);
+    /// <summary>
+    /// Blank or whitespace-only input becomes null, so the JSON carries null rather than an empty
+    /// string. Any other value is trimmed.
+    /// </summary>
+    private static string? Optional(string value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
+
+    /// <summary>
+    /// A missing child yields an empty string.
+    /// </summary>
+    private static string ChildText(DayRow row, string child, string field)
+    {
+        var value = row.Child(child);
+        return value != null ? value.Text(field) : "";
+    }
+
+    /// <summary>
+    /// A missing key yields an empty list, so tables show their empty message instead of failing.
+    /// </summary>
+    private static List<DayRow> Items(DayRow result, string key = "items")
+    {
+        var value = result.Get(key);
+        return value != null ? DayRow.List(value) : new List<DayRow>();
+    }
+
+    /// <summary>
+    /// A timestamp without an offset is read as UTC and then shown in local time. A value that
+    /// cannot be parsed is shown as received, so an empty timestamp stays empty.
+    /// </summary>
+    private static string Timestamp(string raw) =>
+        DateTimeOffset.TryParse(raw, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var moment)
+            ? moment.ToLocalTime().ToString("dd/MM/yyyy HH:mm", DayLabels.French)
+            : raw;
+
+    private static int Count(TextBox input, string caption, int minimum = 0)
+    {
+        // Accepts only whole numbers that are at least the minimum. For example, "2,5" fails to
+        // parse, and "0" fails when the minimum is 1. Require then reports the failure under the
+        // field's caption, so the returned value is used only after a successful check.
+        CabinetPage.Require(int.TryParse(input.Text.Trim(), out var value) && !(value < minimum), caption);
+        return value;
+    }
+
+    private static string? Price(TextBox input)
+    {
+        var value = Optional(input.Text);
+        // A blank price field is sent as null rather than as zero.
+        if (value is null) return null;
+        // Commas become dots, so "12,5" and "12.5" both read as 12.5. Only a decimal point is
+        // allowed: no sign, thousands separator or exponent, so "-3" and "1 200" are rejected. The
+        // result must also not be negative.
+        CabinetPage.Require(decimal.TryParse(value.Replace(',', '.'), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var amount) && amount >= 0,
+            NativeLanguage.Text("Saisissez un prix positif ou nul."));
+        // The price is always sent with two decimals in invariant form. For example, 12.5 becomes
+        // "12.50" and 3 becomes "3.00".
+        return amount.ToString("0.00", CultureInfo.InvariantCulture);
+    }
+}

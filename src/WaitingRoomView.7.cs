@@ -1,0 +1,157 @@
+using Microsoft.Web.WebView2.Wpf;
+using System;
+using System.Net.Http;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace CyteRel.Native
+{
+	public sealed partial class WaitingRoomView : CabinetPage
+	{
+		async System.Threading.Tasks.Task Patients()
+		{
+			// Each call claims a new search version, so any older search still awaiting the delay
+			// or the server stops writing once `current(version)` turns false.
+			int version = ++searchVersion; string query = search.Text.Trim();
+			patients.ItemsSource = null; tip.Text = query.Length == 0 ? NativeLanguage.Text("Saisissez un nom pour rechercher un patient.") : "Recherche…";
+			if (query.Length == 0) return;
+			try
+			{
+				// The 220 ms delay lets rapid keystrokes replace this search before any request is
+				// sent. The version is checked again after the delay and after the response,
+				// because either await may finish after a newer search has started.
+				await System.Threading.Tasks.Task.Delay(220, token); if (!current(version)) return; var page = await Api.SearchPatientsAsync(query, 1, token);
+				if (!current(version)) return;
+				// A single match is selected at once so staff need no extra click.
+				patients.ItemsSource = page.Items; if (page.Items.Count == 1) patients.SelectedIndex = 0;
+				// Only page 1 is requested. When more pages exist, staff are asked to narrow the
+				// query rather than page through results.
+				tip.Text = page.Items.Count == 0 ? NativeLanguage.Text("Aucun patient trouvé.") : page.HasNext ? NativeLanguage.Text("Précisez la recherche pour afficher plus de résultats.") : "";
+			}
+			catch (UnauthorizedAccessException) { if (!token.IsCancellationRequested) Expire(); }
+			catch (OperationCanceledException) { }
+			catch (Exception) { if (current(version)) tip.Text = NativeLanguage.Text("Recherche indisponible. Réessayez."); }
+		}
+
+		async void Find() { await find(); }
+
+		async System.Threading.Tasks.Task HistoryDetailAsync(StackPanel panel, DayRow entry)
+		{
+			var rows = Rows(await Read(EntryPath(entry) + "/history"), "events");
+			// Events are grouped by their formatted day. A group whose key is empty gets no day
+			// heading, but its timeline is still shown.
+			foreach (var group in rows.GroupBy(item => Time(item, "occurredAt", "d MMMM yyyy")))
+			{
+				if (group.Key.Length > 0) { var heading = Label(group.Key, 13, true, true); heading.Margin = new Thickness(0, 10, 0, 6); panel.Children.Add(heading); }
+				panel.Children.Add(ArrivalTimeline(group.ToList()));
+			}
+			if (rows.Count == 0) panel.Children.Add(Label(NativeLanguage.Text("Aucun événement enregistré."), 14));
+		}
+
+		async System.Threading.Tasks.Task DisplayCheckIn(QueueDisplayWindow display, DayRow appointment)
+		{
+			// The token is captured before any await so cancellation is judged against this
+			// check-in. The checking-in marker is always cleared in the finally block.
+			var token = Token; display.Board.ShowNotice(""); display.Board.SetCheckingIn(appointment.Id); revision++;
+			try
+			{
+				// Unauthorized errors are rethrown so the session can expire. Other write failures
+				// only show a message on the display, and the snapshot refresh below still runs.
+				object response; try { response = await Write(System.Net.Http.HttpMethod.Post, Queue, new { appointment = appointment.Id }); ApplyEntryChange(response); display.Board.ShowNotice(NativeLanguage.Text("Arrivée enregistrée.")); }
+				catch (UnauthorizedAccessException) { throw; }
+				catch (Exception) { if (token.IsCancellationRequested) return; display.Board.ShowNotice(NativeLanguage.Text("Impossible de confirmer cette arrivée. Adressez-vous à l’accueil.")); }
+				// The snapshot is refreshed even after a failed write, so the board reflects the
+				// server. A refresh failure marks the display as disconnected unless the work was
+				// cancelled.
+				try { await FetchSnapshot(false); }
+				catch (UnauthorizedAccessException) { throw; }
+				catch (Exception) { if (!token.IsCancellationRequested) SetDisplayConnection(false); }
+			}
+			finally { display.Board.SetCheckingIn(""); }
+		}
+
+		void ToggleDisplaySound(int index, bool enabled, QueueDisplayWindow display)
+		{
+			_ = ToggleDisplaySoundAsync(index, enabled, display);
+		}
+
+		async System.Threading.Tasks.Task ToggleDisplaySoundAsync(int index, bool enabled, QueueDisplayWindow display)
+		{
+			// The room id is read before the await so the server's reply can be matched to this
+			// room even if the list changes meanwhile.
+			var token = Token; var roomId = rooms[index].Id; revision++;
+			if (display != null) { display.Board.ShowSoundNotice(""); display.SetSoundPending(true); }
+			try
+			{
+				var response = await Write(Patch, RoomPath(rooms[index]) + "/sound", new { soundEnabled = enabled });
+				var saved = new DayRow(response); var persistedRoom = saved.Child("room");
+				// The change is applied only when the reply names the same room and echoes the
+				// requested sound value; otherwise Require reports it as unconfirmed.
+				Require(persistedRoom != null && persistedRoom.Id == roomId && Equals(persistedRoom.Get("soundEnabled"), enabled), NativeLanguage.Text("Le réglage du son n’a pas été confirmé."));
+				rooms[index] = rooms[index].WithUpdate(persistedRoom); RenderQueueViews(true); SetNotice(enabled ? NativeLanguage.Text("Son du grand écran activé.") : NativeLanguage.Text("Son du grand écran désactivé."));
+			}
+			catch (Exception error) { if (display == null || token.IsCancellationRequested || error is UnauthorizedAccessException) throw; display.Board.ShowSoundNotice(NativeLanguage.Text("Impossible de modifier le son. Réessayez.")); }
+			finally { if (display != null) display.SetSoundPending(false); }
+		}
+
+		void Room(DayRow room, bool isNew)
+		{
+			var drawer = Drawer(isNew ? NativeLanguage.Text("Nouvelle salle") : NativeLanguage.Text("Salle")); var panel = DrawerPanel(drawer);
+			var name = Field(NativeLanguage.Text("Nom") + " *", room.Get("name")); var enabled = CheckBox(NativeLanguage.Text("Disponible"), room.Bool("active", true), 14); var sound = CheckBox(NativeLanguage.Text("Son du grand écran"), room.Bool("soundEnabled"), 14);
+			var displayMessage = Field(NativeLanguage.Text("Message sur le grand écran"), room.Get("displayMessage"), 900); displayMessage.AcceptsReturn = true; displayMessage.Height = 96; displayMessage.VerticalContentAlignment = VerticalAlignment.Top; displayMessage.TextWrapping = TextWrapping.Wrap;
+			panel.Children.Add(Label(NativeLanguage.Text("Message libre affiché sur le grand écran central. Aucune information de patient n’est affichée."), 13));
+			panel.Children.AddRange(new UIElement[] { name, displayMessage, enabled, sound }); ReachCapability(panel);
+			// The theme stays "light" unless the stored style names one of the listed keys. A
+			// FormatException while reading the style also leaves "light".
+			string theme = "light"; foreach (var pair in new[] { CabinetPage.Pair("light", NativeLanguage.Text("Clair")), CabinetPage.Pair("dark", NativeLanguage.Text("Sombre")), CabinetPage.Pair("high-contrast-dark", NativeLanguage.Text("Maximum")), CabinetPage.Pair("high-contrast-light", NativeLanguage.Text("Jour")), CabinetPage.Pair("pastel", NativeLanguage.Text("Pastel")) }) try { if (pair.Key == new RoomAppearance(room.Child("displayStyle")).Theme) theme = pair.Key; } catch (FormatException) { }
+			// If several styles share the theme id, the last one found is kept.
+			DayRow existingStyle = null; foreach (var candidate in Rows(Root("queue"), "displayStyles")) if (candidate.Id == theme) existingStyle = candidate;
+			var style = Choice(NativeLanguage.Text("Ambiance"), "display-style", new[] { CabinetPage.Pair("light", NativeLanguage.Text("Clair")), CabinetPage.Pair("dark", NativeLanguage.Text("Sombre")), CabinetPage.Pair("high-contrast-dark", NativeLanguage.Text("Maximum")), CabinetPage.Pair("high-contrast-light", NativeLanguage.Text("Jour")), CabinetPage.Pair("pastel", NativeLanguage.Text("Pastel")) }, theme, 360);
+			panel.Children.Add(style);
+			panel.Children.Add(Label(NativeLanguage.Text("Professionnels affichés sur le grand écran"), 13, true));
+			var staffPanel = new StackPanel(); panel.Children.Add(staffPanel);
+			var chosen = new Dictionary<string, CheckBox>();
+			Action<DayRow, HashSet<string>> addStaff = delegate(DayRow member, HashSet<string> assigned)
+			{
+				// A member is skipped when the id is empty, already listed, or inactive and not
+				// already assigned. Inactive members who are assigned stay visible, marked
+				// unavailable.
+				if (member.Id.Length == 0 || chosen.ContainsKey(member.Id) || !(member.Status == "active" || assigned.Contains(member.Id))) return;
+				var selected = CheckBox(Join(new[] { member.Name, member.Status == "active" ? "" : NativeLanguage.Text("Indisponible") }), assigned.Contains(member.Id), 14); chosen.Add(member.Id, selected); staffPanel.Children.Add(selected);
+			};
+			Func<Task> loadStaff = async delegate
+			{
+				try
+				{
+					var staff = await Api.SharedRosterAsync(null, suspended: false, pageSize: 50); var assigned = new HashSet<string>();
+					if (!isNew) foreach (var member in StaffAssignments(room.Id)) assigned.Add(member.Id);
+					foreach (var member in staff) addStaff(member, assigned);
+					if (chosen.Count == 0) staffPanel.Children.Add(Caption(NativeLanguage.Text("Aucun compte professionnel disponible.")));
+				}
+				catch (UnauthorizedAccessException) { throw; }
+				catch (System.Net.Http.HttpRequestException) { SetNotice(NativeLanguage.Text("Impossible de joindre le serveur. Vérifiez la connexion."), true); }
+			};
+			var save = Button(isNew ? NativeLanguage.Text("Créer la salle") : NativeLanguage.Text("Enregistrer"), true);
+			save.Click += delegate
+			{
+				var selected = chosen.Where(item => item.Value.IsChecked == true).Select(item => item.Key).ToArray();
+				// A room needs a non-blank name and at least one checked staff member.
+				if (name.Text.Trim().Length == 0 || selected.Length == 0) { SetNotice(NativeLanguage.Text("Indiquez un nom et sélectionnez au moins un responsable.")); return; }
+				// The stored style object is sent back unchanged only when the theme was not
+				// changed and a matching style exists. Otherwise a new id and palette are built
+				// from the choice.
+				object appearance = existingStyle != null && Choice(style) == theme ? (object)room.Get("displayStyle") : new { id = Choice(style), theme = Palette(Choice(style)) };
+				Commit(isNew ? System.Net.Http.HttpMethod.Post : System.Net.Http.HttpMethod.Put, isNew ? "queue/rooms" : RoomPath(room), new { name = name.Text.Trim(), staffMembers = selected, active = enabled.IsChecked == true, displayMessage = displayMessage.Text.Trim(), displayStyle = appearance, soundEnabled = sound.IsChecked == true }, isNew ? NativeLanguage.Text("Salle créée.") : NativeLanguage.Text("Réglages de la salle enregistrés."), false);
+			};
+			panel.Children.Add(save);
+			if (!isNew) { var delete = Button(NativeLanguage.Text("Supprimer")); delete.Click += delegate { ConfirmDeleteRoom(room); }; panel.Children.Add(delete); }
+			// Staff load without being awaited, so the drawer shows first and the checkboxes fill
+			// in later.
+			_ = loadStaff();
+		}
+	}
+}
