@@ -147,52 +147,6 @@ namespace CyteRel.Native {
                 r => Run(delegate { return OrderDetails(r.Id); }), NativeLanguage.Text("Aucune commande."), true);
         }
 
-        private async Task OrderDetails(string id) {
-            string path = OrderPath + Segment(id);
-            DayRow order = await ReadRow(path);
-            // Only the first 50 lines are read, so an order with more lines shows and sends just
-            // those.
-            List<DayRow> lines = Items(await ReadRow(path + "/lines?page=1&limit=50"), "items");
-            Screen(order.Text("reference"), delegate { Navigate(ReturnPage, 2); }, OrderState(order.Text("status")), null);
-            Fact(Body, NativeLanguage.Text("Montant HT"), Money(order.Text("totalAmount"), order.Text("currency")));
-            // Sending and editing are allowed only while the order is a draft; receiving and
-            // cancelling only once it is sent.
-            if (order.Text("status") == "draft" && Can("PURCHASE_ORDER_MANAGE"))
-                Button(Actions, "Envoyer",
-                    delegate { Run(delegate { return PrintOrder(order, lines); }); }, false, false);
-            if (order.Text("status") == "draft" && Can("PURCHASE_ORDER_MANAGE"))
-                Button(Actions, "Modifier", delegate { Run(delegate { return OrderEditor(order, "", "", 1, false); }); });
-            else if (order.Text("status") == "sent" && Can("PURCHASE_ORDER_RECEIVE")) {
-                Button(Actions, NativeLanguage.Text("Saisir une réception"), delegate { ReceiveOrder(order, lines); }, true, false);
-                if (Can("PURCHASE_ORDER_CANCEL")) Button(Actions, NativeLanguage.Text("Annuler la commande"), delegate { CancelOrder(order); });
-            }
-            Table(Card(Body, NativeLanguage.Text("Lignes")), lines,
-                new[] { "Produit", "Référence", "Commandé", "Reçu", "Restant", "Prix unitaire" },
-                r => new object[] { r.Text("productName"), r.Text("productSku"), r.Number("orderedQuantity"),
-                    r.Number("receivedQuantity"), r.Number("remainingQuantity"), Money(r.Text("unitPrice"), order.Text("currency")) },
-                null, NativeLanguage.Text("Aucune ligne."), false);
-            string receiptPath = "purchase-orders/" + Segment(id) + "/receipts?page=1&limit=20";
-            Table(Card(Body, NativeLanguage.Text("Réceptions")), Items(await ReadRow(receiptPath), "items"),
-                new[] { "Reçu le", "Documents fournisseurs", "Collaborateur", "Lignes" },
-                r => new object[] { r.Text("receivedAt"), r.Bool("hasDocuments") ? NativeLanguage.Text("Oui") : NativeLanguage.Text("Non"),
-                    r.Text("receivedBy"), r.Number("lineCount") },
-                r => ReceiptDetails(order, r), NativeLanguage.Text("Aucune réception."), false);
-        }
 
-        private async Task PrintOrder(DayRow order, List<DayRow> lines) {
-            DayRow full = await ReadRow(OrderPath + Segment(order.Id)
-                + "/email?purposeCode=purchase_order&language="
-                + NativeLanguage.Active().ToLowerInvariant());
-            // The recipient comes from the email endpoint for the purchase_order purpose in the
-            // active language, not from the order row.
-            string email = Text(full.Get("to"));
-            // An empty recipient stops before any confirmation, so an order is never submitted
-            // without a supplier email.
-            if (email == "") Notify(false, NativeLanguage.Text("Renseignez d’abord l’email du fournisseur."));
-            else if (Confirm(NativeLanguage.Text("Envoyer la commande"), "Envoyer "
-                    + order.Text("reference") + " à " + email + " ?"))
-                Run(delegate { return SubmitAndReload("purchase-orders/" + Segment(order.Id) + "/submit",
-                    new {}, "PO_SUBMIT", Path + "?id=" + Uri.EscapeDataString(order.Id)); });
-        }
     }
 }

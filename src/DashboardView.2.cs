@@ -254,43 +254,6 @@ namespace CyteRel.Native
         /// </summary>
         private static string Optional(string text) { return string.IsNullOrWhiteSpace(text) ? null : text.Trim(); }
 
-        private PatientPicker PickPatient(CancellationToken token, string prefix)
-        {
-            PatientPicker pick = new PatientPicker { Query = Input(NativeLanguage.Text("Rechercher un patient"), Draft(prefix + "query", ""), 150), Matches = new ComboBox { DisplayMemberPath = "DisplayName" } };
-            TextBlock hint = Note(PaneBody, "");
-            Field("Patient", pick.Matches);
-            string previousId = Draft(prefix + "id", "");
-            int version = 0;
-            Func<Task> search = null;
-            search = async delegate
-            {
-                // Each run takes a fresh number; only the run whose number still matches when its
-                // results arrive may apply them.
-                int current = System.Threading.Interlocked.Increment(ref version);
-                string query = pick.Query.Text.Trim();
-                // Below two characters no search is sent and the list is cleared; the id stored in
-                // the draft is restored, so a half-typed query keeps the earlier choice.
-                if (query.Length < 2)
-                { pick.Matches.ItemsSource = null; hint.Text = ""; pick.Id = previousId; return; }
-                TextBlock waiting = Note(PaneBody, NativeLanguage.Text("Recherche…"));
-                List<DayRow> rows = await CyteRel.Native.Resources.RowsAt(api, PickApi.PatientSearch(query, null), "items", token);
-                // A search that finished after a newer keystroke, after the drawer was cancelled,
-                // or after the picker left the pane is dropped, so an older result never
-                // overwrites a newer one.
-                if (token.IsCancellationRequested || current != version || !ReferenceEquals(pick.Matches.Parent, PaneBody)) return;
-                PaneBody.Children.Remove(waiting);
-                pick.Matches.ItemsSource = rows.Select(delegate(DayRow row) { return new PatientSummary { Id = row.Id, DisplayName = row.Text("name"), Phone = row.Text("phone"), Email = row.Text("email") }; }).ToList();
-                pick.Matches.DisplayMemberPath = "DisplayName";
-                pick.Matches.SelectedIndex = pick.Matches.Items.Count > 0 ? 0 : -1;
-                // A new result list clears the chosen id, so a patient from an older list is never
-                // saved by mistake.
-                pick.Id = null;
-                hint.Text = pick.Matches.Items.Count == 0 ? NativeLanguage.Text("Aucun patient trouvé.") : pick.Matches.Items.Count == 1 ? NativeLanguage.Text("1 patient correspond. Vérifiez qu’il s’agit du bon.") : NativeLanguage.Text("Sélectionnez le patient exact dans la liste.");
-            };
-            pick.Query.TextChanged += delegate { LoadPicker(search); };
-            LoadPicker(search);
-            return pick;
-        }
 
         /// <summary>
         /// Searches start from TextChanged and cannot be awaited there; failures are caught here so

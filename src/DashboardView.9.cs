@@ -1,5 +1,5 @@
 using System;using System.Collections;using System.Collections.Generic;using System.Collections.ObjectModel;using System.Diagnostics;using System.Globalization;using System.IO;using System.Linq;using System.Net;using System.Runtime.CompilerServices;using System.Speech.Recognition;using System.Text;using System.Threading;using System.Threading.Tasks;using System.Web;using System.Windows;using System.Windows.Controls;using System.Windows.Controls.Primitives;using System.Windows.Data;using System.Windows.Input;using System.Windows.Media;using System.Windows.Media.Imaging;using System.Windows.Threading;using Microsoft.Web.WebView2.Wpf;
-namespace CyteRel.Native{public partial class DashboardView:UserControl,System.Windows.Markup.IComponentConnector,System.Windows.Markup.IStyleConnector{
+namespace CyteRel.Native{public partial class DashboardView:UserControl{
 async void LoadStats(){Cancel(ref statsRead);statsRead=new CancellationTokenSource();var token=statsRead.Token;chart=null;ResetChart();StatsNote.Text=NativeLanguage.Text("Chargement des statistiques…");var period=Choice(StatsPeriod);
   // After the await, a newer LoadStats may have replaced statsRead. The token check stops a stale
   // response from overwriting the newer one.

@@ -10,7 +10,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Input;
-using CyteRel.Native.Modules;
 
 // Native Dashboard and Agenda workspace.
 namespace CyteRel.Native

@@ -167,16 +167,6 @@ namespace CyteRel.Native {
             /// WhatsApp model is named like "sms_fr_whatsapp". The body is the localized markdown
             /// resource for that medium and language.
             /// </summary>
-            private System.Collections.Generic.IEnumerable<DayRow> AvailableModels() {
-                foreach (var item in templates) {
-                    if (item.Text("channel") == channel)
-                        yield return item;
-                }
-                string[] mediums = null; switch (channel) { case "email": mediums = new[] { "email" }; break; case "phone": mediums = new[] { "phone" }; break; case "sms": case "whatsapp": mediums = new[] { "sms" }; break; }
-                var languages = Strings(metadata.Get("languages"));
-                foreach (var item in System.Linq.Enumerable.SelectMany(mediums, delegate (string medium) { return System.Linq.Enumerable.Select(languages, language => ((System.Func<DayRow>)delegate { var row = new DayRow(); row.Fields["name"] = medium + "_" + language + "_" + channel; row.Fields["channel"] = channel; row.Fields["medium"] = medium; row.Fields["language"] = language; row.Fields["body"] = NativeLanguage.Text(new[] { "email", "phone", "sms" }.Contains(medium) ? "campaign.editor.medium." + medium + "." + language + ".md" : "campaign.editor.mail." + language + ".md"); return row; })()); }))
-                    yield return item;
-            }
             private void Composer() { Composer("", focusChannel: false); }
             private void Composer(string notice, bool focusChannel = false) {
                 Screen(NativeLanguage.Text("Contacter plusieurs"), NativeLanguage.Text("Message · ") + RecipientCount(selected.Count));

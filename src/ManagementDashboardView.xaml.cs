@@ -43,8 +43,6 @@ namespace CyteRel.Native
         private DayRow chart;
         public event Action SessionExpired;
         internal bool IsSaving => saving;
-        private bool VisitDetailsVisible { get; }
-        private bool CanContactGroup { get; }
         internal void RefreshTeam()
         {
             if (IsVisible && api != null) Reload(false);
@@ -219,13 +217,6 @@ namespace CyteRel.Native
             if (expired != null) expired();
         }
 
-        private async Task<Part> Fetch(string path, string label, CancellationToken token)
-        {
-            try { return Part.Success(path, label, await api.GetAsync(path, token)); }
-            catch (OperationCanceledException) when (token.IsCancellationRequested) { throw; }
-            catch (UnauthorizedAccessException) { return Part.Expired(); }
-            catch (Exception ex) { return Part.Failure(label, Message(ex)); }
-        }
 
         private async void Reload(bool full = true)
         {

@@ -506,17 +506,6 @@ namespace CyteRel.Native
             withConsent.Unchecked += (_, __) => createPlan.Content = NativeLanguage.Text("Créer le plan");
             return Done();
         }
-        private async Task SaveRecord(IDictionary<string, object> record,
-            Action<IDictionary<string, object>> update)
-        {
-            // The care map is changed by update and then sent whole, with the record version that
-            // was loaded and clinicalEntryId equal to the record id.
-            var care = Map(Get(record, "care")); update(care);
-            await Api.Post("/api/patient-care/interventions", new Dictionary<string, object> {
-                { "patientId", patientId }, { "id", Str(record, "id") }, { "clinicalEntryId", Str(record, "id") },
-                { "expectedVersion", Get(record, "version") }, { "title", RecordTitle(care) }, { "care", care } });
-            await LoadAsync(lifetime);
-        }
         private Task Confirm(string title, string question, Func<Task> accept)
         {
             var pane = Drawer(title);

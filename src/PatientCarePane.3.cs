@@ -109,12 +109,6 @@ sealed partial class PatientCarePane : StackPanel
   var content=new StackPanel();var item=new TabItem{Header=title,Content=content};if(load!=null){bool started=false;tabs.SelectionChanged+=async(s,e)=>{if(!started&&ReferenceEquals(tabs.SelectedItem,item)){started=true;await LoadSessionTab(content,load);}};}
   tabs.Items.Add(item);return content;
  }
- private async Task LoadSessionTab(StackPanel content,Func<StackPanel,Task> load)
- {
-  content.Children.Clear();
-  try{await load(content);Flush();}
-  catch(Exception x){NativePortable.FailMicrosoftSignIn(x);Text(content,First(Str(Map(x.Data["error"]),"message"),NativeLanguage.Text("Impossible de charger cette rubrique.")),false);}
- }
  private Task OpenSession(IDictionary<string,object> ctx,IDictionary<string,object> source,IDictionary<string,object> record,bool closed)
  {
   var panel=Drawer(First(Str(ctx,"title"),"Séance"));
@@ -265,67 +259,6 @@ sealed partial class PatientCarePane : StackPanel
   });
   return Done();
  }
- private async Task Stock(StackPanel p,IDictionary<string,object> ctx,bool closed)
- {
-  var list=new ListBox{Height=150};list.SetResourceReference(Control.ForegroundProperty,"PatientText");list.SetResourceReference(Control.BackgroundProperty,"PatientSurface");ListingEvidence.Mark(list);p.Children.Add(list);var status=Text(p,NativeLanguage.Text("Catalogue local à jour."),false);status.SetResourceReference(TextBlock.ForegroundProperty,"PatientSuccess");
-  IDictionary<string,object> latest=new Dictionary<string,object>();
-  void Show(IDictionary<string,object> result)
-  {
-   // Keeps the last result so the declare buttons below can map the selected list row back to its
-   // source object by index.
-   latest=result;list.Items.Clear();var i=result["content"] as System.Collections.IEnumerable;
-   if(i!=null&&!(i is string))foreach(var v in i)
-   {
-    // The remaining stock is taken from the first non-empty field. Failing that, it comes from the
-    // balance remembered for the item.
-    var o=Map(v);var remaining=First(Str(o,"stockAfter"),Str(o,"newStock"),Str(o,"remainingStock"),Str(o,"availableStock"),Str(o,"remaining"),Str(o,"stock"),Str(o,"quantityRemaining"),Str(o,"quantity"));if(remaining==""&&access.LastStockBalances.TryGetValue(Str(o,"inventoryItemId"),out var known))remaining=known;
-    var name="";
-    foreach(var g in Rows(o["items"]))
-    {
-     // Only the last entry in items supplies the name, because each pass overwrites it.
-     var product=Str(g,"productName");name=product==""?First(Str(g,"inventoryItemTrackingMode"),Str(g,"batch")):product;var date=First(Str(g,"receiptDate2"),Str(g,"receiptDate"),Str(g,"expirationDate"));if(date!="")name+=" · "+date;var quantity=First(Str(g,"stock"),Str(g,"quantity"),Str(g,"quantityRemaining"),Str(g,"availableStock"));if(quantity!="")name+=" · "+quantity+NativeLanguage.Text(" unités");
-    }
-    if(name=="")name=First(Str(o,"articleName"),Str(o,"itemName"),Str(o,"inventoryItemId"),Str(o,"itemId"),Str(o,"name"),Str(o,"hrRef"));
-    if(remaining!="")name=name==""?NativeLanguage.Text("Stock · ")+remaining+NativeLanguage.Text(" unités"):name+" · "+remaining+NativeLanguage.Text(" unités");
-    list.Items.Add(name==""?v:name);
-   }
-  }
-  async Task Load()
-  {
-   // Cancellation is checked both before and after the read, so a closed pane is never refilled.
-   lifetime.ThrowIfCancellationRequested();var visitPath=Encounter(ctx);var result=Map(await Read(visitPath+"/stock/context"));lifetime.ThrowIfCancellationRequested();Show(result);access.RememberStockRows(Rows(result.ContainsKey("content")?Get(result,"content"):result));
-  }
-  await Load();
-  if(closed)return;
-  var names=NativeLanguage.Text("Rechercher un produit");TextBox any=Input(p,names,"","session-product-search",false);
-  ActionButton(p,NativeLanguage.Text("Afficher le stock"),async()=>
-  {
-   try{var body=new{query=any.Text,fetchAll=false};await Write("patients/"+Enc(patientId)+"/stock/find",body);await Load();NativeAudit.Business("stock.find",("patientId",patientId),("query_"+body.query,""));}
-   catch(UnauthorizedAccessException){throw;}catch(InvalidOperationException x){Warning(x);}
-  });
-  ActionButton(p,NativeLanguage.Text("Catalogue ou recherche élargie"),async()=>
-  {
-   status.Text=NativeLanguage.Text("Recherche en cours…");IDictionary<string,object> local;
-   try{var body=new{query=any.Text,fetchAll=false};local=Map(await Write("patients/"+Enc(patientId)+"/stock/find",body));NativeAudit.Business("stock.find",("patientId",patientId),("query_"+body.query,""));}
-   catch(UnauthorizedAccessException){throw;}catch(InvalidOperationException){await Load();status.Text=NativeLanguage.Text("Catalogue local consulté.");return;}
-   lifetime.ThrowIfCancellationRequested();Show(local);await Load();
-   // Zero matches in the local catalogue add a confirm button for the wider search. Each click
-   // with no results adds another one.
-   if(First(Str(local,"totalCount"),"0")is var count&&count!="0")status.Text=NativeLanguage.Text("Catalogue local consulté.");
-   else{status.Text=NativeLanguage.Text("Recherche élargie en cours…");ActionButton(p,NativeLanguage.Text("Confirmer la recherche élargie"),async()=>
-    {
-     // Declining the confirmation raises an access exception, and the handlers here rethrow those
-     // instead of warning.
-     if(!access.Confirmed("STOCK_MASTER_SEARCH",NativeLanguage.Text("Recherche élargie hors périmètre"),NativeLanguage.Text("Une recherche élargie peut afficher des produits hors des stocks autorisés.")))throw new UnauthorizedAccessException(NativeLanguage.Text("Recherche élargie annulée."));
-     try{await Write("patients/"+Enc(patientId)+"/stock/find",new{query=any.Text,fetchAll=true});await Load();status.Text=NativeLanguage.Text("Recherche élargie consultée.");NativeAudit.Business("stock.fetchAll",("patientId",patientId),("query_"+any.Text,""));}
-     catch(UnauthorizedAccessException){throw;}catch(InvalidOperationException x){Warning(x);}
-    });}
-  });
-  // The selected row index is mapped to the same position in the latest content. Without a
-  // selection, null is passed.
-  var inventory=new WrapPanel();ActionButton(inventory,NativeLanguage.Text("Déclarer un emploi"),async()=>{await StockGesture(ctx,false,list.SelectedIndex>=0?Map(latest["content"] is System.Collections.IEnumerable e&&!(e is string)?e.Cast<object>().ElementAtOrDefault(list.SelectedIndex):null):null);await Load();});ActionButton(inventory,NativeLanguage.Text("Déclarer une perte de produit"),async()=>{await StockGesture(ctx,true,list.SelectedIndex>=0?Map(latest["content"] is System.Collections.IEnumerable f&&!(f is string)?f.Cast<object>().ElementAtOrDefault(list.SelectedIndex):null):null);await Load();});
-  p.Children.Add(inventory);
- }
  private void ShowFollowUps(StackPanel p,IDictionary<string,object> ctx,bool closed)
  {
  var next=Map(Get(progress,"nextAppointment"));
@@ -365,93 +298,6 @@ sealed partial class PatientCarePane : StackPanel
   }
  }
  internal Task ScheduleAppointment(){return AppointmentForm("",null);}
- private async Task AppointmentForm(string title,object source)
- {
-  var panel=Drawer(title.Length>0?title:NativeLanguage.Text("Modifier le rendez-vous"));var current=Map(source);
-  var date=new DatePicker();DateTimeOffset era=default(DateTimeOffset);if(Str(current,"startAt")!="")DateTimeOffset.TryParse(Str(current,"startAt"),System.Globalization.CultureInfo.InvariantCulture,System.Globalization.DateTimeStyles.None,out era);var year=era>DateTimeOffset.MinValue?era.Year:currentDay.Year;date.DisplayDateStart=new DateTime(year,1,1);date.DisplayDateEnd=new DateTime(year+1,1,1).AddDays(-1);
-  var hour=new TextBox{Width=48,MaxLength=2};hour.Style=(Style)NativePortable.ControlResource("PatientInput");hour.BorderBrush=(Brush)NativePortable.ControlResource("PatientMuted");var minute=new TextBox{Width=48,MaxLength=2};minute.Style=(Style)NativePortable.ControlResource("PatientInput");minute.BorderBrush=(Brush)NativePortable.ControlResource("PatientMuted");
-  DateTimeOffset when=default(DateTimeOffset);if(Str(current,"startAt")!="")DateTimeOffset.TryParse(Str(current,"startAt"),System.Globalization.CultureInfo.InvariantCulture,System.Globalization.DateTimeStyles.None,out when);var timeAlreadySelected=Str(current,"startAt")!=""&&when>DateTimeOffset.MinValue;var fallback=timeAlreadySelected?when.LocalDateTime:DateTime.Now.AddHours(1);
-  // For an existing start time, minutes are kept as-is when they round to a quarter hour that
-  // lands on :00. Otherwise they snap to the nearest 5. For example, 10:22 rounds to 22/15 → 1 →
-  // 15, which is not 0, so it becomes round(22/5)=4 → "20". 10:58 gives round(58/15)=4 → 60%60=0,
-  // so "58" is kept.
-  if(Str(current,"startAt")!=""){date.Text=fallback.Date.ToString("yyyy-MM-dd",NativeLanguage.Culture);hour.Text=fallback.ToString("HH",System.Globalization.CultureInfo.InvariantCulture);minute.Text=Math.Round((fallback.Minute+fallback.Second/60d)/15d,0,MidpointRounding.AwayFromZero)*15%60==0?fallback.ToString("mm",System.Globalization.CultureInfo.InvariantCulture):((int)Math.Round(fallback.Minute/5d,0,MidpointRounding.AwayFromZero)*5%60).ToString("00",System.Globalization.CultureInfo.InvariantCulture);}
-  var time=new WrapPanel{Children={hour,new TextBlock{Text=":",Margin=new Thickness(8,0,8,0)},minute}};
-  panel.Children.Add(date);panel.Children.Add(time);
-  var durationBox=new TextBox{Width=70};durationBox.Style=(Style)NativePortable.ControlResource("PatientInput");durationBox.BorderBrush=(Brush)NativePortable.ControlResource("PatientMuted");durationBox.Text=First(Str(current,"durationMinutes"),"30");
-  panel.Children.Add(durationBox);
-  var durationPresets=new WrapPanel();Text(panel,NativeLanguage.Text("Ou choisir une durée habituelle"),false);foreach(var option in new[]{15,30,45,60})ActionButton(durationPresets,For("{0} minutes",option.ToString(System.Globalization.CultureInfo.InvariantCulture)),()=>{durationBox.Text=option.ToString(System.Globalization.CultureInfo.InvariantCulture);return Done();});
-  panel.Children.Add(durationPresets);
-  // The validation order matters: parse, then two-digit ranges, then current year, then future.
-  // The date picker's display range follows the edited appointment's year, but this check rejects
-  // any year other than today's.
-  Func<string> start=()=>{if(!DateTime.TryParse(date.Text,NativeLanguage.Culture,DateTimeStyles.None,out var day)||!Int32.TryParse(hour.Text,out var h)||!Int32.TryParse(minute.Text,out var m))throw new InvalidOperationException(NativeLanguage.Text("Choisissez une date puis une heure valides."));if(hour.Text.Length!=2||minute.Text.Length!=2||h<0||h>23)throw new InvalidOperationException(NativeLanguage.Text("Saisissez une heure sur deux chiffres, de 00 à 23."));if(m<0||m>59)throw new InvalidOperationException(NativeLanguage.Text("Les minutes doivent être comprises entre 00 et 59."));if(day.Year!=DateTime.Now.Year)throw new InvalidOperationException(NativeLanguage.Text("Choisissez une date de l’année en cours."));var value=new DateTime(day.Year,day.Month,day.Day,h,m,0);if(value<DateTime.Now)throw new InvalidOperationException(NativeLanguage.Text("Le rendez-vous doit être dans le futur."));return value.ToString("O",System.Globalization.CultureInfo.InvariantCulture);};
-  // The duration in the data source wins over the text box. The box is used only when the source
-  // has none. The value must be 1–1440 minutes.
-  Func<IDictionary<string,object>,int> duration=d=>{if(!Int32.TryParse(First(Str(d,"durationMinutes"),durationBox.Text,"30"),out var n)||n<=0||n>1440)throw new InvalidOperationException(NativeLanguage.Text("La durée doit être un nombre positif en minutes."));return n;};
-  Func<IDictionary<string,object>,string> statusSource=d=>First(Str(d,"cabinetStatus"),Str(d,"status"));
-  string enteredTitle=First(Str(current,"title"),Str(current,"motif"));
-  Func<object,Task<IDictionary<string,object>>> saveLocal=async v=>
-  {
-   var d=Map(v);return Map(await Write("appointments/"+Enc(Str(d,"id")),new{clientUpdatedAt=Str(d,"updatedAt"),patientId=First(Str(d,"patientId"),Str(d,"targetPatientId")),time=First(Str(d,"localStart"),Str(d,"time"),start()),durationMinutes=duration(d),status=First(Str(d,"status"),"scheduled"),title=enteredTitle,motif=Str(d,"motif"),linkedContext=First(Str(d,"linkedContext"),patientId,realPatientId),appointmentType=First(Str(d,"appointmentType"),Str(d,"type"),"appointment")}));
-  };
-  Func<IDictionary<string,object>,Task> save=async d=>
-  {
-   var workspace=PatientWorkspace.Owner(this);
-   d["title"]=enteredTitle;
-   Uri endpoint;
-   var patientDirectory="/api/dentists/patients/"+Uri.EscapeDataString(First(realPatientId,patientId));
-   // These three existence probes decide which store owns the appointment. Each one is a request,
-   // and all three run before any write.
-   bool hasSecurityAppointment=await Exists("/api/appointments/"+Uri.EscapeDataString(Str(d,"id"))+"?patientId="+Uri.EscapeDataString(realPatientId));
-   bool hasLocalAppointment=await Exists("appointments/"+Enc(Str(d,"id")));
-   var directoryId=First(Str(d,"patientId"),Str(d,"targetPatientId"),realPatientId);
-   bool directoryAppointment=await Exists(patientDirectory+"/appointments/"+Uri.EscapeDataString(Str(d,"id")));
-   bool backendAppointment=hasSecurityAppointment||hasLocalAppointment||directoryAppointment;
-   var durationMinutes=duration(d);
-   var status=First(Str(d,"status"),"scheduled");
-   // backendAppointment includes directoryAppointment, so this branch is entered only when
-   // backendAppointment is false, and that never holds together with directoryAppointment.
-   if(directoryAppointment&&!backendAppointment)
-   {
-    status=NativeLanguage.DirectoryStatus(status);
-    endpoint=new Uri(patientDirectory+"/appointments/"+Uri.EscapeDataString(Str(d,"id")),UriKind.Relative);
-   }
-   else if(!backendAppointment)
-   {
-    await saveLocal(d);
-    await Reload();
-    Render();
-    if(workspace!=null)await workspace.WriteExternalCalendarIfConfigured(Str(d,"id"));
-    return;
-   }
-   else
-   {
-    var encodedId=Uri.EscapeDataString(Str(d,"id"));
-    // The patientId query string is kept only when the appointment was found with it. Otherwise
-    // the bare appointment route is patched.
-    endpoint=new Uri((hasSecurityAppointment?"/api/appointments/"+encodedId+"?patientId="+Uri.EscapeDataString(realPatientId):"/api/appointments/"+encodedId),UriKind.Relative);
-    status=NativeLanguage.OperationalStatus(status);
-   }
-   // The PATCH body sends the duration in milliseconds. For example, 30 minutes becomes 1,800,000.
-   var body=new{patientId=directoryId,startAt=start(),durationMs=durationMinutes*60000,cabinetStatus="pre_appointment",status=status,motif=Str(d,"motif"),title=enteredTitle,linkedContext=First(Str(d,"linkedContext"),patientId,realPatientId),appointmentType=First(Str(d,"appointmentType"),Str(d,"type"),"appointment"),note=First(Str(d,"note"),Str(d,"notes")),caregiverId=Str(d,"caregiverId"),locationId=Str(d,"locationId"),locationName=Str(d,"locationName")};
-   var update=new HttpRequestMessage(new HttpMethod("PATCH"),endpoint)
-    {Content=new StringContent(Js(body),Encoding.UTF8,"application/json")};
-   // The key is derived only from the appointment id, so every save of the same appointment reuses
-   // it.
-   update.Headers.Add("X-Native-Idempotency-Key",Idempotency(Str(d,"id")));
-   using(var response=await http.SendAsync(update,lifetime.Token)){await Json(response);}
-   // The patient for this appointment id is recorded only after the PATCH response has been read
-   // by Json.
-   access.AppointmentPatients[Str(d,"id")]=First(Str(d,"patientId"),Str(d,"targetPatientId"),realPatientId);
-   await Reload();Render();if(workspace!=null)await workspace.WriteExternalCalendarIfConfigured(Str(d,"id"));
-  };
-  ActionButton(panel,NativeLanguage.Text("Enregistrer"),async()=>
-  {
-   var d=Map(source);try{await save(d);}
-   catch(UnauthorizedAccessException){throw;}catch(Exception x){if(lifetime.IsCancellationRequested)return;Warning(Expected(x,NativeLanguage.Text("Impossible d’enregistrer le rendez-vous."),403,404,409));}
-  });
- }
  private sealed class Node
  {
   public string Title;

@@ -302,61 +302,6 @@ namespace CyteRel.Native
             internal bool HasFile { get { return selected != null || localFile != null; } }
             internal string DocumentId { get { return selected == null ? "" : selected.Id; } }
 
-            internal async Task Restore()
-            {
-                try
-                {
-                    var filters = chart.Get("filters");
-                    var value = (await chart.api.DashboardAsync("/radios/data",
-                        ClinicApi.Pairs("clinicId", chart.api.ClinicId, "eventId", chart.id, "page", "1",
-                            "filters", new JavaScriptSerializer().Serialize(filters ?? new object()),
-                            "sorts", "createdDate/desc")) as IEnumerable<object>) ?? Empty();
-                    // Undated is given DateTime.MinValue for missing dates. Only rows for this
-                    // tooth are kept.
-                    var items = value.Select(raw => radioDay(Undated(Map(raw), DateTime.MinValue))).Where(t => t.Text("toothNumber") == tooth).ToList();
-                    selected = items.FirstOrDefault(t => t.Flag("isAssociated"));
-                    // The associated radiograph is moved to the top. The rest keep the server
-                    // order, newest first.
-                    if (selected != null) items = new[] { selected }.Concat(items.Where(t => !ReferenceEquals(t, selected))).ToList();
-
-                    chart.ac(() =>
-                    {
-                        // With no associated row, the draft counts as imported.
-                        imported = !items.Any(t => t.Flag("isAssociated"));
-                        Children.Clear();
-                        foreach (var item in items)
-                        {
-                            var row = new RadioButton { Content = item.Text("name") + " · " + DateDisplay(item.Text("createdAt")), Margin = new Thickness(24, 1, 0, 1),
-                                Foreground = MediumBrush, IsChecked = ReferenceEquals(item, selected) };
-                            // Choosing another row resets the review and marks the selection
-                            // changed.
-                            row.Checked += (sender, e) => { selected = item; ResetReview(); SelectionUpdated?.Invoke(); };
-                            Children.Add(row);
-                        }
-                        if (items.Count > 0 || localFile != null) Review.Open(PatientApp.CurrentPatient);
-                        SelectionUpdated?.Invoke();
-                    });
-                }
-                catch (OperationCanceledException) { throw; }
-                catch (Exception exc)
-                {
-                    // Session failures are handled by the API. Other errors show their type and
-                    // message, plus one level of inner exception.
-                    if (!await chart.api.HandleSessionFailureAsync(exc))
-                        chart.RadiographViewer.Show(NativeLanguage.Text("Radiographies de la dent ") + tooth, NativeLanguage.Text("Impossible de charger les radiographies."),
-                            exc.GetType().Name + ": " + exc.Message + (exc.InnerException == null ? "" : Environment.NewLine + exc.InnerException.GetType().Name + ": " + exc.InnerException.Message));
-                }
-            }
-
-            internal async Task<BitmapSource> ReadImage(CancellationToken cancellation)
-            {
-                // A server-selected radiograph takes priority over a local file. With neither set,
-                // localFile is null and this throws.
-                if (selected != null)
-                    return DecodeBest(await chart.api.DashboardReadAsync("radios/viewer/" + Uri.EscapeDataString(selected.Text("id")), cancellation), cancellation);
-                using (var stream = new FileStream(localFile.FullName, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, FileOptions.Asynchronous | FileOptions.SequentialScan))
-                    return Decode(stream);
-            }
 
             static BitmapSource Decode(Stream stream)
             {

@@ -6,10 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Runtime.InteropServices.WindowsRuntime;
-using WinRtFilePicker = Windows.Storage.Pickers.FileOpenPicker;
-using WinRtPickerLocation = Windows.Storage.Pickers.PickerLocationId;
-using WinRtPickerView = Windows.Storage.Pickers.PickerViewMode;
-using WinRtFile = Windows.Storage.StorageFile;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -20,10 +16,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows;
-using Windows.Foundation;
 using Microsoft.Win32;
-using Windows.Storage;
-using Windows.Storage.Pickers;
 
 
 using System.Windows.Controls;

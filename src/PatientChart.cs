@@ -11,7 +11,6 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using Windows.Storage;
 
 namespace CyteRel.Native
 {
@@ -76,15 +75,6 @@ namespace CyteRel.Native
         private static bool Flag(IDictionary<string,object> data,string key,bool fallback=false){var value=Get(data,key); return value is bool ? (bool)value : fallback;}
         private static IEnumerable<string> Keys(IDictionary<string,object> data,string field){return ((Get(data,field) as object[])??new object[0]).OfType<string>();}
         private string Path{get{return "patient/"+Uri.EscapeDataString(id)+"/odontogram/";}}
-        internal async Task LoadAsync(CancellationToken cancellation)
-        {
-            try
-            {
-                token=cancellation; source=Map(await api.RequestAsync(HttpMethod.Get,Path,null,cancellation)); historical=false; ReadChart(true); Display(false);
-            }
-            catch(InvalidOperationException){ Children.Add(PatientWorkspace.Note(NativeLanguage.Text("L'odontogramme est illisible. Ouvrez une version précédente ou enregistrez un nouvel examen après vérification."),13,Brushes.Firebrick)); }
-            catch(Exception){ Children.Add(PatientWorkspace.Note(NativeLanguage.Text("L'odontogramme n'a pas pu être chargé. Vérifiez la connexion et rouvrez le dossier."),13,Brushes.Firebrick)); }
-        }
 
         /// <summary>Displays an immutable version document independently of the live editor chart.</summary>
         internal async Task LoadSnapshotAsync(string versionId,object snapshot,string system,string savedDentition,object version,CancellationToken cancellation)
@@ -364,17 +354,6 @@ namespace CyteRel.Native
             button.Content=content;button.Margin=new Thickness(2);button.Padding=new Thickness(1);button.HorizontalContentAlignment=HorizontalAlignment.Stretch;System.Windows.Automation.AutomationProperties.SetName(button,name);
             var state=Str(tooth,"note","");if(state.Length>0){button.ToolTip=state;button.SetResourceReference(Control.BorderBrushProperty,"PatientAccent");}
             return button;
-        }
-        private async Task RequireCurrentVersion()
-        {
-            var current=await api.RequestAsync(HttpMethod.Get,Path+"history",null,token);
-            foreach(var entry in current as object[]??new object[0])
-            {
-                var value=Map(entry);
-                // The entry flagged current in the history supplies the version sent with the next
-                // write.
-                if(Flag(value,"current",false)) version=Convert.ToString(Get(value,"id"),System.Globalization.CultureInfo.InvariantCulture);
-            }
         }
 
         private async Task SaveVersion(Func<IDictionary<string,object>> changes,string preset,RadiographDraft radiograph)

@@ -1,4 +1,3 @@
-using CyteRel.Native.Realtime;
 using Microsoft.Web.WebView2.Wpf;
 using Microsoft.Win32;
 using System;
@@ -110,30 +109,6 @@ namespace CyteRel.Native
         }
         static string EntryName(string type) { switch (type) { case "prescription": return NativeLanguage.Text("Ordonnance"); case "consent": return NativeLanguage.Text("Consentement"); case "follow_up": return NativeLanguage.Text("Suivi"); case "encounter": return NativeLanguage.Text("Consultation"); } return type; }
         static string ConsentText(string value) { switch (value) { case "accepted": return NativeLanguage.Text("Accepté"); case "declined": case "refused": return NativeLanguage.Text("Refusé"); case "deferred": return NativeLanguage.Text("Décision reportée"); } return value; }
-        internal async Task LoadClinicalEntries(StackPanel panel, string filter, IDictionary<string, object> context, bool readOnly, bool changed = false)
-        {
-            var token = lifetime.Token;
-            List<DayRow> registry;
-            try { registry = await Session.Call("clinical-documents", HttpMethod.Get, null, token); }
-            catch (OperationCanceledException) { return; }
-            catch (HttpRequestException) { SetState(panel, "Le dossier médical n’a pas pu être chargé.", true); return; }
-            foreach (DayRow document in registry ?? new List<DayRow>())
-            {
-                if (token.IsCancellationRequested) return;
-                // For consent filters, each registry document first asks which consent to show; a
-                // null choice or a cancelled token skips that document and moves on to the next
-                // one.
-                string selected = filter; if (ClinicalDocuments.ParentType(filter) == "consent" && (readOnly || access.Can("CLINICAL_MANAGE"))) selected = await ChooseConsentDocument(document, readOnly, token); if (selected == null || token.IsCancellationRequested) continue;
-                // The refresh callback reloads this same panel with the same filter and context,
-                // passing through the flag it receives as the changed argument.
-                var item = await ClinicalDocuments.Item(document, patientId, patientPhone.Text, selected, context, readOnly, ClinicalChanged, refreshSignable => LoadClinicalEntries(panel, filter, context, readOnly, refreshSignable), token);
-                if (item == null) continue;
-                panel.Children.Add(item);
-                // The other document list is invalidated on the first load only; reloads triggered
-                // by a change pass changed = true so they don't clear it again.
-                if (!changed) InvalidateOtherDocumentList(panel);
-            }
-        }
         internal void InvalidateOtherDocumentList(FrameworkElement source)
         {
             // The Files tab is dropped only when its content is not the list that raised the
@@ -243,47 +218,6 @@ namespace CyteRel.Native
         internal void RefreshVisitBanner()
         {
             if (lifetime != null && !string.IsNullOrEmpty(patientId)) LoadVisitBanner(patientId, lifetime.Token);
-        }
-        async void LoadVisitBanner(string id, CancellationToken token)
-        {
-            // Without queue rights the banner area shows only the patient's name; the queue is
-            // never read.
-            if (!access.Can("QUEUE_MANAGE"))
-            {
-                Initials.Visibility = Visibility.Collapsed;
-                PatientName.Text = "Chargement du patient…";
-                try { var patient = await Session.Call("patients/" + Uri.EscapeDataString(id), HttpMethod.Get, null, token); if (!token.IsCancellationRequested) PatientName.Text = Text(patient, "displayName", "fullName"); }
-                catch (HttpRequestException) { if (!token.IsCancellationRequested) PatientName.Text = "Patient"; }
-                return;
-            }
-            // A null result means cancellation or a failed request, and the banner is then left as
-            // it was.
-            var arrivals = await ReadArrivals(id, token);
-            if (token.IsCancellationRequested || arrivals == null) return;
-            // Only waiting, called or in-care arrivals count; with none the banner is hidden
-            // rather than emptied.
-            var active = arrivals.Where(ActiveArrival).ToList(); if (active.Count == 0) { VisitBanner.Visibility = Visibility.Collapsed; return; }
-            VisitBanner.Children.Clear(); foreach (var entry in active)
-            {
-                var practitioner = entry.Child("practitioner");
-                var row = VisitRow(entry.Text("practitionerName", practitioner == null ? null : practitioner.Text("name")), entry, Text(entry.Child("slot"), "room"));
-                AddQueueAction(row, entry, id, token);
-            }
-            VisitBanner.Visibility = Visibility.Visible;
-        }
-
-        async Task<List<DayRow>> ReadArrivals(string id, CancellationToken token)
-        {
-            try
-            {
-                var today = await Session.Call("queue/today", HttpMethod.Get, null, token);
-                if (token.IsCancellationRequested) return null;
-                // When today's queue carries no availability data, the per-patient queue endpoint
-                // is used instead of today's arrival list.
-                return today == null || today.Get("availability") == null ? await Session.Call("queue?patientId=" + Uri.EscapeDataString(id), HttpMethod.Get, null, token) : today.List("arrivals");
-            }
-            catch (OperationCanceledException) { return null; }
-            catch (HttpRequestException) { return null; }
         }
         static bool ActiveArrival(DayRow entry) { return entry.Status == "waiting" || entry.Status == "called" || entry.Status == "in_care"; }
         WrapPanel VisitRow(string title, DayRow entry, string plannedRoom)
@@ -496,20 +430,6 @@ namespace CyteRel.Native
             catch (HttpRequestException) { if (!token.IsCancellationRequested) SetFeedbackBadge(null); }
         }
         static string FeedbackPath(string id) { return "patients/" + Uri.EscapeDataString(id) + "/nps"; }
-        async Task<DayRow> ReadFeedback(string id, int page, int pageSize, bool answers, CancellationToken token)
-        {
-            var path = FeedbackPath(id) + "?page=" + page.ToString() + "&pageSize=" + pageSize.ToString() + (answers ? "&included=answers" : ""); var latest = await Session.Call(path, HttpMethod.Get, null, token);
-            var latestResponse = Text(latest, "response.sentiment").Length > 0 || Text(latest, "response.score").Length > 0; if (!latestResponse) return latest;
-            // Pages after the first are dropped when Require returns false.
-            if (page > 1 && !Require(token, "patients", "nps")) return null;
-            // Only the first page reflects the latest response, so only it refreshes the badge.
-            if (page == 1) SetFeedbackBadge(latest);
-            return latest;
-        }
-        async Task SaveFeedback(string id, string chosen, string comment, string requestId, CancellationToken token)
-        {
-            await Session.Call(FeedbackPath(id), HttpMethod.Post, new Dictionary<string, object> { { "response", new Dictionary<string, object> { { "problemDelayed", chosen }, { "comment", comment.Length == 0 ? null : comment } } }, { "requestId", requestId } }, token);
-        }
         /// <summary>
         /// With no feedback on record, users who can manage patients get the entry form; everyone
         /// else sees the history.

@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using static CyteRel.Native.PatientPaneControls;
-using static CyteRel.Native.NativeInterop;
 
 namespace CyteRel.Native {
 public partial class PatientWorkspace : UserControl {

@@ -35,6 +35,13 @@ namespace CyteRel.Native {
                 throw new InvalidOperationException(NativeLanguage.Text("Impossible de lire le fuseau horaire de la clinique."));
             }
         }
+        /// <summary>A patient's next visit as the directory shows it.</summary>
+        internal sealed class DirectoryAppointment(string label, string description, string treatment, string practitioner) {
+            internal string Label { get; } = label;
+            internal string Description { get; } = description;
+            internal string Treatment { get; } = treatment;
+            internal string Practitioner { get; } = practitioner;
+        }
         /// <summary>
         /// Builds at most one upcoming visit per patient, keyed by patientId. When appointments are
         /// not to be shown, it returns an empty dictionary without calling the server.
@@ -294,11 +301,6 @@ namespace CyteRel.Native {
         /// The form is built completely before it is shown, so a failed load never opens a
         /// half-filled sheet. Cancellation closes nothing and shows no message.
         /// </summary>
-        internal async void RunSheet(string title, Func<StackPanel, CancellationToken, Task> build, bool fullWidth = false) {
-            var form = new StackPanel();
-            try { await build(form, lifetime.Token); Present(title, form, fullWidth); }
-            catch (OperationCanceledException) { } catch (Exception error) { DashboardNotices.CouldNot(error, NativeLanguage.Text("Impossible d’ouvrir ce formulaire.")); }
-        }
         internal static TextBox Input(StackPanel form, string label, string value = "", bool multiline = false) { var input = new TextBox { Text = value, AcceptsReturn = multiline, TextWrapping = multiline ? TextWrapping.Wrap : TextWrapping.NoWrap, MinHeight = multiline ? 64 : 34, Margin = new Thickness(0, 0, 0, 6) }; form.Children.Add(new Label { Content = label, Target = input, Padding = new Thickness(0, 6, 0, 3) }); form.Children.Add(input); return input; }
         internal static ComboBox Select(StackPanel form, string label, string[] choices, int selected = 0) { var combo = new ComboBox { ItemsSource = choices, SelectedIndex = selected, MinHeight = 32 }; form.Children.Add(new Label { Content = label, Target = combo, Padding = new Thickness(0, 6, 0, 3) }); form.Children.Add(combo); return combo; }
         /// <summary>

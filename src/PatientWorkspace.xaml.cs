@@ -328,22 +328,6 @@ namespace CyteRel.Native {
             Search.Clear(); ClearDirectoryRows(); PageLabel.Text = "";
             directoryAppointments = null; upcoming = null;
         }
-        async void OpenPatient(string id) {
-            lifetime = new CancellationTokenSource();
-            if (!access.Can("CLINICAL_VIEW")) {
-                PatientSummary summary = await Task.Run(() =>
-                    api.Get<PatientSummary>("/api/patients/" + Uri.EscapeDataString(id), lifetime.Token));
-                // The token is checked after the await so a result that arrives after Stop or
-                // another open is discarded.
-                if (lifetime.IsCancellationRequested) return;
-                OpenPatient(ProfileView.Create(summary), id, lifetime.Token);
-                return;
-            }
-            PatientRecord patient = await Task.Run(() =>
-                api.Get<PatientRecord>("/api/patients/" + Uri.EscapeDataString(id) + "/record", lifetime.Token));
-            if (lifetime.IsCancellationRequested) return;
-            OpenPatient(patient, id, lifetime.Token);
-        }
         void TabChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e) {
             // SelectionChanged bubbles up from selectors inside the tabs. Only the tab control's
             // own change counts, and nothing loads before the record is ready.
@@ -375,103 +359,6 @@ namespace CyteRel.Native {
                 host.Children.Add(new PatientChart(patientId, access.Can("CLINICAL_MANAGE"), api, snapshot,
                     numbering, dentition, version, false, audit, true, true));
             }, true);
-        }
-        async void LoadTab() {
-            string id = patientId;
-            CancellationToken cancel = lifetime.Token;
-            TabItem item = Tabs.SelectedItem as TabItem;
-            // Non-null content means the tab was already loaded. Tabs are fetched only the first
-            // time they are shown after a clear.
-            if (item == null || item.Content != null) return;
-            switch (Convert.ToString(item.Tag)) {
-                case "Overview":
-                    try {
-                        IDictionary<string, object> status =
-                            await api.GetAsync("/api/patients/" + Uri.EscapeDataString(id), cancel);
-                        // A patient switch or Stop during the request makes the response stale.
-                        // Every branch drops it before building a pane.
-                        if (!ready || patientId != id) return;
-                        PatientCarePane care = new PatientCarePane(this, access, status);
-                        item.Content = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = care };
-                    } catch (OperationCanceledException) {} catch (Exception ex) { Fail(ex); }
-                    return;
-                case "Chart":
-                    try {
-                        if (!access.Can("CLINICAL_VIEW")) {
-                            Dictionary<string, object> payload = await api.GetAsync("/api/patients/" +
-                                                                  Uri.EscapeDataString(id), cancel);
-                            if (!ready || patientId != id) return;
-                            // Users without CLINICAL_VIEW see only a message, and only if the
-                            // snapshot policy allows it. Otherwise the InvalidOperationException
-                            // message is shown through Fail.
-                            if (!NativeAccessPolicy.SnapshotAllowed("CLINICAL_VIEW", access.Can,
-                                PatientCarePane.ClinicalSnapshotAreas)) throw new InvalidOperationException(
-                                    NativeLanguage.Text("Ce compte ne peut pas consulter l’odontogramme."));
-                            ProfileView profile = new ProfileView(this, access, payload);
-                            TextBlock empty = Text(profile.ChangedToday
-                                ? NativeLanguage.Text("Aucun odontogramme aujourd'hui.")
-                                : NativeLanguage.Text("Aucun accès à l’odontogramme."), 16, true);
-                            empty.Margin = new Thickness(26);
-                            item.Content = empty;
-                            return;
-                        }
-                        JavaScriptSerializer reader = new JavaScriptSerializer { MaxJsonLength = api.MaximumJsonBytes };
-                        string numbering = NativeSettings.ToothNumbering();
-                        DentitionType dentition = NativeSettings.DefaultDentition();
-                        // The cache calls this to redisplay the chart. It reloads only for the
-                        // same patient with unchanged numbering and dentition, since the pane was
-                        // built with those values.
-                        Action display = delegate {
-                            if (ready && patientId == id && numbering == NativeSettings.ToothNumbering() &&
-                                dentition == NativeSettings.DefaultDentition()) LoadTab();
-                        };
-                        NativeChartCache chart = await NativeChartCache.GetAsync(api, id, cancel);
-                        if (!ready || patientId != id) return;
-                        object modelObject = chart.ModelObject;
-                        object versionObject = chart.VersionObject;
-                        NativePatientDossierModel model;
-                        try {
-                            // A model cached by an earlier load is reused as is. Otherwise the raw
-                            // object is parsed, and an ArgumentException from parsing counts as an
-                            // incomplete load.
-                            model = modelObject as NativePatientDossierModel
-                                ?? new NativePatientDossierModel(reader, modelObject);
-                        } catch (ArgumentException) {
-                            // The callback is detached before failing so the cache does not
-                            // redisplay a chart that could not be built.
-                            chart.Detach(display);
-                            throw new InvalidOperationException(
-                                NativeLanguage.Text("Le dossier a été chargé incomplètement. Réessayez."));
-                        }
-                        // The parsed model goes back into the cache so the next load skips
-                        // parsing.
-                        chart.CacheModel(model);
-                        PatientChart pane = new PatientChart(id, access.Can("CLINICAL_MANAGE"), api,
-                            model, numbering, dentition, versionObject, !chart.IsContinuationCurrent(), null);
-                        // The pane follows cache updates only while the continuation is current.
-                        // Otherwise it is built as not current and gets no cache.
-                        pane.Wire(chart.IsContinuationCurrent() ? chart : null, display);
-                        item.Content = pane;
-                        UpdateChartIdentity();
-                    } catch (OperationCanceledException) {} catch (Exception ex) { Fail(ex); }
-                    return;
-                case "Files":
-                    try {
-                        IDictionary<string, object> payload =
-                            await api.GetAsync("/api/patients/" + Uri.EscapeDataString(id) + "/files", cancel);
-                        if (!ready || patientId != id) return;
-                        item.Content = new PatientDocumentPane(this, access, payload);
-                    } catch (OperationCanceledException) {} catch (Exception ex) { Fail(ex); }
-                    return;
-                case "Billing":
-                    try {
-                        IDictionary<string, object> payload =
-                            await api.GetAsync("/api/patients/" + Uri.EscapeDataString(id) + "/billing", cancel);
-                        if (!ready || patientId != id) return;
-                        item.Content = new PatientBillingPane(this, access, id, payload);
-                    } catch (OperationCanceledException) {} catch (Exception ex) { Fail(ex); }
-                    return;
-            }
         }
         internal void Fail(Exception ex) {
             // An expired session is reported through SessionExpired and shows no notice.

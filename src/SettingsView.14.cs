@@ -1,4 +1,3 @@
-using CyteRel.Native.Workspaces;
 using System;
 using System.Collections.Generic;
 using System.Linq;

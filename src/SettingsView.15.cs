@@ -148,10 +148,5 @@ namespace CyteRel.Native {
       Button(panel, NativeLanguage.Text("Continuer vers le paiement"), () => Run(() => OpenBilling("checkout", new { plan = Choice(plans), interval = Choice(intervals), locale = NativeLanguage.Code })), true);
     }
 
-    private async Task OpenBilling(string action, object request = null) {
-      var result = new DayRow(await Write(HttpMethod.Post, "billing/" + action, request));
-      var uri = new Uri(new DayRow(result.Child("result")).Text("url"));
-      Process.Start(new ProcessStartInfo(uri.GetLeftPart(UriPartial.Authority) + uri.AbsolutePath) { UseShellExecute = true });
-    }
   }
 }

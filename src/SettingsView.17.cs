@@ -11,14 +11,14 @@ namespace CyteRel.Native
 {
     public sealed partial class SettingsView : CabinetPage
     {
-        private async Task Load()
+        private async Task LoadSurveySettings()
         {
             var current = await Read("nps/settings");
             var rules = new DayRow(current).Child("rules");
             // Templates are read once here and reused for every card and the Questionnaires
             // button.
             var templates = Rows(new DayRow(await Read("nps/templates")), "items");
-            Screen(NativeLanguage.Text("Réglages des enquêtes"), () => Run(Load), "Satisfaction");
+            Screen(NativeLanguage.Text("Réglages des enquêtes"), () => Run(LoadSurveySettings), "Satisfaction");
             Button(Actions, NativeLanguage.Text("Questionnaires"), () => Templates(templates));
             Button(Actions, NativeLanguage.Text("Avis Google"), () => Run(Google));
             var entries = new Dictionary<string, Func<object>>();

@@ -27,7 +27,7 @@ namespace CyteRel.Native
                 row => Run(() => ProviderDetails(row)), "Aucun fournisseur.", true);
         }
 
-        public async System.Threading.Tasks.Task ProviderDetails(DayRow provider)
+        private async System.Threading.Tasks.Task ProviderDetails(DayRow provider)
         {
             Screen(provider.Text("name"), delegate { Run(Providers); }, NativeLanguage.Text("Fournisseurs"));
             if (Can("STOCK_MANAGE")) Button(Actions, NativeLanguage.Text("Modifier"), delegate { ProviderForm(provider); });
@@ -126,18 +126,5 @@ namespace CyteRel.Native
             await load();
         }
 
-        public async System.Threading.Tasks.Task Usage(int page, string type, string productId)
-        {
-            Home(NativeLanguage.Text("Utilisation du stock"), () => Usage(page, type, productId));
-            StackPanel filters = Card(Body, null); filters.Orientation = Orientation.Horizontal; filters.Children.Add(Label(NativeLanguage.Text("Utilisations :"), 13, true));
-            // With only two choices, any selection change switches to the other filter and returns
-            // to page 1.
-            ComboBox scope = Select(filters, "", new[] { Pair("", NativeLanguage.Text("Toutes")), Pair("out", NativeLanguage.Text("Consommations")) }, type); scope.Width = 145; scope.SelectionChanged += delegate { Run(() => Usage(1, type == "out" ? "" : "out", productId)); };
-            // Usage always covers the last 30 days, 25 rows per page; the type and product filters
-            // are added only when set.
-            string query = "stock/movements?from=" + FromDate(30) + "&to=" + ToDate(DateTime.Now) + "&perPage=25&page=" + page + (type == "" ? "" : "&type=" + Segment(type)) + (productId == "" ? "" : "&productId=" + Segment(productId));
-            Paged(await ReadPage(query),
-                new[] { "Date", "Produit", "Type", "Quantité", "Stock après" }, row => new object[] { Timestamp(row.Text("createdAt")), ChildText(row, "product", "name"), MovementLabel(row.Text("type")), row.Number("quantity"), row.Number("quantityAfter") }, row => Run(() => ProductDetails(row.Child("product"))), NativeLanguage.Text("Aucun mouvement."), p => Run(() => Usage(p, type, productId)));
-        }
     }
 }

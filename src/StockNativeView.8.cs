@@ -4,7 +4,6 @@ using System.Web.Script.Serialization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using CyteRel.Windows;
 namespace CyteRel.Native
 {
  public sealed partial class StockNativeView:CabinetPage

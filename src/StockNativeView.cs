@@ -112,32 +112,6 @@ public sealed partial class StockNativeView : CabinetPage
     /// <summary>All batches, with the product they belong to, ordered by expiry.</summary>
     private Task Lots() => Lots(1, "");
 
-    private async Task Lots(int page, string productId)
-    {
-        Screen("Lots et péremption", null, "Retour");
-        Body.Children.Add(Notice("Chargement…"));
-        var result = await api.ReadObject(StockNativeView.InventoryPath + "/lots",
-            Query(("page", page.ToString(CultureInfo.InvariantCulture)), ("productId", productId)));
-        var items = Items(result);
-        var container = new StackPanel();
-        Table(container, items, new[] { NativeLanguage.Text("Lot"), NativeLanguage.Text("Code"), "reçu", NativeLanguage.Text("Expire le"), NativeLanguage.Text("Disponible"), NativeLanguage.Text("Réservé"), NativeLanguage.Text("Périmé"), NativeLanguage.Text("Non vendable"), "" },
-            Row => new object[] { Row.Text("productName"), Row.Text("code"), Row.Text("receivedQuantity"),
-                Row.Text("expiryDate"), Row.Text("availableQuantity"), Row.Text("reservedQuantity"),
-                Row.Text("expiredQuantity"), Row.Text("unsellableQuantity"),
-                Status(Row.Text("status")) + (DateTime.TryParse(Row.Text("expiryDate"), CultureInfo.InvariantCulture, DateTimeStyles.None, out var expiry) && expiry < DateTime.Today ? " · expiré" : "") },
-            null, NativeLanguage.Text("Aucun lot."));
-        Body.Children.Add(Card(container, productId == "" ? NativeLanguage.Text("Lots reçus") : "Lots du produit", items.Count));
-        // Page buttons appear only when there is more than one page.
-        if (Take<int>(result, "pageCount") > 1)
-        {
-            foreach (var (npage, file) in PageRanges(Take<int>(result, "pageCount")))
-            {
-                Button(
-                    "Lots " + npage.First().ToString(CultureInfo.InvariantCulture) + "–" + npage.Last().ToString(CultureInfo.InvariantCulture),
-                    () => Navigation().Go(file));
-            }
-        }
-    }
 
     /// <summary>Opens the new-lot form for <paramref name="id"/>, or the blocking notice.</summary>
     private async Task LotFormPage(string id)
@@ -150,65 +124,12 @@ public sealed partial class StockNativeView : CabinetPage
     }
 
     /// <summary>List of physical counts.</summary>
-    private async Task Inventories()
-    {
-        Screen(NativeLanguage.Text("Inventaires physiques"), () => Run(Advanced), NativeLanguage.Text("Retour"));
-        Button(Actions, NativeLanguage.Text("Préparer un inventaire"), NewInventory, true);
-        Body.Children.Add(Notice("Chargement…"));
-        var inventories = await api.ReadList(StockNativeView.InventoryPath);
-        Body.Children.Clear();
-        Table(Body, inventories, new[] { NativeLanguage.Text("Intitulé"), NativeLanguage.Text("Statut"), NativeLanguage.Text("Créé le") },
-            Row => new object[] { Row.Text("name"), Status(Row.Text("status")), Timestamp(Row.Text("createdAt")) },
-            Row => Run(() => InventoryDetails(Row.Text("id"))), NativeLanguage.Text("Aucun inventaire."));
-    }
 
     /// <summary>Opens a blank form to prepare a new inventory.</summary>
-    private void NewInventory()
-    {
-        Screen(NativeLanguage.Text("Nouvel inventaire"), () => Run(Inventories), NativeLanguage.Text("Inventaires"));
-        // The default name carries today's date in day/month/year form. The name is limited to 180
-        // characters.
-        var name = Input(Card(Body), NativeLanguage.Text("Intitulé"), NativeLanguage.Text("Inventaire du ") + DateTime.Today.ToString("dd/MM/yyyy", DayLabels.French));
-        name.MaxLength = 180;
-        Track(name);
-        Button(Actions, NativeLanguage.Text("Créer l’inventaire"), async () =>
-            {
-                // A new request id is generated on every press, so each press is a separate
-                // creation request.
-                var saved = await api.Send("stock/inventories", HttpMethod.Post, new
-                {
-                    client_request_id = System.Guid.NewGuid().ToString(),
-                    name = name.Text,
-                }, task => DayStateCommon.FirstErrorMessage(task.Result));
-                RunOnUi(() =>
-                {
-                    if (!saved.Ok)
-                    {
-                        Notify(saved.Failure, true);
-                        return;
-                    }
-
-                    Run(() => InventoryDetails(saved.Result.Text("id")));
-                });
-            }, true);
-    }
 
     /// <summary>
     /// Count lines of one inventory; lines can be counted while it is a draft.
     /// </summary>
-    private async Task InventoryDetails(string id)
-    {
-        var inventory = await api.ReadObject(StockNativeView.InventoryPath + "/" + Segment(id));
-        Screen(Text(inventory, "name"), () => Run(Inventories), NativeLanguage.Text("Inventaires"));
-        Auto(NativeLanguage.Text("Stock"));
-        var lines = Items(inventory, "counts");
-        // Count lines are clickable only while the inventory is a draft. In any other status the
-        // table is read-only.
-        var ready = Text(inventory, "status") == "draft";
-        Table(Body, lines, new[] { NativeLanguage.Text("Produit"), NativeLanguage.Text("Compté le"), "théorique", NativeLanguage.Text("Compté"), NativeLanguage.Text("Écart"), NativeLanguage.Text("Statut") },
-            Row => new object[] { Row.Text("productName"), Row.Text("countedAt"), Row.Text("expectedQuantity"), Row.Optional("countedQuantity") ?? NativeLanguage.Text("non compté"), Row.Optional("variance") ?? "—", Status(Row.Text("status")) },
-            ready ? line => Run(() => CountInventory(inventory, line)) : null, NativeLanguage.Text("Aucun article."));
-    }
 
     /// <summary>Records one count.</summary>
     private void CountInventory(DayRow inventory, DayRow line)
@@ -232,37 +153,10 @@ public sealed partial class StockNativeView : CabinetPage
     /// <summary>Consumption over the last days.</summary>
     private Task Consumption() => Consumption(30);
 
-    private async Task Consumption(int days)
-    {
-        Screen("Consommation de stock", () => Run(Advanced), NativeLanguage.Text("Retour"));
-        Body.Children.Add(Notice("Chargement…"));
-        var result = await api.ReadList("stock/consumption?days=" + days.ToString(CultureInfo.InvariantCulture));
-        Body.Children.Clear();
-        // The report covers the last given number of days, 30 by default.
-        Card(Body, NativeLanguage.Text("Produits consommés"), result, false, new DayCartItem("Produit", "Consommation", "Jours couverts", "Moyenne quotidienne", "Stock restant", "Disponibilité estimée"));
-    }
 
     /// <summary>Products helping to decide what to reorder, with a purchase-order draft.</summary>
     private Task Reorder() => Reorder(1);
 
-    private async Task Reorder(int page)
-    {
-        Screen("Réapprovisionnement", () => Run(Advanced));
-        Body.Children.Add(Notice("Chargement…"));
-        var result = await api.ReadObject(StockNativeView.OrderPath + "/suggestions", Query(("page", page.ToString(CultureInfo.InvariantCulture))));
-        var items = Items(result);
-        Body.Children.Clear();
-        Card(Body, NativeLanguage.Text("Commander"), items, false, new DayCartItem("Produit", "Disponible", "Minimum", "Déjà commandé", "Périmé", "Suggestion"));
-        if (Take<int>(result, "pageCount") > 1)
-        {
-            foreach (var (npage, file) in PageRanges(Take<int>(result, "pageCount")))
-            {
-                Button(
-                    "Suggestions " + npage.First().ToString(CultureInfo.InvariantCulture) + "–" + npage.Last().ToString(CultureInfo.InvariantCulture),
-                    () => Navigation().Go(file));
-            }
-        }
-    }
 
     /// <summary>The suggestion's figures and the draft purchase order it can start.</summary>
     private void Suggestion(DayRow row)
@@ -408,7 +302,6 @@ public sealed partial class StockNativeView : CabinetPage
     // --- Suppliers: address book with contacts -------------------------------
 
     /// <summary>Addresses, used to name providers on orders and to receive them.</summary>
-    private async Task Providers() => await ProviderList("");
 
     private async Task ProviderList(string query)
     {
@@ -437,93 +330,8 @@ public sealed partial class StockNativeView : CabinetPage
     }
 
     /// <summary>One provider with its details and contact people.</summary>
-    private async Task ProviderDetails(DayRow provider)
-    {
-        Screen(provider.Text("name"), () => Run(Providers), "Retour");
-        var details = Card(Body);
-        foreach (var (field, label) in new[]
-        {
-            ("contactName", "Contact"), ("email", NativeLanguage.Text("E-mail")), ("phone", NativeLanguage.Text("Téléphone")),
-            ("city", "Ville"), ("address", "Adresse"), ("description", NativeLanguage.Text("Description")),
-        })
-        {
-            // Empty provider fields are left out rather than shown blank.
-            if (provider.Text(field) != "")
-            {
-                Fact(details, label, provider.Text(field));
-            }
-        }
-        Fact(details, NativeLanguage.Text("Statut"), provider.Text("status") == "active" ? NativeLanguage.Text("Actif") : NativeLanguage.Text("Archivé"));
-        if (Can("PROVIDER_MANAGE"))
-        {
-            Button(Actions, "Modifier", () => Run(() => ProviderForm(provider)));
-        }
-        Body.Children.Add(Notice("Chargement…"));
-        // Contacts are loaded only for active providers and only with the management right.
-        // Otherwise an empty list is used, and the table shows its empty message.
-        var people = provider.Text("status") == "active" && Can("PROVIDER_MANAGE") ? await api.ReadList(StockNativeView.ProviderPath + "/" + Uri.EscapeDataString(provider.Text("id")) + "/persons") : new List<DayRow>();
-        // The loading notice is the last child added just above, so removing the last child takes
-        // it away.
-        Body.Children.RemoveAt(Body.Children.Count - 1);
-        Table(Body, people, new[] { NativeLanguage.Text("Personne"), NativeLanguage.Text("Fonction"), "E-mail", NativeLanguage.Text("Téléphone"), NativeLanguage.Text("Actif") },
-            Row => new object[] { Row.Text("fullName"), Row.Text("role"), Row.Text("email"), Row.Text("phone"), Row.Text("active") == "1" },
-            null, NativeLanguage.Text("Aucun contact renseigné."));
-        Back(() => Run(Providers));
-    }
 
     /// <summary>Create/edit form for a provider and its contacts.</summary>
-    private void ProviderForm(DayRow? provider)
-    {
-        Screen(provider is null ? "Ajouter un fournisseur" : "Modifier le fournisseur", () => Run(Providers), NativeLanguage.Text("Fournisseurs"));
-        var form = Card(Body);
-        var (keys, labels) = (new[] { "name", "contactName", "email", "phone", "city", "address", "description" },
-            new[] { "Nom du fournisseur", "Contact", "E-mail", "Téléphone", "Ville", "Adresse", "Description" });
-        var inputs = keys.Select((key, index) => Input(form, labels[index], provider?.Text(key) ?? "")).ToArray();
-        Track(inputs);
-        Button(Actions, NativeLanguage.Text("Enregistrer"), () => Run(async () =>
-            {
-                var body = new
-                {
-                    name = inputs[0].Text.Trim(),
-                    contact_name = Optional(inputs[1].Text),
-                    email = Optional(inputs[2].Text),
-                    phone = Optional(inputs[3].Text),
-                    city = Optional(inputs[4].Text),
-                    address = Optional(inputs[5].Text),
-                    description = Optional(inputs[6].Text),
-                };
-                // Only creation carries a client request id. An edit sends the fields with PATCH
-                // to the provider's own address.
-                var saved = provider is null
-                    ? await api.Send(ProviderPath, HttpMethod.Post, new { client_request_id = Guid.NewGuid().ToString(), body.name, body.contact_name, body.email, body.phone, body.city, body.address, body.description }, task => Taken<string>(task.Result, "message", ""))
-                    : await api.Send(ProviderPath + "/" + Uri.EscapeDataString(provider.Text("id")), new HttpMethod("PATCH"), body, task => Taken<string>(task.Result, "message", ""));
-                if (!saved.Ok)
-                {
-                    Notify(saved.Failure, true);
-                    return;
-                }
-                // A new provider's id comes from the server response, while an edited one keeps
-                // its known id. The details are then read again so the screen shows the saved
-                // values.
-                var id = provider is null ? saved.Result.Text("id") : provider.Text("id");
-                await ProviderDetails(await api.ReadObject(ProviderPath + "/" + Uri.EscapeDataString(id)));
-            }), true);
-        if (provider is not null)
-        {
-            Button(Actions, NativeLanguage.Text("Archiver"), () => Run(async () =>
-                {
-                    var saved = await api.Send(ProviderPath + "/" + Uri.EscapeDataString(provider.Text("id")), HttpMethod.Delete, null, task => Taken<string>(task.Result, "message", NativeLanguage.Text("Suppression impossible.")));
-                    RunOnUi(() =>
-                    {
-                        Notify(saved.Ok ? "Fournisseur archivé." : saved.Failure, !saved.Ok);
-                        if (saved.Ok)
-                        {
-                            Run(Providers);
-                        }
-                    });
-                }), false, true);
-        }
-    }
 
     /// <summary>
     /// Unknown movement types are shown as they are received.
@@ -543,46 +351,6 @@ public sealed partial class StockNativeView : CabinetPage
     /// <summary>Recorded usages of disposables and office supplies.</summary>
     private Task Usage() => Usage(1, "out", "");
 
-    private async Task Usage(int page, string type, string productId)
-    {
-        Screen(NativeLanguage.Text("Fournitures"), () => Run(Advanced), NativeLanguage.Text("Retour"));
-        Button(Actions, NativeLanguage.Text("Consigner une utilisation"), () => Run(() => UsageForm()), true);
-        var filters = new WrapPanel();
-        Body.Children.Add(filters);
-        var kinds = new ComboBox();
-        foreach (var option in new[]
-        {
-            new { value = "out", label = NativeLanguage.Text("Consommation") },
-            new { value = "adjustment", label = NativeLanguage.Text("Ajustement") },
-            new { value = "return", label = NativeLanguage.Text("Retour fournisseur") },
-        })
-        {
-            kinds.Items.Add(new ComboBoxItem { Content = option.label, Tag = option.value });
-        }
-        kinds.SelectedIndex = 0;
-        WithField(filters, NativeLanguage.Text("Type"), kinds);
-        Track(kinds);
-        Body.Children.Add(Notice("Chargement…"));
-        var query = Query(("page", page.ToString(CultureInfo.InvariantCulture)), ("type", type), ("productId", productId));
-        var result = await api.ReadObject(StockNativeView.InventoryPath + "/movements/supplies" + query);
-        var items = Items(result);
-        Body.Children.Clear();
-        var container = new StackPanel();
-        Table(container, items, new[] { NativeLanguage.Text("Utilisateur"), NativeLanguage.Text("Produit"), "#", NativeLanguage.Text("Avant"), NativeLanguage.Text("Après"), NativeLanguage.Text("Opération"), NativeLanguage.Text("Date") },
-            Row => new object[] { Row.Text("userName"), Row.Text("productName"), Row.Text("quantity"), Row.Text("quantityBefore"), Row.Text("quantityAfter"), Row.Text("operationId"), Timestamp(Row.Text("createdAt")) },
-            null, NativeLanguage.Text("Aucun mouvement sur la période."));
-        Body.Children.Add(Card(container, NativeLanguage.Text("Utilisations"), items.Count));
-        var pages = PageCount(result);
-        // Page buttons appear only when there is more than one page.
-        if (pages > 1)
-        {
-            foreach (var (npage, file) in PageRanges(pages))
-            {
-                Button(Page(npage),
-                    () => Navigation().Go(file));
-            }
-        }
-    }
 
     /// <summary>Supply requests made by staff, within the listed movements.</summary>
     private Task SupplyRequests() => SupplyRequestList(1, "");
@@ -807,75 +575,8 @@ public sealed partial class StockNativeView : CabinetPage
     };
 
     /// <summary>Purchase orders, most advanced first.</summary>
-    private async Task Orders()
-    {
-        Screen(NativeLanguage.Text("Commandes fournisseur"), () => Run(Advanced), NativeLanguage.Text("Retour"));
-        if (CanOrder)
-        {
-            Button(Actions, NativeLanguage.Text("Nouvelle commande"), () => Run(() => OrderEditor(new DayRow { Stores = { ["lines"] = new[] { new DayRow() } } })), true);
-        }
-        Body.Children.Add(Notice("Chargement…"));
-        var orders = await api.ReadList("stock/purchase-orders");
-        Body.Children.Clear();
-        Card(Body, NativeLanguage.Text("Commandes"), orders, new DayCartItem("Référence", "Fournisseur", "Produit", "Prévu le", "Marchandise reçue", "Total"));
-    }
 
     /// <summary>One order with its lines and what has been received against it.</summary>
-    private async Task OrderDetails(string id)
-    {
-        var order = await api.ReadObject(OrderPath + "/" + Segment(id));
-        Screen(Text(order, "reference"), () => Run(Orders), NativeLanguage.Text("Retour"));
-        var card = Card(Body);
-        Fact(card, NativeLanguage.Text("Fournisseur"), Text(order, "providerName"));
-        if (Text(order, "notes") != "")
-        {
-            Fact(card, "Notes", Text(order, "notes"));
-        }
-        var total = Money(Text(order, "totalAmount"), Text(order, "currency"));
-        if (total != "")
-        {
-            Fact(card, "Total", total);
-        }
-        Fact(card, NativeLanguage.Text("Statut"), OrderStatus(Text(order, "status")));
-        Fact(card, NativeLanguage.Text("Créée le"), Timestamp(Text(order, "createdAt")));
-        Fact(card, NativeLanguage.Text("Prévue le"), Text(order, "expectedAt"));
-        Fact(card, NativeLanguage.Text("Envoyée le"), Text(order, "sentAt"));
-        Fact(card, NativeLanguage.Text("Reçue le"), Text(order, "receivedAt"));
-        if (Text(order, "cancelReason") != "")
-        {
-            Fact(card, NativeLanguage.Text("Annulation"), Text(order, "cancelReason"));
-        }
-        var lines = Items(order, "lines");
-        Body.Children.Add(Section(NativeLanguage.Text("Articles commandés")));
-        var linesCard = Card(Body);
-        Table(linesCard, lines, new[] { NativeLanguage.Text("Produit"), NativeLanguage.Text("Quantité"), NativeLanguage.Text("Reçu"), NativeLanguage.Text("Reste"), NativeLanguage.Text("Prix unitaire") },
-            Row => new object[] { Row.Text("productName"), Row.Text("requestedQuantity"), Row.Text("receivedQuantity"), Row.Text("remainingQuantity"), Row.Text("unitPrice") == "" ? "" : $"{Text(Row, "unitPrice")} {Text(order, "currency")}" },
-            null, NativeLanguage.Text("Aucun article."));
-        var receipts = Items(order, "receipts");
-        Body.Children.Add(Section(NativeLanguage.Text("Réceptions")));
-        var receiptsCard = Card(Body);
-        Table(receiptsCard, receipts, new[] { NativeLanguage.Text("Reçu"), NativeLanguage.Text("Par"), NativeLanguage.Text("Produits"), NativeLanguage.Text("Dépense") },
-            Row => new object[] { Timestamp(Row.Text("createdAt")), Row.Text("receivedBy"), Row.Text("lineCount") + " " + NativeLanguage.Text("ligne(s)"), Row.Text("expenseId") == "" ? NativeLanguage.Text("à traiter") : NativeLanguage.Text("dépense enregistrée") },
-            Row => Run(() => ReceiptDetails(order, Row)), NativeLanguage.Text("Aucune réception pour le moment."));
-
-        // Only a draft can be edited.
-        if (Text(order, "status") == "draft" && Can("PURCHASE_ORDER_MANAGE"))
-        {
-            Button(Actions, NativeLanguage.Text("Modifier le brouillon"), () => Run(() => OrderEditor(order)), true);
-        }
-        // A delivery can be recorded only once the order has left the draft and sending states and
-        // is not cancelled. At least one line must also still have a positive remaining quantity.
-        var receivable = !(new[] { "draft", "sending", "cancelled" } as ICollection<string>).Contains(Text(order, "status")) && lines.Any(Line => Line.Number("remainingQuantity") > 0);
-        if (receivable && Can("STOCK_ORDER") && Can("STOCK_MANAGE"))
-        {
-            Button(Actions, NativeLanguage.Text("Réceptionner la commande"), () => Run(() => ReceiveOrder(order, lines)), true);
-        }
-        // Cancelling is offered until the order is fully received or already cancelled.
-        if (!new[] { "received", "cancelled" }.Contains(Text(order, "status")) && CanOrder)
-        {
-            Button(Actions, NativeLanguage.Text("Annuler la commande"), () => Run(() => CancelOrder(order)));
-        }
-    }
 
     /// <summary>
     /// An empty amount gives an empty string, so the total fact is skipped. Trim drops the trailing

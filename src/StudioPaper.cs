@@ -14,7 +14,6 @@ using System.Web.Script.Serialization;
 using System.Speech.Synthesis;
 using Microsoft.Web.WebView2.Wpf;
 using Microsoft.Web.WebView2.Core;
-using Windows.Media.Ocr;
 using Color = System.Windows.Media.Color;
 using Image = System.Windows.Controls.Image;
 using FontFamily = System.Windows.Media.FontFamily;

@@ -282,22 +282,6 @@ namespace CyteRel.Native
 
         // The whole staff table - kept in one place so status changes and edits refresh together.
         // Invitations live on their own route and count for the directory's badge
-        private async System.Threading.Tasks.Task RefreshMembers()
-        {
-            if (me == null) return;
-            JObj r = await Cloud.Execute("staffMembers", GraphQL.Query(
-                "staff{edges{node{" + Staff.MemberFields + "}}} "
-                + "invitations{edges{node{id status}}}"));
-            // The member list is replaced whole on each refresh, not merged.
-            members = r.AsObject("staff").AsList("edges").Select(e => new DayRow(e.AsObject("node"))).ToList();
-            // If invitations are absent, pendingInvitations keeps its previous value, which is
-            // null after Stop. The tile then shows "—" and the text says the count is unavailable.
-            if (r.TryGet("invitations", out JObj inv))
-            {
-                pendingInvitations = inv.AsList("edges")?.Select(e => e.AsObject("node"))
-                    .Count(n => string.Equals(n.Text("status"), "pending", StringComparison.OrdinalIgnoreCase));
-            }
-        }
 
         /// <summary>
         /// This never returns null. It returns the first non-blank name, or "" when all are blank

@@ -125,7 +125,7 @@ namespace CyteRel.Native
             Button(actions, NativeLanguage.Text("Refuser"), () => decide("reject"));
         }
 
-        public async Task LeaveForm(DayRow change = null)
+        private async Task LeaveForm(DayRow change = null)
         {
             bool create = change == null;
             Screen(NativeLanguage.Text("Demander un congé"), () => Run(async () => await LeaveList(true)),
@@ -168,59 +168,5 @@ namespace CyteRel.Native
             return DemoMembers().FirstOrDefault(r => r.Text("externalRef") == "practitioner-01");
         }
 
-        public async Task Payroll(DayRow member)
-        {
-            bool personal = member != null && IsSelf(member);
-            Screen(personal ? NativeLanguage.Text("Mes fiches de paie") : NativeLanguage.Text("Paie de l’équipe"),
-                () => { if (member == null) Directory(); else Profile(member); },
-                personal ? member.Name : TitleText);
-            Button(Actions, NativeLanguage.Text("Actualiser"), () => Run(() => Payroll(member)), false);
-            // "owner-account" is never listed for payroll; when a member is given, the list is
-            // narrowed to that one member.
-            var available = members
-                .Where(m => m.Id != "owner-account" && (member == null || m.Id == member.Id)).ToList();
-            Button(Actions, NativeLanguage.Text("Compléter une fiche"), () => SlipForm(available, null, member), true);
-            var panel = Card(Body);
-            var month = Monthly(panel, NativeLanguage.Text("Mois"), "all");
-            var status = Picker(panel, NativeLanguage.Text("État"), "all", PayStates);
-            var search = Input(panel, NativeLanguage.Text("Salarié"));
-            var list = new StackPanel(); Body.Children.Add(list);
-            var slips = available.SelectMany(m => DayRow.List(m.Value("payrollSlips")),
-                (m, s) => new StaffSlip { Member = m, Slip = s }).ToList();
-            Action show = () =>
-            {
-                // The list is rebuilt from scratch on each filter change, so totals and cards
-                // always reflect the current filters only.
-                list.Children.Clear();
-                // An empty choice means "all". A month matches when either the period start or end
-                // begins with it, so a slip spanning two months shows under both.
-                var filtered = slips.Where(s => (Choice(status) == "" || s.Slip.Status == Choice(status)) &&
-                        (Choice(month) == "" || s.Slip.Text("periodStart").StartsWith(Choice(month)) ||
-                            s.Slip.Text("periodEnd").StartsWith(Choice(month))) &&
-                        Clean(s.Member.Name + " " + Period(s.Slip, "periodStart", "periodEnd")).Contains(Clean(search.Text)))
-                    .OrderByDescending(s => s.Slip.Text("periodStart")).ToList();
-                // Nets are summed per currency and never across currencies; for example two EUR
-                // slips of 1200 and 1300 give one EUR line of 2500, beside a separate line for
-                // each other currency.
-                foreach (var group in filtered.GroupBy(s => s.Slip.Text("currency")))
-                {
-                    Fact(list, NativeLanguage.Text("Total net"),
-                        DayLabels.Money(group.Sum(s => s.Slip.Number("netAmount")), group.Key));
-                }
-                foreach (var s in filtered)
-                {
-                    var card = Card(list, s.Member.Name);
-                    card.Children.Add(Label(Period(s.Slip, "periodStart", "periodEnd"), 14, false));
-                    card.Children.Add(Label(DayLabels.Money(s.Slip.Number("netAmount"), s.Slip.Text("currency")) +
-                        "   ·   " + Lookup(PayStates, s.Slip.Status), 15, true));
-                    Button(card, NativeLanguage.Text("Ouvrir la fiche"), () => Run(() =>
-                        SlipDetails(s.Member, s.Slip, member)), false, true);
-                }
-                if (filtered.Count == 0) list.Children.Add(Label(NativeLanguage.Text("Aucune fiche de paie pour cette sélection."), 14, false, true));
-            };
-            month.SelectionChanged += (sender, args) => show(); status.SelectionChanged += (sender, args) => show();
-            search.TextChanged += (sender, args) => show();
-            show();
-        }
     }
 }

@@ -46,28 +46,8 @@ namespace CyteRel.Native {
 			}
 		}
 
-		async Task<List<DayRow>> ReadInvitations() { return Show(Rows(await Api("GET", "/team/invitations"), "invitations")); }
 
-		void InviteForm() {
-			Screen(NativeLanguage.Text("Inviter un membre"), delegate { Run(Invitations); }, NativeLanguage.Text("Invitations"));
-			var panel = Card(Body, null);
-			var first = Input(panel, NativeLanguage.Text("Prénom *"), "");
-			var last = Input(panel, NativeLanguage.Text("Nom *"), "");
-			var email = Input(panel, NativeLanguage.Text("E-mail *"), "");
-			var role = Select(panel, NativeLanguage.Text("Rôle"), Roles.Skip(1).Take(5), "assistant");
-			Track(first, last, email, role);
-			Button(panel, NativeLanguage.Text("Envoyer l’invitation"), delegate {
-				Send(delegate {
-					return Api("POST", "/team/invitations", new Dictionary<string, object> { { "firstName", first.Text.Trim() }, { "lastName", last.Text.Trim() }, { "email", email.Text.Trim() }, { "role", role.SelectedValue + "" } });
-				});
-			}, true);
-		}
 
-		async Task MemberLeave(DayRow m) {
-			ConfirmStart();
-			OpenId = m.Id;
-			Go(delegate { Run(delegate { return LeaveList(false); }); });
-		}
 
 		StackPanel LeaveCard(DayRow item) {
 			var person = item.Child("staffMember");
@@ -82,92 +62,8 @@ namespace CyteRel.Native {
 			return panel;
 		}
 
-		async Task LeaveList(bool personal) {
-			Screen(personal ? NativeLanguage.Text("Mes congés") : NativeLanguage.Text("Demandes de congé"),
-				delegate { Run(delegate { return LeaveList(personal); }); }, NativeLanguage.Text("Organisation du cabinet"), TeamMenu());
-			if (personal)
-				Button(Actions, NativeLanguage.Text("Demander un congé"), delegate { LeaveForm(null); }, true);
-			var leaves = Rows(await Api("GET", "/team/leaves"), "leaves");
-			var requests = Rows(await Api("GET", "/team/profile-change-requests"), "requests");
-			// Only the first pending profile change is shown, and only in the team view, not in
-			// the personal one.
-			DayRow change = personal ? null : requests.FirstOrDefault(delegate (DayRow r) { return r.Status == "pending"; });
-			if (change != null) {
-				var panel = Card(Body, NativeLanguage.Text("Demandes de modification du profil"));
-				panel.Children.Add(Label(change.Child("requester").Text("name"), 16, true));
-				panel.Children.Add(Note(NativeLanguage.Text("La demande écrira uniquement les champs que le membre a indiqués.")));
-				Button(panel, NativeLanguage.Text("Examiner"), delegate { Review(null, change); }, true);
-			}
-			if (leaves.Count == 0) Note(personal ? NativeLanguage.Text("Vous n’avez aucune demande de congé.") : NativeLanguage.Text("Aucune demande de congé pour le moment."));
-			foreach (var item in leaves) {
-				var panel = LeaveCard(item);
-				if (item.Status == "pending") {
-					if (personal) Button(panel, NativeLanguage.Text("Demander une modification"), delegate { LeaveForm(item); });
-					if (personal) Button(panel, NativeLanguage.Text("Supprimer la demande"), delegate { Delete(item.Id, "/team/leaves/", delegate { return LeaveList(true); }); });
-					if (!personal && Flag(item, "canReview")) { Button(panel, NativeLanguage.Text("Approuver"), delegate { Review(item, null); }); Button(panel, NativeLanguage.Text("Refuser"), delegate { Review(item, null); }); }
-				} else Fact(panel, NativeLanguage.Text("Motif"), item.Text("reviewReason"));
-			}
-		}
 
-		void LeaveForm(DayRow original) {
-			var create = original == null;
-			var m = original ?? new DayRow(new Dictionary<string, object>());
-			Screen(create ? "Demander un congé" : "Demander une modification", delegate { Run(delegate { return LeaveList(true); }); }, NativeLanguage.Text("Mes congés"));
-			var panel = Card(Body, null);
-			var type = Select(panel, NativeLanguage.Text("Type de congé"), LeaveTypes, First(m.Text("type"), "annual"));
-			var start = Date(panel, NativeLanguage.Text("Du *"), m.Text("startDate"));
-			var end = Date(panel, NativeLanguage.Text("Au *"), m.Text("endDate"));
-			var note = Input(panel, NativeLanguage.Text("Note"), m.Text("note"), true); note.MaxLength = 2000;
-			// New requests can name an approver from the active members allowed to review leave,
-			// excluding the owner account. The empty choice leaves the choice to the practice
-			// managers.
-			var approver = create ? Select(panel, NativeLanguage.Text("Responsable"), new[] { Pair("", NativeLanguage.Text("Responsables du cabinet")) }.Concat(members.Where(delegate (DayRow r) { return r.Id != "owner-account" && r.Status != "inactive" && Flag(r, "canReviewLeave"); }).Select(delegate (DayRow r) { return Pair(r.Id, r.Name); })), "") : null;
-			Track(type, start, end, note, approver);
-			Button(panel, NativeLanguage.Text("Envoyer la demande"), delegate {
-				Send(delegate {
-					var body = new Dictionary<string, object> { { "type", type.SelectedValue }, { "startDate", OptionalDate(start) }, { "endDate", OptionalDate(end) }, { "note", note.Text.Trim() } };
-					if (!create) return Api("PATCH", "/team/leaves/" + m.Id, (object)body);
-					// approverId is sent only when a specific approver is picked. Edits made
-					// through PATCH never change the approver.
-					if (!String.IsNullOrEmpty(approver.SelectedValue + "")) body.Add("approverId", approver.SelectedValue + "");
-					return Api("POST", "/team/leaves", (object)body);
-				});
-			}, true);
-		}
 
-		async Task Review(DayRow leave, DayRow change) {
-			var title = leave != null ? NativeLanguage.Text("Examiner la demande de congé") : NativeLanguage.Text("Examiner la modification du profil");
-			ConfirmStart();
-			Screen(title, delegate { Go(delegate { Run(leave != null ? (Func<Task>)delegate { return LeaveList(false); } : Invitations); }); }, NativeLanguage.Text("Organisation du cabinet"));
-			var panel = Card(Body, leave != null ? leave.Child("staffMember").Text("name") : change.Child("requester").Text("name"));
-			if (leave != null) {
-				panel.Children.Add(Label(Period(leave, "startDate", "endDate"), 16, true));
-				Fact(panel, NativeLanguage.Text("Type de congé"), Lookup(LeaveTypes, leave.Text("type")));
-				Fact(panel, NativeLanguage.Text("Note"), leave.Text("note"));
-			} else {
-				panel.Children.Add(Note(NativeLanguage.Text("La demande écrira uniquement les champs que le membre a indiqués.")));
-				foreach (var pair in FieldValues(DayRow.Map(change.Get("requestedChanges"))))
-					Fact(panel, NativeLanguage.Text(pair.Key), Lookup(Roles, pair.Key) == "" ? pair.Value + "" : Lookup(Roles, pair.Key));
-			}
-			var comment = Input(panel, NativeLanguage.Text("Commentaire"), "", true); comment.MaxLength = 2000;
-			Button(panel, NativeLanguage.Text("Approuver"), delegate {
-				Send(delegate {
-					var path = leave != null ? "/team/leaves/" + leave.Id : "/team/profile-change-requests/" + change.Id;
-					return Api("POST", path + "/approve", new Dictionary<string, object> { { "comment", comment.Text.Trim() } });
-				});
-			}, true);
-			TextBox reason = null;
-			// A refused profile change sends its own reason field. A refused leave sends the
-			// shared comment instead.
-			if (leave == null) reason = Input(panel, NativeLanguage.Text("Motif du refus"), "", true);
-			Button(panel, NativeLanguage.Text("Refuser"), delegate {
-				Send(delegate {
-					var path = leave != null ? "/team/leaves/" + leave.Id : "/team/profile-change-requests/" + change.Id;
-					var body = leave != null ? new Dictionary<string, object> { { "comment", comment.Text.Trim() } } : new Dictionary<string, object> { { "reason", reason.Text.Trim() } };
-					return Api("POST", path + "/reject", body);
-				});
-			}, false);
-		}
 
 		void SalarySummary() {
 			Screen(NativeLanguage.Text("Récapitulatif de la paie"), Directory, TitleText);
@@ -182,65 +78,6 @@ namespace CyteRel.Native {
 
 		string Currency { get { return me.Text("practiceCurrency"); } }
 
-		async Task Payroll(DayRow member) {
-			Screen(member.Name, delegate { Profile(member); }, NativeLanguage.Text("Organisation du cabinet"));
-			// Deleted members get a notice instead of payroll data.
-			if (member.Text("deletedAt") != "") { DeletedNotice(member); return; }
-			var page = Rows(await Api("GET", MemberPath(member)), "pageItems");
-			if (page.Count == 0) { Notice(NativeLanguage.Text("Membre introuvable")); return; }
-			var item = page[0];
-			// Users without payroll view rights may still see their own payroll.
-			if (!Can("STAFF_PAYROLL_VIEW") && !IsSelf(item)) { AccessDenied(member.Name, RoleKey(item)); return; }
-			// A null scope means the user manages payroll. Otherwise scope is the member's own
-			// row, and it is passed to SlipDetails and SlipForm to decide which edit buttons
-			// appear.
-			var scope = Can("STAFF_PAYROLL_MANAGE") ? null : item;
-			var grid = new Grid();
-			grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-			grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-			Body.Children.Add(grid);
-			var left = new StackPanel(); Grid.SetColumn(left, 0); grid.Children.Add(left);
-			var right = new StackPanel { Margin = new Thickness(12, 0, 0, 0) }; Grid.SetColumn(right, 1); grid.Children.Add(right);
-			if (Can("STAFF_PAYROLL_MANAGE")) Button(left, NativeLanguage.Text("Créer une fiche de paie"), delegate { if (members == null) { Notice(null); return; } var choices = members.Where(delegate (DayRow m) { return m.Status == "active"; }).ToList(); if (choices.Count == 0) Notice(NativeLanguage.Text("Aucun membre actif n’est disponible.")); else SlipForm(choices, null, null); }, true);
-			Card(left, NativeLanguage.Text("Salaire mensuel en cours"));
-			// The salary shown comes from the row passed in, not from the freshly fetched item.
-			var salary = member.Number("monthlySalary");
-			left.Children.Add(Label(DayLabels.Money(salary, member.Text("practiceCurrency")), 22, true));
-			if (salary == 0) left.Children.Add(Label(NativeLanguage.Text("Aucun salaire mensuel renseigné."), 14, false, true));
-			// The draft forms are fetched once, before the month loop, and only for users who can
-			// manage payroll. Everyone else sees an empty list and therefore only paid slips.
-			var forms = Can("STAFF_PAYROLL_MANAGE") ? Rows(await Api("GET", SlipsPath(item) + "/31"), "paySlipForms") : new List<DayRow>();
-			var seen = new HashSet<string>(); var rows = new List<DayRow>();
-			// When payroll is opened for a given month, OpenId holds that month as an
-			// invariant-culture date and the walk goes back from it; otherwise it starts from
-			// today.
-			var date = openPayroll ? DateTime.Parse(OpenId, CultureInfo.InvariantCulture) : DateTime.Today;
-			// Walks back at most 30 months and stops once 15 slips or drafts are collected, so
-			// each screen costs at most 30 month requests. For example, starting in March 2024
-			// with i = 2 gives the key 202401.
-			for (var i = 0; i < 30 && rows.Count < 15; i++) {
-				var key = date.AddMonths(-i).ToString("yyyyMM", CultureInfo.InvariantCulture);
-				var paid = Rows(await Api("GET", SlipsPath(item) + "/" + key), "paySlips").FirstOrDefault();
-				// Drafts are matched to the month by their periodStart read as yyyy-MM-dd. A draft
-				// whose date is in any other format makes ParseExact throw.
-				var draft = forms.FirstOrDefault(delegate (DayRow r) { return r.Status == "draft" && DateTime.ParseExact(r.Text("periodStart"), "yyyy-MM-dd", CultureInfo.InvariantCulture).ToString("yyyyMM", CultureInfo.InvariantCulture) == key; });
-				// A paid slip comes before a draft of the same month. The seen set keys on type
-				// plus id, so a paid slip and a draft that share an id are both kept, while a
-				// repeat of the same pair is listed once.
-				foreach (var line in new[] { paid, draft }) if (line != null && rows.Count < 15) { var type = line == paid ? "paySlip" : "paySlipForm"; var id = line.Id; if (seen.Add(type + ":" + id)) rows.Add(line); }
-			}
-			Card(left, rows.Count == 0 ? NativeLanguage.Text("Aucune fiche de paie.") : NativeLanguage.Text("Fiches de paie"));
-			foreach (var row in rows) { var b = Button(left, row.Text("periodStart").Substring(0, 7) + " · " + DayLabels.Money(row.Number("paidAmount"), member.Text("practiceCurrency")) + " · " + Lookup(PayStates, row.Status), delegate {
-				if (row.Status == "draft") SlipForm(new[] { item }, row, scope);
-				else SlipDetails(item, row, scope);
-			}); b.HorizontalAlignment = HorizontalAlignment.Stretch; b.HorizontalContentAlignment = HorizontalAlignment.Left; }
-			Card(right, NativeLanguage.Text("Règles de calcul"));
-			right.Children.Add(Label(NativeLanguage.Text("Salaire en cabinet moins taxes, assurances, remboursements et autres retenues"), 14, false));
-			Card(right, NativeLanguage.Text("Calcul pour dirigeant ou médecin associé (FCMS2)"));
-			right.Children.Add(Label(NativeLanguage.Text("Salaire en cabinet moins honoraires de cession et cotisations des travailleurs indépendants"), 14, false));
-			Card(right, NativeLanguage.Text("Règle de départ (congé ou absence)"));
-			right.Children.Add(Label(NativeLanguage.Text("Salaire en cabinet / 30 x nombre de jours = salaire dû"), 14, false)); right.Children.Add(Label(NativeLanguage.Text("Cochez absence pour l’exclure de ce calcul. Sélectionnez un motif uniquement de type congé payé ou congé non payé, validé par le responsable."), 14, false));
-		}
 
 		static string SlipsPath(DayRow member) { return MemberPath(member) + "/employment-records/payslips"; }
 
@@ -405,41 +242,7 @@ namespace CyteRel.Native {
 			if (panel.Children.Count == 1) panel.Children.Add(Label(NativeLanguage.Text("Non renseigné"), 14, false, true));
 		}
 
-		void PickPhoto(DayRow m) {
-			var dialog = new OpenFileDialog {
-				Title = NativeLanguage.Text("Choisir la photo du membre"),
-				Filter = "Photos JPG ou PNG|*.jpg;*.jpeg;*.png"
-			};
-			if (dialog.ShowDialog(Window.GetWindow(this)) != true) return;
-			Run(async delegate { await EditPhoto(m, ReadPhoto(dialog.FileName)); });
-		}
 
-		async Task EditAccess(DayRow m) {
-			var rolesList = (await Api("GET", "/rbac/members/" + m.Id)).Map("availableRoles");
-			var results = new List<DayRow>();
-			foreach (var value in DayRow.List(rolesList)) results.Add(value);
-			// The current roles are keyed as key:scope and compared with the key:scopeType of each
-			// available role. A box starts checked only when both parts match.
-			var currents = DayRow.List((await Api("GET", "/rbac/members/" + m.Id)).Map("roles")).Select(delegate (DayRow r) { return r.Text("key") + ":" + r.Text("scope"); }).ToList();
-			Screen(NativeLanguage.Text("Droits d’accès"), delegate { Profile(m); }, m.Name, MemberMenu(m));
-			var panel = Card(Body, null);
-			var boxes = new List<CheckBox>();
-			foreach (var role in results) {
-				var box = Check(panel, role.Text("name") + " · " + Lookup(new[] { Pair("RECEPTION", "Réception"), Pair("BILLING", "Finances"), Pair("STOCK", "Stocks") }, role.Text("scopeType")), currents.Contains(role.Text("key") + ":" + role.Text("scopeType")));
-				box.Tag = role;
-				boxes.Add(box);
-			}
-			var actions = new WrapPanel();
-			Body.Children.Add(actions);
-			Button(actions, NativeLanguage.Text("Enregistrer les changements"), delegate {
-				// Only boxes whose state differs from the starting assignment are sent. Nothing
-				// changed means no confirmation is asked.
-				var changed = boxes.Where(delegate (CheckBox b) { return b.IsChecked != currents.Contains(((DayRow)b.Tag).Text("key") + ":" + ((DayRow)b.Tag).Text("scopeType")); }).ToList();
-				if (changed.Count > 0 && !Confirm(NativeLanguage.Text("Appliquer les changements ?")) ) return;
-				Send(delegate { return Api("PATCH", "/rbac/members/" + m.Id + "/roles", (object)changed.Select(delegate (CheckBox b) { return b.IsChecked == true ? ((DayRow)b.Tag).Text("assignmentId") : ((DayRow)b.Tag).Text("key"); }).ToList()); });
-			}, true);
-			Button(actions, NativeLanguage.Text("Annuler"), delegate { Profile(m); });
-		}
 
 		async Task AfterMember(string id) {
 			var result = await Api("GET", "/staff-members?id=" + id + "&deleted=notDeleted");

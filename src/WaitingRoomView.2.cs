@@ -1,5 +1,13 @@
 #nullable enable
 
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+
 namespace CyteRel.Native;
 
 public sealed partial class WaitingRoomView : CabinetPage

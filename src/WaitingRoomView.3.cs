@@ -133,60 +133,6 @@ namespace CyteRel.Native
             queueRefresh.Start();
             refresh.Start();
         }
-        private async Task FetchSnapshot(bool background = false)
-        {
-            var token = revision;
-            ClinicResult settingsResult = null;
-            if (!background)
-            {
-                settingsResult = await Api.Get(Access.Tenant + "/settings");
-                // Checked right after settings so a Stop during that request skips the queue
-                // requests entirely.
-                if (token != revision) return;
-            }
-            // Background polls leave out settings and appointments, so values has three items and
-            // values[3] is read only on the full path.
-            var values = background
-                ? new[] { Api.Get(Access.Tenant + "/queue/rooms"), Api.Get(Access.Tenant + "/queue"), Api.Get(Access.Tenant + "/queue/calls") }
-                : new[] { Api.Get(Access.Tenant + "/queue/rooms"), Api.Get(Access.Tenant + "/queue"), Api.Get(Access.Tenant + "/queue/calls"), Api.Get(Access.Tenant + "/" + AppointmentPath()) };
-            await Task.WhenAll(values);
-            ClinicResult queueCalls = values[2].Result;
-            // Both timer paths share this check: any failed request, or a revision bump from Stop
-            // while awaiting, aborts before state is touched, so rooms, entries and the
-            // fingerprints keep their last good values.
-            if (token != revision || !values.Select(item => item.Result).All(result => result.Ok) || !background && settingsResult?.Ok != true)
-                { SetNotice(NativeLanguage.Text("Salle d’attente impossible à mettre à jour.")); return; }
-            if (!background)
-            {
-                // An unknown or missing time zone id makes FindSystemTimeZoneById throw; the view
-                // then falls back to the machine's local zone.
-                try { zone = TimeZoneInfo.FindSystemTimeZoneById(new DayRow(settingsResult.Value).In("workday").Text("timeZone")); }
-                catch { zone = TimeZoneInfo.Local; }
-            }
-            var roomResult = values[0].Result;
-            var entryResult = values[1].Result;
-            var roomsSource = new DayRow(roomResult.Value).Get("rooms");
-            var callsSource = new DayRow(queueCalls.Value).Get("calls");
-            // Rooms and calls are compared together as one serialized string, so a change in calls
-            // alone also counts as a room change and refills the room filter.
-            var changedRooms = fingerprint == null || new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "rooms", roomsSource }, { "calls", callsSource } }) != fingerprint;
-            if (changedRooms)
-            {
-                rooms = DayRow.List(roomsSource);
-                fingerprint = new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "rooms", roomsSource }, { "calls", callsSource } });
-            }
-            var changedEntries = ReplaceEntries(entryResult.Value);
-            if (background)
-            {
-                if (changedRooms || changedEntries) RenderQueueViews(changedRooms);
-                MarkQueueSynced();
-                return;
-            }
-            var appointmentResult = values[3].Result;
-            appointments = Rows(appointmentResult.Value, "appointments");
-            RenderQueueViews(changedRooms);
-            SetDisplayConnection(true);
-        }
         private bool ReplaceEntries(object result)
         {
             var serializer = new JavaScriptSerializer();
@@ -257,29 +203,6 @@ namespace CyteRel.Native
             if (Manage && Can("PATIENT_VIEW")) Button(Actions, NativeLanguage.Text("Ajouter un rappel"), () => StartPatientForm(list), true);
             Run(() => RefreshRecallList(list));
         }
-        private async Task RefreshRecallList(Panel list)
-        {
-            var result = await Api.Get(Access.Tenant + "/queue/recalls");
-            if (result.Ok)
-            {
-                recallCount = Rows(result.Value, "recalls").Count;
-                UpdateRecallButton();
-                RenderRecalls(list, result.Value);
-            }
-            else
-            {
-                recallCount = null;
-                UpdateRecallButton();
-                SetNotice(NativeLanguage.Text("Rappels impossibles à afficher."));
-                list.Children.Add(Card(Icon("ℹ"), NativeLanguage.Text("Rappels impossibles à afficher."), Error(result)));
-            }
-        }
-        private async Task<int?> ReadRecallCount()
-        {
-            var result = await Api.Get(Access.Tenant + "/queue/recalls");
-            // Null means the count is unknown; the recall button then shows a dash.
-            return result.Ok ? Rows(result.Value, "recalls").Count : (int?)null;
-        }
 
         private void UpdateRecallButton()
         {
@@ -346,29 +269,6 @@ namespace CyteRel.Native
             });
         }
 
-        private async Task Poll()
-        {
-            if (polling) return;
-            polling = true;
-            try
-            {
-                await FetchSnapshot();
-            }
-            finally { polling = false; }
-        }
-        private async Task PollQueue()
-        {
-            // The one-second queue poll yields while the eight-second full poll runs, so the two
-            // never fetch at the same time.
-            if (pollingQueue || polling) return;
-            pollingQueue = true;
-            try
-            {
-                await FetchSnapshot(true);
-            }
-            catch { }
-            finally { pollingQueue = false; }
-        }
         private void ShowOverview(string message = "")
         {
             // The selected tab is read before Screen rebuilds the body, so the appointments tab
