@@ -355,6 +355,30 @@ namespace CyteRel.Native
             }
         }
 
+        // Thin names used by the patient record: reads and posts under api/.
+        internal Task<object> FormAsync(string path, CancellationToken token) { return DashboardReadAsync(path, token); }
+        internal Task<object> PostAsync(string path, object data, CancellationToken token) { return DashboardWriteAsync(HttpMethod.Post, path, data, token); }
+        internal Task<object> PostSectionAsync(string path, object data, CancellationToken token) { return PostAsync(path, data, token); }
+        internal Task<PatientRecord> ReadPatientAsync(string id, CancellationToken token) { return GetPatientAsync(id, token); }
+        internal Task DeletePatientPhotoAsync(string id, CancellationToken token) { return RequestAsync(HttpMethod.Delete, PhotoPath(id), null, ActiveSession(), token); }
+        // The chart's form: a read or a write under api/.
+        internal Task<object> RequestAsync(HttpMethod method, string path, object data, CancellationToken token) { return method == HttpMethod.Get ? DashboardReadAsync(path, token) : DashboardWriteAsync(method, path, data, token); }
+
+        internal async Task<object[]> AppointmentsAsync(DateTime from, DateTime to, CancellationToken token)
+        {
+            return Rows(await DashboardReadAsync("appointments?startDateFrom=" + from.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
+                + "&startDateTo=" + to.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "&page=1&limit=500", token).ConfigureAwait(false));
+        }
+
+        internal async Task<PatientProfile> ProfileAsync(string id, CancellationToken token)
+        {
+            IDictionary<string, object> patient = Map(await DashboardReadAsync("patients/" + Uri.EscapeDataString(id), token).ConfigureAwait(false));
+            // The record must be the one asked for; its version fields guard the later update.
+            if (Field(patient, "id") != id) throw InvalidData();
+            return new PatientProfile(patient, Value(patient, "version"), Value(patient, "lastUpdate"),
+                Value(patient, "nameVersion"), Value(patient, "nameLastUpdate"));
+        }
+
         public ClinicApi(Uri endpoint) : this(endpoint, null) { }
 
         internal ClinicApi(Uri endpoint, Uri webOrigin)
@@ -497,6 +521,8 @@ namespace CyteRel.Native
                     DisplayName = Name(row),
                     Subtitle = Join(" · ", phone, email),
                     Phone = phone, Email = email,
+                    FirstName = firstName, LastName = lastName, Status = Field(row, "status"),
+                    Accessible = !(Value(row, "accessible") is bool accessible) || accessible,
                     Initials = (StringInfo.GetNextTextElement(firstName)
                         + StringInfo.GetNextTextElement(lastName)).ToUpper(DayLabels.French)
                 });
@@ -537,6 +563,7 @@ namespace CyteRel.Native
             {
                 DisplayName = Name(patient).ToUpper(DayLabels.French),
                 AgeYears = age, Demographics = DescribePatient(patient, age, false),
+                BirthDate = Field(patient, "birthDate"),
                 PhotoUrl = Field(patient, "photoUrl"),
                 Email = Field(patient, "email"), Phone = Field(patient, "phone"),
                 Insurance = Join(Environment.NewLine, NativeLanguage.Text(statusLabel), insurance.Result),

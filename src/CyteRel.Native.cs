@@ -21,7 +21,7 @@ namespace CyteRel.Native {
             SetNotice("");
             StackPanel card = Card(Body, NativeLanguage.Text("Mouvements"));
             Table(card, Items(rows, "items"), new[] { "Produit", "Type", "Quantité", "Date", "Collaborateur", "Motif" },
-                r => new object[] { r.Text("productName"), StateLabel(r.Text("movementType")), r.Number("quantity"),
+                r => new object[] { r.Text("productName"), MovementLabel(r.Text("movementType")), r.Number("quantity"),
                     r.Text("recordedAt"), r.Text("recordedBy"), r.Text("reason") },
                 delegate(DayRow row) { MovementDetails(row.Id); }, NativeLanguage.Text("Aucun mouvement."), false);
             Pager(card, rows, page, delegate(int next) { Run(delegate { return Usage(next, type, productId); }); });
@@ -45,6 +45,19 @@ namespace CyteRel.Native {
                         r.Text("productName"), r.Number("quantity"), SupplyState(r.Text("status")), r.Text("requestedAt") },
                     r => Run(delegate { return SupplyDetails(r); }), NativeLanguage.Text("Aucune demande."), false);
             }
+        }
+
+        /// <summary>One movement of the list, read again by its id.</summary>
+        private void MovementDetails(string id) {
+            Run(async delegate {
+                DayRow movement = await ReadRow("stock/movements/" + Segment(id));
+                Screen(movement.Text("productName"), delegate { Run(Usage); }, NativeLanguage.Text("Utilisation"), null);
+                Fact(Body, NativeLanguage.Text("Type"), MovementLabel(movement.Text("movementType")));
+                Fact(Body, NativeLanguage.Text("Quantité"), movement.Text("quantity"));
+                Fact(Body, NativeLanguage.Text("Date"), Timestamp(movement.Text("recordedAt")));
+                Fact(Body, NativeLanguage.Text("Collaborateur"), movement.Text("recordedBy"));
+                Fact(Body, NativeLanguage.Text("Motif"), movement.Text("reason"));
+            });
         }
 
         private async Task SupplyDetails(DayRow row) {
@@ -115,8 +128,8 @@ namespace CyteRel.Native {
                     // request may ask for more than is on hand.
                     if (!request) Require(units <= row.Number("availableQuantity"), NativeLanguage.Text("La quantité dépasse le stock disponible."));
                     // The same StockOperation is passed on every click, so repeated presses of
-                    // either save button go through one SubmitOnce operation.
-                    await SubmitOnce(request ? "stock/usage/requests" : "stock/usage",
+                    // either save button go through one WriteStockOperation operation.
+                    await WriteStockOperation(request ? "stock/usage/requests" : "stock/usage",
                         new { productId = row.Id, quantity = units }, operation);
                     // Cleared before leaving the editor so the tracked inputs do not count as
                     // unsaved changes once the entry is stored.
@@ -137,12 +150,12 @@ namespace CyteRel.Native {
         private async Task Orders() {
             Home(NativeLanguage.Text("Commandes fournisseurs"), async delegate { await Orders(); });
 
-            if (CanOrder) Button(Actions, NativeLanguage.Text("Nouvelle commande"), delegate { OrderEditor(null, "", "", 1, false); }, true, false);
+            if (CanOrder) Button(Actions, NativeLanguage.Text("Nouvelle commande"), delegate { Run(() => OrderEditor(null, "", "", 1, false)); }, true, false);
             DayRow rows = await ReadRow(OrderPath);
             List<DayRow> list = Items(rows, "items");
             SetNotice(""); Table(Card(Body, null), list,
                 new[] { "Référence", "Fournisseur", "État", "Réception prévue", "Commandé", "Reçu" },
-                r => new object[] { r.Text("reference"), r.Text("supplierName"), OrderState(r.Text("status")),
+                r => new object[] { r.Text("reference"), r.Text("supplierName"), OrderStatus(r.Text("status")),
                     r.Text("expectedAt"), r.Number("lineCount"), r.Number("receivedUnits") },
                 r => Run(delegate { return OrderDetails(r.Id); }), NativeLanguage.Text("Aucune commande."), true);
         }

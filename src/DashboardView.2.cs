@@ -69,7 +69,7 @@ namespace CyteRel.Native
         {
             // The link is shown only with PATIENT_VIEW and a non-empty id.
             if (!Can("PATIENT_VIEW") || string.IsNullOrEmpty(id)) return;
-            ActionButton(parent, NativeLanguage.Text("Ouvrir le dossier patient"), delegate { if (brj != null) brj(new PatientSummary { Id = id, DisplayName = name }); }, false);
+            ActionButton(parent, NativeLanguage.Text("Ouvrir le dossier patient"), delegate { if (OpenPatient != null) OpenPatient(new PatientSummary { Id = id, DisplayName = name }); }, false);
         }
 
         private void ActionsClick(object sender, RoutedEventArgs e)
@@ -94,13 +94,7 @@ namespace CyteRel.Native
 
         private void TeamPresencePane()
         {
-            if (Can("STAFF_VIEW") && brn != null) brn();
-        }
-
-        private async void PaymentsPane()
-        {
-            OpenDrawer(NativeLanguage.Text("Règlements patients"), false);
-            await LoadIntoAsync(Finance, "patient/payments", PaneBody);
+            if (Can("STAFF_VIEW") && OpenTeam != null) OpenTeam();
         }
 
         private void StockPane()
@@ -122,7 +116,7 @@ namespace CyteRel.Native
             PaneBody.Children.Add(actions);
             if (Can("STOCK_VIEW")) StockAction(actions, "Voir les produits", "M2,5 L10,1 18,5 10,9 Z M2,5 V14 L10,18 18,14 V5 M10,9 V18", delegate { OpenCatalog(false); });
             if (Can("STOCK_MANAGE")) StockAction(actions, "Ajouter un produit", "M3,5 H8 L10,7 H17 V17 H3 Z M10,9 V15 M7,12 H13", delegate { OpenCatalog(true); });
-            if (Can("STOCK_VIEW")) StockAction(actions, "Historique des mouvements", "M2,9 A8,8 0 1 1 4,16 M2,4 V9 H7 M10,5 V10 L14,12", MovementPane);
+            if (Can("STOCK_VIEW")) StockAction(actions, "Historique des mouvements", "M2,9 A8,8 0 1 1 4,16 M2,4 V9 H7 M10,5 V10 L14,12", ReadMovements);
         }
 
         private void StockAction(Panel parent, string title, string icon, Action open)
@@ -143,16 +137,9 @@ namespace CyteRel.Native
             button.Content = content;
             AutomationProperties.SetName(button, label);
         }
-        private async void MovementPane()
-        {
-            OpenDrawer(NativeLanguage.Text("Mouvements de stock"), false);
-            Panel parent = PaneBody;
-            await LoadIntoAsync(Stock, "stock/movements", parent);
-        }
-
         private void OpenCatalog(bool create)
         {
-            if (brk != null) brk(create);
+            if (OpenProducts != null) OpenProducts(create);
         }
 
         private void RefreshVisitDetailsCategory()
@@ -211,10 +198,10 @@ namespace CyteRel.Native
             bool queueCheckIn = actionable && Can("QUEUE_MANAGE") && Can("QUEUE_VIEW") && data.ContainsKey("queue") && !visit.IsRemote && visit.LocalStart.Date == Today;
             bool patient = Can("PATIENT_VIEW") && !string.IsNullOrEmpty(id);
             if (queueCheckIn) VisitAction(actions, NativeLanguage.Text("Enregistrer l’arrivée"), "M 2,8 H 12 M 8,4 L 12,8 8,12 M 6,2 H 15 V 14 H 6", delegate { ConfirmWrite(NativeLanguage.Text("Enregistrer l’arrivée du patient"), appointment, HttpMethod.Post, "queue", new { appointmentId = row.Id }); }, true);
-            if (visit.IsRemote && bro != null && Can("APPOINTMENT_VIEW")) VisitAction(actions, NativeLanguage.Text("Ouvrir la visioconsultation"), "M 1,4 H 10 V 12 H 1 Z M 10,7 L 15,4 V 12 L 10,9 Z", delegate { bro(row.Id); }, true);
+            if (visit.IsRemote && OpenVideo != null && Can("APPOINTMENT_VIEW")) VisitAction(actions, NativeLanguage.Text("Ouvrir la visioconsultation"), "M 1,4 H 10 V 12 H 1 Z M 10,7 L 15,4 V 12 L 10,9 Z", delegate { OpenVideo(row.Id); }, true);
             // The patient link is the primary button only when no check-in button is shown, so at
             // most one of the two stands out.
-            if (patient) VisitAction(actions, NativeLanguage.Text("Ouvrir le dossier patient"), "M 2,4 H 6 L 8,6 H 14 V 13 H 2 Z", delegate { if (brj != null) brj(new PatientSummary { Id = id, DisplayName = visit.Patient }); }, !queueCheckIn);
+            if (patient) VisitAction(actions, NativeLanguage.Text("Ouvrir le dossier patient"), "M 2,4 H 6 L 8,6 H 14 V 13 H 2 Z", delegate { if (OpenPatient != null) OpenPatient(new PatientSummary { Id = id, DisplayName = visit.Patient }); }, !queueCheckIn);
             if (actionable && Can("APPOINTMENT_MANAGE"))
             {
                 // Confirm is primary only when neither check-in nor patient link is shown.
@@ -255,29 +242,11 @@ namespace CyteRel.Native
         private static string Optional(string text) { return string.IsNullOrWhiteSpace(text) ? null : text.Trim(); }
 
 
-        /// <summary>
-        /// Searches start from TextChanged and cannot be awaited there; failures are caught here so
-        /// none escapes the async void handler.
-        /// </summary>
-        private static async void LoadPicker(Func<Task> search)
-        {
-            try { await search(); }
-            catch (OperationCanceledException) { }
-            catch (Exception error) { await Log.ErrorAsync("Patient search failed", error); }
-        }
-
         private void VisitFormClick(object s, RoutedEventArgs e) { VisitForm(null); }
 
         private void VisitForm(AgendaVisit existing)
         {
             bool creating = existing == null;
-            CancellationToken token = OpenDrawer(creating ? NativeLanguage.Text("Ajouter un rendez-vous") : NativeLanguage.Text("Modifier le rendez-vous"), true);
-            // Drafts are keyed per form: one shared key set for new bookings and one per
-            // appointment id for edits, so edits of different appointments never share input.
-            string prefix = creating ? "visit." : "edit." + existing.Data.Id + ".";
-            PatientPicker pick = null;
-            if (creating) pick = PickPatient(token, prefix);
-            else Line(PaneBody, existing.Patient, existing.StatusLabel);
             List<DayRow> active = staff.Where(delegate(DayRow s) { return s.Status == "active"; }).ToList();
             // Roles are matched by substring, ignoring case, so "hygien" covers both hygienist
             // spellings. If no active member matches, every active member is offered instead.
@@ -286,181 +255,13 @@ namespace CyteRel.Native
             // When editing, the current practitioner stays selectable even if inactive or not a
             // clinician, so an unchanged form keeps the same staffMemberId.
             if (!creating && !doctorChoices.Any(delegate(KeyValuePair<string, string> p) { return p.Key == existing.Data.Text("staffMemberId"); })) doctorChoices.Add(Pair(existing.Data.Text("staffMemberId"), existing.Practitioner));
-            ComboBox doctor = Choices(doctorChoices, Draft(prefix + "doctor", creating ? "" : existing.Data.Text("staffMemberId")));
-            Field(NativeLanguage.Text("Praticien"), doctor);
-            if (doctorChoices.Count == 0) Note(PaneBody, NativeLanguage.Text("Aucun praticien disponible pour ce compte."));
-            if (!zoneKnown) Note(PaneBody, NativeLanguage.Text("Les horaires sont exprimés en UTC."));
             DateTimeOffset now = TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow, zone);
             DateTime localNow = now.DateTime;
             DateTime initial = creating ? (AgendaDate.SelectedDate ?? Today).Date.AddHours(9) : existing.LocalStart;
             // For today the start is rounded up to the next half hour, e.g. 10:07 gives 10:30 and
             // 10:30 gives 11:00; other days start at 09:00.
             if (creating && initial.Date == Today) initial = localNow.Date.AddMinutes(30 * (1 + (int)localNow.TimeOfDay.TotalMinutes / 30));
-            DatePicker date = new DatePicker { SelectedDate = DateTime.TryParseExact(Draft(prefix + "date", ""), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime parsed) ? parsed : initial.Date };
-            Field(NativeLanguage.Text("Date"), date);
-            TextBox time = Input(NativeLanguage.Text("Heure (HH:mm)"), Draft(prefix + "time", initial.ToString("HH:mm")), 5); time.FlowDirection = FlowDirection.LeftToRight;
-            TextBox length = Input(NativeLanguage.Text("Durée en minutes"), Draft(prefix + "duration", creating ? "30" : existing.Data.Text("durationMinutes")), 3);
-            TextBox type = Input(NativeLanguage.Text("Soin ou motif"), Draft(prefix + "care", creating ? "" : existing.Treatment), 180);
-            ComboBox mode = Choices(new[] { Pair("on_site", NativeLanguage.Text("Au cabinet")), Pair("remote", NativeLanguage.Text("À distance")) }, Draft(prefix + "mode", creating ? "on_site" : existing.Data.Text("consultationType")));
-            Field(NativeLanguage.Text("Type de consultation"), mode);
-            remember = delegate
-            {
-                // The form's keys are cleared before being rewritten, so only values still present
-                // in the form survive.
-                Forget(prefix); draft[prefix + "doctor"] = (string)doctor.SelectedValue; draft[prefix + "date"] = date.SelectedDate.HasValue ? date.SelectedDate.Value.ToString("yyyy-MM-dd") : ""; draft[prefix + "time"] = time.Text; draft[prefix + "care"] = type.Text; draft[prefix + "mode"] = (string)mode.SelectedValue;
-                if (creating) draft["visit.query"] = pick.Query.Text;
-                else { draft[prefix + "duration"] = length.Text; }
-            };
-            ActionButton(PaneBody, NativeLanguage.Text("Enregistrer le rendez-vous"), async delegate
-            {
-                if (saving) return;
-                if (PaneError == null || Drawer == null) return;
-                object patientValue = creating ? PickApi.RequiredId(pick.Id) : existing.Data.Value("patientId");
-                if (creating && patientValue == null)
-                {
-                    PaneError.Text = pick.Query.Text.Trim().Length == 0 ? NativeLanguage.Text("Recherchez et sélectionnez le patient.") : NativeLanguage.Text("Sélectionnez un patient dans la liste avant d’enregistrer.");
-                    return;
-                }
-                if (doctor.SelectedValue == null)
-                {
-                    PaneError.Text = NativeLanguage.Text("Sélectionnez un praticien.");
-                    return;
-                }
-                DateTime localStart;
-                if (!date.SelectedDate.HasValue || !BookingTime.TryGetLocalStart(date.SelectedDate.Value, time.Text, out localStart))
-                {
-                    PaneError.Text = NativeLanguage.Text("Indiquez une date et une heure valides.");
-                    return;
-                }
-                int duration;
-                // Duration must be a whole number of minutes between 5 and 240 inclusive, read
-                // with the invariant culture.
-                if (!Int32.TryParse(length.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out duration) || duration < 5 || duration > 240)
-                {
-                    PaneError.Text = NativeLanguage.Text("La durée doit être comprise entre 5 et 240 minutes.");
-                    return;
-                }
-                List<string> changes = new List<string>();
-                if (!creating)
-                {
-                    bool sameStart = localStart == existing.LocalStart;
-                    bool sameDuration = duration.ToString(CultureInfo.InvariantCulture) == existing.Data.Text("durationMinutes");
-                    bool sameCare = type.Text.Trim() == existing.Treatment;
-                    string practitioner = (string)doctor.SelectedValue;
-                    bool samePractitioner = practitioner == existing.Data.Text("staffMemberId");
-                    string selectedMode = (string)mode.SelectedValue;
-                    bool sameMode = string.Equals(existing.Data.Text("consultationType"), selectedMode, StringComparison.Ordinal);
-                    // The queue is affected only for a scheduled visit set for today, and only
-                    // when it stays today, moves to another practitioner, or becomes remote.
-                    bool queueInvolved = data.ContainsKey("queue") && existing.Status == "scheduled" && existing.LocalStart.Date == Today &&
-                        (localStart.Date == Today || !samePractitioner || selectedMode == "remote");
-                    if (!sameStart) changes.Add(NativeLanguage.Text("Nouvelle heure · ") + date.SelectedDate.Value.ToString(NativeLanguage.Text("dddd d MMMM yyyy"), NativeLanguage.Culture) + " " + time.Text);
-                    if (!sameDuration) changes.Add(NativeLanguage.Text("Durée : ") + duration.ToString(CultureInfo.InvariantCulture) + " min");
-                    if (!sameCare) changes.Add(NativeLanguage.Text("Motif : ") + NativeLanguage.DisplayValue((type.Text.Trim() == "" ? NativeLanguage.Text("non renseigné") : type.Text.Trim())));
-                    if (!samePractitioner) changes.Add(NativeLanguage.Text("Praticien : ") + existing.Practitioner + " → " + NativeLanguage.DisplayValue(doctor.Text));
-                    if (!sameMode) changes.Add(NativeLanguage.Text("Mode : ") + NativeLanguage.DisplayValue(existing.Data.Text("consultationType")) + " → " + NativeLanguage.DisplayValue(mode.Text));
-                    if (queueInvolved) changes.Add(NativeLanguage.Text("La file d’attente sera mise à jour."));
-                    // An edit that changes nothing is refused before any request, so the
-                    // confirmation always lists at least one change.
-                    if (changes.Count == 0) { PaneError.Text = NativeLanguage.Text("Aucune modification à enregistrer."); return; }
-                }
-                // startTime is sent as local wall-clock time with no offset; a new booking also
-                // carries the patient id.
-                object payload = creating ? (object)new { patientId = (long)patientValue, startTime = localStart.ToString("yyyy-MM-ddTHH:mm:ss"), durationMinutes = duration, staffMemberId = (long)doctor.SelectedValue, typeOfCare = type.Text.Trim(), consultationType = mode.SelectedValue } : new { startTime = localStart.ToString("yyyy-MM-ddTHH:mm:ss"), durationMinutes = duration, staffMemberId = (long)doctor.SelectedValue, typeOfCare = type.Text.Trim(), consultationType = mode.SelectedValue };
-                EditResult bookingAccess;
-                try
-                {
-                    // Booking rights are checked again just before the write, for the chosen start
-                    // time, since they may have changed while the form was open.
-                    bookingAccess = await BookingEditValidation.RequireCurrentBookingAccessAsync(api, BookingAccessCore.FromForm(form, csrf), localStart, token);
-                }
-                catch (OperationCanceledException) { return; }
-                catch (Exception requestError) { PaneError.Text = NativeLanguage.Text("Impossible de vérifier les accès rendez-vous : ") + requestError.ToString(); return; }
-                if (!bookingAccess.Success) { PaneError.Text = bookingAccess.Error; return; }
-                // Drafts are forgotten only in the success callback, so a failed save keeps what
-                // was typed.
-                if (creating) CreateAppointment(payload, delegate { Forget(prefix); });
-                else EditAppointment(existing, payload, changes, delegate { Forget(prefix); });
-            }, true);
-        }
-
-        private async void WalkInClick(object s, RoutedEventArgs e)
-        {
-            if (!Can("QUEUE_MANAGE")) return; BtnAddWalkIn.IsEnabled = false;
-            CancellationToken token;
-            PatientPicker pick;
-            string reason;
-            bool selfComplaint;
-            try
-            {
-                token = NewPanel();
-                OverlayTitle.Text = NativeLanguage.Text("Patient sans rendez-vous"); Drawer.Visibility = Visibility.Visible;
-                pick = PickPatient(token, "walk.");
-                selfComplaint = new[] { "dentist", "hygien" }.Contains(api.CurrentRole);
-                if (selfComplaint) reason = draft.ContainsKey("walk.care") ? draft["walk.care"] : "";
-                else
-                {
-                    reason = Input(NativeLanguage.Text("Soin ou motif"), Draft("walk.care", ""), 180).Text;
-                    OpenDrawer(NativeLanguage.Text("Patient sans rendez-vous"), false);
-                    foreach (Button previous in PaneHeaderActions.Children.OfType<Button>().ToList())
-                    if (previous.Content as string == NativeLanguage.Text("Enregistrer l’arrivée")) PaneHeaderActions.Children.Remove(previous);
-                }
-            }
-            catch (OperationCanceledException) { BtnAddWalkIn.IsEnabled = true; return; }
-            Button add = null;
-            add = ButtonIn(PaneHeaderActions, NativeLanguage.Text("Enregistrer l’arrivée"), async delegate
-            {
-                if (saving) return;
-                if (PaneError == null || Drawer == null) return;
-                add.IsEnabled = false;
-                PaneError.Text = "";
-                object walkPatient = PickApi.RequiredId(pick.Id);
-                if (walkPatient == null)
-                {
-                    PaneError.Text = pick.Query.Text.Trim().Length == 0 ? NativeLanguage.Text("Recherchez et sélectionnez le patient.") : NativeLanguage.Text("Sélectionnez un patient dans la liste avant d’enregistrer.");
-                    add.IsEnabled = true;
-                    return;
-                }
-                string walkCare = selfComplaint ? pick.WalkInCare.Text : reason;
-                EditResult accessResult;
-                try
-                {
-                    accessResult = await BookingEditValidation.RequireCurrentBookingAccessAsync(api, BookingAccessCore.FromForm(form, csrf), null, token);
-                }
-                catch (OperationCanceledException) { add.IsEnabled = true; return; }
-                catch (Exception accessError) { PaneError.Text = NativeLanguage.Text("Impossible de vérifier les accès rendez-vous : ") + accessError.ToString(); add.IsEnabled = true; return; }
-                if (!accessResult.Success) { PaneError.Text = accessResult.Error; add.IsEnabled = true; return; }
-                // The drawer may have been closed during the access check; nothing is sent then.
-                if (token.IsCancellationRequested) { add.IsEnabled = true; return; }
-                // From here to the response the saving flag blocks other writes; each path below
-                // clears it again.
-                saving = true;
-                HttpResponseMessage r;
-                try
-                {
-                    // An empty reason is sent as "Consultation", so the queue entry always has a
-                    // reason.
-                    r = await api.SendAsync(HttpMethod.Post, "walkin/queue", new { patientId = (long)walkPatient, reason = walkCare.Trim().Length == 0 ? NativeLanguage.Text("Consultation") : walkCare.Trim() }, form, csrf);
-                }
-                catch (OperationCanceledException) { saving = false; add.IsEnabled = true; return; }
-                catch (Exception requestError)
-                {
-                    saving = false;
-                    PaneError.Text = NativeLanguage.Text("Impossible d’enregistrer l’arrivée : ") + requestError.ToString();
-                    add.IsEnabled = true;
-                    return;
-                }
-                // On success the walk-in drafts are cleared and the queue view opened in place of
-                // this pane.
-                if (r.IsSuccessStatusCode) { saving = false; Forget("walk."); OpenQueue(); return; }
-                saving = false;
-                PaneError.Text = Failure(r, NativeLanguage.Text("Impossible d’enregistrer l’arrivée du patient."));
-                add.IsEnabled = true;
-            }, true) as Button;
-            if (add == null) { BtnAddWalkIn.IsEnabled = true; return; }
-            add.Margin = new Thickness(0, 0, 0, 12);
-            AutomationProperties.SetName(add, NativeLanguage.Text("Enregistrer l’arrivée"));
-            Cancel.Focus();
+            EditAppointment(existing, initial, doctorChoices, new[] { Pair("on_site", NativeLanguage.Text("Au cabinet")), Pair("remote", NativeLanguage.Text("À distance")) }.ToList());
         }
 
         /// <summary>
@@ -502,7 +303,7 @@ namespace CyteRel.Native
                 WrapPanel line = Line(Callbacks, row.Text("name"), detail);
                 // Call and result buttons appear only for requests that are due or already in a
                 // call; future ones can only be withdrawn.
-                if (calling || due) ActionButton(line, calling ? NativeLanguage.Text("Renseigner le résultat") : NativeLanguage.Text("Appeler"), delegate { BeginCallback(row, calling); }, true);
+                if (calling || due) ActionButton(line, calling ? NativeLanguage.Text("Renseigner le résultat") : NativeLanguage.Text("Appeler"), delegate { OpenCallback(row, calling); }, true);
                 ActionButton(line, NativeLanguage.Text("Ne plus rappeler"), delegate { ConfirmWrite(NativeLanguage.Text("Retirer cette demande de rappel ?"), row.Text("name"), HttpMethod.Post, "booking-callbacks/" + Uri.EscapeDataString(row.Id), CallbackAction(row, "withdraw")); }, false);
             }
             DayRow stats = page.Child("stats");
@@ -523,49 +324,6 @@ namespace CyteRel.Native
         /// state.
         /// </summary>
         private static object CallbackAction(DayRow row, string action) { return new { action, callbackId = (int)row.Number("callbackId"), revision = (int)row.Number("revision") }; }
-
-        private async void BeginCallback(DayRow row, bool resume)
-        {
-            if (saving) return;
-            saving = true;
-            HttpResponseMessage response;
-            try { response = await api.SendAsync(HttpMethod.Post, CallbackPath + "/" + Uri.EscapeDataString(row.Id), CallbackAction(row, resume ? "resume" : "start"), form, csrf); }
-            catch (Exception error) { saving = false; MessageBox.Show(NativeLanguage.Text("Impossible de mettre à jour le rappel : ") + error.ToString(), NativeLanguage.Text("Rappels — CyteRel")); return; }
-            if (response.IsSuccessStatusCode) { saving = false; RenderCallbacks(); return; }
-            DayRow failure = await ApiFailure(response);
-            // A conflict means the request changed elsewhere; the data is reloaded instead of
-            // retried.
-            if (response.StatusCode == HttpStatusCode.Conflict)
-            {
-                saving = false;
-                MessageBox.Show(NativeLanguage.Text("TEXT_STA_entraine_ete_pris_en_charge_ailleurs_sa_fiche"), NativeLanguage.Text("Rappels — CyteRel"));
-                _ = Refresh();
-                return;
-            }
-            // Every failure other than the patient-mismatch code is shown as a message and ends
-            // the attempt.
-            if (response.StatusCode != HttpStatusCode.UnprocessableEntity || failure.Text("code") != "CALLBACK_PATIENT_MISMATCH")
-            {
-                saving = false;
-                MessageBox.Show(failure.Text("message", NativeLanguage.Text("Le rappel n’a pas pu être mis à jour.")), NativeLanguage.Text("Rappels — CyteRel"));
-                return;
-            }
-            WrapPanel nested = PaneHeaderActions;
-            RenderCallbackRecoveryBar(new RecoveryOption(NativeLanguage.Text("Utiliser le patient demandé"), delegate { _ = ResolveCallbackPatient(row, resume, "use-requested", null); }), new RecoveryOption(NativeLanguage.Text("Utiliser le patient actuel"), delegate { _ = ResolveCallbackPatient(row, resume, "use-current", null); }));
-            if (!Can("PATIENT_MERGE"))
-            {
-                saving = false;
-                if (Callbacks.Children.Count == 0) Callbacks.Children.Add(nested);
-                else Callbacks.Children.Insert(0, nested);
-                MessageBox.Show(failure.Text("message", null) ?? NativeLanguage.Text("Ces deux dossiers doivent être fusionnés avant d’ouvrir le rappel."), NativeLanguage.Text("Rappels — CyteRel"));
-                return;
-            }
-            // The completion source lets the merge resolution start at most once, even if the
-            // review confirms twice.
-            TaskCompletionSource<bool> completion = new TaskCompletionSource<bool>();
-            ShowSensitiveReview(delegate { saving = false; if (Callbacks.Children.Count == 0) Callbacks.Children.Add(nested); else Callbacks.Children.Insert(0, nested); }, delegate { if (completion.TrySetResult(true)) _ = ResolveCallbackPatient(row, resume, "merge", PaneError); });
-            await completion.Task;
-        }
 
         private Brush CalendarToday
         {

@@ -146,9 +146,9 @@ void RenderSetup() {
     var row = Line(SetupSteps, step2.Key, step2.Value == null ? NativeLanguage.Text("Indisponible") : step2.Value == true ? NativeLanguage.Text("Configuré") : NativeLanguage.Text("À configurer"));
     if (step2.Value == false) {
       if (step2.Key == "Premier patient") ActionButton(row, NativeLanguage.Text("Ajouter"), PatientForm);
-      if (step2.Key == "Premier rendez-vous") ActionButton(row, NativeLanguage.Text("Planifier"), () => VisitForm());
+      if (step2.Key == "Premier rendez-vous") ActionButton(row, NativeLanguage.Text("Planifier"), () => VisitForm(null));
       if (step2.Key == "Produits") ActionButton(row, NativeLanguage.Text("Ajouter"), () => OpenCatalog(true));
-      if (step2.Key == "Horaires de rendez-vous" && brl != null) ActionButton(row, NativeLanguage.Text("Configurer"), brl);
+      if (step2.Key == "Horaires de rendez-vous" && OpenHours != null) ActionButton(row, NativeLanguage.Text("Configurer"), OpenHours);
     }
   }
 }
@@ -166,6 +166,22 @@ bool HasHours() {
     .OfType<IDictionary<string, object>>().Select(row => new DayRow(row)).Any(range => String.CompareOrdinal(range.Text("start"), range.Text("end")) < 0 && range.Text("start").Length == 5);
 }
 
+// The named elements of the day page; InitializeComponent builds them.
+internal ScrollViewer DayScroll, CalendarViewport, ChartViewport, PaneScroll;
+internal Button ActionsButton, NewPatient, NewVisit, RetryDay, AgendaRefresh, ContactGroup, AgendaFilters, PreviousPeriod, NextPeriod, BackToGrid, EmptyAgendaAction, OpenQueue, WalkIn, ExportStats, StatsRetry, ClosePane, ConfirmAction, ConfirmBack;
+internal TextBlock DayTitle, TodayLabel, Notice, ShowValue, NoShowValue, RateValue, AppointmentCount, CapacityValue, FilterCount, AgendaEmpty, QueueSummary, StatsRange, StatsTitle, StatsSubtitle, StatsNote, PaneTitle, PaneReviewNote, PaneError, ConfirmQuestion, ConfirmDetail;
+internal DockPanel NoticeBar;
+internal ItemsControl Tiles, AgendaList;
+internal Border AttendanceBox, AgendaBox, CapacityBadge, CallbackBox, BookingBox, QueueBox, StatsBox, PaneBackdrop, Drawer, PaneFooterBox;
+internal ComboBox Range, StatsMetric, StatsStaff, PractitionerFilter, StatusFilter;
+internal DatePicker AgendaDate;
+internal Grid CalendarGrid, Overlay, ConfirmArea;
+internal StackPanel AgendaEmptyPanel, Callbacks, Bookings, StatsTotals, SetupSteps, FilterFields, PaneBody, ConfirmActions;
+internal ListBox StatsPeriod;
+internal Canvas Plot;
+internal WrapPanel ChartLegend, PaneFooter;
+internal Expander SetupBox;
+
 public void InitializeComponent() {
   PreviewKeyDown += KeyPressed;
   DayScroll = new ScrollViewer();
@@ -177,7 +193,7 @@ public void InitializeComponent() {
   NoticeBar = new DockPanel();
   RetryDay = new Button(); RetryDay.Click += RefreshClick;
   Notice = new TextBlock();
-  Tiles = new ItemsControl { ItemTemplate = ButtonTemplate(TileClick) };
+  Tiles = new ItemsControl { ItemTemplate = ButtonTemplate(TileClick, "DashTile") };
   AttendanceBox = new Border();
   ShowValue = new TextBlock();
   NoShowValue = new TextBlock();
@@ -196,7 +212,7 @@ public void InitializeComponent() {
   NextPeriod = new Button(); NextPeriod.Click += NextDate;
   AgendaDate = new DatePicker(); AgendaDate.SelectedDateChanged += AgendaDateChanged;
   BackToGrid = new Button(); BackToGrid.Click += ReturnToGrid;
-  AgendaList = new ItemsControl { ItemTemplate = ButtonTemplate(VisitCardClick) };
+  AgendaList = new ItemsControl { ItemTemplate = ButtonTemplate(VisitCardClick, "AgendaVisitButton") };
   CalendarViewport = new ScrollViewer();
   CalendarGrid = new Grid();
   AgendaEmptyPanel = new StackPanel();
@@ -209,7 +225,7 @@ public void InitializeComponent() {
   QueueBox = new Border();
   QueueSummary = new TextBlock();
   OpenQueue = new Button(); OpenQueue.Click += OpenQueueClick;
-  WalkIn = new Button(); WalkIn.Click += WalkInClick;
+  WalkIn = new Button(); WalkIn.Click += delegate { RegisterArrival(); };
   StatsBox = new Border();
   StatsRange = new TextBlock();
   StatsMetric = new ComboBox(); StatsMetric.SelectionChanged += StatsFilter;
@@ -246,11 +262,84 @@ public void InitializeComponent() {
   ConfirmActions = new StackPanel();
   ConfirmAction = new Button(); ConfirmAction.Click += ConfirmActionClick;
   ConfirmBack = new Button(); ConfirmBack.Click += ClosePaneClick;
+  // The elements are placed here, as the page has no XAML: the day scrolls under the drawer overlay.
+  SetResourceReference(BackgroundProperty, "PatientBackground"); SetResourceReference(ForegroundProperty, "PatientText");
+  DayTitle.Text = NativeLanguage.Text("Ma journée"); DayTitle.FontSize = 26; DayTitle.FontWeight = FontWeights.SemiBold;
+  ActionsButton.Content = NativeLanguage.Text("À traiter"); NewPatient.Content = NativeLanguage.Text("Nouveau patient"); NewVisit.Content = NativeLanguage.Text("Nouveau rendez-vous");
+  RetryDay.Content = StatsRetry.Content = NativeLanguage.Text("Réessayer"); AgendaRefresh.Content = NativeLanguage.Text("Actualiser"); ContactGroup.Content = NativeLanguage.Text("Contacter plusieurs");
+  today.Content = NativeLanguage.Text("Aujourd’hui"); PreviousPeriod.Content = "‹"; NextPeriod.Content = "›"; BackToGrid.Content = NativeLanguage.Text("Retour au calendrier");
+  OpenQueue.Content = NativeLanguage.Text("Ouvrir la salle d’attente"); WalkIn.Content = NativeLanguage.Text("Enregistrer une arrivée"); ExportStats.Content = NativeLanguage.Text("Exporter en CSV");
+  ClosePane.Content = "✕"; ConfirmAction.Content = NativeLanguage.Text("Confirmer"); ConfirmBack.Content = NativeLanguage.Text("Retour");
+  AutomationProperties.SetName(PreviousPeriod, NativeLanguage.Text("Période précédente")); AutomationProperties.SetName(NextPeriod, NativeLanguage.Text("Période suivante")); AutomationProperties.SetName(ClosePane, NativeLanguage.Text("Fermer"));
+  foreach (var button in new[] { ActionsButton, NewPatient, RetryDay, AgendaRefresh, ContactGroup, AgendaFilters, today, PreviousPeriod, NextPeriod, BackToGrid, EmptyAgendaAction, OpenQueue, WalkIn, ExportStats, StatsRetry, ClosePane, ConfirmBack }) {
+    button.SetResourceReference(StyleProperty, "DashButton"); button.Margin = new Thickness(0, 0, 6, 6);
+  }
+  foreach (var button in new[] { NewVisit, ConfirmAction }) { button.SetResourceReference(StyleProperty, "Primary"); button.Margin = new Thickness(0, 0, 6, 6); }
+  foreach (var box in new[] { Range, StatsMetric, StatsStaff, PractitionerFilter, StatusFilter }) { box.SetResourceReference(StyleProperty, "DashSelect"); box.MinWidth = 150; box.Margin = new Thickness(0, 0, 6, 6); }
+  foreach (var pair in new[] { Pair("list", "Liste"), Pair("day", "Jour"), Pair("week", "Semaine"), Pair("month", "Mois") }) Range.Items.Add(new ComboBoxItem { Tag = pair.Key, Content = NativeLanguage.Text(pair.Value) });
+  foreach (var pair in new[] { Pair("daily", "Jours"), Pair("monthly", "Mois"), Pair("quarterly", "Trimestres"), Pair("yearly", "Années") }) StatsPeriod.Items.Add(new ListBoxItem { Tag = pair.Key, Content = NativeLanguage.Text(pair.Value) });
+  var horizontal = new FrameworkElementFactory(typeof(StackPanel)); horizontal.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+  StatsPeriod.ItemsPanel = new ItemsPanelTemplate(horizontal); StatsPeriod.Margin = new Thickness(0, 0, 6, 6);
+  Tiles.ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(DashboardTilePanel))); Tiles.Margin = new Thickness(0, 0, 0, 14);
+  AutomationProperties.SetName(Range, NativeLanguage.Text("Affichage de l’agenda")); AutomationProperties.SetName(AgendaDate, NativeLanguage.Text("Date de l’agenda"));
+  AutomationProperties.SetName(StatsPeriod, NativeLanguage.Text("Période des statistiques")); AutomationProperties.SetName(StatsMetric, NativeLanguage.Text("Indicateur")); AutomationProperties.SetName(StatsStaff, NativeLanguage.Text("Praticien"));
+  Range.SelectedIndex = StatsPeriod.SelectedIndex = 0;
+  var header = new DockPanel { Margin = new Thickness(0, 0, 0, 14) }; var commands = Fill(new WrapPanel { VerticalAlignment = VerticalAlignment.Center }, ActionsButton, NewPatient, NewVisit); DockPanel.SetDock(commands, Dock.Right);
+  Fill(header, commands, Fill(new StackPanel(), DayTitle, TodayLabel));
+  Notice.TextWrapping = TextWrapping.Wrap; Notice.VerticalAlignment = VerticalAlignment.Center; DockPanel.SetDock(RetryDay, Dock.Right); NoticeBar.Margin = new Thickness(0, 0, 0, 12); Fill(NoticeBar, RetryDay, Notice);
+  SetupBox.Content = SetupSteps; SetupBox.Margin = new Thickness(0, 0, 0, 14);
+  Card(AttendanceBox, "Présence du jour", Fill(new System.Windows.Controls.Primitives.UniformGrid { Columns = 3 }, Figure("Présents", ShowValue), Figure("Absents", NoShowValue), Figure("Taux d’absence", RateValue)));
+  FilterCount.Margin = new Thickness(6, 0, 0, 0); FilterCount.FontWeight = FontWeights.SemiBold; AgendaFilters.Content = Fill(new StackPanel { Orientation = Orientation.Horizontal }, new TextBlock { Text = NativeLanguage.Text("Filtres") }, FilterCount);
+  CapacityBadge.Padding = new Thickness(8, 2, 8, 2); CapacityBadge.CornerRadius = new CornerRadius(10); CapacityBadge.SetResourceReference(Border.BackgroundProperty, "PatientAccentSurface");
+  CapacityBadge.Child = Fill(new StackPanel { Orientation = Orientation.Horizontal }, new TextBlock { Text = NativeLanguage.Text("Disponible · ") }, CapacityValue);
+  var agendaCommands = Fill(new WrapPanel(), AgendaRefresh, ContactGroup, AgendaFilters); DockPanel.SetDock(agendaCommands, Dock.Right);
+  var agendaTitle = Fill(new WrapPanel { VerticalAlignment = VerticalAlignment.Center }, new TextBlock { Text = NativeLanguage.Text("Agenda"), FontSize = 16, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 12, 0) }, new TextBlock { Text = NativeLanguage.Text("Rendez-vous : "), Margin = new Thickness(0, 0, 4, 0) }, AppointmentCount, new Border { Width = 12 }, CapacityBadge);
+  var periods = Fill(new WrapPanel { Margin = new Thickness(0, 8, 0, 6) }, Range, today, PreviousPeriod, AgendaDate, NextPeriod, BackToGrid); AgendaDate.Margin = new Thickness(0, 0, 6, 6); AgendaDate.MinHeight = 36;
+  CalendarViewport.Content = CalendarGrid; CalendarViewport.MaxHeight = 640; CalendarViewport.HorizontalScrollBarVisibility = ScrollBarVisibility.Auto; CalendarViewport.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
+  AgendaEmpty.Margin = new Thickness(0, 12, 0, 8); Fill(AgendaEmptyPanel, AgendaEmpty, EmptyAgendaAction);
+  Card(AgendaBox, null, Fill(new DockPanel(), agendaCommands, agendaTitle), periods, AgendaList, CalendarViewport, AgendaEmptyPanel);
+  Card(CallbackBox, "Demandes de rappel", Callbacks);
+  Card(BookingBox, "Demandes de rendez-vous en ligne", Bookings);
+  QueueSummary.Margin = new Thickness(0, 0, 0, 8); Card(QueueBox, "Salle d’attente", QueueSummary, Fill(new WrapPanel(), OpenQueue, WalkIn));
+  StatsTitle.FontWeight = FontWeights.SemiBold; StatsTotals.Orientation = Orientation.Horizontal; StatsNote.TextWrapping = TextWrapping.Wrap; StatsNote.Margin = new Thickness(0, 6, 0, 6);
+  Plot.Height = 260; Plot.Focusable = true; AutomationProperties.SetName(Plot, NativeLanguage.Text("Graphique des statistiques"));
+  ChartViewport.Content = Plot; ChartViewport.HorizontalScrollBarVisibility = ScrollBarVisibility.Auto; ChartViewport.VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
+  var statsHead = new DockPanel { Margin = new Thickness(0, 8, 0, 0) }; DockPanel.SetDock(StatsTotals, Dock.Right); Fill(statsHead, StatsTotals, Fill(new StackPanel(), StatsTitle, StatsSubtitle));
+  Card(StatsBox, "Statistiques", StatsRange, Fill(new WrapPanel { Margin = new Thickness(0, 8, 0, 0) }, StatsPeriod, StatsMetric, StatsStaff, ExportStats), statsHead, StatsNote, StatsRetry, ChartViewport, ChartLegend);
+  DayScroll.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
+  DayScroll.Content = Fill(new StackPanel { Margin = new Thickness(24, 18, 24, 24) }, header, NoticeBar, Tiles, SetupBox, AttendanceBox, AgendaBox, CallbackBox, BookingBox, QueueBox, StatsBox);
+  PaneBackdrop.Background = new SolidColorBrush(Color.FromArgb(0x66, 0, 0, 0));
+  PaneTitle.FontSize = 18; PaneTitle.FontWeight = FontWeights.SemiBold; PaneTitle.TextWrapping = TextWrapping.Wrap; PaneTitle.VerticalAlignment = VerticalAlignment.Center;
+  var paneHeader = new DockPanel { Margin = new Thickness(20, 16, 14, 8) }; DockPanel.SetDock(ClosePane, Dock.Right); DockPanel.SetDock(paneHeader, Dock.Top); Fill(paneHeader, ClosePane, PaneTitle);
+  PaneReviewNote.TextWrapping = TextWrapping.Wrap; PaneFooterBox.BorderThickness = new Thickness(0, 1, 0, 0); PaneFooterBox.SetResourceReference(Border.BorderBrushProperty, "PatientBorder");
+  PaneFooterBox.Child = Fill(new StackPanel { Margin = new Thickness(20, 8, 20, 12) }, PaneReviewNote, PaneFooter); DockPanel.SetDock(PaneFooterBox, Dock.Bottom);
+  Fill(FilterFields, new Label { Content = NativeLanguage.Text("Praticien"), Target = PractitionerFilter }, PractitionerFilter, new Label { Content = NativeLanguage.Text("Statut"), Target = StatusFilter }, StatusFilter);
+  PaneScroll.VerticalScrollBarVisibility = ScrollBarVisibility.Auto; PaneScroll.Content = Fill(new StackPanel { Margin = new Thickness(20, 0, 20, 16) }, FilterFields, PaneBody);
+  Drawer.Child = Fill(new DockPanel(), paneHeader, PaneFooterBox, PaneScroll);
+  ConfirmQuestion.FontSize = 18; ConfirmQuestion.FontWeight = FontWeights.SemiBold; ConfirmQuestion.TextWrapping = ConfirmDetail.TextWrapping = TextWrapping.Wrap; ConfirmQuestion.Focusable = true; ConfirmDetail.Margin = new Thickness(0, 8, 0, 16);
+  ConfirmArea.Width = 448; ConfirmArea.Visibility = Visibility.Collapsed; ConfirmArea.Children.Add(Fill(new StackPanel { Margin = new Thickness(24), VerticalAlignment = VerticalAlignment.Center }, ConfirmQuestion, ConfirmDetail, Fill(ConfirmActions, ConfirmAction, ConfirmBack)));
+  PaneError.TextWrapping = TextWrapping.Wrap; PaneError.MaxWidth = 448; PaneError.Margin = new Thickness(20, 6, 20, 10); PaneError.SetResourceReference(TextBlock.ForegroundProperty, "PatientDanger"); DockPanel.SetDock(PaneError, Dock.Bottom);
+  var side = Fill(new DockPanel { HorizontalAlignment = HorizontalAlignment.Right }, PaneError, Drawer, ConfirmArea); side.SetResourceReference(Panel.BackgroundProperty, "PatientSurface");
+  Overlay.Visibility = Visibility.Collapsed; Fill(Overlay, PaneBackdrop, side);
+  Content = Fill(new Grid(), DayScroll, Overlay);
 }
-static DataTemplate ButtonTemplate(RoutedEventHandler click) {
+static DataTemplate ButtonTemplate(RoutedEventHandler click, string style) {
   var button = new FrameworkElementFactory(typeof(Button));
   button.AddHandler(Button.ClickEvent, click);
+  // Each item is the button's content, drawn by the template of its style.
+  button.SetBinding(ContentControl.ContentProperty, new System.Windows.Data.Binding());
+  button.SetResourceReference(StyleProperty, style);
   return new DataTemplate { VisualTree = button };
+}
+static Panel Fill(Panel panel, params UIElement[] items) { foreach (var item in items) panel.Children.Add(item); return panel; }
+static StackPanel Figure(string label, TextBlock value) {
+  value.FontSize = 24; value.FontWeight = FontWeights.SemiBold;
+  return (StackPanel)Fill(new StackPanel(), new TextBlock { Text = NativeLanguage.Text(label) }, value);
+}
+static void Card(Border box, string title, params UIElement[] items) {
+  var panel = new StackPanel();
+  if (title != null) panel.Children.Add(new TextBlock { Text = NativeLanguage.Text(title), FontSize = 16, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) });
+  box.Child = Fill(panel, items); box.Margin = new Thickness(0, 0, 0, 14); box.SetResourceReference(StyleProperty, "DashCard");
 }
 
 void AttachTheme(object sender, RoutedEventArgs e) { NativeTheme.Changed += RefreshPalette; }

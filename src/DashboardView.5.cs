@@ -115,7 +115,7 @@ namespace CyteRel.Native
             }
             private bool MatchesComposerModel(DayRow row)
             {
-                return row.Text("channel") == this.channel && !Enabled(row, "archived") && this.ValidModel(row);
+                return row.Text("channel") == this.channel && !Enabled(row, "archived") && ValidModel(row);
             }
             // Preload metadata and model catalogues, then open the current editor.
             private async Task AvailableTemplates(CancellationToken token)
@@ -222,7 +222,7 @@ namespace CyteRel.Native
                 this.record = new DayRow(result).Child("item");
                 CabinetPage.Require(this.record != null && this.record.Id != "", NativeLanguage.Text("Le brouillon du cabinet est illisible."));
                 if (review)
-                    await this.Preview(token);
+                    await this.Load(token);
                 else
                     this.Composer("Brouillon enregistré.", false);
             }

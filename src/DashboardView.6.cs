@@ -77,7 +77,7 @@ namespace CyteRel.Native
 	            if (problems.Count > 0)
 	            {
 	                view.PaneReviewNote.Text = string.Join(Environment.NewLine, problems);
-	                Button(Footer, NativeLanguage.Text("Actualiser l’aperçu"), () => WithWork(Start), true);
+	                Button(Footer, NativeLanguage.Text("Actualiser l’aperçu"), () => WithWork(Load), true);
 	            }
 	            else
 	            {

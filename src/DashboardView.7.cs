@@ -12,8 +12,8 @@ using Microsoft.Web.WebView2.Wpf;
 
 namespace CyteRel.Native {
   public partial class DashboardView : UserControl {
-    async void Load(bool full) {
-      // No reload starts during a save, since Save triggers its own reload on success.
+    async void Reload(bool full = true) {
+      // No reload starts during a save, since Commit triggers its own reload on success.
       if (api == null || saving) return;
       Cancel(ref read);
       read = new CancellationTokenSource();
@@ -29,7 +29,7 @@ namespace CyteRel.Native {
       var calls = new List<Task<Part>>();
       // Each call is added only when permitted, so calls may be empty and WhenAll then completes
       // at once with no parts.
-      Action<bool, string, string> add = (allowed, path, label) => { if (allowed) calls.Add(api.DashboardReadAsync(path, token).Then(o => new Part(label, path, o))); };
+      Action<bool, string, string> add = (allowed, path, label) => { if (allowed) calls.Add(Fetch(path, label, token)); };
       add(Can("PRACTICE_VIEW"), "practices/me", "Fuseau horaire");
       add(Can("APPOINTMENT_VIEW"), "appointments", "Agenda");
       add(Can("QUEUE_VIEW"), "queue", "Salle d’attente");
@@ -86,7 +86,7 @@ namespace CyteRel.Native {
         visits.Sort((a, b) => a.LocalStart.CompareTo(b.LocalStart));
         // The remote count is reported only when appointments actually loaded, so a failed read
         // does not reset it to zero.
-        if (data.ContainsKey("appointments") && acceptCount != null) acceptCount(visits.Count(v => v.IsRemote));
+        if (data.ContainsKey("appointments") && RemoteCountChanged != null) RemoteCountChanged(visits.Count(v => v.IsRemote));
         var practitionerChoices = staff.Where(member => member.Status == "active").Select(member => Pair(member.Id, member.Name));
         // Staff on visits are offered even when inactive, so existing appointments stay
         // filterable; active staff are added even without visits today.
@@ -114,12 +114,12 @@ namespace CyteRel.Native {
       catch (UnauthorizedAccessException) { if (!token.IsCancellationRequested) Expire(); }
       catch (Exception) { }
     }
-    async void Save(HttpMethod method, string path, object payload, Action completed = null) {
+    async void Commit(HttpMethod method, string path, object payload, Action completed = null) {
       if (saving || pane == null) return;
       var token = pane.Token; saving = true;
       ConfirmActions.IsEnabled = ClosePane.IsEnabled = PaneBody.IsEnabled = PaneFooter.IsEnabled = false;
       PaneError.Text = NativeLanguage.Text("Enregistrement…");
-      // saving is cleared before CloseDrawer and Reload, because Load returns immediately while
+      // saving is cleared before CloseDrawer and Reload, because Reload returns immediately while
       // saving is true.
       try { await api.DashboardWriteAsync(method, path, payload, token); if (token.IsCancellationRequested) return; saving = false; remember = null; CloseDrawer(); completed?.Invoke(); Reload(true); if (Can("DASHBOARD_VIEW")) LoadStats(); }
       catch (OperationCanceledException) { }

@@ -15,9 +15,10 @@ public partial class DashboardView:UserControl{
 PatientPicker PickPatient(CancellationToken token,string prefix){
 var pick=new PatientPicker();
 pick.Query=new TextBox{MinWidth=280,VerticalAlignment=System.Windows.VerticalAlignment.Center};
-pick.Matches=new ComboBox{MinWidth=320,Margin=new Thickness(0,6,0,0),DisplayMemberPath="Name"};
+pick.Matches=new ComboBox{MinWidth=320,Margin=new Thickness(0,6,0,0),DisplayMemberPath="DisplayName"};
+pick.Query.Text=Draft(prefix+"query","");Field(NativeLanguage.Text("Rechercher un patient"),pick.Query);Field(NativeLanguage.Text("Patient"),pick.Matches);
 var hint=Note(PaneBody,"");
-var version=0;string previousId=null;
+var version=0;string previousId=Draft(prefix+"id","");
 Func<Task> search=async()=>{
 var current=++version;
 pick.Matches.ItemsSource=null;
@@ -45,6 +46,7 @@ pick.Query.TextChanged+=async(sender,ignored)=>{
 // Typing clears the remembered id, so a selection is never carried over from an earlier query.
 previousId="";
 await search();};
+Start(search);
 return pick;}
 
 static async void Start(Func<Task> search){await search();}

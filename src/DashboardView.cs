@@ -45,6 +45,12 @@ namespace CyteRel.Native
             return new KeyValuePair<string, string>(value, label);
         }
 
+        // Shared with the patient directory: a field as text, blank text, and a patient's name.
+        internal static string Field(IDictionary<string, object> item, string key) => new DayRow(item).Text(key);
+        internal static bool HasText(string value) => !String.IsNullOrWhiteSpace(value);
+        internal static string FriendlyName(PatientSummary patient) =>
+            HasText(patient.DisplayName) ? patient.DisplayName.Trim() : NativeLanguage.Text("Patient sans nom");
+
         static string Choice(Selector box)
         {
             var item = box.SelectedItem as FrameworkElement;
@@ -108,9 +114,9 @@ namespace CyteRel.Native
                         IsRemote = next != null && next.IsRemote
                     };
                     items.Add(agenda);
-                    // The phone lookup runs after the tile is added and fills its detail later.
+                    // The phone lookup runs after the tile is added and fills its phone later.
                     if (next != null && Can("PATIENT_VIEW"))
-                        ReadNextPatientPhone(agenda, next.Data.Text("patientId"), read.Token);
+                        FillPatient(agenda, next.Data.Text("patientId"), read.Token);
                 }
                 var metrics = ObjectAt(Metrics);
                 var revenue = metrics == null ? null : metrics.Child("todayRevenue");
@@ -184,21 +190,6 @@ namespace CyteRel.Native
             ActionsButton.Content = actionCount > 0
                 ? NativeLanguage.Text("À traiter (") + actionCount + ")"
                 : NativeLanguage.Text("À traiter");
-        }
-
-        async void ReadNextPatientPhone(Tile tile, string patientId, CancellationToken token)
-        {
-            try
-            {
-                var patient = await api.Object(DashboardAgendaApi.Patients + "/" +
-                    Patient.Id(patientId));
-                // The token cancels when the view reloads, so a stale reply does not overwrite the
-                // new tile.
-                if (token.IsCancellationRequested) return;
-                tile.Detail = Combine(Patient.Clock, Patient.Phone(patient.Text("phone")));
-                RefreshDailyTile(tile);
-            }
-            catch (Exception ex) { Fail(ex, "native-dashboard-appointment-phone"); }
         }
 
         void RenderAgenda()
@@ -336,7 +327,7 @@ namespace CyteRel.Native
 
         void OpenQueueClick(object sender, RoutedEventArgs e)
         {
-            if (OpenReceptionQueue != null) OpenReceptionQueue();
+            if (OpenWaitingRoom != null) OpenWaitingRoom();
         }
 
         void RenderBookings()
@@ -371,7 +362,7 @@ namespace CyteRel.Native
             switch (tile.Key)
             {
                 case "teleconsultations":
-                    if (Can("APPOINTMENT_VIEW") && OpenVisitCategory != null) OpenVisitCategory(null);
+                    if (Can("APPOINTMENT_VIEW") && OpenVideo != null) OpenVideo(null);
                     break;
                 case "next":
                     // With no upcoming patient the tile jumps to today's agenda in the first range
@@ -389,7 +380,7 @@ namespace CyteRel.Native
                     StockPane();
                     break;
                 case "payments":
-                    PaymentsPane();
+                    ReadDailyPayments();
                     break;
             }
         }
@@ -552,51 +543,6 @@ namespace CyteRel.Native
             // submits an empty choice.
             if (box.SelectedIndex < 0 && box.Items.Count > 0) box.SelectedIndex = 0;
             return box;
-        }
-
-        async void Commit(HttpMethod method, string path, object payload,
-            Action completed = null)
-        {
-            if (saving || api == null || pane == null) return;
-            PaneError.Text = ""; SetBusy(true);
-            try
-            {
-                // HttpMethod compares by method name, so a new "PATCH" instance matches. Any
-                // method other than POST, PATCH or PUT is sent as a DELETE.
-                await (method == HttpMethod.Post ? api.Post(path, payload)
-                    : method == new HttpMethod("PATCH") ? api.Patch(path, payload)
-                    : method == HttpMethod.Put ? api.Put(path, payload)
-                    : api.Delete(path));
-                // OpenDrawer and CloseDrawer cancel this source, so a save that finishes after the
-                // drawer was replaced or closed leaves the new drawer untouched.
-                if (pane.IsCancellationRequested) return;
-                Reload();
-                // Success text depends on whether a follow-up action was given.
-                if (result != null) result.Text = SuccessMessage(completed == null);
-                // After a save the drawer reopens the visit screen it came from, checked in this
-                // order, and closes when there is none.
-                if (completed != null) completed();
-                else if (visitCategory != null) VisitCategory(visitCategory);
-                else if (visitReschedule != null) VisitReschedule(visitReschedule);
-                else if (visitPractitioner != null) VisitPractitioner(visitPractitioner);
-                else if (visitBlock != null) VisitBlock(visitBlock);
-                else if (visitForm != null) VisitForm(visitForm);
-                else CloseDrawer();
-            }
-            catch (PermissionException) { LoadFailed(new Exception(D.UnauthorizedReason), "native-dashboard-commit"); }
-            catch (ArgumentException ex) { if (!pane.Token.IsCancellationRequested) PaneError.Text = ex.Message; }
-            catch (Exception ex)
-            {
-                // A server message equal to the localized unauthorized text is replaced by the
-                // generic save message. Every other message is shown as it came.
-                if (!pane.Token.IsCancellationRequested)
-                    PaneError.Text = ex.Message !=
-                        NativeLanguage.Text("Accès non autorisé.") ? ex.Message :
-                        NativeLanguage.Text("Enregistrement impossible pour le moment.");
-                Fail(ex, "native-dashboard-commit");
-            }
-            // The busy state is cleared only while this drawer is still the current one.
-            if (pane != null && !pane.Token.IsCancellationRequested) SetBusy(false);
         }
     }
 }

@@ -145,21 +145,7 @@ namespace CyteRel.Native {
                 // Back returns to History when a saved send was reopened, and to patient selection
                 // otherwise.
                 Button(Footer, NativeLanguage.Text("Retour"), reopening ? new System.Action(History) : SelectPatients);
-                Run(async token => {
-                    metadata = await view.Client.Get("communications/campaigns/metadata", token);
-                    // The first campaign returned supplies the id used for the metadata and
-                    // template requests.
-                    var campaign = (await view.Rows(await view.Client.Get(Campaigns + "?limit=1", token)))[0];
-                    identity = await view.Client.Get(Campaigns + "/" + campaign.Id + "/metadata", token);
-                    // Only provider templates with status APPROVED that pass ValidModel are
-                    // offered, whatever channel each one declares.
-                    templates = (await view.Rows(await view.Client.Get(Campaigns + "/" + campaign.Id + "/provider-templates?channel=whatsapp&take=100&includeInactive=false", token))).Where(row => row.Text("status") == "APPROVED" && ValidModel(row)).ToList();
-                    // WhatsApp becomes the default channel only when none is set yet and metadata
-                    // reports it as enabled. An existing choice, such as one from a reopened
-                    // draft, is kept.
-                    if (channel == "" && Enabled(metadata.Child("channels"), "whatsapp")) channel = "whatsapp";
-                    Composer();
-                });
+                WithWork(AvailableTemplates);
             }
             /// <summary>
             /// Server templates for the current channel come first, followed by built-in models for
@@ -258,65 +244,7 @@ namespace CyteRel.Native {
                 return SmsMessageCard.RenderDraft(text, SmsMessageCard.CampaignSamples(identity), null);
             }
             private void Save(bool review) {
-                Run(token => Preview(token));
-            }
-            private async System.Threading.Tasks.Task Preview(System.Threading.CancellationToken token) {
-                if (model == null || selected.Count == 0) return;
-                // A complete schedule is exactly 16 characters: 10 for the date, 1 for "T" and 5
-                // for HH:mm. Anything shorter means the date or the time is missing.
-                if (scheduled && localSchedule.Length < 16) { view.PaneError.Text = NativeLanguage.Text("Indiquez une date et une heure d’envoi."); return; }
-                var patients = System.Linq.Enumerable.Where(audience, (System.Linq.IGrouping<string, AgendaVisit> patient) => selected.Contains(patient.Key)).ToArray();
-                if (patients.Length > Limit) throw new InvalidOperationException(NativeLanguage.Text("La sélection est limitée à 500 patients."));
-                var campaign = (await view.Rows(await view.Client.Get(Campaigns + "?limit=1", token)))[0];
-                var recipients = new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>>();
-                foreach (var patient in patients) {
-                    // identity is replaced for each patient in turn. After the loop it holds the
-                    // last selected patient's metadata, and that is what supplies the timezone for
-                    // scheduled_at and the sample values in the preview text.
-                    identity = await view.Client.Get(Campaigns + "/" + campaign.Id + "/patients/" + Uri.EscapeDataString(patient.Key) + "/metadata?kind=recall", token);
-                    var recipient = new System.Collections.Generic.Dictionary<string, object>();
-                    recipient["patient_id"] = patient.Key;
-                    recipient["channel"] = channel;
-                    recipient["hl7_appointment_id"] = System.Linq.Enumerable.First(patient).Data.Text("patientAppointmentId");
-                    // Recipients whose patient id appears in the reopened draft's appointment_ids
-                    // are flagged as retained. The list is empty unless a draft was reopened.
-                    if (savedAppointments.Contains(patient.Key)) recipient["retained"] = true;
-                    recipients.Add(recipient);
-                }
-                // request_id is a new GUID on every preview, so repeating a preview never reuses
-                // an id. Built-in models have no Id and send an empty model_ids list.
-                // replace_legacy_emails is true only for a server template.
-                var request = new System.Collections.Generic.Dictionary<string, object> { { "channel", channel }, { "recipients", recipients }, { "model_ids", model.Id != "" ? new[] { model.Id } : new string[0] }, { "replace_legacy_emails", model.Id != "" }, { "request_id", Guid.NewGuid().ToString("N") } };
-                // The action is sent only when staff changed it from the model's default.
-                // Otherwise the server applies its own default.
-                if (DefaultAction(model) != action) request["action"] = action;
-                // The wall-clock time typed by staff is taken as practice-local time. The offset
-                // comes from the practice timezone at that moment, so daylight saving is
-                // respected. For example, 09:30 at +01:00 is sent as "…T09:30:00.0000000+01:00".
-                // When the zone is not found, the offset is zero.
-                if (scheduled && localSchedule.Length >= 16 && DateTime.TryParseExact(localSchedule, "yyyy-MM-dd'T'HH:mm", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var localTime)) {
-                    var externalTime = PracticeClock.Find(identity.Text("timezone"));
-                    var offset = externalTime == null ? TimeSpan.Zero : externalTime.GetUtcOffset(localTime);
-                    request["scheduled_at"] = new DateTimeOffset(localTime, offset).ToString("O", System.Globalization.CultureInfo.InvariantCulture);
-                }
-                var planned = await view.Client.Post(Campaigns + "/" + campaign.Id + "/preview", request, token);
-                var text = SmsMessageCard.RenderDraft(model.Text("body"), SmsMessageCard.CampaignSamples(identity), null);
-                Screen(NativeLanguage.Text("Contacter plusieurs"), NativeLanguage.Text("Message · Vérifier"));
-                var window = (System.Windows.Window)view.FindResource("WindowGroupPreview");
-                var phone = (SmsPhone)window.FindName("PhonePreview");
-                var terms = (System.Windows.Controls.StackPanel)window.FindName("TextLegend");
-                phone.IsEmail = channel == "email"; phone.SenderName = model.Text("app_tag"); phone.SubjectText = channel == "email" ? Example(model.Text("subject")) : ""; phone.MessageText = text; phone.Terms = terms;
-                SmsDocuments.RenderTerms((System.Windows.Controls.StackPanel)window.FindName("DocumentList"), text);
-                var totals = planned.Child("totals");
-                var report = channel == "email" ? NativeLanguage.Text("Les destinataires sans e-mail valide sont exclus.") : (channel == "phone" ? NativeLanguage.Text("Deux tentatives au maximum seront planifiées pour les patients joignables.") : NativeLanguage.Text("Les numéros absents, manuels ou impossibles à contrôler sont exclus avant l’envoi."));
-                Info(string.Format(NativeLanguage.Text("{0} prêts · {1} exclus"), totals.Int("ready"), totals.Int("skipped")) + Environment.NewLine + report + Environment.NewLine + NativeLanguage.Text("Copie pour suivi."));
-                window.ShowDialog();
-            }
-            private void Confirm(string reviewToken) {
-                Run(async token => {
-                    await view.Client.Post(Campaigns + "/" + record.Id + "/confirm", new System.Collections.Generic.Dictionary<string, object> { { "review_token", reviewToken } }, token);
-                    History();
-                });
+                WithWork(token => Save(review, token));
             }
             private void History() {
                 Screen(NativeLanguage.Text("Contacter plusieurs"), NativeLanguage.Text("Brouillons et envois"));
@@ -324,30 +252,7 @@ namespace CyteRel.Native {
                 // Starting a new message clears every piece of composer state, including the
                 // reopened record, so nothing carries over from a previous send.
                 Button(Footer, NativeLanguage.Text("Nouveau message"), delegate { selected.Clear(); model = record = null; reopening = scheduled = false; channel = ""; action = "none"; localSchedule = ""; Audience(); }, true);
-                Run(async token => {
-                    var rows = await view.Rows(await view.Client.Get(Campaigns + "?limit=50", token));
-                    foreach (var row in rows) {
-                        var line = Button(view.PaneBody, DescribeCampaign(row), async delegate {
-                            Footer.Children.Clear(); Body.Children.Clear(); Info(NativeLanguage.Text("Chargement des informations de deuxième niveau de l’envoi…"));
-                            var detail = await view.Client.Get(Campaigns + "/" + row.Id + "?summaryBuckets=14", token);
-                            // A send counts as already sent once any recipient has been executed.
-                            // Only unsent entries offer Back and Reopen.
-                            var sent = detail.Child("summary").Int("executed") > 0;
-                            Body.Children.Clear(); Info(CampaignSummary(detail));
-                            var occurredAt = detail.Text("occurredAt");
-                            if (occurredAt != "") view.Line(Body, NativeLanguage.Text("Date d’envoi"), CabinetPage.Date(occurredAt));
-                            var schedule = LocalSchedule(detail.Text("occurredAt"));
-                            // Unsent entries show their schedule, or "Immédiat" when none can be
-                            // derived from occurredAt.
-                            if (!sent) view.Line(Body, NativeLanguage.Text("Date d’envoi"), schedule == "" ? NativeLanguage.Text("Immédiat") : schedule);
-                            else if (DateTime.TryParse(detail.Text("occurredAt"), out var scheduledAt) && scheduledAt.ToUniversalTime() > DateTime.UtcNow) { }
-                            else view.Line(Body, NativeLanguage.Text("Suivi de l’envoi"), NativeLanguage.Text("Les destinataires sont passés par les fenêtres autorisées puis, si nécessaire, par l’opérateur SMS ou le service téléphonique du cabinet."));
-                            if (!sent) { Button(Footer, NativeLanguage.Text("Retour"), delegate { History(); }); Button(Footer, NativeLanguage.Text("Modifier ou relancer"), delegate { Reopen(row); }); }
-                            Button(Footer, NativeLanguage.Text("Fermer"), delegate { view.ResetDrawer(); }, true);
-                        });
-                    }
-                    if (rows.Count == 0) Info(NativeLanguage.Text("Aucun envoi enregistré pour le moment."));
-                });
+                WithWork(History);
             }
             /// <summary>
             /// Loads a saved send back into the composer: recipients, channel, default action and
@@ -355,22 +260,6 @@ namespace CyteRel.Native {
             /// wall-clock time so it can be edited in the same form it was typed.
             /// </summary>
             private void Reopen(DayRow saved) { record = saved; model = saved; reopening = true; channel = saved.Text("channel"); action = DefaultAction(saved); selected.Clear(); selected.UnionWith(Strings(saved.Get("patient_ids"))); var config = saved.Get("event_config") as System.Collections.Generic.IDictionary<string, object>; savedAppointments = config != null && config.TryGetValue("appointment_ids", out var ids) ? Strings(ids) : new string[0]; scheduled = DateTimeOffset.TryParse(saved.Text("scheduled_at"), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var occurredAt); localSchedule = scheduled ? TimeZoneInfo.ConvertTime(occurredAt, PracticeClock.Find(saved.Text("timezone"))).ToString("yyyy-MM-dd'T'HH:mm", System.Globalization.CultureInfo.InvariantCulture) : ""; LoadComposer(); }
-            /// <summary>
-            /// Each request takes a new generation from the view. Cancellations are ignored
-            /// silently, and an error is shown only if no newer request has started since, so
-            /// results from a pane that was left do not surface.
-            /// </summary>
-            private async void Run(System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task> work) {
-                var generation = view.StartRequest();
-                try {
-                    await work(view.Cancellation.Token);
-                } catch (OperationCanceledException) when (!view.Cancellation.IsCancellationRequested) {
-                } catch (OperationCanceledException) {
-                } catch (Exception exception) {
-                    if (!view.IsCurrent(generation)) return;
-                    new CabinetPage(view).ShowError(exception);
-                }
-            }
             private System.Windows.Controls.Button Tile(System.Windows.Controls.Panel parent, string title, string detail, System.Action open, bool active = false) {
                 var button = Button(parent, title, open);
                 var content = new System.Windows.Controls.StackPanel();

@@ -13,6 +13,9 @@ internal sealed class DayRow(object data)
     private readonly IDictionary<string, object> fields = data as IDictionary<string, object> ??
         throw new InvalidOperationException(NativeLanguage.Text("Les données du cabinet sont illisibles."));
     public object Get(string key) => fields.TryGetValue(key, out var value) ? value : null;
+    /// <summary>An empty record, filled through Stores.</summary>
+    public DayRow() : this(new Dictionary<string, object>()) { }
+    public IDictionary<string, object> Stores => fields;
     /// <summary>
     /// Returns a new row in which the update's keys override; neither source is modified.
     /// </summary>
@@ -43,6 +46,8 @@ internal sealed class DayRow(object data)
     public DateTimeOffset Instant(string key) =>
         DateTimeOffset.TryParse(Text(key), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var value) ? value :
         throw new InvalidOperationException(NativeLanguage.Text("Une date du cabinet est illisible."));
+    /// <summary>The rows listed under a key; a key that holds no list has none.</summary>
+    public List<DayRow> List(string key) => Get(key) is object[] items ? List(items) : [];
     public static List<DayRow> List(object json) => (json as object[] ?? throw new InvalidOperationException(NativeLanguage.Text("La liste reçue est illisible."))).Select(item => new DayRow(item)).ToList();
 }
 
@@ -54,7 +59,9 @@ internal sealed class DayProfile(DayRow me)
     /// </summary>
     private readonly HashSet<string> permissions = new(((me.Get("permissions") as object[] ?? []).OfType<string>()), StringComparer.Ordinal);
     public bool IsDentist { get; } = (me.Get("roles") as object[] ?? []).Contains("ROLE_DENTIST");
+    public string Role { get; } = me.Text("role");
     public bool Can(string key) => permissions.Contains(key);
+    public bool CanAny(params string[] keys) => keys.Any(Can);
     public bool HasDay => Can("DASHBOARD_VIEW") || Can("APPOINTMENT_VIEW");
     public bool Finances => Can("BILLING_MANAGE") || Can("ACCOUNTING_VIEW");
 }

@@ -49,6 +49,13 @@ namespace CyteRel.Native {
             }
             Select(selected);
         }
+        /// <summary>A gallery that is not enabled shows its thumbnails but takes no choice.</summary>
+        internal bool Enabled { get { return IsEnabled; } set { IsEnabled = value; } }
+        /// <summary>Shows <paramref name="key"/> as chosen and redraws the thumbnails.</summary>
+        internal void Update(string key) {
+            Select(key);
+            Draw();
+        }
         internal void Select(string key) {
             // Suppresses the choose callback so restoring a saved selection does not report it
             // back as a user choice.

@@ -41,6 +41,14 @@ namespace CyteRel.Native {
 
         public MainWindow() {
             InitializeComponent();
+            // The practice form offers the same practice types as the practice settings; the first
+            // is selected so that `PracticeClick` always finds a type.
+            foreach (KeyValuePair<string, string> type in SettingsView.types) {
+                ComboBoxItem item = new ComboBoxItem { Tag = type.Key };
+                NativeLanguage.Bind(item, ContentControl.ContentProperty, type.Value);
+                PracticeType.Items.Add(item);
+            }
+            PracticeType.SelectedIndex = 0;
             UpdateThemeLabel();
             Navigation.ToggleTheme += ThemeClick;
             Navigation.OpenAssistant += (sender, args) => {

@@ -94,7 +94,7 @@ namespace CyteRel.Native
                 pendingRemote = true;
                 return;
             }
-            draft["visit.mode"] = "remote";
+            draft["appointment.mode"] = "remote";
             VisitForm(null);
         }
 
@@ -215,135 +215,6 @@ namespace CyteRel.Native
         {
             Action expired = SessionExpired;
             if (expired != null) expired();
-        }
-
-
-        private async void Reload(bool full = true)
-        {
-            // Only one reload at a time, and none while a save is in flight; callers that arrive
-            // during a load are dropped, except a remote visit request, which ScheduleRemote
-            // queues in pendingRemote.
-            if (api == null || loading || saving) return;
-            // Cancels any earlier read so that its late results cannot be applied over this one.
-            Cancel(ref read);
-            read = new CancellationTokenSource();
-            CancellationToken token = read.Token;
-            loading = true;
-            DayTitle.Text = NativeLanguage.Text("Chargement…");
-            Refresh.IsEnabled = false;
-            // The drawer is closed before data is replaced, so an open form never shows rows from
-            // a superseded read.
-            CloseDrawer();
-            // Permissions are loaded on first use. Panel visibility is recomputed after loading,
-            // because Start set it before the profile was known.
-            if (profile == null || !profile.Loaded)
-            {
-                try
-                {
-                    await profile.LoadAsync(api, token);
-                    NavigationShell.Current?.ApplyAccess();
-                    ActionsButton.Visibility = StatsBox.Visibility = Show(Can("DASHBOARD_VIEW"));
-                    AttendanceBox.Visibility = Show(Can("DASHBOARD_VIEW") && Can("APPOINTMENT_VIEW"));
-                    AgendaBox.Visibility = Show(Can("APPOINTMENT_VIEW"));
-                    ContactGroup.Visibility = Show(CanContactGroup);
-                    QueueBox.Visibility = Show(Can("QUEUE_VIEW"));
-                    WalkIn.Visibility = Show(Can("QUEUE_MANAGE") && Can("PATIENT_VIEW"));
-                    NewPatient.Visibility = Show(Can("PATIENT_MANAGE"));
-                    NewVisit.Visibility = Show(Can("APPOINTMENT_VIEW") && Can("APPOINTMENT_MANAGE"));
-                }
-                catch (UnauthorizedAccessException) { Expire(); NavigationShell.Current?.Logout(); return; }
-                catch (Exception ex) { DayTitle.Text = NativeLanguage.Text("Cabinet"); Fail(NativeLanguage.Text("Impossible de vérifier vos droits. {0}", Message(ex)), token); return; }
-                // Stop or a newer reload may have cancelled while the profile loaded; nothing
-                // below should run for a dead token.
-                if (token.IsCancellationRequested) return;
-            }
-            List<Func<Task<Part>>> reads = new List<Func<Task<Part>>>();
-            List<Func<Task<Part>>> sources = new List<Func<Task<Part>>>();
-            // Start of the current week: Monday, or six days back when today is Sunday. Example:
-            // for a Wednesday this is two days earlier.
-            DateTime oldestVisit = Today.AddDays(-(Today.DayOfWeek == DayOfWeek.Sunday ? 6 : Today.DayOfWeek - DayOfWeek.Monday));
-            // Three weeks before this week's Monday, so the agenda read spans four full weeks of
-            // history up to tomorrow for attendance figures.
-            DateTime firstVisit = oldestVisit.AddDays(-21);
-            if (Can("DASHBOARD_VIEW"))
-            {
-                sources.Add(() => Fetch(Metrics, NativeLanguage.Text("Activité du cabinet"), token));
-                sources.Add(() => Fetch(Insights, NativeLanguage.Text("Suggestions opérationnelles"), token));
-            }
-            if (Can("APPOINTMENT_VIEW"))
-                sources.Add(() => Fetch("appointments?startDateFrom=" + Uri.EscapeDataString(firstVisit.ToString("yyyy-MM-dd")) + "&startDateTo=" + Uri.EscapeDataString(Today.AddDays(1).ToString("yyyy-MM-dd")) + "&page=1&limit=500&includeCancelled=true", NativeLanguage.Text("Agenda"), token));
-            if (Can("PAYMENT_VIEW")) sources.Add(() => Fetch("invoices?from=" + Uri.EscapeDataString(Today.Year + "-01-01T00:00:00.000Z") + "&to=" + Uri.EscapeDataString(Today.Year + 1 + "-01-01T00:00:00.000Z") + "&page=1&limit=100", NativeLanguage.Text("Paiements"), token));
-            if (Can("STOCK_VIEW")) sources.Add(() => Fetch(Stock, NativeLanguage.Text("Stock"), token));
-            if (Can("WEBSITE_BOOKING_VIEW")) sources.Add(() => Fetch(Requests, NativeLanguage.Text("Rendez-vous à confirmer"), token));
-            if (Can("QUEUE_VIEW")) sources.Add(() => Fetch("patient-queue", NativeLanguage.Text("Salle d'attente"), token));
-            if (Can("APPOINTMENT_VIEW")) sources.Add(() => Fetch("staff-members", NativeLanguage.Text("Soignants et assistants"), token));
-            if (Can("APPOINTMENT_VIEW")) sources.Add(() => Fetch(Schedule, NativeLanguage.Text("Jours et heures"), token));
-            if (Can("APPOINTMENT_VIEW")) sources.Add(() => Fetch("telesante/summary", NativeLanguage.Text("Consultations en ligne"), token));
-            if (Can("APPOINTMENT_VIEW")) sources.Add(() => Fetch(CapacityBlocks + "?from=" + Uri.EscapeDataString(oldestVisit.ToString("yyyy-MM-dd")) + "&to=" + Uri.EscapeDataString(Today.AddDays(13).ToString("yyyy-MM-dd")), NativeLanguage.Text("Congés, absences et disponibilités"), token));
-            if (Can("APPOINTMENT_VIEW") && Can("APPOINTMENT_MANAGE")) sources.Add(() => Fetch(CallbackPath, NativeLanguage.Text("Rappels par lettre"), token));
-            if (Can("PATIENT_VIEW") && Can("PAYMENT_VIEW")) sources.Add(() => Fetch("document-templates", NativeLanguage.Text("Documents à envoyer"), token));
-            if (Can("DOCUMENT_VIEW") || Can("APPOINTMENT_MANAGE")) sources.Add(() => Fetch("document-automation/preferences", NativeLanguage.Text("Envoi de documents"), token));
-            if (full)
-            {
-                sources.Add(() => Fetch(Acts, NativeLanguage.Text("Actes du tableau de bord"), token));
-                if (Can("PATIENT_VIEW")) sources.Add(() => Fetch(FirstPatient, NativeLanguage.Text("Bases des patientes"), token));
-            }
-            foreach (Func<Task<Part>> source in sources)
-            {
-                reads.Add(source);
-                // Reads run in batches of eight; a batch is applied before the next one is queued,
-                // and nothing more is applied once the token is cancelled.
-                if (reads.Count == 8 && !token.IsCancellationRequested) await ApplyReads(reads, full, firstVisit, token);
-            }
-            // Applies the last, partial batch; with eleven sources this is the final three.
-            if (reads.Count != 0 && !token.IsCancellationRequested) await ApplyReads(reads, full, firstVisit, token);
-            // A newer Reload or Stop cancelled this token and owns the loading flag now, so this
-            // run must not clear it or re-enable Refresh.
-            if (token.IsCancellationRequested) return;
-            loading = false;
-            Refresh.IsEnabled = true;
-            // Payment time as ticks, or zero when invoices were not read. The popup below needs
-            // this to be newer than the last stored value and at least one unread item.
-            long paymentTicks = data.ContainsKey("invoices") ? new DayRow(data["invoices"]).Number("stats.paymentReceivedAt") : 0;
-            int unread = Can("PATIENT_VIEW") && Can("PAYMENT_VIEW") ? Unread.Count(Identity.Key(api.PracticeBaseUrl, profile)) : 0;
-            // The view renders only when every source succeeded; otherwise the joined error labels
-            // are shown and the previous rendering stays.
-            if (errors.Count == 0)
-            {
-                Render();
-                NoticeBar.Visibility = Visibility.Collapsed;
-            }
-            else
-            {
-                Notice.Text = string.Join(" ", errors);
-                NoticeBar.Visibility = Visibility.Visible;
-            }
-            if (Can("QUEUE_VIEW") && Can("QUEUE_MANAGE"))
-            {
-                // Failures of the waiting-room poll with InvalidOperationException are ignored so
-                // that the badge and popup below still update.
-                try { await PollWaiting(Snapshot(), token); }
-                catch (InvalidOperationException) { }
-            }
-            Action popup = UnreadPopRequested;
-            Action<int> remote = RemoteCountChanged;
-            // The badge is capped so that the text stays short: 150 shows as "99+", and zero hides
-            // it.
-            Action<int> badge = delegate(int total) { RemoteCount.Text = total > 99 ? "99+" : total.ToString(NativeLanguage.Culture); RemoteCount.Visibility = Show(total != 0); };
-            int count = Consultations.Count;
-            // Polling awaited, so cancellation is checked again before events are raised for a
-            // stale load.
-            if (token.IsCancellationRequested) return;
-            if (remote != null) remote(count);
-            if (badge != null) Dispatcher.Invoke(badge, count);
-            if (popup != null && paymentTicks > Paid.Read() && unread > 0) Dispatcher.Invoke(popup);
-            // Handles a remote visit requested while this load was running, now that loading is
-            // false.
-            if (pendingRemote)
-            {
-                pendingRemote = false;
-                ScheduleRemote();
-            }
         }
 
         private DayRow ObjectAt(string key)

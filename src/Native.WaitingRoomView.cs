@@ -52,7 +52,7 @@ namespace CyteRel.Native
             SetNotice("");
         }
 
-        async Task FetchSnapshot(bool background)
+        async Task FetchSnapshot(bool background = false)
         {
             // Captured before any await; if FetchPollAsync bumps revision while the reads are in
             // flight, this snapshot is discarded rather than drawn over the newer one.

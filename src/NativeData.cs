@@ -13,6 +13,13 @@ namespace CyteRel.Native
         internal string Phone { get; set; }
         internal string Email { get; set; }
         internal string Initials { get; set; }
+        internal string FirstName { get; set; }
+        internal string LastName { get; set; }
+        internal string Status { get; set; }
+        /// <summary>
+        /// False when the service lists the patient but withholds the record from this account.
+        /// </summary>
+        internal bool Accessible { get; set; }
     }
 
     public sealed class PatientPage
@@ -28,6 +35,7 @@ namespace CyteRel.Native
     {
         public string DisplayName { get; internal set; }
         public string Demographics { get; internal set; }
+        internal string BirthDate { get; set; }
         /// <summary>
         /// Null when the age is not known.
         /// </summary>

@@ -137,6 +137,11 @@ namespace CyteRel.Native
             return source != null && localized != null && localized.TryGetValue(source, out string translation) ? translation : source;
         }
 
+        /// <summary>The translated pattern with its values put in, e.g. "Patient · {0}".</summary>
+        internal static string Format(string source, params object[] values) { return string.Format(culture, Text(source), values); }
+        /// <summary>French counts 0 and 1 as singular: Plural(2, "{0} caractère", "{0} caractères") gives "2 caractères".</summary>
+        internal static string Plural(int count, string one, string many) { return Format(count > 1 ? many : one, count); }
+
         internal static void Fill(ResourceDictionary dictionary)
         {
             dictionary["NativeUiCulture"] = XmlLanguage.GetLanguage(Culture.IetfLanguageTag);

@@ -192,6 +192,11 @@ namespace CyteRel.Native
             ColorResource("QueueAbsentText", "#505C68", "#C1CAD3");
             ColorResource("PatientWarning", "#744421", "#F3C18E");
             ColorResource("PatientFocus", "#23789C", "#8ED5FF");
+            // The patient header's identity lines and the record's quiet borders and captions.
+            ColorResource("IdentityInk", "#193746", "#ECF4F7");
+            ColorResource("IdentitySecondary", "#4D626E", "#B1C5CF");
+            ColorResource("PatientEdge", "#CEDCDE", "#405864");
+            ColorResource("PatientTextMuted", "#4D626E", "#B1C5CF");
             FeedbackColors("Positive", "#12533C", "#B6F2D1", "#E5F8EC", "#BCEACF", "#173B30", "#215844");
             FeedbackColors("Neutral", "#634500", "#FFE39A", "#FFF6DE", "#FBE4A4", "#43381E", "#634B22");
             FeedbackColors("Negative", "#842739", "#FFCAD0", "#FFF0F2", "#F6C5CD", "#482631", "#643140");
@@ -228,6 +233,8 @@ namespace CyteRel.Native
             resources["Ink"] = resources["PatientText"];
             resources["Muted"] = resources["PatientMuted"];
             resources["Accent"] = resources["PatientPrimary"];
+            // The board behind a pediatric tooth chart.
+            resources["PediatricBoard"] = resources["PatientAccentSurface"];
             // Changing the system colour keys re-colours standard controls that do not use the
             // Patient keys directly.
             resources[SystemColors.WindowBrushKey] = resources["PatientSurface"];

@@ -420,7 +420,7 @@ namespace CyteRel.Native
                 // both are missing.
                 Require(checkedHistory.IsChecked == true, NativeLanguage.Text("Veuillez confirmer la vérification des antécédents."));
                 Require(note.Text.Trim() != "", NativeLanguage.Text("La note clinique est obligatoire."));
-                await Api.Post("/api/patient-care/encounters", new Dictionary<string, object> { { "patientId", patientId },
+                await Write("patient-care/encounters", new Dictionary<string, object> { { "patientId", patientId },
                     { "appointmentId", appointment == null ? (object)null : Str(appointment, "id") },
                     { "title", title.Text.Trim() != "" ? title.Text.Trim()
                         : NativeLanguage.Text("Consultation") },
@@ -492,7 +492,7 @@ namespace CyteRel.Native
                 if (items.Count == 0 || title.Text.Trim() != "")
                     add();
                 Require(items.Count > 0, NativeLanguage.Text("Ajoutez au moins un acte dans le plan."));
-                await Api.Post("/api/patient-care/plans", new Dictionary<string, object> {
+                await Write("patient-care/plans", new Dictionary<string, object> {
                     { "patientId", patientId }, { "createConsent", withConsent.IsChecked == true }, { "items", items } });
                 // The draft is cleared only after the post succeeds. A failed post keeps the acts
                 // for another try.
@@ -525,13 +525,13 @@ namespace CyteRel.Native
         {
             var pane = Drawer(RecordTitle(record));
             Text(pane, NativeLanguage.Text("Plan de traitement"), true);
-            Text(pane, DayLabels.Interpret(Str(record, "agreementStatus")), false);
+            Text(pane, State(Str(record, "agreementStatus")), false);
             Text(pane, NativeLanguage.Text("Progression : ") + Str(record, "progressionLabel")
                 + (Str(record, "balance") == "" ? "" : NativeLanguage.Text(" · Reste : ") + Str(record, "balance")), false);
             // Missing refresh data gives no date prefix and a count of 0 regularised steps.
             var refresh = Get(record, "versionRefreshedAt");
             var affected = Get(record, "autoIncludedSteps") as Array;
-            var date = refresh == null ? "" : DayLabels.DateTime(Convert.ToString(refresh)) + " · ";
+            var date = refresh == null ? "" : LocalDate(Convert.ToString(refresh)) + " · ";
             Text(pane, date + NativeLanguage.Text("La dernière version de chaque article vendu est appliquée aux étapes à venir.")
                 + NativeLanguage.Text((affected == null ? 0 : affected.Length) + " étape(s) régularisée(s) durant le dernier passage."), false);
             foreach (var step in Rows(Get(record, "steps")))
@@ -554,13 +554,13 @@ namespace CyteRel.Native
             {
                 ActionButton(pane, NativeLanguage.Text("Modifier"), () =>
                 {
-                    CloseDrawers(pane); return OpenPlanEditor(record, plan);
+                    CloseDrawers(pane); return Details(record, plan);
                 });
                 // Done or cancelled plans cannot be closed again.
                 if (Str(record, "statut") != "réalisée" && Str(record, "statut") != "annulée")
                     ActionButton(pane, NativeLanguage.Text("Clore"), () =>
                         Confirm(NativeLanguage.Text("Clore"), NativeLanguage.Text("Cette saisie sera close sans être supprimée."), async () =>
-                        { await Api.Post("/api/patient-care/plans/" + Str(record, "id") + "/progress",
+                        { await Write("patient-care/plans/" + Str(record, "id") + "/progress",
                             new Dictionary<string, object> { { "clinicalRecordId", Str(record, "id") },
                             { "expectedSequence", Get(progress, "sequence") }, { "action", "close" } }); CloseDrawers(null); await LoadAsync(lifetime); }));
             }

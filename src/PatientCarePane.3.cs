@@ -29,7 +29,7 @@ namespace CyteRel.Native
 {
 sealed partial class PatientCarePane : StackPanel
 {
- private Task PlanStepForm(IDictionary<string,object> record,IDictionary<string,object> pending,IDictionary<string,object> step,bool planning)
+ private Task PlanStepForm(IDictionary<string,object> record,IDictionary<string,object> pending,IDictionary<string,object> step=null,bool planning=false)
  {
   var panel=Drawer(planning?NativeLanguage.Text("Prévoir une séance"):step==null?NativeLanguage.Text("Enregistrer une séance"):NativeLanguage.Text("Modifier la séance"));
   // The key covers record, pending item, step and mode, so planned and actual forms for the same
@@ -137,7 +137,7 @@ sealed partial class PatientCarePane : StackPanel
     {
      await workspace.FinalizeVisitWithFollowUp(personalPath,appointmentId,active,appointmentId==active);
     }
-    await LoadVisitProgress(lifetime.Token);
+    await LoadVisitProgress(lifetime);
     await ShowVisit(false);
     Render();
    });
@@ -216,12 +216,15 @@ sealed partial class PatientCarePane : StackPanel
     var amount=Math.Max(Decimal(Get(payload,"billingAmount")),Decimal(Get(payload,"feeAmount")));
     string numeric="0.00";if(amount>0)numeric=amount.ToString("0.00",System.Globalization.CultureInfo.InvariantCulture);
     var frame=Group(Str(payload,"title").Length==0?NativeLanguage.Text("Poste de facturation"):Str(payload,"title")+" · "+(numeric=="0.00"?NativeLanguage.Text("montant à définir"):numeric+" €"));
+    p.Children.Add(frame);
     if(!String.IsNullOrWhiteSpace(statement))Text(frame,statement,false);
+    // The signed-in account is read once, the first time a billing tab opens.
+    auth=auth??new Account(new DayRow(await Read("me")));
     // The actor label defaults to the holder. A CO_USER gets the secretariat label. A practitioner
     // gets their own name when one is known.
     var actor=NativeLanguage.Text("Acte ou convention du titulaire");if(access.Role=="CO_USER")actor=NativeLanguage.Text("Acte ou convention du secrétariat");else if(auth.AdMetadata?.ActorRole=="PRATICIEN"){var who=First(auth.FirstName,auth.UserName);actor=who.Length==0?actor:For(who,"Acte ou convention de {0}");}
-    var reasonText=TextInput(frame,NativeLanguage.Text("Cause précise"),"",null);
-    var amountText=TextInput(frame,NativeLanguage.Text("Montant TTC en euros"),numeric=="0.00"?"":numeric,null);
+    var reasonText=Input(frame,NativeLanguage.Text("Cause précise"),"",null);
+    var amountText=Input(frame,NativeLanguage.Text("Montant TTC en euros"),numeric=="0.00"?"":numeric,null);
     Func<Task> send=async()=>
     {
      if(!decimal.TryParse(amountText.Text.Trim().Replace(" ",""),NumberStyles.Number,System.Globalization.CultureInfo.InvariantCulture,out var ttc)||ttc<0||ttc>=1000000)throw new InvalidOperationException(NativeLanguage.Text("Saisissez un montant TTC valide."));
@@ -236,7 +239,7 @@ sealed partial class PatientCarePane : StackPanel
      // on the encounter-level route with the same body and key. Other exceptions propagate.
      try{await Write("patients/"+Enc(patientId)+"/appointments/"+Enc(visible)+"/billing/items",body);}
      catch(InvalidOperationException){await Write("patients/"+Enc(patientId)+"/appointments/"+Enc(visible)+"/encounter/main/billing/items",body);}
-     await LoadVisitProgress(lifetime.Token);frame.Header=Group(Str(payload,"title")+" · "+normalized+" €");NativeAudit.Business("encounter.payment_declared",("appointmentId",visible),("encounterId","encounter-main"),("treatmentId",Str(source,"id")),("actualActor",actor),("ttcCents",cents.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+     await LoadVisitProgress(lifetime);frame.Header=Group(Str(payload,"title")+" · "+normalized+" €");NativeAudit.Business("encounter.payment_declared",("appointmentId",visible),("encounterId","encounter-main"),("treatmentId",Str(source,"id")),("actualActor",actor),("ttcCents",cents.ToString(System.Globalization.CultureInfo.InvariantCulture)));
     };
     ActionButton(frame,NativeLanguage.Text("Facturer à la séance"),send);
    });
@@ -254,7 +257,7 @@ sealed partial class PatientCarePane : StackPanel
   var note=Input(panel,NativeLanguage.Text("Note clinique"),Str(current,"clinicalNote"),Str(entry,"id")+"-note",true);
   ActionButton(panel,NativeLanguage.Text("Enregistrer"),async()=>
   {
-   current["diagnosis"]=title.Text;current["clinicalNote"]=note.Text;current["idempotencyKey"]=Idempotency(Str(entry,"id")+"|"+title.Text+"|"+note.Text);try{await Write("encounters/"+Enc(Str(entry,"id")),current);await LoadTimeline(lifetime.Token);await ShowVisit(false);Render();}
+   current["diagnosis"]=title.Text;current["clinicalNote"]=note.Text;current["idempotencyKey"]=Idempotency(Str(entry,"id")+"|"+title.Text+"|"+note.Text);try{await Write("encounters/"+Enc(Str(entry,"id")),current);await LoadTimeline(lifetime);await ShowVisit(false);Render();}
    catch(UnauthorizedAccessException){throw;}catch(Exception x){if(lifetime.IsCancellationRequested)return;Warning(x);}
   });
   return Done();
@@ -272,7 +275,7 @@ sealed partial class PatientCarePane : StackPanel
    if(Str(appointment,"startAt")!="")Text(p,NativeLanguage.Text("Rendez-vous · ")+LocalDate(Str(appointment,"startAt")),false);
    // Completed follow-ups offer reopen, others offer complete. Without a workspace, the call is
    // written directly and progress is reloaded.
-   if(!closed&&access.Can("CLINICAL_MANAGE"))ActionButton(p,complete?NativeLanguage.Text("Rouvrir le suivi"):NativeLanguage.Text("Terminer le suivi"),async()=>{var personal="patients/"+Enc(patientId)+"/followups/"+Enc(Str(row,"id"))+"/"+(complete?"reopen":"complete");var workspace=PatientWorkspace.Owner(this);if(workspace==null){await Write(personal,complete?new{title="Réouverture du suivi",reason="Modifié par l’équipe",idempotencyKey=Idempotency(Guid.NewGuid().ToString("D")),createdAt=DateTimeOffset.UtcNow.ToString("O",System.Globalization.CultureInfo.InvariantCulture)}:(object)new{completionNote=First(Str(row,"detail"),Str(row,"title")),idempotencyKey=Idempotency(Guid.NewGuid().ToString("D")),createdAt=DateTimeOffset.UtcNow.ToString("O",System.Globalization.CultureInfo.InvariantCulture)});await LoadVisitProgress(lifetime.Token);}else await workspace.SetFollowUpStatus(Str(row,"id"),!complete);});
+   if(!closed&&access.Can("CLINICAL_MANAGE"))ActionButton(p,complete?NativeLanguage.Text("Rouvrir le suivi"):NativeLanguage.Text("Terminer le suivi"),async()=>{var personal="patients/"+Enc(patientId)+"/followups/"+Enc(Str(row,"id"))+"/"+(complete?"reopen":"complete");var workspace=PatientWorkspace.Owner(this);if(workspace==null){await Write(personal,complete?new{title="Réouverture du suivi",reason="Modifié par l’équipe",idempotencyKey=Idempotency(Guid.NewGuid().ToString("D")),createdAt=DateTimeOffset.UtcNow.ToString("O",System.Globalization.CultureInfo.InvariantCulture)}:(object)new{completionNote=First(Str(row,"detail"),Str(row,"title")),idempotencyKey=Idempotency(Guid.NewGuid().ToString("D")),createdAt=DateTimeOffset.UtcNow.ToString("O",System.Globalization.CultureInfo.InvariantCulture)});await LoadVisitProgress(lifetime);}else await workspace.SetFollowUpStatus(Str(row,"id"),!complete);});
    // Booking is offered only for open, bookable follow-ups that have no appointment yet.
    if(!closed&&!complete&&Flag(row,"bookable")&&access.Can("APPOINTMENT_MANAGE")&&Str(appointment,"id")=="")ActionButton(p,NativeLanguage.Text("Réserver pour ce suivi"),async()=>await ScheduleFollowUp(Str(row,"id"),Str(row,"sourceEncounterId"),Str(row,"title"),"","",Str(next,"startAt")));
   }
@@ -292,7 +295,7 @@ sealed partial class PatientCarePane : StackPanel
    ActionButton(p,NativeLanguage.Text("Ajouter le suivi"),async()=>
    {
     var workspace=PatientWorkspace.Owner(this);var body=new{title="Suivi",detail=objective.Text,dueAt=due.Text,scheduleLabel="",sourceEncounterId=Str(ctx,"encounterId"),bookable=true,idempotencyKey=Idempotency(Guid.NewGuid().ToString("D")),createdAt=DateTimeOffset.UtcNow.ToString("O",System.Globalization.CultureInfo.InvariantCulture)};
-    if(workspace==null)await Write("patients/"+Enc(patientId)+"/followups",body);else await workspace.CreateFollowUp(body);await LoadVisitProgress(lifetime.Token);Render();
+    if(workspace==null)await Write("patients/"+Enc(patientId)+"/followups",body);else await workspace.CreateFollowUp(body);await LoadVisitProgress(lifetime);Render();
     Text(p,NativeLanguage.Text("Demande de suivi enregistrée."),false);
    });
   }

@@ -10,6 +10,8 @@ using System.Windows.Controls;
 namespace CyteRel.Native {
     internal sealed partial class PatientCarePane : StackPanel {
         private sealed partial class GuardedAction {
+            public Button button; public PatientCarePane pane; public Func<Task> action;
+
             /// <summary>
             /// Ignores clicks while the button is disabled or after the pane's lifetime token is
             /// cancelled. The button is re-enabled in the finally block whatever the outcome, so a
@@ -30,11 +32,23 @@ namespace CyteRel.Native {
         }
 
         /// <summary>
+        /// Adds a button whose action runs through GuardedAction, so a click is ignored while the
+        /// action is running and failures end up in the status line.
+        /// </summary>
+        private Button ActionButton(Panel panel, string label, Func<Task> action) {
+            var button = new Button { Content = label, Margin = new Thickness(0, 4, 8, 4), Padding = new Thickness(12, 6, 12, 6), MinHeight = 34 };
+            Themed(button);
+            button.Click += new GuardedAction { button = button, pane = this, action = action }.Run;
+            panel.Children.Add(button);
+            return button;
+        }
+
+        /// <summary>
         /// Only one change runs at a time; a second call made while one is in flight returns
         /// without saving. After the save, drawers are closed and the pane reloads before the
         /// optional reopen step, so reopen sees the fresh records.
         /// </summary>
-        private async Task Change(Func<Task> save, Func<Task> reopen) {
+        private async Task Change(Func<Task> save, Func<Task> reopen = null) {
             if (writing) return;
             writing = true;
             try {
@@ -110,7 +124,7 @@ namespace CyteRel.Native {
                     encounter.Add("clinicalNote", note.Text.Trim());
                     encounter.Add("medicalReviewedAt", DateTime.UtcNow.ToString("o"));
                     if (appointment != null) encounter["appointmentId"] = Str(appointment, "id");
-                    object result = await pane.Write(pane.clinicalPath, new de<string,Dictionary<string,object>>("encounter", encounter), null);
+                    object result = await pane.Write(pane.clinicalPath, new { type = "encounter", payload = encounter }, null);
                     // The created item is captured here for the reopen step, which runs only after
                     // the reload inside Change.
                     created = Map(Get(Map(result), "item"));
@@ -162,7 +176,7 @@ namespace CyteRel.Native {
                 public PlanForm form; public bool compose; public IDictionary<string,object> created;
 
                 public async Task Save() {
-                    object result = await form.pane.Write("treatment-plans", new kv<string,List<IDictionary<string,object>>>(form.pane.patientId, form.items), null);
+                    object result = await form.pane.Write("treatment-plans", new { patientId = form.pane.patientId, items = form.items }, null);
                     created = Map(Get(Map(result), "item"));
                     form.items.Clear();
                 }

@@ -150,7 +150,7 @@ namespace CyteRel.Native
 
             public Task WriteFinalize()
             {
-                return pane.Write(pane.patientPath + "/sessions/finalize", new lz<IDictionary<string, object>>(ctx), null);
+                return pane.Write(pane.patientPath + "/sessions/finalize", new { context = ctx }, null);
             }
 
             /// <summary>
@@ -187,7 +187,7 @@ namespace CyteRel.Native
 
             public Task WriteNote()
             {
-                return pane.Write(pane.clinicalPath + "/" + PatientCarePane.Enc(entry), new mf<md<string, string>>(new md<string, string>(note.Text.Trim(), title.Text.Trim())), HttpMethod.Put);
+                return pane.Write(pane.clinicalPath + "/" + PatientCarePane.Enc(entry), new { payload = new { clinicalNote = note.Text.Trim(), diagnosis = title.Text.Trim() } }, HttpMethod.Put);
             }
         }
 
@@ -217,6 +217,14 @@ namespace CyteRel.Native
 
         private sealed partial class lp
         {
+            public PatientCarePane eji;
+            public IDictionary<string, object> @record, pending, step;
+            public TextBox title, note, duration;
+            public CheckBox linkChart;
+            public DatePicker date;
+            public bool planning;
+            public string key;
+
             public async Task SaveStepAsync()
             {
                 lq save = new lq();
@@ -250,6 +258,11 @@ namespace CyteRel.Native
 
             internal sealed partial class lq
             {
+                public lp ejk;
+                public int minutes;
+                public IDictionary<string, object> linked;
+                public string stepId;
+
                 public Task SaveStep()
                 {
                     return ejk.eji.SaveRecord(ejk.record, new Action<IDictionary<string, object>>(ApplyStep));

@@ -212,6 +212,89 @@ namespace CyteRel.Native {
     Task<object> Write(string path, object data, HttpMethod method = null) {
       return api.DashboardWriteAsync(method ?? HttpMethod.Post, path, data, lifetime);
     }
+    static string Enc(string value) { return Uri.EscapeDataString(value); }
+    static decimal Decimal(object value) {
+      decimal amount;
+      // A missing or unreadable amount counts as zero.
+      return decimal.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Number, CultureInfo.InvariantCulture, out amount) ? amount : 0;
+    }
+    static string For(string value, string template) { return string.Format(NativeLanguage.Culture, NativeLanguage.Text(template), value); }
+    static string Idempotency(string seed) {
+      // The same seed always gives the same key, so the service recognises a resent write.
+      using (var sha = System.Security.Cryptography.SHA256.Create())
+        return string.Concat(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(seed)).Select(b => b.ToString("x2")));
+    }
+    void CloseDrawers(FrameworkElement origin) { PatientWorkspace.CloseDrawers(origin ?? this); }
+    void Warning(Exception error) {
+      setStatus(error is InvalidOperationException ? error.Message : NativeLanguage.Text("Impossible d’effectuer cette opération sur le poste."));
+    }
+    async Task LoadVisitProgress(CancellationToken token) {
+      // Only the visit progress is read again; records, plans and entries stay as loaded.
+      var value = await Read(patientPath + "/visit-progress");
+      token.ThrowIfCancellationRequested();
+      progress = Map(value);
+    }
+    Task LoadTimeline(CancellationToken token) { return LoadAsync(token); }
+    /// <summary>
+    /// Redraws the workspace's visit banner after a write that can change the visit; with reload
+    /// the pane reads everything again too.
+    /// </summary>
+    Task ShowVisit(bool reload) {
+      var workspace = PatientWorkspace.Owner(this);
+      if (workspace != null) workspace.RefreshVisitBanner();
+      return reload ? LoadAsync(lifetime) : Done();
+    }
+    Task ShowRadiograph(IDictionary<string, object> payload, string documentId) {
+      // The radiograph payload describes the file; without its own id it is the document's.
+      var file = new Dictionary<string, object>(payload);
+      if (Str(file, "id") == "") file["id"] = documentId;
+      return PatientFilesPane.PreviewRecordFile(this, api, patientId, new DayRow(file), lifetime, setStatus);
+    }
+    Task ScheduleFollowUp(string followUpId, string encounterId, string title, string staffMemberId, string startAt, string nextAppointment) {
+      // The booking carries the follow-up it serves; the form asks for practitioner and time.
+      return AppointmentForm(title, new { followUpId, sourceEncounterId = encounterId });
+    }
+    Task LoadAppointmentDrawer(StackPanel section, string id, string message) {
+      // A new version of the appointment: its block is rebuilt from the reloaded copy, followed by
+      // the message.
+      ShowAppointmentStatus(section, FindAppointment(id));
+      Text(section, message);
+      return Done();
+    }
+    async Task AddDocuments(StackPanel panel, string interventionId, string stepId) {
+      // The files tied to this plan (or to one of its steps) are listed under the plan.
+      var context = new Dictionary<string, object> { { "interventionId", interventionId } };
+      if (stepId != "") context["stepId"] = stepId;
+      var files = new PatientFilesPane(PatientWorkspace.Owner(this), api, patientId, access, setStatus, expired, context, false);
+      panel.Children.Add(files);
+      await files.LoadAsync(lifetime);
+    }
+    void AddPlanStepComposer(StackPanel pane, IDictionary<string, object> record, IDictionary<string, object> plan) {
+      var workspace = PatientWorkspace.Owner(this);
+      if (workspace == null) return;
+      // The consent is written for the whole plan; the list below reloads once one is saved.
+      var context = PlanContext(record);
+      var consents = new StackPanel(); pane.Children.Add(consents);
+      Func<Task> refresh = () => workspace.LoadClinicalEntries(consents, "consent", context, false, true);
+      ActionButton(pane, NativeLanguage.Text("Saisir un consentement"), () => { workspace.WriteClinicalDocument("consent", context, refresh); return Done(); });
+      workspace.WriteClinicalDocument("consent", context, refresh);
+    }
+    GroupFrame Group(string title) { return new GroupFrame { Header = title }; }
+    /// <summary>A titled section; a frame given as header lends it its title.</summary>
+    sealed class GroupFrame : StackPanel {
+      readonly ContentControl heading = new ContentControl { FontSize = 17, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 10, 0, 5) };
+      internal GroupFrame() { heading.SetResourceReference(Control.ForegroundProperty, "PatientText"); Children.Add(heading); }
+      internal object Header { get { return heading.Content; } set { heading.Content = value is GroupFrame ? ((GroupFrame)value).Header : value; } }
+    }
+    /// <summary>The signed-in account as "me" returns it.</summary>
+    sealed class Account {
+      internal readonly string FirstName, UserName, ActorRole; internal readonly Account AdMetadata;
+      internal Account(DayRow me) {
+        FirstName = me.Text("firstName"); UserName = me.Text("userName"); ActorRole = me.Text("actorRole");
+        if (me.Child("adMetadata") != null) AdMetadata = new Account(me.Child("adMetadata"));
+      }
+    }
+    Account auth;
 
     /// <summary>
     /// Key priority is encounter, then plan, then appointment. The context's interventionId wins

@@ -95,7 +95,7 @@ namespace CyteRel.Native
         static List<string> ToothChanges(ToothSnapshot before, ToothSnapshot after, bool initial = false)
         {
             var lines = new List<string>();
-            foreach (var choice in toothChoices)
+            foreach (var choice in toothFields)
             {
                 var selection = choice.Field == "toothSelection";
                 var older = selection ? before.Selection : Str(before.Data, choice.Field, choice.Default);
@@ -108,7 +108,7 @@ namespace CyteRel.Native
             // Fields not described individually are compared through their normalized JSON. mods
             // and interventions get their own lines, and anything else is summed up in one generic
             // line.
-            var others = before.Data.Keys.Union(after.Data.Keys).Except(toothChoices.Select(c => c.Field))
+            var others = before.Data.Keys.Union(after.Data.Keys).Except(toothFields.Select(c => c.Field))
                 .Except(new[] { "note", "caries", "fillingSurfaces" })
                 .Where(key => CompareValue(before.Data, key) != CompareValue(after.Data, key)).ToList();
             if (others.Remove("mods"))
@@ -128,7 +128,7 @@ namespace CyteRel.Native
             readonly IDictionary<string, object> latest;
             readonly string patient;
 
-            internal DocumentHistory(object snapshot, string patientId)
+            internal DocumentHistory(object snapshot, string patientId = null)
             {
                 latest = Map(snapshot);
                 patient = patientId;
@@ -274,7 +274,13 @@ namespace CyteRel.Native
         {
             internal readonly string Field, Title, Default;
             internal readonly string[] Values, Names;
+            internal readonly string Code, Template;
             internal ToothChoice(string field, string title, string defaultValue, string[] values, string[] names) { Field = field; Title = title; Default = defaultValue; Values = values; Names = names; }
+            /// <summary>
+            /// One state of a tooth: its value, the code drawn on the tooth, its artwork template and
+            /// its name. It is a one-value choice of the toothSelection field.
+            /// </summary>
+            internal ToothChoice(string value, string code, string template, string name) : this("toothSelection", name, value, new[] { value }, new[] { name }) { Code = code; Template = template; }
             internal string Caption(string value) { int i = Array.IndexOf(Values, value); return i < 0 ? value : NativeLanguage.Text(Names[i]); }
         }
 
@@ -299,6 +305,7 @@ namespace CyteRel.Native
             internal bool Imported { get { return imported; } }
 
             internal event Action SelectionUpdated;
+            Action atx { get { return SelectionUpdated; } }
             internal bool HasFile { get { return selected != null || localFile != null; } }
             internal string DocumentId { get { return selected == null ? "" : selected.Id; } }
 

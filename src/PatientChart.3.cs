@@ -164,12 +164,10 @@ namespace CyteRel.Native
                 // staged.
                 var file=localFile;using(var input=file.OpenRead())ValidateLocal(input);
                 var workspace=PatientWorkspace.Owner(chart);
-                var archived=await chart.api.CreateAttachmentAsync(chart.id,file.Name,new byte[]{},0,NativeMime.Infer(file.Name),chart.token).ConfigureAwait(true);
-                if(String.IsNullOrEmpty(Dip.Text(archived,"id")))return false;
+                if(!await Save().ConfigureAwait(true))return false;
                 // For a historical chart, the patient is reopened and false is returned, so the
                 // link is not completed from this view.
-                if(chart.historical){workspace?.OpenPatient(chart.id,chart.id);return false;}
-                selected=new DayRow(archived);imported=true;localFile=null;
+                if(chart.historical){workspace?.OpenPatient(chart.id);return false;}
                 UpdateSelection();
                 // Returns true only if this chart is still the current one in its workspace, or if
                 // it has no workspace.
@@ -186,11 +184,11 @@ namespace CyteRel.Native
                 await Restore();
             }
 
-            async Task Restore()
+            internal async Task Restore()
             {
                 try
                 {
-                    var value=await chart.AttachedRadio(tooth,chart.token).ConfigureAwait(true)as System.Collections.Generic.IDictionary<string,object>;
+                    var value=await chart.FindRadioInHistory(tooth,chart.token).ConfigureAwait(true)as System.Collections.Generic.IDictionary<string,object>;
                     // A choice the user made during the load wins over the restored link.
                     if(value==null||selectionChanged||chart.token.IsCancellationRequested)return;
                     selected=new DayRow(PatientChart.Get(value,"document"));
@@ -224,7 +222,7 @@ namespace CyteRel.Native
                 // The random name with CreateNew avoids clashing with an existing file.
                 // DeleteOnClose removes the temp copy when the stream is disposed, and
                 // FileShare.Delete permits that.
-                using(var temp=new FileStream(Path.Combine(Path.GetTempPath(),Guid.NewGuid().ToString("N")+".tmp"),FileMode.CreateNew,FileAccess.ReadWrite,FileShare.Read|FileShare.Delete,81920,FileOptions.Asynchronous|FileOptions.DeleteOnClose))
+                using(var temp=new FileStream(System.IO.Path.Combine(System.IO.Path.GetTempPath(),Guid.NewGuid().ToString("N")+".tmp"),FileMode.CreateNew,FileAccess.ReadWrite,FileShare.Read|FileShare.Delete,81920,FileOptions.Asynchronous|FileOptions.DeleteOnClose))
                 {
                     await chart.api.CopyRecordFileAsync(chart.id,document.Id,temp,cancellation);
                     // The copy leaves the position at the end, so it must be rewound before

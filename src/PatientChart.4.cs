@@ -145,7 +145,7 @@ namespace CyteRel.Native {
                             // the chart is showing.
                             IDictionary<string, object> version = id == currentId
                                 ? chart.source
-                                : await chart.HistoryVersion(summary, token);
+                                : await chart.ReadVersionSnapshot(summary, token);
                             token.ThrowIfCancellationRequested();
                             // The detail must match the summary's id and version and must hold
                             // chart data. Otherwise the whole page fails rather than comparing
@@ -314,7 +314,7 @@ namespace CyteRel.Native {
         }
 
         private sealed partial class RadiographDraft : StackPanel {
-            private async Task<bool> Save() {
+            internal async Task<bool> Save() {
                 if (localFile == null) {
                     return false;
                 }

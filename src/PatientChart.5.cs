@@ -44,7 +44,7 @@ namespace CyteRel.Native {
                 Date=Str(version,"updatedAt","");
             }
         }
-        async Task LoadAsync(CancellationToken cancellation){
+        internal async Task LoadAsync(CancellationToken cancellation){
             token=cancellation;
             var loaded=await api.DashboardReadAsync(Path+"latest",token);
             token.ThrowIfCancellationRequested();

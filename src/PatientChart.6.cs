@@ -14,7 +14,62 @@ using Microsoft.Win32;
 
 namespace CyteRel.Native {
     internal sealed partial class PatientChart : StackPanel {
+        // The radiograph card last opened and its file, previewed by PreviewFile.
+        private Button card;
+        private DayRow file;
         private async void PreviewFile() { await PatientFilesPane.PreviewRecordFile(card, api, id, file, token, status); }
+
+        /// <summary>
+        /// Images and DICOM files count as radiographs; a .dcm name counts whatever type the
+        /// service gave it.
+        /// </summary>
+        internal static bool IsRadiograph(DayRow document) {
+            var mime=document.Text("mimeType"); var name=document.Text("name").ToLowerInvariant();
+            return mime.StartsWith("image/",StringComparison.OrdinalIgnoreCase) || mime=="application/dicom" || name.EndsWith(".dcm",StringComparison.Ordinal) || name.EndsWith(".dicom",StringComparison.Ordinal);
+        }
+
+        private FrameworkElement RadiographCard(DayRow radiograph) {
+            var holder=new FileCard{chart=this,file=radiograph};
+            var preview=new Image{Stretch=System.Windows.Media.Stretch.Uniform};
+            holder.card=PatientFilesPane.DocumentCard(radiograph.Text("name"),PatientPaneControls.Date(radiograph.Text("createdAt")),preview,()=>{card=holder.card;file=radiograph;PreviewFile();});
+            holder.card.Loaded+=async(sender,args)=>{
+                if(preview.Source!=null) return;
+                try { preview.Source=await holder.Preview(token); }
+                catch(UnauthorizedAccessException) { holder.Fail(); }
+                catch(Exception) { }
+            };
+            return holder.card;
+        }
+
+        /// <summary>
+        /// Finds the radiograph link of a tooth in one chart version. True when the version says
+        /// something about that tooth, also when its radiograph was removed (radio is then null),
+        /// so older versions do not bring a removed radiograph back.
+        /// </summary>
+        private bool FindRadio(IDictionary<string, object> snapshot, string tooth, out IDictionary<string, object> radio) {
+            var extensions=Map(Get(Map(Get(Map(snapshot),"chartData")),"extensions"));
+            object linked;
+            if(Map(Get(extensions,radioIndex)).TryGetValue(tooth,out linked)) { radio=linked as IDictionary<string,object>; return true; }
+            var last=Get(extensions,radiographKey) as IDictionary<string,object>;
+            // The single link of a version counts only for this patient and this tooth.
+            radio=last!=null && Str(last,"patientId","")==id && Str(last,"tooth","")==tooth ? last : null;
+            return radio!=null;
+        }
+
+        /// <summary>
+        /// Writes the tooth's radiograph into the draft when it was changed: as the link of the
+        /// version and in the index of all teeth, where a removal stays as an empty entry.
+        /// </summary>
+        private void SaveRadioLinks(IDictionary<string, object> draft, RadiographDraft radiograph) {
+            if(radiograph==null || !radiograph.Changed) return;
+            var link=radiograph.Link();
+            var extensions=new Dictionary<string,object>(Map(Get(draft,"extensions")));
+            var index=new Dictionary<string,object>(Map(Get(extensions,radioIndex)));
+            index[radiograph.Tooth]=link; extensions[radioIndex]=index;
+            if(link!=null) extensions[radiographKey]=link;
+            else if(Get(extensions,radiographKey) is IDictionary<string,object> last && Str(last,"tooth","")==radiograph.Tooth) extensions.Remove(radiographKey);
+            draft["extensions"]=extensions;
+        }
         
         private async Task<IDictionary<string, object>> FindRadioInHistory(string tooth, CancellationToken cancellation) {
             var source = this.source;
@@ -36,7 +91,7 @@ namespace CyteRel.Native {
                     // Rows up to and including the current version are skipped, so only versions
                     // listed after it are searched.
                     if(!foundCurrent) { foundCurrent=version==current; continue; }
-                    var snapshot=await HistoryVersion(row,cancellation);
+                    var snapshot=await ReadVersionSnapshot(row,cancellation);
                     if(FindRadio(snapshot,tooth,out radio)) return radio;
                 }
                 if(!Flag(listed,"hasMore",false)) break;

@@ -57,6 +57,11 @@ namespace CyteRel.Native
             new ToothChoice("missing-with-implant", "ABI", "broken", NativeLanguage.Text("Absence avec implant")),
             new ToothChoice("reserved", "OBS", "cap-dark", NativeLanguage.Text("Surveillance"))
         };
+        // The fields offered as lists in the tooth editor and compared field by field in the
+        // history: the state of the tooth, whose values are the choices above.
+        private static readonly ToothChoice[] toothFields = {
+            new ToothChoice("toothSelection", "État de la dent", "tooth-base", toothChoices.Select(c => c.Default).ToArray(), toothChoices.Select(c => c.Names[0]).ToArray())
+        };
         /// <summary>Whether the record uses the primary dentition.</summary>
         internal bool IsPrimary { get { return dentition == "PRIMARY"; } }
         /// <summary>Whether the record is a pediatric record.</summary>
@@ -106,7 +111,7 @@ namespace CyteRel.Native
             var document=Map(snapshot); historical=true; source=new Dictionary<string,object> {{"version",number},{"numbering",system??storedNumbering},{"dentition",savedDentition},{"chartData",Get(document,"chartData")}}; ReadChart(true); Display(false);
             // The saved time is parsed with the current culture and shown with the application's
             // culture. When it does not parse, only the version number is shown.
-            if(Map(version).TryGetValue("updated_at",out var savedAt)) Children.Add(PatientWorkspace.Note(NativeLanguage.Text(DateTime.TryParse(Convert.ToString(savedAt,System.Globalization.CultureInfo.CurrentCulture),out var date)?"Version "+number+" · enregistrée le "+date.ToString("d",System.Globalization.CultureInfo.GetCultureInfo(NativeLanguage.Culture))+" · Lecture seule":"Version "+number+" · Lecture seule"),13,Brushes.SteelBlue));
+            if(Map(version).TryGetValue("updated_at",out var savedAt)) Children.Add(PatientWorkspace.Note(NativeLanguage.Text(DateTime.TryParse(Convert.ToString(savedAt,System.Globalization.CultureInfo.CurrentCulture),out var date)?"Version "+number+" · enregistrée le "+date.ToString("d",NativeLanguage.Culture)+" · Lecture seule":"Version "+number+" · Lecture seule"),13,Brushes.SteelBlue));
         }
 
         private void ReadChart(bool resetDisplay)
@@ -459,6 +464,187 @@ namespace CyteRel.Native
                 // JSON.
                 return Convert.ToBase64String(output.ToArray());
             }
+        }
+
+        private static BitmapSource ReadToothCapture(string image)
+        {
+            // A missing or unreadable picture gives null, so the caller draws the tooth instead.
+            if(string.IsNullOrEmpty(image))return null;
+            try{using(var input=new MemoryStream(Convert.FromBase64String(image))){var bitmap=new BitmapImage();bitmap.BeginInit();bitmap.StreamSource=input;bitmap.CacheOption=BitmapCacheOption.OnLoad;bitmap.EndInit();bitmap.Freeze();return bitmap;}}
+            catch(Exception){return null;}
+        }
+
+        // The version named in a write: the id of the chart version loaded and checked as current.
+        private string version{get{return Str(source,"id","");}}
+        // The before and after pictures of the teeth changed by the last save, as stored with it.
+        private readonly Dictionary<string,object> documentCaptures=new Dictionary<string,object>();
+        private bool Edentulous{get{return Flag(Map(Get(chart,"globals")),"edentulous",false)||Str(source,"globalStatus","")=="EDENTULOUS";}}
+
+        /// <summary>
+        /// Stores with the draft a picture of each tooth whose state changed, before and after,
+        /// with the fingerprint of each state and the version it was taken from, so the history
+        /// can show them later.
+        /// </summary>
+        private void AddToothCaptures(IDictionary<string,object> draft,string savedDentition,string globalStatus)
+        {
+            var before=new Dictionary<string,object>{{"chartData",chart},{"dentition",Str(source,"dentition","PERMANENT")},{"globalStatus",Str(source,"globalStatus","")}};
+            var after=new Dictionary<string,object>{{"chartData",draft},{"dentition",savedDentition},{"globalStatus",globalStatus}};
+            var captured=new Dictionary<string,object>();
+            foreach(var key in jaws.SelectMany(jaw=>jaw))
+            {
+                int fdi=int.Parse(key,System.Globalization.CultureInfo.InvariantCulture);
+                var old=new ToothSnapshot(before,key,fdi);var now=new ToothSnapshot(after,key,fdi);
+                if(old.Fingerprint()==now.Fingerprint())continue;
+                captured[key]=new Dictionary<string,object>{{"before",EncodeToothCapture(DrawToothCapture(fdi,old))},{"beforeState",old.Fingerprint()},{"after",EncodeToothCapture(DrawToothCapture(fdi,now))},{"afterState",now.Fingerprint()}};
+            }
+            documentCaptures.Clear();documentCaptures["previousId"]=Str(source,"id","");documentCaptures["previousVersion"]=Str(source,"version","");documentCaptures["teeth"]=captured;
+            var extensions=new Dictionary<string,object>(Map(Get(draft,"extensions")));extensions[captureKey]=new Dictionary<string,object>(documentCaptures);draft["extensions"]=extensions;
+        }
+
+        /// <summary>
+        /// Saves a new version through SaveAsync and redraws the chart from it. A failure is
+        /// reported in the status line; the result tells whether the version was saved.
+        /// </summary>
+        private async Task<bool> Commit(Func<IDictionary<string,object>> changes,string preset,RadiographDraft radiograph)
+        {
+            try
+            {
+                await SaveAsync(changes,preset,radiograph);
+                Display(false);status(NativeLanguage.Text("Odontogramme enregistré."));
+                PatientWorkspace.Owner(this)?.SessionRecordSaved(NativeLanguage.Text("Odontogramme"));
+                return true;
+            }
+            catch(OperationCanceledException){return false;}
+            catch(UnauthorizedAccessException ex){PatientWorkspace.Owner(this)?.Fail(ex);return false;}
+            catch(Exception ex){status(NativeLanguage.Text("Impossible d’enregistrer.")+" "+ex.Message);return false;}
+        }
+
+        private FrameworkElement NoteCard(string note)
+        {
+            var card=new StackPanel();
+            card.Children.Add(PatientWorkspace.Text(NativeLanguage.Text("Note clinique générale"),15,true));
+            if(historical)card.Children.Add(PatientWorkspace.Text(note.Length==0?NativeLanguage.Text("Aucune note."):note,14));
+            else
+            {
+                var box=new TextBox{Text=note,AcceptsReturn=true,TextWrapping=TextWrapping.Wrap,MinHeight=64,Margin=new Thickness(0,0,0,6)};
+                System.Windows.Automation.AutomationProperties.SetName(box,NativeLanguage.Text("Note clinique générale"));card.Children.Add(box);
+                System.Windows.Controls.Button save=null;
+                save=Button(NativeLanguage.Text("Enregistrer la note"),async()=>{save.IsEnabled=false;try{await Commit(()=>{var draft=new Dictionary<string,object>(chart);draft["generalNote"]=box.Text.Trim();return draft;},null,null);}finally{save.IsEnabled=true;}});
+                save.HorizontalAlignment=HorizontalAlignment.Left;card.Children.Add(save);
+            }
+            var frame=new Border{Child=card,Padding=new Thickness(10),Margin=new Thickness(0,4,0,6)};frame.SetResourceReference(StyleProperty,"DashCard");return frame;
+        }
+
+        /// <summary>
+        /// The dentition of the whole chart. Choosing another one saves a new version with it;
+        /// edentulism is kept in the globals, and a failed save puts the previous choice back.
+        /// </summary>
+        private UIElement DentitionOptions()
+        {
+            var row=new WrapPanel{Margin=new Thickness(0,4,0,2)};
+            var current=Edentulous?"EDENTULOUS":dentition;
+            foreach(var option in new[]{"PERMANENT","MIXED","PRIMARY","EDENTULOUS"})
+            {
+                var preset=option;
+                var choice=new RadioButton{Content=NativeLanguage.Text(preset=="PERMANENT"?"Dents permanentes":preset=="MIXED"?"Dentition mixte":preset=="PRIMARY"?"Dents de lait":"Édenté"),IsChecked=preset==current,IsEnabled=!historical,Margin=new Thickness(0,3,12,3),VerticalContentAlignment=VerticalAlignment.Center};
+                choice.SetResourceReference(Control.ForegroundProperty,"PatientText");
+                choice.Checked+=async(sender,args)=>{if(preset==current)return;if(!await Commit(()=>{var draft=new Dictionary<string,object>(chart);var globals=new Dictionary<string,object>(Map(Get(chart,"globals")));globals["edentulous"]=preset=="EDENTULOUS";draft["globals"]=globals;return draft;},preset,null))Display(false);};
+                row.Children.Add(choice);
+            }
+            return row;
+        }
+
+        /// <summary>
+        /// Draws one tooth from layered artwork: the template of its state (crown, with gum and
+        /// pulp when shown, or the occlusal face), then its carious faces, filled surfaces and
+        /// broken parts, and the code of its state. The arches face each other and the left side
+        /// is mirrored. A capture is drawn off screen, so its code takes a fixed brush.
+        /// </summary>
+        private FrameworkElement Artwork(int fdi,string selection,IDictionary<string,object> tooth,bool occlusal,bool capture)
+        {
+            var choice=toothChoices.FirstOrDefault(c=>c.Default==selection)??toothChoices[1];
+            var layers=new ToothLayers{Template=choice.Template,View=new Grid(),Tooth=tooth};
+            if(choice.Template!="none")
+            {
+                if(occlusal)layers.AddLayer("occlusal");else{if(showGum)layers.AddLayer("gum");layers.AddLayer("crown");if(showPulp)layers.AddLayer("pulp");}
+                var marks=new ToothLayers{Template="caries",View=layers.View,Tooth=tooth};
+                foreach(var face in Keys(tooth,"caries").Where(faceKeys.Contains))marks.AddLayer(face);
+                marks.Template="filling";
+                foreach(var surface in Keys(tooth,"fillingSurfaces").Where(fillKeys.Contains))marks.AddLayer(surface);
+                marks.Template="broken";
+                var parts=new[]{"mesial","distal","incisal"};
+                for(int i=0;i<parts.Length;i++)if(layers.Broken(parts[i],i))marks.AddLayer(parts[i]);
+            }
+            int quadrant=fdi/10;
+            layers.View.LayoutTransform=new ScaleTransform(quadrant==2||quadrant==3?-1:1,quadrant>=3&&!occlusal?-1:1);
+            var tile=new Grid{Height=occlusal?44:72};tile.Children.Add(layers.View);
+            if(choice.Code.Length>0&&choice.Default!="tooth-base")
+            {
+                var code=new TextBlock{Text=choice.Code,FontSize=10,FontWeight=FontWeights.Bold,HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=fdi<30?VerticalAlignment.Bottom:VerticalAlignment.Top};
+                if(capture)code.Foreground=Brushes.Black;else code.SetResourceReference(TextBlock.ForegroundProperty,"PatientText");
+                tile.Children.Add(code);
+            }
+            return tile;
+        }
+
+        /// <summary>
+        /// Opens the editor of one tooth in a drawer: the tooth preview beside its observations
+        /// and radiograph, and on a second tab its history across the saved versions. A
+        /// historical chart opens read-only.
+        /// </summary>
+        private void Edit(string key,string label,int fdi,bool occlusal)
+        {
+            var editor=new ToothEditor{outer=this,key=key,fdi=fdi,data=Map(Get(teeth,key)),form=new StackPanel(),Changes=new List<Action<IDictionary<string,object>>>()};
+            editor.Draft=editor.Tooth;
+            var labels=new ChoiceLabels{Choice=toothFields[0]};
+            // Milk teeth are offered at positions 1 to 5 only.
+            var filter=new MilkFilter{Labels=labels,OmitMilk=fdi%10>5};
+            var offered=Enumerable.Range(0,labels.Choice.Values.Length).Where(filter.Allowed).ToArray();
+            editor.Choice(labels.Choice.Field,labels.Choice.Title,offered.Select(labels.Value).ToArray(),offered.Select(labels.Name).ToArray(),DefaultSelection(fdi));
+            void Marks(string title,string field,string[] codes,string[] names,Func<int,bool> shown)
+            {
+                editor.form.Children.Add(PatientWorkspace.Text(NativeLanguage.Text(title),14,true));
+                var row=new WrapPanel();editor.form.Children.Add(row);var boxes=new List<CheckBox>();
+                for(int i=0;i<codes.Length;i++)
+                {
+                    if(!shown(i))continue;
+                    var box=new CheckBox{Content=NativeLanguage.Text(names[i]),Tag=codes[i],IsChecked=Keys(editor.data,field).Contains(codes[i]),IsEnabled=!historical,Margin=new Thickness(0,3,12,3)};
+                    box.SetResourceReference(Control.ForegroundProperty,"PatientText");row.Children.Add(box);boxes.Add(box);
+                }
+                // Recorded values that the form does not offer are kept as they are.
+                editor.Changes.Add(row2=>{row2[field]=Keys(editor.data,field).Where(value=>!codes.Contains(value)).Concat(boxes.Where(box=>box.IsChecked==true).Select(box=>(string)box.Tag)).ToArray();});
+            }
+            Marks("Faces cariées","caries",faceKeys,faceNames,editor.Face);
+            Marks("Surfaces obturées","fillingSurfaces",fillKeys,fillKeys.Select(fill=>fill.Replace("tooth-","").Replace("-fill","")).ToArray(),editor.Filling);
+            Marks("Observations","mods",new[]{"inflammation","parodontal"},new[]{"Inflammation","Atteinte parodontale"},i=>true);
+            editor.form.Children.Add(PatientWorkspace.Text(NativeLanguage.Text("Fractures"),14,true));
+            var fractures=new WrapPanel();editor.form.Children.Add(fractures);
+            foreach(var part in new[]{"Mesial","Distal","Incisal"})
+            {
+                var field="broken"+part;var box=new CheckBox{Content=NativeLanguage.Text(part.ToLowerInvariant()),IsChecked=Flag(editor.data,field,false),IsEnabled=!historical,Margin=new Thickness(0,3,12,3)};
+                box.SetResourceReference(Control.ForegroundProperty,"PatientText");fractures.Children.Add(box);
+                editor.Changes.Add(row=>{if(box.IsChecked==true)row[field]=true;else row.Remove(field);});
+            }
+            var note=PatientWorkspace.Input(editor.form,NativeLanguage.Text("Note clinique"),Str(editor.data,"note",""),true);note.IsReadOnly=historical;
+            editor.Changes.Add(new NoteChange{NoteField=note}.Apply);
+            editor.Radiograph=new RadiographDraft(this,key);editor.form.Children.Add(editor.Radiograph);
+            editor.Viewer=new PatientChartViewer(fdi,label,occlusal,editor.form,editor.Artwork);
+            // The preview follows every choice, and the radiograph view follows the file picked.
+            editor.form.AddHandler(System.Windows.Controls.Primitives.Selector.SelectionChangedEvent,new SelectionChangedEventHandler(editor.ToothSelect));
+            editor.form.AddHandler(System.Windows.Controls.Primitives.ButtonBase.ClickEvent,new RoutedEventHandler(editor.ForegroundSelect));
+            editor.Radiograph.SelectionUpdated+=editor.Refresh;
+            editor.Attach=editor.Attached;editor.Viewer.Loaded+=editor.Attach;editor.Viewer.Unloaded+=editor.Done;
+            editor.Tabs=new TabControl();editor.Tabs.Items.Add(new TabItem{Header=NativeLanguage.Text("Dent"),Content=editor.Viewer});
+            editor.History=new TabItem{Header=NativeLanguage.Text("Historique")};editor.Tabs.Items.Add(editor.History);
+            editor.Tabs.SelectionChanged+=editor.OnSelected;
+            var body=new StackPanel();body.Children.Add(editor.Tabs);
+            if(!historical)
+            {
+                System.Windows.Controls.Button save=null;
+                save=Button(NativeLanguage.Text("Enregistrer la dent"),async()=>{save.IsEnabled=false;try{if(await Commit(editor.Preview,null,editor.Radiograph))PatientWorkspace.CloseDrawer(body);}finally{save.IsEnabled=true;}});
+                save.HorizontalAlignment=HorizontalAlignment.Left;body.Children.Add(save);
+            }
+            PatientWorkspace.ShowDrawer(this,NativeLanguage.Text("Dent ")+label,body,true);
         }
 
     }

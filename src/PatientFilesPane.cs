@@ -307,7 +307,7 @@ internal sealed class PatientFilesPane:StackPanel{
    label.VerticalAlignment=VerticalAlignment.Center;label.Margin=new Thickness(2,0,0,3);AutomationProperties.SetLiveSetting(label,AutomationLiveSetting.Polite);toolbar.Children.Add(label);host.Children.Add(canvas);await Render();
   }
  }
- static async Task Export(ClinicApi api,string patientId,DayRow file,FrameworkElement owner,CancellationToken lifetime,Action<string> status)
+ internal static async Task Export(ClinicApi api,string patientId,DayRow file,FrameworkElement owner,CancellationToken lifetime,Action<string> status)
  {
   var dialog=new Microsoft.Win32.SaveFileDialog{Title=NativeLanguage.Text("Enregistrer une copie"),FileName=System.IO.Path.GetFileName(file.Text("name")),OverwritePrompt=true};if(dialog.ShowDialog(Window.GetWindow(owner))!=true)return;
   // The temporary copy goes in the destination's own folder, so File.Replace or File.Move stays on
@@ -322,6 +322,14 @@ internal sealed class PatientFilesPane:StackPanel{
    lifetime.ThrowIfCancellationRequested();if(File.Exists(destination))File.Replace(temp,destination,null);else File.Move(temp,destination);status(NativeLanguage.Text("Copie enregistrée."));
   }
   finally{if(File.Exists(temp))File.Delete(temp);}
+ }
+ /// <summary>
+ /// The text of an e-mail about to go out: to whom, from which delivery, and each piece by name.
+ /// </summary>
+ internal static string DeliveryPreview(string delivery,string recipient,IEnumerable<(string Kind,string Name)> documents)
+ {
+  var lines=new List<string>{NativeLanguage.Text("Aperçu de l’envoi"),NativeLanguage.Text("Destinataire : ")+recipient,NativeLanguage.Text("Séance : ")+delivery.Split('?').Skip(1).FirstOrDefault(),NativeLanguage.Text("Pièces jointes :")};
+  lines.AddRange(documents.Select(document=>"• "+document.Name));return string.Join("\n",lines);
  }
  internal static Button DocumentCard(string title,string subtitle,FrameworkElement preview,Action open)
  {

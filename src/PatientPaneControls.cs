@@ -74,6 +74,31 @@ namespace CyteRel.Native
             return data != null && data.TryGetValue(name, out value) ? Convert.ToString(value, CultureInfo.InvariantCulture) : "";
         }
 
+        internal static decimal Number(IDictionary<string, object> data, string name)
+        {
+            object value;
+            // A missing key or a null dictionary reads as 0.
+            return Convert.ToDecimal(data != null && data.TryGetValue(name, out value) ? value : null, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// Copies each listed key whose value is a non-empty string. Returns false as soon as a
+        /// listed key holds something other than a string; a null source copies nothing.
+        /// </summary>
+        internal static bool CopyIfPresent(IDictionary<string, object> source, IDictionary<string, object> target, string[] keys)
+        {
+            if (source == null) return true;
+            foreach (var key in keys)
+            {
+                object value;
+                if (!source.TryGetValue(key, out value) || value == null) continue;
+                var text = value as string;
+                if (text == null) return false;
+                if (text != "") target[key] = text;
+            }
+            return true;
+        }
+
         internal static string Date(string value, CultureInfo culture = null)
         {
             DateTimeOffset parsed;

@@ -17,7 +17,7 @@ namespace CyteRel.Native {
         /// invoice, prescription, consent or file tied to this session's context, then a two-step
         /// email send.
         /// </summary>
-        async Task LoadClosureAsync(StackPanel form, CancellationToken token) {
+        async Task LoadClosureAsync(string delivery, string path, IDictionary<string, object> context, StackPanel form, CancellationToken token) {
             var deliveryRead = api.DashboardReadAsync(delivery, token);
             var documentsRead = api.DashboardReadAsync(path + "/documents", token);
             var clinicalRead = api.DashboardReadAsync(path + "/clinical", token);
@@ -37,7 +37,7 @@ namespace CyteRel.Native {
             // returns.
             form.Children.Add(ActionButton(NativeLanguage.Text("Envoyer le rapport de soins"), delegate() {
                 ConfirmDelivery(canSend, delegate() {
-                new DeliveryCountClient() { BaseAddress = api.BaseAddress }.Send(recipient, delivery,
+                new DeliveryCountClient(api, token).Send(recipient, delivery,
                 "clinical-note:" + delivery, context);
                 }, delegate() { Notice.Text = NativeLanguage.Text("Rapport de soins envoyé."); });
             }));
@@ -113,7 +113,7 @@ namespace CyteRel.Native {
                 if(cachedConfig==null){
                     if(!canSend)throw new WarningException(NativeLanguage.Text("Cette action n’est pas disponible."));
                     const int settingsContext=(int)SettingsContext.ClinicalDocuments;
-                    var preview=new DeliveryCountClient(){BaseAddress=api.BaseAddress}.Preview(
+                    var preview=new DeliveryCountClient(api,token).Preview(
                         recipient,
                         delivery,
                         context,version,previous,nonce,settingsContext,null);
@@ -132,7 +132,7 @@ namespace CyteRel.Native {
                     int factTotal=(int)PatientPaneControls.Number(previewValue,"factCount");
                     int chartTotal=(int)PatientPaneControls.Number(previewValue,"chartCount");
                     int fileTotal=(int)PatientPaneControls.Number(previewValue,"fileCount");
-                    string [] lines=PatientFilesPane.DeliveryPreview(api.BaseAddress,delivery,PatientPaneControls.Str(previewValue,"destinataire"), documents.Select(d=>(d.Kind,d.Name))).Split(new []{"\n"},StringSplitOptions.None);
+                    string [] lines=PatientFilesPane.DeliveryPreview(delivery,PatientPaneControls.Str(previewValue,"destinataire"), documents.Select(d=>(d.Kind,d.Name))).Split(new []{"\n"},StringSplitOptions.None);
                     var body=new List<string>(lines);
                     // The four counts go after the sixth line of the text, or at the end if it is
                     // shorter. For example, a 4-line preview gets the counts as lines 5 to 8.
@@ -155,11 +155,11 @@ namespace CyteRel.Native {
                         // If the address the server previewed differs from the one loaded with the
                         // view, the send is refused and a new preview is required.
                         if(config.Recipient!=recipient)throw new WarningException(NativeLanguage.Text("L\u2018adresse indiqu\xe9e a chang\xe9. Rouvrez l\u2018aper\xe7u avant de confirmer."));
-                        var sentNonce=PatientPaneControls.Str(new DeliveryCountClient(){BaseAddress=api.BaseAddress}.Send(config.Recipient,delivery,context,version,previous,nonce,nonce,""),"status");
+                        var sentNonce=PatientPaneControls.Str(new DeliveryCountClient(api,token).Send(config.Recipient,delivery,context,version,previous,nonce,nonce,""),"status");
                         // "already_sent" counts as success, like "sent", so a repeated confirm is
                         // not reported as a failure. Any other status is shown as still in
                         // progress.
-                        Notice.Text=sentNonce=="sent"||sentNonce=="already_sent"?Nav.t("clinical","sendSuccess"):Nav.t("clinical","inProgress");
+                        Notice.Text=sentNonce=="sent"||sentNonce=="already_sent"?NativeLanguage.Text("Documents envoyés au patient."):NativeLanguage.Text("L’envoi est en cours de traitement.");
                     }catch(Exception ex){throw CleanDeliveryError(ex);}
                 }
             },delegate(){ EnableSendAssertions(form,documents); },null);
@@ -179,7 +179,7 @@ namespace CyteRel.Native {
         /// Lists the patient's treatment plans, narrowed by recordId and agreementId when they are
         /// set, and archives the chosen plan as a PDF in the patient record.
         /// </summary>
-        async Task CompleteTreatmentPlanAsync(StackPanel form, CancellationToken token) {
+        async Task CompleteTreatmentPlanAsync(string recordId, string agreementId, StackPanel form, CancellationToken token) {
             var id = patientId;
             var patientRoute = "patient/" + Uri.EscapeDataString(id);
             var readinessRead = api.DashboardReadAsync(patientRoute + "/interventions", token);
@@ -263,6 +263,128 @@ namespace CyteRel.Native {
                 // A single plan is preselected, and checking its radio also enables Save.
                 if (plans.Count == 1) radio.IsChecked = true;
             }
+        }
+
+        /// <summary>The complete treatment plan of the record, or of one agreement, archived as a PDF.</summary>
+        internal void CreateTreatmentPlanDocument(string recordId, string agreementId) {
+            RunSheet(NativeLanguage.Text("PDF du plan de traitement"), (form, token) => CompleteTreatmentPlanAsync(recordId, agreementId, form, token));
+        }
+
+        /// <summary>The types a stored file may have to go out as an e-mail attachment.</summary>
+        static readonly HashSet<string> DeliveryTypes = new HashSet<string> { "application/pdf", "image/jpeg", "image/png" };
+
+        /// <summary>What the service previewed for a delivery: only its recipient is kept.</summary>
+        sealed class PreviewConfig { public string Recipient; }
+
+        /// <summary>The settings a delivery preview is prepared with.</summary>
+        enum SettingsContext { ClinicalDocuments }
+
+        /// <summary>
+        /// A delivery of session documents through ClinicApi, answered before the caller goes on:
+        /// the care report, the preview of a selection, and its confirmed send. The delivery is
+        /// posted to its path without the query it was read with.
+        /// </summary>
+        sealed class DeliveryCountClient(ClinicApi api, CancellationToken token) {
+            internal sealed class PreviewReply(object preview, string checksum) {
+                internal object Preview { get; } = preview;
+                internal string Checksum { get; } = checksum;
+            }
+            IDictionary<string, object> Post(string delivery, object payload) {
+                return api.DeliverSessionDocumentsAsync(delivery.Split('?')[0], payload, token).GetAwaiter().GetResult() as IDictionary<string, object> ?? new Dictionary<string, object>();
+            }
+            internal IDictionary<string, object> Send(string recipient, string delivery, string report, IDictionary<string, object> context) {
+                return Post(delivery, new { source = context, recipient, documents = new[] { new { kind = "care_report", id = report } }, nonce = Guid.NewGuid().ToString("N"), confirmed = true });
+            }
+            internal PreviewReply Preview(string recipient, string delivery, IDictionary<string, object> context, string version, string selection, string nonce, int settings, string note) {
+                var reply = Post(delivery, new { source = context, recipient, version, selection, nonce, settings, note, preview = true });
+                return new PreviewReply(reply.TryGetValue("preview", out var preview) ? preview : null, reply.TryGetValue("checksum", out var checksum) ? checksum as string : null);
+            }
+            internal IDictionary<string, object> Send(string recipient, string delivery, IDictionary<string, object> context, string version, string selection, string nonce, string requestId, string note) {
+                return Post(delivery, new { source = context, recipient, version, selection, nonce, requestId, note, confirmed = true });
+            }
+        }
+
+        /// <summary>
+        /// Sends after a confirmation, then reports; nothing is sent without a usable address.
+        /// </summary>
+        void ConfirmDelivery(bool canSend, Action send, Action sent) {
+            if (!canSend) { Notice.Text = NativeLanguage.Text("Aucune adresse e-mail utilisable n’est enregistrée pour ce patient."); return; }
+            if (MessageBox.Show(Window.GetWindow(this), NativeLanguage.Text("Envoyer le rapport de soins au patient ?"), NativeLanguage.Text("Rapport de soins"), MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes) return;
+            try { send(); sent(); } catch (Exception error) { Fail(CleanDeliveryError(error)); }
+        }
+
+        static void AddSection(StackPanel form, string name) { var title = Text(name, 15, true); title.Margin = new Thickness(0, 12, 0, 4); form.Children.Add(title); }
+
+        /// <summary>A document button named for screen readers; with click, the button runs it.</summary>
+        static Button ApplyPreviewSupport(Button button, Action click = null) {
+            System.Windows.Automation.AutomationProperties.SetName(button, (button.Content as TextBlock)?.Text ?? "");
+            if (click != null) button.Click += (_, e) => click();
+            return button;
+        }
+
+        /// <summary>The message a failed document action leaves in the form.</summary>
+        static class SecurityText {
+            internal static void AssignError(StackPanel form, Button button, string message) { button.Click += (_, e) => form.Tag = message; }
+        }
+
+        /// <summary>
+        /// Runs one document action with the form held still; a failure shows the message the
+        /// clicked button assigned.
+        /// </summary>
+        async void Dispatch(StackPanel form, Func<Task> action) {
+            form.IsEnabled = false;
+            try { await action(); }
+            catch (UnauthorizedAccessException error) { Fail(error); }
+            catch (Exception error) { if (!(error is OperationCanceledException)) SetState(form, form.Tag as string ?? CleanDeliveryError(error).Message); }
+            finally { form.IsEnabled = true; form.Tag = null; }
+        }
+
+        /// <summary>The document defaults that papers are drawn with; empty without PRACTICE_VIEW.</summary>
+        static async Task<Dictionary<string, object>> PaperSettings(PatientWorkspace owner, ClinicApi api, CancellationToken token) {
+            return owner.access.Can("PRACTICE_VIEW") ? DocumentStudio.Map(new DayRow(await api.DashboardReadAsync("practice-configurations/document-defaults", token)).Get("value")) : new Dictionary<string, object>();
+        }
+        static DayRow StoredFile(string id, string name) { return new DayRow(new Dictionary<string, object> { { "id", id }, { "name", name }, { "mimeType", "" } }); }
+
+        /// <summary>A drawn document opens as its paper in a sheet; a stored file in the file preview.</summary>
+        static async Task PreviewRecord(PatientWorkspace owner, ClinicApi api, string patient, string kind, string id, IDictionary<string, object> context, Func<Dictionary<string, object>, FlowDocument> render, CancellationToken token) {
+            if (render == null) { await PatientFilesPane.PreviewRecordFile(owner, api, patient, StoredFile(id, NativeLanguage.Text("Document du dossier")), token, message => owner.Notice.Text = message); return; }
+            var paper = render(await PaperSettings(owner, api, token)); token.ThrowIfCancellationRequested();
+            owner.Present(NativeLanguage.Text("Aperçu"), new FlowDocumentScrollViewer { Document = paper, MinHeight = 600 }, true);
+        }
+
+        /// <summary>A drawn document is saved as a PDF; a stored file as a copy.</summary>
+        static async Task DownloadRecord(PatientWorkspace owner, ClinicApi api, string patient, string kind, string id, IDictionary<string, object> context, string name, Func<Dictionary<string, object>, FlowDocument> render, CancellationToken token) {
+            if (render == null) { await PatientFilesPane.Export(api, patient, StoredFile(id, name), owner, token, message => owner.Notice.Text = message); return; }
+            var paper = render(await PaperSettings(owner, api, token)); token.ThrowIfCancellationRequested();
+            var dialog = new Microsoft.Win32.SaveFileDialog { Title = NativeLanguage.Text("Enregistrer le PDF"), FileName = new string(name.Select(c => System.IO.Path.GetInvalidFileNameChars().Contains(c) ? '-' : c).ToArray()) + ".pdf", Filter = "PDF|*.pdf", OverwritePrompt = true };
+            if (dialog.ShowDialog(Window.GetWindow(owner)) != true) return;
+            using (var pdf = NativeRecordPdf.Create(paper)) File.WriteAllBytes(dialog.FileName, pdf.ToArray());
+            owner.Notice.Text = NativeLanguage.Text("Copie enregistrée.");
+        }
+
+        /// <summary>A stored file is copied to a temporary file and handed to the Windows print verb.</summary>
+        static async Task PrintRecord(PatientWorkspace owner, ClinicApi api, string patient, string kind, string id, IDictionary<string, object> context, string name, CancellationToken token) {
+            var copy = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N") + System.IO.Path.GetExtension(name));
+            using (var target = File.Create(copy)) await api.CopyRecordFileAsync(patient, id, target, token);
+            token.ThrowIfCancellationRequested();
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(copy) { Verb = "print", UseShellExecute = true });
+        }
+
+        FlowDocument RenderInvoice(IDictionary<string, object> invoice, Dictionary<string, object> settings) { return SessionInvoicePaper(PatientName.Text, invoice, settings); }
+
+        FlowDocument RenderClinical(DayRow payload, bool prescription, Dictionary<string, object> settings) {
+            return prescription ? PrescriptionViewer.CreatePaper(PatientName.Text, payload.Text("medication"), payload.Text("instructions"), payload, new DayRow(settings)) : ConsentPaper(PatientName.Text, payload, payload);
+        }
+
+        /// <summary>A failure as the user sees it: the cause of a wrapped failure, or the failure itself.</summary>
+        static Exception CleanDeliveryError(Exception error) { return error is AggregateException wrapped && wrapped.InnerException != null ? wrapped.InnerException : error; }
+
+        /// <summary>
+        /// After a send or a change of the pieces, the confirmation must be given again: every box
+        /// of the form other than the pieces' own is cleared.
+        /// </summary>
+        static void EnableSendAssertions(StackPanel form, List<DeliveryDocument> documents) {
+            foreach (var box in form.Children.OfType<CheckBox>().Where(box => !documents.Any(document => document.Checkbox == box))) box.IsChecked = false;
         }
     }
 }

@@ -70,17 +70,17 @@ namespace CyteRel.Native
                     AddDirectoryCell(row, DirectoryLabel(patient.Email.Length == 0 ? "—" : patient.Email, "PatientMuted", 13, false, true), showDirectoryAppointments ? 3 : 2);
                 }
                 AddDirectoryCell(row, HeaderIcon("DirectoryChevron", "PatientMuted", 14), row.ColumnDefinitions.Count - 1);
-                var button = new Button { Content = row, DataContext = patient, Style = (Style)FindResource("PatientDirectoryRow") };
+                var button = new Button { Content = row, DataContext = patient, Style = (Style)FindResource("PatientDirectoryRow"), IsEnabled = patient.Accessible };
                 AutomationProperties.SetName(button, string.Join(" · ", new[] { patient.DisplayName, patient.Phone, patient.Email, appointment == null ? null : appointment.Label, appointment == null ? null : appointment.Practitioner }.Where(s => !string.IsNullOrWhiteSpace(s))));
-                button.Click += (sender, e) => OpenPatient(patient.Id);
+                button.Click += (sender, e) => { if (patient.Id == "new") EditIdentity(null); else OpenPatient(patient.Id); };
                 DirectoryRows.Children.Add(button); if (focusedPatient != null && focusedPatient.Id == patient.Id) button.Focus();
             }
         }
         async void ShowHistory()
         {
             List<DayRow> history;
-            try { history = await Session.Call("patients/" + Uri.EscapeDataString(patientId) + "/odontogram"); }
-            catch (HttpRequestException) { ShowHistoryError(); return; }
+            try { history = DayRow.List(await api.DashboardReadAsync("patients/" + Uri.EscapeDataString(patientId) + "/odontogram", lifetime.Token)); }
+            catch (Exception error) { ShowHistoryError(error); return; }
             // History is ordered newest first by parsing createdAt on every comparison; a missing
             // or unparsable createdAt throws here and aborts the popup.
             var page = new PopupPage { MinWidth = 720 }; history.Sort((left, right) => DateTimeOffset.Parse(right.Text("createdAt")).CompareTo(DateTimeOffset.Parse(left.Text("createdAt"))));
@@ -97,15 +97,16 @@ namespace CyteRel.Native
                 {
                     // An item with a plan child is labelled as a treatment, one without as a
                     // diagnostic.
-                    DayRow item = DayRow.From(value); list.Children.Add(Line(item.Text("toothNumber") + " · " + item.Text("type"), new[] { item.Child("plan") == null ? "Diagnostic" : "Soin", version.Text("revision"), version.Text("createdAt") }));
+                    DayRow item = new DayRow(value); list.Children.Add(Line(item.Text("toothNumber") + " · " + item.Text("type"), new[] { item.Child("plan") == null ? "Diagnostic" : "Soin", version.Text("revision"), version.Text("createdAt") }));
                 }
             }
+            page.Children.Add(ActionButton(NativeLanguage.Text("Versions de l’odontogramme"), () => ShowOdontogramHistory(1)));
             Present("Soins", page, false);
         }
         void ShowOdontogramHistory(int page)
         {
             if (!access.Can("CLINICAL_MANAGE")) return; var path = PatientPath("odontogram/versions?page=" + page);
-            RunSheet(NativeLanguage.Text("Versions de l’odontogramme"), async (output, token) => output.Children.Add(Result(await Session.Call(path, HttpMethod.Get, null, token), "odontogram", "revision", row => new[] { "createdAt", "itemCount" })), false);
+            RunSheet(NativeLanguage.Text("Versions de l’odontogramme"), async (output, token) => output.Children.Add(Result(await api.DashboardReadAsync(path, token), "odontogram", "revision", row => new[] { "createdAt", "itemCount" })), false);
         }
         static string EntryName(string type) { switch (type) { case "prescription": return NativeLanguage.Text("Ordonnance"); case "consent": return NativeLanguage.Text("Consentement"); case "follow_up": return NativeLanguage.Text("Suivi"); case "encounter": return NativeLanguage.Text("Consultation"); } return type; }
         static string ConsentText(string value) { switch (value) { case "accepted": return NativeLanguage.Text("Accepté"); case "declined": case "refused": return NativeLanguage.Text("Refusé"); case "deferred": return NativeLanguage.Text("Décision reportée"); } return value; }
@@ -118,11 +119,10 @@ namespace CyteRel.Native
             if (FilesTab.IsSelected) LoadTab();
         }
         /// <summary>
-        /// The chosen plan's context is copied so the selection-page keys can be cleared without
-        /// altering the caller's dictionary, then the consent form reopens with an interventionId
-        /// present.
+        /// The patient's open treatment plans are offered; the consent form then reopens with the
+        /// chosen plan's context, so an interventionId is present.
         /// </summary>
-        internal void ChooseConsentPlan(Func<Task> refresh) { RunSheet(NativeLanguage.Text("Choisir le plan de traitement"), async (root, token) => { if (!await ClinicalDocuments.ChooseParent("consent", root, access, patientId, patientPhone.Text, context => { var child = new Dictionary<string, object>(context); child["documentSelectionPage"] = null; if (child.ContainsKey("documentSelectionContext")) child.Remove("documentSelectionContext"); WriteClinicalDocument("consent", child, refresh); }, token)) root.Children.Add(new TextBlock { Text = NativeLanguage.Text("Aucun plan de traitement disponible."), Margin = new Thickness(0, 8, 0, 0) }); }, false); }
+        internal void ChooseConsentPlan(Func<Task> refresh) { RunSheet(NativeLanguage.Text("Choisir le plan de traitement"), new cx { cqr = this, refresh = refresh }.cqt, false); }
         static void ClinicalField(StackPanel panel, string label, string value) { if (!string.IsNullOrWhiteSpace(value)) panel.Children.Add(Text(label + " · " + value, 14, false)); }
         static Wpf.FlowDocument ConsentPaper(string patient, DayRow payload, DayRow entry)
         {
@@ -150,18 +150,12 @@ namespace CyteRel.Native
         }
         async Task<Dictionary<string, object>> PrescriptionSnapshot(CancellationToken token)
         {
-            DayRow sheet;
-            // Any cancellation or HTTP failure yields null; callers treat null as the template
-            // being unavailable.
-            try { sheet = await Session.Call("practice-sheet", HttpMethod.Get, null, token); }
+            // Any cancellation or service failure yields null; callers treat null as the template
+            // being unavailable. The template is the practice's prescription template as the
+            // document defaults hold it.
+            try { return await LoadDocumentDefaults(token); }
             catch (OperationCanceledException) { return null; }
-            catch (HttpRequestException) { return null; }
-            Dictionary<string, object> template = null;
-            // The first prescription template with a non-empty value is taken, and any later one
-            // flagged isDefault replaces it, so the last default wins. Equals is called on the
-            // isDefault value itself, so the key must be present.
-            foreach (DayRow raw in sheet.List("templates")) { var row = DayRow.From(raw); if (row.Text("kind") == "prescription" && row.Text("value").Length > 0 && (template == null || row.Get("isDefault").Equals(true))) template = row.Values; }
-            return DocumentStudio.StableSnapshot(template, DocumentStudio.Map(sheet.Get("presentation")), "Ordonnance");
+            catch (InvalidOperationException) { return null; }
         }
         internal void WriteClinicalDocument(string type, IDictionary<string, object> context, Func<Task> refresh)
         {
@@ -189,7 +183,7 @@ namespace CyteRel.Native
                 // The generating flag keeps a second click from starting another snapshot fetch
                 // while one is in flight; updatePreview leaves the button disabled until the
                 // finally block resets it.
-                preview = ActionButton(NativeLanguage.Text("Aperçu de l’ordonnance"), async () => { if (generating || medication.Text.Trim().Length == 0 || instructions.Text.Trim().Length == 0) return; generating = true; preview.IsEnabled = false; try { var snapshot = await PrescriptionSnapshot(token); if (IsVisible && snapshot != null) OpenPrescription(medication.Text, instructions.Text, null, token, new DayRow { Values = snapshot }); } finally { generating = false; if (IsVisible) updatePreview(); } }); updatePreview = () => { var ready = medication.Text.Trim().Length > 0 && instructions.Text.Trim().Length > 0; if (!generating) preview.IsEnabled = ready; preview.ToolTip = ready ? NativeLanguage.Text("Voir le document tel qu’il sera imprimé") : NativeLanguage.Text("Renseignez le médicament et les instructions"); };
+                preview = ActionButton(NativeLanguage.Text("Aperçu de l’ordonnance"), async () => { if (generating || medication.Text.Trim().Length == 0 || instructions.Text.Trim().Length == 0) return; generating = true; preview.IsEnabled = false; try { var snapshot = await PrescriptionSnapshot(token); if (IsVisible && snapshot != null) OpenPrescription(medication.Text, instructions.Text, null, token, new DayRow(snapshot)); } finally { generating = false; if (IsVisible) updatePreview(); } }); updatePreview = () => { var ready = medication.Text.Trim().Length > 0 && instructions.Text.Trim().Length > 0; if (!generating) preview.IsEnabled = ready; preview.ToolTip = ready ? NativeLanguage.Text("Voir le document tel qu’il sera imprimé") : NativeLanguage.Text("Renseignez le médicament et les instructions"); };
                 medication.TextChanged += (sender, e) => updatePreview(); instructions.TextChanged += (sender, e) => updatePreview(); updatePreview(); form.Children.Add(preview);
             }
             else
@@ -211,7 +205,7 @@ namespace CyteRel.Native
                 values["type"] = type; values["title"] = prescription ? medication.Text : NativeLanguage.Text("Consentement reçu"); if (prescription) { values["content"] = instructions.Text; var presentation = await PrescriptionSnapshot(token); if (presentation == null) { SetState(form, NativeLanguage.Text("Le modèle d’ordonnance n’a pas pu être chargé."), true); return; } values["presentation"] = presentation; } else { if (decision == null) { SetState(form, NativeLanguage.Text("Sélectionnez la décision du patient."), true); return; } values["decision"] = decision; }
                 // The draft is cleared only after the post succeeds; a failed call leaves the
                 // typed text in place.
-                await Session.Call(path, HttpMethod.Post, values, token); draft.Clear(); if (refresh != null) await refresh(); ClinicalChanged(form);
+                await api.DashboardWriteAsync(HttpMethod.Post, path, values, token); draft.Clear(); if (refresh != null) await refresh(); InvalidateOtherDocumentList(form);
             }, () => clinicalDrafts.Remove(scope), null);
             Present(prescription ? NativeLanguage.Text("Rédiger une ordonnance") : NativeLanguage.Text("Saisir un consentement"), form, false);
         }
@@ -240,26 +234,19 @@ namespace CyteRel.Native
         void VisitAction(WrapPanel row, string caption, string path, object payload, string id, CancellationToken token)
         {
             var button = new Button { Content = caption, MinHeight = 32 }; row.Children.Add(button);
-            button.Click += async (sender, e) =>
-            {
-                button.IsEnabled = false;
-                // After a successful move the banner is reloaded and queue and agenda listeners
-                // are signalled so other views pick up the new status.
-                try { await Session.Call(path, HttpMethod.Patch, payload, token); if (token.IsCancellationRequested) return; LoadVisitBanner(id, token); Messages.RefreshBadge(); SyncBus.Signal("queue"); SyncBus.Signal("agenda"); }
-                catch (HttpRequestException exception) { MessageBox.Show(exception.Message, Strings.SessionName); }
-                finally { if (!token.IsCancellationRequested) button.IsEnabled = true; }
-            };
+            // The write, the care pane reload and the banner reload are ToggleLifecycle's.
+            button.Click += ToggleLifecycle(path, payload, id, token);
         }
         void ShowTeamShare()
         {
             var id = patientId;
             RunSheet(NativeLanguage.Text("Discuter avec l’équipe"), async (output, token) =>
             {
-                var patient = await Session.Call("patients/" + Uri.EscapeDataString(id), HttpMethod.Get, null, token); if (token.IsCancellationRequested) return;
-                var title = patient.Text("displayName", "fullName"); output.Children.Add(Text(title + " — " + patient.Text("phone") + " — " + patient.Text("email"), 15, true));
-                var contacts = await Session.Call("messages/contacts", HttpMethod.Get, null, token); if (token.IsCancellationRequested) return;
+                var patient = new DayRow(await api.DashboardReadAsync("patients/" + Uri.EscapeDataString(id), token)); if (token.IsCancellationRequested) return;
+                var title = patient.Name; output.Children.Add(Text(title + " — " + patient.Text("phone") + " — " + patient.Text("email"), 15, true));
+                var contacts = new DayRow(await api.DashboardReadAsync("messages/contacts", token)); if (token.IsCancellationRequested) return;
                 // Only contacts whose delivery flag is exactly true can be picked as recipients.
-                var recipients = contacts.List("recipients").Where(r => r.Get("delivery").Equals(true)).ToArray();
+                var recipients = DayRow.List(contacts.Get("recipients")).Where(r => Equals(r.Get("delivery"), true)).ToArray();
                 // Recipients are keyed as "sessionUserId|profileId"; a duplicate key keeps the
                 // later contact.
                 var lookup = new Dictionary<string, DayRow>(); foreach (var recipient in recipients) lookup[recipient.Text("sessionUserId") + "|" + recipient.Text("profileId")] = recipient;
@@ -300,7 +287,7 @@ namespace CyteRel.Native
                     // Sharing fields are attached only for direct or team targets; a personal
                     // message goes out as a plain message without the patient id.
                     if (target != null) { payload["dentalStaff"] = true; payload["patientId"] = id; payload["shareTarget"] = target; if (recipient != null) { var row = lookup[recipient]; payload["shareTargetName"] = row.Text("displayName"); payload["shareTargetInitials"] = row.Text("initials"); } }
-                    await Session.Call("messages", HttpMethod.Post, payload, token); CancelSheet();
+                    await api.DashboardWriteAsync(HttpMethod.Post, "messages", payload, token); CancelSheet();
                 }, CancelSheet, null); message.Focus();
             }, false);
         }
@@ -314,7 +301,7 @@ namespace CyteRel.Native
         {
             try
             {
-                var bytes = await Session.Download("patients/" + Uri.EscapeDataString(id) + "/photo", token);
+                var bytes = await api.ReadPatientPhotoAsync(id, token);
                 if (token.IsCancellationRequested) return;
                 // Decoding runs off the UI thread at 88 pixels wide; the frozen result is then
                 // assigned on the UI thread.
@@ -322,14 +309,15 @@ namespace CyteRel.Native
                 if (token.IsCancellationRequested) return;
                 PhotoImage.Source = decoded; PhotoImage.Visibility = Visibility.Visible; PhotoFallback.Visibility = Visibility.Collapsed;
             }
-            catch (ObjectDisposedException) {} catch (OperationCanceledException) {} catch (HttpRequestException) {} catch (FileFormatException) {}
+            catch (ObjectDisposedException) {} catch (OperationCanceledException) {} catch (HttpRequestException) {} catch (FileFormatException) {} catch (NotSupportedException) {} catch (InvalidOperationException) {}
+            catch (UnauthorizedAccessException error) { if (!token.IsCancellationRequested) Fail(error); }
         }
         void ShowPhoto(bool existing)
         {
             var id = patientId;
             RunSheet(NativeLanguage.Text("Photo du patient"), async (output, token) =>
             {
-                var patient = await Session.Call("patients/" + Uri.EscapeDataString(id), HttpMethod.Get, null, token);
+                var patient = new DayRow(await api.DashboardReadAsync("patients/" + Uri.EscapeDataString(id), token));
                 if (token.IsCancellationRequested) return;
                 // The photo is shown only when both hash fields agree; the comparison goes through
                 // Text, so two missing values also match.
@@ -338,27 +326,27 @@ namespace CyteRel.Native
                 {
                     try
                     {
-                        var bytes = await Session.Download("patients/" + Uri.EscapeDataString(id) + "/photo", token);
+                        var bytes = await api.ReadPatientPhotoAsync(id, token);
                         if (token.IsCancellationRequested) return;
                         var image = new BitmapImage(); using (var memory = new System.IO.MemoryStream(bytes)) { image.BeginInit(); image.CacheOption = BitmapCacheOption.OnLoad; image.StreamSource = memory; image.EndInit(); image.Freeze(); }
                         if (token.IsCancellationRequested) return;
                         output.Children.Add(new Border { Width = 260, Height = 260, CornerRadius = new CornerRadius(12), Background = Brushes.LightGray, Margin = new Thickness(0, 0, 0, 16), Child = new Image { Source = image, Stretch = Stretch.Uniform, Width = 240, Height = 240 } });
                     }
                     catch (OperationCanceledException) { return; }
-                    catch (HttpRequestException) { if (!existing && !token.IsCancellationRequested) { PhotoRemoved(); output.Children.Add(new TextBlock { Text = NativeLanguage.Text("La photo n’est plus disponible.") }); } else if (!token.IsCancellationRequested) output.Children.Add(new TextBlock { Text = NativeLanguage.Text("La photo n’a pas pu être lue.") }); }
+                    catch (Exception error) when (error is HttpRequestException || error is InvalidOperationException) { if (!existing && !token.IsCancellationRequested) { PhotoRemoved(); output.Children.Add(new TextBlock { Text = NativeLanguage.Text("La photo n’est plus disponible.") }); } else if (!token.IsCancellationRequested) output.Children.Add(new TextBlock { Text = NativeLanguage.Text("La photo n’a pas pu être lue.") }); }
                     catch (FileFormatException) { if (!existing && !token.IsCancellationRequested) { PhotoRemoved(); output.Children.Add(new TextBlock { Text = NativeLanguage.Text("La photo n’est plus disponible.") }); } else if (!token.IsCancellationRequested) output.Children.Add(new TextBlock { Text = NativeLanguage.Text("La photo n’a pas pu être affichée.") }); }
                 }
                 var actions = new UniformGrid { Rows = 1, Columns = 3, Margin = new Thickness(0, 0, 0, 12) }; output.Children.Add(actions);
                 // Imports are capped at 8 MiB (8 × 1024 × 1024 = 8388608 bytes) and at most 2048
                 // pixels per side, then redrawn and re-encoded as JPEG quality 90 so the server
                 // always receives JPEG. Any decode failure ends in the generic format message.
-                var upload = ActionButton(existing ? "Remplacer" : "Importer", () => { RunSheet(existing ? NativeLanguage.Text("Remplacer la photo") : NativeLanguage.Text("Importer une photo"), async (form, saveToken) => { var picker = new OpenFileDialog { Filter = NativeLanguage.Text("Images|*.jpg;*.jpeg;*.png") }; if (picker.ShowDialog() != true) { CancelSheet(); return; } try { var bytes = System.IO.File.ReadAllBytes(picker.FileName); if (bytes.Length > 8388608) throw new InvalidOperationException("La photo dépasse 8 Mo."); ImageSource image; using (var memory = new System.IO.MemoryStream(bytes)) { var source = BitmapFrame.Create(memory, BitmapCreateOptions.IgnoreColorProfile, BitmapCacheOption.OnLoad); if (source.Width < 128 || source.PixelWidth > 2048 || source.PixelHeight > 2048) throw new FileFormatException(); var visual = new DrawingVisual(); using (var drawing = visual.RenderOpen()) drawing.DrawImage(source, new Rect(0, 0, source.PixelWidth, source.PixelHeight)); RenderOptions.SetBitmapScalingMode(visual, BitmapScalingMode.HighQuality); var rendered = new RenderTargetBitmap(source.PixelWidth, source.PixelHeight, 96, 96, PixelFormats.Pbgra32); rendered.Render(visual); var encoder = new JpegBitmapEncoder { QualityLevel = 90 }; encoder.Frames.Add(BitmapFrame.Create(rendered)); using (var encoded = new System.IO.MemoryStream()) { encoder.Save(encoded); bytes = encoded.ToArray(); } image = DecodePatientPhoto(bytes, 128); } await Session.Upload("PUT", "patients/" + Uri.EscapeDataString(id) + "/photo", bytes, NativeLanguage.Text("portrait.jpg"), "image/jpeg", saveToken); if (saveToken.IsCancellationRequested) return; PhotoImage.Source = image; AccountFrame.State = "photo"; if (FilesTab != null) { FilesTab.Content = null; if (FilesTab.IsSelected) LoadTab(); } CancelSheet(); } catch (OperationCanceledException) { CancelSheet(); } catch (HttpRequestException) { SetState(form, "La photo n’a pas pu être enregistrée."); } catch (UnauthorizedAccessException) { SetState(form, "Autorisez CyteRel à accéder à ce fichier pour enregistrer la photo."); } catch (Exception) { SetState(form, "La photo doit être un fichier JPEG ou PNG de 128 pixels minimum et de 8 Mo maximum."); } }, false); });
+                var upload = ActionButton(existing ? "Remplacer" : "Importer", () => { RunSheet(existing ? NativeLanguage.Text("Remplacer la photo") : NativeLanguage.Text("Importer une photo"), async (form, saveToken) => { var picker = new OpenFileDialog { Filter = NativeLanguage.Text("Images|*.jpg;*.jpeg;*.png") }; if (picker.ShowDialog() != true) { CancelSheet(); return; } try { var bytes = System.IO.File.ReadAllBytes(picker.FileName); if (bytes.Length > 8388608) throw new InvalidOperationException("La photo dépasse 8 Mo."); ImageSource image; using (var memory = new System.IO.MemoryStream(bytes)) { var source = BitmapFrame.Create(memory, BitmapCreateOptions.IgnoreColorProfile, BitmapCacheOption.OnLoad); if (source.Width < 128 || source.PixelWidth > 2048 || source.PixelHeight > 2048) throw new FileFormatException(); var visual = new DrawingVisual(); using (var drawing = visual.RenderOpen()) drawing.DrawImage(source, new Rect(0, 0, source.PixelWidth, source.PixelHeight)); RenderOptions.SetBitmapScalingMode(visual, BitmapScalingMode.HighQuality); var rendered = new RenderTargetBitmap(source.PixelWidth, source.PixelHeight, 96, 96, PixelFormats.Pbgra32); rendered.Render(visual); var encoder = new JpegBitmapEncoder { QualityLevel = 90 }; encoder.Frames.Add(BitmapFrame.Create(rendered)); using (var encoded = new System.IO.MemoryStream()) { encoder.Save(encoded); bytes = encoded.ToArray(); } image = DecodePatientPhoto(bytes, 128); } var portrait = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "portrait.jpg"); System.IO.File.WriteAllBytes(portrait, bytes); await api.SavePatientPhotoAsync(id, portrait, saveToken); if (saveToken.IsCancellationRequested) return; PhotoImage.Source = image; PhotoImage.Visibility = Visibility.Visible; PhotoFallback.Visibility = Visibility.Collapsed; hasPatientPhoto = true; if (FilesTab != null) { FilesTab.Content = null; if (FilesTab.IsSelected) LoadTab(); } CancelSheet(); } catch (OperationCanceledException) { CancelSheet(); } catch (HttpRequestException) { SetState(form, "La photo n’a pas pu être enregistrée."); } catch (UnauthorizedAccessException) { SetState(form, "Autorisez CyteRel à accéder à ce fichier pour enregistrer la photo."); } catch (Exception) { SetState(form, "La photo doit être un fichier JPEG ou PNG de 128 pixels minimum et de 8 Mo maximum."); } }, false); });
                 actions.Children.Add(upload);
                 if (existing)
                 {
                     // Deleting sends a null photo field on the patient record rather than calling
                     // the photo endpoint.
-                    var delete = ActionButton("Supprimer", () => { RunSheet(NativeLanguage.Text("Supprimer la photo"), async (form, saveToken) => { try { await Session.Call("patients/" + Uri.EscapeDataString(id), HttpMethod.Patch, new Dictionary<string, object> { { "photo", null } }, saveToken); if (saveToken.IsCancellationRequested) return; PhotoRemoved(); if (FilesTab != null) { FilesTab.Content = null; if (FilesTab.IsSelected) LoadTab(); } CancelSheet(); } catch (OperationCanceledException) { CancelSheet(); } catch (HttpRequestException) { SetState(form, "La photo n’a pas pu être supprimée."); } }, false); }); actions.Children.Add(delete);
+                    var delete = ActionButton("Supprimer", () => { RunSheet(NativeLanguage.Text("Supprimer la photo"), async (form, saveToken) => { try { await api.DashboardWriteAsync(new HttpMethod("PATCH"), "patients/" + Uri.EscapeDataString(id), new Dictionary<string, object> { { "photo", null } }, saveToken); if (saveToken.IsCancellationRequested) return; PhotoRemoved(); if (FilesTab != null) { FilesTab.Content = null; if (FilesTab.IsSelected) LoadTab(); } CancelSheet(); } catch (OperationCanceledException) { CancelSheet(); } catch (HttpRequestException) { SetState(form, "La photo n’a pas pu être supprimée."); } }, false); }); actions.Children.Add(delete);
                 }
             }, false);
         }
@@ -415,25 +403,82 @@ namespace CyteRel.Native
             FeedbackAction.Content = tone == "" ? null : FeedbackChoiceLabel(tone); FeedbackAction.Tag = tone == "" ? FindResource("SmileMark") : FeedbackMark(tone); FeedbackAction.ToolTip = tone == "" ? NativeLanguage.Text("Satisfaction du patient") : NativeLanguage.Text("Dernier retour · ") + FeedbackAction.Content + " · " + FeedbackDate(response.Text("submittedAt")); AutomationProperties.SetName(FeedbackAction, (string)FeedbackAction.ToolTip);
             if (tone == "") { FeedbackAction.ClearValue(BackgroundProperty); FeedbackAction.SetResourceReference(ForegroundProperty, "IdentityInk"); } else { FeedbackAction.SetResourceReference(BackgroundProperty, "Feedback" + tone + "Gradient"); FeedbackAction.SetResourceReference(ForegroundProperty, "Feedback" + tone + "Text"); }
         }
-        async void LoadFeedbackBadge(string id, CancellationToken token)
-        {
-            if (!access.Can("NPS_MANAGE")) return;
-            try
-            {
-                var latest = await Session.Call("patients/" + Uri.EscapeDataString(id) + "/nps?page=1&pageSize=1", HttpMethod.Get, null, token);
-                // A page without sentiment or score is treated as having no feedback unless
-                // Require returns true for the patients/nps check.
-                if (!token.IsCancellationRequested && Text(latest, "response.sentiment").Length == 0 && Text(latest, "response.score").Length == 0 && !Require(token, "patients", "nps")) latest = null;
-                if (!token.IsCancellationRequested) SetFeedbackBadge(latest);
-            }
-            catch (OperationCanceledException) {}
-            catch (HttpRequestException) { if (!token.IsCancellationRequested) SetFeedbackBadge(null); }
-        }
         static string FeedbackPath(string id) { return "patients/" + Uri.EscapeDataString(id) + "/nps"; }
         /// <summary>
         /// With no feedback on record, users who can manage patients get the entry form; everyone
         /// else sees the history.
         /// </summary>
         void FeedbackClick(object sender, RoutedEventArgs e) { if (latestFeedback == null && access.Can("PATIENT_MANAGE")) OpenFeedbackForm(); else ShowFeedback(1); }
+        /// <summary>A page shown in a sheet: its parts are stacked from the top.</summary>
+        sealed class PopupPage : StackPanel { }
+        /// <summary>
+        /// A cancelled read shows nothing; any other failure goes through Fail, which reports an
+        /// expired session or shows the notice.
+        /// </summary>
+        void ShowHistoryError(Exception error) { if (!(error is OperationCanceledException)) Fail(error); }
+        /// <summary>One listed entry: its title, then its non-empty details on a muted line.</summary>
+        UIElement Line(string title, string[] details)
+        {
+            var entry = new StackPanel { Margin = new Thickness(0, 4, 0, 6) };
+            entry.Children.Add(Text(title, 14, true));
+            var detail = Text(string.Join(" · ", details.Where(value => !string.IsNullOrWhiteSpace(value))), 12.5, false); detail.SetResourceReference(TextBlock.ForegroundProperty, "PatientMuted");
+            entry.Children.Add(detail);
+            return entry;
+        }
+        /// <summary>
+        /// Lists the items of a page read from the service: each line is titled by titleKey, and
+        /// the fields that details names for the item follow it.
+        /// </summary>
+        UIElement Result(object page, string kind, string titleKey, Func<DayRow, string[]> details)
+        {
+            var list = new StackPanel(); AutomationProperties.SetName(list, kind);
+            var rows = DayRow.List(new DayRow(page).Get("items"));
+            if (rows.Count == 0) list.Children.Add(Text(NativeLanguage.Text("Aucune version enregistrée."), 14, false));
+            foreach (var row in rows) list.Children.Add(Line(row.Text(titleKey), details(row).Select(row.Text).ToArray()));
+            return list;
+        }
+        /// <summary>A captioned group added to the parent; the caller fills it.</summary>
+        static StackPanel Note(Panel parent, string caption)
+        {
+            var group = new StackPanel { Margin = new Thickness(0, 8, 0, 6) };
+            group.Children.Add(Text(caption, 14, true));
+            parent.Children.Add(group);
+            return group;
+        }
+        /// <summary>A wrapped message in the given size and colour.</summary>
+        internal static TextBlock Note(string message, double size, Brush ink)
+        {
+            var note = Text(message, size, false); note.Foreground = ink;
+            return note;
+        }
+        /// <summary>
+        /// Shows the sheet's state line, added once at the end of the form; an error is drawn in the
+        /// danger colour.
+        /// </summary>
+        static void SetState(StackPanel form, string message, bool error = true)
+        {
+            var state = form.Children.OfType<TextBlock>().FirstOrDefault(block => Equals(block.Tag, "state"));
+            if (state == null) { state = Text("", 14, false); state.Tag = "state"; form.Children.Add(state); }
+            state.Text = NativeLanguage.Text(message);
+            state.SetResourceReference(TextBlock.ForegroundProperty, error ? "PatientDanger" : "PatientText");
+        }
+        /// <summary>Closes the sheet on top, if one is shown.</summary>
+        void CancelSheet() { if (Overlay.Visibility == Visibility.Visible) Dismiss(); }
+        /// <summary>The header goes back to the initials once the photo is gone.</summary>
+        void PhotoRemoved()
+        {
+            hasPatientPhoto = false;
+            PhotoImage.Source = null; PhotoImage.Visibility = Visibility.Collapsed; PhotoFallback.Visibility = Visibility.Visible;
+        }
+        /// <summary>
+        /// Reads a dotted path such as "response.score" through the row's children; a missing part
+        /// reads as "".
+        /// </summary>
+        static string Text(DayRow row, string path)
+        {
+            var parts = path.Split('.');
+            for (var i = 0; row != null && i < parts.Length - 1; i++) row = row.Get(parts[i]) is IDictionary<string, object> ? row.Child(parts[i]) : null;
+            return row == null ? "" : row.Text(parts[parts.Length - 1]);
+        }
     }
 }

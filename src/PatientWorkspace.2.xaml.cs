@@ -39,6 +39,7 @@ sealed class DeliveryDocument
 {
 public string Kind;
 public string Id;
+public string Name;
 public CheckBox Checkbox;
 public int Size;
 // Read the optionally overridden paper template only when the selected
@@ -46,6 +47,28 @@ public int Size;
 public Func<Dictionary<string, object>, FlowDocument> Paper;
 }
 
+/// <summary>The session document delivery of the open patient.</summary>
+string DeliveryPath() { return "patients/" + Uri.EscapeDataString(patientId) + "/sessions/document-delivery"; }
+/// <summary>The session's context as the delivery names its source; the same pairs make its query.</summary>
+static Dictionary<string, string> DeliverySource(IDictionary<string, object> context) { return (context ?? new Dictionary<string, object>()).Where(pair => pair.Value is string || pair.Value is ValueType).ToDictionary(pair => pair.Key, pair => Convert.ToString(pair.Value, System.Globalization.CultureInfo.InvariantCulture)); }
+static string DeliveryQuery(Dictionary<string, string> source) { return string.Join("&", source.Select(pair => Uri.EscapeDataString(pair.Key) + "=" + Uri.EscapeDataString(pair.Value))); }
+internal void SendCareReport(IDictionary<string, object> context)
+{ var source = DeliverySource(context); var path = DeliveryPath();
+RunSheet(NativeLanguage.Text("Envoyer le rapport de soins"), (form, token) => SendCareReportAsync(path, source, DeliveryQuery(source), form, token)); }
+internal void SendSessionDocuments(IDictionary<string, object> context)
+{ var patient = PatientName.Text; var path = DeliveryPath();
+RunSheet(NativeLanguage.Text("Envoyer les documents de la séance"), (form, token) => SendSessionDocumentsAsync(patient, path + "?" + DeliveryQuery(DeliverySource(context)), path, context, form, token)); }
+/// <summary>
+/// Shows where the e-mail goes. True when the delivery names an e-mail address; otherwise the
+/// form says that the patient has none and nothing can be sent.
+/// </summary>
+bool DisplayDeliveryAddress(StackPanel form, DayRow delivery)
+{ var address = delivery.Text("recipient").Trim(); var usable = address.Contains("@");
+var line = Text(usable ? NativeLanguage.Text("Destinataire · ") + address : NativeLanguage.Text("Aucune adresse e-mail utilisable n’est enregistrée pour ce patient."), 14, usable); line.FlowDirection = usable ? FlowDirection.LeftToRight : line.FlowDirection;
+if (!usable) line.SetResourceReference(TextBlock.ForegroundProperty, "PatientDanger"); form.Children.Add(line); return usable; }
+/// <summary>An invoice of the session as its printed paper.</summary>
+static FlowDocument SessionInvoicePaper(string patient, IDictionary<string, object> invoice, Dictionary<string, object> config)
+{ return InvoicePaper.Render(config, NativeLanguage.Text("Facture"), patient, new DayRow(invoice), PatientPaneControls.Str(invoice, "reference")); }
 /// <summary>
 /// Builds the care-report confirmation card and sends that one report as a PDF. Send stays disabled
 /// until the address can be used and staff tick the confirmation.
@@ -121,7 +144,9 @@ if (document.Paper != null) { var paper = document.Paper(cachedConfig); using (v
 documents.Add(item); }
 // This check also covers a selection in which no item renders a PDF.
 if (total > DeliveryLimit) throw new InvalidOperationException(NativeLanguage.Text("Les pièces jointes dépassent 8 Mo. Sélectionnez moins de documents."));
-var sent = new DayRow(await api.DeliverSessionDocumentsAsync(delivery, new { source = context, recipient, documents, version, nonce, confirmed = true }, token)); if (!object.Equals(sent.Get("sent"), true)) throw new InvalidOperationException(NativeLanguage.Text("Le service d’e-mail n’a pas confirmé l’envoi.")); }, () => { Dismiss(); Present(NativeLanguage.Text("Documents envoyés"), new StackPanel { Children = { Text(NativeLanguage.Text("Pièces envoyées à ") + recipient + ".", 14) } }); }, () => SendCareReport(context));
+var sent = new DayRow(await api.DeliverSessionDocumentsAsync(delivery, new { source = context, recipient, documents, version, nonce, confirmed = true }, token)); if (!object.Equals(sent.Get("sent"), true)) throw new InvalidOperationException(NativeLanguage.Text("Le service d’e-mail n’a pas confirmé l’envoi.")); }, () => { Dismiss(); Present(NativeLanguage.Text("Documents envoyés"), new StackPanel { Children = { Text(NativeLanguage.Text("Pièces envoyées à ") + recipient + ".", 14) } }); });
+// The care report goes in its own e-mail, from its own sheet.
+form.Children.Add(ActionButton(NativeLanguage.Text("Envoyer le rapport de soins"), () => SendCareReport(context)));
 void add(string kind, string id, string label, bool check, int size, Func<Dictionary<string,object>,FlowDocument> render)
 { var item = new CheckBox { Content = Text(label, 14), IsChecked = check, Margin = new Thickness(0,5,0,4), MinHeight = 33 }; AutomationProperties.SetName(item, label); form.Children.Add(item); docs.Add(new DeliveryDocument { Kind = kind, Id = id, Checkbox = item, Size = size, Paper = render }); }
 // When the address cannot be used, no attachments are listed, so Send can never become enabled.
@@ -129,7 +154,9 @@ if (canSend)
 { var entry = session.Child("entry");
 // Cancelled invoices ("annulée") and invoices whose context does not match this session are left
 // out.
-foreach (var invoice in F.schemas.GetRows("invoice").Where(invoice => PatientPaneControls.Str(invoice,"statut")!="annulée" && PatientPaneControls.Matches(context, DocumentStudio.Get(invoice,"context") as IDictionary<string,object>))) add("invoice", DentistryBook.RecordId(invoice), NativeLanguage.Text("Facture du ")+PatientPaneControls.Date(PatientPaneControls.Str(invoice,"date")),false,64*1024,config => SessionInvoicePaper(patient, invoice, config));
+// The invoices are the patient's billing entries, read only with BILLING_MANAGE.
+var invoices = access.Can("BILLING_MANAGE") ? ListOf(new DayRow(await api.RecordBillingAsync(patientId, token)).Get("items")) : new List<IDictionary<string,object>>(); token.ThrowIfCancellationRequested();
+foreach (var invoice in invoices.Where(invoice => PatientPaneControls.Str(invoice,"statut")!="annulée" && PatientPaneControls.Matches(context, DocumentStudio.Get(invoice,"context") as IDictionary<string,object>))) add("invoice", PatientPaneControls.Str(invoice,"id"), NativeLanguage.Text("Facture du ")+PatientPaneControls.Date(PatientPaneControls.Str(invoice,"date")),false,64*1024,config => SessionInvoicePaper(patient, invoice, config));
 // The loop runs twice, first for the prescription and then for the consent. Either one is skipped
 // when it is absent or has an empty Id.
 foreach (var prescription in new[] { true, false }) { var payload = session.Child(prescription ? "prescription" : "consent"); if (payload == null || string.IsNullOrEmpty(payload.Id)) continue; add(prescription ? "prescription" : "consent", payload.Id, (prescription ? NativeLanguage.Text("Ordonnance du ") : NativeLanguage.Text("Consentement signé du "))+PatientPaneControls.Date(payload.Text("date")),false,prescription ? 128*1024 : 256*1024,config => prescription ? PrescriptionViewer.CreatePaper(patient, payload.Text("medication"), payload.Text("instructions"), entry) : ConsentPaper(patient, payload, entry)); }

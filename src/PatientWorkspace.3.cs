@@ -30,7 +30,7 @@ namespace CyteRel.Native
             catch (Exception ex) { if (!token.IsCancellationRequested) Fail(ex); }
         }
 
-        async void OpenPatient(string id)
+        internal async void OpenPatient(string id)
         {
             // Order matters: pending searches and the debounce timer are stopped first, then the
             // previous record's token is cancelled before a new one replaces it, so late replies
@@ -63,7 +63,7 @@ namespace CyteRel.Native
                 Notice.Text = "";
                 LoadTab();
                 LoadVisitBanner(id, token);
-                LoadFeedbackBadge(id, token);
+                LoadFeedback(id, token);
             }
             catch (Exception exception)
             {
@@ -89,9 +89,9 @@ namespace CyteRel.Native
             if (!ready || tab == null || tab.Content != null) return;
             var token = lifetime.Token;
             void Show(string m) { if (!token.IsCancellationRequested) Notice.Text = m; }
-            // The reload callback runs the changed handler only while this record is still open
-            // and a handler is set.
-            Action reload = () => { if (!token.IsCancellationRequested && changed != null) changed(); };
+            // The panes call this when the session has expired; it is reported only while this
+            // record is still open and a handler is set.
+            Action reload = () => { if (!token.IsCancellationRequested && SessionExpired != null) SessionExpired(); };
             StackPanel content;
             Func<CancellationToken, Task> loadPane;
             if (tab == OverviewTab)
@@ -141,7 +141,7 @@ namespace CyteRel.Native
             }
         }
 
-        async void RunSheet(string title, Func<StackPanel, CancellationToken, Task> build, bool fullWidth)
+        internal async void RunSheet(string title, Func<StackPanel, CancellationToken, Task> build, bool fullWidth = false)
         {
             var content = new StackPanel();
             var token = lifetime.Token;

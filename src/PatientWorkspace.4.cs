@@ -15,10 +15,51 @@ namespace CyteRel.Native
 {
     public partial class PatientWorkspace : UserControl
     {
+        /// <summary>The body of a request that carries no fields; it is sent as {}.</summary>
+        private sealed class EmptyPayload { }
+
+        /// <summary>
+        /// Edits a patient's identity; a null id starts a new patient. The saved record is opened
+        /// afterwards.
+        /// </summary>
         private sealed partial class IdentityEditor
         {
+            public PatientWorkspace workspace;
+            public string id;
+
+            /// <summary>Closing the portal sessions leaves the record open, with a notice.</summary>
+            public void Reopen()
+            {
+                this.workspace.PortalSessionsRevoked();
+            }
+
             internal sealed partial class IdentityForm
             {
+                public IdentityEditor editor;
+                public CancellationToken token;
+                public IDictionary<string, object> data;
+                public string firstName;
+                public string lastName;
+                public TextBox first;
+                public TextBox last;
+                public TextBox phone;
+                public TextBox email;
+                public TextBox address;
+                public string[] genders;
+                public ComboBox sex;
+                public DatePicker dob;
+                public string nextId;
+
+                public async Task Save()
+                {
+                    this.nextId = await this.editor.workspace.SavePatientAsync(this.editor.id, this.data, this.firstName, this.lastName, this.first, this.last, this.phone, this.email, this.address, this.genders, this.sex, this.dob, this.token);
+                }
+
+                public void Saved()
+                {
+                    this.editor.workspace.OpenSaved(this.nextId);
+                }
+
                 public async Task RevokePortal()
                 {
                     if (MessageBox.Show(Window.GetWindow(this.editor.workspace), NativeLanguage.Text("Fermer les sessions actives du portail pour ce patient ?"), NativeLanguage.Text("Portail patient"), MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes)

@@ -14,7 +14,18 @@ namespace CyteRel.Native {
     /// Builds an editable list for a patient section and saves it whole. Saving is refused if the
     /// server copy no longer serializes to the snapshot taken when the panel opened.
     /// </summary>
-    async Task InsuranceEditor(StackPanel list, CancellationToken token){
+    async Task InsuranceEditor(string section, StackPanel list, CancellationToken token, bool editing=false, IDictionary<string,object> opened=null){
+      // The section decides the keys and where the list is stored, as in EditCollection; the
+      // scope classes hold the entry editor.
+      var insurance=section=="insurance";var notes=section=="notes";var medical=!insurance&&!notes;
+      var keys=insurance?new[]{"provider","policyNumber","coverage","expiry","notes"}:notes?new[]{"title","description"}:new[]{"label","status","since","note"};
+      var collection=new CollectionScope{insurance=insurance,notes=notes,medical=medical,keys=keys,labels=insurance?new[]{"Organisme","N° de contrat","Couverture","Échéance (AAAA-MM-JJ)","Notes"}:notes?new[]{"Titre de la note","Contenu"}:new[]{"Libellé","Statut","Depuis","Note"},path=PatientPath(medical?"medical":section),workspace=this,section=section};
+      var path=collection.path;var medicalKeys=collection.keys;var medicalLabels=collection.labels;var scope=new CollectionScope.RecordScope{collection=collection,token=token};
+      IDictionary<string,object> medicalData;Dictionary<IDictionary<string,object>,string> legacyLabels;IList<IDictionary<string,object>> records;
+      IDictionary<string,object> FieldList(object item,string[] fieldKeys,string[] fieldLabels){scope.legacyLabels=legacyLabels;return scope.ToRecord(item);}
+      object RestoreLegacyFields(IDictionary<string,object> row){scope.legacyLabels=legacyLabels;return scope.ToStored(row);}
+      void DentalSheetEditor(StackPanel host,IList<IDictionary<string,object>> rows,IDictionary<string,object> item,Func<IList<IDictionary<string,object>>,Task> save,CancellationToken cancel){scope.records=rows;scope.persist=save;scope.token=cancel;scope.legacyLabels=legacyLabels;scope.Edit(item);}
+      void Refresh(){Dismiss();OpenPatient(patientId);}
       var current=await api.DashboardReadAsync(path,token);medicalData=medical?MedicalFields(current):new Dictionary<string,object>();legacyLabels=new Dictionary<IDictionary<string,object>,string>();
       records=medical?MedicalEntries(medicalData,section).Select(item=>FieldList(item,medicalKeys,medicalLabels)).ToList():ListOf(current);
       // The serialized JSON of the first read is the concurrency token. A change in key order or
@@ -48,6 +59,9 @@ namespace CyteRel.Native {
         Submit(list,kind=="unknown"?NativeLanguage.Text("Indiquer « À confirmer »"):NativeLanguage.Text("Indiquer « Non assuré »"),save,()=>Refresh());
       }
       }
+      // Opened for one entry, the list's editor comes up for it at once: the entry is found again
+      // in the fresh list by its id, or by its fields when it has none; null starts a new entry.
+      if(editing)edit(opened==null?null:records.FirstOrDefault(row=>Field(opened,"id")!=""?Field(row,"id")==Field(opened,"id"):keys.All(key=>Field(row,key)==Field(opened,key))));
     }
 
     async Task EmailEditor(StackPanel form,CancellationToken token){
@@ -85,12 +99,14 @@ namespace CyteRel.Native {
           await api.DashboardWriteAsync(HttpMethod.Post,"contact-center/messages",new{channel=(string)channel.SelectedItem=="SMS"?"sms":"whatsapp",to=System.Text.RegularExpressions.Regex.Replace(recipient.Text,"[^+\\d]",""),body,patientId,consent=true,smsOptOutAppended=true,requestId},token);
         }
       };
-      Submit(form,NativeLanguage.Text("Envoyer"),save,()=>CloseSheet());
+      Submit(form,NativeLanguage.Text("Envoyer"),save,CancelSheet);
     }
+
+    static void AddActionButton(Panel panel,string label,Action action){panel.Children.Add(ActionButton(label,action));}
 
     async Task clinicalActionSheet(StackPanel panel,CancellationToken token) {
       var info = await api.ReadPatientAsync(patientId, token);
-      var settings = await TenantConfiguration.ReadFeatureAsync(api, "practice", token);
+      var settings = await DocumentStudio.PracticeStyle(api, access, token);
       var values = new[] { info.DisplayName, info.BirthDate, info.Phone, NativeLanguage.Text("Fiche clinique") };
       // The first value, the display name, is skipped here because it is printed as the sheet
       // title instead. Empty values are dropped from the printed body.

@@ -16,6 +16,39 @@ namespace CyteRel.Native {
             }
         }
 
+        /// <summary>The state of one clinical entry list: where it is drawn, what it lists and how it reloads.</summary>
+        private sealed partial class cp {
+            public StackPanel panel;
+            public string filter;
+            public IDictionary<string,object> context;
+            public bool readOnly;
+            public PatientWorkspace cpd;
+            public CancellationToken token;
+            public string path;
+            public Func<Task> refresh;
+
+            public Task cpe() {
+                return cpd.LoadClinicalEntries(panel,filter,context,readOnly,false);
+            }
+
+            /// <summary>
+            /// "consent" lists consents and "documents" prescriptions and consents; any other filter
+            /// lists every entry. With a context, only the entries tied to it are kept.
+            /// </summary>
+            public bool cpf(DayRow entry) {
+                string type=entry.Text("type");
+                if(filter=="consent"&&type!="consent")return false;
+                if(filter=="documents"&&type!="prescription"&&type!="consent")return false;
+                DayRow payload=entry.Child("payload");
+                return context==null||payload!=null&&PatientPaneControls.Matches(context,payload.Get("context") as IDictionary<string,object>);
+            }
+        }
+
+        // Text parts are kept only when they have something to show.
+        static readonly Func<string,bool> arw=value=>!string.IsNullOrWhiteSpace(value), arx=arw, arz=arw, asa=arw;
+        // A thumbnail that meets an expired session reports it like any other part of the record.
+        Action ary { get { return ()=>Fail(new UnauthorizedAccessException()); } }
+
         private sealed class ClinicalEntryScope {
             public cp clinical;
             public DayRow entry;
@@ -40,7 +73,7 @@ namespace CyteRel.Native {
             }
 
             async Task FinalizeEntry() {
-                await clinical.cpd.api.DashboardWriteAsync(HttpMethod.Post,clinical.path+"/"+Uri.EscapeDataString(entry.Id)+"/finalize",new aw(),clinical.token);
+                await clinical.cpd.api.DashboardWriteAsync(HttpMethod.Post,clinical.path+"/"+Uri.EscapeDataString(entry.Id)+"/finalize",new { },clinical.token);
             }
 
             async void AfterFinalize() {
@@ -73,7 +106,7 @@ namespace CyteRel.Native {
             }
         }
 
-        internal async Task LoadClinicalEntries(StackPanel panel,string filter,IDictionary<string,object> context,bool readOnly,bool changed) {
+        internal async Task LoadClinicalEntries(StackPanel panel,string filter,IDictionary<string,object> context,bool readOnly,bool changed=false) {
             var scope=new cp();
             scope.panel=panel;
             scope.filter=filter;

@@ -10,10 +10,11 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using static CyteRel.Native.PatientPaneControls;
+using static CyteRel.Native.NativeInterop;
 
 namespace CyteRel.Native {
 public partial class PatientWorkspace : UserControl {
-    void ClinicalForm(string type, string title, string placeholder, string path, IDictionary<string,object> context, Func<Task> refresh, CancellationToken token) {
+    void ClinicalForm(string type, string title, string placeholder, string path, IDictionary<string,object> context, Func<Task> refresh, CancellationToken token, string clinicalScope, string initialScope, Panel legacyPanel, Action<Dictionary<string,string>> Render) {
         // The scope is read once, so the draft is saved and removed under the scope that was
         // current when the form opened.
         StackPanel form=Column(); string scope=clinicalScope;

@@ -11,6 +11,7 @@ using System.Windows.Ink;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.Win32;
+using static CyteRel.Native.NativeInterop;
 
 namespace CyteRel.Native;
 
@@ -34,6 +35,65 @@ public partial class PatientWorkspace : UserControl
             catch(Exception ex){if(!token.IsCancellationRequested)Fail(ex);}
             finally{if(!token.IsCancellationRequested){VisitBanner.IsEnabled=true;LoadVisitBanner(id,token);}}
         };
+    }
+    // The visit finalized last from this record; the documents sent after closing default to it.
+    IDictionary<string,object> closedVisit;
+    /// <summary>
+    /// Finalizes a visit from the care pane, then offers its documents by e-mail; ending the visit
+    /// that is running also redraws the arrival banner.
+    /// </summary>
+    internal async Task FinalizeVisitWithFollowUp(string personalPath,string appointmentId,string active,bool current)
+    {
+        await api.DashboardWriteAsync(HttpMethod.Post,personalPath,new{confirmation="FINALIZE",idempotencyKey=Guid.NewGuid().ToString("D"),createdAt=DateTimeOffset.UtcNow.ToString("O",System.Globalization.CultureInfo.InvariantCulture)},lifetime.Token);
+        closedVisit=new Dictionary<string,object>{{"appointmentId",appointmentId}};
+        if(current||active==appointmentId) RefreshVisitBanner();
+        SendSessionDocuments(closedVisit);
+    }
+    /// <summary>The documents of a closed session, by default the visit finalized last, by e-mail.</summary>
+    internal Task SendAdsForClose(IDictionary<string,object> context=null)
+    {
+        SendSessionDocuments(context??closedVisit??new Dictionary<string,object>());
+        return Task.CompletedTask;
+    }
+    /// <summary>The care report of a closed encounter, by e-mail.</summary>
+    internal Task SendTreatmentSummaryForClose(string encounterId)
+    {
+        SendCareReport(new Dictionary<string,object>{{"encounterId",encounterId}});
+        return Task.CompletedTask;
+    }
+    /// <summary>A document of a session, opened in the file preview as the PDF it is.</summary>
+    internal Task OpenAdPdf(string adId)
+    {
+        return PatientFilesPane.PreviewRecordFile(this,api,patientId,new DayRow(new Dictionary<string,object>{{"id",adId},{"name",NativeLanguage.Text("Document de la séance")},{"mimeType","application/pdf"}}),lifetime.Token,message=>Notice.Text=message);
+    }
+    internal async Task CreateFollowUp(object followUp)
+    {
+        await api.DashboardWriteAsync(HttpMethod.Post,"patients/"+Uri.EscapeDataString(patientId)+"/followups",followUp,lifetime.Token);
+    }
+    /// <summary>
+    /// Completes a follow-up, or reopens it, then reloads the care pane so that its state shows.
+    /// </summary>
+    internal async Task SetFollowUpStatus(string followUpId,bool complete)
+    {
+        var token=lifetime.Token;
+        var path="patients/"+Uri.EscapeDataString(patientId)+"/followups/"+Uri.EscapeDataString(followUpId)+"/"+(complete?"complete":"reopen");
+        var createdAt=DateTimeOffset.UtcNow.ToString("O",System.Globalization.CultureInfo.InvariantCulture);
+        await api.DashboardWriteAsync(HttpMethod.Post,path,complete?(object)new{idempotencyKey=Guid.NewGuid().ToString("D"),createdAt}:new{title=NativeLanguage.Text("Réouverture du suivi"),reason=NativeLanguage.Text("Modifié par l’équipe"),idempotencyKey=Guid.NewGuid().ToString("D"),createdAt},token);
+        if(OverviewTab.Content is ScrollViewer parent&&parent.Content is PatientCarePane pane&&!token.IsCancellationRequested)await pane.LoadAsync(token);
+    }
+    /// <summary>True while the chart is the one of the record's chart tab or of the sheet on top.</summary>
+    internal bool IsCurrent(PatientChart chart)
+    {
+        return ready&&(ReferenceEquals((ChartTab.Content as ScrollViewer)?.Content,chart)||Overlay.Visibility==Visibility.Visible&&SheetContent.IsAncestorOf(chart));
+    }
+    /// <summary>
+    /// A part of the session record was saved elsewhere: the notice says so and the overview is
+    /// built again the next time it shows.
+    /// </summary>
+    internal void SessionRecordSaved(string part)
+    {
+        Notice.Text=part+NativeLanguage.Text(" · enregistré.");
+        if(OverviewTab.Content is ScrollViewer&&!OverviewTab.IsSelected) OverviewTab.Content=null;
     }
     async Task<List<DayRow>> RecentEncountersAsync(string id,CancellationToken token)
     {
@@ -84,7 +144,9 @@ public partial class PatientWorkspace : UserControl
             body.Children.Add(Text(NativeLanguage.Text(existing?"Remplacez la photo du patient":"Ajoutez une photo au dossier"),14,false));
             Button choose=Button(NativeLanguage.Text("Choisir une photo"),NativeLanguage.Text("Sélectionner le fichier JPEG ou PNG"),Pick,false,NativeBrush("Border")); if(HighContrast) choose.BorderThickness=new System.Windows.Thickness(2);
             body.Children.Add(choose); body.Children.Add(selected);
-            Submit(body,NativeLanguage.Text("Enregistrer la photo"),Save,Opened,null,Delete);
+            Submit(body,NativeLanguage.Text("Enregistrer la photo"),Save,Opened,null);
+            // An existing photo can be deleted from the same sheet, after a confirmation.
+            if(existing) body.Children.Add(ActionButton(NativeLanguage.Text("Supprimer la photo"),Delete));
         }
         return Build;
     }

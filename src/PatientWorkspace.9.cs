@@ -99,6 +99,101 @@ namespace CyteRel.Native
             ShowFeedbackRows(body, rows);
             AddFeedbackPagination(body, result, ShowFeedbackInvitations);
         }
+        void ShowFeedback(int page)
+        {
+            var id = patientId;
+            RunSheet(NativeLanguage.Text("Satisfaction du patient"), (body, token) => OpenFeedback(id, page, body, token));
+        }
+        void ShowFeedbackInvitations(int page)
+        {
+            var id = patientId;
+            RunSheet(NativeLanguage.Text("Invitations de satisfaction"), (body, token) => OpenFeedbackInvitations(id, page, body, token));
+        }
+        /// <summary>
+        /// One line per answer or invitation: its date, its answer or delivery state and its
+        /// channel, then the comment when there is one.
+        /// </summary>
+        static void ShowFeedbackRows(StackPanel body, List<DayRow> rows)
+        {
+            foreach (var row in rows)
+            {
+                var response = row.Child("response");
+                var state = response == null ? FeedbackLabel(row.Status) : FeedbackChoiceLabel(FeedbackTone(response));
+                var when = FeedbackDate(response == null ? row.Text("createdAt") : response.Text("submittedAt"));
+                var entry = new StackPanel { Margin = new Thickness(0, 4, 0, 8) };
+                entry.Children.Add(Text(string.Join(" · ", new[] { when, state, FeedbackLabel(row.Text("source")), FeedbackLabel(row.Text("channel")) }.Where(v => !string.IsNullOrWhiteSpace(v))), 14, true));
+                var comment = response == null ? "" : response.Text("comment");
+                if (comment.Length > 0) entry.Children.Add(Text(comment, 14, false));
+                body.Children.Add(entry);
+            }
+        }
+        /// <summary>
+        /// Previous and next page buttons from the page's number, size and total; none when the
+        /// list fits on one page.
+        /// </summary>
+        static void AddFeedbackPagination(StackPanel body, DayRow result, Action<int> show)
+        {
+            int page = result.Get("page") == null ? 1 : (int)result.Number("page"), size = (int)result.Number("pageSize"), total = (int)result.Number("total");
+            var pages = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
+            if (page > 1) pages.Children.Add(ActionButton(NativeLanguage.Text("Page précédente"), () => show(page - 1)));
+            if (size > 0 && page * size < total) pages.Children.Add(ActionButton(NativeLanguage.Text("Page suivante"), () => show(page + 1)));
+            if (pages.Children.Count > 0) body.Children.Add(pages);
+        }
+        /// <summary>The latest answer: its face, its label and date, and the comment.</summary>
+        static UIElement FeedbackSummary(DayRow latest)
+        {
+            var response = latest.Child("response"); var tone = response == null ? "" : FeedbackTone(response);
+            var summary = new DockPanel { Margin = new Thickness(0, 4, 0, 12) };
+            var face = new System.Windows.Shapes.Path { Data = FeedbackMark(tone), Width = 36, Height = 36, Stretch = System.Windows.Media.Stretch.Uniform, StrokeThickness = 1.8, Margin = new Thickness(0, 0, 12, 0), VerticalAlignment = VerticalAlignment.Top };
+            face.SetResourceReference(System.Windows.Shapes.Shape.StrokeProperty, tone == "" ? "PatientMuted" : "Feedback" + tone + "Text");
+            summary.Children.Add(face);
+            var text = new StackPanel();
+            text.Children.Add(Text(FeedbackChoiceLabel(tone) + " · " + FeedbackDate(response == null ? latest.Text("createdAt") : response.Text("submittedAt")), 16, true));
+            if (response != null && response.Text("comment").Length > 0) text.Children.Add(Text(response.Text("comment"), 14, false));
+            summary.Children.Add(text);
+            return summary;
+        }
+        /// <summary>The chosen answer; choosing none is refused before anything is sent.</summary>
+        static string SelectedFeedback(RadioButton[] options)
+        {
+            var chosen = options.FirstOrDefault(option => option.IsChecked == true);
+            if (chosen == null) throw new InvalidOperationException(NativeLanguage.Text("Choisissez une réponse."));
+            return (string)chosen.Tag;
+        }
+        void OpenFeedbackForm() { OpenFeedbackWindow(false); }
+        void OpenPatientFeedbackScreen() { OpenFeedbackWindow(true); }
+        /// <summary>
+        /// The satisfaction questionnaire in its own window: for staff beside the record, or full
+        /// screen for the patient. The badge is read again once an answer was saved.
+        /// </summary>
+        void OpenFeedbackWindow(bool patientScreen)
+        {
+            var feedback = new FeedbackForm { id = patientId, requestId = Guid.NewGuid().ToString(), token = lifetime.Token, workspace = this };
+            feedback.window = new Window { Title = NativeLanguage.Text("Votre avis sur la visite"), Owner = Window.GetWindow(this), Width = 640, SizeToContent = SizeToContent.Height, WindowStartupLocation = WindowStartupLocation.CenterOwner, WindowState = patientScreen ? WindowState.Maximized : WindowState.Normal };
+            feedback.window.SetResourceReference(Window.BackgroundProperty, "PatientSurface");
+            var choices = new WrapPanel { Margin = new Thickness(0, 12, 0, 12) };
+            feedback.options = new[] { "positive", "neutral", "negative" }.Select(tone => new RadioButton { Content = FeedbackLabel(tone), Tag = tone, FontSize = patientScreen ? 28 : 18, Margin = new Thickness(0, 0, 24, 8), VerticalContentAlignment = VerticalAlignment.Center }).ToArray();
+            foreach (var option in feedback.options) choices.Children.Add(option);
+            feedback.comment = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 90, MaxLength = 2000, FontSize = patientScreen ? 20 : 14 };
+            feedback.notice = Text("", 14, false); feedback.notice.SetResourceReference(TextBlock.ForegroundProperty, "PatientDanger");
+            var send = ActionButton(NativeLanguage.Text("Envoyer"), feedback.Save); send.MinHeight = 40;
+            feedback.form = new StackPanel();
+            feedback.form.Children.Add(Text(NativeLanguage.Text("Comment s’est passée votre visite ?"), patientScreen ? 34 : 22, true));
+            feedback.form.Children.Add(choices);
+            feedback.form.Children.Add(new Label { Content = NativeLanguage.Text("Commentaire (facultatif)"), Target = feedback.comment, Padding = new Thickness(0, 6, 0, 3) });
+            feedback.form.Children.Add(feedback.comment); feedback.form.Children.Add(send); feedback.form.Children.Add(feedback.notice);
+            feedback.host = new Border { Child = feedback.form, Padding = new Thickness(28) };
+            feedback.close = new Button { Content = NativeLanguage.Text("Fermer"), MinHeight = 36, Margin = new Thickness(28, 0, 28, 20), HorizontalAlignment = HorizontalAlignment.Right };
+            feedback.close.Click += (sender, args) => feedback.window.Close();
+            var layout = new DockPanel(); DockPanel.SetDock(feedback.close, Dock.Bottom); layout.Children.Add(feedback.close); layout.Children.Add(feedback.host);
+            feedback.window.Content = layout;
+            feedback.window.Closing += feedback.KeepOpenWhileSending;
+            // Leaving the record closes the questionnaire, unless an answer is being sent.
+            var leaving = feedback.token.Register(feedback.CloseWhenSafe);
+            var id = patientId;
+            feedback.window.Closed += (sender, args) => { leaving.Dispose(); if (feedback.saved && !feedback.token.IsCancellationRequested) LoadFeedback(id, feedback.token); };
+            feedback.window.Show();
+        }
         sealed class FeedbackForm
         {
             public string id;

@@ -22,11 +22,13 @@ namespace CyteRel.Native {
         /// zone so a dropped pass raises no error.
         /// </summary>
         async Task<TimeZoneInfo> DirectoryTimeZone(CancellationToken token) {
-            if (!DashboardView.HasText(access.Clinic.TimeZone)) {
+            // The practice's zone is read only with PRACTICE_VIEW; without it the zone is blank.
+            var zoneId = access.Can("PRACTICE_VIEW") ? new DayRow(await api.DashboardReadAsync("practices/me", token)).Text("timeZone") : "";
+            if (!DashboardView.HasText(zoneId)) {
                 return TimeZoneInfo.Local;
             }
             try {
-                return TimeZoneInfo.FindSystemTimeZoneById(access.Clinic.TimeZone);
+                return PracticeClock.Find(zoneId);
             } catch (Exception error) {
                 DashboardLog.Warn("The clinic time zone cannot be read:", error);
                 if (token.IsCancellationRequested) {
@@ -41,6 +43,76 @@ namespace CyteRel.Native {
             internal string Description { get; } = description;
             internal string Treatment { get; } = treatment;
             internal string Practitioner { get; } = practitioner;
+        }
+        /// <summary>
+        /// One section of the record as the sheets read and write it: the section is read from its
+        /// path, counted in the sheet's form, and changed values are posted back, through post when
+        /// one is given, else to the section's own path.
+        /// </summary>
+        sealed class PatientDataSheet(PatientWorkspace owner, string path, string section, string[] parts, string title, Func<object, string[], object> select, Func<CancellationToken, Dictionary<string, object>, Task<object>> post, StackPanel form, bool editable) {
+            /// <summary>
+            /// A read: the section as stored, the fields that select narrows it to, and the page of
+            /// fields that later changes are applied to.
+            /// </summary>
+            internal sealed class SheetPage(object data, List<object> additionalData, IDictionary<string, object> page) {
+                internal object Data { get; } = data;
+                internal List<object> AdditionalData { get; } = additionalData;
+                internal IDictionary<string, object> Page { get; } = page;
+            }
+            CancellationToken token;
+            internal async Task<SheetPage> Read(CancellationToken cancel) {
+                token = cancel;
+                var raw = await owner.api.DashboardReadAsync(path, cancel);
+                cancel.ThrowIfCancellationRequested();
+                var fields = select == null ? null : select(raw, null);
+                return new SheetPage(raw, fields == null ? new List<object>() : new List<object> { fields }, (fields ?? raw) as IDictionary<string, object> ?? new Dictionary<string, object>());
+            }
+            /// <summary>
+            /// Counts what the section, or one part of it, holds: "Non renseigné", "1 élément
+            /// enregistré", "3 éléments enregistrés". The section's own count goes into the form.
+            /// </summary>
+            internal TextBlock Render(object data, string part = null) {
+                var value = select == null ? data : select(data, part == null ? parts : new[] { part });
+                var count = value is object[] entries ? entries.Length : value is IDictionary<string, object> fields ? fields.Values.Count(item => item != null && !"".Equals(item) && !(item is object[] empty && empty.Length == 0)) : 0;
+                var summary = Text(count == 0 ? NativeLanguage.Text("Non renseigné") : count == 1 ? NativeLanguage.Text("1 élément enregistré") : count + NativeLanguage.Text(" éléments enregistrés"), 13, false);
+                summary.SetResourceReference(TextBlock.ForegroundProperty, "PatientMuted");
+                System.Windows.Automation.AutomationProperties.SetAutomationId(summary, part == null ? section : section + "." + part);
+                if (part == null) { System.Windows.Automation.AutomationProperties.SetName(summary, title + " · " + summary.Text); form.Children.Add(summary); }
+                return summary;
+            }
+            /// <summary>
+            /// A save of the summary text (read when saving), the given fields and the status; a
+            /// status that the service settles comes back through setStatus.
+            /// </summary>
+            internal Func<Task> Commit(Func<string> letter, IDictionary<string, object> fields, Func<string> status, Action<string> setStatus, IDictionary<string, object> extra) {
+                return async () => {
+                    var values = fields == null ? new Dictionary<string, object>() : new Dictionary<string, object>(fields);
+                    if (letter != null) { values["letter"] = letter(); }
+                    if (status != null) { values["status"] = status(); }
+                    var saved = await Write(values, extra) as IDictionary<string, object>;
+                    if (setStatus != null && saved != null && Field(saved, "status").Length > 0) { setStatus(Field(saved, "status")); }
+                };
+            }
+            internal Task Send(IDictionary<string, object> values, IDictionary<string, object> extra = null) { return Write(values, extra); }
+            async Task<object> Write(IDictionary<string, object> values, IDictionary<string, object> extra) {
+                if (!editable) { throw new InvalidOperationException(NativeLanguage.Text("Cette rubrique est en lecture seule.")); }
+                var body = new Dictionary<string, object>(values);
+                if (extra != null) { foreach (var pair in extra) { body[pair.Key] = pair.Value; } }
+                return post != null ? await post(token, body) : await owner.api.DashboardWriteAsync(System.Net.Http.HttpMethod.Post, path, body, token);
+            }
+        }
+        /// <summary>
+        /// One line of the directory: a patient, or the "new" line that starts a record.
+        /// </summary>
+        sealed class PatientDirectoryRow(string name, string detail, string status, string id, string statusLabel = "", bool accessible = true, bool current = false, PatientSummary patient = null) {
+            internal string Name { get; } = name;
+            internal string Detail { get; } = detail;
+            internal string Status { get; } = status;
+            internal string Id { get; } = id;
+            internal string StatusLabel { get; } = statusLabel;
+            internal bool Accessible { get; } = accessible;
+            internal bool Current { get; } = current;
+            internal PatientSummary Patient { get; } = patient;
         }
         /// <summary>
         /// Builds at most one upcoming visit per patient, keyed by patientId. When appointments are
@@ -110,26 +182,30 @@ namespace CyteRel.Native {
         /// </summary>
         async void ReadDirectory() {
             CancellationToken token = lifetime.Token;
+            // A keystroke cancels this source, which marks the pass as stale.
+            var search = searching ?? (searching = new CancellationTokenSource());
             DirectoryHeader.Visibility = Visibility.Collapsed; DirectoryRows.Children.Clear();
             var loading = Text(NativeLanguage.Text("Chargement → en cours…"), 15, false);
             loading.SetResourceReference(TextBlock.ForegroundProperty, "PatientMuted");
             DirectoryRows.Children.Add(loading);
-            List<PatientSummary> people;
+            List<PatientSummary> people; bool hasNext = false;
             // Appointments are fetched once per pass of the directory, a year ahead,
             // and reused while paging.
             if (directoryAppointments == null) { directoryAppointments = LoadDirectoryAppointments(token); }
             var appointmentRequest = directoryAppointments;
             // Patients are awaited first, then the shared appointment task. A failure in either
             // one clears both, so the list shows as unreadable rather than half-filled.
-            try { people = await api.PatientsAsync(lifetime.Token); token.ThrowIfCancellationRequested(); upcoming = await appointmentRequest; }
+            try { var found = await api.SearchPatientsAsync(Search.Text, page, lifetime.Token); people = found.Items; hasNext = found.HasNext; token.ThrowIfCancellationRequested(); upcoming = await appointmentRequest; }
             catch (OperationCanceledException) { return; } catch (Exception error) { DashboardLog.Warn("The patient list cannot be read:", error); upcoming = null; people = null; }
             // After the awaits, the results are stale if the workspace lost its api, a record was
             // opened, or a search began. In any of those cases nothing is drawn.
-            if (api == null || patientId != null || searching.IsCancellationRequested) { return; }
+            if (api == null || patientId != null || search.IsCancellationRequested) { return; }
             ClearDirectoryRows();
+            PageLabel.Text = page.ToString(CultureInfo.InvariantCulture); Previous.IsEnabled = page > 1; Next.IsEnabled = hasNext;
             if (people == null) {
                 loading.Text = NativeLanguage.Text("Impossible de lire les patients.");
                 loading.SetResourceReference(TextBlock.ForegroundProperty, "PatientDanger");
+                DirectoryRows.Children.Add(loading);
                 return;
             }
             // Names in their reading order — first name alphabetically within the
@@ -139,7 +215,7 @@ namespace CyteRel.Native {
             // The first page hides unnamed records unless they are provisional. Later pages show
             // every patient.
             var shown = page == 1 ? (from item in parties where DashboardView.FriendlyName(item) != NativeLanguage.Text("Patient sans nom") || item.Status == "provisional" select item).ToList() : parties;
-            if (shown.Count == 0) { NativeNotices.SearchEmpty(NativeLanguage.Text("Aucun patient enregistré."), PatientLanguage.CanCreateRecord); return; }
+            if (shown.Count == 0) { DirectoryRows.Children.Add(DirectoryLabel(NativeLanguage.Text("Aucun patient enregistré."), "PatientMuted", 14)); return; }
             // The first page shows at most 41 patients followed by the "Nouveau patient" row.
             // Other pages show at most 250 rows.
             SetDirectoryRows(page == 1
@@ -148,7 +224,7 @@ namespace CyteRel.Native {
             );
             // The screen reader hears the page number and the patient count. For example, "1 · 12
             // personne visible".
-            NativeAccessibility.Announce(Profile, page + " · " + parties.Count + " " + (page == 1 && !searching.IsCancellationRequested ? NativeLanguage.Text("personne visible") : NativeLanguage.Text("patient(s) dans la page")));
+            NativeAccessibility.Announce(Directory, page + " · " + parties.Count + " " + (page == 1 && !search.IsCancellationRequested ? NativeLanguage.Text("personne visible") : NativeLanguage.Text("patient(s) dans la page")));
         }
         void DirectoryResized(object sender, SizeChangedEventArgs e) {
             // Rows are rebuilt only when the width crosses 720, not on every resize.
@@ -226,6 +302,25 @@ namespace CyteRel.Native {
             }
         }
         /// <summary>
+        /// True when content is the sheet on top of its workspace, found from the content or from
+        /// the window that holds it.
+        /// </summary>
+        internal static bool IsDrawer(DependencyObject owner, FrameworkElement content) {
+            var workspace = Owner(content) ?? Within(owner);
+            return workspace != null && workspace.Overlay.Visibility == Visibility.Visible && ReferenceEquals(workspace.SheetContent.Content, content);
+        }
+        /// <summary>Closes the sheet on top of the workspace in the window; nothing while a save runs.</summary>
+        internal static void HideDrawer(DependencyObject owner) {
+            var workspace = Within(owner);
+            if (workspace != null && !workspace.saving && workspace.Overlay.Visibility == Visibility.Visible) { workspace.Dismiss(); }
+        }
+        /// <summary>The visible workspace among the descendants of a window or element.</summary>
+        static PatientWorkspace Within(DependencyObject root) {
+            if (root is PatientWorkspace found) { return found.IsVisible ? found : null; }
+            for (var i = 0; root != null && i < VisualTreeHelper.GetChildrenCount(root); i++) { var inner = Within(VisualTreeHelper.GetChild(root, i)); if (inner != null) { return inner; } }
+            return null;
+        }
+        /// <summary>
         /// Acts only when origin is the top sheet or inside it, so a stale sheet cannot close
         /// another one. When parent then sits on top, it closes too.
         /// </summary>
@@ -246,6 +341,7 @@ namespace CyteRel.Native {
         void Present(string title, FrameworkElement body, bool fullWidth = false) {
             if (Overlay.Visibility == Visibility.Visible) {
                 sheets.Push(Tuple.Create(SheetTitle.Text, (FrameworkElement)SheetContent.Content, Keyboard.FocusedElement, SheetPanel.MaxWidth));
+                sheetRevision++;
             } else {
                 sheetTrigger = Keyboard.FocusedElement;
             }
@@ -263,6 +359,7 @@ namespace CyteRel.Native {
         /// it hides the overlay, re-enables the desk and refocuses the original trigger.
         /// </summary>
         void Dismiss() {
+            sheetRevision++;
             if (sheets.Count > 0) {
                 var previous = sheets.Pop();
                 SheetTitle.Text = previous.Item1;
@@ -302,6 +399,8 @@ namespace CyteRel.Native {
         /// half-filled sheet. Cancellation closes nothing and shows no message.
         /// </summary>
         internal static TextBox Input(StackPanel form, string label, string value = "", bool multiline = false) { var input = new TextBox { Text = value, AcceptsReturn = multiline, TextWrapping = multiline ? TextWrapping.Wrap : TextWrapping.NoWrap, MinHeight = multiline ? 64 : 34, Margin = new Thickness(0, 0, 0, 6) }; form.Children.Add(new Label { Content = label, Target = input, Padding = new Thickness(0, 6, 0, 3) }); form.Children.Add(input); return input; }
+        /// <summary>The choice equal to selected is chosen; null or an unknown value leaves none chosen.</summary>
+        internal static ComboBox Select(Panel form, string label, string[] choices, string selected) { var combo = new ComboBox { ItemsSource = choices, SelectedIndex = Array.IndexOf(choices, selected), MinHeight = 32 }; var field = new StackPanel { Margin = new Thickness(0, 0, 8, 0) }; field.Children.Add(new Label { Content = label, Target = combo, Padding = new Thickness(0, 6, 0, 3) }); field.Children.Add(combo); form.Children.Add(field); return combo; }
         internal static ComboBox Select(StackPanel form, string label, string[] choices, int selected = 0) { var combo = new ComboBox { ItemsSource = choices, SelectedIndex = selected, MinHeight = 32 }; form.Children.Add(new Label { Content = label, Target = combo, Padding = new Thickness(0, 6, 0, 3) }); form.Children.Add(combo); return combo; }
         /// <summary>
         /// The token is captured when the button is created. A save that finishes after the
@@ -403,7 +502,7 @@ namespace CyteRel.Native {
                             // required.
                             if (string.IsNullOrWhiteSpace(birthNameInput.Text) && string.IsNullOrWhiteSpace(firstInput.Text) && string.IsNullOrWhiteSpace(preferredInput.Text)) { throw new InvalidOperationException(NativeLanguage.Text("Nommez le patient avant de créer le dossier.")); }
                             await api.PostAsync(PatientPath("identity"), new Dictionary<string, object> { { "identifier", card == null ? "" : card.Text }, { "firstName", firstInput.Text }, { "lastName", "" }, { "birthName", birthNameInput.Text.Trim() }, { "preferredName", preferredInput.Text }, { "birthday", birthInput.Text.Trim() }, { "sex", female.IsChecked == true ? "female" : "male" }, { "maritalStatus", maritalInput.SelectedIndex <= 0 ? "" : ((string[]) maritalInput.ItemsSource)[maritalInput.SelectedIndex] }, { "email", emailInput.Text.Trim() }, { "phone", phoneInput.Text.Trim() }, { "address", addressInput.Text.Trim() }, { "cnamId", cnam.Text.Trim() }, { "payerName", payerInput.Text.Trim() }, { "payerReferenceNumber", payerReferenceInput.Text.Trim() } }, fullToken);
-                        }, () => { status.Text = NativeLanguage.Text("Enregistré · rouvrez la fiche pour vérifier la lecture."); Cancel(ref lifetime); lifetime = new CancellationTokenSource(); ClearRecord(); ShowProfile(id, lifetime.Token); }, full);
+                        }, () => { status.Text = NativeLanguage.Text("Enregistré · rouvrez la fiche pour vérifier la lecture."); Cancel(ref lifetime); lifetime = new CancellationTokenSource(); ClearRecord(); OpenPatient(id); }, full);
                     }));
                     return;
                 }
@@ -449,7 +548,10 @@ namespace CyteRel.Native {
                     // fails, the update is already stored. Non-practitioners send empty names.
                     await api.PostAsync(PatientPath("update"), new Dictionary<string, object> { { "firstName", practitioner ? given.Text : "" }, { "lastName", practitioner ? first.Text : "" }, { "identifier", identifier.Text }, { "expected_version", original_profile.Version }, { "expected_last_update", original_profile.LastUpdate }, { "expected_name_version", original_profile.NameVersion }, { "expected_name_last_update", original_profile.NameLastUpdate } }, token);
                     await api.PostAsync(PatientPath("identity"), new Dictionary<string, object> { { "given", given.Text }, { "lastName", first.Text }, { "birthName", EditedName(given, original["birthName"]) }, { "preferredName", preferred.Text }, { "birthday", birth.Text.Trim() }, { "sex", maleIdentity.IsChecked == true ? "male" : "female" }, { "maritalStatus", marital.SelectedIndex <= 0 ? "" : ((string[]) marital.ItemsSource)[marital.SelectedIndex] }, { "email", email.Text.Trim() }, { "phone", phone.Text.Trim() }, { "address", address.Text.Trim() }, { "payerName", stakeholderInput.Text.Trim() }, { "payerReferenceNumber", stakeholderReferenceInput.Text.Trim() } }, token);
-                }, () => { Cancel(ref lifetime); lifetime = new CancellationTokenSource(); ClearRecord(); ShowProfile(id, lifetime.Token); });
+                }, () => { Cancel(ref lifetime); lifetime = new CancellationTokenSource(); ClearRecord(); OpenPatient(id); });
+                // Closing the patient's portal sessions is offered beside the identity.
+                var portal = new IdentityEditor.IdentityForm { editor = new IdentityEditor { workspace = this, id = id }, token = token };
+                Submit(form, NativeLanguage.Text("Révoquer l’accès au portail patient"), portal.RevokePortal, portal.editor.Reopen);
             });
         }
         void ShowMedical() {
@@ -472,7 +574,7 @@ namespace CyteRel.Native {
                 // against one value.
                 var current_status = Field(data, "status"); if (current_status == "unknown" || current_status.Length == 0) { current_status = "unknown"; }
                 Button none = null, separator = null, tile_allergies = null, tile_conditions = null, tile_medications = null, tile_habits = null;
-                var save = Submit(form, NativeLanguage.Text("Enregistrer les informations médicales"), operation.Commit(letter.Text, null, () => current_status, value => current_status = value, null), () => {
+                var save = Submit(form, NativeLanguage.Text("Enregistrer les informations médicales"), operation.Commit(() => letter.Text, null, () => current_status, value => current_status = value, null), () => {
                     // A non-empty summary marks the status "documented" after saving.
                     var changed = letter.Text.Trim(); if (changed.Length > 0) { current_status = "documented"; }
                     status_label.Text = current_status == "unknown" ? NativeLanguage.Text("Attention : aucune information médicale renseignée.") : current_status == "reviewed" ? NativeLanguage.Text("Antécédents revus à ce rendez-vous.") : changed.Length > 0 ? NativeLanguage.Text("Enregistré : informations médicales documentées.") : NativeLanguage.Text("Aucune plainte médicale déclarée.");
@@ -492,7 +594,7 @@ namespace CyteRel.Native {
                 tiles.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 tiles.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
                 tiles.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-                foreach (var entry in new[] { tile_allergies, tile_conditions, tile_medications, tile_habits }.Select((control, index) => new { control, index })) { PatientRecordDrawers.PlaceTile(tiles, entry.control, 0, 0, entry.index < 2 ? entry.index : 0, entry.index / 2); }
+                foreach (var entry in new[] { tile_allergies, tile_conditions, tile_medications, tile_habits }.Select((control, index) => new { control, index })) { PatientRecordDrawers.PlaceTile(tiles, entry.control, 0, 0, entry.index % 2, entry.index / 2); }
                 form.Children.Add(tiles);
                 // Exams are sorted newest first by ordinal date comparison, which orders correctly
                 // only for AAAA-MM-JJ dates.
@@ -505,6 +607,28 @@ namespace CyteRel.Native {
         /// <summary>
         /// An empty array counts as no medical data, not as malformed data.
         /// </summary>
+        /// <summary>The medical sections are stored under the patient's own path.</summary>
+        string MedicalPath(string section) { return PatientPath(section); }
+        /// <summary>
+        /// Applies saved changes to the page a sheet shows, then, when asked, reads the patient
+        /// again so that the header's chips follow the record.
+        /// </summary>
+        async void Update(IDictionary<string, object> page, IDictionary<string, object> added, IDictionary<string, object> removed, bool header) {
+            foreach (var pair in added) { page[pair.Key] = pair.Value; }
+            foreach (var key in removed.Keys) { page.Remove(key); }
+            if (!header || patientId == null) { return; }
+            var token = lifetime.Token; var id = patientId;
+            try { var patient = await api.GetPatientAsync(id, token); if (token.IsCancellationRequested) { return; } ClearPatientHeader(); SetPatientHeader(patient); LoadFeedback(id, token); }
+            catch (Exception error) { if (!token.IsCancellationRequested) { Fail(error); } }
+        }
+        /// <summary>A stored AAAA-MM-JJ date in words, e.g. "5 mars 2024"; other text is shown as stored.</summary>
+        static string FormatDate(string value) { DateTime day; return DateTime.TryParseExact(value, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out day) ? day.ToString("d MMMM yyyy", NativeLanguage.Culture) : value; }
+        /// <summary>A stored instant in local time, e.g. "5 mars 2024 à 14:30"; empty stays empty and unreadable text is shown as stored.</summary>
+        static string FormatDateTime(string value) { DateTimeOffset when; return DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out when) ? when.ToLocalTime().ToString("d MMMM yyyy 'à' HH:mm", NativeLanguage.Culture) : value; }
+        /// <summary>The entry's own label, set in bold before its details.</summary>
+        static Inline Favored(string label) { return new Bold(new Run(label)); }
+        /// <summary>Opens one entry of a section in the section's entry editor; null starts a new entry.</summary>
+        void EditCollectionRecord(string section, IDictionary<string, object> record) { RunSheet(CollectionTitle(section), (list, token) => InsuranceEditor(section, list, token, true, record)); }
         static IDictionary<string, object> MedicalFields(object raw) { return raw is object[] && ((object[]) raw).Length == 0 ? Fields(null) : Fields(raw); }
         /// <summary>
         /// A missing or null section gives no entries. A value that is not an array throws, naming
@@ -650,6 +774,8 @@ namespace CyteRel.Native {
             });
         }
 
+        /// <summary>Nothing to save: the contact buttons act through their own click handlers.</summary>
+        static Task Noop() { return Task.CompletedTask; }
         void ShowContact() {
             RunSheet(NativeLanguage.Text("Contacter le patient"), async (form, token) => {
                 var identity = Fields(await api.FormAsync(PatientPath("identity"), token));
@@ -677,8 +803,12 @@ namespace CyteRel.Native {
                     try { Process.Start("mailto:" + Uri.EscapeDataString(email)); } catch (Exception error) { DashboardLog.Warn("A mail composition cannot be opened:", error); DashboardNotices.CouldNot(error, NativeLanguage.Text("Aucune application courriel ne répond.")); }
                 };
                 var phoneLink = new Button { Content = new TextBlock { Text = NativeLanguage.Text("tel:") + phone, TextDecorations = TextDecorations.Underline }, Style = (Style)FindResource("DashButton"), HorizontalContentAlignment = HorizontalAlignment.Stretch, Padding = new Thickness(12, 9, 12, 9), IsEnabled = call.IsEnabled, ToolTip = NativeLanguage.Text("Composer ce numéro avec l’application configurée dans Windows") };
-                call.Click += (object sender, RoutedEventArgs evt) => Process.Start("tel:+" + phone);
+                // Dialing goes to the application Windows has for tel: links; a failure shows a notice.
+                RoutedEventHandler dial = (object sender, RoutedEventArgs evt) => { try { Process.Start("tel:+" + phone); } catch (Exception error) { DashboardLog.Warn("A call cannot be started:", error); DashboardNotices.CouldNot(error, NativeLanguage.Text("Aucune application d’appel ne répond.")); } };
+                call.Click += dial; phoneLink.Click += dial;
                 form.Children.Add(phoneLink);
+                // Messages sent through the practice's channels (e-mail, SMS, WhatsApp).
+                form.Children.Add(ActionButton(NativeLanguage.Text("Envoyer un message"), () => RunSheet(NativeLanguage.Text("Envoyer un message"), EmailEditor)));
             });
         }
         void PrintRecord() {
@@ -695,6 +825,7 @@ namespace CyteRel.Native {
                 back.Checked += (object sender, RoutedEventArgs evt) => { selected_side[0] = 1; };
                 state.Children.Add(front); state.Children.Add(back); panel.Children.Add(state);
                 Submit(panel, NativeLanguage.Text("Imprimer maintenant"), () => api.PostAsync(PatientPath("print"), new Dictionary<string, object> { { "side", selected_side[0].ToString(CultureInfo.InvariantCulture) } }, token), () => { });
+                panel.Children.Add(ActionButton(NativeLanguage.Text("Fiche clinique"), () => RunSheet(NativeLanguage.Text("Fiche clinique"), clinicalActionSheet)));
             });
         }
         void OpenDirectory() {
@@ -725,6 +856,20 @@ namespace CyteRel.Native {
         /// </summary>
         void PreviousClick(object sender, RoutedEventArgs e) { if (page > 1) { page--; ReadDirectory(); } }
         void NextClick(object sender, RoutedEventArgs e) { page++; ReadDirectory(); }
+        /// <summary>
+        /// The rows become the listed patients; a status other than active is shown after the name,
+        /// and the "new" line opens only for PATIENT_MANAGE.
+        /// </summary>
+        void SetDirectoryRows(List<PatientDirectoryRow> rows) {
+            directoryPatients.Clear();
+            foreach (var row in rows) {
+                directoryPatients.Add(new PatientSummary { Id = row.Id, DisplayName = row.StatusLabel.Length == 0 ? row.Name : row.Name + " · " + row.StatusLabel,
+                    Subtitle = row.Detail, Phone = row.Detail ?? "", Email = row.Patient == null ? "" : row.Patient.Email ?? "",
+                    Initials = row.Patient == null ? "+" : row.Patient.Initials ?? "", FirstName = row.Patient?.FirstName, LastName = row.Patient?.LastName,
+                    Status = row.Status, Accessible = row.Accessible && (row.Id != "new" || access.Can("PATIENT_MANAGE")) });
+            }
+            RenderDirectory();
+        }
         void ClearDirectoryRows() {
             directoryPatients.Clear();
             DirectoryRows.Children.Clear();

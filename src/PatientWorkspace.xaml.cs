@@ -65,6 +65,7 @@ namespace CyteRel.Native {
             IdentityDetails.Children.Clear();
             PatientStatus.Children.Clear();
             AvatarPortrait.Fill = null;
+            PhotoRemoved();
             AvatarAction.Visibility = Visibility.Collapsed;
             FeedbackAction.Visibility = Visibility.Collapsed;
             SetFeedbackBadge(null);
@@ -103,7 +104,7 @@ namespace CyteRel.Native {
             // Without billing rights the chip is plain text and its tooltip repeats the caption
             // instead of showing the full insurance details.
             AddStatus("InsuranceMark", focusText, billing ? patient.Insurance : focusText, "PatientAccent",
-                billing ? () => EditCollection("insurance") : (Action)null);
+                billing ? () => RunSheet(CollectionTitle("insurance"), (list, token) => InsuranceEditor("insurance", list, token)) : (Action)null);
             if (clinical) {
                 bool hasAlerts = patient.AllergyLabels != null && patient.AllergyLabels.Length > 0;
                 string alerts = hasAlerts
@@ -130,7 +131,7 @@ namespace CyteRel.Native {
             if (clinical) {
                 AddMenuItem(NativeLanguage.Text("Historique clinique"), "HistoryMark", ShowHistory);
                 AddMenuItem(NativeLanguage.Text("Informations médicales"), "MedicalMark", ShowMedical);
-                AddMenuItem(NativeLanguage.Text("Notes"), "NoteMark", () => EditCollection("notes"));
+                AddMenuItem(NativeLanguage.Text("Notes"), "NoteMark", () => RunSheet(CollectionTitle("notes"), (list, token) => InsuranceEditor("notes", list, token)));
                 PatientActionsMenu.Items.Add(new Separator());
             }
             if (scheduling) {
@@ -156,7 +157,8 @@ namespace CyteRel.Native {
         }
         Viewbox HeaderIcon(string key, string ink, double size) {
             Path icon = new Path { Data = (Geometry)FindResource(key), Style = (Style)FindResource("HeaderOutline") };
-            icon.SetResourceReference(Shape.StrokeProperty, ink);
+            // An ink is a theme brush key, or a colour such as "#C2410C" given directly.
+            if (ink.StartsWith("#", StringComparison.Ordinal)) icon.Stroke = (Brush)new BrushConverter().ConvertFromString(ink); else icon.SetResourceReference(Shape.StrokeProperty, ink);
             Grid container = new Grid { Width = 24, Height = 24 };
             container.Children.Add(icon);
             return new Viewbox { Child = container, Width = size, Height = size, VerticalAlignment = VerticalAlignment.Center };
@@ -246,6 +248,19 @@ namespace CyteRel.Native {
         void PrimaryClick(object sender, RoutedEventArgs e) { if (primaryCommand != null) primaryCommand(); }
         void PhotoClick(object sender, RoutedEventArgs e) { ShowPhoto(hasPatientPhoto); }
         void RetryClick(object sender, RoutedEventArgs e) { if (patientId != null) OpenPatient(patientId); }
+        /// <summary>
+        /// Shows the patient's care pane in a sheet and returns it once loaded. Null means the load
+        /// failed or was cancelled, or the sheet was closed or covered meanwhile.
+        /// </summary>
+        async Task<PatientCarePane> OpenSheet(string title, CancellationToken token, bool fullWidth) {
+            PatientCarePane pane = new PatientCarePane(api, patientId, access, message => Notice.Text = message,
+                () => Fail(new UnauthorizedAccessException()));
+            Present(title, pane, fullWidth);
+            int revision = sheetRevision;
+            try { await pane.LoadAsync(token); }
+            catch (Exception ex) { if (!token.IsCancellationRequested) Fail(ex); return null; }
+            return token.IsCancellationRequested || revision != sheetRevision ? null : pane;
+        }
         void ScheduleFromRecord() {
             OpenCareAction(pane => pane.ScheduleAppointment());
         }
@@ -281,6 +296,8 @@ namespace CyteRel.Native {
         readonly Dictionary<string, Dictionary<string, string>> clinicalDrafts =
             new Dictionary<string, Dictionary<string, string>>();
         int visitBannerRevision;
+        // Raised when a sheet opens over another one or a sheet is dismissed.
+        int sheetRevision;
         DayRow latestFeedback;
         int feedbackRevision;
         /// <summary>
@@ -349,15 +366,13 @@ namespace CyteRel.Native {
             if (!ready || !access.Can("CLINICAL_MANAGE")) return;
             RunSheet(title, async (host, cancel) => {
                 host.Children.Add(Text(NativeLanguage.Text("Chargement de la version"), 14, true));
-                PatientChartAuditRecord audit = await Task.Run(() => api.Post<PatientChartAuditRecord>(
-                    "/api/patients/" + Uri.EscapeDataString(patientId),
-                    "{\"action\":\"open-version\",\"versionId\":" + QuoteJs(versionId) + "}", cancel));
+                await api.DashboardWriteAsync(HttpMethod.Post, "patients/" + Uri.EscapeDataString(patientId),
+                    new { action = "open-version", versionId }, cancel);
                 // The sheet may have been closed or replaced during the request, so the chart is
                 // built only into the host that is still displayed.
                 if (!ready || !ReferenceEquals(SheetContent.Content, host)) return;
                 host.Children.Clear();
-                host.Children.Add(new PatientChart(patientId, access.Can("CLINICAL_MANAGE"), api, snapshot,
-                    numbering, dentition, version, false, audit, true, true));
+                await LoadSnapshot(host, versionId, snapshot, numbering, dentition, version, cancel);
             }, true);
         }
         internal void Fail(Exception ex) {

@@ -15,6 +15,18 @@ public sealed partial class SettingsView : CabinetPage
 {
 	private sealed partial class adv
 	{
+		public SettingsView hxv = null!;
+
+		public string channel = null!;
+
+		public string name = null!;
+
+		public TextBox phone = null!;
+
+		public CheckBox enabled = null!;
+
+		public CheckBox? assistant;
+
 		public async Task Save()
 		{
 			await hxv.Write(HttpMethod.Put, "messaging/settings/" + channel, new { phone = phone.Text.Trim(), enabled = enabled.IsChecked == true, acceptsAssistantMessages = assistant?.IsChecked == true });
@@ -27,6 +39,12 @@ public sealed partial class SettingsView : CabinetPage
 
 		internal sealed partial class adw
 		{
+			public adv hxy = null!;
+
+			public string action = null!;
+
+			public string? code;
+
 			public async Task Verify()
 			{
 				// Verification targets the saved number, so unsaved edits would verify a number
@@ -71,11 +89,19 @@ public sealed partial class SettingsView : CabinetPage
 		}
 	}
 
+	/// <summary>
+	/// A stored configuration is sent back wrapped in "value", the shape in which it is read.
+	/// </summary>
+	private sealed class qy<T>(T value)
+	{
+		public T value { get; } = value;
+	}
+
 	private async Task Usage(string period)
 	{
 		// The period is escaped because it comes straight from the month field.
 		DayRow data = new(await Read("messaging/usage?period=" + Uri.EscapeDataString(period)));
-		Screen(NativeLanguage.Text("Utilisation de la messagerie"), () => bmr(), "Messagerie");
+		Screen(NativeLanguage.Text("Utilisation de la messagerie"), ShowMessaging, "Messagerie");
 		StackPanel controls = Card(Body);
 		TextBox month = Input(controls, NativeLanguage.Text("Mois (AAAA-MM)"), period);
 		Button(controls, NativeLanguage.Text("Afficher"), delegate
@@ -102,7 +128,7 @@ public sealed partial class SettingsView : CabinetPage
 		}
 	}
 
-	private async Task VoiceAssistant()
+	private async Task Voice()
 	{
 		DayRow data = new(await Read("voice-assistant/settings"));
 		var settings = data.Child("settings");
@@ -156,7 +182,7 @@ public sealed partial class SettingsView : CabinetPage
 		// Export is offered only when the server reports no missing fields.
 		if (Strings(data.Get("missingFields")).Length == 0)
 		{
-			Button(Actions, NativeLanguage.Text("Exporter la configuration"), bms);
+			Button(Actions, NativeLanguage.Text("Exporter la configuration"), () => Run(ExportConfig));
 		}
 	}
 

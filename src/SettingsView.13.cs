@@ -15,11 +15,11 @@ namespace CyteRel.Native
 {
     public sealed partial class SettingsView : CabinetPage
     {
-        private async Task Options() {
+        private async Task DocumentCatalogSettings() {
             Dictionary<string, object> catalog = DocumentStudio.Map(new DayRow(await Read("practice-configurations/patient-document-catalog")).Get("value"));
             HashSet<string> disabled = new HashSet<string>(Strings(DocumentStudio.Get(catalog, "disabled")));
             Screen(NativeLanguage.Text("Catalogue patient"), Documents, NativeLanguage.Text("Centre de documents"), null);
-            Body.Children.Add(Label(NativeLanguage.Text("Choisissez les modèles proposés lors de la création d’un document dans le dossier patient."), 14d, false, true));
+            Body.Children.Add(Label(NativeLanguage.Text("Choisissez les modèles proposés lors de la création d’un document dans le dossier patient."), 14, false, true));
             Dictionary<string, CheckBox> options = new Dictionary<string, CheckBox>();
             foreach (IGrouping<string, Dictionary<string, string>> group in DocumentStudio.Catalog.GroupBy(row => row["group"])) {
                 StackPanel card = Card(Body, NativeLanguage.Text(group.Key));
@@ -29,7 +29,7 @@ namespace CyteRel.Native
                     options[row["id"]] = Toggle(card, NativeLanguage.Text(row["label"]), !disabled.Contains(row["id"]));
             }
             if (Can("PRACTICE_MANAGE"))
-                Save(Actions, () => SaveCatalog(disabled, options));
+                Save(Actions, () => SaveDocumentCatalog(disabled, options));
         }
 
         private async Task SmsTemplates() {
@@ -114,6 +114,7 @@ namespace CyteRel.Native
             await Write(existing ? HttpMethod.Put : HttpMethod.Post, existing ? "communications/campaign-templates/" + source["id"] : MessageLibrary, template);
             // The list is rebuilt after the write so the saved template shows with its stored
             // values before the notice appears.
+            Dirty = false;
             await DocumentMessages(channel);
             SetNotice(NativeLanguage.Text("Modèle de message enregistré."));
         }
@@ -133,7 +134,7 @@ namespace CyteRel.Native
             Templates(Rows(new DayRow(await Read("nps/templates")), "items"));
         }
 
-        private sealed class PaperThemeEditor {
+        private sealed partial class PaperThemeEditor {
             public DayRow Defaults;
             public DayRow Current;
             public Grid Layout;

@@ -11,20 +11,22 @@ namespace CyteRel.Native
 {
     public sealed partial class SettingsView : CabinetPage
     {
-        private sealed partial class TemplateEditor
+        private sealed partial class PaperThemeEditor
         {
+            public SettingsView owner;
+
             public async Task Save()
             {
-                Dictionary<string,object> chosen=settings();
-                Require(title.Text.Trim().Length>0,"Saisissez un titre.");
-                Require(PrescriptionPresentation.ValidColor(color.Text.Trim()),NativeLanguage.Text("Saisissez une couleur comme #003C57."));
+                Dictionary<string,object> chosen=Settings();
+                Require(TitleBox.Text.Trim().Length>0,"Saisissez un titre.");
+                Require(PrescriptionPresentation.ValidColor(ColorBox.Text.Trim()),NativeLanguage.Text("Saisissez une couleur comme #003C57."));
                 // The defaults are read again here, not reused from opening, so the check below
                 // compares against what is stored now.
                 DayRow stored=new DayRow(await owner.Read("practice-configurations/document-defaults")).Child("value");
                 DayRow latest=stored==null?null:stored.Child("prescriptionTemplate");
                 // A key counts as changed by someone else only when the stored template differs
                 // from what this editor opened with; if any key moved, nothing is written.
-                Require(chosen.Keys.All(key=>Unchanged(latest,key)),"Ce modèle a changé. Rouvrez-le avant de l’enregistrer.");
+                Require(chosen.Keys.All(key=>Same(latest,key)),"Ce modèle a changé. Rouvrez-le avant de l’enregistrer.");
                 // Only the prescriptionTemplate entry is sent inside value; the chosen settings
                 // replace that template as a whole.
                 await owner.Write(HttpMethod.Put,"practice-configurations/document-defaults",
@@ -38,83 +40,79 @@ namespace CyteRel.Native
 
         private async Task PrescriptionTemplate()
         {
-            TemplateEditor editor=new TemplateEditor();
+            PaperThemeEditor editor=new PaperThemeEditor();
             editor.owner=this;
-            editor.defaults=new DayRow(await Read("practice-configurations/document-defaults")).Child("value");
-            editor.current=editor.defaults==null?null:editor.defaults.Child("prescriptionTemplate");
+            editor.Defaults=new DayRow(await Read("practice-configurations/document-defaults")).Child("value");
+            editor.Current=editor.Defaults==null?null:editor.Defaults.Child("prescriptionTemplate");
             Screen(NativeLanguage.Text("Modèle d’ordonnance"),Documents,NativeLanguage.Text("Centre de documents"),null);
-            editor.grid=new Grid();
-            editor.grid.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(340)});
-            editor.grid.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(1,GridUnitType.Star)});
-            editor.grid.RowDefinitions.Add(new RowDefinition());
-            editor.grid.RowDefinitions.Add(new RowDefinition());
-            Body.Children.Add(editor.grid);
-            StackPanel form=Card(editor.grid,NativeLanguage.Text("Présentation"));
+            editor.Layout=new Grid();
+            editor.Layout.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(340)});
+            editor.Layout.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(1,GridUnitType.Star)});
+            editor.Layout.RowDefinitions.Add(new RowDefinition());
+            editor.Layout.RowDefinitions.Add(new RowDefinition());
+            Body.Children.Add(editor.Layout);
+            StackPanel form=Card(editor.Layout,NativeLanguage.Text("Présentation"));
             // With no stored defaults, the practice theme is taken as "modern".
-            editor.inherited=editor.defaults==null?"modern":editor.defaults.Text("template");
-            editor.ownTheme=editor.current==null?"":editor.current.Text("template");
+            editor.Inherited=editor.Defaults==null?"modern":editor.Defaults.Text("template");
+            editor.OwnTheme=editor.Current==null?"":editor.Current.Text("template");
             // An unknown or empty stored theme name means the template follows the practice theme.
-            bool follows=!DocumentPaperTheme.Layouts.ContainsKey(editor.ownTheme);
-            editor.follow=Toggle(form,NativeLanguage.Text("Utiliser le thème du cabinet"),follows);
+            bool follows=!DocumentPaperTheme.Layouts.ContainsKey(editor.OwnTheme);
+            editor.Follow=Toggle(form,NativeLanguage.Text("Utiliser le thème du cabinet"),follows);
             StackPanel themes=new StackPanel();
             form.Children.Add(themes);
-            editor.title=TextField(form,NativeLanguage.Text("Titre du document"),PrescriptionPresentation.Title(editor.current),false);
-            editor.title.MaxLength=80;
-            editor.color=TextField(form,NativeLanguage.Text("Couleur du titre"),PrescriptionPresentation.Color(editor.current,editor.defaults),false);
+            editor.TitleBox=TextField(form,NativeLanguage.Text("Titre du document"),PrescriptionPresentation.Title(editor.Current),false);
+            editor.TitleBox.MaxLength=80;
+            editor.ColorBox=TextField(form,NativeLanguage.Text("Couleur du titre"),PrescriptionPresentation.Color(editor.Current,editor.Defaults),false);
             // Seven characters fit a hash sign and six hex digits.
-            editor.color.MaxLength=7;
+            editor.ColorBox.MaxLength=7;
             form.Children.Add(Label(NativeLanguage.Text("Code hexadécimal, par exemple #003C57."),12,false,true));
             // A missing or non-boolean showLogo shows the logo by default.
-            bool? showLogo=(editor.current==null?null:editor.current.Get("showLogo")) as bool?;
-            editor.logo=Toggle(form,NativeLanguage.Text("Afficher le logo du cabinet"),showLogo??true);
-            editor.footer=TextField(form,NativeLanguage.Text("Pied de page"),PrescriptionPresentation.Footer(editor.current,editor.defaults),true);
-            editor.footer.MaxLength=240;
+            bool? showLogo=(editor.Current==null?null:editor.Current.Get("showLogo")) as bool?;
+            editor.Logo=Toggle(form,NativeLanguage.Text("Afficher le logo du cabinet"),showLogo??true);
+            editor.FooterBox=TextField(form,NativeLanguage.Text("Pied de page"),PrescriptionPresentation.Footer(editor.Current,editor.Defaults),true);
+            editor.FooterBox.MaxLength=240;
             // Without the manage right the form stays visible but read-only, and no save action is
             // added below.
             form.IsEnabled=Can("PRACTICE_MANAGE");
-            StackPanel preview=Card(editor.grid,NativeLanguage.Text("Aperçu de l’ordonnance"));
-            editor.previewFrame=(FrameworkElement)preview.Parent;
-            editor.page=new DocumentPageView();
-            editor.page.FlowDirection=System.Windows.FlowDirection.LeftToRight;
+            StackPanel preview=Card(editor.Layout,NativeLanguage.Text("Aperçu de l’ordonnance"));
+            editor.PreviewFrame=(FrameworkElement)preview.Parent;
+            editor.Page=new DocumentPageView();
+            editor.Page.FlowDirection=System.Windows.FlowDirection.LeftToRight;
             // The page is laid out at a fixed 794 by 1123 size and the Viewbox only shrinks it, so
             // the preview is never enlarged past that size.
-            editor.page.Width=794;
-            editor.page.Height=1123;
-            editor.page.PageNumber=0;
-            AutomationProperties.SetName(editor.page,NativeLanguage.Text("Aperçu du modèle sur une ordonnance de démonstration"));
+            editor.Page.Width=794;
+            editor.Page.Height=1123;
+            editor.Page.PageNumber=0;
+            AutomationProperties.SetName(editor.Page,NativeLanguage.Text("Aperçu du modèle sur une ordonnance de démonstration"));
             Viewbox frame=new Viewbox();
-            frame.Child=editor.page;
+            frame.Child=editor.Page;
             frame.StretchDirection=StretchDirection.DownOnly;
             frame.HorizontalAlignment=System.Windows.HorizontalAlignment.Center;
             preview.Children.Add(frame);
-            editor.grid.SizeChanged+=editor.Resize;
-            // The delegates are assigned before the gallery is built because the gallery and
-            // refresh call them straight away.
-            editor.settings=editor.CurrentSettings;
-            editor.example=editor.Example;
-            editor.selected=editor.Selected;
-            editor.refresh=editor.Refresh;
-            editor.gallery=new DocumentThemeGallery(editor.selected(),editor.Choose,editor.example,false);
-            themes.Children.Add(editor.gallery);
-            editor.gallery.Draw();
+            editor.Layout.SizeChanged+=editor.Arrange;
+            // Refresh is assigned before the gallery is built because choosing a theme calls it.
+            editor.Refresh=editor.ShowPage;
+            editor.Gallery=new DocumentThemeGallery(editor.Selected(),editor.Choose,editor.Example,false);
+            themes.Children.Add(editor.Gallery);
+            editor.Gallery.Draw();
             RoutedEventHandler followChanged=editor.FollowChanged;
-            editor.follow.Checked+=followChanged;
-            editor.follow.Unchecked+=followChanged;
-            form.LostKeyboardFocus+=editor.FormLeft;
-            editor.title.TextChanged+=editor.TitleChanged;
-            editor.color.TextChanged+=editor.ColorChanged;
-            editor.footer.TextChanged+=editor.FooterChanged;
-            editor.logo.Checked+=editor.LogoChecked;
-            editor.logo.Unchecked+=editor.LogoUnchecked;
+            editor.Follow.Checked+=followChanged;
+            editor.Follow.Unchecked+=followChanged;
+            form.LostKeyboardFocus+=editor.FocusLeft;
+            editor.TitleBox.TextChanged+=editor.TextEdited;
+            editor.ColorBox.TextChanged+=editor.TextEdited;
+            editor.FooterBox.TextChanged+=editor.TextEdited;
+            editor.Logo.Checked+=editor.Toggled;
+            editor.Logo.Unchecked+=editor.Toggled;
             // The first refresh fills the preview before any field has changed.
-            editor.refresh();
+            editor.Refresh();
             if(Can("PRACTICE_MANAGE"))
             {
                 Save(Actions,editor.Save);
             }
         }
 
-        private async Task Form()
+        private async Task General()
         {
             DayRow initial=new DayRow(await Read("settings/get"));
             Heading(null);
@@ -215,8 +213,8 @@ namespace CyteRel.Native
                     CheckBox option=Toggle(form,flag.Value,Flag(initial,flag.Key));
                     values[flag.Key]=delegate{return option.IsChecked==true;};
                 }
-                Button(form,NativeLanguage.Text("Configurer la messagerie"),OpenMessaging,false,true);
-                Button(Actions,NativeLanguage.Text("Site publié"),OpenWebsite,false,false);
+                Button(form,NativeLanguage.Text("Configurer la messagerie"),VisitMessaging,false,true);
+                Button(Actions,NativeLanguage.Text("Site publié"),ShowPublished,false,false);
             }
             else
             {
@@ -230,7 +228,7 @@ namespace CyteRel.Native
                 links.FlowDirection=System.Windows.FlowDirection.LeftToRight;
                 links.Margin=new Thickness(0,4,0,0);
                 form.Children.Add(links);
-                Button details=Button(links,NativeLanguage.Text("Connexions aux services"),OpenConnections,false,true);
+                Button details=Button(links,NativeLanguage.Text("Connexions aux services"),ShowConnections,false,true);
                 details.SetResourceReference(FrameworkElement.FlowDirectionProperty,"NativeUiDirection");
                 // On the advanced page the save button sits in the links row beside the
                 // connections button instead of the shared action bar.
@@ -302,9 +300,9 @@ namespace CyteRel.Native
 
         private Task SaveActivities(ActivityEditor state)
         {
-            // original is keyed as loaded, so SaveActs can tell new, edited and removed lines
+            // original is keyed as loaded, so ActsSave can tell new, edited and removed lines
             // apart from the drafts.
-            return SaveActs(state.original,state.drafts);
+            return ActsSave(state.original,state.drafts);
         }
     }
 }

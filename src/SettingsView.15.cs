@@ -35,26 +35,28 @@ namespace CyteRel.Native {
       empty.Margin = new Thickness(12);
       panel.Children.Add(empty);
       var drafts = new List<ActLine>();
-      Action commit = () => Run(() => ActsSave(original, drafts));
-      var save = Button(Actions, NativeLanguage.Text("Enregistrer"), commit, true);
-      Action sync = () => { empty.Visibility = drafts.Count == 0 ? Visibility.Visible : Visibility.Collapsed; save.IsEnabled = drafts.Any(l => !l.IsValid()); };
-      // Inactive acts are inserted at the top and sync runs here. Active acts go through line.Add.
-      Action<DayRow> add = record => { var line = new ActLine(record, records, commit, sync); drafts.Add(line); if (record.Bool("isActive")) line.Add(); else { records.Children.Insert(0, line.Panel); sync(); } };
-      Button(Actions, NativeLanguage.Text("+ Ajouter un acte"), () => add(DayRow.New()), true);
-      foreach (var act in original.Values) add(act);
-      sync();
+      // The editor's state is shared by its handlers: a new act is a line without a record,
+      // put first; stored acts follow in load order.
+      var state = new ActivityEditor { original = original, records = records, empty = empty, drafts = drafts };
+      state.commit = () => CommitActivities(state);
+      state.save = Button(Actions, NativeLanguage.Text("Enregistrer"), state.commit, true);
+      state.sync = () => SyncActivities(state);
+      state.add = record => AddActivity(state, record);
+      Button(Actions, NativeLanguage.Text("+ Ajouter un acte"), () => NewActivity(state), true);
+      foreach (var act in original.Values) state.add(act);
+      state.sync();
     }
 
     private async Task ActsSave(Dictionary<string, DayRow> original, List<ActLine> drafts) {
       // New rows have no id yet and stay out of this dictionary. ToDictionary throws if two loaded
       // rows share an id.
-      var existing = drafts.Where(line => !line.Row.IsNew).ToDictionary(line => line.Row.Id);
+      var existing = drafts.Where(HasOriginal).ToDictionary(OriginalId);
       // These are the ids loaded at start that no draft line holds any more.
       var removed = new HashSet<string>(original.Keys.Where(id => !existing.ContainsKey(id)));
-      var edited = existing.Where(item => item.Value.Changed)
-        .ToDictionary(item => item.Key, item => item.Value.Row.Record());
-      var added = drafts.Where(line => line.Row.IsNew)
-        .Select(line => (object)line.Row.Record()).ToList();
+      var edited = existing.Where(IsChanged)
+        .ToDictionary(KeyOf, item => item.Value.Value());
+      var added = drafts.Where(line => !HasOriginal(line))
+        .Select(line => line.Value()).ToList();
       // The user confirms before the catalogue is read again, so cancelling sends no request at
       // all.
       if (removed.Count > 0 && !Confirm(NativeLanguage.Text("Supprimer ") + removed.Count + " acte(s) du catalogue ?")) return;
@@ -81,7 +83,7 @@ namespace CyteRel.Native {
       SetNotice(NativeLanguage.Text("Actes médicaux enregistrés."));
     }
 
-    private async Task Profile() {
+    private async Task MyProfile() {
       var raw = await Read("me");
       var profile = new DayRow(raw);
       var card = Card(Body, NativeLanguage.Text("Mes informations"));
@@ -138,7 +140,7 @@ namespace CyteRel.Native {
         // An empty end date shows no row. cancelAtPeriodEnd only changes the label.
         if (child.Text("currentPeriodEnd") != "")
           Fact(panel, NativeLanguage.Text(Flag(child, "cancelAtPeriodEnd") ? "Fin de l’abonnement" : "Fin de la période"), PatientPaneControls.Date(child.Text("currentPeriodEnd"), NativeLanguage.Culture));
-        if (Flag(child, "hasCustomer")) Button(panel, NativeLanguage.Text("Gérer mon abonnement"), () => OpenBilling("portal"), true);
+        if (Flag(child, "hasCustomer")) Button(panel, NativeLanguage.Text("Gérer mon abonnement"), () => Run(() => OpenBilling("portal")), true);
       }
       // A usable subscription hides plan selection. With no subscription or an unusable one, the
       // checkout choices are shown.

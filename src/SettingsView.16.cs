@@ -14,7 +14,7 @@ namespace CyteRel.Native;
 
 public sealed partial class SettingsView : CabinetPage
 {
-    async Task OpenBilling(string action, object request)
+    async Task OpenBilling(string action, object request = null)
     {
         DayRow result = new(await Write(HttpMethod.Post, "billing/" + action, request));
         // Only absolute HTTPS links without user info and not pointing at a loopback host are
@@ -23,7 +23,13 @@ public sealed partial class SettingsView : CabinetPage
         Process.Start(new ProcessStartInfo(link!.AbsoluteUri) { UseShellExecute = true });
     }
 
-    async Task Heading()
+    /// <summary>The practice logo as this page last read or saved it; Logo checks it before replacing.</summary>
+    string savedLogo;
+
+    /// <summary>The row of colour fields that Row fills for the document studio.</summary>
+    WrapPanel palette;
+
+    async Task PracticeInformation()
     {
         DayRow settings = new(await Read("settings/get"));
         bool manage = Can("PRACTICE_MANAGE");
@@ -46,7 +52,7 @@ public sealed partial class SettingsView : CabinetPage
         {
             DayRow me = new(await Read("me"));
             string[] roles = Strings(me.Get("roles"));
-            if (roles.Any(PayrollRole)) Button(Actions, NativeLanguage.Text("Paramètres de paie"), OpenPayroll, false, false);
+            if (roles.Any(PayrollRole)) Button(Actions, NativeLanguage.Text("Paramètres de paie"), () => Run(LoadPayrollRules), false, false);
             identity = new(this, settings, "practice-details/save", "Coordonnées du cabinet", "M3,21 H21 M5,21 V5 L12,2 L19,5 V21 M9,21 V16 H15 V21 M12,6 V12 M9,9 H15");
             groups.Add(identity);
             name = identity.Line("name", "Nom du cabinet *", false, true);
@@ -77,7 +83,7 @@ public sealed partial class SettingsView : CabinetPage
             group.Line("billingAddress", "Adresse de facturation *", true);
             if (section.Page == WorkspacePage.Billing) focus = group.Title;
         }
-        if (identity != null) PracticeIdentity(identity, settings, name);
+        if (identity != null) await PracticeIdentity(identity, settings, name);
         if (groups.Count > 0) Save(Actions, () => SavePracticeInformation(groups));
         if (focus is not null)
         {
@@ -110,9 +116,29 @@ public sealed partial class SettingsView : CabinetPage
             Require(saved.Child("value").Text("logoUrl") == data, "Le logo n’a pas été enregistré. Réessayez.");
         }
         savedLogo = data;
-        if (refreshNavigation is not null) refreshNavigation();
+        if (refreshRequested is not null) refreshRequested();
         // An empty string means the logo was removed.
         SetNotice(data.Length == 0 ? "Logo retiré." : "Logo du cabinet enregistré.");
+    }
+
+    /// <summary>Beside the title: a link to the practice's team.</summary>
+    void Staff(Panel beside)
+    {
+        Button(beside, NativeLanguage.Text("Équipe du cabinet"), () => Go(() => Visit(WorkspacePage.Team)), false, true).Margin = new(12, 0, 0, 0);
+    }
+
+    /// <summary>Payroll reminders are set by the practice owner.</summary>
+    static bool PayrollRole(string role) => role == "ROLE_PRACTICE_OWNER";
+
+    /// <summary>
+    /// The practice logo, stored at once through Logo, which raises LogoSaved. The logo studio
+    /// starts from the name typed in the practice card, else the stored one.
+    /// </summary>
+    async Task PracticeIdentity(PracticeFields identity, DayRow settings, TextBox name)
+    {
+        savedLogo = await Api.GetLogoAsync(true, Token);
+        PracticeLogoPicker logo = new(this, savedLogo, () => TeamView.First(name.Text.Trim(), settings.Text("name")), "cabinet", Logo);
+        identity.Section.Cell(true).Children.Add(logo);
     }
 
     StackPanel Row()

@@ -18,7 +18,7 @@ namespace CyteRel.Native
             // Templates are read once here and reused for every card and the Questionnaires
             // button.
             var templates = Rows(new DayRow(await Read("nps/templates")), "items");
-            Screen(NativeLanguage.Text("Réglages des enquêtes"), () => Run(LoadSurveySettings), "Satisfaction");
+            Screen(NativeLanguage.Text("Réglages des enquêtes"), () => Run(Load), "Satisfaction");
             Button(Actions, NativeLanguage.Text("Questionnaires"), () => Templates(templates));
             Button(Actions, NativeLanguage.Text("Avis Google"), () => Run(Google));
             var entries = new Dictionary<string, Func<object>>();
@@ -64,10 +64,24 @@ namespace CyteRel.Native
             Templates(Rows(new DayRow(await Read("nps/templates")), "items"));
         }
 
+        /// <summary>
+        /// The questionnaires the survey rules can choose from, each with the event it follows.
+        /// </summary>
+        private void Templates(List<DayRow> templates)
+        {
+            Screen(NativeLanguage.Text("Questionnaires"), () => Run(LoadSurveySettings), NativeLanguage.Text("Réglages des enquêtes"));
+            if (templates.Count == 0) Body.Children.Add(Label(NativeLanguage.Text("Aucun questionnaire enregistré."), 14, false, true));
+            foreach (var template in templates)
+            {
+                var card = Card(Body, template.Text("name"));
+                Fact(card, NativeLanguage.Text("Événement"), EventName(template.Text("eventKind")));
+            }
+        }
+
         private async Task Google()
         {
             var review = new DayRow(await Read("nps/google-review")).Child("googleReview");
-            Screen(NativeLanguage.Text("Avis Google"), () => Run(Google), "Satisfaction");
+            Screen(NativeLanguage.Text("Avis Google"), () => Run(Load), "Satisfaction");
             var card = Card(Body, null);
             var enabled = Toggle(card, NativeLanguage.Text("Proposer de laisser un avis Google"), Flag(review, "enabled"));
             var url = TextField(card, NativeLanguage.Text("Lien Google du cabinet"), review.Text("url"), false);

@@ -11,7 +11,10 @@ namespace CyteRel.Native
 {
     public sealed partial class SettingsView : CabinetPage
     {
-        async Task LoadFeedback(int page, string kind, string feedback, string from, string to)
+        /// <summary>Each feedback event's results are shown to those who manage the surveys.</summary>
+        bool HasPermission(string eventKind) => Can("NPS_MANAGE");
+
+        async Task Results(int page, string kind, string feedback, string from, string to)
         {
             // Text filters are URL-escaped. A null date is sent as an empty value, which leaves
             // the range open.
@@ -22,7 +25,7 @@ namespace CyteRel.Native
                 + "&to=" + Uri.EscapeDataString(to ?? ""));
             var row = new DayRow(data);
             Heading(null);
-            Button(Actions, NativeLanguage.Text("Réglages des enquêtes"), () => FlowLoop("FeedbackSettings"), false, true);
+            Button(Actions, NativeLanguage.Text("Réglages des enquêtes"), () => Run(LoadSurveySettings), false, true);
             var overall = row.Child("summary");
             var allowed = FeedbackEvents.Where(HasPermission).ToArray();
             // Summaries are limited to events the user may see, so the headline totals never
@@ -143,7 +146,7 @@ namespace CyteRel.Native
                 var patientName = item.Text("patientName");
                 // The name becomes a link only when the user may view patients and the row carries
                 // a patient id. Otherwise it is plain text.
-                if (Can("PATIENT_VIEW") && item.Text("patientId") != "") Button(header, patientName, () => { if (Workspace != null) Workspace(item.Text("patientId")); }, false, true);
+                if (Can("PATIENT_VIEW") && item.Text("patientId") != "") Button(header, patientName, () => { if (moduleRequested != null) moduleRequested(item.Text("patientId")); }, false, true);
                 else header.Children.Add(Label(patientName, 15, true, false));
                 var eventName = PatientWorkspace.FeedbackLabel(item.Text("eventKind"));
                 // Answered rows are dated by submission, and unanswered ones by when the
@@ -173,7 +176,7 @@ namespace CyteRel.Native
         {
             object data = await Read("payroll/settings");
             var settings = new DayRow(data).Child("settings");
-            Screen(NativeLanguage.Text("Paramètres de paie"), () => FlowLoop("PayrollSettings"), "Informations du cabinet");
+            Screen(NativeLanguage.Text("Paramètres de paie"), () => Run(Load), "Informations du cabinet");
             var card = Card(Body, NativeLanguage.Text("Rappels de paie"));
             CheckBox enabled = Toggle(card, NativeLanguage.Text("Activer les rappels de paie"), Flag(settings, "enabled"));
             DatePicker deadline = Date(card, NativeLanguage.Text("Date limite"), settings.Text("deadlineDate"));
@@ -190,7 +193,7 @@ namespace CyteRel.Native
                 // The changed flag is cleared only after the write succeeds, so a failed save
                 // leaves the form marked as changed.
                 Dirty = false;
-                await PayrollSettings();
+                await LoadPayrollRules();
                 SetNotice(NativeLanguage.Text("Rappels enregistrés."));
             });
         }

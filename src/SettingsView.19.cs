@@ -17,7 +17,7 @@ public sealed partial class SettingsView : CabinetPage
 async System.Threading.Tasks.Task Home()
 {
 Screen(NativeLanguage.Text("Réglages"), null, "Retour", null);
-Button(Actions, NativeLanguage.Text("Modifier le cabinet"), EditPractice, true, false);
+Button(Actions, NativeLanguage.Text("Modifier le cabinet"), VisitPractice, true, false);
 AddAppearanceCards();
 Body.Children.Add(Label(NativeLanguage.Text("Catégories de réglages"), 19, true, false));
 var grid = new UniformGrid { Columns = 2 };
@@ -40,7 +40,7 @@ var target = section.Key;
 var module = WebModule.Find(target);
 // Sections with no module, or one the current access cannot open, get no tile.
 if (module == null || !module.CanOpen(Access)) continue;
-var tile = Button(module.IsCommunication ? communication : grid, module.Title, () => Open(target), false, false);
+var tile = Button(module.IsCommunication ? communication : grid, module.Title, () => Visit(target), false, false);
 tile.HorizontalAlignment = HorizontalAlignment.Stretch;
 tile.HorizontalContentAlignment = HorizontalAlignment.Stretch;
 tile.VerticalContentAlignment = VerticalAlignment.Top;
@@ -80,18 +80,18 @@ var billingReady = !Can("BILLING_MANAGE") || new[] { "taxId", "billingAddress", 
 HomeStatus(openLines, WorkspacePage.Practice, practiceReady && billingReady);
 // Communication is marked complete as soon as any one social link or notification field is
 // non-empty.
-HomeStatus(openLines, WorkspacePage.Communication, new[] { "website", "facebook", "youtube", "x", "linkedin", "instagram" }.Any(key => item.Text(key) != "") || new[] { "notificationsSMS", "notificationsPush", "notificationsEmail" }.Any(key => item.Text(key) != ""));
+HomeStatus(openLines, WorkspacePage.Digital, new[] { "website", "facebook", "youtube", "x", "linkedin", "instagram" }.Any(key => item.Text(key) != "") || new[] { "notificationsSMS", "notificationsPush", "notificationsEmail" }.Any(key => item.Text(key) != ""));
 }
 if (Can("CATALOG_MANAGE") && Can("PATIENT_VIEW"))
 {
 var raw = await Read("dental-acts");
 var all = DayRow.List(raw);
 // Acts whose payload dentalProvider equals 2 are left out of the completeness check.
-var catalog = all.Where(item => item.Number("payload", "dentalProvider") != 2).ToList();
+var catalog = all.Where(item => (item.Child("payload") == null ? 0 : item.Child("payload").Number("dentalProvider")) != 2).ToList();
 // A catalog counts as complete only when it has at least one act and every act has a label, no
 // numeric "min", "TJM" or "taux" value, and a non-empty "locations" array; an empty catalog stays
 // incomplete.
-HomeStatus(openLines, WorkspacePage.Catalog, catalog.Count > 0 && catalog.All(item => item.Text("normalizedLabel") != "" && !item.Get("min").IsNumber && !item.Get("TJM").IsNumber && !item.Get("taux").IsNumber && item.Get("locations").Inner is object[] areas && areas.Length > 0));
+HomeStatus(openLines, WorkspacePage.MedicalActs, catalog.Count > 0 && catalog.All(item => item.Text("normalizedLabel") != "" && !IsNumber(item.Get("min")) && !IsNumber(item.Get("TJM")) && !IsNumber(item.Get("taux")) && item.Get("locations") is object[] areas && areas.Length > 0));
 }
 }
 catch (UnauthorizedAccessException) { throw; }

@@ -61,36 +61,18 @@ public sealed partial class SettingsView
             SmsMessageCard smsPreview = new SmsMessageCard(
                 NativeLanguage.Text("Aperçu du SMS"), "fr", body.Text, examples);
             Body.Children.Add(smsPreview);
-            body.TextChanged += (_, _) => smsPreview.SetText(body.Text);
+            RenderCampaignDraft(body, smsPreview);
         }
         else
         {
-            // Le serveur interprète les variables du modèle mis en forme.
+            // The variables of the template are filled with the example patient's values.
             StackPanel preview = Card(Body, NativeLanguage.Text("Aperçu"));
             TextBlock sample = CabinetPage.Label("", 15, false);
             preview.Children.Add(sample);
-            // Each keystroke posts a synchronous render call to the server, with example 0 and no
-            // design outside email.
-            Action show = () => sample.Text = DocumentStudio.Text(ControlPanel.Post("/api/messaging/render",
-                new Dictionary<string, object> { ["body"] = body.Text, ["channel"] = channel,
-                    ["purpose"] = CabinetPage.Choice(purpose),
-                    ["design"] = design == null ? null : CabinetPage.Choice(design), ["exampleId"] = 0 }, Session), "body", "");
-            show();
-            body.TextChanged += (_, _) => show();
+            UpdateCampaignSample(body, sample, examples);
         }
-        Save(Actions, async () =>
-        {
-            Dictionary<string, object> payload = new Dictionary<string, object> {
-                ["id"] = existing ? source["id"] : null, ["channel"] = channel, ["language"] = DocumentStudio.Text(source, "language", Controller.Surface),
-                ["name"] = name.Text.Trim(), ["subject"] = subject?.Text ?? "", ["body"] = body.Text, ["enabled"] = DocumentStudio.Flag(source, "enabled", true),
-                ["locale"] = DocumentStudio.Text(source, "locale", "fr"), ["purpose"] = CabinetPage.Choice(purpose), ["design"] = CabinetPage.Choice(design),
-                ["exampleId"] = DocumentStudio.Text(source, "exampleId") };
-            if (channel == "whatsapp") payload["providerTemplate"] = new Dictionary<string, object> {
-                ["name"] = waName?.Text ?? "", ["language"] = waLang?.Text ?? "",
-                ["parameters"] = waParams?.Text.Split('\n') ?? Array.Empty<string>() };
-            await ApiRequest("/api/messaging/templates", HttpMethod.Post, payload);
-            // After saving, the list for the same channel is reloaded.
-            await DocumentMessages(channel);
-        });
+        // Saving updates a stored template or adds a new one, then the list for the same channel
+        // is reloaded.
+        Save(Actions, () => Save(existing, source, channel, name, purpose, subject, waName, waLang, waParams, design, body));
     }
 }

@@ -22,7 +22,7 @@ public sealed partial class SettingsView : CabinetPage {
     void Documents() {
         Heading(null);
         if (Can("PRACTICE_VIEW")) {
-            Button(Actions, NativeLanguage.Text("Style des documents"), () => Run(() => OpenDocumentModel("general")), true);
+            Button(Actions, NativeLanguage.Text("Style des documents"), () => Run(() => Open("general")), true);
             Button(Actions, NativeLanguage.Text("Catalogue patient"), () => Run(DocumentCatalogSettings));
         }
         var grid = new UniformGrid { Columns = 3 };
@@ -31,29 +31,24 @@ public sealed partial class SettingsView : CabinetPage {
         Body.Children.Add(grid);
         if (Can("PRACTICE_VIEW")) {
             DocumentTile(grid, NativeLanguage.Text("Ordonnances"), NativeLanguage.Text("Titre, logo et pied de page des prescriptions."), "℞", "#176B5C", () => Run(PrescriptionTemplate));
-            DocumentTile(grid, NativeLanguage.Text("Factures"), NativeLanguage.Text("Présentation des honoraires et des règlements."), "€", "#34629B", () => Run(() => OpenDocumentModel("invoice")));
-            DocumentTile(grid, NativeLanguage.Text("Devis"), NativeLanguage.Text("Mise en page des estimations de soins."), "≡", "#8B5931", () => Run(() => OpenDocumentModel("quote")));
+            DocumentTile(grid, NativeLanguage.Text("Factures"), NativeLanguage.Text("Présentation des honoraires et des règlements."), "€", "#34629B", () => Run(() => Open("invoice")));
+            DocumentTile(grid, NativeLanguage.Text("Devis"), NativeLanguage.Text("Mise en page des estimations de soins."), "≡", "#8B5931", () => Run(() => Open("quote")));
             // Each extra template family gets a tile. The "patient" family also needs
             // PATIENT_VIEW.
             foreach (var entry in DocumentStudio.Families) {
                 if (entry.Key == "patient" && !Can("PATIENT_VIEW")) continue;
-                DocumentTile(grid, NativeLanguage.Text(entry.Value.title), NativeLanguage.Text(DocumentStudio.Description(entry.Key)), DocumentStudio.Glyph(entry.Key), "#435D83", () => Run(() => OpenDocumentModel(entry.Key)));
+                DocumentTile(grid, NativeLanguage.Text(entry.Value.title), NativeLanguage.Text(DocumentStudio.Description(entry.Key)), DocumentStudio.Glyph(entry.Key), "#435D83", () => Run(() => Open(entry.Key)));
             }
         }
         if (Can("PATIENT_VIEW") && Can("CLINICAL_MANAGE"))
             DocumentTile(grid, NativeLanguage.Text("Plans de traitement et consentements"), NativeLanguage.Text("Choisissez un patient pour ouvrir ses plans et les consentements associés."), "✎", "#925530", () => Visit(WorkspacePage.Patients));
         if (Can("STAFF_VIEW") && Can("STAFF_PAYROLL_VIEW"))
-            DocumentTile(grid, NativeLanguage.Text("Fiches de paie"), NativeLanguage.Text("Consulter les bulletins des membres du cabinet."), "▤", "#526D86", () => { if (bla != null) bla(); });
+            DocumentTile(grid, NativeLanguage.Text("Fiches de paie"), NativeLanguage.Text("Consulter les bulletins des membres du cabinet."), "▤", "#526D86", () => { if (OpenPayroll != null) OpenPayroll(); });
         if (Can("PRACTICE_MANAGE")) {
-            DocumentTile(grid, NativeLanguage.Text("Modèles de messages"), NativeLanguage.Text("SMS, e-mails et messages WhatsApp du cabinet."), "✉", "#176B5C", () => Run(DocumentMessages));
-            // This tile does no async work. It sets the satisfaction flag, switches to the
-            // practice section and re-renders.
-            DocumentTile(grid, NativeLanguage.Text("Questionnaires de satisfaction"), NativeLanguage.Text("Questions, traductions et invitations après une visite."), "✓", "#70518B", () => Run(async () => {
-                visitSatisfaction = "1";
-                Section = SettingsSection.Practice;
-                Render();
-                await Task.CompletedTask;
-            }));
+            DocumentTile(grid, NativeLanguage.Text("Modèles de messages"), NativeLanguage.Text("SMS, e-mails et messages WhatsApp du cabinet."), "✉", "#176B5C", () => Run(SmsTemplates));
+            // This tile opens the survey settings: the rules, the questionnaires and the
+            // invitations sent after a visit.
+            DocumentTile(grid, NativeLanguage.Text("Questionnaires de satisfaction"), NativeLanguage.Text("Questions, traductions et invitations après une visite."), "✓", "#70518B", () => Run(LoadSurveySettings));
         }
     }
     void DocumentTile(Panel grid, string title, string description, string glyph, string color, Action open) {

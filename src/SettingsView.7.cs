@@ -98,30 +98,32 @@ namespace CyteRel.Native
 
         /// <summary>
         /// The four events only forward add and remove to their backing delegates, which are raised
-        /// elsewhere, as in Visit.
+        /// elsewhere: Navigate in Visit, OpenFeedbackPatient by a patient's name in the satisfaction
+        /// results, AppearanceChanged by the light or dark choice, LogoSaved once the practice logo
+        /// is stored.
         /// </summary>
         internal event Action<WorkspacePage> Navigate
         {
-            add { blb += value; }
-            remove { blb -= value; }
+            add { pageRequested += value; }
+            remove { pageRequested -= value; }
         }
 
         internal event Action<string> OpenFeedbackPatient
         {
-            add { blc += value; }
-            remove { blc -= value; }
+            add { moduleRequested += value; }
+            remove { moduleRequested -= value; }
         }
 
         internal event Action AppearanceChanged
         {
-            add { bld += value; }
-            remove { bld -= value; }
+            add { appearanceChanged += value; }
+            remove { appearanceChanged -= value; }
         }
 
         internal event Action LogoSaved
         {
-            add { ble += value; }
-            remove { ble -= value; }
+            add { refreshRequested += value; }
+            remove { refreshRequested -= value; }
         }
 
         internal void Open(ClinicApi client, DayProfile profile, WebModule module)
@@ -132,7 +134,7 @@ namespace CyteRel.Native
 
         private void Visit(WorkspacePage page)
         {
-            blb?.Invoke(page);
+            pageRequested?.Invoke(page);
         }
 
         private void Heading(Action<Panel> besideTitle = null)
@@ -157,6 +159,9 @@ namespace CyteRel.Native
         /// </summary>
         private static bool Flag(DayRow row, string key) => Equals(row.Get(key), true);
 
+        /// <summary>Numbers arrive from the service as int, long, decimal or double.</summary>
+        private static bool IsNumber(object value) => value is int || value is long || value is decimal || value is double;
+
         /// <summary>
         /// A value that is not an object array yields an empty array, and non-string elements are
         /// dropped.
@@ -177,6 +182,33 @@ namespace CyteRel.Native
             // Any edit, including programmatic text changes, marks the page dirty.
             box.TextChanged += (sender, args) => Dirty = true;
             return box;
+        }
+
+        /// <summary>
+        /// A field in its own cell on the given row of a grid, as the SMS editor lays out its
+        /// message beside the preview.
+        /// </summary>
+        private TextBox TextField(Grid grid, string caption, string initial, bool multi, int row)
+        {
+            var cell = new StackPanel();
+            GridRow(grid, cell, row);
+            return TextField(cell, caption, initial, multi);
+        }
+
+        /// <summary>A switch that marks the page dirty; in a grid it takes the given row.</summary>
+        private CheckBox Check(Panel parent, string caption, bool value, int row)
+        {
+            var box = Toggle(parent, caption, value);
+            if (parent is Grid grid) GridRow(grid, box, row);
+            return box;
+        }
+
+        /// <summary>Rows are added as needed, each sized to its content.</summary>
+        private static void GridRow(Grid grid, UIElement element, int row)
+        {
+            while (grid.RowDefinitions.Count <= row) grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            Grid.SetRow(element, row);
+            if (!grid.Children.Contains(element)) grid.Children.Add(element);
         }
 
         private CheckBox Toggle(Panel parent, string caption, bool value)
@@ -213,6 +245,37 @@ namespace CyteRel.Native
             Button(parent, NativeLanguage.Text("Enregistrer"), () => Run(save), true, false);
         }
 
+        /// <summary>
+        /// An editing screen within the current section: its description, the fields, a preview
+        /// button when one is given, the extra actions and the save button. Back returns to the
+        /// section's page.
+        /// </summary>
+        private void Editor(string title, string description, Action preview, Func<Task> save, KeyValuePair<string, Action>[] extras, FrameworkElement content)
+        {
+            Screen(NativeLanguage.Text(title), () => Run(Load), section.Title);
+            Body.Children.Add(Label(NativeLanguage.Text(description), 14, false, true));
+            Body.Children.Add(content);
+            if (preview != null) Button(Actions, NativeLanguage.Text("Prévisualiser"), preview, false, false);
+            foreach (var extra in extras) Button(Actions, extra.Key, extra.Value, false, false);
+            Save(Actions, save);
+        }
+
+        /// <summary>
+        /// A sender's editing screen: the verification steps are handed to <paramref name="request"/>
+        /// with their action and, for the confirmation, the code typed by the user.
+        /// </summary>
+        private void Editor(string title, string description, Action<string, string> request, Func<Task> save, FrameworkElement content)
+        {
+            Editor(title, description, null, save, new KeyValuePair<string, Action>[0], content);
+            var steps = new adx { request = request };
+            var card = Card(Body, NativeLanguage.Text("Vérification du numéro"));
+            Button(card, NativeLanguage.Text("Envoyer le code de vérification"), steps.hyb, false, true);
+            var confirm = new ady { hyd = steps, code = Input(card, NativeLanguage.Text("Code reçu")) };
+            confirm.code.FlowDirection = FlowDirection.LeftToRight;
+            Button(card, NativeLanguage.Text("Confirmer le code"), confirm.hyf, false, true);
+            Button(card, NativeLanguage.Text("Actualiser l’approbation"), steps.hyc, false, true);
+        }
+
         private bool Confirm(string question)
         {
             // No is the default button, so pressing Enter does not confirm by accident.
@@ -246,6 +309,9 @@ namespace CyteRel.Native
         private void VisitMessaging() { Visit(WorkspacePage.Messaging); }
         private void ShowPublished() { Go(() => Run(Published)); }
         private void ShowConnections() { Go(() => Run(Connections)); }
+        private void RefreshKeys() { Run(Keys); }
+        private void CreateKey() { Run(RegisterKey); }
+        private void Retry() { Run(Home); }
         private static string ActId(DayRow act) => act.Id;
         private static bool HasOriginal(ActLine row) => row.Original != null;
         private static string OriginalId(ActLine row) => row.Original.Id;

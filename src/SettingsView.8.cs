@@ -39,7 +39,7 @@ namespace CyteRel.Native
         /// Each pair holds a stored key and its French label. The keys are what gets saved, so
         /// changing one leaves saved values without a label.
         /// </summary>
-        private static readonly KeyValuePair<string, string>[] types =
+        internal static readonly KeyValuePair<string, string>[] types =
         {
             Pair("private_practice", "Cabinet privé"), Pair("dental_clinic", "Clinique dentaire"),
             Pair("dental_center", "Centre dentaire"), Pair("hospital_department", "Service hospitalier"),
@@ -208,11 +208,11 @@ namespace CyteRel.Native
                 if (create != null)
                 {
                     LogoModel model;
-                    string opacity, color, style;
-                    Color background, symbol;
+                    string brand, tagline;
+                    Color primary, accent;
                     // The button wording tracks whether the current value can be read back as
                     // studio artwork; only that case is offered as editable.
-                    create.Content = LogoArtwork.TryRead(value, out model, out opacity, out color, out style, out background, out symbol) ? "Personnaliser le logo" : "Créer un logo";
+                    create.Content = LogoArtwork.TryRead(value, out model, out brand, out tagline, out primary, out accent) ? "Personnaliser le logo" : "Créer un logo";
                 }
                 preview.Source = MainWindow.DecodePracticeLogo(value);
                 // A value that cannot be decoded hides the plate, while the remove button still

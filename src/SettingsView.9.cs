@@ -204,7 +204,8 @@ namespace CyteRel.Native {
         private void SmsEditor(DayRow item, string locale, int maxLength, DayRow examples) {
             var key = item.Text("eventKey");
             var layout = new Grid();
-            layout.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            // The message takes the width left by the preview, so that it wraps.
+            layout.ColumnDefinitions.Add(new ColumnDefinition());
             // The preview column starts at zero width and is only opened by the first SizeChanged
             // at 680 or more.
             layout.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(0) });
@@ -215,12 +216,14 @@ namespace CyteRel.Native {
             message.MinHeight = 116; message.AcceptsReturn = true; message.TextWrapping = TextWrapping.Wrap;
             var enabled = Check(layout, NativeLanguage.Text("Utiliser ce texte"), Flag(item, "enabled"), 1);
             var preview = new SmsMessageCard(null, locale, item.Text("message"), examples, () => Run(() => Sms(locale)), Flag(item, "enabled"), Strings(item.Get("variables")));
-            // Below 680 the preview drops beneath the message instead of sitting beside it.
-            SizeChanged += (sender, e) => {
+            GridRow(layout, preview, 2);
+            // Below 680 the preview drops beneath the message and its switch instead of sitting
+            // beside them.
+            layout.SizeChanged += (sender, e) => {
                 bool wide = e.NewSize.Width >= 680;
                 layout.ColumnDefinitions[1].Width = wide ? new GridLength(0.9, GridUnitType.Star) : new GridLength(0);
                 Grid.SetColumn(preview, wide ? 1 : 0);
-                Grid.SetRow(preview, wide ? 0 : 1);
+                Grid.SetRow(preview, wide ? 0 : 2);
                 preview.Margin = wide ? new Thickness(12, 0, 0, 0) : new Thickness(0, 8, 0, 0);
             };
             // The preview shows the doctor's own unsaved words.
@@ -258,11 +261,11 @@ namespace CyteRel.Native {
             }, layout);
         }
 
-        private async Task SmsMessaging() {
+        private async Task Messaging() {
             var data = new DayRow(await Read("messaging/settings"));
             var channels = data.Child("channels");
             Heading(null);
-            Button(Actions, NativeLanguage.Text("Utilisation"), ShowUsage, false, false);
+            Button(Actions, NativeLanguage.Text("Utilisation"), ShowCurrentUsage, false, false);
             foreach (var channel in new[] { Pair("sms", NativeLanguage.Text("SMS")), Pair("whatsapp", NativeLanguage.Text("WhatsApp")), Pair("rcs", NativeLanguage.Text("RCS")) }) {
                 var sender = channels.Child(channel.Key);
                 // Channels the server does not report are not shown.
@@ -277,12 +280,13 @@ namespace CyteRel.Native {
         }
         private void Sender(string channel, string name, DayRow sender) {
             // When no phone is stored, the sender value is shown in its place.
-            var phone = TextField(Body, NativeLanguage.Text("Numéro envoyeur"), sender.Text("phone") == "" ? sender.Text("sender") : sender.Text("phone"), false);
+            var form = new StackPanel();
+            var phone = TextField(form, NativeLanguage.Text("Numéro envoyeur"), sender.Text("phone") == "" ? sender.Text("sender") : sender.Text("phone"), false);
             phone.FlowDirection = FlowDirection.LeftToRight;
-            var enabled = Check(Body, NativeLanguage.Text("Utiliser ce canal"), Flag(sender, "enabled"), 0);
+            var enabled = Check(form, NativeLanguage.Text("Utiliser ce canal"), Flag(sender, "enabled"), 0);
             // Only WhatsApp has an automatic-reply switch; for other channels the patch leaves
             // that key out.
-            var assistant = channel == "whatsapp" ? Check(Body, NativeLanguage.Text("Autoriser la réponse automatique"), Flag(sender, "assistantEnabled"), 0) : null;
+            var assistant = channel == "whatsapp" ? Check(form, NativeLanguage.Text("Autoriser la réponse automatique"), Flag(sender, "assistantEnabled"), 0) : null;
             Editor(NativeLanguage.Text("Configurer ") + name, NativeLanguage.Text("Utilisez le numéro approuvé pour l’organisation."), (action, code) => Run(async () => {
                 // The test result is appended below the form, so repeated tests stack their
                 // messages.
@@ -295,9 +299,10 @@ namespace CyteRel.Native {
                     if (work != null) patch["assistantEnabled"] = work.IsChecked == true;
                     // Reloading after the save shows what persisted instead of this draft.
                     await Write(HttpMethod.Put, "messaging/settings", new { name = NativeLanguage.Text("Canaux"), settings = new { channels = new[] { patch } } });
-                    await SmsMessaging();
+                    Dirty = false;
+                    await Messaging();
                     SetNotice(name + NativeLanguage.Text(" enregistré."));
-                });
+                }, form);
         }
     }
 }

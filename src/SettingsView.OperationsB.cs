@@ -13,10 +13,10 @@ namespace CyteRel.Native
 {
     public sealed partial class SettingsView
     {
-        private async Task Integrations()
+        private async Task Connections()
         {
             var data = new DayRow(await Read("integrations"));
-            Screen(NativeLanguage.Text("Connexions aux services"), () => ShowSettings(), WebModule.Find(WorkspacePage.AdvancedSettings).Title);
+            Screen(NativeLanguage.Text("Connexions aux services"), () => Run(Load), WebModule.Find(WorkspacePage.AdvancedSettings).Title);
             // Maps status codes from the server to display labels; codes not listed here are shown
             // as sent.
             var labels = new[] { Pair("not_configured", NativeLanguage.Text("Non configuré")), Pair("not_connected", NativeLanguage.Text("Non connecté")), Pair("unavailable", NativeLanguage.Text("Indisponible")), Pair("unverified", NativeLanguage.Text("À vérifier")), Pair("connected", NativeLanguage.Text("Connecté")), Pair("reconnect", NativeLanguage.Text("Reconnexion nécessaire")), Pair("restricted", NativeLanguage.Text("Accès restreint")) };
@@ -34,23 +34,25 @@ namespace CyteRel.Native
                 if (item.Text("provider") == "stripe" && Flag(item, "canVerify")) Button(panel, NativeLanguage.Text("Vérifier la connexion"), async () => { await Write(HttpMethod.Post, "integrations/stripe/verify", new { }); await Connections(); });
                 // Billing details are shown only when the item asks for it and the user holds
                 // BILLING_MANAGE.
-                if (item.Text("action") == "billing" && Can("BILLING_MANAGE")) Button(panel, NativeLanguage.Text("Coordonnées de facturation"), () => ShowFeature(WorkspacePage.Billing));
+                if (item.Text("action") == "billing" && Can("BILLING_MANAGE")) Button(panel, NativeLanguage.Text("Coordonnées de facturation"), () => Visit(WorkspacePage.Billing));
             }
         }
 
-        private async Task Website()
+        private async Task Published()
         {
             var data = new DayRow(await Read("websites/current"));
             var website = data.Child("website");
-            // Back returns to the website feature page; its task is discarded on purpose, since
-            // the handler cannot await it.
-            Screen(NativeLanguage.Text("Site publié"), () => _ = ShowFeature(WorkspacePage.Website), "Présence numérique");
+            // Back returns to the digital presence page, which offers this screen.
+            Screen(NativeLanguage.Text("Site publié"), () => Run(Load), "Présence numérique");
             var panel = Card(Body, NativeLanguage.Text("Site du cabinet"));
             // A missing website object and an unpublished one are treated alike and show the same
             // empty message.
             if (website == null || !Flag(website, "published")) panel.Children.Add(Label(NativeLanguage.Text("Aucun site publié."), 14, false));
             else { Fact(panel, NativeLanguage.Text("Site"), website.Text("name")); Fact(panel, NativeLanguage.Text("Identifiant public"), website.Text("slug")); }
         }
+
+        /// <summary>Start and every reload after a save draw the section's page.</summary>
+        internal override Task LoadPage() => Load();
 
         private async Task Load()
         {
@@ -99,10 +101,10 @@ namespace CyteRel.Native
                     Documents();
                     break;
                 case WorkspacePage.InvoiceTemplate:
-                    await OpenDocumentModel("invoice", null);
+                    await Open("invoice", null);
                     break;
                 case WorkspacePage.QuoteTemplate:
-                    await OpenDocumentModel("quote", null);
+                    await Open("quote", null);
                     break;
                 case WorkspacePage.DocumentLibrary:
                     await DocumentCatalogSettings();

@@ -32,8 +32,8 @@ public sealed partial class StockNativeView : CabinetPage
             }
         }
     }
-    private sealed class OrderLineForm { public ComboBox Product = null!; public TextBox Quantity = null!; public TextBox Price = null!; }
-    private sealed class LotForm { public TextBox Number = null!; public TextBox Quantity = null!; public DatePicker Expiry = null!; }
+    private sealed class OrderLineForm { public DayRow? Line; public ComboBox Product = null!; public TextBox Quantity = null!; public TextBox Price = null!; }
+    private sealed class LotForm { public TextBox Number = null!; public TextBox Quantity = null!; public DatePicker Expiry = null!; public TextBox Cost = null!; }
     private sealed class ReceiptForm { public DayRow Line = null!; public TextBox Quantity = null!; public readonly List<LotForm> Lots = new(); }
 
     private bool Confirm(string title, string text) => MessageBox.Show(Window.GetWindow(this), text, title, MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) == MessageBoxResult.Yes;
@@ -42,7 +42,9 @@ public sealed partial class StockNativeView : CabinetPage
     /// identical data posts the same key and the operation is applied once; any change in the
     /// payload draws a fresh Guid.
     /// </summary>
-    private sealed class StockOperation { private string? lastPayload; private Guid key; public Guid Key(string payload) { if (this.lastPayload != payload) { this.lastPayload = payload; this.key = Guid.NewGuid(); } return this.key; } }
+    private sealed class StockOperation { private string? lastPayload; private Guid key; public Guid Key(string payload) { if (this.lastPayload != payload) { this.lastPayload = payload; this.key = Guid.NewGuid(); } return this.key; }
+        // The request id of a form's operation stays the same on every press until Finish.
+        private string? started; public string Start() => this.started ??= Guid.NewGuid().ToString(); public void Finish() => this.started = null; }
     private async Task<DayRow> SubmitOnce(string path, object payload, StockOperation operation)
     {
         // The payload must be a Dictionary<string, object?>; any other type throws an
@@ -50,10 +52,10 @@ public sealed partial class StockNativeView : CabinetPage
         var body = (Dictionary<string, object?>)payload;
         // The key is derived before "idempotencyKey" is added, so it depends only on the business
         // fields; hashing after the insertion would make every body differ.
-        var key = operation.Key(Json.Serialize(body));
+        var key = operation.Key(new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(body));
         // A caller-supplied key is kept as it is and the derived key is then ignored.
         if (!body.ContainsKey("idempotencyKey")) body.Add("idempotencyKey", key);
-        var result = await Api.PostAsync("/stock" + path, body);
+        var result = new DayRow(await Api.PostAsync(path, body, Token));
         return result;
     }
 
@@ -81,6 +83,8 @@ public sealed partial class StockNativeView : CabinetPage
     }
     private sealed class StockTrend : FrameworkElement
     {
+        // The direction of a series of daily changes, as StockEvolution labels it.
+        internal const int Declining = -1, Stable = 0, Increasing = 1;
         private readonly IList<Point> points;
         private readonly double min, max;
         internal StockTrend(IList<Point> points)

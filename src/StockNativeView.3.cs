@@ -27,7 +27,7 @@ namespace CyteRel.Native {
         }
 
         async Task ReceiveLot(string id) {
-            Screen(Text("Réceptionner un lot"), () => _ = Lots(1, null), Text("Lots et péremption"));
+            Screen(Text("Réceptionner un lot"), () => Run(() => Lots(1, "")), Text("Lots et péremption"));
             var products = await ActiveProducts();
             var settings = await ReadRow("stock/settings");
             var card = Card(Body);
@@ -100,6 +100,35 @@ namespace CyteRel.Native {
                 // the count and close actions disappear.
                 if (Confirm(Text("Clôturer l’inventaire"), Text("Appliquer les quantités comptées au stock ?"))) { await Write(HttpMethod.Post, path + "/complete", new { }); await InventoryDetails(id); }
             }), true);
+        }
+
+        /// <summary>An empty value reads as not filled in.</summary>
+        static string Missing(DayRow row, string key) => row.Text(key) == "" ? NativeLanguage.Text("Non renseigné") : row.Text(key);
+
+        /// <summary>A lot opens the card of its product.</summary>
+        void OpenLot(DayRow lot) => Product(lot.Text("productId"));
+
+        void OpenInventory(DayRow inventory) => Run(() => InventoryDetails(inventory.Id));
+
+        /// <summary>A draft inventory is still being counted; unknown states are shown as received.</summary>
+        static string Status(DayRow inventory) => inventory.Text("status") switch
+        {
+            "draft" => NativeLanguage.Text("En cours"),
+            "completed" => NativeLanguage.Text("Clôturé"),
+            var status => status,
+        };
+    }
+
+    internal static class StockText
+    {
+        /// <summary>
+        /// The text before the first <paramref name="mark"/>, for example the day of
+        /// "2024-05-02T10:00:00Z"; the whole text when the mark is absent.
+        /// </summary>
+        internal static string Before(this string value, string mark)
+        {
+            int at = value.IndexOf(mark, StringComparison.Ordinal);
+            return at < 0 ? value : value.Substring(0, at);
         }
     }
 }

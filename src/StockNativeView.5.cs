@@ -41,7 +41,7 @@ namespace CyteRel.Native
             // Products are filtered here by providerId, comparing the text value with the
             // supplier's Id.
             Table(Card(Body, NativeLanguage.Text("Produits du fournisseur")), products.Where(p => p.Text("providerId") == provider.Id),
-                new[] { "Produit", "Référence", "En stock" }, p => new object[] { p.Text("name"), p.Text("reference"), p.Number("currentQuantity") }, row => Run(() => ProductDetails(row)), NativeLanguage.Text("Aucun produit associé."));
+                new[] { "Produit", "Référence", "En stock" }, p => new object[] { p.Text("name"), p.Text("reference"), p.Number("currentQuantity") }, row => Product(row.Id), NativeLanguage.Text("Aucun produit associé."));
         }
 
         void ProviderForm(DayRow provider)
@@ -77,6 +77,21 @@ namespace CyteRel.Native
             }); }, false, false, provider != null);
         }
 
+        /// <summary>A form screen: its fields go in the card returned.</summary>
+        StackPanel Form(string title, Action back)
+        {
+            Screen(title, back, null);
+            return Card(Body);
+        }
+
+        /// <summary>A button shown only when <paramref name="shown"/> is true.</summary>
+        Button Button(Panel parent, string text, Action click, bool primary, bool compact, bool shown)
+        {
+            var button = Button(parent, text, click, primary, compact);
+            button.Visibility = shown ? Visibility.Visible : Visibility.Collapsed;
+            return button;
+        }
+
         public async System.Threading.Tasks.Task StockHistory()
         {
             StackPanel section = Card(Body, NativeLanguage.Text("Évolution du stock"));
@@ -94,7 +109,7 @@ namespace CyteRel.Native
                 List<DayRow> movements = Items(factual, "events"); var points = new List<Point>();
                 // Span is at least one minute so a report whose "from" equals "to" does not divide
                 // by zero; level starts from the quantity held at "from".
-                DateTimeOffset left = factual.Instant("from"), right = factual.Instant("to"); double span = Math.Max((right - left).TotalMinutes, 1), level = factual.Number("initialQuantity");
+                DateTimeOffset left = factual.Instant("from"), right = factual.Instant("to"); double span = Math.Max((right - left).TotalMinutes, 1), level = (double)factual.Number("initialQuantity");
                 // The line starts at the left edge with the opening quantity, before any movement.
                 points.Add(new Point(0, level));
                 foreach (DayRow row in movements)
@@ -107,7 +122,7 @@ namespace CyteRel.Native
                     // Two points share the same x, one at the old level and one at the new, so
                     // each movement draws a vertical step instead of a slope between movements.
                     points.Add(new Point(horizontal, level));
-                    level = row.Number("quantityAfter");
+                    level = (double)row.Number("quantityAfter");
                     points.Add(new Point(horizontal, level));
                 }
                 // Carries the last known level to the right edge so the line spans the whole

@@ -30,33 +30,33 @@ public sealed partial class StockNativeView : CabinetPage
         Fact(body, NativeLanguage.Text("Date de réception prévue"), LocalDate(order.Text("expectedAt")));
         Fact(body, NativeLanguage.Text("Notes"), order.Text("notes"));
         Fact(body, NativeLanguage.Text("Motif d’annulation"), order.Text("cancellationReason"));
-        Table(Card(Body, NativeLanguage.Text("Articles")), lines, new[] { "Produit", "Référence", "Commandé", "Reçu", "Reste à recevoir", "Prix unitaire" }, r => new object[] { r.Text("productName"), r.Text("productSku"), r.Text("orderedQuantity"), r.Text("receivedQuantity"), r.Text("remainingQuantity"), Money(r.Text("unitPrice"), order.Text("currency")) }, Can("STOCK_VIEW") ? (Action<DayRow>)(row => Run(() => ProductHistory(row.Text("productId")))) : null, "Aucun résultat.", false);
-        Button(Actions, NativeLanguage.Text("Imprimer"), () => Print(order, lines), false);
+        Table(Card(Body, NativeLanguage.Text("Articles")), lines, new[] { "Produit", "Référence", "Commandé", "Reçu", "Reste à recevoir", "Prix unitaire" }, r => new object[] { r.Text("productName"), r.Text("productSku"), r.Text("orderedQuantity"), r.Text("receivedQuantity"), r.Text("remainingQuantity"), Money(r.Text("unitPrice"), order.Text("currency")) }, Can("STOCK_VIEW") ? (Action<DayRow>)(row => Run(() => StockEvolution(row.Text("productId")))) : null, "Aucun résultat.", false);
+        Button(Actions, NativeLanguage.Text("Imprimer"), () => Run(() => Print(order, lines)), false);
         if (Can("PURCHASE_ORDER_MANAGE"))
         {
             if (status == "draft")
             {
-                if (CanOrder) Button(Actions, NativeLanguage.Text("Modifier"), () => Form(order));
+                if (CanOrder) Button(Actions, NativeLanguage.Text("Modifier"), () => Run(() => Form(order)));
                 var email = ChildText(order, "provider", "email");
                 // A failed send is caught only as InvalidOperationException so the details still
                 // reload, and its message is shown after the reload, because OrderDetails redraws
                 // the screen and would hide a notice set earlier.
                 if (email != "") Button(Actions, NativeLanguage.Text("Envoyer au fournisseur"), () => Run(async () => { string notice = null; try { await Write(HttpMethod.Post, path + "/send", new { notify = true, email, locale = "fr" }); } catch (InvalidOperationException ex) { notice = ex.Message; } await OrderDetails(id); if (notice != null) SetNotice(notice); }), true);
-                else body.Children.Add(Label(NativeLanguage.Text("Renseignez l’e-mail du fournisseur avant l’envoi."), 13, hint: true));
+                else body.Children.Add(Label(NativeLanguage.Text("Renseignez l’e-mail du fournisseur avant l’envoi."), 13, muted: true));
             }
             // Receiving uses the same Form call as editing a draft, and the button appears only
             // while goods are still expected, meaning sent or partially received orders.
-            if (status == "sent" || status == "partially_received") Button(Actions, NativeLanguage.Text("Réceptionner"), () => Form(order), true);
+            if (status == "sent" || status == "partially_received") Button(Actions, NativeLanguage.Text("Réceptionner"), () => ReceiveOrder(order, lines), true);
             // Cancelling is offered for draft, sent and partially received orders. The reason is
             // trimmed and must be at least 3 characters, and the trimmed text is what gets posted.
-            if (status == "draft" || status == "sent" || status == "partially_received") Button(body, NativeLanguage.Text("Annuler la commande"), () => Screen(NativeLanguage.Text("Annuler la commande"), () => Run(Orders), order.Text("reference"), async () => { var card = Card(Body, NativeLanguage.Text("Motif d’annulation")); var reason = Input(card, NativeLanguage.Text("Motif d’annulation"), "", true); Button(Actions, NativeLanguage.Text("Annuler la commande"), () => Run(async () => { Require(reason.Text.Trim().Length >= 3, NativeLanguage.Text("Indiquez un motif d’au moins 3 caractères.")); await Write(HttpMethod.Post, path + "/cancel", new { reason = reason.Text.Trim() }); await OrderDetails(id); }), true); Button(Actions, NativeLanguage.Text("Retour"), () => Run(Orders)); }), false, true);
+            if (status == "draft" || status == "sent" || status == "partially_received") Button(body, NativeLanguage.Text("Annuler la commande"), () => Screen(NativeLanguage.Text("Annuler la commande"), () => Run(Orders), order.Text("reference"), async _ => { var card = Card(Body, NativeLanguage.Text("Motif d’annulation")); var reason = Input(card, NativeLanguage.Text("Motif d’annulation"), "", true); Button(Actions, NativeLanguage.Text("Annuler la commande"), () => Run(async () => { Require(reason.Text.Trim().Length >= 3, NativeLanguage.Text("Indiquez un motif d’au moins 3 caractères.")); await Write(HttpMethod.Post, path + "/cancel", new { reason = reason.Text.Trim() }); await OrderDetails(id); }), true); Button(Actions, NativeLanguage.Text("Retour"), () => Run(Orders)); }), false, true);
         }
         // Receipts are read after the order actions are drawn, and the table is only added when at
         // least one receipt exists, so orders with no receipts show no empty section.
         var receipts = await ReadRow(path + "/receipts");
         var receiptCards = Items(receipts, "items");
         if (receiptCards.Count > 0)
-            Table(Card(Body, NativeLanguage.Text("Réceptions")), receiptCards, new[] { "Date", "Articles", "Montant", "Dépense" }, r => new object[] { Moment(r.Text("receivedAt")), r.Text("items"), Money(r.Text("receivedAmount"), r.Text("currency")), r.Text("dispensationId") }, r => Run(() => ReceiptDetails(id, r.Id)), "Aucun résultat.", false);
+            Table(Card(Body, NativeLanguage.Text("Réceptions")), receiptCards, new[] { "Date", "Articles", "Montant", "Dépense" }, r => new object[] { Timestamp(r.Text("receivedAt")), r.Text("items"), Money(r.Text("receivedAmount"), r.Text("currency")), r.Text("dispensationId") }, r => Run(() => ReceiptDetails(id, r.Id)), "Aucun résultat.", false);
     }
 
     async Task Print(DayRow order, List<DayRow> items)
@@ -75,19 +75,36 @@ public sealed partial class StockNativeView : CabinetPage
         print.PrintDocument(((System.Windows.Documents.IDocumentPaginatorSource)document).DocumentPaginator, order.Text("reference"));
     }
 
+    /// <summary>One receipt of an order, read again with its order.</summary>
+    async Task ReceiptDetails(string orderId, string receiptId)
+    {
+        string path = OrderPath + "/" + Segment(orderId);
+        var order = await ReadRow(path);
+        ReceiptDetails(order, await ReadRow(path + "/receipts/" + Segment(receiptId)));
+    }
+
+    /// <summary>The planned day of an order, which may be left empty.</summary>
+    DatePicker SchedulingDatePicker(Panel parent, string label, DateTime? value)
+    {
+        var picker = Date(parent, label);
+        picker.SelectedDate = value;
+        return picker;
+    }
+
     /// <summary>
     /// A null order means a new draft. In that case prefill and count seed the single first line,
     /// requestId is attached to the saved body, and replenishment sends prefill as
     /// replenishmentProductId.
     /// </summary>
-    void Form(DayRow order, string prefill = "", decimal count = 1, string requestId = "", bool replenishment = false)
+    async Task Form(DayRow order, string prefill = "", decimal count = 1, string requestId = "", bool replenishment = false)
     {
         bool creating = order == null;
-        if (requestId != "") SelectConsumed(new Section("RequestOrder", NativeLanguage.Text("Commande fournisseur"), "core.supplier-order"));
-        var catalog = ToList(ReadConfigurationRows("stock/catalog/providers", "providers"));
+        // Active products and providers load together; both are read before the form is drawn.
+        var catalog = ActiveProducts(); var providers = ReadList(ProviderPath);
+        await Task.WhenAll(catalog, providers);
         var operation = new StockOperation();
         Screen(creating ? NativeLanguage.Text("Créer une commande fournisseur") : NativeLanguage.Text("Modifier le brouillon"), () => Run(creating ? (Func<Task>)Orders : () => OrderDetails(order.Id)), NativeLanguage.Text("Commandes"));
-        var provider = Select(Body, NativeLanguage.Text("Fournisseur"), CabinetPage.Empty(NativeLanguage.Text("Choisir un fournisseur")).Concat(catalog.Result.Select(r => Pair(r.Id, r.Text("name")))).ToList(), order == null ? "" : order.Text("providerId"));
+        var provider = Select(Body, NativeLanguage.Text("Fournisseur"), CabinetPage.Empty(NativeLanguage.Text("Choisir un fournisseur")).Concat(providers.Result.Select(r => Pair(r.Id, r.Text("name")))).ToList(), order == null ? "" : order.Text("providerId"));
         // The order's provider may be missing from the catalog, so it is appended with an archived
         // suffix to keep the saved selection visible.
         if (order != null && provider.Items.Cast<KeyValuePair<string, string>>().All(p => p.Key != order.Text("providerId"))) provider.Items.Add(Pair(order.Text("providerId"), order.Text("providerName") + NativeLanguage.Text(" (archivé)")));
@@ -121,9 +138,9 @@ public sealed partial class StockNativeView : CabinetPage
         Button(Body, NativeLanguage.Text("Ajouter une ligne"), () => { add(null, "", 1); Dirty = true; });
         Track(provider, expected, notes);
         // Validation order is provider, at least one line, positive quantities, active products,
-        // then no duplicate product. A new draft goes through SubmitOnce with one StockOperation
+        // then no duplicate product. A new draft goes through WriteStockOperation with one StockOperation
         // per form, so repeated clicks reuse that operation. An edit uses a plain PUT. Both clear
         // Dirty before navigating so the screen change is not treated as leaving unsaved work.
-        Button(Body, creating ? NativeLanguage.Text("Enregistrer le brouillon") : NativeLanguage.Text("Enregistrer les modifications"), () => Run(async () => { string providerId = CabinetPage.Choice(provider); Require(providerId != "", NativeLanguage.Text("Choisissez un fournisseur.")); Require(lines.Count > 0, NativeLanguage.Text("Ajoutez au moins un article.")); var parsed = lines.Select(line => new { productId = CabinetPage.Choice(line.Product), quantity = StockNativeView.Count(line.Quantity, NativeLanguage.Text("Indiquez une quantité positive pour chaque ligne."), 1), unitPrice = StockNativeView.Price(line.Price) }).ToArray(); Require(parsed.All(line => line.productId != "" && catalog.Result.Any(r => r.Id == line.productId)), NativeLanguage.Text("Sélectionnez des produits actifs.")); Require(parsed.Select(line => line.productId).Distinct().Count() == parsed.Length, NativeLanguage.Text("Chaque produit ne peut figurer qu’une fois.")); var body = new Dictionary<string, object> { ["providerId"] = providerId, ["notes"] = StockNativeView.Optional(notes.Text), ["expectedAt"] = CabinetPage.Iso(expected), ["lines"] = parsed }; if (requestId != "") body["requestId"] = requestId; if (replenishment) body["replenishmentProductId"] = prefill; if (creating) { var created = await SubmitOnce(OrderPath, body, operation); Dirty = false; Screen(NativeLanguage.Text("Brouillon enregistré"), () => Run(Orders), NativeLanguage.Text("Commandes")); await OrderDetails(created.Id); return; } var updated = new DayRow(await Write(HttpMethod.Put, "stock/purchase-orders/" + Segment(order.Id), body)); Dirty = false; Screen(NativeLanguage.Text("Brouillon enregistré"), () => Run(Orders), NativeLanguage.Text("Commandes")); await OrderDetails(updated.Id); }));
+        Button(Body, creating ? NativeLanguage.Text("Enregistrer le brouillon") : NativeLanguage.Text("Enregistrer les modifications"), () => Run(async () => { string providerId = CabinetPage.Choice(provider); Require(providerId != "", NativeLanguage.Text("Choisissez un fournisseur.")); Require(lines.Count > 0, NativeLanguage.Text("Ajoutez au moins un article.")); var parsed = lines.Select(line => new { productId = CabinetPage.Choice(line.Product), quantity = StockNativeView.Count(line.Quantity, NativeLanguage.Text("Indiquez une quantité positive pour chaque ligne."), 1), unitPrice = StockNativeView.Price(line.Price) }).ToArray(); Require(parsed.All(line => line.productId != "" && catalog.Result.Any(r => r.Id == line.productId)), NativeLanguage.Text("Sélectionnez des produits actifs.")); Require(parsed.Select(line => line.productId).Distinct().Count() == parsed.Length, NativeLanguage.Text("Chaque produit ne peut figurer qu’une fois.")); var body = new Dictionary<string, object> { ["providerId"] = providerId, ["notes"] = StockNativeView.Optional(notes.Text), ["expectedAt"] = CabinetPage.Iso(expected), ["lines"] = parsed }; if (requestId != "") body["requestId"] = requestId; if (replenishment) body["replenishmentProductId"] = prefill; if (creating) { var created = await WriteStockOperation(OrderPath, body, operation); Dirty = false; Screen(NativeLanguage.Text("Brouillon enregistré"), () => Run(Orders), NativeLanguage.Text("Commandes")); await OrderDetails(created.Id); return; } var updated = new DayRow(await Write(HttpMethod.Put, "stock/purchase-orders/" + Segment(order.Id), body)); Dirty = false; Screen(NativeLanguage.Text("Brouillon enregistré"), () => Run(Orders), NativeLanguage.Text("Commandes")); await OrderDetails(updated.Id); }));
     }
 }

@@ -44,12 +44,12 @@ namespace CyteRel.Native
                 var form = new OrderLineForm
                 {
                     Line = line,
-                    Item = Select(row, NativeLanguage.Text("Article"), catalog.Result.Select(r => Pair(r.Id, r.Text("name"))), line == null ? itemId : ChildText(line, "stockItem", "id")),
+                    Product = Select(row, NativeLanguage.Text("Article"), catalog.Result.Select(r => Pair(r.Id, r.Text("name"))), line == null ? itemId : ChildText(line, "stockItem", "id")),
                     Quantity = Input(row, NativeLanguage.Text("Quantité"), line == null ? lineQuantity.ToString(CultureInfo.InvariantCulture) : line.Text("quantity"), false)
                 };
                 lines.Add(form);
                 linePanel.Children.Add(row);
-                Track(form.Item, form.Quantity);
+                Track(form.Product, form.Quantity);
                 // Removing a line drops it from both the list that is submitted and the panel, so
                 // hidden rows are never sent.
                 Button(row, NativeLanguage.Text("Retirer la ligne"), delegate { lines.Remove(form); linePanel.Children.Remove(row); Dirty = true; }, false, true);
@@ -73,11 +73,11 @@ namespace CyteRel.Native
                 {
                     // Every order line needs a quantity of at least 1; the save stops at the first
                     // invalid line.
-                    var orderLines = lines.Select(l => new { stockItemId = Value(l.Item), quantity = Count(l.Quantity, NativeLanguage.Text("Indiquez une quantité positive."), 1) }).ToList();
+                    var orderLines = lines.Select(l => new { stockItemId = Choice(l.Product), quantity = Count(l.Quantity, NativeLanguage.Text("Indiquez une quantité positive."), 1) }).ToList();
                     // A new order is posted to the collection path; an edit goes to the order's
                     // own path. The operation is reused across clicks so only one save is in
                     // flight.
-                    DayRow saved = await SubmitOnce(creating ? "stock/purchase-orders" : "stock/purchase-orders/" + Segment(order.Id), new { providerId = Value(provider), expectedAt = Iso(expected), notes = Optional(notes.Text), requestId, replenishment, lines = orderLines }, operation);
+                    DayRow saved = await WriteStockOperation(creating ? "stock/purchase-orders" : "stock/purchase-orders/" + Segment(order.Id), new { providerId = Choice(provider), expectedAt = Iso(expected), notes = Optional(notes.Text), requestId, replenishment, lines = orderLines }, operation);
                     // The form is marked clean only after a successful save, before moving to the
                     // saved order's details.
                     Dirty = false;
@@ -128,7 +128,7 @@ namespace CyteRel.Native
             Require(received.Count > 0, NativeLanguage.Text("Renseignez la quantité d’au moins un article."));
             // The same operation object is passed on every attempt, so repeated clicks go through
             // a single submission.
-            await SubmitOnce("stock/purchase-orders/" + Segment(order.Id) + "/receive", new { lines = received }, operation);
+            await WriteStockOperation("stock/purchase-orders/" + Segment(order.Id) + "/receive", new { lines = received }, operation);
             Dirty = false;
             Screen(NativeLanguage.Text("Réception enregistrée"), delegate { Run(Orders); }, NativeLanguage.Text("Commandes"), null);
             await OrderDetails(order.Id);
@@ -137,7 +137,7 @@ namespace CyteRel.Native
         void AddLot(ReceiptForm entry, StackPanel lots)
         {
             var row = new StackPanel { Margin = new Thickness(8, 4, 0, 5) };
-            var lot = new LotForm { Number = Input(row, NativeLanguage.Text("Numéro de lot"), "", false), Quantity = Input(row, NativeLanguage.Text("Quantité du lot"), "1", false), Expiry = Date(row, NativeLanguage.Text("Péremption (facultative)"), "") };
+            var lot = new LotForm { Number = Input(row, NativeLanguage.Text("Numéro de lot"), "", false), Quantity = Input(row, NativeLanguage.Text("Quantité du lot"), "1", false), Expiry = Date(row, NativeLanguage.Text("Péremption (facultative)"), ""), Cost = Input(row, NativeLanguage.Text("Coût unitaire (facultatif)"), "", false) };
             // Lot numbers are capped at 120 characters as typed.
             lot.Number.MaxLength = 120;
             entry.Lots.Add(lot);

@@ -18,7 +18,7 @@ namespace CyteRel.Native
    Body.Children.Add(metrics=new UniformGrid{Columns=4});
    // Below 680 pixels of width the grid drops to two columns.
    metrics.SizeChanged+=(a,b)=>metrics.Columns=metrics.ActualWidth<680?2:4;
-   var values=new[,]{{"productsCount","Produits","all"},{"suppliersCount","Fournisseurs",""},{"outOfStock","En rupture","out"},{"critical","Stock faible","critical"},{"expired","Périmés","expired"},{"expiringSoon","Péremption proche","expiring"},{"pendingOrders","Commandes en cours",""}};
+   var values=new[,]{{"productsCount","Produits","all"},{"suppliersCount","Fournisseurs",""},{"outOfStock","En rupture","out"},{"critical","Stock faible","low"},{"expired","Périmés","expired"},{"expiringSoon","Péremption proche","expiring"},{"pendingOrders","Commandes en cours",""}};
    Action<WorkspacePage> open=OpenPage;
    for(int i=0;i<values.GetLength(0);i++)
    {
@@ -28,7 +28,7 @@ namespace CyteRel.Native
     object v=summary.Get(key); if(v==null)continue;
     // Tiles without a special case open the stock list with their filter; suppliersCount and
     // pendingOrders replace this handler below.
-    Action click=delegate{if(openStockFilter!=null)openStockFilter(filter);};
+    Action click=delegate{if(OpenCatalogue!=null)OpenCatalogue(filter);};
     if(key=="suppliersCount")click=()=>open(WorkspacePage.Providers);
     // Without PURCHASE_ORDER_VIEW the pending-orders tile gets a null click.
     if(key=="pendingOrders")click=Can("PURCHASE_ORDER_VIEW")?()=>open(WorkspacePage.Orders):(Action)null;
@@ -43,8 +43,11 @@ namespace CyteRel.Native
    Link(bc,NativeLanguage.Text("Utilisation"),WorkspacePage.Usage,false);
    Link(bc,NativeLanguage.Text("Commandes"),WorkspacePage.Orders,false);
    Link(bc,NativeLanguage.Text("Réapprovisionnement"),WorkspacePage.Reorder,false);
-   await StockChart();
+   await StockHistory();
   }
+  /// <summary>Tiles open their stock page; the usage button opens the usage form.</summary>
+  void OpenPage(WorkspacePage page){Navigate?.Invoke(page);}
+  void OpenConsume(){Run(UsageEditor);}
   async Task<DayRow> WriteStockOperation(string path,object payload,StockOperation operation)
   {
    // The token is captured before the await and checked after it, so a cancelled call throws

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using System.Net.Http;
@@ -56,7 +57,7 @@ public sealed partial class StockNativeView : CabinetPage
                 // of the suggestion list.
                 if (replenishmentId != null)
                 {
-                    return ProductReplenishment(replenishmentId);
+                    return Replenishment(replenishmentId);
                 }
                 return Reorder();
             default:
@@ -117,7 +118,7 @@ public sealed partial class StockNativeView : CabinetPage
     private async Task LotFormPage(string id)
     {
         var item = await api.ReadObject(StockNativeView.InventoryPath + "/lots/" + Segment(id));
-        Screen(LotForm(item), () => Run(Lots), Text(item, "productName"));
+        Screen(Text(item, "lotNumber"), () => Run(Lots), Text(item, "productName"));
         var card = Card(Body, null);
         Fact(card, NativeLanguage.Text("Réceptionné le"), Text(item, "receivedDate"));
         LotFormWith(card, id, item, new Action(() => Run(() => LotFormPage(id))));
@@ -139,15 +140,16 @@ public sealed partial class StockNativeView : CabinetPage
         Fact(card, NativeLanguage.Text("Quantité théorique"), line.Text("expectedQuantity"));
         var value = Input(card, NativeLanguage.Text("Quantité comptée"), line.Text("countedQuantity"));
         Track(value);
-        Button(Actions, NativeLanguage.Text("Enregistrer le comptage"), async () =>
+        Button(Actions, NativeLanguage.Text("Enregistrer le comptage"), () => Run(async () =>
             {
                 var saved = await api.Send(StockNativeView.InventoryPath + "/" + Segment(inventory.Text("id")) + "/counts", HttpMethod.Post, new
                     {
                         product_id = line.Text("productId"),
                         counted_quantity = Count(value, NativeLanguage.Text("Quantité comptée")),
                     }, task => Taken<string>(task.Result, "message", ""));
+                if (saved.Ok) Dirty = false;
                 RunOnUi(() => Notify(saved.Ok ? NativeLanguage.Text("Comptage enregistré.") : saved.Failure, !saved.Ok));
-            }, true);
+            }), true);
     }
 
     /// <summary>Consumption over the last days.</summary>
@@ -229,7 +231,7 @@ public sealed partial class StockNativeView : CabinetPage
             Fact(structure, NativeLanguage.Text("Quantité périmée"), Text(product, "expiredQuantity"));
         }
         Fact(structure, NativeLanguage.Text("Quantité suggérée"), Text(product, "suggestedQuantity"));
-        Button(Actions, NativeLanguage.Text("Fiche produit"), () => Run(() => ProductCard(id)));
+        Button(Actions, NativeLanguage.Text("Fiche produit"), () => Product(id));
         if (!CanOrder || product.Number("suggestedQuantity") <= 0m)
         {
             return;
@@ -238,7 +240,7 @@ public sealed partial class StockNativeView : CabinetPage
         // The product's figures are copied into a suggestion row, so drafting goes through the
         // same path as a listed suggestion. That row carries no provider, so the buyer then picks
         // one in the editor.
-        Button(Actions, "Préparer le brouillon", () => Run(() => Suggestion(new DayRow { Stores =
+        Button(Actions, "Préparer le brouillon", () => Suggestion(new DayRow { Stores =
         {
             ["productId"] = id,
             ["name"] = Text(product, "name"),
@@ -247,19 +249,19 @@ public sealed partial class StockNativeView : CabinetPage
             ["pendingQuantity"] = Text(product, "pendingQuantity"),
             ["expiredQuantity"] = Text(product, "expiredQuantity"),
             ["suggestedQuantity"] = Text(product, "suggestedQuantity"),
-        }, })), true);
+        }, }), true);
     }
 
     /// <summary>Stock evolution with the before/after quantity of every movement.</summary>
-    private async Task StockChart()
+    private async Task StockChart(string address = "")
     {
         var first = DateTime.Today.AddDays(-6);
         var path = "stock/movements";
-        Screen(NativeLanguage.Text("Évolution des stocks"), () => Run(Chart), NativeLanguage.Text("Statistiques"));
+        Screen(NativeLanguage.Text("Évolution des stocks"), () => Run(StockSummary), NativeLanguage.Text("Statistiques"));
         var filters = new WrapPanel();
         Body.Children.Add(filters);
-        var from = Date(filters, NativeLanguage.Text("Du"), first.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
-        var to = Date(filters, NativeLanguage.Text("Au"), DateTime.Today.ToString("yyyy-MM-dd"));
+        var from = Date(filters, NativeLanguage.Text("Du"), QueryValue(address, "fromDate", first.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
+        var to = Date(filters, NativeLanguage.Text("Au"), QueryValue(address, "toDate", DateTime.Today.ToString("yyyy-MM-dd")));
         var types = new ComboBox();
         foreach (var option in new[]
         {
@@ -273,22 +275,22 @@ public sealed partial class StockNativeView : CabinetPage
         {
             types.Items.Add(new ComboBoxItem { Content = option.label, Tag = option.value });
         }
-        types.SelectedIndex = 0;
+        types.SelectedItem = types.Items.OfType<ComboBoxItem>().FirstOrDefault(item => (string)item.Tag == QueryValue(address, "type", "")) ?? types.Items[0];
         WithField(filters, NativeLanguage.Text("Type"), types);
         Track(from, to, types);
-        Button(Actions, NativeLanguage.Text("Actualiser"), async () =>
+        Button(Actions, NativeLanguage.Text("Actualiser"), () => Run(async () =>
             {
                 // The filters are applied by navigating to the filtered address. When the query
                 // adds nothing to the path, the page reloads in place instead.
-                var destination = path + Query(("fromDate", from.Text.Trim()), ("toDate", to.Text.Trim()), ("type", (types.SelectedItem as ComboBoxItem)?.Tag as string ?? ""));
+                var destination = path + Query(("fromDate", Iso(from) ?? ""), ("toDate", Iso(to) ?? ""), ("type", (types.SelectedItem as ComboBoxItem)?.Tag as string ?? ""));
                 if (destination != path)
                 {
                     Navigation().Go(destination);
                     return;
                 }
                 await Load(path);
-            }, true);
-        var result = await api.ReadObject(path + Query(("fromDate", from.Text.Trim()), ("toDate", to.Text.Trim()), ("type", (types.SelectedItem as ComboBoxItem)?.Tag as string ?? "")));
+            }), true);
+        var result = await api.ReadObject(path + Query(("fromDate", Iso(from) ?? ""), ("toDate", Iso(to) ?? ""), ("type", (types.SelectedItem as ComboBoxItem)?.Tag as string ?? "")));
         var lines = Items(result);
         var container = new StackPanel();
         Table(container, lines, new[] { NativeLanguage.Text("Produit"), NativeLanguage.Text("Lot"), NativeLanguage.Text("Type"), NativeLanguage.Text("Quantité"), "avant", "après", "opération", NativeLanguage.Text("Origine"), "" },
@@ -306,7 +308,7 @@ public sealed partial class StockNativeView : CabinetPage
     private async Task ProviderList(string query)
     {
         Screen("Fournisseurs", () => Run(Advanced), NativeLanguage.Text("Retour"));
-        Button(Actions, NativeLanguage.Text("Ajouter un fournisseur"), () => Run(() => ProviderForm(null)), true);
+        Button(Actions, NativeLanguage.Text("Ajouter un fournisseur"), () => ProviderForm(null), true);
         var search = Input(Body, NativeLanguage.Text("Rechercher un fournisseur"), query);
         search.Tag = true;
         Track(search);
@@ -326,7 +328,7 @@ public sealed partial class StockNativeView : CabinetPage
             Card(Body, NativeLanguage.Text("Aucun fournisseur."));
             return;
         }
-        Card(Body, NativeLanguage.Text("Fournisseurs"), providers, new DayCartItem("Fournisseur", "Contact", "E-mail", "Téléphone", "Ville", "Actif"));
+        Table(Card(Body, NativeLanguage.Text("Fournisseurs")), providers, new[] { "Fournisseur", "Contact", "E-mail", "Téléphone", "Ville", "Actif" }, r => new object[] { r.Text("name"), r.Text("contactName"), r.Text("email"), r.Text("phone"), r.Text("city"), Equals(r.Get("active"), false) ? NativeLanguage.Text("Non") : NativeLanguage.Text("Oui") }, r => Run(() => ProviderDetails(r)), NativeLanguage.Text("Aucun fournisseur."));
     }
 
     /// <summary>One provider with its details and contact people.</summary>
@@ -358,7 +360,7 @@ public sealed partial class StockNativeView : CabinetPage
     private async Task SupplyRequestList(int page, string state)
     {
         Screen(NativeLanguage.Text("Fournitures"), () => Run(Advanced), NativeLanguage.Text("Retour"));
-        Button(Actions, NativeLanguage.Text("Nouvelle demande"), () => Run(() => SupplyRequestForm()), true);
+        Button(Actions, NativeLanguage.Text("Nouvelle demande"), () => Run(UsageEditor), true);
         var filters = new WrapPanel();
         Body.Children.Add(filters);
         // The choice is shown in French, while the value stays the server state.
@@ -391,14 +393,7 @@ public sealed partial class StockNativeView : CabinetPage
         {
             Body.Children.Add(Card(container, NativeLanguage.Text("Demandes"), items.Count));
         }
-        if (PageCount(result) > 1)
-        {
-            foreach (var (npage, file) in PageRanges(PageCount(result)))
-            {
-                Button(Page(npage),
-                    () => Navigation().Go(file));
-            }
-        }
+        Pager(Body, result, page, next => Run(() => SupplyRequestList(next, state)));
     }
 
     /// <summary>
@@ -521,7 +516,7 @@ public sealed partial class StockNativeView : CabinetPage
         quantity.MaxLength = 10;
         Track(first, quantity);
         var operation = new StockOperation();
-        Button(Actions, NativeLanguage.Text("Valider l’utilisation"), async () =>
+        Button(Actions, NativeLanguage.Text("Valider l’utilisation"), () => Run(async () =>
             {
                 // The request id comes from the operation, not from a fresh Guid, so the same
                 // operation object supplies it on every press of this button.
@@ -552,7 +547,7 @@ public sealed partial class StockNativeView : CabinetPage
                     operation.Finish();
                     Run(Usage);
                 });
-            }, true);
+            }), true);
     }
 
     /// <summary>
@@ -590,7 +585,7 @@ public sealed partial class StockNativeView : CabinetPage
         var clinic = await api.ReadObject("public/site-info");
         ShowPrintDocument(
             "Imprimer la commande " + Text(order, "reference"),
-            CabinetApi.PublicUrl + OrderPath + "/" + Segment(Text(order, "id")) + "/print");
+            clinic.Text("publicUrl") + OrderPath + "/" + Segment(Text(order, "id")) + "/print");
     }
 
     /// <summary>
@@ -616,7 +611,7 @@ public sealed partial class StockNativeView : CabinetPage
         // The reason is optional. A blank one is sent as null.
         reason.MaxLength = 2000;
         Track(reason);
-        Button(Actions, NativeLanguage.Text("Confirmer l’annulation"), async () =>
+        Button(Actions, NativeLanguage.Text("Confirmer l’annulation"), () => Run(async () =>
             {
                 var saved = await api.Send(StockNativeView.OrderPath + "/" + Segment(order.Text("id")) + "/cancel", HttpMethod.Post, new { reason = Optional(reason.Text) }, task => Taken<string>(task.Result, "message", NativeLanguage.Text("Annulation impossible.")));
                 RunOnUi(() =>
@@ -629,7 +624,7 @@ public sealed partial class StockNativeView : CabinetPage
 
                     Run(() => OrderDetails(order.Text("id")));
                 });
-            }, true);
+            }), true);
     }
 
     /// <summary>
@@ -654,10 +649,10 @@ public sealed partial class StockNativeView : CabinetPage
             Track(entry.Quantity);
             var lots = new StackPanel();
             card.Children.Add(lots);
-            Button(card, NativeLanguage.Text("Ajouter un lot"), () => AddLotLine(entry, lots), false, true);
+            Button(card, NativeLanguage.Text("Ajouter un lot"), () => AddLot(entry, lots), false, true);
         }
         var operation = new StockOperation();
-        Button(Actions, NativeLanguage.Text("Enregistrer la réception"), async () =>
+        Button(Actions, NativeLanguage.Text("Enregistrer la réception"), () => Run(async () =>
             {
                 // Each entry becomes one receipt line. Its lots are whatever lot rows were added
                 // under that card, which may be none.
@@ -670,8 +665,8 @@ public sealed partial class StockNativeView : CabinetPage
                         quantity = Decimal(entry.Quantity, NativeLanguage.Text("Quantité reçue") + " — ligne " + Text(entry.Line, "productName")),
                         lots = entry.Lots.Select(Lot => new
                                 {
-                                    code = Lot.Code.Text.Trim(),
-                                    expiry_date = Lot.Expiry.Text.Trim(),
+                                    code = Lot.Number.Text.Trim(),
+                                    expiry_date = Iso(Lot.Expiry),
                                     quantity = Decimal(Lot.Quantity, NativeLanguage.Text("Quantité du lot") + " — ligne " + Text(entry.Line, "productName")),
                                     unit_cost = Price(Lot.Cost),
                                 }).ToArray(),
@@ -689,6 +684,7 @@ public sealed partial class StockNativeView : CabinetPage
                     // The operation is finished only after the server accepts the receipt. After a
                     // failure it stays open for the next attempt.
                     operation.Finish();
+                    Dirty = false;
                     var result = saved.Result.Child("result");
                     var receipt = result.Child("receipt");
                     Screen(NativeLanguage.Text("Réception enregistrée"), () => Run(() => OrderDetails(order.Text("id"))), NativeLanguage.Text("Commande"));
@@ -708,7 +704,7 @@ public sealed partial class StockNativeView : CabinetPage
                         Fact(sent, lot.Text("receivedQuantity"), lot.Text("code") + " · " + lot.Text("productName") + (lot.Text("expiryDate") != "" ? " · " + lot.Text("expiryDate") : ""));
                     }
                 });
-            }, true);
+            }), true);
     }
 
     /// <summary>Detail of one reception, with the expense it produced when there is one.</summary>
@@ -730,7 +726,7 @@ public sealed partial class StockNativeView : CabinetPage
             var amount = Input(card, "Montant " + receipt.Text("currency"), receipt.Text("suggestedAmount"));
             var date = Date(card, NativeLanguage.Text("Date"), receipt.Text("createdAt"));
             Track(amount, date);
-            Button(Actions, NativeLanguage.Text("Préparer le brouillon"), async () =>
+            Button(Actions, NativeLanguage.Text("Préparer le brouillon"), () => Run(async () =>
                 {
                     // The amount and date are checked before sending. A new request id is
                     // generated on each press.
@@ -740,10 +736,10 @@ public sealed partial class StockNativeView : CabinetPage
                         Notify(saved.Ok ? NativeLanguage.Text("Dépense préparée.") : saved.Failure, !saved.Ok);
                         if (saved.Ok)
                         {
-                            Run(() => ReceiptDetails(order, receipt));
+                            ReceiptDetails(order, receipt);
                         }
                     });
-                }, true);
+                }), true);
         }
     }
 
@@ -807,5 +803,147 @@ public sealed partial class StockNativeView : CabinetPage
         // The price is always sent with two decimals in invariant form. For example, 12.5 becomes
         // "12.50" and 3 becomes "3.00".
         return amount.ToString("0.00", CultureInfo.InvariantCulture);
+    }
+
+    private static decimal Decimal(TextBox input, string caption)
+    {
+        // Like Count, with decimals: a comma or a point, no sign, and never below zero.
+        CabinetPage.Require(decimal.TryParse(input.Text.Trim().Replace(',', '.'), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var value), caption);
+        return value;
+    }
+
+    /// <summary>The picked day as yyyy-MM-dd; a missing day is reported under the field's caption.</summary>
+    private static string Date(DatePicker picker, string caption)
+    {
+        var value = Iso(picker);
+        CabinetPage.Require(value != null, caption);
+        return value!;
+    }
+
+    private static string Text(DayRow row, string key) => row.Text(key);
+
+    // --- Requests of the screens above --------------------------------------
+
+    /// <summary>The screens above read and write through the page's own requests.</summary>
+    private StockNativeView api => this;
+
+    private Task<DayRow> ReadObject(string path) => ReadRow(path);
+
+    /// <summary>The outcome of a write: the answer once accepted, otherwise the message to show.</summary>
+    private sealed class Sent
+    {
+        public bool Ok;
+        public DayRow Result = null!;
+        public string Failure = "";
+    }
+
+    /// <summary>
+    /// A refused write (the service's message arrives as an InvalidOperationException) gives a
+    /// failed outcome, whose message <paramref name="failure"/> reads from that answer; an expired
+    /// session or any other failure is left to Run.
+    /// </summary>
+    private async Task<Sent> Send(string path, HttpMethod method, object body, Func<Task<object>, string> failure)
+    {
+        try
+        {
+            var answer = await Write(method, path, body);
+            return new Sent { Ok = true, Result = new DayRow(answer ?? new Dictionary<string, object>()) };
+        }
+        catch (InvalidOperationException error)
+        {
+            var message = failure(Task.FromResult<object>(new Dictionary<string, object> { ["message"] = error.Message }));
+            return new Sent { Failure = message == "" ? error.Message : message };
+        }
+    }
+
+    /// <summary>The value under <paramref name="key"/> when it has the type asked for, otherwise <paramref name="fallback"/>.</summary>
+    private static T Taken<T>(object data, string key, T fallback) =>
+        data is IDictionary<string, object> map && map.TryGetValue(key, out var value) && value is T typed ? typed : fallback;
+
+    private void RunOnUi(Action action) => Dispatcher.Invoke(action);
+
+    private void Notify(string text, bool error) => SetNotice(text, error);
+
+    /// <summary>A list's filter, under its caption.</summary>
+    private void WithField(Panel parent, string caption, Control field)
+    {
+        var box = new StackPanel { Margin = new Thickness(0, 0, 12, 0), MinWidth = 160 };
+        box.Children.Add(Label(caption, 13, false, true));
+        box.Children.Add(field);
+        parent.Children.Add(box);
+    }
+
+    /// <summary>The query of the non-empty values, for example "?page=2&amp;state=ordered"; "" when all are empty.</summary>
+    private static string Query(params (string Key, string Value)[] values)
+    {
+        var parts = values.Where(pair => !string.IsNullOrEmpty(pair.Value)).Select(pair => pair.Key + "=" + Uri.EscapeDataString(pair.Value)).ToArray();
+        return parts.Length == 0 ? "" : "?" + string.Join("&", parts);
+    }
+
+    /// <summary>One value of an address's query, or <paramref name="fallback"/> when the address has none.</summary>
+    private static string QueryValue(string address, string key, string fallback)
+    {
+        var mark = address.IndexOf('?');
+        var value = mark < 0 ? null : System.Web.HttpUtility.ParseQueryString(address.Substring(mark))[key];
+        return string.IsNullOrEmpty(value) ? fallback : value!;
+    }
+
+    /// <summary>The movements screen is opened again at its filtered address.</summary>
+    private StockNativeView Navigation() => this;
+
+    private void Go(string address) => Run(() => Load(address));
+
+    private Task Load(string address) => StockChart(address);
+
+    /// <summary>A list's card, titled with its count.</summary>
+    private UIElement Card(StackPanel content, string title, int count)
+    {
+        var holder = new StackPanel();
+        Card(holder, title + " (" + count + ")").Children.Add(content);
+        return holder;
+    }
+
+    /// <summary>A compact button under the body's fields.</summary>
+    private Button Button(string text, Action click) => Button(Body, text, click, false, true);
+
+    /// <summary>
+    /// The reception form of a new lot of the same product, or the notice that blocks it.
+    /// </summary>
+    private void LotFormWith(StackPanel card, string id, DayRow item, Action reload)
+    {
+        if (Equals(item.Get("blocked"), true)) { card.Children.Add(Notice(NativeLanguage.Text("Consultez le stock avant d’enregistrer un mouvement."))); return; }
+        var number = Input(card, NativeLanguage.Text("Numéro de lot"));
+        number.MaxLength = 120;
+        var quantity = Input(card, NativeLanguage.Text("Quantité"), "1");
+        var expiry = Date(card, NativeLanguage.Text("Péremption"));
+        Track(number, quantity, expiry);
+        Button(Actions, NativeLanguage.Text("Enregistrer la réception"), () => Run(async () =>
+        {
+            Require(number.Text.Trim() != "", NativeLanguage.Text("Choisissez le produit et indiquez le numéro du lot."));
+            await Write(HttpMethod.Post, "stock/lots", new { productId = item.Text("productId"), lotNumber = number.Text.Trim(), quantity = Count(quantity, NativeLanguage.Text("Indiquez une quantité positive."), 1), expiryDate = Iso(expiry) });
+            Dirty = false;
+            reload();
+        }), true);
+    }
+
+    /// <summary>Opens the printable page in the browser, which prints it.</summary>
+    private static void ShowPrintDocument(string title, string address) => Process.Start(new ProcessStartInfo(address) { UseShellExecute = true });
+
+    /// <summary>
+    /// Opens the order form: "create" starts a new draft from the given row (the product of its
+    /// first line); otherwise the row is the draft to edit, or null for a new draft of Prefill.
+    /// </summary>
+    private sealed class PurchaseOrderEditor(StockNativeView view, DayRow? order)
+    {
+        public string Prefill = "", RequestId = "";
+        public decimal Quantity = 1m;
+        public bool Replenishment;
+
+        public Task OpenAsync()
+        {
+            if (Prefill != "create") return view.Form(order, Prefill, Quantity, RequestId, Replenishment);
+            var line = order == null ? null : Items(order, "purchaseOrderLines").FirstOrDefault();
+            return view.Form(null, line == null ? "" : ChildText(line, "product", "id"), Quantity, RequestId, Replenishment);
+        }
     }
 }

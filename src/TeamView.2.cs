@@ -3,11 +3,13 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Net.Http;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
+using NativeDialogKind = System.Windows.MessageBoxImage;
 
 namespace CyteRel.Native
 {
@@ -112,7 +114,7 @@ namespace CyteRel.Native
             WrapPanel bar = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right };
             Body.Children.Add(bar);
             Button(bar, NativeLanguage.Text("Annuler"), back, false);
-            Button(bar, create ? NativeLanguage.Text("Ajouter le membre") : "Enregistrer", () =>
+            Button(bar, create ? NativeLanguage.Text("Ajouter le membre") : "Enregistrer", () => Run(async () =>
             {
                 // Checks run in this order, names first and then date of birth, so only one
                 // warning shows per attempt.
@@ -131,14 +133,7 @@ namespace CyteRel.Native
                 // the primary answer aborts the save with nothing sent.
                 if (applied?.SelectedItem is KeyValuePair<string, string> option && option.Key == "practice_owner")
                 {
-                    var parameters = new DialogParameters
-                    {
-                        ["Title"] = "Transférer la propriété du cabinet",
-                        ["Kind"] = NativeDialogKind.Warning,
-                        ["Subtitle"] = "Cette action remplace le propriétaire du cabinet."
-                    };
-                    parameters.SetHtml("Message", "<p>Cette action transférera à cette personne tous les droits de <b>propriétaire du cabinet</b>, notamment le droit de gérer le compte et l’abonnement. Votre compte deviendra un compte de membre dont les accès dépendront de ce changement.</p>");
-                    if (DialogHost.Open("OwnershipTransferDialog", parameters) != DialogResult.Primary)
+                    if (!Confirm(NativeLanguage.Text("Transférer la propriété du cabinet") + Environment.NewLine + NativeLanguage.Text("Cette action transférera à cette personne tous les droits de propriétaire du cabinet, notamment le droit de gérer le compte et l’abonnement. Votre compte deviendra un compte de membre dont les accès dépendront de ce changement.")))
                     {
                         return;
                     }
@@ -149,10 +144,11 @@ namespace CyteRel.Native
                     && (created.Key == "dental_assistant" || created.Key == "nurse"));
                 // The name is always sent. Every other key below is added only under its own
                 // condition.
-                JObj body = GraphQL.Args(
-                    "name", new JRaw(GraphQL.Mutation("PersonNameInput", "first", "last")),
-                    GraphQL.F("firstName", fields["firstName"].Text),
-                    GraphQL.F("lastName", fields["lastName"].Text));
+                JObj body = new JObj
+                {
+                    ["firstName"] = fields["firstName"].Text,
+                    ["lastName"] = fields["lastName"].Text
+                };
                 if (personalData)
                 {
                     if (dob?.SelectedDate is DateTime birth) body.Set("dateOfBirth", Iso(birth));
@@ -165,7 +161,7 @@ namespace CyteRel.Native
                 {
                     // A confirmed practice_owner choice is created with the office_manager role
                     // key. The ownership dialog above is the only step tied to practice_owner.
-                    body.Set("roleKey", selectedRole.Key == "practice_owner" ? "office_manager" : selectedRole.Key);
+                    body.Set("role", selectedRole.Key == "practice_owner" ? "office_manager" : selectedRole.Key);
                 }
                 // Contact and professional keys are sent whenever the fields were shown. Blank
                 // values go out as null, which clears stored data.
@@ -194,13 +190,12 @@ namespace CyteRel.Native
                     {
                         body.Set("rib", string.IsNullOrWhiteSpace(fields["rib"].Text) ? null : fields["rib"].Text.Trim());
                         // A comma is turned into a decimal point, so "1250,5" parses as 1250.5 and
-                        // becomes 125050 minor units. Math.Round uses banker's rounding by
-                        // default, so 12.345 gives 1234.
+                        // is sent as "1250.50", the form the members' salary is read in.
                         string salary = fields["monthlySalary"].Text.Trim().Replace(',', '.');
                         // An unparsable or blank salary sends nothing on creation but null on
                         // edit, which clears the stored salary.
                         if (decimal.TryParse(salary, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal montant))
-                            body.Set("monthlySalary", new JObj { ["amountMinor"] = (long)Math.Round(montant * 100m), ["currency"] = Currency });
+                            body.Set("monthlySalary", MoneyText(montant));
                         else if (!create)
                             body.Set("monthlySalary", null);
                     }
@@ -208,28 +203,37 @@ namespace CyteRel.Native
 
                 if (create)
                 {
-                    TeamCall(() =>
-                    {
-                        Cloud.Execute("createStaffMember", GraphQL.Query("1", "createStaffMember(input: $input)",
-                            new JObj { ["input"] = body }), 30000);
-                        Notice("Membre ajouté");
-                    }, back, applied);
+                    // A new member's id comes from the "item" wrapper of the create response; the
+                    // saved member's profile then opens.
+                    DayRow saved = new DayRow(await Write(HttpMethod.Post, "staff-members", body));
+                    Dirty = false;
+                    await AfterMember(saved.Child("item").Id);
+                    SetNotice(NativeLanguage.Text("Membre ajouté"));
                 }
                 else
                 {
                     // The stored version is echoed as expectedVersion. A missing or non-integer
                     // version falls back to 1.
-                    member.TryGet("version", out JToken version);
-                    TeamCall(() =>
-                    {
-                        Cloud.Execute("updateStaffMember", GraphQL.Mutation("UpdateStaffMemberInput",
-                            "1", "updateStaffMember(id: $id, input: $input)",
-                            new JObj { ["id"] = Cloud.SourceAccess.EncodeId("StaffMember", member.Text("id")), ["input"] = body },
-                            GraphQL.F("expectedVersion", version?.ValueKind == JTokenType.Integer ? (int)version : 1)));
-                        Notice("Fiche mise à jour");
-                    }, back, applied);
+                    body.Set("expectedVersion", member.Get("version") is int version ? version : 1);
+                    await Write(HttpMethod.Put, MemberPath(member), body);
+                    Dirty = false;
+                    await AfterMember(member.Id);
+                    SetNotice(NativeLanguage.Text("Fiche mise à jour"));
                 }
-            }, true);
+            }), true);
+        }
+
+        // The member's request body: a JSON object whose keys are set one by one.
+        private sealed class JObj : Dictionary<string, object>
+        {
+            internal void Set(string key, object value) => this[key] = value;
+        }
+
+        private static string Iso(DateTime day) => day.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+
+        private void Dialog(string title, string message, NativeDialogKind kind)
+        {
+            MessageBox.Show(Window.GetWindow(this), NativeLanguage.Text(message), NativeLanguage.Text(title), MessageBoxButton.OK, kind);
         }
 
         // The module's page topbar title.
@@ -264,20 +268,9 @@ namespace CyteRel.Native
 
         internal override async System.Threading.Tasks.Task LoadPage()
         {
-            // The viewer must be loaded before RefreshMembers, which returns without fetching
-            // while me is null.
-            me = (await Cloud.Execute("viewer",
-                GraphQL.Query("viewer{email roles rbacRoles{key}}"))).AsObject("viewer");
-            // The first-load test must be taken before Directory runs, since typing or picking a
-            // tile changes query and roleFilter.
-            bool first = string.IsNullOrEmpty(query) && string.IsNullOrEmpty(roleFilter);
-            await RefreshMembers();
-            Directory();
-            if (first)
-            {
-                GoPoint = null;
-                if (openPayroll) { openPayroll = false; Run(() => Payroll(null)); }
-            }
+            // The viewer, the members and the pending invitations are read over ClinicApi, then
+            // the directory opens, or payroll when it was asked for while loading.
+            await TheShow();
         }
 
         // The whole staff table - kept in one place so status changes and edits refresh together.
@@ -536,7 +529,7 @@ namespace CyteRel.Native
             header.Children.Add(identity);
             identity.Children.Add(Label(First(m.Name, "Membre"), 14, true));
             identity.Children.Add(Label(Lookup(Roles, RoleKey(m)), 12, false, true));
-            Button open = Button(content, "", () => Run(() => OpenProfile(m)), false, true);
+            Button open = Button(content, "", () => Run(() => Ensure(m)), false, true);
             open.Content = header;
             open.Padding = new Thickness(0); open.Margin = new Thickness(0);
             open.HorizontalAlignment = HorizontalAlignment.Stretch;

@@ -33,8 +33,8 @@ public sealed partial class TeamView : CabinetPage
 
     private sealed class StaffSlip
     {
-        internal DayRow Member;
-        internal DayRow Slip;
+        internal DayRow Staff;
+        internal DayRow Row;
     }
 
     private FrameworkElement RoleIcon(string role, double size)
@@ -72,9 +72,9 @@ public sealed partial class TeamView : CabinetPage
             Child = RoleIcon(IsOwner(m) ? "practice_owner" : RoleKey(m), size * 0.55)
         };
         border.SetResourceReference(Border.BackgroundProperty, "PatientAccentSurface");
-        // The role icon stays as a placeholder when there is no photo, and SetPhoto is called only
+        // The role icon stays as a placeholder when there is no photo, and FillPhoto is called only
         // when a photo value exists.
-        if (m.Text("photo") != "") SetPhoto(border, m, Token);
+        if (m.Text("photo") != "") FillPhoto(border, m, Token);
         return border;
     }
 
@@ -119,13 +119,13 @@ public sealed partial class TeamView : CabinetPage
 
     private void InviteForm()
     {
-        Screen(Text("Nouvelle invitation"), () => Run(Invitations), TitleText, null, true);
-        var first = Field(Body, Text("Prénom"), "");
-        var last = Field(Body, Text("Nom"), "");
-        var email = Field(Body, Text("E-mail"), "", false, false, false, "email");
+        Screen(Text("Nouvelle invitation"), () => Run(Invitations), TitleText, null);
+        var first = Input(Body, Text("Prénom"), "");
+        var last = Input(Body, Text("Nom"), "");
+        var email = Input(Body, Text("E-mail"), "");
         // The form starts on dentist, and the owner role is offered too, because the full Roles
         // list is passed.
-        var role = Choice(Body, Text("Rôle"), Roles, "dentist");
+        var role = Select(Body, Text("Rôle"), Roles, "dentist");
         Button(Actions, Text("Envoyer"), () => Run(async () =>
         {
             // Each field is trimmed before it is checked and again when it is sent, so input made

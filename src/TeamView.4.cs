@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -160,13 +161,25 @@ namespace CyteRel.Native
         }
 
         /// <summary>
-        /// Picks the member whose externalRef is "practitioner-01" from DemoMembers(); returns null
+        /// Picks the member whose externalRef is "practitioner-01" from the team's members; returns null
         /// when none matches, so the approver picker then has nothing preselected.
         /// </summary>
         DayRow Ownerish()
         {
-            return DemoMembers().FirstOrDefault(r => r.Text("externalRef") == "practitioner-01");
+            return members.FirstOrDefault(r => r.Text("externalRef") == "practitioner-01");
         }
+
+        ComboBox Picker(Panel parent, string label, string selected, IEnumerable<KeyValuePair<string, string>> items) => Select(parent, label, items, selected);
+
+        /// <summary>
+        /// The approver choice of a new leave request: the active members allowed to review leave,
+        /// the owner placeholder left out; the empty choice leaves it to the practice managers.
+        /// </summary>
+        ComboBox Picker(Panel parent, string label, DayRow selected) => Select(parent, label,
+            Empty(NativeLanguage.Text("Responsables du cabinet")).Concat(members.Where(r => r.Id != "owner-account" && r.Status != "inactive" && Flag(r, "canReviewLeave")).Select(r => Pair(r.Id, r.Name))),
+            selected == null ? "" : selected.Id);
+
+        DatePicker Calendar(Panel parent, string label, string value) => Date(parent, label, value);
 
     }
 }

@@ -16,7 +16,8 @@ public sealed partial class TeamView
  {
   Screen(member == null ? "Paie" : NativeLanguage.Text("Paie de ") + member.Name, delegate { Run(delegate { return Payroll(member); }); }, member == null ? TitleText : member.Name, null);
   Button(Actions, NativeLanguage.Text("Actualiser"), delegate { Run(delegate { return Payroll(member); }); });
-  var staffs = members.Where(x => member == null || x.Id == member.Id).ToList();
+  // The owner placeholder row has no record on the server, so it is never listed for payroll.
+  var staffs = members.Where(x => x.Id != "owner-account" && (member == null || x.Id == member.Id)).ToList();
   var slips = new List<StaffSlip>();
   foreach (var staff in staffs)
    slips.AddRange(Rows(new DayRow(await Read(MemberPath(staff) + "/employment-records")), "payslips").Select(row => new StaffSlip { Staff = staff, Row = row }));
@@ -99,7 +100,7 @@ public sealed partial class TeamView
    if (answer.GetValueOrDefault() && answer.HasValue)
    {
     FlowDocument printDocument = StudioPaper.PracticeDocument(style, "Fiche de paie", staff.Name, string.Join("\n", facts.Select(delegate(KeyValuePair<string, string> f) { return f.Key + "    " + f.Value; })));
-    printDialog.PrintDocument(printDocument.DocumentPaginator, "Fiche de paie · " + staff.Name);
+    printDialog.PrintDocument(((IDocumentPaginatorSource)printDocument).DocumentPaginator, "Fiche de paie · " + staff.Name);
    }
   }); });
   if (Can("STAFF_PAYROLL_MANAGE") && staff.Status != "inactive" && slip.Status != "paid")
@@ -118,6 +119,19 @@ public sealed partial class TeamView
   }
  }
 
+ /// <summary>
+ /// A card opened by a click: the title, then the detail line in muted text.
+ /// </summary>
+ Border ClickCard(Panel parent, string title, string detail)
+ {
+  var panel = Card(parent, title);
+  panel.Children.Add(Label(detail, 14, false, true));
+  var card = (Border)panel.Parent;
+  card.Cursor = System.Windows.Input.Cursors.Hand;
+  return card;
+ }
+
+ object Res(string key) { return TryFindResource(key); }
 
  async Task PreparePay(string month)
  {

@@ -28,9 +28,11 @@ namespace CyteRel.Native
                 try { await ReadInvitations(); }
                 catch (InvalidOperationException) { pendingInvitations = null; }
             }
-            if (openPayroll) { openPayroll = false; await Payroll(); }
+            if (openPayroll) { openPayroll = false; await Payroll(null); }
             else Directory();
         }
+
+        private void RefreshTeam() => Run(TheShow);
 
         public async Task RefreshMembers()
         {

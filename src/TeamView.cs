@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Mail;
@@ -85,32 +86,45 @@ namespace CyteRel.Native {
 
 		async Task SlipDetails(DayRow staff, DayRow item, DayRow scope) {
 			var id = item.Id;
-			var row = Rows(await Api("GET", SlipsPath(staff) + "/" + item.Text("periodStart").Substring(0, 7)), item.Status == "draft" ? "paySlipForms" : "paySlips").FirstOrDefault(delegate (DayRow r) { return r.Id == id; });
+			var row = Rows(await ReadRow(SlipsPath(staff) + "/" + item.Text("periodStart").Substring(0, 7)), item.Status == "draft" ? "paySlipForms" : "paySlips").FirstOrDefault(delegate (DayRow r) { return r.Id == id; });
 			Screen(staff.Name, delegate { Run(delegate { return Payroll(staff); }); }, NativeLanguage.Text("Paie"));
-			if (row == null) { Notice(NativeLanguage.Text("Cette fiche n’est pas accessible.")); return; }
+			if (row == null) { Body.Children.Add(Notice(NativeLanguage.Text("Cette fiche n’est pas accessible."))); return; }
 			var panel = Card(Body, row.Text("periodStart").Substring(0, 7) + " · " + Lookup(PayStates, row.Status));
 			Fact(panel, NativeLanguage.Text("Paiement à recevoir"), DayLabels.Money(row.Number("paidAmount"), row.Text("practiceCurrency")));
 			Fact(panel, NativeLanguage.Text("Consultations en cabinet valides du mois·supplément calcul soigné"), row.Text("paidOnlineVisioConsultationCountDuringTheMonth"));
 			Fact(panel, NativeLanguage.Text("Consultations visioconsultation terminées du mois·supplément calcul soigné"), row.Text("paidCompletedOnlineVisioConsultationCountDuringTheMonth"));
 			Fact(panel, NativeLanguage.Text("Ligne de salaire"), row.Text("grossLabel"));
-			Fact(panel, NativeLanguage.Text("Calcul effectué le"), CommentDate(row.Text("authorizedAt")));
+			Fact(panel, NativeLanguage.Text("Calcul effectué le"), Date(row.Text("authorizedAt")));
 			if (scope != null) Button(panel, row.Status == "draft" ? NativeLanguage.Text("Modifier la fiche de paie") : NativeLanguage.Text("Modifier les montants"), delegate { SlipForm(new[] { staff }, row, scope); }, true);
-			if (scope != null && row.Status == "draft") Button(panel, NativeLanguage.Text("Supprimer la fiche de paie"), delegate { if (Confirm(NativeLanguage.Text("Supprimer définitivement cette fiche de paie ?"))) Send(delegate { return Api("DELETE", SlipsPath(staff) + "/" + row.Id); }); });
+			if (scope != null && row.Status == "draft") Button(panel, NativeLanguage.Text("Supprimer la fiche de paie"), delegate { if (Confirm(NativeLanguage.Text("Supprimer définitivement cette fiche de paie ?"))) Send(delegate { return Write(HttpMethod.Delete, SlipsPath(staff) + "/" + row.Id, null); }, delegate { Run(delegate { return Payroll(staff); }); }); });
 			if (scope != null && row.Get("pdfAttachmentId") != null) Button(panel, NativeLanguage.Text("Télécharger le pdf"), delegate { Download(row.Text("pdfAttachmentId"), row); });
-			if (scope != null && row.Status != "paid") Button(panel, NativeLanguage.Text("Marquer comme payé"), delegate { if (Confirm("Confirmer le paiement de cette fiche ?")) Send(delegate { return Api("POST", "/pay-slips/" + row.Id + "/mark-paid"); }); }, true);
+			if (scope != null && row.Status != "paid") Button(panel, NativeLanguage.Text("Marquer comme payé"), delegate { if (Confirm("Confirmer le paiement de cette fiche ?")) Send(delegate { return Write(HttpMethod.Post, "pay-slips/" + row.Id + "/mark-paid", null); }, delegate { Run(delegate { return Payroll(staff); }); }); }, true);
 		}
+
+		// The slip's stored PDF is saved where the user chooses.
+		void Download(string attachmentId, DayRow slip) {
+			var dialog = new SaveFileDialog { FileName = NativeLanguage.Text("Fiche de paie") + " " + slip.Text("periodStart").Substring(0, 7) + ".pdf", Filter = "PDF|*.pdf" };
+			if (dialog.ShowDialog(Window.GetWindow(this)) != true) return;
+			Run(async delegate { File.WriteAllBytes(dialog.FileName, await Api.ReadPhotoAsync("api/attachments/" + Uri.EscapeDataString(attachmentId), Token)); SetNotice(NativeLanguage.Text("Fiche de paie enregistrée.")); });
+		}
+
+		// The heading shown while a saved slip is read back: the section, the member and the
+		// slip's currency.
+		void BreadCrumb(string section) { Screen(section, delegate { Run(delegate { return Payroll(null); }); }, TitleText); }
+		void ContextTitle(string title) { Body.Children.Add(Label(title, 17, true)); }
+		void ContextSummary(string summary) { Body.Children.Add(Notice(summary)); }
 
 		void SlipForm(IEnumerable<DayRow> options, DayRow original, DayRow scope) {
 			var create = original == null;
 			var current = original ?? new DayRow(new Dictionary<string, object>());
 			var staff = options.ToList();
 			Screen(create ? "Créer une fiche de paie" : NativeLanguage.Text("Modifier la fiche de paie"), delegate {
-				if (create) { Run(delegate { return Payroll(current); }); return; }
+				if (create) { Run(delegate { return Payroll(scope); }); return; }
 				// Going back from a computed gross slip can reload the server's proposal for that
 				// month and reopen the form, but only after the user confirms.
-				if (current.Get("grossAmount") != null && current.Bool("agreementsComplete") && Confirm("Revenir à la proposition calculée ? Votre saisie actuelle sera remplacée."))
-					Run(async delegate { current = new DayRow(await Api("GET", SlipsPath(members.First(delegate (DayRow m) { return m.Id == current.Text("staffMemberId"); })) + "/" + current.Text("periodStart").Substring(0, 7))); Screen(NativeLanguage.Text("Modifier la fiche de paie"), delegate { Run(delegate { return Payroll(current); }); }, NativeLanguage.Text("Paie")); SlipForm(options, current, scope); });
-				else Run(delegate { return Payroll(current); }); }, NativeLanguage.Text("Paie"));
+				if (current.Get("grossAmount") != null && Flag(current, "agreementsComplete") && Confirm("Revenir à la proposition calculée ? Votre saisie actuelle sera remplacée."))
+					Run(async delegate { current = await ReadRow(SlipsPath(members.First(delegate (DayRow m) { return m.Id == current.Text("staffMemberId"); })) + "/" + current.Text("periodStart").Substring(0, 7)); Screen(NativeLanguage.Text("Modifier la fiche de paie"), delegate { Run(delegate { return Payroll(current); }); }, NativeLanguage.Text("Paie")); SlipForm(options, current, scope); });
+				else Run(delegate { return Payroll(scope); }); }, NativeLanguage.Text("Paie"));
 			var panel = Card(Body, null);
 			var employee = Select(panel, NativeLanguage.Text("Membre"), staff.Select(delegate (DayRow m) { return Pair(m.Id, m.Name); }), "");
 			// The member can be chosen only when creating, and only if there is more than one
@@ -156,7 +170,7 @@ namespace CyteRel.Native {
 			bonus.TextChanged += delegate { total(); };
 			deduct.TextChanged += delegate { total(); };
 			total();
-			Button(panel, NativeLanguage.Text("Enregistrer"), async delegate {
+			Button(panel, NativeLanguage.Text("Enregistrer"), delegate { Run(async delegate {
 				// These parses check the date format and throw on bad input. Their results are not
 				// used.
 				DateTime.ParseExact(start.Text, "yyyy-MM-dd", CultureInfo.InvariantCulture); DateTime.ParseExact(end.Text, "yyyy-MM-dd", CultureInfo.InvariantCulture);
@@ -178,16 +192,16 @@ namespace CyteRel.Native {
 				// A new slip is posted under its yyyyMM key taken from the start date, for example
 				// 2024-03-01 becomes 202403. The created slip is read from the "result" entry of
 				// the response.
-				if (create) { body.Add("regenerateRequests", false); result = new DayRow((await Api("POST", SlipsPath(member) + "/" + start.Text.Replace("-", "").Substring(0, 6) + "/requests", (object)body))["result"] as Dictionary<string, object>); }
-				else result = new DayRow(await Api("PATCH", SlipsPath(member) + "/" + current.Text("periodStart").Substring(0, 7) + "/requests/" + current.Id, (object)body));
+				if (create) { body.Add("regenerateRequests", false); result = new DayRow(await Write(HttpMethod.Post, SlipsPath(member) + "/" + start.Text.Replace("-", "").Substring(0, 6) + "/requests", body)).Child("result"); }
+				else result = new DayRow(await Write(new HttpMethod("PATCH"), SlipsPath(member) + "/" + current.Text("periodStart").Substring(0, 7) + "/requests/" + current.Id, body));
 				BreadCrumb(NativeLanguage.Text("Paie")); ContextTitle(member.Name); ContextSummary(result.Text("practiceCurrency"));
-				Run(delegate { SlipDetails(member, result, scope); return Task.FromResult(0); });
-			}, true);
+				Run(delegate { return SlipDetails(member, result, scope); });
+			}); }, true);
 		}
 
 		void Profile(DayRow m) {
 			Screen(m.Name, Directory, TitleText);
-			if (Can("STAFF_MANAGE") && m.Status != "inactive") Button(Actions, NativeLanguage.Text("Modifier la fiche"), delegate { Form(m); }, true);
+			if (Can("STAFF_MANAGE") && m.Status != "inactive") Button(Actions, NativeLanguage.Text("Modifier la fiche"), delegate { Edit(m); }, true);
 			var header = Card(Body, null);
 			var top = new StackPanel { Orientation = Orientation.Horizontal };
 			header.Children.Add(top);
@@ -206,7 +220,7 @@ namespace CyteRel.Native {
 			Body.Children.Add(actions);
 			Button(actions, NativeLanguage.Text("Dossier"), delegate { Run(delegate { return EmploymentRecordView.Load(this, m, IsSelf(m)); }); }, true);
 			if (IsSelf(m) && m.Status != "inactive") Button(actions, NativeLanguage.Text("Mes congés"), delegate { Run(delegate { return LeaveList(true); }); });
-			if (Can("STAFF_LEAVE_VIEW")) Button(actions, NativeLanguage.Text("Congés"), delegate { OpenId = m.Id; Run(delegate { return LeaveList(false); }); });
+			if (Can("STAFF_LEAVE_VIEW")) Button(actions, NativeLanguage.Text("Congés"), delegate { Run(delegate { return MemberLeave(m); }); });
 			if (Can("STAFF_PAYROLL_VIEW")) Button(actions, NativeLanguage.Text("Paie"), delegate { Run(delegate { return Payroll(m); }); });
 			if (Can("STAFF_PERSONAL_VIEW")) {
 				var contact = Card(Body, NativeLanguage.Text("Coordonnées"));
@@ -223,7 +237,7 @@ namespace CyteRel.Native {
 			access.Children.Add(Label(AccessLabel(m), 14, false));
 			// Access rights can be edited only when the member's status may be changed, the user
 			// manages roles, and the member is active.
-			if (CanChangeStatus(m) && Can("RBAC_MANAGE") && m.Status != "inactive") Button(access, NativeLanguage.Text("Modifier les droits d’accès"), delegate { EditAccess(m); }, false, true);
+			if (CanChangeStatus(m) && Can("RBAC_MANAGE") && m.Status != "inactive") Button(access, NativeLanguage.Text("Modifier les droits d’accès"), delegate { Run(delegate { return EditAccess(m); }); }, false, true);
 			if (Can("STAFF_MANAGE") && m.Status != "inactive") {
 				var photo = Button(header, m.Text("photo") == "" ? "Ajouter une photo" : NativeLanguage.Text("Changer la photo"), delegate { PickPhoto(m); }, false, true);
 				AutomationProperties.SetName(photo, NativeLanguage.Text("Modifier la photo de profil"));
@@ -231,8 +245,41 @@ namespace CyteRel.Native {
 			}
 		}
 
+		// A null photo removes the stored one, a file path uploads it; the cached image is dropped
+		// and the profile read again.
+		void EditPhoto(DayRow m, string photo) {
+			Run(async delegate {
+				if (photo == null) await Write(HttpMethod.Delete, MemberPath(m) + "/photo", null);
+				else await Api.SavePhotoAsync("api/" + MemberPath(m) + "/photo", photo, Token);
+				photos.Remove(m.Id);
+				await AfterMember(m.Id);
+			});
+		}
+
+		// The member's employment record: its leave requests and, for the member or a payroll
+		// viewer, its pay slips.
+		static class EmploymentRecordView {
+			internal static async Task Load(TeamView page, DayRow m, bool self) {
+				var record = new DayRow(await page.Read(MemberPath(m) + "/employment-records"));
+				page.Screen(NativeLanguage.Text("Dossier de ") + m.Name, delegate { page.Profile(m); }, m.Name);
+				var leave = Rows(record, "leaveRequests");
+				page.Card(page.Body, NativeLanguage.Text("Congés")).Children.Add(Label(leave.Count == 0 ? NativeLanguage.Text("Aucun congé enregistré.") : leave.Count + NativeLanguage.Text(" demande(s) de congé"), 14, false, true));
+				foreach (var item in leave) page.LeaveCard(item);
+				if (!self && !page.Can("STAFF_PAYROLL_VIEW")) return;
+				var slips = page.Card(page.Body, NativeLanguage.Text("Fiches de paie"));
+				foreach (var slip in Rows(record, "payslips")) page.Button(slips, Period(slip, "periodStart", "periodEnd") + " · " + Lookup(PayStates, slip.Status), delegate { page.Run(delegate { return page.PayrollSlip(m, slip, m); }); });
+				if (slips.Children.Count == 1) slips.Children.Add(Label(NativeLanguage.Text("Aucune fiche de paie."), 14, false, true));
+			}
+		}
+
 		bool Confirm(string question) {
 			return MessageBox.Show(Window.GetWindow(this), question, TitleText, MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) == MessageBoxResult.Yes;
+		}
+
+		// Runs a write; once it succeeds the input counts as saved, the members are read again
+		// and the next screen opens.
+		void Send(Func<Task> write, Action after) {
+			Run(async delegate { await write(); Dirty = false; await RefreshMembers(); after(); });
 		}
 
 		void Values(Panel panel, DayRow m, params string[] pairs) {
@@ -245,15 +292,21 @@ namespace CyteRel.Native {
 
 
 		async Task AfterMember(string id) {
-			var result = await Api("GET", "/staff-members?id=" + id + "&deleted=notDeleted");
+			var result = await ReadRow("staff-members?id=" + id + "&deleted=notDeleted");
 			// The list comes back under either pageItems or staffMembers, depending on the
 			// response shape.
 			var rows = Rows(result, result.Get("pageItems") != null ? "pageItems" : "staffMembers");
 			var row = rows.FirstOrDefault(delegate (DayRow r) { return r.Id == id; });
 			// If the member is no longer found, for example after deletion, the view falls back to
 			// the directory.
-			if (row != null) { UpdateMember(row); OpenId = id; Profile(row); return; }
+			if (row != null) { UpdateMember(row); Profile(row); return; }
 			Directory();
+		}
+
+		// The member read back replaces its row in the list, or joins it when new.
+		void UpdateMember(DayRow row) {
+			var index = members.FindIndex(delegate (DayRow r) { return r.Id == row.Id; });
+			if (index >= 0) members[index] = row; else members.Add(row);
 		}
 
 		void ChangeStatus(DayRow m) {
@@ -270,7 +323,7 @@ namespace CyteRel.Native {
 			Button(actions, NativeLanguage.Text("Annuler"), delegate { Go(Directory); });
 			Button(actions, activate ? "Réactiver" : "Désactiver", delegate {
 				// Reactivation sends an empty reason, which clears the stored one.
-				Send(delegate { return Api("PATCH", MemberPath(m) + "/status", new Dictionary<string, object> { { "status", activate ? "ACTIVE" : "INACTIVE" }, { "deactivationReason", activate ? "" : reason.Text.Trim() } }); }, Directory);
+				Send(delegate { return Write(new HttpMethod("PATCH"), MemberPath(m) + "/status", new Dictionary<string, object> { { "status", activate ? "ACTIVE" : "INACTIVE" }, { "deactivationReason", activate ? "" : reason.Text.Trim() } }); }, Directory);
 			}, true);
 		}
 

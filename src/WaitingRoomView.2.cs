@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -122,12 +123,24 @@ public sealed partial class WaitingRoomView : CabinetPage
             // The window may have closed before the queued operation started.
             if (!display.IsVisible) return;
             if (appointment.Id == "") throw new InvalidOperationException("Rendez-vous indisponible.");
-            display.Board.CheckingIn = appointment.Id;
+            display.Board.SetCheckingIn(appointment.Id);
             var body = new Payload(appointment.Id, "reception-display");
-            await Request<object>(HttpMethod.Post, "/arrivals/check-in", body);
-            Modify.Announce(NativeLanguage.Text($"{appointment.Patient} ajouté·e à la file d’attente."));
+            // The board takes taps again once the answer is in, whatever it was.
+            try { await Request<object>(HttpMethod.Post, "/arrivals/check-in", body); }
+            finally { display.Board.SetCheckingIn(""); }
+            NativeAccessibility.Announce(display.Board, NativeLanguage.Text($"{appointment.Patient} ajouté·e à la file d’attente."));
         });
     }
+
+    /// <summary>The check-in body; the field names are those the service reads.</summary>
+    private sealed class Payload(string appointment, string origin)
+    {
+        public readonly string appointmentId = appointment, source = origin;
+    }
+
+    /// <summary>A write whose answer is read as T; paths may start with "/".</summary>
+    private async Task<T> Request<T>(HttpMethod method, string path, object body) =>
+        (T)await Write(method, path.TrimStart('/'), body);
 
     private static DateTimeOffset? DisplayDate(DayRow row, string key) =>
         DateTimeOffset.TryParse(row.Text(key), System.Globalization.CultureInfo.InvariantCulture,
@@ -430,7 +443,7 @@ public sealed partial class WaitingRoomView : CabinetPage
             {
                 soundEnabled = enabled
             };
-            var room = await Save<DayRow>(HttpMethod.Put, RoomPath(rooms[index]) + "/sound-settings", body);
+            var room = new DayRow(await Write(HttpMethod.Put, RoomPath(rooms[index]) + "/sound-settings", body));
             // If the room vanished from the list during the save, the saved row is put back near
             // its old position. Min keeps the index in range after the list shrank.
             if (rooms.FirstOrDefault(item => item.Id == roomId) is null)
@@ -442,6 +455,22 @@ public sealed partial class WaitingRoomView : CabinetPage
             SelectQueue(focus: false);
             UpdateDisplays();
         });
+    }
+
+    /// <summary>The overview's room cards and filter follow the room list.</summary>
+    private void UpdateRooms()
+    {
+        if (!overview) return;
+        FillRoomFilter();
+        RenderRooms();
+    }
+
+    /// <summary>Brings the overview back to the queue tab, moving the focus there when asked.</summary>
+    private void SelectQueue(bool focus)
+    {
+        if (!overview || sections is null) return;
+        sections.SelectedIndex = 0;
+        if (focus) sections.Focus();
     }
 
     private void ToggleRoom(DayRow room)
@@ -506,13 +535,13 @@ public sealed partial class WaitingRoomView : CabinetPage
                 enabled = enabled.IsChecked == true,
                 soundEnabled = sound.IsChecked == true,
                 displayMessage = displayMessage.Text.Trim(),
-                displayStyle = (object?)existingStyle ?? new
+                displayStyle = room?.Get("displayStyle") ?? new
                 {
-                    template = style.SelectedItem is CabinetPairItem item ? item.Pair.Key : "clinical",
-                    colors = existingStyle?.Child("colors") ?? new DayRow()
+                    template = style.SelectedItem is KeyValuePair<string, string> item ? item.Key : "clinical",
+                    colors = new Dictionary<string, string>()
                 }
             };
-            Commit(isNew ? HttpMethod.Post : HttpMethod.Put, isNew ? "/rooms" : RoomPath(room!), body,
+            Commit(isNew ? HttpMethod.Post : HttpMethod.Put, isNew ? "queue/rooms" : RoomPath(room!), body,
                 isNew ? NativeLanguage.Text("Salle créée.") : NativeLanguage.Text("Salle mise à jour."));
         }, true, false);
         // Save stays disabled until the staff list has loaded. Saving earlier would send an empty
@@ -520,22 +549,7 @@ public sealed partial class WaitingRoomView : CabinetPage
         save.IsEnabled = false;
         if (!isNew) Button(actions, NativeLanguage.Text("Supprimer la salle"), () =>
             ConfirmDeleteRoom(room!), false, true);
-        Run(async () =>
-        {
-            var staff = await Staff();
-            staffPanel.Children.Clear();
-            foreach (var person in staff)
-            {
-                var assigned = !isNew && RoomStaff(room!).Any(item => item.Key == person.Key);
-                var check = Check(staffPanel, person.Value, assigned);
-                // Inactive staff stay hidden unless they are already assigned. That way current
-                // assignments remain visible and can be removed.
-                check.Visibility = Equals(person.Get("active"), true) || assigned
-                    ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
-                chosen[person.Key] = check;
-            }
-            save.IsEnabled = true;
-        });
+        Run(() => Configure(staffPanel, save, room, isNew, chosen));
     }
 
     private void ConfirmDeleteRoom(DayRow room)
@@ -559,7 +573,7 @@ public sealed partial class WaitingRoomView : CabinetPage
         {
             // The date box holds yyyy-MM-dd, so the invariant culture parses it the same on every
             // machine.
-            var value = DateTime.Parse(date.Text, System.Globalization.CultureInfo.InvariantCulture);
+            var value = DateTime.Parse(Iso(date), System.Globalization.CultureInfo.InvariantCulture);
             var first = $"{value:yyyy-MM}-01";
             // The month's last day comes from DaysInMonth, for example 2024-02 gives "-29".
             var last = $"{value:yyyy-MM}-{DateTime.DaysInMonth(value.Year, value.Month):00}";
@@ -600,8 +614,8 @@ public sealed partial class WaitingRoomView : CabinetPage
                 var completion = days.Sum(row => row.List("rooms").Sum(item => Number(item.Get("completionRate")) ?? 0)) /
                     Math.Max(1, days.Sum(row => row.List("rooms").Count()));
                 var monthCard = Card(report, NativeLanguage.Text("Mois sélectionné"));
-                Metric(monthCard, NativeLanguage.Text("Attente moyenne"), average.Length == 0 ? "—" : Duration(new DayRow { ["seconds"] = average.Average(value => Number(value!.Get("seconds")) ?? 0) }), string.Format(System.Globalization.CultureInfo.GetCultureInfo("fr-FR"), NativeLanguage.Text("{0} jour(s) avec mesures"), average.Length));
-                Metric(monthCard, NativeLanguage.Text("Soins moyens"), average2.Length == 0 ? "—" : Duration(new DayRow { ["seconds"] = average2.Average(value => Number(value!.Get("seconds")) ?? 0) }), string.Format(System.Globalization.CultureInfo.GetCultureInfo("fr-FR"), NativeLanguage.Text("{0} jour(s) avec soins enregistrés"), average2.Length));
+                Metric(monthCard, NativeLanguage.Text("Attente moyenne"), average.Length == 0 ? "—" : Duration(new DayRow { Stores = { ["seconds"] = average.Average(value => Number(value!.Get("seconds")) ?? 0) } }), string.Format(System.Globalization.CultureInfo.GetCultureInfo("fr-FR"), NativeLanguage.Text("{0} jour(s) avec mesures"), average.Length));
+                Metric(monthCard, NativeLanguage.Text("Soins moyens"), average2.Length == 0 ? "—" : Duration(new DayRow { Stores = { ["seconds"] = average2.Average(value => Number(value!.Get("seconds")) ?? 0) } }), string.Format(System.Globalization.CultureInfo.GetCultureInfo("fr-FR"), NativeLanguage.Text("{0} jour(s) avec soins enregistrés"), average2.Length));
                 Metric(monthCard, NativeLanguage.Text("Jours clos"), completion == 0 ? "—" : Math.Round(completion * 100) + " %", NativeLanguage.Text("rendez-vous des salles concluent avec une issue"));
                 foreach (var item in days.OrderByDescending(row => row.Text("date")))
                 {
@@ -649,4 +663,33 @@ public sealed partial class WaitingRoomView : CabinetPage
             load();
         });
     }
+
+    private async Task<List<DayRow>> List(string path, string field) => Rows(await Read(path.TrimStart('/')), field);
+
+    /// <summary>A count or measure as a number; a missing one is null.</summary>
+    private static decimal? Number(object? value) =>
+        value is null ? null : Convert.ToDecimal(value, System.Globalization.CultureInfo.InvariantCulture);
+
+    /// <summary>A measure in seconds shown in whole minutes, as every wait here; none shows a dash.</summary>
+    private static string Duration(DayRow? measure)
+    {
+        var seconds = measure is null ? null : Number(measure.Get("seconds"));
+        return seconds is null ? "—" : Number(Math.Round(seconds.Value / 60, MidpointRounding.AwayFromZero)) + NativeLanguage.Text(" min");
+    }
+
+    /// <summary>A statistics box: the value above its title and what it counts.</summary>
+    private void Metric(Panel parent, string title, object? value, string note) =>
+        Metric(parent, Join(title, note)).Text = value is decimal number ? Number(number) : value as string ?? "—";
+
+    private void Row(Panel parent, string title, string value, string detail) => Fact(parent, title, Join(value, detail));
+
+    /// <summary>Runs the work; a failure is handed to <paramref name="failed"/> instead of the notice.</summary>
+    private void Run(Func<Task> work, Action<Exception> failed) => Run(async () =>
+    {
+        try { await work(); }
+        catch (Exception error) when (error is not UnauthorizedAccessException && error is not OperationCanceledException) { failed(error); }
+    });
+
+    private new void Loaded(Panel panel, Exception error) =>
+        panel.Children.Add(Label(Failure(error, NativeLanguage.Text("Statistiques indisponibles")), 13, muted: true));
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
@@ -83,16 +84,26 @@ namespace CyteRel.Native
             queueRefresh.Stop();
             overview = false;
             Screen(NativeLanguage.Text("Salle d’attente"));
-            if (!Can("QUEUE_READ"))
+            if (!Can("QUEUE_VIEW"))
             {
-                Card(Icon("ℹ"), NativeLanguage.Text("Salle d’attente"), NativeLanguage.Text("Vous n’avez pas accès à cette page."));
+                Body.Children.Add(Card(Icon("ℹ"), NativeLanguage.Text("Salle d’attente"), NativeLanguage.Text("Vous n’avez pas accès à cette page.")));
                 return;
             }
-            await RefreshOverview();
+            await LoadOverviewAsync();
         }
         private bool Manage { get { return Can("QUEUE_MANAGE"); } }
         private static bool Active(DayRow row) { return row.Status == "waiting" || row.Status == "called" || row.Status == "in_care"; }
         private static List<DayRow> Rows(object result, string field) { return DayRow.List(new DayRow(result).Get(field)); }
+        /// <summary>
+        /// A page of the patient directory holds its patients under "data".
+        /// </summary>
+        private static List<DayRow> Rows(object result) { return Rows(result, "data"); }
+        private static string Encode(string value) { return Uri.EscapeDataString(value); }
+        /// <summary>
+        /// A read (GET) or a write whose service refusal is kept as the result's Error instead of
+        /// thrown; an expired session and a cancelled page still throw. Paths may start with "/".
+        /// </summary>
+        private Task<ClinicResult<T>> Send<T>(HttpMethod method, string path, object body = null) { return ClinicResult.Of<T>(method == HttpMethod.Get ? Read(path.TrimStart('/')) : Write(method, path.TrimStart('/'), body)); }
         private static string EntryPath(DayRow entry) { return "queue/" + Uri.EscapeDataString(entry.Id); }
         private static string RoomPath(DayRow room) { return "queue/rooms/" + Uri.EscapeDataString(room.Id); }
         /// <summary>
@@ -216,8 +227,8 @@ namespace CyteRel.Native
             if (!Manage) return;
             RunQueueAction(async () =>
             {
-                var result = await Api.Patch(Access.Tenant + "/" + path, payload);
-                if (!result.Ok) { SetNotice(message + " " + Error(result)); return; }
+                var result = await Send<object>(Patch, path, payload);
+                if (!result.Ok) { SetNotice(message + " " + result.Error); return; }
                 SetNotice(SafeRecall(result.Value, NativeLanguage.Text("Rappel mis à jour.")));
                 // The list is emptied before reloading because RefreshRecallList only appends
                 // cards.
@@ -251,11 +262,12 @@ namespace CyteRel.Native
         private void LoadRecallSlots(Panel list, DayRow recall, StackPanel options)
         {
             var path = "queue/recalls/" + Uri.EscapeDataString(recall.Id);
-            RunQueueAction(async () =>
+            // A read: the drawer stays open on the slots it lists.
+            Run(async () =>
             {
                 options.Children.Clear();
-                var result = await Api.Get(Access.Tenant + "/" + path + "/slots");
-                if (!result.Ok) { SetNotice(NativeLanguage.Text("Créneaux impossibles à charger pour ce rappel.") + " " + Error(result)); options.Children.Add(Card(Icon("ℹ"), NativeLanguage.Text("Créneaux indisponibles"), Error(result))); return; }
+                var result = await Send<object>(HttpMethod.Get, path + "/slots");
+                if (!result.Ok) { SetNotice(NativeLanguage.Text("Créneaux impossibles à charger pour ce rappel.") + " " + result.Error); options.Children.Add(Card(Icon("ℹ"), NativeLanguage.Text("Créneaux indisponibles"), result.Error)); return; }
                 var slots = Rows(result.Value, "slots");
                 if (slots.Count == 0) { options.Children.Add(Card(Icon("📅"), NativeLanguage.Text("Aucun créneau disponible"), NativeLanguage.Text("Aucun praticien compatible n’a de disponibilité exploitable sur la période."))); return; }
                 // At most 80 slots are listed; a note card follows when more were returned.
@@ -267,6 +279,44 @@ namespace CyteRel.Native
                 }
                 if (slots.Count > 80) options.Children.Add(Card(Icon("ℹ"), string.Format(NativeLanguage.Culture, NativeLanguage.Text("{0} premiers créneaux"), 80), NativeLanguage.Text("Affinez la période du rappel pour réduire la liste.")));
             });
+        }
+
+        /// <summary>
+        /// Offers the slot to the recalled patient; the payload is the slot as the service listed it.
+        /// </summary>
+        private void ProposeRecallSlot(Panel list, DayRow recall, DayRow slot)
+        {
+            SaveRecallChange(list, "queue/recalls/" + Uri.EscapeDataString(recall.Id) + "/offer", new { appointmentId = slot.Get("appointmentId"), startAt = slot.Text("startAt"), staffMemberId = slot.Text("staffMemberId"), durationMinutes = (int)slot.Number("durationMinutes") }, NativeLanguage.Text("Proposition de créneau impossible."));
+        }
+
+        /// <summary>
+        /// The notice after a recall change, naming the patient when the answer carries the recall.
+        /// </summary>
+        private static string SafeRecall(object answer, string message)
+        {
+            var recall = answer is IDictionary<string, object> values && values.TryGetValue("recall", out var value) && value is IDictionary<string, object> ? new DayRow(value) : null;
+            return recall == null ? message : Join(message, recall.Patient);
+        }
+
+        /// <summary>A coloured practitioner shows with a dot; the colour itself is not text.</summary>
+        private static string PractitionerLabel(string color, string name) { return color == "" ? name : "● " + name; }
+
+        private static TextBlock Icon(string glyph) { return new TextBlock { Text = glyph, FontSize = 20, Margin = new Thickness(0, 0, 12, 0), VerticalAlignment = VerticalAlignment.Top }; }
+
+        /// <summary>
+        /// A card to place in a list: icon, title and text, with an optional compact action.
+        /// </summary>
+        private UIElement Card(UIElement icon, string title, string text, string action = null, Action click = null)
+        {
+            var row = new DockPanel();
+            DockPanel.SetDock(icon, Dock.Left);
+            row.Children.Add(icon);
+            var content = new StackPanel();
+            row.Children.Add(content);
+            content.Children.Add(Label(title, 15, true));
+            if (!string.IsNullOrEmpty(text)) content.Children.Add(Label(text, 13, false, true));
+            if (click != null) Button(content, action, click, false, true);
+            return new Border { Style = (Style)FindResource("DashCard"), Child = row, Margin = new Thickness(0, 0, 0, 10) };
         }
 
         private void ShowOverview(string message = "")

@@ -73,10 +73,10 @@ namespace CyteRel.Native
         }
         private sealed partial class QueueDisplayWindow : Window
         {
-            internal readonly QueueDisplayBoard Board;
-            private readonly DispatcherTimer clock;
+            internal readonly QueueDisplayBoard Board = new QueueDisplayBoard();
+            private readonly DispatcherTimer clock = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
             private readonly Button fullscreen, theme, soundSwitch;
-            private readonly HashSet<string> announced;
+            private readonly HashSet<string> announced = new HashSet<string>();
             private readonly QueueCallAudio audio;
             private bool dark, fullScreen, soundEnabled, writingSound;
             private WindowState previousWindowState;
@@ -257,7 +257,7 @@ namespace CyteRel.Native
             // The name is only clickable when the user has PATIENT_VIEW and the entry is linked to
             // a patient. Otherwise it is plain text.
             if (Can("PATIENT_VIEW") && entry.Text("patientId") != "") {
-                var name = Button(details, entry.Patient, () => { if (bdl != null) { bdl(entry.Text("patientId")); } }, label: true);
+                var name = Button(details, entry.Patient, () => { if (OpenPatient != null) { OpenPatient(entry.Text("patientId")); } }, label: true);
                 name.FontSize = 16; name.Padding = new Thickness(1, 2, 1, 2); name.Margin = new Thickness(0);
                 name.MinHeight = 34;
                 name.ContentTemplate = (DataTemplate)FindResource("QueueButtonText");
@@ -308,6 +308,22 @@ namespace CyteRel.Native
             // When the menu closes, focus goes back to its button so keyboard users do not lose
             // their place, but only if the button is still shown and enabled.
             menu.Closed += delegate { if (button.IsVisible && button.IsEnabled) { button.Focus(); } };
+        }
+        /// <summary>
+        /// Label and Button as the queue draws them: a label or an element of secondary text is
+        /// muted, sizes may be fractional, and a label button is text that can be clicked.
+        /// </summary>
+        private static TextBlock Label(string text, double size = 14, bool bold = false, bool muted = false, bool label = false, bool element = false)
+        {
+            var block = CabinetPage.Label(text, 14, bold, muted || label || element);
+            block.FontSize = size;
+            return block;
+        }
+        private Button Button(Panel parent, string text, Action click, bool primary = false, bool compact = false, bool label = false)
+        {
+            var button = base.Button(parent, text, click, primary, compact);
+            if (label) { button.Background = Brushes.Transparent; button.BorderThickness = new Thickness(0); }
+            return button;
         }
         private void MenuAction(ContextMenu menu, string caption, Action action)
         {
@@ -363,7 +379,7 @@ namespace CyteRel.Native
             // Callers are not required to check permissions first, so this guard blocks every
             // write for users without manage rights.
             if (!Manage) { return; }
-            RunQueueAction(async () => { await Save(method, path, payload, message, keepOverview); });
+            RunQueueAction(async () => { await RunActionAsync(method, path, payload, message, keepOverview); });
         }
     }
 }

@@ -15,7 +15,7 @@ namespace CyteRel.Native;
 
 public sealed partial class WaitingRoomView : CabinetPage
 {
-    async Task Configure(Panel staffPanel, Button save, Guid? room, bool isNew, Dictionary<string, bool> chosen)
+    async Task Configure(StackPanel staffPanel, Button save, DayRow room, bool isNew, Dictionary<string, CheckBox> chosen)
     {
         var current = isNew ? [] : RoomStaff(room).ToArray();
         var assigned = new HashSet<string>(current.Select(item => item.Key));
@@ -114,7 +114,7 @@ public sealed partial class WaitingRoomView : CabinetPage
     async Task OfferChoice(string path, StackPanel options, Panel list, DayRow recall, List<DayRow> suggested)
     {
         var others = new ComboBox();
-        var released = DayRow.List(await Api.Read($"appointments/released-slots?recallId={recall.Id}"));
+        var released = DayRow.List(await Read($"appointments/released-slots?recallId={recall.Id}"));
         foreach (var slot in released) others.Items.Add(Pair(slot.Text("appointmentId"), Join(Time(slot, "startAt", "dd/MM/yyyy · HH:mm"), slot.Practitioner, slot.Text("durationMinutes") + NativeLanguage.Text(" min"))));
         others.SelectedIndex = 0;
         var radios = new List<RadioButton>();
@@ -156,6 +156,14 @@ public sealed partial class WaitingRoomView : CabinetPage
         // Confirmation is disabled only when neither suggested nor released slots exist.
         if (suggested.Count == 0 && others.Items.Count == 0) { confirm.IsEnabled = false; options.Children.Add(Label(NativeLanguage.Text("Aucun créneau affichable."), 13, element:true)); }
         else if (suggested.Count > 0) options.Children.Add(Label(NativeLanguage.Text("Choisissez un créneau libre, puis confirmez la proposition."), 13, element:true));
+    }
+
+    RadioButton Radio(Panel parent, string label, string group, bool selected)
+    {
+        var radio = PatientPaneControls.Radio(parent, label);
+        radio.GroupName = group;
+        radio.IsChecked = selected;
+        return radio;
     }
 
     async Task VoidRecall(Panel list, string path, object payload, string message)

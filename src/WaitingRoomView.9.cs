@@ -51,9 +51,28 @@ namespace CyteRel.Native
             }
             catch (Exception error) when (!(error is UnauthorizedAccessException) && !(error is OperationCanceledException))
             {
-                Busy(false);
                 SetStatus(Failure(error, NativeLanguage.Text("Action impossible")), true);
             }
+        }
+
+        /// <summary>
+        /// Shows the outcome in the open drawer, or else as the page notice; an error is kept as
+        /// Error so that RunQueueAction leaves the drawer and its input in place.
+        /// </summary>
+        private void SetStatus(string message, bool error)
+        {
+            Error = error ? message : null;
+            if (drawerNotice != null) ShowDrawerError(message);
+            else SetNotice(message, error);
+        }
+
+        /// <summary>
+        /// Only refusals (InvalidOperationException) carry text meant for the user; any other
+        /// failure gets the generic message.
+        /// </summary>
+        private static string Failure(Exception error, string title)
+        {
+            return title + " : " + (error is InvalidOperationException ? error.Message : NativeLanguage.Text("Impossible de terminer cette opération. Réessayez dans un instant."));
         }
     }
 

@@ -52,6 +52,8 @@ namespace CyteRel.Native
         TextBlock absentCount;
         TextBlock freshness;
         Action<string> announce;
+        /// <summary>The last refusal of a queue action or form; null when the last one went through.</summary>
+        string Error;
 
         void BuildActionDrawer()
         {
@@ -189,6 +191,7 @@ namespace CyteRel.Native
 
         void RunQueueAction(Func<System.Threading.Tasks.Task> work)
         {
+            Error = null;
             // Without an open drawer there is nothing to close, so the work runs unchanged.
             if (actionDrawer.Visibility != Visibility.Visible)
             {
@@ -229,7 +232,7 @@ namespace CyteRel.Native
                 // has STAFF_VIEW.
                 if (RoomTransferOptions(entry).Any() || Can("STAFF_VIEW"))
                 {
-                    MenuAction(menu, NativeLanguage.Text("Transférer"), delegate { Transfer(entry); });
+                    MenuAction(menu, NativeLanguage.Text("Transférer"), delegate { Run(() => OpenTransfer(entry)); });
                 }
                 MenuAction(menu, NativeLanguage.Text("Marquer absent"), delegate { ConfirmEntry(entry, true); });
             }
@@ -275,7 +278,7 @@ namespace CyteRel.Native
                 if (selected.Key == "") { ShowDrawerError(NativeLanguage.Text("Choisissez un praticien habilité pour cette salle.")); return; }
                 RunQueueAction(delegate
                 {
-                    return Commit(Patch, EntryPath(entry), new { action = "transfer", toStaffMemberId = selected.Key, reason = reason.Text.Trim() }, NativeLanguage.Text("Patient transféré."), overview);
+                    return RunActionAsync(Patch, EntryPath(entry), new { action = "transfer", toStaffMemberId = selected.Key, reason = reason.Text.Trim() }, NativeLanguage.Text("Patient transféré."), overview);
                 });
             }, true, false);
             FocusDrawerControl(staff);
@@ -316,7 +319,7 @@ namespace CyteRel.Native
             search.SetResourceReference(StyleProperty, "DrawerInput");
             search.MaxLength = 150;
             form.Children.Add(Label("Patient", 14, false, false));
-            ComboBox patients = new ComboBox { Style = (Style)FindResource("DashSelect"), DisplayMemberPath = "DisplayName" };
+            ComboBox patients = new ComboBox { Style = (Style)FindResource("DashSelect"), DisplayMemberPath = "Value" };
             AutomationProperties.SetName(patients, "Patient");
             form.Children.Add(patients);
             if (recall)
@@ -329,12 +332,12 @@ namespace CyteRel.Native
             form.Children.Add(tip);
             TextBox note = recall ? DrawerNote(NativeLanguage.Text("Note de rappel")) : null;
             int searchVersion = 0;
-            int token = Token;
+            var token = Token;
             StackPanel formHost = recall ? drawerFields : Body;
             // Stale searches are dropped: a reply is applied only if the page token is unchanged,
             // the form is still hosted, the text still has at least two characters, and no newer
             // keystroke has started another search.
-            Func<int, bool> current = delegate(int version) { return Token == token && formHost.Children.Contains(form) && search.Text.Trim().Length >= 2 && version == searchVersion; };
+            Func<int, bool> current = delegate(int version) { return Token == token && formHost.IsAncestorOf(search) && search.Text.Trim().Length >= 2 && version == searchVersion; };
             Func<System.Threading.Tasks.Task> find = async delegate
             {
                 // Each keystroke takes a new version before awaiting, so when replies arrive out
@@ -349,7 +352,7 @@ namespace CyteRel.Native
                 // empty.
                 if (name.Length < 2) { tip.Text = NativeLanguage.Text("Saisissez un nom pour rechercher un patient."); return; }
                 tip.Text = NativeLanguage.Text("Recherche…");
-                var response = await Send<Dictionary<string, object>>(HttpMethod.Get, "/patients?limit=8&name=" + Encode(name), null);
+                var response = await Send<Dictionary<string, object>>(HttpMethod.Get, "/patients?limit=8&q=" + Encode(name), null);
                 // The check runs after the await because the user may have typed, closed the
                 // drawer or left the page while the request was in flight.
                 if (!current(version)) { return; }
@@ -391,13 +394,41 @@ namespace CyteRel.Native
                     if (recallNote.Length > 0) { ShowDrawerError(recallNote); return; }
                     RunQueueAction(delegate
                     {
-                        return Commit(HttpMethod.Post, Queue + "/recalls", new { roomId = room.Key, patientId = patient.Key, note = note.Text.Trim() }, NativeLanguage.Text("Rappel ajouté à la salle d’attente."), false, false);
+                        return RunActionAsync(HttpMethod.Post, Queue + "/recalls", new { roomId = room.Key, patientId = patient.Key, note = note.Text.Trim() }, NativeLanguage.Text("Rappel ajouté à la salle d’attente."), false);
                     });
                     return;
                 }
-                Commit(HttpMethod.Post, Queue, new { roomId = room.Key, patientId = patient.Key }, NativeLanguage.Text("Arrivée enregistrée."), true, false);
+                Commit(HttpMethod.Post, Queue, new { roomId = room.Key, patientId = patient.Key }, NativeLanguage.Text("Arrivée enregistrée."), true);
             }, true, false);
             search.Focus();
+        }
+
+        void ValidateDrawerRecall(ComboBox roomChoice, ComboBox patients)
+        {
+            KeyValuePair<string, string> room = roomChoice.SelectedItem is KeyValuePair<string, string> ? (KeyValuePair<string, string>)roomChoice.SelectedItem : Pair("", "");
+            KeyValuePair<string, string> patient = patients.SelectedItem is KeyValuePair<string, string> ? (KeyValuePair<string, string>)patients.SelectedItem : Pair("", "");
+            // Until both are chosen there is nothing to judge, so an earlier message is cleared.
+            ShowDrawerError(room.Key == "" || patient.Key == "" || ValidDrawerRecall(room, patient) ? "" : NativeLanguage.Text("Choisissez un patient ayant un rendez-vous terminé avec le responsable de cette salle."));
+        }
+
+        bool ValidDrawerRecall(KeyValuePair<string, string> room, KeyValuePair<string, string> patient)
+        {
+            // The patient's care with one of the room's staff must have ended in today's queue.
+            DayRow chosen = rooms.FirstOrDefault(delegate(DayRow row) { return row.Id == room.Key; });
+            if (chosen == null) { return false; }
+            HashSet<string> staff = new HashSet<string>(RoomStaff(chosen).Select(delegate(KeyValuePair<string, string> pair) { return pair.Key; }));
+            return entries.Any(delegate(DayRow entry) { return entry.Text("patientId") == patient.Key && entry.Status == "completed" && staff.Contains(entry.Text("staffMemberId")); });
+        }
+
+        string RecallNoteError(string note)
+        {
+            // The note tells whoever calls back why, so a blank one is refused.
+            return note.Trim().Length == 0 ? NativeLanguage.Text("Indiquez le motif du rappel.") : "";
+        }
+
+        void Refresh()
+        {
+            SetNotice(Error ?? "", Error != null);
         }
 
         void OpenHistory(DayRow entry)

@@ -48,7 +48,7 @@ namespace CyteRel.Native {
       InitializeComponent();
       sections = new[] { OverviewSection, PatientsSection, TeamSection, ClinicSection, MoreSection };
       var controls = new System.Collections.Generic.List<WorkspaceLink> {
-        DayNav, WaitingNav, TeleconsultationNav, PatientsNav, TeamNav, ProfileNav, PasskeyNav
+        DayNav, WaitingNav, TeleconsultationNav, OverviewTeamNav, PatientsNav, TeamNav, ProfileNav, PasskeyNav
       };
       foreach (WebModule item in WebModule.All.Where(item => item.Group == "stock" || item.Group == "advanced" || item.Group == "settings")) {
         // Only a module's own menu entry gets a link. Security and MyProfile are skipped because
