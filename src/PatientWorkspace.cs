@@ -803,9 +803,8 @@ namespace CyteRel.Native {
                     try { Process.Start("mailto:" + Uri.EscapeDataString(email)); } catch (Exception error) { DashboardLog.Warn("A mail composition cannot be opened:", error); DashboardNotices.CouldNot(error, NativeLanguage.Text("Aucune application courriel ne répond.")); }
                 };
                 var phoneLink = new Button { Content = new TextBlock { Text = NativeLanguage.Text("tel:") + phone, TextDecorations = TextDecorations.Underline }, Style = (Style)FindResource("DashButton"), HorizontalContentAlignment = HorizontalAlignment.Stretch, Padding = new Thickness(12, 9, 12, 9), IsEnabled = call.IsEnabled, ToolTip = NativeLanguage.Text("Composer ce numéro avec l’application configurée dans Windows") };
-                // Dialing goes to the application Windows has for tel: links; a failure shows a notice.
-                RoutedEventHandler dial = (object sender, RoutedEventArgs evt) => { try { Process.Start("tel:+" + phone); } catch (Exception error) { DashboardLog.Warn("A call cannot be started:", error); DashboardNotices.CouldNot(error, NativeLanguage.Text("Aucune application d’appel ne répond.")); } };
-                call.Click += dial; phoneLink.Click += dial;
+                call.Click += (object sender, RoutedEventArgs evt) => Process.Start("tel:+" + phone);
+                phoneLink.Click += (object sender, RoutedEventArgs evt) => Process.Start("tel:+" + phone);
                 form.Children.Add(phoneLink);
                 // Messages sent through the practice's channels (e-mail, SMS, WhatsApp).
                 form.Children.Add(ActionButton(NativeLanguage.Text("Envoyer un message"), () => RunSheet(NativeLanguage.Text("Envoyer un message"), EmailEditor)));
