@@ -153,5 +153,121 @@ namespace CyteRel.Native
 			// in later.
 			_ = loadStaff();
 		}
+
+		private async Task OpenRecall(Panel recalls, PatientSummary patient, bool patientFixed, string currentRoom) {
+			CancellationToken token = Token;
+			ComboBox roomChoice = Combo();
+			// An empty current room falls back to the page room, and that room is dropped from the
+			// choices so a patient is never recalled to the room they are already in.
+			string room = currentRoom == "" ? Room : currentRoom;
+			roomChoice.ItemsSource = new[] { Pair("", NativeLanguage.Text("Choisir une salle"))
+			}.Concat(RoomChoices().Where(item => item.Value != "" && item.Value != room)).ToList();
+			roomChoice.SelectedIndex = 0;
+
+			TextBox search = Text("", patientFixed ? NativeLanguage.Text("Rechercher un autre patient...") : NativeLanguage.Text("Nom, prénom, téléphone ou e-mail..."));
+			ComboBox patients = Combo();
+			TextBlock tip = Text("");
+			TextBox note = LargeText("");
+			StackPanel formHost = new() { Orientation = Orientation.Vertical };
+			int searchVersion = 0;
+			bool recall = recalls != null;
+			// With a fixed patient the list holds only that patient and the search box is read-only.
+			// No text-change search is attached, so only one initial search runs below.
+			if (patientFixed) {
+				patients.ItemsSource = new[] { patient };
+				patients.SelectedIndex = 0;
+				search.Text = patient.Name;
+				search.IsReadOnly = true;
+				tip.Text = NativeLanguage.Text("Patient déjà référencé dans la salle d’attente.");
+				note.AcceptsReturn = true;
+				note.TextWrapping = TextWrapping.Wrap;
+				note.MaxHeight = 120;
+				note.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
+			}
+			roomChoice.SelectionChanged += (_, _) => { if (Choice(roomChoice) != "" && patients.SelectedItem != null) ShowDrawerError(""); };
+			// A search result is applied only if no newer search started, the page token is not
+			// cancelled and the form still hosts this search box; otherwise a slow reply from an
+			// earlier query or a closed drawer would overwrite the current list.
+			Func<int, bool> current = request => !token.IsCancellationRequested && request == searchVersion && formHost.IsAncestorOf(search);
+			Func<Task> find = async () => {
+				// Every run takes a new version number, which also invalidates any debounced keystroke
+				// search still waiting.
+				int request = ++searchVersion;
+				string pattern = search.Text.Trim();
+				// For a recall, a one-character pattern is refused without a request, while an empty
+				// pattern is still sent.
+				if (recall && pattern != "" && pattern.Length < 2) {
+					patients.ItemsSource = Array.Empty<PatientSummary>();
+					patients.SelectedIndex = -1;
+					tip.Text = NativeLanguage.Text("Saisissez au moins 2 caractères.");
+					return;
+				}
+				List<PatientSummary>? results;
+				try {
+					results = await SearchPatientDirectory(pattern, 20, "waiting-room-recall", request);
+				} catch {
+					if (!current(request)) return;
+					patients.ItemsSource = Array.Empty<PatientSummary>();
+					patients.SelectedIndex = -1;
+					tip.Text = NativeLanguage.Text("Recherche indisponible.");
+					return;
+				}
+				if (!current(request)) return;
+				// The finished result list is stored in the shared patient page cache under the same
+				// key, limit and source used for the directory query.
+				patientPageCache?.Set(new PatientPage { SearchKey = PatientDirectoryQuery(pattern), Query = pattern,
+					Limit = 20, Source = "waiting-room-recall", Results = results, Complete = true });
+				patients.ItemsSource = results;
+				patients.SelectedIndex = results.Count > 0 ? 0 : -1;
+				tip.Text = results.Count > 0 ? Count(results.Count, "patient") :
+					(recall ? NativeLanguage.Text("Aucun patient trouvé.") :
+						NativeLanguage.Text("Aucun patient trouvé. Arrivée impossible."));
+			};
+			Footer(Action(recall ? NativeLanguage.Text("Enregistrer le rappel") : NativeLanguage.Text("Le patient est arrivé"), () => {
+				var selection = patients.SelectedItem as PatientSummary;
+				string targetRoom = Choice(roomChoice);
+				// Both a room and a patient are required. A recall reports the gap inside the drawer,
+				// while an arrival reports it through the page notice.
+				if (targetRoom == "" || selection == null) {
+					if (recall) ShowDrawerError(NativeLanguage.Text("Choisissez une salle et un patient."));
+					else SetNotice(NativeLanguage.Text("Choisissez une salle et un patient."));
+					return;
+				}
+				// An arrival is refused when the selected patient already has an active entry in the
+				// queue; a recall skips this check.
+				if (!recall && entries.Any(entry => Active(entry) && entry.Text("patientId") == selection.Id)) {
+					SetNotice(NativeLanguage.Text("Ce patient est déjà dans la file d’attente."));
+					return;
+				}
+				if (recall) SaveRecallChange(recalls!, "queue/recalls", new { patientId = selection.Id, roomCode = targetRoom, reason = note.Text.Trim() }, NativeLanguage.Text("Rappel enregistré."));
+				else Commit(HttpMethod.Post, Queue, new { patientId = selection.Id, roomCode = targetRoom }, NativeLanguage.Text("Arrivée enregistrée."));
+			}, true));
+			ShowDrawer(recall ? NativeLanguage.Text("Rappel patient") : NativeLanguage.Text("Nouveau patient dans la file d’attente"), 1.15,
+				(HorizontalAlignment.Left, NativeLanguage.Text("Salle de rappel"), roomChoice),
+				(HorizontalAlignment.Stretch, NativeLanguage.Text("Rechercher un patient"),
+					Grid(("*", (HorizontalAlignment.Stretch, search)), ("Auto", Button(NativeLanguage.Text("Rechercher"), () => _ = RunDrawerTask(find))), spacing: 8)),
+				(HorizontalAlignment.Stretch, NativeLanguage.Text("Résultats"), patients), (HorizontalAlignment.Stretch, NativeLanguage.Text("Rappel et motif"), note));
+			formHost.Children.Add(tip);
+			patients.SelectionChanged += (_, _) => { if (patients.SelectedItem != null) ShowDrawerError(""); };
+			search.KeyDown += (_, event_) => {
+				if (event_.Key != Key.Enter) return;
+				event_.Handled = true;
+				_ = RunDrawerTask(find);
+			};
+			if (!patientFixed) {
+				// Each keystroke bumps the search version before the 350 ms delay, so only the last
+				// keystroke in a burst passes the version check and runs the search. Closing the page
+				// cancels the delay, which ends this handler with a cancellation exception instead of
+				// searching.
+				search.TextChanged += async (_, _) => {
+					int request = ++searchVersion;
+					await Task.Delay(350, token);
+					if (current(request)) await find();
+				};
+			} else {
+				find();
+			}
+
+		}
 	}
 }
