@@ -479,10 +479,10 @@ public sealed partial class WaitingRoomView : CabinetPage
         // so toggling enables it.
         var enabled = !Equals(room.Get("enabled") ?? room.Get("active"), true);
         var staff = RoomStaff(room).Select(person => person.Key).ToArray();
-        // A full PUT replaces the room, so name, staff, message and style are resent to keep them
-        // unchanged.
+        // A full PUT replaces the room, so name, staff, sound, message and style are resent to keep
+        // them unchanged.
         Commit(HttpMethod.Put, RoomPath(room),
-            new { name = room.Text("name"), staff, enabled, displayMessage = room.Text("displayMessage"),
+            new { name = room.Text("name"), staff, enabled, soundEnabled = Equals(room.Get("soundEnabled"), true), displayMessage = room.Text("displayMessage"),
                 displayStyle = room.Get("displayStyle") },
             enabled ? NativeLanguage.Text("Salle activée.") : NativeLanguage.Text("Salle désactivée."), true);
     }
@@ -535,7 +535,9 @@ public sealed partial class WaitingRoomView : CabinetPage
                 enabled = enabled.IsChecked == true,
                 soundEnabled = sound.IsChecked == true,
                 displayMessage = displayMessage.Text.Trim(),
-                displayStyle = room?.Get("displayStyle") ?? new
+                // The stored style, custom colours included, is resent only while its theme stays
+                // chosen; another theme is sent with no custom colours, so its own palette shows.
+                displayStyle = existingStyle != null && Choice(style) == theme ? room!.Get("displayStyle") : new
                 {
                     template = style.SelectedItem is KeyValuePair<string, string> item ? item.Key : "clinical",
                     colors = new Dictionary<string, string>()

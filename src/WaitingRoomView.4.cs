@@ -218,7 +218,7 @@ namespace CyteRel.Native
             }
             else { foreach (var entry in entries.OrderBy(row => Active(row) ? 0 : 1)) { EntryRow(rows, entry); } }
         }
-        private static bool IsOpen(DayRow room) { return Equals(room.Get("active"), true); }
+        private static bool IsOpen(DayRow room) { return Equals(room.Get("enabled") ?? room.Get("active"), true); }
         /// <summary>
         /// A list of staff members takes precedence. A single staffMemberId is used only when that
         /// list is missing or empty, and its name comes from the room's Practitioner.
