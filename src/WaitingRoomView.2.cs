@@ -123,10 +123,17 @@ public sealed partial class WaitingRoomView : CabinetPage
             // The window may have closed before the queued operation started.
             if (!display.IsVisible) return;
             if (appointment.Id == "") throw new InvalidOperationException("Rendez-vous indisponible.");
+            display.Board.ShowNotice("");
             display.Board.SetCheckingIn(appointment.Id);
             var body = new Payload(appointment.Id, "reception-display");
-            // The board takes taps again once the answer is in, whatever it was.
+            // The board takes taps again once the answer is in, whatever it was. A failure is also
+            // told on the board, which may hide the page behind it.
             try { await Request<object>(HttpMethod.Post, "/arrivals/check-in", body); }
+            catch (Exception error) when (error is not UnauthorizedAccessException && error is not OperationCanceledException)
+            {
+                display.Board.ShowNotice(NativeLanguage.Text("Impossible de confirmer cette arrivée. Adressez-vous à l’accueil."));
+                throw;
+            }
             finally { display.Board.SetCheckingIn(""); }
             NativeAccessibility.Announce(display.Board, NativeLanguage.Text($"{appointment.Patient} ajouté·e à la file d’attente."));
         });
@@ -443,7 +450,11 @@ public sealed partial class WaitingRoomView : CabinetPage
             {
                 soundEnabled = enabled
             };
-            var room = new DayRow(await Write(HttpMethod.Put, RoomPath(rooms[index]) + "/sound-settings", body));
+            // The display's switch shows the write and takes no second tap until the answer is in.
+            display?.SetSoundPending(true);
+            DayRow room;
+            try { room = new DayRow(await Write(HttpMethod.Put, RoomPath(rooms[index]) + "/sound-settings", body)); }
+            finally { display?.SetSoundPending(false); }
             // If the room vanished from the list during the save, the saved row is put back near
             // its old position. Min keeps the index in range after the list shrank.
             if (rooms.FirstOrDefault(item => item.Id == roomId) is null)
