@@ -230,8 +230,8 @@ namespace CyteRel.Native
                 var result = await Send<object>(Patch, path, payload);
                 if (!result.Ok) { SetNotice(message + " " + result.Error); return; }
                 SetNotice(SafeRecall(result.Value, NativeLanguage.Text("Rappel mis à jour.")));
-                // The list is emptied before reloading because RefreshRecallList only appends
-                // cards.
+                // The list is emptied at once, so no stale card stays while RefreshRecallList
+                // reloads it.
                 list.Children.Clear();
                 await RefreshRecallList(list);
             });
