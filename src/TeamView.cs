@@ -292,21 +292,13 @@ namespace CyteRel.Native {
 
 
 		async Task AfterMember(string id) {
-			var result = await ReadRow("staff-members?id=" + id + "&deleted=notDeleted");
-			// The list comes back under either pageItems or staffMembers, depending on the
-			// response shape.
-			var rows = Rows(result, result.Get("pageItems") != null ? "pageItems" : "staffMembers");
-			var row = rows.FirstOrDefault(delegate (DayRow r) { return r.Id == id; });
+			// The members are read again, as a bare list, and the saved one opens.
+			await RefreshMembers();
+			var row = members.FirstOrDefault(delegate (DayRow r) { return r.Id == id; });
 			// If the member is no longer found, for example after deletion, the view falls back to
 			// the directory.
-			if (row != null) { UpdateMember(row); Profile(row); return; }
+			if (row != null) { Profile(row); return; }
 			Directory();
-		}
-
-		// The member read back replaces its row in the list, or joins it when new.
-		void UpdateMember(DayRow row) {
-			var index = members.FindIndex(delegate (DayRow r) { return r.Id == row.Id; });
-			if (index >= 0) members[index] = row; else members.Add(row);
 		}
 
 		void ChangeStatus(DayRow m) {
