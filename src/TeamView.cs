@@ -241,16 +241,14 @@ namespace CyteRel.Native {
 			if (Can("STAFF_MANAGE") && m.Status != "inactive") {
 				var photo = Button(header, m.Text("photo") == "" ? "Ajouter une photo" : NativeLanguage.Text("Changer la photo"), delegate { PickPhoto(m); }, false, true);
 				AutomationProperties.SetName(photo, NativeLanguage.Text("Modifier la photo de profil"));
-				if (m.Text("photo") != "") Button(header, NativeLanguage.Text("Retirer la photo"), delegate { EditPhoto(m, null); }, false, true);
+				if (m.Text("photo") != "") Button(header, NativeLanguage.Text("Retirer la photo"), delegate { EditPhoto(m); }, false, true);
 			}
 		}
 
-		// A null photo removes the stored one, a file path uploads it; the cached image is dropped
-		// and the profile read again.
-		void EditPhoto(DayRow m, string photo) {
+		// Removes the stored photo; the cached image is dropped and the profile read again.
+		void EditPhoto(DayRow m) {
 			Run(async delegate {
-				if (photo == null) await Write(HttpMethod.Delete, MemberPath(m) + "/photo", null);
-				else await Api.SavePhotoAsync("api/" + MemberPath(m) + "/photo", photo, Token);
+				await Write(HttpMethod.Delete, MemberPath(m) + "/photo", null);
 				photos.Remove(m.Id);
 				await AfterMember(m.Id);
 			});
