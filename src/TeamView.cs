@@ -142,10 +142,11 @@ namespace CyteRel.Native {
 			var salary = Input(panel, NativeLanguage.Text("Salaire de base (") + Currency + ")", create ? staff.First().Text("monthlySalary") : MoneyText(current.Get("grossAmount") == null ? current.Number("netAmount") - current.Number("bonusAmount") + current.Number("deductionAmount") : current.Number("grossAmount")));
 			var bonus = Input(panel, NativeLanguage.Text("Primes"), First(current.Text("bonusAmount"), "0"));
 			var deduct = Input(panel, NativeLanguage.Text("Retenues"), First(current.Text("deductionAmount"), "0"));
-			// Changing the member or the basis redraws the whole form from the current row, so
-			// values typed but not yet saved are replaced.
-			employee.SelectionChanged += delegate { Screen(NativeLanguage.Text("Créer une fiche de paie"), delegate { Run(delegate { return Payroll(current); }); }, NativeLanguage.Text("Paie")); SlipForm(options, current, scope); };
-			basis.SelectionChanged += delegate { Screen(NativeLanguage.Text("Créer une fiche de paie"), delegate { Run(delegate { return Payroll(current); }); }, NativeLanguage.Text("Paie")); SlipForm(options, current, scope); };
+			// Choosing another member refills the base salary with that member's monthly salary; the
+			// form stays in creation mode. When editing, changing the basis redraws the whole form
+			// from the current row, so values typed but not yet saved are replaced.
+			employee.SelectionChanged += delegate { salary.Text = staff.First(delegate (DayRow m) { return m.Id == employee.SelectedValue + ""; }).Text("monthlySalary"); };
+			basis.SelectionChanged += delegate { if (create) return; Screen(NativeLanguage.Text("Créer une fiche de paie"), delegate { Run(delegate { return Payroll(current); }); }, NativeLanguage.Text("Paie")); SlipForm(options, current, scope); };
 			// Only the first two pay states are offered. Draft is hidden when editing, so an
 			// existing slip cannot be sent back to draft from this form.
 			var state = Select(panel, NativeLanguage.Text("Statut"), PayStates.Take(2).Where(delegate (KeyValuePair<string, string> v) { return create || v.Key != "draft"; }), First(current.Status, "draft"));
