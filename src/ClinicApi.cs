@@ -173,6 +173,16 @@ namespace CyteRel.Native
                 await source.CopyToAsync(target, 81920, token).ConfigureAwait(false);
         }
 
+        // Any stored file under api/, such as a pay slip's PDF, streamed into the target with no
+        // size limit.
+        internal async Task CopyFileAsync(string relativePath, Stream target, CancellationToken token)
+        {
+            using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, relativePath))
+            using (HttpResponseMessage response = await SendRecordFileAsync(request, token).ConfigureAwait(false))
+            using (Stream source = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
+                await source.CopyToAsync(target, 81920, token).ConfigureAwait(false);
+        }
+
         async Task<HttpResponseMessage> SendRecordFileAsync(HttpRequestMessage request, CancellationToken token)
         {
             string key = ActiveSession();

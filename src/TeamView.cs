@@ -105,7 +105,7 @@ namespace CyteRel.Native {
 		void Download(string attachmentId, DayRow slip) {
 			var dialog = new SaveFileDialog { FileName = NativeLanguage.Text("Fiche de paie") + " " + slip.Text("periodStart").Substring(0, 7) + ".pdf", Filter = "PDF|*.pdf" };
 			if (dialog.ShowDialog(Window.GetWindow(this)) != true) return;
-			Run(async delegate { File.WriteAllBytes(dialog.FileName, await Api.ReadPhotoAsync("api/attachments/" + Uri.EscapeDataString(attachmentId), Token)); SetNotice(NativeLanguage.Text("Fiche de paie enregistrée.")); });
+			Run(async delegate { using (var target = File.Create(dialog.FileName)) await Api.CopyFileAsync("api/attachments/" + Uri.EscapeDataString(attachmentId), target, Token); SetNotice(NativeLanguage.Text("Fiche de paie enregistrée.")); });
 		}
 
 		// The heading shown while a saved slip is read back: the section, the member and the
