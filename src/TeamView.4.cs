@@ -21,6 +21,16 @@ namespace CyteRel.Native
                 personal && own != null ? own.Name : TitleText);
             Button(Actions, NativeLanguage.Text("Actualiser"), () => Run(async () => await LeaveList(personal)), false);
             var rows = DayRow.List(await Read(personal ? "my/leave-requests" : "leave-requests"));
+            // Only the first pending profile change is shown, and only in the team view, not in
+            // the personal one.
+            var profile = personal ? null : Rows(new DayRow(await Read("team/profile-change-requests")), "requests").FirstOrDefault(r => r.Status == "pending");
+            if (profile != null)
+            {
+                var card = Card(Body, NativeLanguage.Text("Demandes de modification du profil"));
+                card.Children.Add(Label(profile.Child("requester").Text("name"), 16, true));
+                card.Children.Add(Notice(NativeLanguage.Text("La demande écrira uniquement les champs que le membre a indiqués.")));
+                Button(card, NativeLanguage.Text("Examiner"), () => Run(() => Review(null, profile)), true);
+            }
             // Only an active member viewing their own list may create a new leave request.
             if (personal && own != null && own.Status != "inactive")
                 Button(Actions, NativeLanguage.Text("Demander un congé"), () => LeaveForm(), true);
@@ -77,7 +87,30 @@ namespace CyteRel.Native
 
         async Task Review(DayRow leave, DayRow change)
         {
-            string path = "leave-requests/" + leave.Id;
+            // Without a leave, the change is a profile change request: approved with a comment,
+            // refused with a reason.
+            string path = leave == null ? "team/profile-change-requests/" + change.Id : "leave-requests/" + leave.Id;
+            if (leave == null)
+            {
+                Screen(NativeLanguage.Text("Examiner la modification du profil"), () => Run(async () => await LeaveList(false)),
+                    NativeLanguage.Text("Congés de l’équipe"));
+                var card = Card(Body, change.Child("requester").Text("name"));
+                card.Children.Add(Notice(NativeLanguage.Text("La demande écrira uniquement les champs que le membre a indiqués.")));
+                // Each requested field shows its new value; a role key shows as its role label.
+                foreach (var pair in change.Child("requestedChanges").Stores)
+                    Fact(card, NativeLanguage.Text(pair.Key), Lookup(Roles, pair.Value + ""));
+                var note = Input(card, NativeLanguage.Text("Commentaire"), "", true); note.MaxLength = 2000;
+                var reason = Input(card, NativeLanguage.Text("Motif du refus"), "", true);
+                Track(note, reason);
+                Action<string, object> close = (action, body) => Run(async () =>
+                {
+                    await Write(HttpMethod.Post, path + "/" + action, body);
+                    await LeaveList(false); SetNotice(NativeLanguage.Text("Décision enregistrée."));
+                });
+                Button(card, NativeLanguage.Text("Approuver"), () => close("approve", new { comment = note.Text.Trim() }), true);
+                Button(card, NativeLanguage.Text("Refuser"), () => close("reject", new { reason = reason.Text.Trim() }));
+                return;
+            }
             // With no change request the planning check runs on the leave as booked; with one, the
             // check is scoped to that change, its id escaped for the query string.
             string plan = change == null ? "" :
