@@ -105,7 +105,7 @@ namespace CyteRel.Native {
 		void Download(string attachmentId, DayRow slip) {
 			var dialog = new SaveFileDialog { FileName = NativeLanguage.Text("Fiche de paie") + " " + slip.Text("periodStart").Substring(0, 7) + ".pdf", Filter = "PDF|*.pdf" };
 			if (dialog.ShowDialog(Window.GetWindow(this)) != true) return;
-			Run(async delegate { File.WriteAllBytes(dialog.FileName, await Api.ReadPhotoAsync("api/attachments/" + Uri.EscapeDataString(attachmentId), Token)); SetNotice(NativeLanguage.Text("Fiche de paie enregistrée.")); });
+			Run(async delegate { using (var target = File.Create(dialog.FileName)) await Api.CopyFileAsync("api/attachments/" + Uri.EscapeDataString(attachmentId), target, Token); SetNotice(NativeLanguage.Text("Fiche de paie enregistrée.")); });
 		}
 
 		// The heading shown while a saved slip is read back: the section, the member and the
@@ -142,10 +142,11 @@ namespace CyteRel.Native {
 			var salary = Input(panel, NativeLanguage.Text("Salaire de base (") + Currency + ")", create ? staff.First().Text("monthlySalary") : MoneyText(current.Get("grossAmount") == null ? current.Number("netAmount") - current.Number("bonusAmount") + current.Number("deductionAmount") : current.Number("grossAmount")));
 			var bonus = Input(panel, NativeLanguage.Text("Primes"), First(current.Text("bonusAmount"), "0"));
 			var deduct = Input(panel, NativeLanguage.Text("Retenues"), First(current.Text("deductionAmount"), "0"));
-			// Changing the member or the basis redraws the whole form from the current row, so
-			// values typed but not yet saved are replaced.
-			employee.SelectionChanged += delegate { Screen(NativeLanguage.Text("Créer une fiche de paie"), delegate { Run(delegate { return Payroll(current); }); }, NativeLanguage.Text("Paie")); SlipForm(options, current, scope); };
-			basis.SelectionChanged += delegate { Screen(NativeLanguage.Text("Créer une fiche de paie"), delegate { Run(delegate { return Payroll(current); }); }, NativeLanguage.Text("Paie")); SlipForm(options, current, scope); };
+			// Choosing another member refills the base salary with that member's monthly salary; the
+			// form stays in creation mode. When editing, changing the basis redraws the whole form
+			// from the current row, so values typed but not yet saved are replaced.
+			employee.SelectionChanged += delegate { salary.Text = staff.First(delegate (DayRow m) { return m.Id == employee.SelectedValue + ""; }).Text("monthlySalary"); };
+			basis.SelectionChanged += delegate { if (create) return; Screen(NativeLanguage.Text("Créer une fiche de paie"), delegate { Run(delegate { return Payroll(current); }); }, NativeLanguage.Text("Paie")); SlipForm(options, current, scope); };
 			// Only the first two pay states are offered. Draft is hidden when editing, so an
 			// existing slip cannot be sent back to draft from this form.
 			var state = Select(panel, NativeLanguage.Text("Statut"), PayStates.Take(2).Where(delegate (KeyValuePair<string, string> v) { return create || v.Key != "draft"; }), First(current.Status, "draft"));
@@ -241,16 +242,14 @@ namespace CyteRel.Native {
 			if (Can("STAFF_MANAGE") && m.Status != "inactive") {
 				var photo = Button(header, m.Text("photo") == "" ? "Ajouter une photo" : NativeLanguage.Text("Changer la photo"), delegate { PickPhoto(m); }, false, true);
 				AutomationProperties.SetName(photo, NativeLanguage.Text("Modifier la photo de profil"));
-				if (m.Text("photo") != "") Button(header, NativeLanguage.Text("Retirer la photo"), delegate { EditPhoto(m, null); }, false, true);
+				if (m.Text("photo") != "") Button(header, NativeLanguage.Text("Retirer la photo"), delegate { EditPhoto(m); }, false, true);
 			}
 		}
 
-		// A null photo removes the stored one, a file path uploads it; the cached image is dropped
-		// and the profile read again.
-		void EditPhoto(DayRow m, string photo) {
+		// Removes the stored photo; the cached image is dropped and the profile read again.
+		void EditPhoto(DayRow m) {
 			Run(async delegate {
-				if (photo == null) await Write(HttpMethod.Delete, MemberPath(m) + "/photo", null);
-				else await Api.SavePhotoAsync("api/" + MemberPath(m) + "/photo", photo, Token);
+				await Write(HttpMethod.Delete, MemberPath(m) + "/photo", null);
 				photos.Remove(m.Id);
 				await AfterMember(m.Id);
 			});
@@ -292,21 +291,13 @@ namespace CyteRel.Native {
 
 
 		async Task AfterMember(string id) {
-			var result = await ReadRow("staff-members?id=" + id + "&deleted=notDeleted");
-			// The list comes back under either pageItems or staffMembers, depending on the
-			// response shape.
-			var rows = Rows(result, result.Get("pageItems") != null ? "pageItems" : "staffMembers");
-			var row = rows.FirstOrDefault(delegate (DayRow r) { return r.Id == id; });
+			// The members are read again, as a bare list, and the saved one opens.
+			await RefreshMembers();
+			var row = members.FirstOrDefault(delegate (DayRow r) { return r.Id == id; });
 			// If the member is no longer found, for example after deletion, the view falls back to
 			// the directory.
-			if (row != null) { UpdateMember(row); Profile(row); return; }
+			if (row != null) { Profile(row); return; }
 			Directory();
-		}
-
-		// The member read back replaces its row in the list, or joins it when new.
-		void UpdateMember(DayRow row) {
-			var index = members.FindIndex(delegate (DayRow r) { return r.Id == row.Id; });
-			if (index >= 0) members[index] = row; else members.Add(row);
 		}
 
 		void ChangeStatus(DayRow m) {
