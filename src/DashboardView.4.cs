@@ -313,8 +313,10 @@ public void InitializeComponent() {
   var paneHeader = new DockPanel { Margin = new Thickness(20, 16, 14, 8) }; DockPanel.SetDock(ClosePane, Dock.Right); DockPanel.SetDock(paneHeader, Dock.Top); Fill(paneHeader, ClosePane, PaneTitle);
   PaneReviewNote.TextWrapping = TextWrapping.Wrap; PaneFooterBox.BorderThickness = new Thickness(0, 1, 0, 0); PaneFooterBox.SetResourceReference(Border.BorderBrushProperty, "PatientBorder");
   PaneFooterBox.Child = Fill(new StackPanel { Margin = new Thickness(20, 8, 20, 12) }, PaneReviewNote, PaneFooter); DockPanel.SetDock(PaneFooterBox, Dock.Bottom);
-  Fill(FilterFields, new Label { Content = NativeLanguage.Text("Praticien"), Target = PractitionerFilter }, PractitionerFilter, new Label { Content = NativeLanguage.Text("Statut"), Target = StatusFilter }, StatusFilter);
-  PaneScroll.VerticalScrollBarVisibility = ScrollBarVisibility.Auto; PaneScroll.Content = Fill(new StackPanel { Margin = new Thickness(20, 0, 20, 16) }, FilterFields, PaneBody);
+  // The filters stand beside FilterFields, which the drawer's reset empties, and show and hide with it.
+  var filters = Fill(new StackPanel(), new Label { Content = NativeLanguage.Text("Praticien"), Target = PractitionerFilter }, PractitionerFilter, new Label { Content = NativeLanguage.Text("Statut"), Target = StatusFilter }, StatusFilter);
+  filters.SetBinding(VisibilityProperty, new System.Windows.Data.Binding("Visibility") { Source = FilterFields });
+  PaneScroll.VerticalScrollBarVisibility = ScrollBarVisibility.Auto; PaneScroll.Content = Fill(new StackPanel { Margin = new Thickness(20, 0, 20, 16) }, FilterFields, filters, PaneBody);
   Drawer.Child = Fill(new DockPanel(), paneHeader, PaneFooterBox, PaneScroll);
   ConfirmQuestion.FontSize = 18; ConfirmQuestion.FontWeight = FontWeights.SemiBold; ConfirmQuestion.TextWrapping = ConfirmDetail.TextWrapping = TextWrapping.Wrap; ConfirmQuestion.Focusable = true; ConfirmDetail.Margin = new Thickness(0, 8, 0, 16);
   ConfirmArea.Width = 448; ConfirmArea.Visibility = Visibility.Collapsed; ConfirmArea.Children.Add(Fill(new StackPanel { Margin = new Thickness(24), VerticalAlignment = VerticalAlignment.Center }, ConfirmQuestion, ConfirmDetail, Fill(ConfirmActions, ConfirmAction, ConfirmBack)));
