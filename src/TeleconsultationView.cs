@@ -97,11 +97,15 @@ namespace CyteRel.Native
             try
             {
                 // Remote visits are the agenda's appointments in the remote mode, read as the day
-                // view reads them, so the count matches the one the day view reports.
+                // view reads them: in the practice's zone (UTC when unknown), one per appointment,
+                // so the count matches the one the day view reports.
+                string zoneId = access.Can("PRACTICE_VIEW") ? new DayRow(await api.DashboardReadAsync("practices/me", token)).Text("timeZone") : "";
+                TimeZoneInfo zone;
+                try { zone = PracticeClock.Find(zoneId); } catch (TimeZoneNotFoundException) { zone = TimeZoneInfo.Utc; }
                 var rows = DayRow.List(await api.DashboardReadAsync("appointments", token));
                 if (token.IsCancellationRequested) return;
-                var remote = rows.Where(row => row.Text("consultationType") == "remote")
-                    .Select(row => new AgendaVisit(row, TimeZoneInfo.Local, null)).OrderBy(visit => visit.LocalStart).ToList();
+                var remote = rows.GroupBy(row => row.Id).Select(group => group.First()).Where(row => row.Text("consultationType") == "remote")
+                    .Select(row => new AgendaVisit(row, zone, null)).OrderBy(visit => visit.LocalStart).ToList();
                 if (CountChanged != null) CountChanged(remote.Count);
                 List<AgendaVisit> visits = RequestedPatient == null ? remote : remote.Where(visit => visit.Data.Text("patientId") == RequestedPatient).ToList();
                 VisitList.ItemsSource = visits;
