@@ -33,7 +33,7 @@ namespace CyteRel.Native {
       add(Can("PRACTICE_VIEW"), "practices/me", "Fuseau horaire");
       add(Can("APPOINTMENT_VIEW"), "appointments", "Agenda");
       add(Can("QUEUE_VIEW"), "queue", "Salle d’attente");
-      add(Can("STAFF_VIEW"), Team, "Équipe");
+      add(Can("STAFF_VIEW") || Can("APPOINTMENT_VIEW"), Team, "Équipe");
       add(Can("DASHBOARD_VIEW"), Metrics, "Activité");
       add(Can("DASHBOARD_VIEW"), Insights, "Actions à traiter");
       add(Can("STOCK_VIEW"), Stock, "Stock");
