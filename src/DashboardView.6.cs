@@ -122,25 +122,6 @@ namespace CyteRel.Native
 	            Button(Footer, NativeLanguage.Text("Fermer"), view.CloseDrawer, true);
 	        });
 
-	        internal async Task History(CancellationToken token)
-	        {
-	            DayRow page = new DayRow(await view.api.DashboardReadAsync(Campaigns, token));
-	            token.ThrowIfCancellationRequested();
-	            // Only campaigns whose channel is among Channels are listed. Items with other
-	            // channels are dropped, and also count toward the empty message.
-	            var campaigns = Rows(page, "items").Where(item => Channels.Any(channel => channel.Key == item.Text("channel"))).ToArray();
-	            if (campaigns.Length == 0)
-	                Info(NativeLanguage.Text("Aucun brouillon ni envoi enregistré."));
-	            foreach (DayRow campaign in campaigns)
-	            {
-	                WrapPanel actions = view.Line(Body, campaign.Text("name"), ChannelName(campaign.Text("channel")) + " · " + ScheduledStatus(campaign));
-	                // Only drafts can be reopened. Sent or scheduled items are listed for
-	                // information only.
-	                if (campaign.Status == "draft")
-	                    Button(actions, NativeLanguage.Text("Ouvrir le brouillon"), () => Reopen(campaign));
-	            }
-	        }
-
 	        /// <summary>
 	        /// Runs one pane action at a time: a second call while saving, or with no pane open,
 	        /// does nothing. The token is captured before awaiting so the action stays tied to the

@@ -252,8 +252,43 @@ namespace CyteRel.Native {
                 // Starting a new message clears every piece of composer state, including the
                 // reopened record, so nothing carries over from a previous send.
                 Button(Footer, NativeLanguage.Text("Nouveau message"), delegate { selected.Clear(); model = record = null; reopening = scheduled = false; channel = ""; action = "none"; localSchedule = ""; Audience(); }, true);
-                WithWork(History);
+                WithWork(async token => {
+                    var rows = Rows(new DayRow(await view.api.DashboardReadAsync(Campaigns + "?limit=50", token)), "items");
+                    foreach (var row in rows) {
+                        var line = Button(view.PaneBody, DescribeCampaign(row), () => WithWork(async token => {
+                            Footer.Children.Clear(); Body.Children.Clear(); Info(NativeLanguage.Text("Chargement des informations de deuxième niveau de l’envoi…"));
+                            var detail = new DayRow(await view.api.DashboardReadAsync(Path(row) + "?summaryBuckets=14", token));
+                            // A send counts as already sent once any recipient has been executed.
+                            // Only unsent entries offer Back and Reopen.
+                            var sent = detail.Child("summary").Number("executed") > 0;
+                            Body.Children.Clear(); Info(CampaignSummary(detail));
+                            var occurredAt = detail.Text("occurredAt");
+                            if (occurredAt != "") view.Line(Body, NativeLanguage.Text("Date d’envoi"), CabinetPage.Date(occurredAt));
+                            var schedule = LocalSchedule(detail.Text("occurredAt"));
+                            // Unsent entries show their schedule, or "Immédiat" when none can be
+                            // derived from occurredAt.
+                            if (!sent) view.Line(Body, NativeLanguage.Text("Date d’envoi"), schedule == "" ? NativeLanguage.Text("Immédiat") : schedule);
+                            else if (DateTime.TryParse(detail.Text("occurredAt"), out var scheduledAt) && scheduledAt.ToUniversalTime() > DateTime.UtcNow) { }
+                            else view.Line(Body, NativeLanguage.Text("Suivi de l’envoi"), NativeLanguage.Text("Les destinataires sont passés par les fenêtres autorisées puis, si nécessaire, par l’opérateur SMS ou le service téléphonique du cabinet."));
+                            if (!sent) { Button(Footer, NativeLanguage.Text("Retour"), delegate { History(); }); Button(Footer, NativeLanguage.Text("Modifier ou relancer"), delegate { Reopen(row); }); }
+                            Button(Footer, NativeLanguage.Text("Fermer"), delegate { view.CloseDrawer(); }, true);
+                        }));
+                    }
+                    if (rows.Count == 0) Info(NativeLanguage.Text("Aucun envoi enregistré pour le moment."));
+                });
             }
+            /// <summary>
+            /// A send as the history lists it: its name, channel and status.
+            /// </summary>
+            private static string DescribeCampaign(DayRow campaign) { return campaign.Text("name") + " · " + ChannelName(campaign.Text("channel")) + " · " + ScheduledStatus(campaign); }
+            /// <summary>
+            /// The details' heading: the send as listed, then how many recipients were already sent to.
+            /// </summary>
+            private static string CampaignSummary(DayRow detail) { return DescribeCampaign(detail) + Environment.NewLine + detail.Child("summary").Number("executed") + NativeLanguage.Text(" destinataire(s) déjà contacté(s)"); }
+            /// <summary>
+            /// An instant in the practice's zone, as the day view shows times; empty when it can't be read.
+            /// </summary>
+            private string LocalSchedule(string instant) { return DateTimeOffset.TryParse(instant, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out var at) ? TimeZoneInfo.ConvertTime(at, view.zone).ToString("g", NativeLanguage.Culture) : ""; }
             /// <summary>
             /// Loads a saved send back into the composer: recipients, channel, default action and
             /// saved appointment ids. A stored scheduled_at is converted to practice-local
