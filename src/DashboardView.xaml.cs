@@ -147,12 +147,6 @@ namespace CyteRel.Native {
                 Button(Footer, NativeLanguage.Text("Retour"), reopening ? new System.Action(History) : SelectPatients);
                 WithWork(AvailableTemplates);
             }
-            /// <summary>
-            /// Server templates for the current channel come first, followed by built-in models for
-            /// every medium and language pair. WhatsApp reuses the sms medium, so a built-in
-            /// WhatsApp model is named like "sms_fr_whatsapp". The body is the localized markdown
-            /// resource for that medium and language.
-            /// </summary>
             private void Composer() { Composer("", focusChannel: false); }
             private void Composer(string notice, bool focusChannel = false) {
                 Screen(NativeLanguage.Text("Contacter plusieurs"), NativeLanguage.Text("Message · ") + RecipientCount(selected.Count));
