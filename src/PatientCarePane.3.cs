@@ -114,6 +114,7 @@ sealed partial class PatientCarePane : StackPanel
   var panel=Drawer(First(Str(ctx,"title"),"Séance"));
   var state=closed?NativeLanguage.Text("Finalisée · Consultation seule"):NativeLanguage.Text("Séance en cours");
   var workspace=PatientWorkspace.Owner(this);
+  var detail=new SessionDetail{workspace=workspace,pane=this,ctx=ctx,source=source,record=record,closed=closed};
   var header=new DockPanel();
   panel.Children.Add(header);
   if(!closed&&Flag(progress,"canFinalize"))
@@ -177,22 +178,10 @@ sealed partial class PatientCarePane : StackPanel
     Text(care,NativeLanguage.Text("Dent ")+tooth+(Str(teethNotes,tooth)==""?"":" · "+Str(teethNotes,tooth)),false);
    }
    if(care.Children.Count==0)Text(care,NativeLanguage.Text("Aucun soin renseigné pour cette séance."),false);
-   if(!closed)ActionButton(care,NativeLanguage.Text("Modifier la note de séance"),async()=>await EditEncounter(details));
+   if(!closed)ActionButton(care,NativeLanguage.Text("Modifier la note de séance"),detail.EditSession);
   }
   if(access.Can("PATIENT_VIEW"))
-   AddSessionTab(tabs,NativeLanguage.Text("Documents"),async p=>
-   {
-    var documents=Rows(Get(Map(await Read(patientPath+"/visits/"+Enc(Str(ctx,"encounterId"))+"/documents")),"documents"));
-    if(documents.Count==0)Text(p,NativeLanguage.Text("Aucun document joint à cette séance."),false);
-    else foreach(var document in documents)ActionButton(p,First(Str(document,"kind"),Str(document,"adId")),async()=>
-    {
-     // Entries carrying a radiograph payload open in the viewer. Other entries open as PDF only
-     // when a workspace is present.
-     if(document.TryGetValue("rmPayload",out var payload)&&payload is IDictionary<string,object> rm)await ShowRadiograph(rm,Str(document,"adId"));
-     else if(workspace!=null)
-      await workspace.OpenAdPdf(Str(document,"adId"));
-    });
-   });
+   AddSessionTab(tabs,NativeLanguage.Text("Documents"),detail.LoadFiles);
   if(record!=null&&access.Can("CLINICAL_MANAGE"))
   {
    var chartActions=new WrapPanel();
@@ -202,52 +191,12 @@ sealed partial class PatientCarePane : StackPanel
   if(access.Can("STOCK_USE")&&access.Can("CLINICAL_MANAGE"))AddSessionTab(tabs,NativeLanguage.Text("Produits"),p=>Stock(p,ctx,closed));
   var follow=AddSessionTab(tabs,NativeLanguage.Text("Suivi"),null);ShowFollowUps(follow,ctx,closed);if(follow.Children.Count==0)Text(follow,NativeLanguage.Text("Aucun suivi ni rendez-vous renseigné."),false);
   if(access.Can("BILLING_MANAGE"))
-   AddSessionTab(tabs,NativeLanguage.Text("Facturation"),async p=>
-   {
-    // A nested treatmentPayload, when present, replaces the outer payload for title and amounts.
-    var payload=Map(source);if(payload.TryGetValue("treatmentPayload",out var nested))payload=Map(nested);
-    var results=Rows(Get(progress,"results"));
-    IDictionary<string,object> billing=null;
-    foreach(var item in results)if(Str(Map(Get(item,"document")),"id")==Str(source,"id")){billing=Map(Get(item,"billing"));break;}
-    var texts=Rows(Get(billing,"text"));
-    var statement=First(Str(payload,"billingStatement"),texts.Count==0?"":Str(Map(texts[0]),"value")).Replace('\n',' ').Trim();
-    // The larger of the billing and fee amounts is taken as the default. A zero result leaves the
-    // amount field empty.
-    var amount=Math.Max(Decimal(Get(payload,"billingAmount")),Decimal(Get(payload,"feeAmount")));
-    string numeric="0.00";if(amount>0)numeric=amount.ToString("0.00",System.Globalization.CultureInfo.InvariantCulture);
-    var frame=Group(Str(payload,"title").Length==0?NativeLanguage.Text("Poste de facturation"):Str(payload,"title")+" · "+(numeric=="0.00"?NativeLanguage.Text("montant à définir"):numeric+" €"));
-    p.Children.Add(frame);
-    if(!String.IsNullOrWhiteSpace(statement))Text(frame,statement,false);
-    // The signed-in account is read once, the first time a billing tab opens.
-    auth=auth??new Account(new DayRow(await Read("me")));
-    // The actor label defaults to the holder. A CO_USER gets the secretariat label. A practitioner
-    // gets their own name when one is known.
-    var actor=NativeLanguage.Text("Acte ou convention du titulaire");if(access.Role=="CO_USER")actor=NativeLanguage.Text("Acte ou convention du secrétariat");else if(auth.AdMetadata?.ActorRole=="PRATICIEN"){var who=First(auth.FirstName,auth.UserName);actor=who.Length==0?actor:For(who,"Acte ou convention de {0}");}
-    var reasonText=Input(frame,NativeLanguage.Text("Cause précise"),"",null);
-    var amountText=Input(frame,NativeLanguage.Text("Montant TTC en euros"),numeric=="0.00"?"":numeric,null);
-    Func<Task> send=async()=>
-    {
-     if(!decimal.TryParse(amountText.Text.Trim().Replace(" ",""),NumberStyles.Number,System.Globalization.CultureInfo.InvariantCulture,out var ttc)||ttc<0||ttc>=1000000)throw new InvalidOperationException(NativeLanguage.Text("Saisissez un montant TTC valide."));
-     // Rounds half away from zero to whole cents. For example, 12.345 becomes 1234.5 + 0.5 = 1235
-     // cents, shown as "12.35". The 1,000,000 cap in the check above keeps cents inside int range.
-     var cents=(int)Math.Floor(ttc*100m+.5m);var normalized=(cents/100m).ToString("0.00",System.Globalization.CultureInfo.InvariantCulture);
-     var visible=Str(ctx,"securityVisitId");if(visible=="")throw new InvalidOperationException(NativeLanguage.Text("Cette séance n’a pas de rendez-vous sécurisé pour le paiement."));
-     // The idempotency key combines only the secured visit id and the amount. Two items on the
-     // same visit with the same amount produce the same key.
-     var body=new{itemId=Str(source,"id"),itemType=Str(progress,"inStayActions")=="true"?"INTERVENTION":"ACT",label=First(Str(payload,"title"),Str(source,"title")),actualActor=actor,feeCents=cents,reason=reasonText.Text,idempotencyKey=Idempotency($"{visible}|{cents}")};
-     // An InvalidOperationException from the appointment-level billing route makes this retry once
-     // on the encounter-level route with the same body and key. Other exceptions propagate.
-     try{await Write("patients/"+Enc(patientId)+"/appointments/"+Enc(visible)+"/billing/items",body);}
-     catch(InvalidOperationException){await Write("patients/"+Enc(patientId)+"/appointments/"+Enc(visible)+"/encounter/main/billing/items",body);}
-     await LoadVisitProgress(lifetime);frame.Header=Group(Str(payload,"title")+" · "+normalized+" €");NativeAudit.Business("encounter.payment_declared",("appointmentId",visible),("encounterId","encounter-main"),("treatmentId",Str(source,"id")),("actualActor",actor),("ttcCents",cents.ToString(System.Globalization.CultureInfo.InvariantCulture)));
-    };
-    ActionButton(frame,NativeLanguage.Text("Facturer à la séance"),send);
-   });
+   AddSessionTab(tabs,NativeLanguage.Text("Facturation"),detail.LoadBilling);
   tabs.SelectedIndex=0;
   if(closed&&workspace!=null&&access.Can("CLINICAL_MANAGE"))
   {
-   ActionButton(panel,NativeLanguage.Text("Envoyer le rapport de soins"),async()=>{await workspace.SendTreatmentSummaryForClose(Str(ctx,"encounterId"));NativeAudit.Business("encounter.report_sent_after_close",("encounterId",Str(ctx,"encounterId")));});
-   ActionButton(panel,NativeLanguage.Text("Envoyer les documents"),async()=>{await workspace.SendAdsForClose();NativeAudit.Business("encounter.documents_sent_after_close",("encounterId",Str(ctx,"encounterId")));});
+   ActionButton(panel,NativeLanguage.Text("Envoyer le rapport de soins"),detail.SendReport);
+   ActionButton(panel,NativeLanguage.Text("Envoyer les documents"),detail.SendDocuments);
   }
   return Done();}
  private Task EditEncounter(IDictionary<string,object> entry)
@@ -283,10 +232,10 @@ sealed partial class PatientCarePane : StackPanel
   if(access.Can("APPOINTMENT_MANAGE"))
    ActionButton(p,NativeLanguage.Text("Programmer le prochain rendez-vous"),async()=>
    {
-    // Booking requires the secured visit id. The clinical encounter id travels separately as
-    // careEncounterId.
-    var visible=Str(ctx,"securityVisitId");if(visible=="")throw new InvalidOperationException(NativeLanguage.Text("Aucun rendez-vous sécurisé n’est associé à cette séance."));
-    await AppointmentForm("",new{patientId=patientId,startAt="",status="scheduled",encounterId=visible,careEncounterId=Str(ctx,"encounterId")});
+    // Booking requires the session's appointment id. The clinical encounter id travels
+    // separately as careEncounterId.
+    var visible=Str(ctx,"appointmentId");if(visible=="")throw new InvalidOperationException(NativeLanguage.Text("Aucun rendez-vous sécurisé n’est associé à cette séance."));
+    await AppointmentForm("",new{patientId=patientId,startAt="",status="scheduled",encounterId=visible,careEncounterId=Str(ctx,"clinicalEntryId")});
    });
   if(access.Can("CLINICAL_MANAGE"))
   {
@@ -294,7 +243,7 @@ sealed partial class PatientCarePane : StackPanel
    Text(p,NativeLanguage.Text("Échéance"),false);var due=new DatePicker();p.Children.Add(due);
    ActionButton(p,NativeLanguage.Text("Ajouter le suivi"),async()=>
    {
-    var workspace=PatientWorkspace.Owner(this);var body=new{title="Suivi",detail=objective.Text,dueAt=due.Text,scheduleLabel="",sourceEncounterId=Str(ctx,"encounterId"),bookable=true,idempotencyKey=Idempotency(Guid.NewGuid().ToString("D")),createdAt=DateTimeOffset.UtcNow.ToString("O",System.Globalization.CultureInfo.InvariantCulture)};
+    var workspace=PatientWorkspace.Owner(this);var body=new{title="Suivi",detail=objective.Text,dueAt=due.Text,scheduleLabel="",sourceEncounterId=Str(ctx,"clinicalEntryId"),bookable=true,idempotencyKey=Idempotency(Guid.NewGuid().ToString("D")),createdAt=DateTimeOffset.UtcNow.ToString("O",System.Globalization.CultureInfo.InvariantCulture)};
     if(workspace==null)await Write("patients/"+Enc(patientId)+"/followups",body);else await workspace.CreateFollowUp(body);await LoadVisitProgress(lifetime);Render();
     Text(p,NativeLanguage.Text("Demande de suivi enregistrée."),false);
    });

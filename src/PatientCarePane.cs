@@ -213,12 +213,6 @@ namespace CyteRel.Native {
       return api.DashboardWriteAsync(method ?? HttpMethod.Post, path, data, lifetime);
     }
     static string Enc(string value) { return Uri.EscapeDataString(value); }
-    static decimal Decimal(object value) {
-      decimal amount;
-      // A missing or unreadable amount counts as zero.
-      return decimal.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Number, CultureInfo.InvariantCulture, out amount) ? amount : 0;
-    }
-    static string For(string value, string template) { return string.Format(NativeLanguage.Culture, NativeLanguage.Text(template), value); }
     static string Idempotency(string seed) {
       // The same seed always gives the same key, so the service recognises a resent write.
       using (var sha = System.Security.Cryptography.SHA256.Create())
@@ -243,12 +237,6 @@ namespace CyteRel.Native {
       var workspace = PatientWorkspace.Owner(this);
       if (workspace != null) workspace.RefreshVisitBanner();
       return reload ? LoadAsync(lifetime) : Done();
-    }
-    Task ShowRadiograph(IDictionary<string, object> payload, string documentId) {
-      // The radiograph payload describes the file; without its own id it is the document's.
-      var file = new Dictionary<string, object>(payload);
-      if (Str(file, "id") == "") file["id"] = documentId;
-      return PatientFilesPane.PreviewRecordFile(this, api, patientId, new DayRow(file), lifetime, setStatus);
     }
     Task ScheduleFollowUp(string followUpId, string encounterId, string title, string staffMemberId, string startAt, string nextAppointment) {
       // The booking carries the follow-up it serves; the form asks for practitioner and time.
@@ -279,22 +267,6 @@ namespace CyteRel.Native {
       ActionButton(pane, NativeLanguage.Text("Saisir un consentement"), () => { workspace.WriteClinicalDocument("consent", context, refresh); return Done(); });
       workspace.WriteClinicalDocument("consent", context, refresh);
     }
-    GroupFrame Group(string title) { return new GroupFrame { Header = title }; }
-    /// <summary>A titled section; a frame given as header lends it its title.</summary>
-    sealed class GroupFrame : StackPanel {
-      readonly ContentControl heading = new ContentControl { FontSize = 17, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 10, 0, 5) };
-      internal GroupFrame() { heading.SetResourceReference(Control.ForegroundProperty, "PatientText"); Children.Add(heading); }
-      internal object Header { get { return heading.Content; } set { heading.Content = value is GroupFrame ? ((GroupFrame)value).Header : value; } }
-    }
-    /// <summary>The signed-in account as "me" returns it.</summary>
-    sealed class Account {
-      internal readonly string FirstName, UserName, ActorRole; internal readonly Account AdMetadata;
-      internal Account(DayRow me) {
-        FirstName = me.Text("firstName"); UserName = me.Text("userName"); ActorRole = me.Text("actorRole");
-        if (me.Child("adMetadata") != null) AdMetadata = new Account(me.Child("adMetadata"));
-      }
-    }
-    Account auth;
 
     /// <summary>
     /// Key priority is encounter, then plan, then appointment. The context's interventionId wins

@@ -36,7 +36,7 @@ public partial class PatientWorkspace : UserControl
             finally{if(!token.IsCancellationRequested){VisitBanner.IsEnabled=true;LoadVisitBanner(id,token);}}
         };
     }
-    // The visit finalized last from this record; the documents sent after closing default to it.
+    // The visit finalized last from this record, whose documents are offered by e-mail.
     IDictionary<string,object> closedVisit;
     /// <summary>
     /// Finalizes a visit from the care pane, then offers its documents by e-mail; ending the visit
@@ -48,23 +48,6 @@ public partial class PatientWorkspace : UserControl
         closedVisit=new Dictionary<string,object>{{"appointmentId",appointmentId}};
         if(current||active==appointmentId) RefreshVisitBanner();
         SendSessionDocuments(closedVisit);
-    }
-    /// <summary>The documents of a closed session, by default the visit finalized last, by e-mail.</summary>
-    internal Task SendAdsForClose(IDictionary<string,object> context=null)
-    {
-        SendSessionDocuments(context??closedVisit??new Dictionary<string,object>());
-        return Task.CompletedTask;
-    }
-    /// <summary>The care report of a closed encounter, by e-mail.</summary>
-    internal Task SendTreatmentSummaryForClose(string encounterId)
-    {
-        SendCareReport(new Dictionary<string,object>{{"encounterId",encounterId}});
-        return Task.CompletedTask;
-    }
-    /// <summary>A document of a session, opened in the file preview as the PDF it is.</summary>
-    internal Task OpenAdPdf(string adId)
-    {
-        return PatientFilesPane.PreviewRecordFile(this,api,patientId,new DayRow(new Dictionary<string,object>{{"id",adId},{"name",NativeLanguage.Text("Document de la séance")},{"mimeType","application/pdf"}}),lifetime.Token,message=>Notice.Text=message);
     }
     internal async Task CreateFollowUp(object followUp)
     {
