@@ -101,7 +101,7 @@ namespace CyteRel.Native {
         // The version fields travel with the new status so the server can reject a write against a
         // stale copy. The duration and its version are resent unchanged.
         var data = new Dictionary<string, object> { { "status", target }, { "version", Get(appointment, "version") }, { "durationMinutes", Get(appointment, "durationMinutes") }, { "durationMinutesVersion", Get(appointment, "durationMinutesVersion") } };
-        await Write("appointments/" + Uri.EscapeDataString(Str(appointment, "id")), data);
+        await Write("appointments/" + Uri.EscapeDataString(Str(appointment, "id")), data, HttpMethod.Put);
         setStatus(NativeLanguage.Text("Rendez-vous mis à jour."));
         await RefreshAppointment(section, Str(appointment, "id"), NativeLanguage.Text("Rendez-vous mis à jour."));
       } catch { if (!lifetime.IsCancellationRequested) setStatus(NativeLanguage.Text("Le rendez-vous a changé.")); }
