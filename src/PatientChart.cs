@@ -84,6 +84,9 @@ namespace CyteRel.Native
         /// <summary>Displays an immutable version document independently of the live editor chart.</summary>
         internal async Task LoadSnapshotAsync(string versionId,object snapshot,string system,string savedDentition,object version,CancellationToken cancellation)
         {
+            // Without a snapshot the version itself is read; the returned id must match the one
+            // asked for, so another version is never shown in place of the requested one.
+            if(snapshot==null){snapshot=Map(await api.DashboardReadAsync(Path+Uri.EscapeDataString(versionId),cancellation));if(Str(Map(snapshot),"id","")!=versionId)throw new InvalidOperationException(NativeLanguage.Text("La version demandée est indisponible."));}
             // A supplied list of marks is used as it is; otherwise it is read
             // from the version's document report.
             if(documentMarks==null)
