@@ -153,7 +153,7 @@ namespace CyteRel.Native {
             /// The occlusal filling surface is only offered for positions 4 and above, or when it
             /// is already recorded.
             /// </summary>
-            internal bool Filling(int i){return fillKeys[i]!="occlusal"||fdi%10>=4||Keys(data,"fillingSurfaces").Contains(fillKeys[i]);}
+            internal bool Filling(int i){return fillKeys[i]!="tooth-occlusal-fill"||fdi%10>=4||Keys(data,"fillingSurfaces").Contains(fillKeys[i]);}
             internal IDictionary<string,object> Tooth(){
                 // Changes are applied to a copy, so the loaded tooth data stays untouched until
                 // save.
