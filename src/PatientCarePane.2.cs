@@ -539,7 +539,7 @@ namespace CyteRel.Native
             // With composeConsent set, the composer replaces the button. The button reopens this
             // same plan in that mode after closing the current drawer.
             if (access.Can("CLINICAL_MANAGE") && CanAddConsent(record) && composeConsent)
-                AddPlanStepComposer(pane, record, plan);
+                await AddPlanStepComposer(pane, record, plan);
             else if (access.Can("CLINICAL_MANAGE") && CanAddConsent(record))
                 ActionButton(pane, NativeLanguage.Text("Faire signer un nouveau consentement"), () =>
                 {

@@ -106,6 +106,12 @@ namespace CyteRel.Native
             if (workspace != null && access.Can("CLINICAL_MANAGE")) ActionButton(actions, NativeLanguage.Text("PDF du plan complet"), () => { workspace.CreateTreatmentPlanDocument(Str(record, "id"), Str(plan, "id")); return Done(); });
             // Everything below is the consent section. It needs the workspace, the CLINICAL_MANAGE
             // right and a saved record id; the PDF button above does not need the id.
+            await AddPlanStepComposer(planConsents, record, plan, composeConsent);
+        }
+        /// <summary>The plan's consents and their composer, which opens at once with composeConsent.</summary>
+        async Task AddPlanStepComposer(StackPanel planConsents, IDictionary<string, object> record, IDictionary<string, object> plan, bool composeConsent = true)
+        {
+            var workspace = PatientWorkspace.Owner(this);
             if (workspace == null || !access.Can("CLINICAL_MANAGE") || Str(record, "id") == "") return;
             var planContext = PlanContext(record);
             // Consents are read-only when the record refuses new ones or the plan was declined.

@@ -257,16 +257,6 @@ namespace CyteRel.Native {
       panel.Children.Add(files);
       await files.LoadAsync(lifetime);
     }
-    void AddPlanStepComposer(StackPanel pane, IDictionary<string, object> record, IDictionary<string, object> plan) {
-      var workspace = PatientWorkspace.Owner(this);
-      if (workspace == null) return;
-      // The consent is written for the whole plan; the list below reloads once one is saved.
-      var context = PlanContext(record);
-      var consents = new StackPanel(); pane.Children.Add(consents);
-      Func<Task> refresh = () => workspace.LoadClinicalEntries(consents, "consent", context, false, true);
-      ActionButton(pane, NativeLanguage.Text("Saisir un consentement"), () => { workspace.WriteClinicalDocument("consent", context, refresh); return Done(); });
-      workspace.WriteClinicalDocument("consent", context, refresh);
-    }
 
     /// <summary>
     /// Key priority is encounter, then plan, then appointment. The context's interventionId wins
