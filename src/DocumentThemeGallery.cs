@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -15,6 +16,7 @@ namespace CyteRel.Native {
         readonly Dictionary<string, RadioButton> choices = new Dictionary<string, RadioButton>();
         readonly Dictionary<string, ContentControl> previews = new Dictionary<string, ContentControl>();
         readonly Func<string, FlowDocument> example;
+        readonly DocumentPageView view;
         bool syncing;
         internal DocumentThemeGallery(string selected, Action<string> choose, Func<string, FlowDocument> example, bool invoice = false) {
             this.example = example;
@@ -49,6 +51,14 @@ namespace CyteRel.Native {
             }
             Select(selected);
         }
+        /// <summary>
+        /// A gallery added to <paramref name="parent"/> that also shows the chosen theme's example
+        /// on <paramref name="view"/>; each selection then redraws it all.
+        /// </summary>
+        internal DocumentThemeGallery(Panel parent, DocumentPageView view, Func<string, FlowDocument> example, Action<string> choose) : this("modern", choose, example) {
+            this.view = view;
+            parent.Children.Add(this);
+        }
         /// <summary>A gallery that is not enabled shows its thumbnails but takes no choice.</summary>
         internal bool Enabled { get { return IsEnabled; } set { IsEnabled = value; } }
         /// <summary>Shows <paramref name="key"/> as chosen and redraws the thumbnails.</summary>
@@ -63,6 +73,7 @@ namespace CyteRel.Native {
             // An unknown key falls back to "modern", so that key must exist among the themes.
             try { choices[DocumentPaperTheme.Layouts.ContainsKey(key) ? key : "modern"].IsChecked = true; }
             finally { syncing = false; }
+            if (view != null) Draw();
         }
         /// <summary>
         /// Builds each thumbnail from the first page of the example document, scaled into an 80 by
@@ -77,6 +88,10 @@ namespace CyteRel.Native {
                     Background = Brushes.White, BorderThickness = new Thickness(1), BorderBrush = Brushes.LightGray,
                     Child = new Viewbox { Child = page, Stretch = Stretch.Uniform, IsHitTestVisible = false } };
             }
+            if (view == null) return;
+            var shown = example(choices.First(item => item.Value.IsChecked == true).Key);
+            view.DocumentPaginator = ((IDocumentPaginatorSource)shown).DocumentPaginator;
+            view.Width = shown.PageWidth; view.Height = shown.PageHeight;
         }
     }
 }

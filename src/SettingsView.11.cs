@@ -21,11 +21,13 @@ namespace CyteRel.Native
         /// Builds the whole studio page for one document model and variant. Saving reloads this
         /// method, so every control, draft and change set is rebuilt from the stored values.
         /// </summary>
-        private async Task OpenDocumentModel(string kind, string variant)
+        private async Task OpenDocumentModel(string kind, string variant = null)
         {
-            StudioFamily family = StudioFamily.For(kind);
-            string path = family.Path(variant);
-            bool general = family.General(variant);
+            StudioFamily family = DocumentStudio.Family(kind);
+            // A null variant falls back to the family's first seed.
+            variant = variant ?? family.seeds.Keys.First();
+            string path = family.PathFor(variant);
+            bool general = kind == "general";
             Dictionary<string, object> stored = family.Extract(await Read(path), variant);
             // The baseline and the draft are two separate merges of the same seed and stored
             // values, so edits to the draft never touch the baseline. Save compares stored values
@@ -35,7 +37,7 @@ namespace CyteRel.Native
             // Holds only the keys edited on this page. Save validates and writes these keys and no
             // others, and an empty set means nothing is written.
             HashSet<string> changed = new HashSet<string>();
-            Dictionary<string, StudioInput> inputs = new Dictionary<string, StudioInput>();
+            Dictionary<string, IdentityColorPicker> inputs = new Dictionary<string, IdentityColorPicker>();
             DocumentThemeGallery gallery = null;
             CheckBox inherit = null;
             // The theme gallery, the colour controls, the export and the print all read values
@@ -54,7 +56,6 @@ namespace CyteRel.Native
             StackPanel root = Page();
             root.Children.Add(Banner(family.title, NativeLanguage.Text("Identité, thèmes et mise en page"),
                 NativeLanguage.Text("Choisissez les réglages d’un document médical, vérifiez l’exemple et identifiez les paramètres réellement partagés.")));
-            root.Children.Add(Err());
 
             WrapPanel tabs = new WrapPanel();
             root.Children.Add(tabs);
@@ -87,7 +88,7 @@ namespace CyteRel.Native
             // models can choose to follow it.
             if (!general)
             {
-                CheckBox follow = LabeledCheckbox(identity, NativeLanguage.Text("Reprendre l’identité de la configuration générale"),
+                CheckBox follow = Toggle(identity, NativeLanguage.Text("Reprendre l’identité de la configuration générale"),
                     DocumentStudio.Flag(draft, "documentOptions.inheritIdentity", false));
                 RoutedEventHandler followChanged = (sender, args) =>
                 {
@@ -102,7 +103,7 @@ namespace CyteRel.Native
             }
             identity.Children.Add(custom);
 
-            PracticeLogoPicker logo = new PracticeLogoPicker(DocumentStudio.Text(draft, "logoUrl", ""));
+            PracticeLogoPicker logo = new PracticeLogoPicker(this, DocumentStudio.Text(draft, "logoUrl", ""), () => DocumentStudio.Text(draft, "practiceName", ""), "document");
             logo.MaximumBytes = 200 * 1024;
             logo.HelperText = NativeLanguage.Text("PNG, JPEG ou WebP carré jusqu’à 200 Ko. Le téléversement remplace l’URL saisie et l’aperçu se met à jour avant l’enregistrement.");
             Label logoLabel = new Label { Content = NativeLanguage.Text("Logo du cabinet") };
@@ -120,10 +121,12 @@ namespace CyteRel.Native
                 // empty.
                 text.TextChanged += (_, __) => update(key, text.Text.Trim());
             }
-            if (family.signature)
+            if (kind == "medical-certificate" || kind == "invoice" || kind == "quote")
             {
-                string signatureKey = "signatureUrl";
-                PracticeLogoPicker signature = new PracticeLogoPicker(DocumentStudio.Text(draft, signatureKey, ""));
+                // The certificate keeps its signature at top level; invoices and quotes nest it
+                // under documentOptions, where the example page reads it.
+                string signatureKey = kind == "medical-certificate" ? "signature" : "documentOptions.signature";
+                PracticeLogoPicker signature = new PracticeLogoPicker(this, DocumentStudio.Text(draft, signatureKey, ""), null, "signature");
                 signature.MaximumBytes = 2097152;
                 signature.HelperText = NativeLanguage.Text("PNG ou JPEG de signature jusqu’à 2 Mo. Le logo et la carte de visite demeurent des fichiers distincts.");
                 Label signatureLabel = new Label { Content = NativeLanguage.Text("Signature du praticien") };
@@ -165,7 +168,7 @@ namespace CyteRel.Native
                     inherit.IsChecked = false;
                 }
             });
-            inherit = LabeledCheckbox(style, NativeLanguage.Text("Reprendre le thème"), DocumentStudio.Flag(draft, "documentOptions.inheritTheme", false));
+            inherit = Toggle(style, NativeLanguage.Text("Reprendre le thème"), DocumentStudio.Flag(draft, "documentOptions.inheritTheme", false));
             RoutedEventHandler inheritChanged = (_, __) =>
             {
                 update("documentOptions.inheritTheme", inherit.IsChecked == true);
@@ -177,7 +180,7 @@ namespace CyteRel.Native
             // dirty.
             style.IsVisibleChanged += (_, __) => { if (style.IsVisible && Dirty) { gallery.Draw(); } };
 
-            StudioLogic.Controls(style, family, inputs,
+            StudioControls(style, family, inputs,
                 key => DocumentStudio.Text(resolved(), key, ""),
                 (key, hex) => update(key, hex),
                 () => DocumentStudio.Text(resolved(), "practiceName", ""),
@@ -319,6 +322,53 @@ namespace CyteRel.Native
             switchTab("Identité d'impression");
             gallery.Select(DocumentStudio.Text(resolved(), family.templateField, "modern"));
             SetContent(root);
+        }
+
+        /// <summary>A panel for a page that its caller lays out, then shows with SetContent.</summary>
+        private static StackPanel Page() => new StackPanel();
+
+        /// <summary>The page's title (a catalogue name, translated here) over its subtitle and description.</summary>
+        private static UIElement Banner(string title, string subtitle, string description)
+        {
+            StackPanel banner = new StackPanel();
+            banner.Children.Add(Label(NativeLanguage.Text(title), 22, true));
+            banner.Children.Add(Label(subtitle, 16, true));
+            banner.Children.Add(Label(description, 13, false, true));
+            return banner;
+        }
+
+        /// <summary>A card under its title, with the description when there is one; its inner panel is returned.</summary>
+        private StackPanel Section(Panel parent, string title, string description)
+        {
+            StackPanel section = Card(parent, title);
+            if (!string.IsNullOrEmpty(description)) section.Children.Add(Label(description, 13, false, true));
+            return section;
+        }
+
+        /// <summary>Shows the page laid out in <paramref name="page"/> as a new screen, whose way back is the document centre.</summary>
+        private void SetContent(StackPanel page)
+        {
+            Screen("", Documents, NativeLanguage.Text("Centre de documents"));
+            Body.Children.Add(page);
+        }
+
+        /// <summary>
+        /// The studio's colour pickers, put in <paramref name="inputs"/> and reporting each change
+        /// through <paramref name="update"/>; then the family's fields and the page format, and the
+        /// example's export and print.
+        /// </summary>
+        private void StudioControls(StackPanel panel, StudioFamily family, Dictionary<string, IdentityColorPicker> inputs, Func<string, string> read, Action<string, object> update, Func<string> practiceName, Action export, Action print)
+        {
+            foreach (KeyValuePair<string, IdentityColorPicker> input in IdentityColors(panel, read, (key, hex) => update(key, hex))) inputs[input.Key] = input.Value;
+            foreach (StudioField field in family.content.Concat(new[] { new StudioField("pageFormat", "Format", "select") { options = new[] { "A4", "A5", "Letter" } } }))
+            {
+                // The field reads its value from a map of its own: the text, or a switch as a boolean.
+                Dictionary<string, object> value = new Dictionary<string, object>();
+                DocumentStudio.Set(value, field.key, field.type == "toggle" ? (object)(read(field.key) == bool.TrueString) : read(field.key));
+                StudioFieldControl(panel, field, value, update);
+            }
+            Button(panel, NativeLanguage.Text("Exporter l’aperçu"), export, false, false);
+            Button(panel, NativeLanguage.Text("Imprimer l’aperçu"), print, false, false);
         }
     }
 }

@@ -16,7 +16,7 @@ namespace CyteRel.Native
 {
     public sealed partial class SettingsView : CabinetPage
     {
-        async Task Open(string kind, string variant = null)
+        async Task Open(string kind, string variant)
         {
             StudioFamily family = DocumentStudio.Family(kind);
             // A null variant falls back to the family's first seed, which assumes every family has

@@ -22,7 +22,7 @@ public sealed partial class SettingsView : CabinetPage {
     void Documents() {
         Heading(null);
         if (Can("PRACTICE_VIEW")) {
-            Button(Actions, NativeLanguage.Text("Style des documents"), () => Run(() => Open("general")), true);
+            Button(Actions, NativeLanguage.Text("Style des documents"), () => Run(() => OpenDocumentModel("general")), true);
             Button(Actions, NativeLanguage.Text("Catalogue patient"), () => Run(DocumentCatalogSettings));
         }
         var grid = new UniformGrid { Columns = 3 };
@@ -31,13 +31,13 @@ public sealed partial class SettingsView : CabinetPage {
         Body.Children.Add(grid);
         if (Can("PRACTICE_VIEW")) {
             DocumentTile(grid, NativeLanguage.Text("Ordonnances"), NativeLanguage.Text("Titre, logo et pied de page des prescriptions."), "℞", "#176B5C", () => Run(PrescriptionTemplate));
-            DocumentTile(grid, NativeLanguage.Text("Factures"), NativeLanguage.Text("Présentation des honoraires et des règlements."), "€", "#34629B", () => Run(() => Open("invoice")));
-            DocumentTile(grid, NativeLanguage.Text("Devis"), NativeLanguage.Text("Mise en page des estimations de soins."), "≡", "#8B5931", () => Run(() => Open("quote")));
+            DocumentTile(grid, NativeLanguage.Text("Factures"), NativeLanguage.Text("Présentation des honoraires et des règlements."), "€", "#34629B", () => Run(() => OpenDocumentModel("invoice")));
+            DocumentTile(grid, NativeLanguage.Text("Devis"), NativeLanguage.Text("Mise en page des estimations de soins."), "≡", "#8B5931", () => Run(() => OpenDocumentModel("quote")));
             // Each extra template family gets a tile. The "patient" family also needs
             // PATIENT_VIEW.
             foreach (var entry in DocumentStudio.Families) {
                 if (entry.Key == "patient" && !Can("PATIENT_VIEW")) continue;
-                DocumentTile(grid, NativeLanguage.Text(entry.Value.title), NativeLanguage.Text(DocumentStudio.Description(entry.Key)), DocumentStudio.Glyph(entry.Key), "#435D83", () => Run(() => Open(entry.Key)));
+                DocumentTile(grid, NativeLanguage.Text(entry.Value.title), NativeLanguage.Text(DocumentStudio.Description(entry.Key)), DocumentStudio.Glyph(entry.Key), "#435D83", () => Run(() => OpenDocumentModel(entry.Key)));
             }
         }
         if (Can("PATIENT_VIEW") && Can("CLINICAL_MANAGE"))

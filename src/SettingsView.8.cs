@@ -160,6 +160,10 @@ namespace CyteRel.Native
 
             internal string Value { get; private set; }
             internal event Action ValueChanged;
+            /// <summary>The largest file an import accepts; the 2 MB of ImportLogo unless lowered.</summary>
+            internal int MaximumBytes { get; set; } = 2097152;
+            /// <summary>A muted line under the buttons, such as the formats and size accepted.</summary>
+            internal string HelperText { set { Children.Add(Label(value, 13, false, true)); } }
 
             private void Create()
             {
@@ -179,6 +183,7 @@ namespace CyteRel.Native
             internal async Task ImportFile(string path)
             {
                 var token = form.Token;
+                Require(new System.IO.FileInfo(path).Length <= MaximumBytes, NativeLanguage.Format("Choisissez une image de {0} Ko maximum.", MaximumBytes / 1024));
                 // The token is captured before the import starts. If the page is cancelled while
                 // the file is being read, the result is dropped and the logo is left untouched.
                 var data = await Task.Run(() => ImportLogo(path));

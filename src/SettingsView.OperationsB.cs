@@ -101,10 +101,10 @@ namespace CyteRel.Native
                     Documents();
                     break;
                 case WorkspacePage.InvoiceTemplate:
-                    await Open("invoice", null);
+                    await OpenDocumentModel("invoice", null);
                     break;
                 case WorkspacePage.QuoteTemplate:
-                    await Open("quote", null);
+                    await OpenDocumentModel("quote", null);
                     break;
                 case WorkspacePage.DocumentLibrary:
                     await DocumentCatalogSettings();
