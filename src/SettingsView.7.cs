@@ -248,11 +248,11 @@ namespace CyteRel.Native
         /// <summary>
         /// An editing screen within the current section: its description, the fields, a preview
         /// button when one is given, the extra actions and the save button. Back returns to the
-        /// section's page.
+        /// section's page, or to <paramref name="back"/> when given.
         /// </summary>
-        private void Editor(string title, string description, Action preview, Func<Task> save, KeyValuePair<string, Action>[] extras, FrameworkElement content)
+        private void Editor(string title, string description, Action preview, Func<Task> save, KeyValuePair<string, Action>[] extras, FrameworkElement content, Action back = null)
         {
-            Screen(NativeLanguage.Text(title), () => Run(Load), section.Title);
+            Screen(NativeLanguage.Text(title), back ?? (() => Run(Load)), section.Title);
             Body.Children.Add(Label(NativeLanguage.Text(description), 14, false, true));
             Body.Children.Add(content);
             if (preview != null) Button(Actions, NativeLanguage.Text("Prévisualiser"), preview, false, false);

@@ -258,7 +258,7 @@ namespace CyteRel.Native {
                 SetNotice(NativeLanguage.Text("Modèle enregistré."));
             }, new[] {
                 new KeyValuePair<string, Action>(NativeLanguage.Text("Utiliser le texte original"), () => { message.Text = item.Text("defaultMessage"); enabled.IsChecked = Flag(item, "defaultEnabled"); Dirty = true; })
-            }, layout);
+            }, layout, () => Run(() => Sms(locale)));
         }
 
         private async Task Messaging() {
