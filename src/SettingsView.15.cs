@@ -86,6 +86,8 @@ namespace CyteRel.Native {
     private async Task MyProfile() {
       var raw = await Read("me");
       var profile = new DayRow(raw);
+      // The page is drawn without a new screen, so the loading notice is cleared here.
+      SetNotice("");
       var card = Card(Body, NativeLanguage.Text("Mes informations"));
       var first = Input(card, NativeLanguage.Text("Prénom"), profile.Text("firstName"));
       var last = Input(card, NativeLanguage.Text("Nom"), profile.Text("lastName"));
