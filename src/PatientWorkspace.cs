@@ -601,7 +601,7 @@ namespace CyteRel.Native {
                 object exams; var examinations = new List<IDictionary<string, object>>(ListOf(data.TryGetValue("exams", out exams) ? exams : null)); examinations.Sort((left, right) => string.CompareOrdinal(Field(right, "date"), Field(left, "date")));
                 var latest = examinations.Count > 0 ? examinations[0] : null;
                 var examination = SheetTile(NativeLanguage.Text("Actes réalisés"), NativeLanguage.Text("Journal + confirmation du fondement dans le dossier du patient"), examinations.Count == 0 ? NativeLanguage.Text("Aucun acte enregistré") : latest == null ? examinations.Count + (examinations.Count > 1 ? NativeLanguage.Text(" actes enregistrés") : NativeLanguage.Text(" acte enregistré")) : NativeLanguage.Text("Dernier acte ·") + " " + FrenchText.Lower(FormatDate(Field(latest, "date"))), "Review");
-                examination.Click += (sender, evt) => EditCollection("exams"); form.Children.Add(examination);
+                examination.Click += (sender, evt) => RunSheet(CollectionTitle("exams"), (list, sheetToken) => InsuranceEditor("exams", list, sheetToken)); form.Children.Add(examination);
             });
         }
         /// <summary>
@@ -645,7 +645,7 @@ namespace CyteRel.Native {
             // 0 gives "Non renseigné".
             var count = MedicalEntries(data, section).Length; var summary = count == 1 ? NativeLanguage.Text("1 élément enregistré") : count > 0 ? count + NativeLanguage.Text(" éléments enregistrés") : NativeLanguage.Text("Non renseigné");
             var tile = SheetTile(CollectionTitle(section), description, summary, ink, icons);
-            tile.Click += (sender, evt) => EditCollection(section);
+            tile.Click += (sender, evt) => RunSheet(CollectionTitle(section), (list, token) => InsuranceEditor(section, list, token));
             return tile;
         }
 

@@ -112,7 +112,7 @@ namespace CyteRel.Native {
                     : patient.Allergies;
                 AddStatus(hasAlerts ? "AlertMark" : "MedicalMark", alerts, patient.Allergies,
                     hasAlerts ? "PatientDanger" : "PatientMuted",
-                    () => EditCollection("allergies"));
+                    () => RunSheet(CollectionTitle("allergies"), (list, token) => InsuranceEditor("allergies", list, token)));
             }
             // The primary action is the first of clinical, scheduling and collaboration that the
             // user has. Without any of them, primaryCommand stays null and the button is hidden.
