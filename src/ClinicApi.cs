@@ -360,7 +360,6 @@ namespace CyteRel.Native
         internal Task<object> PostAsync(string path, object data, CancellationToken token) { return DashboardWriteAsync(HttpMethod.Post, path, data, token); }
         internal Task<object> PostSectionAsync(string path, object data, CancellationToken token) { return PostAsync(path, data, token); }
         internal Task<PatientRecord> ReadPatientAsync(string id, CancellationToken token) { return GetPatientAsync(id, token); }
-        internal Task DeletePatientPhotoAsync(string id, CancellationToken token) { return RequestAsync(HttpMethod.Delete, PhotoPath(id), null, ActiveSession(), token); }
         // The chart's form: a read or a write under api/.
         internal Task<object> RequestAsync(HttpMethod method, string path, object data, CancellationToken token) { return method == HttpMethod.Get ? DashboardReadAsync(path, token) : DashboardWriteAsync(method, path, data, token); }
 

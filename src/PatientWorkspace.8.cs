@@ -134,7 +134,7 @@ public partial class PatientWorkspace : UserControl
             void Opened() { Dismiss(); OpenPatient(id); }
             void Delete(){ StackPanel warning=new(); warning.Children.Add(Text(NativeLanguage.Text("Supprimer la photo de ce patient ?"),14,false)); async Task Confirm()
             {
-                await api.DeletePatientPhotoAsync(id,token);
+                await api.DashboardWriteAsync(new HttpMethod("PATCH"),"patients/"+Uri.EscapeDataString(id),new Dictionary<string,object>{{"photo",null}},token);
             }
             // Dismissed twice because the confirmation dialog sits on top of the photo dialog.
             void Deleted(){Dismiss();Dismiss(); OpenPatient(id);}
