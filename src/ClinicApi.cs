@@ -365,8 +365,8 @@ namespace CyteRel.Native
 
         internal async Task<object[]> AppointmentsAsync(DateTime from, DateTime to, CancellationToken token)
         {
-            return Rows(await DashboardReadAsync("appointments?startDateFrom=" + from.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
-                + "&startDateTo=" + to.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "&page=1&limit=500", token).ConfigureAwait(false));
+            // Read as the day view reads it; the caller keeps the visits between from and to.
+            return Rows(await DashboardReadAsync("appointments", token).ConfigureAwait(false));
         }
 
         internal async Task<PatientProfile> ProfileAsync(string id, CancellationToken token)
