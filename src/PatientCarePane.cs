@@ -219,7 +219,7 @@ namespace CyteRel.Native {
       return decimal.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Number, CultureInfo.InvariantCulture, out amount) ? amount : 0;
     }
     static string For(string value, string template) { return string.Format(NativeLanguage.Culture, NativeLanguage.Text(template), value); }
-    static string Idempotency(string seed) {
+    internal static string Idempotency(string seed) {
       // The same seed always gives the same key, so the service recognises a resent write.
       using (var sha = System.Security.Cryptography.SHA256.Create())
         return string.Concat(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(seed)).Select(b => b.ToString("x2")));

@@ -44,7 +44,7 @@ public partial class PatientWorkspace : UserControl
     /// </summary>
     internal async Task FinalizeVisitWithFollowUp(string personalPath,string appointmentId,string active,bool current)
     {
-        await api.DashboardWriteAsync(HttpMethod.Post,personalPath,new{confirmation="FINALIZE",idempotencyKey=Guid.NewGuid().ToString("D"),createdAt=DateTimeOffset.UtcNow.ToString("O",System.Globalization.CultureInfo.InvariantCulture)},lifetime.Token);
+        await api.DashboardWriteAsync(HttpMethod.Post,personalPath,new{confirmation="FINALIZE",idempotencyKey=PatientCarePane.Idempotency(Guid.NewGuid().ToString("D")),createdAt=DateTimeOffset.UtcNow.ToString("O",System.Globalization.CultureInfo.InvariantCulture)},lifetime.Token);
         closedVisit=new Dictionary<string,object>{{"appointmentId",appointmentId}};
         if(current||active==appointmentId) RefreshVisitBanner();
         SendSessionDocuments(closedVisit);
@@ -71,14 +71,15 @@ public partial class PatientWorkspace : UserControl
         await api.DashboardWriteAsync(HttpMethod.Post,"patients/"+Uri.EscapeDataString(patientId)+"/followups",followUp,lifetime.Token);
     }
     /// <summary>
-    /// Completes a follow-up, or reopens it, then reloads the care pane so that its state shows.
+    /// Completes a follow-up with its note, or reopens it, then reloads the care pane so that its
+    /// state shows.
     /// </summary>
-    internal async Task SetFollowUpStatus(string followUpId,bool complete)
+    internal async Task SetFollowUpStatus(string followUpId,bool complete,string completionNote)
     {
         var token=lifetime.Token;
         var path="patients/"+Uri.EscapeDataString(patientId)+"/followups/"+Uri.EscapeDataString(followUpId)+"/"+(complete?"complete":"reopen");
         var createdAt=DateTimeOffset.UtcNow.ToString("O",System.Globalization.CultureInfo.InvariantCulture);
-        await api.DashboardWriteAsync(HttpMethod.Post,path,complete?(object)new{idempotencyKey=Guid.NewGuid().ToString("D"),createdAt}:new{title=NativeLanguage.Text("Réouverture du suivi"),reason=NativeLanguage.Text("Modifié par l’équipe"),idempotencyKey=Guid.NewGuid().ToString("D"),createdAt},token);
+        await api.DashboardWriteAsync(HttpMethod.Post,path,complete?(object)new{completionNote,idempotencyKey=PatientCarePane.Idempotency(Guid.NewGuid().ToString("D")),createdAt}:new{title=NativeLanguage.Text("Réouverture du suivi"),reason=NativeLanguage.Text("Modifié par l’équipe"),idempotencyKey=PatientCarePane.Idempotency(Guid.NewGuid().ToString("D")),createdAt},token);
         if(OverviewTab.Content is ScrollViewer parent&&parent.Content is PatientCarePane pane&&!token.IsCancellationRequested)await pane.LoadAsync(token);
     }
     /// <summary>True while the chart is the one of the record's chart tab or of the sheet on top.</summary>
