@@ -47,7 +47,7 @@ namespace CyteRel.Native
             // are appended after either query, so both variants already end in a query string.
             return new DayRow(await api.DashboardReadAsync(FeedbackPath(id) + (answers ? "?feedback=responded&includeCabinet=1" : "?feedback=") + "&page=" + page + "&pageSize=" + pageSize, token));
         }
-        async Task SaveFeedback(string id, string chosen, string comment, string requestId, CancellationToken token)
+        async Task SaveFeedback(string id, int chosen, string comment, string requestId, CancellationToken token)
         {
             var result = new DayRow(await api.DashboardWriteAsync(HttpMethod.Post, FeedbackPath(id), new { score = chosen, comment = comment.Trim(), request_id = requestId }, token));
             // Anything other than a literal true for "recorded" counts as a failed save, so the
@@ -153,12 +153,12 @@ namespace CyteRel.Native
             summary.Children.Add(text);
             return summary;
         }
-        /// <summary>The chosen answer; choosing none is refused before anything is sent.</summary>
-        static string SelectedFeedback(RadioButton[] options)
+        /// <summary>The chosen answer's score; choosing none is refused before anything is sent.</summary>
+        static int SelectedFeedback(RadioButton[] options)
         {
             var chosen = options.FirstOrDefault(option => option.IsChecked == true);
             if (chosen == null) throw new InvalidOperationException(NativeLanguage.Text("Choisissez une réponse."));
-            return (string)chosen.Tag;
+            return (int)chosen.Tag;
         }
         void OpenFeedbackForm() { OpenFeedbackWindow(false); }
         void OpenPatientFeedbackScreen() { OpenFeedbackWindow(true); }
@@ -172,7 +172,9 @@ namespace CyteRel.Native
             feedback.window = new Window { Title = NativeLanguage.Text("Votre avis sur la visite"), Owner = Window.GetWindow(this), Width = 640, SizeToContent = SizeToContent.Height, WindowStartupLocation = WindowStartupLocation.CenterOwner, WindowState = patientScreen ? WindowState.Maximized : WindowState.Normal };
             feedback.window.SetResourceReference(Window.BackgroundProperty, "PatientSurface");
             var choices = new WrapPanel { Margin = new Thickness(0, 12, 0, 12) };
-            feedback.options = new[] { "positive", "neutral", "negative" }.Select(tone => new RadioButton { Content = FeedbackLabel(tone), Tag = tone, FontSize = patientScreen ? 28 : 18, Margin = new Thickness(0, 0, 24, 8), VerticalContentAlignment = VerticalAlignment.Center }).ToArray();
+            // Each answer is sent as a 0–10 score, the top of the band that FeedbackTone reads back
+            // as its tone.
+            feedback.options = new[] { "positive", "neutral", "negative" }.Select(tone => new RadioButton { Content = FeedbackLabel(tone), Tag = tone == "positive" ? 10 : tone == "neutral" ? 8 : 6, FontSize = patientScreen ? 28 : 18, Margin = new Thickness(0, 0, 24, 8), VerticalContentAlignment = VerticalAlignment.Center }).ToArray();
             foreach (var option in feedback.options) choices.Children.Add(option);
             feedback.comment = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 90, MaxLength = 2000, FontSize = patientScreen ? 20 : 14 };
             feedback.notice = Text("", 14, false); feedback.notice.SetResourceReference(TextBlock.ForegroundProperty, "PatientDanger");
