@@ -48,6 +48,9 @@ internal sealed class DayRow(object data)
         throw new InvalidOperationException(NativeLanguage.Text("Une date du cabinet est illisible."));
     /// <summary>The rows listed under a key; a key that holds no list has none.</summary>
     public List<DayRow> List(string key) => Get(key) is object[] items ? List(items) : [];
+    /// <summary>A row as it is, or the record it wraps; Values is a copy of its fields.</summary>
+    public static DayRow From(object value) => value as DayRow ?? new DayRow(value);
+    public Dictionary<string, object> Values => new(fields);
     public static List<DayRow> List(object json) => (json as object[] ?? throw new InvalidOperationException(NativeLanguage.Text("La liste reçue est illisible."))).Select(item => new DayRow(item)).ToList();
 }
 

@@ -125,6 +125,18 @@ namespace CyteRel.Native
             return value is IDictionary<string, object> ? new Dictionary<string, object>((IDictionary<string, object>)value) : new Dictionary<string, object>();
         }
         /// <summary>
+        /// The look a document is stored with, fixed when it is written so that it prints the same
+        /// later: the chosen template over the practice's presentation, as
+        /// PrescriptionPresentation.Snapshot builds it; a snapshot left with the default title
+        /// takes the given one.
+        /// </summary>
+        internal static Dictionary<string, object> StableSnapshot(Dictionary<string, object> template, Dictionary<string, object> presentation, string title)
+        {
+            Dictionary<string, object> snapshot = PrescriptionPresentation.Snapshot(new DayRow(presentation), template == null ? null : new DayRow(template));
+            if (Equals(snapshot["title"], PrescriptionPresentation.Title(null))) snapshot["title"] = title;
+            return snapshot;
+        }
+        /// <summary>
         /// Splits at the first dot only, so "a.b.c" looks up "a" and then resolves "b.c" inside it.
         /// A missing key or a non-dictionary value on the way gives null.
         /// </summary>

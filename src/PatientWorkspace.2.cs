@@ -150,12 +150,18 @@ namespace CyteRel.Native
         }
         async Task<Dictionary<string, object>> PrescriptionSnapshot(CancellationToken token)
         {
-            // Any cancellation or service failure yields null; callers treat null as the template
-            // being unavailable. The template is the practice's prescription template as the
-            // document defaults hold it.
-            try { return await LoadDocumentDefaults(token); }
+            DayRow sheet;
+            // Any cancellation or HTTP failure yields null; callers treat null as the template
+            // being unavailable. ClinicApi reports HTTP failures as InvalidOperationException.
+            try { sheet = new DayRow(await api.DashboardReadAsync("practice-sheet", token)); }
             catch (OperationCanceledException) { return null; }
             catch (InvalidOperationException) { return null; }
+            Dictionary<string, object> template = null;
+            // The first prescription template with a non-empty value is taken, and any later one
+            // flagged isDefault replaces it, so the last default wins. Equals is called on the
+            // isDefault value itself, so the key must be present.
+            foreach (DayRow raw in sheet.List("templates")) { var row = DayRow.From(raw); if (row.Text("kind") == "prescription" && row.Text("value").Length > 0 && (template == null || row.Get("isDefault").Equals(true))) template = row.Values; }
+            return DocumentStudio.StableSnapshot(template, DocumentStudio.Map(sheet.Get("presentation")), "Ordonnance");
         }
         internal void WriteClinicalDocument(string type, IDictionary<string, object> context, Func<Task> refresh)
         {
