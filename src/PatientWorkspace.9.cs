@@ -23,6 +23,8 @@ namespace CyteRel.Native
     {
         async void LoadFeedback(string id, CancellationToken token)
         {
+            // Only NPS_MANAGE reads the patient's feedback for the badge.
+            if (!access.Can("NPS_MANAGE")) return;
             // Each load claims a new revision; a reply is applied only while its revision is still
             // the latest, so a slower earlier request cannot overwrite the badge set by a newer
             // one.
