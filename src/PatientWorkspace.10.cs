@@ -154,7 +154,7 @@ namespace CyteRel.Native {
                         var config=cachedConfig;
                         // If the address the server previewed differs from the one loaded with the
                         // view, the send is refused and a new preview is required.
-                        if(config.Recipient!=recipient)throw new WarningException(NativeLanguage.Text("L\u2018adresse indiqu\xe9e a chang\xe9. Rouvrez l\u2018aper\xe7u avant de confirmer."));
+                        if(config.Recipient!=recipient)throw new WarningException(NativeLanguage.Text("L\u2018adresse indiquée a chang\xe9. Rouvrez l\u2018aper\xe7u avant de confirmer."));
                         var sentNonce=PatientPaneControls.Str(new DeliveryCountClient(api,token).Send(config.Recipient,delivery,context,version,previous,nonce,nonce,""),"status");
                         // "already_sent" counts as success, like "sent", so a repeated confirm is
                         // not reported as a failure. Any other status is shown as still in
