@@ -370,14 +370,13 @@ namespace CyteRel.Native
         internal Task<object> PostAsync(string path, object data, CancellationToken token) { return DashboardWriteAsync(HttpMethod.Post, path, data, token); }
         internal Task<object> PostSectionAsync(string path, object data, CancellationToken token) { return PostAsync(path, data, token); }
         internal Task<PatientRecord> ReadPatientAsync(string id, CancellationToken token) { return GetPatientAsync(id, token); }
-        internal Task DeletePatientPhotoAsync(string id, CancellationToken token) { return RequestAsync(HttpMethod.Delete, PhotoPath(id), null, ActiveSession(), token); }
         // The chart's form: a read or a write under api/.
         internal Task<object> RequestAsync(HttpMethod method, string path, object data, CancellationToken token) { return method == HttpMethod.Get ? DashboardReadAsync(path, token) : DashboardWriteAsync(method, path, data, token); }
 
         internal async Task<object[]> AppointmentsAsync(DateTime from, DateTime to, CancellationToken token)
         {
-            return Rows(await DashboardReadAsync("appointments?startDateFrom=" + from.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
-                + "&startDateTo=" + to.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "&page=1&limit=500", token).ConfigureAwait(false));
+            // Read as the day view reads it; the caller keeps the visits between from and to.
+            return Rows(await DashboardReadAsync("appointments", token).ConfigureAwait(false));
         }
 
         internal async Task<PatientProfile> ProfileAsync(string id, CancellationToken token)

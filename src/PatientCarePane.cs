@@ -213,7 +213,7 @@ namespace CyteRel.Native {
       return api.DashboardWriteAsync(method ?? HttpMethod.Post, path, data, lifetime);
     }
     static string Enc(string value) { return Uri.EscapeDataString(value); }
-    static string Idempotency(string seed) {
+    internal static string Idempotency(string seed) {
       // The same seed always gives the same key, so the service recognises a resent write.
       using (var sha = System.Security.Cryptography.SHA256.Create())
         return string.Concat(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(seed)).Select(b => b.ToString("x2")));

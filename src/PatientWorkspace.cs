@@ -501,7 +501,7 @@ namespace CyteRel.Native {
                             // At least one of birth name, first name or preferred name is
                             // required.
                             if (string.IsNullOrWhiteSpace(birthNameInput.Text) && string.IsNullOrWhiteSpace(firstInput.Text) && string.IsNullOrWhiteSpace(preferredInput.Text)) { throw new InvalidOperationException(NativeLanguage.Text("Nommez le patient avant de créer le dossier.")); }
-                            await api.PostAsync(PatientPath("identity"), new Dictionary<string, object> { { "identifier", card == null ? "" : card.Text }, { "firstName", firstInput.Text }, { "lastName", "" }, { "birthName", birthNameInput.Text.Trim() }, { "preferredName", preferredInput.Text }, { "birthday", birthInput.Text.Trim() }, { "sex", female.IsChecked == true ? "female" : "male" }, { "maritalStatus", maritalInput.SelectedIndex <= 0 ? "" : ((string[]) maritalInput.ItemsSource)[maritalInput.SelectedIndex] }, { "email", emailInput.Text.Trim() }, { "phone", phoneInput.Text.Trim() }, { "address", addressInput.Text.Trim() }, { "cnamId", cnam.Text.Trim() }, { "payerName", payerInput.Text.Trim() }, { "payerReferenceNumber", payerReferenceInput.Text.Trim() } }, fullToken);
+                            await api.PostAsync("patient/" + Uri.EscapeDataString(id) + "/identity", new Dictionary<string, object> { { "identifier", card == null ? "" : card.Text }, { "firstName", firstInput.Text }, { "lastName", "" }, { "birthName", birthNameInput.Text.Trim() }, { "preferredName", preferredInput.Text }, { "birthday", birthInput.Text.Trim() }, { "sex", female.IsChecked == true ? "female" : "male" }, { "maritalStatus", maritalInput.SelectedIndex <= 0 ? "" : ((string[]) maritalInput.ItemsSource)[maritalInput.SelectedIndex] }, { "email", emailInput.Text.Trim() }, { "phone", phoneInput.Text.Trim() }, { "address", addressInput.Text.Trim() }, { "cnamId", cnam.Text.Trim() }, { "payerName", payerInput.Text.Trim() }, { "payerReferenceNumber", payerReferenceInput.Text.Trim() } }, fullToken);
                         }, () => { status.Text = NativeLanguage.Text("Enregistré · rouvrez la fiche pour vérifier la lecture."); Cancel(ref lifetime); lifetime = new CancellationTokenSource(); ClearRecord(); OpenPatient(id); }, full);
                     }));
                     return;
@@ -601,7 +601,7 @@ namespace CyteRel.Native {
                 object exams; var examinations = new List<IDictionary<string, object>>(ListOf(data.TryGetValue("exams", out exams) ? exams : null)); examinations.Sort((left, right) => string.CompareOrdinal(Field(right, "date"), Field(left, "date")));
                 var latest = examinations.Count > 0 ? examinations[0] : null;
                 var examination = SheetTile(NativeLanguage.Text("Actes réalisés"), NativeLanguage.Text("Journal + confirmation du fondement dans le dossier du patient"), examinations.Count == 0 ? NativeLanguage.Text("Aucun acte enregistré") : latest == null ? examinations.Count + (examinations.Count > 1 ? NativeLanguage.Text(" actes enregistrés") : NativeLanguage.Text(" acte enregistré")) : NativeLanguage.Text("Dernier acte ·") + " " + FrenchText.Lower(FormatDate(Field(latest, "date"))), "Review");
-                examination.Click += (sender, evt) => EditCollection("exams"); form.Children.Add(examination);
+                examination.Click += (sender, evt) => RunSheet(CollectionTitle("exams"), (list, sheetToken) => InsuranceEditor("exams", list, sheetToken)); form.Children.Add(examination);
             });
         }
         /// <summary>
@@ -645,7 +645,7 @@ namespace CyteRel.Native {
             // 0 gives "Non renseigné".
             var count = MedicalEntries(data, section).Length; var summary = count == 1 ? NativeLanguage.Text("1 élément enregistré") : count > 0 ? count + NativeLanguage.Text(" éléments enregistrés") : NativeLanguage.Text("Non renseigné");
             var tile = SheetTile(CollectionTitle(section), description, summary, ink, icons);
-            tile.Click += (sender, evt) => EditCollection(section);
+            tile.Click += (sender, evt) => RunSheet(CollectionTitle(section), (list, token) => InsuranceEditor(section, list, token));
             return tile;
         }
 
