@@ -15,10 +15,11 @@ namespace CyteRel.Native { public sealed partial class StockNativeView : Cabinet
 /// </summary>
 async Task Reorder(int page){Home(NativeLanguage.Text("Suggestions de réapprovisionnement"),()=>Reorder(page));var r=await ReadRow("stock/suggestions/reorder?page="+page+"&limit=25");SetNotice("");var card=Card(Body);Table(card,Items(r,"items"),new[]{"Produit","Disponible","Minimum","Déjà commandé","Quantité suggérée"},s=>new object[]{s.Text("name"),s.Number("available"),s.Number("minQuantity"),s.Number("pendingQuantity"),s.Number("suggestedQuantity")},Suggestion,NativeLanguage.Text("Aucun produit à réapprovisionner."),false);Pager(card,r,page,x=>Run(()=>Reorder(x)));}
 /// <summary>
-/// A single StockOperation is created each time this screen opens and is passed to SubmitOnce, so
+/// A single StockOperation is created each time this screen opens and is passed to WriteStockOperation, so
 /// repeated clicks on "Préparer une commande" share one operation. The request is only sent after
 /// the user confirms.
 /// </summary>
+void Suggestion(DayRow row){ var operation=new StockOperation(); Screen(NativeLanguage.Text("Suggestion de commande"),null);var card=Card(Body);Fact(card,NativeLanguage.Text("Produit"),row.Text("name"));Fact(card,NativeLanguage.Text("Disponible"),row.Text("available"));Fact(card,NativeLanguage.Text("Déjà commandé"),row.Text("pendingQuantity"));var actions=new WrapPanel{Margin=new Thickness(0,10,0,0)};Button(actions,NativeLanguage.Text("Ouvrir le produit"),()=>Product(row.Text("productId")));Button(actions,NativeLanguage.Text("Ajouter au brouillon"),()=>Run(()=>OrderEditor(null,row.Text("productId"),"",row.Number("suggestedQuantity"),false)));if(Can("PURCHASE_ORDER_CREATE"))Button(actions,NativeLanguage.Text("Préparer une commande"),()=>Run(async()=>{if(!Confirm(NativeLanguage.Text("Préparer une commande"),NativeLanguage.Text("Créer un brouillon pour « ")+row.Text("name")+" » ?"))return;var created=await WriteStockOperation("stock/purchase-orders/replenish",new{productId=row.Text("productId")},operation);Screen(NativeLanguage.Text("Brouillon préparé"),()=>Run(Orders),NativeLanguage.Text("Commandes"),null);await OrderDetails(created.Id);}));card.Children.Add(actions);}
 /// <summary>
 /// The replenishment plan is rejected unless its product matches the requested id. The buttons
 /// offered depend on the server's "action" value: "resume" reopens a draft, while "order" and

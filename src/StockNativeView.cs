@@ -160,63 +160,6 @@ public sealed partial class StockNativeView : CabinetPage
     private Task Reorder() => Reorder(1);
 
 
-    /// <summary>The suggestion's figures and the draft purchase order it can start.</summary>
-    private void Suggestion(DayRow row)
-    {
-        Screen(row.Text("name"), () => Run(Reorder), NativeLanguage.Text("Réapprovisionnement"));
-        var card = Card(Body);
-        Fact(card, NativeLanguage.Text("Disponible"), row.Text("availableQuantity"));
-        Fact(card, NativeLanguage.Text("Seuil minimal"), row.Text("minimumQuantity"));
-        Fact(card, NativeLanguage.Text("Déjà commandé"), row.Text("pendingQuantity"));
-        // The expired quantity is shown only when it is above zero.
-        if (row.Number("expiredQuantity") > 0m)
-        {
-            Fact(card, NativeLanguage.Text("Quantité périmée"), row.Text("expiredQuantity"));
-        }
-        Fact(card, NativeLanguage.Text("Quantité suggérée"), row.Text("suggestedQuantity"));
-        Button(Actions, NativeLanguage.Text("Fiche produit"), () => Run(() => ProductReplenishment(row.Text("productId"))));
-        // The draft actions need the ordering rights and a positive suggested quantity. Otherwise
-        // only the product link remains.
-        if (!CanOrder || row.Number("suggestedQuantity") <= 0m)
-        {
-            return;
-        }
-
-        // Without a known provider, the editor starts with just the suggested quantity.
-        if (row.Text("providerId") == "")
-        {
-            // A purchase order is addressed to one provider, so the buyer picks
-            // one in the editor.
-            Button(Actions, NativeLanguage.Text("Choisir un fournisseur"), () => Run(() => OrderEditor(new DayRow { Stores =
-            {
-                ["quantity"] = row.Text("suggestedQuantity"),
-            }, }, "create", "", row.Number("suggestedQuantity"), true)), true);
-            return;
-        }
-        var operation = new StockOperation();
-        // The draft is prefilled with the provider, one line for this product at the suggested
-        // quantity, and the request id.
-        Button(Actions, NativeLanguage.Text("Préparer le brouillon"), () => Run(() => OrderEditor(new DayRow { Stores =
-        {
-            ["provider"] = new DayRow { Stores =
-            {
-                ["id"] = row.Text("providerId"),
-            }, },
-            ["purchaseOrderLines"] = new[]
-            {
-                new DayRow { Stores =
-                {
-                    ["product"] = new DayRow { Stores =
-                    {
-                        ["id"] = row.Text("productId"),
-                        ["name"] = row.Text("name"),
-                    }, },
-                    ["requestedQuantity"] = row.Text("suggestedQuantity"),
-                }, },
-            },
-        }, }, "create", row.Text("requestId"), row.Number("suggestedQuantity"))), true);
-    }
-
     /// <summary>One product's replenishment figures.</summary>
     private async Task ProductReplenishment(string id)
     {
@@ -930,8 +873,7 @@ public sealed partial class StockNativeView : CabinetPage
     private static void ShowPrintDocument(string title, string address) => Process.Start(new ProcessStartInfo(address) { UseShellExecute = true });
 
     /// <summary>
-    /// Opens the order form: "create" starts a new draft from the given row (the product of its
-    /// first line); otherwise the row is the draft to edit, or null for a new draft of Prefill.
+    /// Opens the order form: the row is the draft to edit, or null for a new draft of Prefill.
     /// </summary>
     private sealed class PurchaseOrderEditor(StockNativeView view, DayRow? order)
     {
@@ -939,11 +881,6 @@ public sealed partial class StockNativeView : CabinetPage
         public decimal Quantity = 1m;
         public bool Replenishment;
 
-        public Task OpenAsync()
-        {
-            if (Prefill != "create") return view.Form(order, Prefill, Quantity, RequestId, Replenishment);
-            var line = order == null ? null : Items(order, "purchaseOrderLines").FirstOrDefault();
-            return view.Form(null, line == null ? "" : ChildText(line, "product", "id"), Quantity, RequestId, Replenishment);
-        }
+        public Task OpenAsync() => view.Form(order, Prefill, Quantity, RequestId, Replenishment);
     }
 }
