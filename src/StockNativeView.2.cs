@@ -33,7 +33,7 @@ public sealed partial class StockNativeView : CabinetPage
         }
     }
     private sealed class OrderLineForm { public DayRow? Line; public ComboBox Product = null!; public TextBox Quantity = null!; public TextBox Price = null!; }
-    private sealed class LotForm { public TextBox Number = null!; public TextBox Quantity = null!; public DatePicker Expiry = null!; public TextBox Cost = null!; }
+    private sealed class LotForm { public TextBox Number = null!; public TextBox Quantity = null!; public DatePicker Expiry = null!; }
     private sealed class ReceiptForm { public DayRow Line = null!; public TextBox Quantity = null!; public readonly List<LotForm> Lots = new(); }
 
     private bool Confirm(string title, string text) => MessageBox.Show(Window.GetWindow(this), text, title, MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) == MessageBoxResult.Yes;

@@ -44,8 +44,8 @@ public sealed partial class StockNativeView : CabinetPage
                 if (email != "") Button(Actions, NativeLanguage.Text("Envoyer au fournisseur"), () => Run(async () => { string notice = null; try { await Write(HttpMethod.Post, path + "/send", new { notify = true, email, locale = "fr" }); } catch (InvalidOperationException ex) { notice = ex.Message; } await OrderDetails(id); if (notice != null) SetNotice(notice); }), true);
                 else body.Children.Add(Label(NativeLanguage.Text("Renseignez l’e-mail du fournisseur avant l’envoi."), 13, muted: true));
             }
-            // Receiving uses the same Form call as editing a draft, and the button appears only
-            // while goods are still expected, meaning sent or partially received orders.
+            // Receiving opens the delivery form, and the button appears only while goods are
+            // still expected, meaning sent or partially received orders.
             if (status == "sent" || status == "partially_received") Button(Actions, NativeLanguage.Text("Réceptionner"), () => ReceiveOrder(order, lines), true);
             // Cancelling is offered for draft, sent and partially received orders. The reason is
             // trimmed and must be at least 3 characters, and the trimmed text is what gets posted.

@@ -137,7 +137,7 @@ namespace CyteRel.Native
         void AddLot(ReceiptForm entry, StackPanel lots)
         {
             var row = new StackPanel { Margin = new Thickness(8, 4, 0, 5) };
-            var lot = new LotForm { Number = Input(row, NativeLanguage.Text("Numéro de lot"), "", false), Quantity = Input(row, NativeLanguage.Text("Quantité du lot"), "1", false), Expiry = Date(row, NativeLanguage.Text("Péremption (facultative)"), ""), Cost = Input(row, NativeLanguage.Text("Coût unitaire (facultatif)"), "", false) };
+            var lot = new LotForm { Number = Input(row, NativeLanguage.Text("Numéro de lot"), "", false), Quantity = Input(row, NativeLanguage.Text("Quantité du lot"), "1", false), Expiry = Date(row, NativeLanguage.Text("Péremption (facultative)"), "") };
             // Lot numbers are capped at 120 characters as typed.
             lot.Number.MaxLength = 120;
             entry.Lots.Add(lot);

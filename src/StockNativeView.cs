@@ -595,59 +595,7 @@ public sealed partial class StockNativeView : CabinetPage
             Button(card, NativeLanguage.Text("Ajouter un lot"), () => AddLot(entry, lots), false, true);
         }
         var operation = new StockOperation();
-        Button(Actions, NativeLanguage.Text("Enregistrer la réception"), () => Run(async () =>
-            {
-                // Each entry becomes one receipt line. Its lots are whatever lot rows were added
-                // under that card, which may be none.
-                var body = new
-                {
-                    client_request_id = operation.Start(),
-                    lines = form.Select(entry => new
-                    {
-                        purchase_order_line_id = Text(entry.Line, "id"),
-                        quantity = Decimal(entry.Quantity, NativeLanguage.Text("Quantité reçue") + " — ligne " + Text(entry.Line, "productName")),
-                        lots = entry.Lots.Select(Lot => new
-                                {
-                                    code = Lot.Number.Text.Trim(),
-                                    expiry_date = Iso(Lot.Expiry),
-                                    quantity = Decimal(Lot.Quantity, NativeLanguage.Text("Quantité du lot") + " — ligne " + Text(entry.Line, "productName")),
-                                    unit_cost = Price(Lot.Cost),
-                                }).ToArray(),
-                    }).ToArray(),
-                };
-                var saved = await api.Send(StockNativeView.OrderPath + "/" + Segment(order.Text("id")) + "/receive", HttpMethod.Post, body,
-                    task => Taken<string>(task.Result, "message", ""));
-                RunOnUi(() =>
-                {
-                    if (!saved.Ok)
-                    {
-                        Notify(saved.Failure, true);
-                        return;
-                    }
-                    // The operation is finished only after the server accepts the receipt. After a
-                    // failure it stays open for the next attempt.
-                    operation.Finish();
-                    Dirty = false;
-                    var result = saved.Result.Child("result");
-                    var receipt = result.Child("receipt");
-                    Screen(NativeLanguage.Text("Réception enregistrée"), () => Run(() => OrderDetails(order.Text("id"))), NativeLanguage.Text("Commande"));
-                    var sent = Card(Body);
-                    Fact(sent, NativeLanguage.Text("Commande"), Text(receipt, "purchaseOrderReference"));
-                    Fact(sent, NativeLanguage.Text("Date"), Text(receipt, "createdAt"));
-                    // The expense draft is mentioned only when the receipt came back with an
-                    // expense id.
-                    if (Text(receipt, "expenseId") != "")
-                    {
-                        Fact(sent, NativeLanguage.Text("Dépense"), NativeLanguage.Text("Brouillon comptable préparé"));
-                    }
-                    foreach (var lot in Items(result, "createdLots"))
-                    {
-                        // Each created lot is listed with its quantity, code and product. The
-                        // expiry date is appended only when present.
-                        Fact(sent, lot.Text("receivedQuantity"), lot.Text("code") + " · " + lot.Text("productName") + (lot.Text("expiryDate") != "" ? " · " + lot.Text("expiryDate") : ""));
-                    }
-                });
-            }), true);
+        Button(Actions, NativeLanguage.Text("Enregistrer la réception"), () => Run(() => ReceiveOrder(order, form, operation)), true);
     }
 
     /// <summary>Detail of one reception, with the expense it produced when there is one.</summary>
