@@ -622,13 +622,10 @@ public sealed partial class StockNativeView : CabinetPage
                     // The amount and date are checked before sending. A new request id is
                     // generated on each press.
                     var saved = await api.Send(OrderPath + "/" + Segment(order.Text("id")) + "/receipts/" + Segment(receipt.Text("id")) + "/expense", HttpMethod.Post, new { client_request_id = Guid.NewGuid().ToString(), amount = Decimal(amount, NativeLanguage.Text("Montant")), expense_date = Date(date, NativeLanguage.Text("Date")) }, task => Taken<string>(task.Result, "message", NativeLanguage.Text("Dépense impossible.")));
+                    if (saved.Ok) await ReceiptDetails(order.Id, receipt.Id);
                     RunOnUi(() =>
                     {
                         Notify(saved.Ok ? NativeLanguage.Text("Dépense préparée.") : saved.Failure, !saved.Ok);
-                        if (saved.Ok)
-                        {
-                            ReceiptDetails(order, receipt);
-                        }
                     });
                 }), true);
         }
