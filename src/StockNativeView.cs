@@ -135,7 +135,7 @@ public sealed partial class StockNativeView : CabinetPage
     /// <summary>Records one count.</summary>
     private void CountInventory(DayRow inventory, DayRow line)
     {
-        Screen(line.Text("productName"), () => Run(() => InventoryDetails(inventory.Text("id"))), NativeLanguage.Text("Comptage"));
+        Screen(line.Text("itemName"), () => Run(() => InventoryDetails(inventory.Text("id"))), NativeLanguage.Text("Comptage"));
         var card = Card(Body);
         Fact(card, NativeLanguage.Text("Quantité théorique"), line.Text("expectedQuantity"));
         var value = Input(card, NativeLanguage.Text("Quantité comptée"), line.Text("countedQuantity"));
