@@ -43,6 +43,7 @@ namespace CyteRel.Native
    Link(bc,NativeLanguage.Text("Utilisation"),WorkspacePage.Usage,false);
    Link(bc,NativeLanguage.Text("Commandes"),WorkspacePage.Orders,false);
    Link(bc,NativeLanguage.Text("Réapprovisionnement"),WorkspacePage.Reorder,false);
+   Button(bc,NativeLanguage.Text("Évolution des stocks"),()=>Run(()=>StockChart()),false);
    await StockHistory();
   }
   /// <summary>Tiles open their stock page; the usage button opens the usage form.</summary>
