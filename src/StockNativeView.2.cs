@@ -32,7 +32,7 @@ public sealed partial class StockNativeView : CabinetPage
             }
         }
     }
-    private sealed class OrderLineForm { public DayRow? Line; public ComboBox Product = null!; public TextBox Quantity = null!; public TextBox Price = null!; }
+    private sealed class OrderLineForm { public ComboBox Product = null!; public TextBox Quantity = null!; public TextBox Price = null!; }
     private sealed class LotForm { public TextBox Number = null!; public TextBox Quantity = null!; public DatePicker Expiry = null!; }
     private sealed class ReceiptForm { public DayRow Line = null!; public TextBox Quantity = null!; public readonly List<LotForm> Lots = new(); }
 

@@ -43,7 +43,6 @@ namespace CyteRel.Native
                 var row = new StackPanel { Margin = new Thickness(0, 4, 0, 8) };
                 var form = new OrderLineForm
                 {
-                    Line = line,
                     Product = Select(row, NativeLanguage.Text("Article"), catalog.Result.Select(r => Pair(r.Id, r.Text("name"))), line == null ? itemId : ChildText(line, "stockItem", "id")),
                     Quantity = Input(row, NativeLanguage.Text("Quantité"), line == null ? lineQuantity.ToString(CultureInfo.InvariantCulture) : line.Text("quantity"), false)
                 };
