@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using System.Net.Http;
@@ -794,28 +793,11 @@ public sealed partial class StockNativeView : CabinetPage
     /// <summary>A compact button under the body's fields.</summary>
     private Button Button(string text, Action click) => Button(Body, text, click, false, true);
 
-    /// <summary>
-    /// The reception form of a new lot of the same product, or the notice that blocks it.
-    /// </summary>
-    private void LotFormWith(StackPanel card, string id, DayRow item, Action reload)
-    {
-        if (Equals(item.Get("blocked"), true)) { card.Children.Add(Notice(NativeLanguage.Text("Consultez le stock avant d’enregistrer un mouvement."))); return; }
-        var number = Input(card, NativeLanguage.Text("Numéro de lot"));
-        number.MaxLength = 120;
-        var quantity = Input(card, NativeLanguage.Text("Quantité"), "1");
-        var expiry = Date(card, NativeLanguage.Text("Péremption"));
-        Track(number, quantity, expiry);
-        Button(Actions, NativeLanguage.Text("Enregistrer la réception"), () => Run(async () =>
-        {
-            Require(number.Text.Trim() != "", NativeLanguage.Text("Choisissez le produit et indiquez le numéro du lot."));
-            await Write(HttpMethod.Post, "stock/lots", new { productId = item.Text("productId"), lotNumber = number.Text.Trim(), quantity = Count(quantity, NativeLanguage.Text("Indiquez une quantité positive."), 1), expiryDate = Iso(expiry) });
-            Dirty = false;
-            reload();
-        }), true);
-    }
+    /// <summary>The reception form of a new lot of the same product.</summary>
+    private void LotFormWith(StackPanel card, string id, DayRow item, Action reload) => Run(() => ReceiveLot(item.Text("productId")));
 
     /// <summary>Opens the printable page in the browser, which prints it.</summary>
-    private static void ShowPrintDocument(string title, string address) => Process.Start(new ProcessStartInfo(address) { UseShellExecute = true });
+    private static void ShowPrintDocument(string title, string address) => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(address) { UseShellExecute = true });
 
     /// <summary>
     /// Opens the order form: the row is the draft to edit, or null for a new draft of Prefill.
