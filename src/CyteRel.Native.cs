@@ -128,7 +128,7 @@ namespace CyteRel.Native {
                     // request may ask for more than is on hand.
                     if (!request) Require(units <= row.Number("availableQuantity"), NativeLanguage.Text("La quantité dépasse le stock disponible."));
                     // The same StockOperation is passed on every click, so repeated presses of
-                    // either save button go through one WriteStockOperation operation.
+                    // either save button go through WriteStockOperation as one operation.
                     await WriteStockOperation(request ? "stock/usage/requests" : "stock/usage",
                         new { productId = row.Id, quantity = units }, operation);
                     // Cleared before leaving the editor so the tracked inputs do not count as
@@ -147,6 +147,7 @@ namespace CyteRel.Native {
             Track(choices);
         }
 
+        /// <summary>Purchase orders, most advanced first.</summary>
         private async Task Orders() {
             Home(NativeLanguage.Text("Commandes fournisseurs"), async delegate { await Orders(); });
 

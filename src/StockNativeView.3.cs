@@ -57,6 +57,7 @@ namespace CyteRel.Native {
             }), true);
         }
 
+        /// <summary>List of physical counts.</summary>
         async Task Inventories() {
             Home(Text("Inventaire guidé"), Inventories);
             if (Can("STOCK_MANAGE")) Button(Actions, Text("Nouvel inventaire"), NewInventory, true);
@@ -65,6 +66,7 @@ namespace CyteRel.Native {
             Table(Card(Body), rows, new[] { "Inventaire", "État", "Création", "Clôture" }, r => new object[] { r.Text("name"), Status(r), r.Text("openedAt").Before("T"), r.Text("finalizedAt").Before("T") }, OpenInventory, Text("Aucun inventaire."), true);
         }
 
+        /// <summary>Opens a blank form to prepare a new inventory.</summary>
         void NewInventory() {
             Screen(Text("Nouvel inventaire"), () => Run(Inventories), Text("Inventaires"));
             var card = Card(Body);
@@ -77,6 +79,9 @@ namespace CyteRel.Native {
             }), true);
         }
 
+        /// <summary>
+        /// Count lines of one inventory; lines can be counted while it is a draft.
+        /// </summary>
         async Task InventoryDetails(string id) {
             Screen(Text("Inventaire"), () => Run(Inventories), Text("Inventaires"));
             var path = "stock/inventories/" + Segment(id);

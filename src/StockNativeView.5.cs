@@ -10,6 +10,7 @@ namespace CyteRel.Native
 {
     public sealed partial class StockNativeView : CabinetPage
     {
+        /// <summary>Addresses, used to name providers on orders and to receive them.</summary>
         public async System.Threading.Tasks.Task Providers()
         {
             Home(NativeLanguage.Text("Fournisseurs"), Providers);
@@ -27,6 +28,7 @@ namespace CyteRel.Native
                 row => Run(() => ProviderDetails(row)), "Aucun fournisseur.", true);
         }
 
+        /// <summary>One provider with its details and contact people.</summary>
         private async System.Threading.Tasks.Task ProviderDetails(DayRow provider)
         {
             Screen(provider.Text("name"), delegate { Run(Providers); }, NativeLanguage.Text("Fournisseurs"));
@@ -44,6 +46,7 @@ namespace CyteRel.Native
                 new[] { "Produit", "Référence", "En stock" }, p => new object[] { p.Text("name"), p.Text("reference"), p.Number("currentQuantity") }, row => Product(row.Id), NativeLanguage.Text("Aucun produit associé."));
         }
 
+        /// <summary>Create/edit form for a provider and its contacts.</summary>
         void ProviderForm(DayRow provider)
         {
             // keys and labels are parallel arrays: index i of one must match index i of the other,

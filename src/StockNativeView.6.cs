@@ -10,6 +10,7 @@ namespace CyteRel.Native;
 
 public sealed partial class StockNativeView : CabinetPage
 {
+    /// <summary>One order with its lines and what has been received against it.</summary>
     async Task OrderDetails(string id)
     {
         // The header and refresh button are drawn before the order loads so the screen shows a
@@ -138,8 +139,8 @@ public sealed partial class StockNativeView : CabinetPage
         Button(Body, NativeLanguage.Text("Ajouter une ligne"), () => { add(null, "", 1); Dirty = true; });
         Track(provider, expected, notes);
         // Validation order is provider, at least one line, positive quantities, active products,
-        // then no duplicate product. A new draft goes through WriteStockOperation with one StockOperation
-        // per form, so repeated clicks reuse that operation. An edit uses a plain PUT. Both clear
+        // then no duplicate product. A new draft goes through WriteStockOperation with one
+        // StockOperation per form, so repeated clicks reuse that operation. An edit uses a plain PUT. Both clear
         // Dirty before navigating so the screen change is not treated as leaving unsaved work.
         Button(Body, creating ? NativeLanguage.Text("Enregistrer le brouillon") : NativeLanguage.Text("Enregistrer les modifications"), () => Run(async () => { string providerId = CabinetPage.Choice(provider); Require(providerId != "", NativeLanguage.Text("Choisissez un fournisseur.")); Require(lines.Count > 0, NativeLanguage.Text("Ajoutez au moins un article.")); var parsed = lines.Select(line => new { productId = CabinetPage.Choice(line.Product), quantity = StockNativeView.Count(line.Quantity, NativeLanguage.Text("Indiquez une quantité positive pour chaque ligne."), 1), unitPrice = StockNativeView.Price(line.Price) }).ToArray(); Require(parsed.All(line => line.productId != "" && catalog.Result.Any(r => r.Id == line.productId)), NativeLanguage.Text("Sélectionnez des produits actifs.")); Require(parsed.Select(line => line.productId).Distinct().Count() == parsed.Length, NativeLanguage.Text("Chaque produit ne peut figurer qu’une fois.")); var body = new Dictionary<string, object> { ["providerId"] = providerId, ["notes"] = StockNativeView.Optional(notes.Text), ["expectedAt"] = CabinetPage.Iso(expected), ["lines"] = parsed }; if (requestId != "") body["requestId"] = requestId; if (replenishment) body["replenishmentProductId"] = prefill; if (creating) { var created = await WriteStockOperation(OrderPath, body, operation); Dirty = false; Screen(NativeLanguage.Text("Brouillon enregistré"), () => Run(Orders), NativeLanguage.Text("Commandes")); await OrderDetails(created.Id); return; } var updated = new DayRow(await Write(HttpMethod.Put, "stock/purchase-orders/" + Segment(order.Id), body)); Dirty = false; Screen(NativeLanguage.Text("Brouillon enregistré"), () => Run(Orders), NativeLanguage.Text("Commandes")); await OrderDetails(updated.Id); }));
     }

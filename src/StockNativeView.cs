@@ -113,7 +113,7 @@ public sealed partial class StockNativeView : CabinetPage
     private Task Lots() => Lots(1, "");
 
 
-    /// <summary>Opens the new-lot form for <paramref name="id"/>, or the blocking notice.</summary>
+    /// <summary>Opens the new-lot form for <paramref name="id"/>.</summary>
     private async Task LotFormPage(string id)
     {
         var item = await api.ReadObject(StockNativeView.InventoryPath + "/lots/" + Segment(id));
@@ -122,14 +122,6 @@ public sealed partial class StockNativeView : CabinetPage
         Fact(card, NativeLanguage.Text("Réceptionné le"), Text(item, "receivedDate"));
         LotFormWith(card, id, item, new Action(() => Run(() => LotFormPage(id))));
     }
-
-    /// <summary>List of physical counts.</summary>
-
-    /// <summary>Opens a blank form to prepare a new inventory.</summary>
-
-    /// <summary>
-    /// Count lines of one inventory; lines can be counted while it is a draft.
-    /// </summary>
 
     /// <summary>Records one count.</summary>
     private void CountInventory(DayRow inventory, DayRow line)
@@ -245,8 +237,6 @@ public sealed partial class StockNativeView : CabinetPage
 
     // --- Suppliers: address book with contacts -------------------------------
 
-    /// <summary>Addresses, used to name providers on orders and to receive them.</summary>
-
     private async Task ProviderList(string query)
     {
         Screen("Fournisseurs", () => Run(Advanced), NativeLanguage.Text("Retour"));
@@ -272,10 +262,6 @@ public sealed partial class StockNativeView : CabinetPage
         }
         Table(Card(Body, NativeLanguage.Text("Fournisseurs")), providers, new[] { "Fournisseur", "Contact", "E-mail", "Téléphone", "Ville", "Actif" }, r => new object[] { r.Text("name"), r.Text("contactName"), r.Text("email"), r.Text("phone"), r.Text("city"), Equals(r.Get("active"), false) ? NativeLanguage.Text("Non") : NativeLanguage.Text("Oui") }, r => Run(() => ProviderDetails(r)), NativeLanguage.Text("Aucun fournisseur."));
     }
-
-    /// <summary>One provider with its details and contact people.</summary>
-
-    /// <summary>Create/edit form for a provider and its contacts.</summary>
 
     /// <summary>
     /// Unknown movement types are shown as they are received.
@@ -510,10 +496,6 @@ public sealed partial class StockNativeView : CabinetPage
         "cancelled" => "Annulée",
         _ => status,
     };
-
-    /// <summary>Purchase orders, most advanced first.</summary>
-
-    /// <summary>One order with its lines and what has been received against it.</summary>
 
     /// <summary>
     /// An empty amount gives an empty string, so the total fact is skipped. Trim drops the trailing
