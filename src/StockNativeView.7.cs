@@ -43,7 +43,6 @@ namespace CyteRel.Native
                 var row = new StackPanel { Margin = new Thickness(0, 4, 0, 8) };
                 var form = new OrderLineForm
                 {
-                    Line = line,
                     Product = Select(row, NativeLanguage.Text("Article"), catalog.Result.Select(r => Pair(r.Id, r.Text("name"))), line == null ? itemId : ChildText(line, "stockItem", "id")),
                     Quantity = Input(row, NativeLanguage.Text("Quantité"), line == null ? lineQuantity.ToString(CultureInfo.InvariantCulture) : line.Text("quantity"), false)
                 };
@@ -137,7 +136,7 @@ namespace CyteRel.Native
         void AddLot(ReceiptForm entry, StackPanel lots)
         {
             var row = new StackPanel { Margin = new Thickness(8, 4, 0, 5) };
-            var lot = new LotForm { Number = Input(row, NativeLanguage.Text("Numéro de lot"), "", false), Quantity = Input(row, NativeLanguage.Text("Quantité du lot"), "1", false), Expiry = Date(row, NativeLanguage.Text("Péremption (facultative)"), ""), Cost = Input(row, NativeLanguage.Text("Coût unitaire (facultatif)"), "", false) };
+            var lot = new LotForm { Number = Input(row, NativeLanguage.Text("Numéro de lot"), "", false), Quantity = Input(row, NativeLanguage.Text("Quantité du lot"), "1", false), Expiry = Date(row, NativeLanguage.Text("Péremption (facultative)"), "") };
             // Lot numbers are capped at 120 characters as typed.
             lot.Number.MaxLength = 120;
             entry.Lots.Add(lot);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using System.Net.Http;
@@ -114,7 +113,7 @@ public sealed partial class StockNativeView : CabinetPage
     private Task Lots() => Lots(1, "");
 
 
-    /// <summary>Opens the new-lot form for <paramref name="id"/>, or the blocking notice.</summary>
+    /// <summary>Opens the new-lot form for <paramref name="id"/>.</summary>
     private async Task LotFormPage(string id)
     {
         var item = await api.ReadObject(StockNativeView.InventoryPath + "/lots/" + Segment(id));
@@ -124,18 +123,10 @@ public sealed partial class StockNativeView : CabinetPage
         LotFormWith(card, id, item, new Action(() => Run(() => LotFormPage(id))));
     }
 
-    /// <summary>List of physical counts.</summary>
-
-    /// <summary>Opens a blank form to prepare a new inventory.</summary>
-
-    /// <summary>
-    /// Count lines of one inventory; lines can be counted while it is a draft.
-    /// </summary>
-
     /// <summary>Records one count.</summary>
     private void CountInventory(DayRow inventory, DayRow line)
     {
-        Screen(line.Text("productName"), () => Run(() => InventoryDetails(inventory.Text("id"))), NativeLanguage.Text("Comptage"));
+        Screen(line.Text("itemName"), () => Run(() => InventoryDetails(inventory.Text("id"))), NativeLanguage.Text("Comptage"));
         var card = Card(Body);
         Fact(card, NativeLanguage.Text("Quantité théorique"), line.Text("expectedQuantity"));
         var value = Input(card, NativeLanguage.Text("Quantité comptée"), line.Text("countedQuantity"));
@@ -159,63 +150,6 @@ public sealed partial class StockNativeView : CabinetPage
     /// <summary>Products helping to decide what to reorder, with a purchase-order draft.</summary>
     private Task Reorder() => Reorder(1);
 
-
-    /// <summary>The suggestion's figures and the draft purchase order it can start.</summary>
-    private void Suggestion(DayRow row)
-    {
-        Screen(row.Text("name"), () => Run(Reorder), NativeLanguage.Text("Réapprovisionnement"));
-        var card = Card(Body);
-        Fact(card, NativeLanguage.Text("Disponible"), row.Text("availableQuantity"));
-        Fact(card, NativeLanguage.Text("Seuil minimal"), row.Text("minimumQuantity"));
-        Fact(card, NativeLanguage.Text("Déjà commandé"), row.Text("pendingQuantity"));
-        // The expired quantity is shown only when it is above zero.
-        if (row.Number("expiredQuantity") > 0m)
-        {
-            Fact(card, NativeLanguage.Text("Quantité périmée"), row.Text("expiredQuantity"));
-        }
-        Fact(card, NativeLanguage.Text("Quantité suggérée"), row.Text("suggestedQuantity"));
-        Button(Actions, NativeLanguage.Text("Fiche produit"), () => Run(() => ProductReplenishment(row.Text("productId"))));
-        // The draft actions need the ordering rights and a positive suggested quantity. Otherwise
-        // only the product link remains.
-        if (!CanOrder || row.Number("suggestedQuantity") <= 0m)
-        {
-            return;
-        }
-
-        // Without a known provider, the editor starts with just the suggested quantity.
-        if (row.Text("providerId") == "")
-        {
-            // A purchase order is addressed to one provider, so the buyer picks
-            // one in the editor.
-            Button(Actions, NativeLanguage.Text("Choisir un fournisseur"), () => Run(() => OrderEditor(new DayRow { Stores =
-            {
-                ["quantity"] = row.Text("suggestedQuantity"),
-            }, }, "create", "", row.Number("suggestedQuantity"), true)), true);
-            return;
-        }
-        var operation = new StockOperation();
-        // The draft is prefilled with the provider, one line for this product at the suggested
-        // quantity, and the request id.
-        Button(Actions, NativeLanguage.Text("Préparer le brouillon"), () => Run(() => OrderEditor(new DayRow { Stores =
-        {
-            ["provider"] = new DayRow { Stores =
-            {
-                ["id"] = row.Text("providerId"),
-            }, },
-            ["purchaseOrderLines"] = new[]
-            {
-                new DayRow { Stores =
-                {
-                    ["product"] = new DayRow { Stores =
-                    {
-                        ["id"] = row.Text("productId"),
-                        ["name"] = row.Text("name"),
-                    }, },
-                    ["requestedQuantity"] = row.Text("suggestedQuantity"),
-                }, },
-            },
-        }, }, "create", row.Text("requestId"), row.Number("suggestedQuantity"))), true);
-    }
 
     /// <summary>One product's replenishment figures.</summary>
     private async Task ProductReplenishment(string id)
@@ -303,8 +237,6 @@ public sealed partial class StockNativeView : CabinetPage
 
     // --- Suppliers: address book with contacts -------------------------------
 
-    /// <summary>Addresses, used to name providers on orders and to receive them.</summary>
-
     private async Task ProviderList(string query)
     {
         Screen("Fournisseurs", () => Run(Advanced), NativeLanguage.Text("Retour"));
@@ -330,10 +262,6 @@ public sealed partial class StockNativeView : CabinetPage
         }
         Table(Card(Body, NativeLanguage.Text("Fournisseurs")), providers, new[] { "Fournisseur", "Contact", "E-mail", "Téléphone", "Ville", "Actif" }, r => new object[] { r.Text("name"), r.Text("contactName"), r.Text("email"), r.Text("phone"), r.Text("city"), Equals(r.Get("active"), false) ? NativeLanguage.Text("Non") : NativeLanguage.Text("Oui") }, r => Run(() => ProviderDetails(r)), NativeLanguage.Text("Aucun fournisseur."));
     }
-
-    /// <summary>One provider with its details and contact people.</summary>
-
-    /// <summary>Create/edit form for a provider and its contacts.</summary>
 
     /// <summary>
     /// Unknown movement types are shown as they are received.
@@ -569,10 +497,6 @@ public sealed partial class StockNativeView : CabinetPage
         _ => status,
     };
 
-    /// <summary>Purchase orders, most advanced first.</summary>
-
-    /// <summary>One order with its lines and what has been received against it.</summary>
-
     /// <summary>
     /// An empty amount gives an empty string, so the total fact is skipped. Trim drops the trailing
     /// space when the currency is empty; for example, "12.00" with no currency gives "12.00".
@@ -652,59 +576,7 @@ public sealed partial class StockNativeView : CabinetPage
             Button(card, NativeLanguage.Text("Ajouter un lot"), () => AddLot(entry, lots), false, true);
         }
         var operation = new StockOperation();
-        Button(Actions, NativeLanguage.Text("Enregistrer la réception"), () => Run(async () =>
-            {
-                // Each entry becomes one receipt line. Its lots are whatever lot rows were added
-                // under that card, which may be none.
-                var body = new
-                {
-                    client_request_id = operation.Start(),
-                    lines = form.Select(entry => new
-                    {
-                        purchase_order_line_id = Text(entry.Line, "id"),
-                        quantity = Decimal(entry.Quantity, NativeLanguage.Text("Quantité reçue") + " — ligne " + Text(entry.Line, "productName")),
-                        lots = entry.Lots.Select(Lot => new
-                                {
-                                    code = Lot.Number.Text.Trim(),
-                                    expiry_date = Iso(Lot.Expiry),
-                                    quantity = Decimal(Lot.Quantity, NativeLanguage.Text("Quantité du lot") + " — ligne " + Text(entry.Line, "productName")),
-                                    unit_cost = Price(Lot.Cost),
-                                }).ToArray(),
-                    }).ToArray(),
-                };
-                var saved = await api.Send(StockNativeView.OrderPath + "/" + Segment(order.Text("id")) + "/receive", HttpMethod.Post, body,
-                    task => Taken<string>(task.Result, "message", ""));
-                RunOnUi(() =>
-                {
-                    if (!saved.Ok)
-                    {
-                        Notify(saved.Failure, true);
-                        return;
-                    }
-                    // The operation is finished only after the server accepts the receipt. After a
-                    // failure it stays open for the next attempt.
-                    operation.Finish();
-                    Dirty = false;
-                    var result = saved.Result.Child("result");
-                    var receipt = result.Child("receipt");
-                    Screen(NativeLanguage.Text("Réception enregistrée"), () => Run(() => OrderDetails(order.Text("id"))), NativeLanguage.Text("Commande"));
-                    var sent = Card(Body);
-                    Fact(sent, NativeLanguage.Text("Commande"), Text(receipt, "purchaseOrderReference"));
-                    Fact(sent, NativeLanguage.Text("Date"), Text(receipt, "createdAt"));
-                    // The expense draft is mentioned only when the receipt came back with an
-                    // expense id.
-                    if (Text(receipt, "expenseId") != "")
-                    {
-                        Fact(sent, NativeLanguage.Text("Dépense"), NativeLanguage.Text("Brouillon comptable préparé"));
-                    }
-                    foreach (var lot in Items(result, "createdLots"))
-                    {
-                        // Each created lot is listed with its quantity, code and product. The
-                        // expiry date is appended only when present.
-                        Fact(sent, lot.Text("receivedQuantity"), lot.Text("code") + " · " + lot.Text("productName") + (lot.Text("expiryDate") != "" ? " · " + lot.Text("expiryDate") : ""));
-                    }
-                });
-            }), true);
+        Button(Actions, NativeLanguage.Text("Enregistrer la réception"), () => Run(() => ReceiveOrder(order, form, operation)), true);
     }
 
     /// <summary>Detail of one reception, with the expense it produced when there is one.</summary>
@@ -731,13 +603,10 @@ public sealed partial class StockNativeView : CabinetPage
                     // The amount and date are checked before sending. A new request id is
                     // generated on each press.
                     var saved = await api.Send(OrderPath + "/" + Segment(order.Text("id")) + "/receipts/" + Segment(receipt.Text("id")) + "/expense", HttpMethod.Post, new { client_request_id = Guid.NewGuid().ToString(), amount = Decimal(amount, NativeLanguage.Text("Montant")), expense_date = Date(date, NativeLanguage.Text("Date")) }, task => Taken<string>(task.Result, "message", NativeLanguage.Text("Dépense impossible.")));
+                    if (saved.Ok) await ReceiptDetails(order.Id, receipt.Id);
                     RunOnUi(() =>
                     {
                         Notify(saved.Ok ? NativeLanguage.Text("Dépense préparée.") : saved.Failure, !saved.Ok);
-                        if (saved.Ok)
-                        {
-                            ReceiptDetails(order, receipt);
-                        }
                     });
                 }), true);
         }
@@ -906,32 +775,14 @@ public sealed partial class StockNativeView : CabinetPage
     /// <summary>A compact button under the body's fields.</summary>
     private Button Button(string text, Action click) => Button(Body, text, click, false, true);
 
-    /// <summary>
-    /// The reception form of a new lot of the same product, or the notice that blocks it.
-    /// </summary>
-    private void LotFormWith(StackPanel card, string id, DayRow item, Action reload)
-    {
-        if (Equals(item.Get("blocked"), true)) { card.Children.Add(Notice(NativeLanguage.Text("Consultez le stock avant d’enregistrer un mouvement."))); return; }
-        var number = Input(card, NativeLanguage.Text("Numéro de lot"));
-        number.MaxLength = 120;
-        var quantity = Input(card, NativeLanguage.Text("Quantité"), "1");
-        var expiry = Date(card, NativeLanguage.Text("Péremption"));
-        Track(number, quantity, expiry);
-        Button(Actions, NativeLanguage.Text("Enregistrer la réception"), () => Run(async () =>
-        {
-            Require(number.Text.Trim() != "", NativeLanguage.Text("Choisissez le produit et indiquez le numéro du lot."));
-            await Write(HttpMethod.Post, "stock/lots", new { productId = item.Text("productId"), lotNumber = number.Text.Trim(), quantity = Count(quantity, NativeLanguage.Text("Indiquez une quantité positive."), 1), expiryDate = Iso(expiry) });
-            Dirty = false;
-            reload();
-        }), true);
-    }
+    /// <summary>The reception form of a new lot of the same product.</summary>
+    private void LotFormWith(StackPanel card, string id, DayRow item, Action reload) => Run(() => ReceiveLot(item.Text("productId")));
 
     /// <summary>Opens the printable page in the browser, which prints it.</summary>
-    private static void ShowPrintDocument(string title, string address) => Process.Start(new ProcessStartInfo(address) { UseShellExecute = true });
+    private static void ShowPrintDocument(string title, string address) => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(address) { UseShellExecute = true });
 
     /// <summary>
-    /// Opens the order form: "create" starts a new draft from the given row (the product of its
-    /// first line); otherwise the row is the draft to edit, or null for a new draft of Prefill.
+    /// Opens the order form: the row is the draft to edit, or null for a new draft of Prefill.
     /// </summary>
     private sealed class PurchaseOrderEditor(StockNativeView view, DayRow? order)
     {
@@ -939,11 +790,6 @@ public sealed partial class StockNativeView : CabinetPage
         public decimal Quantity = 1m;
         public bool Replenishment;
 
-        public Task OpenAsync()
-        {
-            if (Prefill != "create") return view.Form(order, Prefill, Quantity, RequestId, Replenishment);
-            var line = order == null ? null : Items(order, "purchaseOrderLines").FirstOrDefault();
-            return view.Form(null, line == null ? "" : ChildText(line, "product", "id"), Quantity, RequestId, Replenishment);
-        }
+        public Task OpenAsync() => view.Form(order, Prefill, Quantity, RequestId, Replenishment);
     }
 }
