@@ -111,7 +111,7 @@ var rooms=new DayRow(roomsRead.Result);
 // Remote consultations and bookings not in an open status cannot be matched to a physical arrival.
 var appointments=DayRow.List(new DayRow(appointmentsRead.Result).Get("appointments"))
 .Where(a=>a.Text("consultationType")!="remote"&&new[]{"scheduled","confirmed","pending_confirmation"}.Contains(a.Status)).ToList();
-var roomChoices=DayRow.List(rooms.Get("rooms")).Where(r=>Equals(r.Get("active"),true)).Select(r=>Pair(r.Id,r.Text("name"))).ToList();
+var roomChoices=DayRow.List(rooms.Get("rooms")).Where(r=>Equals(r.Get("enabled")??r.Get("active"),true)).Select(r=>Pair(r.Id,r.Text("name"))).ToList();
 loading.Visibility=Visibility.Collapsed;
 var booking=new ComboBox();Field(NativeLanguage.Text("Rendez-vous"),booking);
 var room=Choices(roomChoices,Draft("walk.room",""));Field(NativeLanguage.Text("Salle"),room);
