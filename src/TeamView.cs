@@ -139,13 +139,13 @@ namespace CyteRel.Native {
 			// When editing, the base salary field is rebuilt from the stored figures. On a net
 			// basis it is net − bonus + deduction, so a net of 2 300.00 with a 200.00 bonus and
 			// 100.00 deducted shows 2 200.00. On a gross basis it shows the stored gross.
-			var salary = Input(panel, NativeLanguage.Text("Salaire de base (") + Currency + ")", create ? staff.First().Text("monthlySalary") : MoneyText(current.Get("grossAmount") == null ? current.Number("netAmount") - current.Number("bonusAmount") + current.Number("deductionAmount") : current.Number("grossAmount")));
+			var salary = Input(panel, NativeLanguage.Text("Salaire de base (") + Currency + ")", create ? First(staff.First().Text("monthlySalary"), "0") : MoneyText(current.Get("grossAmount") == null ? current.Number("netAmount") - current.Number("bonusAmount") + current.Number("deductionAmount") : current.Number("grossAmount")));
 			var bonus = Input(panel, NativeLanguage.Text("Primes"), First(current.Text("bonusAmount"), "0"));
 			var deduct = Input(panel, NativeLanguage.Text("Retenues"), First(current.Text("deductionAmount"), "0"));
 			// Choosing another member refills the base salary with that member's monthly salary; the
 			// form stays in creation mode. When editing, changing the basis redraws the whole form
 			// from the current row, so values typed but not yet saved are replaced.
-			employee.SelectionChanged += delegate { salary.Text = staff.First(delegate (DayRow m) { return m.Id == employee.SelectedValue + ""; }).Text("monthlySalary"); };
+			employee.SelectionChanged += delegate { salary.Text = First(staff.First(delegate (DayRow m) { return m.Id == employee.SelectedValue + ""; }).Text("monthlySalary"), "0"); };
 			basis.SelectionChanged += delegate { if (create) return; Screen(NativeLanguage.Text("Créer une fiche de paie"), delegate { Run(delegate { return Payroll(current); }); }, NativeLanguage.Text("Paie")); SlipForm(options, current, scope); };
 			// Only the first two pay states are offered. Draft is hidden when editing, so an
 			// existing slip cannot be sent back to draft from this form.
@@ -172,28 +172,29 @@ namespace CyteRel.Native {
 			deduct.TextChanged += delegate { total(); };
 			total();
 			Button(panel, NativeLanguage.Text("Enregistrer"), delegate { Run(async delegate {
+				var periodStart = Iso(start); var periodEnd = Iso(end);
 				// These parses check the date format and throw on bad input. Their results are not
 				// used.
-				DateTime.ParseExact(start.Text, "yyyy-MM-dd", CultureInfo.InvariantCulture); DateTime.ParseExact(end.Text, "yyyy-MM-dd", CultureInfo.InvariantCulture);
+				DateTime.ParseExact(periodStart, "yyyy-MM-dd", CultureInfo.InvariantCulture); DateTime.ParseExact(periodEnd, "yyyy-MM-dd", CultureInfo.InvariantCulture);
 			// The ordinal string comparison is valid because both dates have just parsed as
 			// yyyy-MM-dd.
-			if (end.Text.CompareTo(start.Text) < 0) throw new FormatException();
+			if (periodEnd.CompareTo(periodStart) < 0) throw new FormatException();
 			// A period may span at most 62 days.
-			if ((DateTime.Parse(end.Text) - DateTime.Parse(start.Text)).TotalDays > 62) throw new FormatException();
+			if ((DateTime.Parse(periodEnd) - DateTime.Parse(periodStart)).TotalDays > 62) throw new FormatException();
 			var member = options.First(delegate (DayRow m) { return m.Id == (create ? employee.SelectedValue + "" : current.Text("staffMemberId")); });
 				// Called only to check the amounts, so an invalid amount stops the save before any
 				// request is sent.
 				Amount(salary.Text); Amount(bonus.Text); Amount(deduct.Text);
 				if (!create && state.SelectedValue + "" == "paid" && !Confirm(NativeLanguage.Text("Marquer cette fiche comme payée ?"))) return;
 				var body = new Dictionary<string, object>();
-				if (create) { body.Add("periodStart", start.Text); body.Add("periodEnd", end.Text); body.Add("basisType", (basis.SelectedValue + "").ToUpperInvariant()); body.Add("netAmount", MoneyText(Amount(salary.Text))); body.Add("bonusAmount", MoneyText(Amount(bonus.Text))); body.Add("deductionAmount", MoneyText(Amount(deduct.Text))); body.Add("agreementsComplete", false); }
+				if (create) { body.Add("periodStart", periodStart); body.Add("periodEnd", periodEnd); body.Add("basisType", (basis.SelectedValue + "").ToUpperInvariant()); body.Add("netAmount", MoneyText(Amount(salary.Text))); body.Add("bonusAmount", MoneyText(Amount(bonus.Text))); body.Add("deductionAmount", MoneyText(Amount(deduct.Text))); body.Add("agreementsComplete", false); }
 				else if (current.Get("grossAmount") == null) body.Add("agreementsComplete", true);
 				if (Can("STAFF_PAYROLL_MANAGE")) { body.Add("status", state.SelectedValue + ""); }
 				DayRow result;
 				// A new slip is posted under its yyyyMM key taken from the start date, for example
 				// 2024-03-01 becomes 202403. The created slip is read from the "result" entry of
 				// the response.
-				if (create) { body.Add("regenerateRequests", false); result = new DayRow(await Write(HttpMethod.Post, SlipsPath(member) + "/" + start.Text.Replace("-", "").Substring(0, 6) + "/requests", body)).Child("result"); }
+				if (create) { body.Add("regenerateRequests", false); result = new DayRow(await Write(HttpMethod.Post, SlipsPath(member) + "/" + periodStart.Replace("-", "").Substring(0, 6) + "/requests", body)).Child("result"); }
 				else result = new DayRow(await Write(new HttpMethod("PATCH"), SlipsPath(member) + "/" + current.Text("periodStart").Substring(0, 7) + "/requests/" + current.Id, body));
 				BreadCrumb(NativeLanguage.Text("Paie")); ContextTitle(member.Name); ContextSummary(result.Text("practiceCurrency"));
 				Run(delegate { return SlipDetails(member, result, scope); });
