@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -375,8 +376,11 @@ namespace CyteRel.Native
 
         internal async Task<object[]> AppointmentsAsync(DateTime from, DateTime to, CancellationToken token)
         {
-            // Read as the day view reads it; the caller keeps the visits between from and to.
-            return Rows(await DashboardReadAsync("appointments", token).ConfigureAwait(false));
+            // Read as the day view reads it; the caller keeps the visits between from and to, and
+            // names the start, the act and the practitioner startUtc, treatment and staff.
+            object[] rows = Rows(await DashboardReadAsync("appointments", token).ConfigureAwait(false));
+            foreach (IDictionary<string, object> row in rows.OfType<IDictionary<string, object>>()) { row["startUtc"] = Value(row, "startAt"); row["treatment"] = Value(row, "operationType"); row["staff"] = Value(row, "staffMemberName"); }
+            return rows;
         }
 
         internal async Task<PatientProfile> ProfileAsync(string id, CancellationToken token)
