@@ -521,10 +521,9 @@ namespace CyteRel.Native
             if (!IsStock)
             {
                 // The practice save posts a full record. It starts from the server's current name,
-                // email, phone, address and description, then overlays the local edits. "city" is
-                // included only when it was edited.
+                // email, phone, address, city and description, then overlays the local edits.
                 Dictionary<string, object> practice = new Dictionary<string, object>();
-                foreach (string key in new[] { "name", "email", "phone", "address", "description" })
+                foreach (string key in new[] { "name", "email", "phone", "address", "city", "description" })
                 {
                     practice[key] = latest[key];
                 }
