@@ -18,9 +18,9 @@ using System.Windows.Threading;
 namespace CyteRel.Native {
 public partial class DashboardView {
 void DrawPlot() {
-  // Skip drawing until there is data and the canvas is wider than the 60 px label margin;
-  // otherwise right - left could be zero or negative.
-  if (series.Count == 0 || buckets.Length == 0 || Plot.ActualWidth < 60) return;
+  // Skip drawing until there is data and the canvas is wider than the 60 px label margin plus the
+  // 8 px right margin; otherwise right - left could be zero or negative.
+  if (series.Count == 0 || buckets.Length == 0 || Plot.ActualWidth <= 68) return;
   Plot.Children.Clear();
   double w = Plot.ActualWidth, left = 60, right = w - 8, top = 10, bottom = Plot.Height - 27;
   var values = series.SelectMany(s => s.Values);
