@@ -65,7 +65,7 @@ namespace CyteRel.Native
             var shown = invoices.Where(row => context == null || Matches(context, row)).ToList();
             if (!readOnly && context == null)
                 PatientPaneControls.Button(this, NativeLanguage.Text("Facturer une séance…"), delegate { ChooseSession(); });
-            else if (IsSession(context) && !shown.Any(i => Str(i, "statut") != "annulée"))
+            else if (!readOnly && IsSession(context) && !shown.Any(i => Str(i, "statut") != "annulée"))
                 PatientPaneControls.Button(this, NativeLanguage.Text("Facturer cette séance"), delegate { Edit(null, null, false, context); });
             if (shown.Count == 0) Children.Add(PatientPaneControls.Text("Aucune facture enregistrée.", true));
             foreach (var item in shown)
@@ -224,7 +224,9 @@ namespace CyteRel.Native
                 // IndexOf compares by reference, so row must be an instance from the current
                 // invoices list. After Apply replaces the list, an older row is not found and the
                 // index is -1.
-                items[items.IndexOf(row)] = changed;
+                int index = items.IndexOf(row);
+                if (index < 0) { error.Text = NativeLanguage.Text("La liste des factures a changé. Actualisez-la."); return; }
+                items[index] = changed;
                 await SaveItems(items, form, origin, error, NativeLanguage.Text("Facture annulée."));
             });
             PatientWorkspace.ShowDrawer(origin, NativeLanguage.Text("Annuler la facture"), form, false);
@@ -289,7 +291,9 @@ namespace CyteRel.Native
                 var payments = new System.Collections.Generic.List<object>(Value(row, "payments") as object[] ?? new object[0]);
                 var payment = new System.Collections.Generic.Dictionary<string, object> { { "id", id }, { "type", refund ? "refund" : "payment" }, { "amount", value }, { "date", serviceDate }, { "method", method.SelectedItem.ToString() } };
                 if (refund) payment["reason"] = reason.Text.Trim();
-                payments.Add(payment); changed["payments"] = payments; items[items.IndexOf(row)] = changed;
+                int index = items.IndexOf(row);
+                if (index < 0) { problem.Text = NativeLanguage.Text("La liste des factures a changé. Actualisez-la."); return; }
+                payments.Add(payment); changed["payments"] = payments; items[index] = changed;
                 }
                 await SaveItems(items, form, origin, problem, row == null ? "Facture enregistrée." : refund ? NativeLanguage.Text("Remboursement enregistré.") : NativeLanguage.Text("Paiement enregistré."));
             });
