@@ -377,6 +377,7 @@ namespace CyteRel.Native
                     // Apply after the confirmation and the refetch of the
                     // current version.
                     var host=chart;
+                    if(changes!=null) foreach(var change in changes().ToList()) host[change.Key]=change.Value;
                     host[captureKey]=new Dictionary<string,object>(documentCaptures);
                     // Each attempt, up to four in all (attempt 0 through maxSaveAttempts),
                     // refetches the current version before posting. Only a message containing
