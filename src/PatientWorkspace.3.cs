@@ -239,7 +239,7 @@ namespace CyteRel.Native
                 birthDate = dob.SelectedDate.HasValue ? dob.SelectedDate.Value.ToString("yyyy-MM-dd") : null,
                 gender = sex.SelectedIndex > 0 ? genders[sex.SelectedIndex] : null,
                 dentistIds = data.ContainsKey("dentistIds") ? data["dentistIds"] : new object[0],
-                tags = new object[0]
+                tags = data.ContainsKey("tags") ? data["tags"] : new object[0]
             }, token));
             return saved.Child("data").Id;
         }
