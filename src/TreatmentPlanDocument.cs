@@ -68,12 +68,13 @@ namespace CyteRel.Native
             State = PatientCarePane.State(First(
                 S(agreement, "stage"), S(agreement, "status"), S(record, "statut")));
             Date = PatientPaneControls.Date(S(record, "date"), null);
-            // ToDictionary throws on duplicate keys, so each planned session may carry at most one
-            // booked appointment for this record.
+            // When a planned session carries several booked appointments for this record, the
+            // first one is kept.
             bookings = visits.Where(v => S(v, "interventionId") == RecordId &&
-                Value(v, "appointment") is IDictionary<string, object>).ToDictionary(
-                    v => S(v, "plannedSessionId"),
-                    v => (IDictionary<string, object>)Value(v, "appointment"));
+                Value(v, "appointment") is IDictionary<string, object>)
+                .GroupBy(v => S(v, "plannedSessionId")).ToDictionary(
+                    g => g.Key,
+                    g => (IDictionary<string, object>)Value(g.First(), "appointment"));
         }
 
         internal static List<TreatmentPlanDocument> Collect(string patientId,
