@@ -74,9 +74,13 @@ namespace CyteRel.Native
 			finally { display.Board.SetCheckingIn(""); }
 		}
 
-		void ToggleDisplaySound(int index, bool enabled, QueueDisplayWindow display)
+		async void ToggleDisplaySound(int index, bool enabled, QueueDisplayWindow display)
 		{
-			_ = ToggleDisplaySoundAsync(index, enabled, display);
+			var token = Token;
+			try { await ToggleDisplaySoundAsync(index, enabled, display); }
+			catch (UnauthorizedAccessException) { if (!token.IsCancellationRequested) Expire(); }
+			catch (OperationCanceledException) { }
+			catch (Exception) { if (!token.IsCancellationRequested) SetNotice(NativeLanguage.Text("Impossible de modifier le son. Réessayez."), true); }
 		}
 
 		async System.Threading.Tasks.Task ToggleDisplaySoundAsync(int index, bool enabled, QueueDisplayWindow display)
@@ -132,8 +136,10 @@ namespace CyteRel.Native
 					foreach (var member in staff) addStaff(member, assigned);
 					if (chosen.Count == 0) staffPanel.Children.Add(Caption(NativeLanguage.Text("Aucun compte professionnel disponible.")));
 				}
-				catch (UnauthorizedAccessException) { throw; }
+				catch (UnauthorizedAccessException) { if (!Token.IsCancellationRequested) Expire(); }
 				catch (System.Net.Http.HttpRequestException) { SetNotice(NativeLanguage.Text("Impossible de joindre le serveur. Vérifiez la connexion."), true); }
+				catch (OperationCanceledException) { }
+				catch (Exception) { SetNotice(NativeLanguage.Text("Impossible de charger les professionnels. Réessayez."), true); }
 			};
 			var save = Button(isNew ? NativeLanguage.Text("Créer la salle") : NativeLanguage.Text("Enregistrer"), true);
 			save.Click += delegate
