@@ -115,6 +115,7 @@ public sealed partial class WaitingRoomView : CabinetPage
     {
         var others = new ComboBox();
         var released = DayRow.List(await Read($"appointments/released-slots?recallId={recall.Id}"));
+        others.Items.Add(Pair("", ""));
         foreach (var slot in released) others.Items.Add(Pair(slot.Text("appointmentId"), Join(Time(slot, "startAt", "dd/MM/yyyy · HH:mm"), slot.Practitioner, slot.Text("durationMinutes") + NativeLanguage.Text(" min"))));
         others.SelectedIndex = 0;
         var radios = new List<RadioButton>();
@@ -154,7 +155,7 @@ public sealed partial class WaitingRoomView : CabinetPage
             SaveRecallChange(list, path + "/offer", new { appointmentId = selected.Get("appointmentId"), startAt = selected.Text("startAt"), staffMemberId = selected.Text("staffMemberId"), durationMinutes = (int)selected.Number("durationMinutes") }, "Proposition de créneau enregistrée.");
         });
         // Confirmation is disabled only when neither suggested nor released slots exist.
-        if (suggested.Count == 0 && others.Items.Count == 0) { confirm.IsEnabled = false; options.Children.Add(Label(NativeLanguage.Text("Aucun créneau affichable."), 13, element:true)); }
+        if (suggested.Count == 0 && released.Count == 0) { confirm.IsEnabled = false; options.Children.Add(Label(NativeLanguage.Text("Aucun créneau affichable."), 13, element:true)); }
         else if (suggested.Count > 0) options.Children.Add(Label(NativeLanguage.Text("Choisissez un créneau libre, puis confirmez la proposition."), 13, element:true));
     }
 
