@@ -177,11 +177,11 @@ namespace CyteRel.Native {
       ConfigurationNav.IsChecked = settings;
       CommunicationToggle.IsChecked = module != null && module.IsCommunication;
       if (CommunicationToggle.IsChecked == true) {
-        WorkspaceLink selected = CommunicationLinks.Children.Cast<WorkspaceLink>().First(link => link.IsCurrent);
+        WorkspaceLink selected = CommunicationLinks.Children.Cast<WorkspaceLink>().FirstOrDefault(link => link.IsCurrent);
         // Scrolling waits until Loaded priority so the communication list, just expanded by the
         // toggle, has been laid out. The check inside skips the scroll if the link was hidden or
         // deselected in the meantime.
-        Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(() => { if (selected.IsVisible && selected.IsCurrent) selected.BringIntoView(); }));
+        if (selected != null) Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(() => { if (selected.IsVisible && selected.IsCurrent) selected.BringIntoView(); }));
       }
     }
     private bool Request(WorkspacePage page) {
@@ -192,10 +192,11 @@ namespace CyteRel.Native {
       return false;
     }
     /// <summary>
-    /// If the day page is hidden, the overview falls back to the waiting room. This assumes the
+    /// If the day page is hidden, the overview falls back to the waiting room, then to
+    /// teleconsultation. This assumes the
     /// overview is only visible when one of its pages is.
     /// </summary>
-    private WorkspacePage OverviewHome { get { return DayNav.Visibility == Visibility.Visible ? WorkspacePage.Day : WorkspacePage.WaitingRoom; } }
+    private WorkspacePage OverviewHome { get { return DayNav.Visibility == Visibility.Visible ? WorkspacePage.Day : WaitingNav.Visibility == Visibility.Visible ? WorkspacePage.WaitingRoom : WorkspacePage.Teleconsultation; } }
     private void BrandClick(object sender, RoutedEventArgs e) {
       // When the overview is hidden, the logo opens the first visible section instead of
       // navigating.
