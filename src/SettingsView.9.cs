@@ -112,7 +112,7 @@ namespace CyteRel.Native {
             internal Dictionary<string, object> Payload(Dictionary<string, object> edits, DayRow latest) {
                 var patch = new Dictionary<string, object>(edits);
                 if (Endpoint == "practice-details/save") {
-                    FillMissing(patch, latest, "name", "phone", "address", "email", "description");
+                    FillMissing(patch, latest, "name", "phone", "address", "city", "email", "description");
                 } else if (Endpoint == "professional-informations/save") {
                     FillMissing(patch, latest, "practiceType", "mainSpecialty", "year");
                     // The cast holds because FillMissing has just guaranteed the key is present.
