@@ -9,7 +9,6 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using NativeDialogKind = System.Windows.MessageBoxImage;
 
 namespace CyteRel.Native
 {
@@ -120,12 +119,12 @@ namespace CyteRel.Native
                 // warning shows per attempt.
                 if (string.IsNullOrWhiteSpace(fields["firstName"].Text) || string.IsNullOrWhiteSpace(fields["lastName"].Text))
                 {
-                    Dialog("Nom et prénom requis", "Le prénom et le nom sont obligatoires.", NativeDialogKind.Warning);
+                    Dialog("Nom et prénom requis", "Le prénom et le nom sont obligatoires.", MessageBoxImage.Warning);
                     return;
                 }
                 if (dob != null && dob.SelectedDate == null)
                 {
-                    Dialog("Date de naissance requise", "La date de naissance du membre est obligatoire.", NativeDialogKind.Warning);
+                    Dialog("Date de naissance requise", "La date de naissance du membre est obligatoire.", MessageBoxImage.Warning);
                     return;
                 }
                 ComboBox applied = create ? role : null;
@@ -144,60 +143,60 @@ namespace CyteRel.Native
                     && (created.Key == "dental_assistant" || created.Key == "nurse"));
                 // The name is always sent. Every other key below is added only under its own
                 // condition.
-                JObj body = new JObj
+                Dictionary<string, object> body = new Dictionary<string, object>
                 {
                     ["firstName"] = fields["firstName"].Text,
                     ["lastName"] = fields["lastName"].Text
                 };
                 if (personalData)
                 {
-                    if (dob?.SelectedDate is DateTime birth) body.Set("dateOfBirth", Iso(birth));
-                    if (gender.SelectedItem is KeyValuePair<string, string> chosenGender) body.Set("gender", chosenGender.Key);
+                    if (dob?.SelectedDate is DateTime birth) body["dateOfBirth"] = Iso(birth);
+                    if (gender.SelectedItem is KeyValuePair<string, string> chosenGender) body["gender"] = chosenGender.Key;
                 }
                 // Status is sent only on edit and never as an empty key. A new member's chosen
                 // status is not included in the body.
-                if (!create && status.SelectedItem is KeyValuePair<string, string> chosenStatus && chosenStatus.Key != "") body.Set("status", chosenStatus.Key);
+                if (!create && status.SelectedItem is KeyValuePair<string, string> chosenStatus && chosenStatus.Key != "") body["status"] = chosenStatus.Key;
                 if (create && applied?.SelectedItem is KeyValuePair<string, string> selectedRole)
                 {
                     // A confirmed practice_owner choice is created with the office_manager role
                     // key. The ownership dialog above is the only step tied to practice_owner.
-                    body.Set("role", selectedRole.Key == "practice_owner" ? "office_manager" : selectedRole.Key);
+                    body["role"] = selectedRole.Key == "practice_owner" ? "office_manager" : selectedRole.Key;
                 }
                 // Contact and professional keys are sent whenever the fields were shown. Blank
                 // values go out as null, which clears stored data.
                 if (personal)
                 {
                     // Blank contact details are valid: null clears the previous value.
-                    body.Set("email", string.IsNullOrWhiteSpace(fields["email"].Text) ? null : fields["email"].Text.Trim());
-                    body.Set("phone", string.IsNullOrWhiteSpace(fields["phone"].Text) ? null : fields["phone"].Text.Trim());
-                    body.Set("address", string.IsNullOrWhiteSpace(fields["address"].Text) ? null : fields["address"].Text.Trim());
-                    body.Set("speciality", string.IsNullOrWhiteSpace(fields["speciality"].Text) ? null : fields["speciality"].Text.Trim());
-                    body.Set("license", string.IsNullOrWhiteSpace(fields["license"].Text) ? null : fields["license"].Text.Trim());
-                    body.Set("notes", string.IsNullOrWhiteSpace(fields["notes"].Text) ? null : fields["notes"].Text.Trim());
+                    body["email"] = string.IsNullOrWhiteSpace(fields["email"].Text) ? null : fields["email"].Text.Trim();
+                    body["phone"] = string.IsNullOrWhiteSpace(fields["phone"].Text) ? null : fields["phone"].Text.Trim();
+                    body["address"] = string.IsNullOrWhiteSpace(fields["address"].Text) ? null : fields["address"].Text.Trim();
+                    body["speciality"] = string.IsNullOrWhiteSpace(fields["speciality"].Text) ? null : fields["speciality"].Text.Trim();
+                    body["license"] = string.IsNullOrWhiteSpace(fields["license"].Text) ? null : fields["license"].Text.Trim();
+                    body["notes"] = string.IsNullOrWhiteSpace(fields["notes"].Text) ? null : fields["notes"].Text.Trim();
                     // Hire date is added only when one is picked. Clearing the picker does not
                     // remove a stored date.
-                    if (hire?.SelectedDate is DateTime joined) body.Set("hireDate", Iso(joined));
+                    if (hire?.SelectedDate is DateTime joined) body["hireDate"] = Iso(joined);
                     if (!create)
                     {
                         // A deactivation reason is sent only while the chosen status is inactive.
                         // Otherwise the stored reason is left untouched.
                         if (status.SelectedItem is KeyValuePair<string, string> chosen && chosen.Key == "inactive")
                         {
-                            body.Set("deactivationReason", string.IsNullOrWhiteSpace(reason.Text) ? null : reason.Text.Trim());
+                            body["deactivationReason"] = string.IsNullOrWhiteSpace(reason.Text) ? null : reason.Text.Trim();
                         }
                     }
                     if (Can("STAFF_PAYROLL_VIEW"))
                     {
-                        body.Set("rib", string.IsNullOrWhiteSpace(fields["rib"].Text) ? null : fields["rib"].Text.Trim());
+                        body["rib"] = string.IsNullOrWhiteSpace(fields["rib"].Text) ? null : fields["rib"].Text.Trim();
                         // A comma is turned into a decimal point, so "1250,5" parses as 1250.5 and
                         // is sent as "1250.50", the form the members' salary is read in.
                         string salary = fields["monthlySalary"].Text.Trim().Replace(',', '.');
                         // An unparsable or blank salary sends nothing on creation but null on
                         // edit, which clears the stored salary.
                         if (decimal.TryParse(salary, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal montant))
-                            body.Set("monthlySalary", MoneyText(montant));
+                            body["monthlySalary"] = MoneyText(montant);
                         else if (!create)
-                            body.Set("monthlySalary", null);
+                            body["monthlySalary"] = null;
                     }
                 }
 
@@ -214,7 +213,7 @@ namespace CyteRel.Native
                 {
                     // The stored version is echoed as expectedVersion. A missing or non-integer
                     // version falls back to 1.
-                    body.Set("expectedVersion", member.Get("version") is int version ? version : 1);
+                    body["expectedVersion"] = member.Get("version") is int version ? version : 1;
                     await Write(HttpMethod.Put, MemberPath(member), body);
                     Dirty = false;
                     await AfterMember(member.Id);
@@ -223,15 +222,9 @@ namespace CyteRel.Native
             }), true);
         }
 
-        // The member's request body: a JSON object whose keys are set one by one.
-        private sealed class JObj : Dictionary<string, object>
-        {
-            internal void Set(string key, object value) => this[key] = value;
-        }
-
         private static string Iso(DateTime day) => day.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
-        private void Dialog(string title, string message, NativeDialogKind kind)
+        private void Dialog(string title, string message, MessageBoxImage kind)
         {
             MessageBox.Show(Window.GetWindow(this), NativeLanguage.Text(message), NativeLanguage.Text(title), MessageBoxButton.OK, kind);
         }
