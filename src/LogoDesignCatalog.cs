@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Media;
-using WpfDescent = System.Windows.FontWeights;
 namespace CyteRel.Native
 {
     internal static class LogoSmileDesigns
@@ -125,7 +124,7 @@ namespace CyteRel.Native
             // For initials with no space, such as "CD", the accent begins after the first text
             // element, so a base letter with its combining marks stays in one colour.
             if (initials && index < 0) { int first = System.Globalization.StringInfo.GetNextTextElement(text).Length; if (first < text.Length) index = first; }
-            if (index > 0) { lettering.SetForegroundBrush(new SolidColorBrush(accent), index, text.Length - index); lettering.SetFontWeight(WpfDescent.Bold, index, text.Length - index); }
+            if (index > 0) { lettering.SetForegroundBrush(new SolidColorBrush(accent), index, text.Length - index); lettering.SetFontWeight(FontWeights.Bold, index, text.Length - index); }
             else
             {
                 // Two stops at the same offset .52 make a hard diagonal split, not a blend, so
@@ -140,7 +139,7 @@ namespace CyteRel.Native
             Typeface typeface = new Typeface(new FontFamily(model.Font), model.Style, model.Weight, FontStretches.Normal);
             Action<FormattedText> ink = null;
             if (model.Key == "type-bicolore") ink = delegate(FormattedText formatted) { SetTwoInks(formatted, text, primary, accent, compact); };
-            if (model.Key == "type-empreinte") ink = delegate(FormattedText formatted) { formatted.SetFontWeight(WpfDescent.ExtraBold, 0, System.Globalization.StringInfo.GetNextTextElement(text).Length); };
+            if (model.Key == "type-empreinte") ink = delegate(FormattedText formatted) { formatted.SetFontWeight(FontWeights.ExtraBold, 0, System.Globalization.StringInfo.GetNextTextElement(text).Length); };
             DrawingGroup lettering = LogoArtwork.Lettering(text, typeface, compact ? 61 : 47, compact ? 94 : 350, compact ? 65 : 75, primaryBrush, true, true, ink);
             DrawingGroup drawing = new DrawingGroup();
             using (DrawingContext o = drawing.Open())
