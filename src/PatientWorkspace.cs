@@ -149,7 +149,7 @@ namespace CyteRel.Native {
                 // of those fields is empty, which fails the whole load.
                 var parsed = DateTimeOffset.TryParse(DashboardView.Field(item, "startUtc"), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var begins);
                 if (!parsed) {
-                    begins = GoLayout.OutlookOffset(GoLayout.DateAndMinute(int.Parse(DashboardView.Field(item, "year"), CultureInfo.InvariantCulture), int.Parse(DashboardView.Field(item, "month"), CultureInfo.InvariantCulture), int.Parse(DashboardView.Field(item, "day"), CultureInfo.InvariantCulture), int.Parse(DashboardView.Field(item, "startMin"), CultureInfo.InvariantCulture)), zone);
+                    begins = WallClock.InZone(WallClock.DateAndMinute(int.Parse(DashboardView.Field(item, "year"), CultureInfo.InvariantCulture), int.Parse(DashboardView.Field(item, "month"), CultureInfo.InvariantCulture), int.Parse(DashboardView.Field(item, "day"), CultureInfo.InvariantCulture), int.Parse(DashboardView.Field(item, "startMin"), CultureInfo.InvariantCulture)), zone);
                 }
                 // Compared with the current instant, so a visit that started earlier today is
                 // dropped.

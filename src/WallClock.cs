@@ -3,7 +3,7 @@ using System;
 namespace CyteRel.Native
 {
     /// <summary>Calendar times given as a day and a minute of that day.</summary>
-    internal static class GoLayout
+    internal static class WallClock
     {
         /// <summary>
         /// The wall-clock time of the given minute of the day, with no zone attached.
@@ -16,7 +16,7 @@ namespace CyteRel.Native
         /// <summary>
         /// The instant of a wall-clock time in the given zone, with that zone's offset.
         /// </summary>
-        internal static DateTimeOffset OutlookOffset(DateTime local, TimeZoneInfo zone)
+        internal static DateTimeOffset InZone(DateTime local, TimeZoneInfo zone)
         {
             return new DateTimeOffset(local, zone.GetUtcOffset(local));
         }
