@@ -13,9 +13,9 @@ using Microsoft.Win32;
 
 public sealed partial class SettingsView : CabinetPage
 {
-	private sealed partial class adv
+	private sealed partial class ChannelForm
 	{
-		public SettingsView hxv = null!;
+		public SettingsView view = null!;
 
 		public string channel = null!;
 
@@ -29,17 +29,17 @@ public sealed partial class SettingsView : CabinetPage
 
 		public async Task Save()
 		{
-			await hxv.Write(HttpMethod.Put, "messaging/settings/" + channel, new { phone = phone.Text.Trim(), enabled = enabled.IsChecked == true, acceptsAssistantMessages = assistant?.IsChecked == true });
+			await view.Write(HttpMethod.Put, "messaging/settings/" + channel, new { phone = phone.Text.Trim(), enabled = enabled.IsChecked == true, acceptsAssistantMessages = assistant?.IsChecked == true });
 			// Cleared only after the write succeeds; a failed save leaves the view dirty.
-			hxv.Dirty = false;
+			view.Dirty = false;
 			// Reloads messaging settings so the screen reflects what the server stored.
-			await hxv.Messaging();
-			hxv.SetNotice(NativeLanguage.Text("Canal enregistré."));
+			await view.Messaging();
+			view.SetNotice(NativeLanguage.Text("Canal enregistré."));
 		}
 
-		internal sealed partial class adw
+		internal sealed partial class SmsVerification
 		{
-			public adv hxy = null!;
+			public ChannelForm channelForm = null!;
 
 			public string action = null!;
 
@@ -49,43 +49,43 @@ public sealed partial class SettingsView : CabinetPage
 			{
 				// Verification targets the saved number, so unsaved edits would verify a number
 				// the server does not hold.
-				Require(!hxy.hxv.Dirty, NativeLanguage.Text("Enregistrez d’abord vos modifications."));
-				DayRow result = new(await hxy.hxv.Write(HttpMethod.Post, "messaging/sms/" + action, new { target = hxy.phone.Text.Trim(), code = code }));
+				Require(!channelForm.view.Dirty, NativeLanguage.Text("Enregistrez d’abord vos modifications."));
+				DayRow result = new(await channelForm.view.Write(HttpMethod.Post, "messaging/sms/" + action, new { target = channelForm.phone.Text.Trim(), code = code }));
 				// The response carries the updated channel state, which rebuilds this channel's
 				// display.
-				hxy.hxv.Sender(hxy.channel, hxy.name, result.Child("channels").Child(hxy.channel));
+				channelForm.view.Sender(channelForm.channel, channelForm.name, result.Child("channels").Child(channelForm.channel));
 			}
 		}
 	}
 
-	private sealed class adx
+	private sealed class VerificationSteps
 	{
-		public adv hya = null!;
+		public ChannelForm channelForm = null!;
 
 		public Action<string, string?> request = null!;
 
-		public void hyb()
+		public void SendCode()
 		{
 			request("verification/send", null);
 		}
 
-		public void hyc()
+		public void RefreshApproval()
 		{
 			request("approval/refresh", null);
 		}
 	}
 
-	private sealed class ady
+	private sealed class CodeConfirmation
 	{
-		public adx hyd = null!;
+		public VerificationSteps steps = null!;
 
-		public adv hye = null!;
+		public ChannelForm channelForm = null!;
 
 		public TextBox code = null!;
 
-		public void hyf()
+		public void ConfirmCode()
 		{
-			hyd.request("verification/confirm", code.Text.Trim());
+			steps.request("verification/confirm", code.Text.Trim());
 		}
 	}
 

@@ -267,13 +267,13 @@ namespace CyteRel.Native
         private void Editor(string title, string description, Action<string, string> request, Func<Task> save, FrameworkElement content)
         {
             Editor(title, description, null, save, new KeyValuePair<string, Action>[0], content);
-            var steps = new adx { request = request };
+            var steps = new VerificationSteps { request = request };
             var card = Card(Body, NativeLanguage.Text("Vérification du numéro"));
-            Button(card, NativeLanguage.Text("Envoyer le code de vérification"), steps.hyb, false, true);
-            var confirm = new ady { hyd = steps, code = Input(card, NativeLanguage.Text("Code reçu")) };
+            Button(card, NativeLanguage.Text("Envoyer le code de vérification"), steps.SendCode, false, true);
+            var confirm = new CodeConfirmation { steps = steps, code = Input(card, NativeLanguage.Text("Code reçu")) };
             confirm.code.FlowDirection = FlowDirection.LeftToRight;
-            Button(card, NativeLanguage.Text("Confirmer le code"), confirm.hyf, false, true);
-            Button(card, NativeLanguage.Text("Actualiser l’approbation"), steps.hyc, false, true);
+            Button(card, NativeLanguage.Text("Confirmer le code"), confirm.ConfirmCode, false, true);
+            Button(card, NativeLanguage.Text("Actualiser l’approbation"), steps.RefreshApproval, false, true);
         }
 
         private bool Confirm(string question)
