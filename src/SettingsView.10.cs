@@ -92,7 +92,7 @@ public sealed partial class SettingsView : CabinetPage
 	/// <summary>
 	/// A stored configuration is sent back wrapped in "value", the shape in which it is read.
 	/// </summary>
-	private sealed class qy<T>(T value)
+	private sealed class ValueEnvelope<T>(T value)
 	{
 		public T value { get; } = value;
 	}

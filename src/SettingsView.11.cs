@@ -287,8 +287,8 @@ namespace CyteRel.Native
                 }
                 if (family.method == "PUT")
                 {
-                    // The PUT body is wrapped in qy, while the POST body is sent as is.
-                    await Write(HttpMethod.Put, path, new qy<Dictionary<string, object>>(body));
+                    // The PUT body is wrapped in ValueEnvelope, while the POST body is sent as is.
+                    await Write(HttpMethod.Put, path, new ValueEnvelope<Dictionary<string, object>>(body));
                 }
                 else
                 {

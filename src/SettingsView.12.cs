@@ -186,7 +186,7 @@ namespace CyteRel.Native
             if (canEdit) Save(Actions, async () =>
             {
                 var body = resolved();
-                if (family.method == "PUT") await Write(HttpMethod.Put, path, new qy<Dictionary<string, object>>(body));
+                if (family.method == "PUT") await Write(HttpMethod.Put, path, new ValueEnvelope<Dictionary<string, object>>(body));
                 else
                 {
                     // A POST names the variant in the body, because the query part of the path is
@@ -240,7 +240,7 @@ namespace CyteRel.Native
             // The stored value is replaced by the merged set as an array; unrelated keys in the
             // catalog record are written back unchanged.
             catalog["disabled"] = stored.ToArray();
-            await Write(HttpMethod.Put, "practice-configurations/patient-document-catalog", new qy<Dictionary<string, object>>(catalog));
+            await Write(HttpMethod.Put, "practice-configurations/patient-document-catalog", new ValueEnvelope<Dictionary<string, object>>(catalog));
             // Reloads the catalog screen so its disabled set matches what was just saved.
             Dirty = false;
             await DocumentCatalogSettings();
