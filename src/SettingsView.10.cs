@@ -201,7 +201,7 @@ public sealed partial class SettingsView : CabinetPage
 		SetNotice(NativeLanguage.Text("Configuration exportée."));
 	}
 
-	private sealed partial class aek
+	private sealed partial class DocumentStudioState
 	{
 		public StudioFamily family = null!;
 
@@ -265,18 +265,18 @@ public sealed partial class SettingsView : CabinetPage
 
 		public Dictionary<string, IdentityColorPicker> inputs = null!;
 
-		public SettingsView ibd = null!;
+		public SettingsView view = null!;
 
 		public string kind = null!;
 
 		public string variant = null!;
 
-		public bool ibf(Dictionary<string, string> r)
+		public bool MatchesKind(Dictionary<string, string> r)
 		{
 			return r["kind"] == kind;
 		}
 
-		public void ibg()
+		public void UpdatePageNavigation()
 		{
 			int pages = page.DocumentPaginator.PageCount;
 			// Page numbers are zero-based, so the first page shows as "1 / n".
@@ -287,19 +287,19 @@ public sealed partial class SettingsView : CabinetPage
 			this.pages.Visibility = DashboardView.Show(pages > 1);
 		}
 
-		public void ibh()
+		public void ShowPreviousPage()
 		{
 			page.PageNumber--;
 			updatePages();
 		}
 
-		public void ibi()
+		public void ShowNextPage()
 		{
 			page.PageNumber++;
 			updatePages();
 		}
 
-		public void ibj()
+		public void FitPreviewLayout()
 		{
 			// Side-by-side layout needs at least 680 pixels of width and the preview not enlarged;
 			// otherwise the preview stacks in the single first column.
@@ -319,26 +319,26 @@ public sealed partial class SettingsView : CabinetPage
 			plate.MaxHeight = enlarged ? double.PositiveInfinity : 510;
 		}
 
-		public void ibk(object o, SizeChangedEventArgs e)
+		public void LayoutSizeChanged(object o, SizeChangedEventArgs e)
 		{
 			fitPreview();
 		}
 
-		public void ibl()
+		public void TogglePreviewSize()
 		{
 			enlarged = !enlarged;
 			previewSize.Content = NativeLanguage.Text(enlarged ? "Afficher côte à côte" : "Agrandir l’aperçu");
 			fitPreview();
 		}
 
-		public Dictionary<string, object> ibm()
+		public Dictionary<string, object> ResolveValues()
 		{
 			// The general family edits the stored values directly; other families show the draft
 			// merged with defaults through the template field.
 			return general ? draft : DocumentStudio.Resolve(draft, defaults, family.templateField);
 		}
 
-		public void ibn()
+		public void RefreshPreview()
 		{
 			FlowDocument document = StudioPaper.Example(kind, family, variant, resolved());
 			page.Width = document.PageWidth;
@@ -359,15 +359,15 @@ public sealed partial class SettingsView : CabinetPage
 		/// Every edit records its key, marks the view dirty and redraws the preview, so export and
 		/// verification are blocked until saved.
 		/// </summary>
-		public void ibo(string key, object? value)
+		public void UpdateValue(string key, object? value)
 		{
 			DocumentStudio.Set(draft, key, value);
 			changed.Add(key);
-			ibd.Dirty = true;
+			view.Dirty = true;
 			refresh();
 		}
 
-		public void ibp(string selected)
+		public void ShowTab(string selected)
 		{
 			foreach (var entry in sections)
 			{

@@ -36,13 +36,13 @@ namespace CyteRel.Native
             var baseline = DocumentStudio.Map(draft);
             bool canEdit = Can(invoice ? "BILLING_MANAGE" : "PRACTICE_MANAGE");
             // The studio's state, which its handlers below share.
-            var studio = new aek { ibd = this, kind = kind, variant = variant, family = family, path = path, general = general, defaults = defaults, draft = draft, baseline = baseline };
+            var studio = new DocumentStudioState { view = this, kind = kind, variant = variant, family = family, path = path, general = general, defaults = defaults, draft = draft, baseline = baseline };
 
             Screen(NativeLanguage.Text(family.title), Documents, NativeLanguage.Text("Centre de documents"));
             if (family.seeds.Count > 1)
             {
                 var variants = new WrapPanel(); Body.Children.Add(variants);
-                foreach (var item in DocumentStudio.Catalog.Where(studio.ibf))
+                foreach (var item in DocumentStudio.Catalog.Where(studio.MatchesKind))
                 {
                     string key = item["variant"];
                     // The selected variant is drawn as active and made non-clickable so it cannot
@@ -73,32 +73,32 @@ namespace CyteRel.Native
             pageCount.VerticalAlignment = VerticalAlignment.Center;
             // The pager, the layout and the preview are the studio's handlers; previous and next
             // exist before refresh first calls updatePages.
-            studio.updatePages = studio.ibg;
-            studio.previous = Button(pages, NativeLanguage.Text("Précédente"), studio.ibh, false, true);
+            studio.updatePages = studio.UpdatePageNavigation;
+            studio.previous = Button(pages, NativeLanguage.Text("Précédente"), studio.ShowPreviousPage, false, true);
             pages.Children.Add(pageCount);
-            studio.next = Button(pages, NativeLanguage.Text("Suivante"), studio.ibi, false, true);
+            studio.next = Button(pages, NativeLanguage.Text("Suivante"), studio.ShowNextPage, false, true);
             previewCard.Children.Add(pages);
 
             studio.enlarged = kind == "odontogram";
-            studio.fitPreview = studio.ibj;
-            layout.SizeChanged += studio.ibk;
-            studio.previewSize = Button(Actions, NativeLanguage.Text(studio.enlarged ? "Afficher côte à côte" : "Agrandir l’aperçu"), studio.ibl);
+            studio.fitPreview = studio.FitPreviewLayout;
+            layout.SizeChanged += studio.LayoutSizeChanged;
+            studio.previewSize = Button(Actions, NativeLanguage.Text(studio.enlarged ? "Afficher côte à côte" : "Agrandir l’aperçu"), studio.TogglePreviewSize);
             studio.fitPreview();
 
             // The preview renders resolved(): the draft, resolved against the practice defaults
             // for every document but the general one; each edit records its key, marks the page
             // dirty and redraws the preview.
             var changed = studio.changed = new HashSet<string>();
-            Func<Dictionary<string, object>> resolved = studio.resolved = studio.ibm;
-            Action refresh = studio.refresh = studio.ibn;
-            Action<string, object> update = studio.update = studio.ibo;
+            Func<Dictionary<string, object>> resolved = studio.resolved = studio.ResolveValues;
+            Action refresh = studio.refresh = studio.RefreshPreview;
+            Action<string, object> update = studio.update = studio.UpdateValue;
 
             // The template already stored is the gallery's starting selection, with "modern" as
             // fallback.
             string current = DocumentStudio.Text(resolved(), family.templateField, "modern");
             var tabs = studio.tabs = new WrapPanel(); edit.Children.Add(tabs);
             var sections = studio.sections = new Dictionary<string, FrameworkElement>();
-            Action<string> switchTab = studio.switchTab = studio.ibp;
+            Action<string> switchTab = studio.switchTab = studio.ShowTab;
             // A tab shows or hides the whole card around its panel.
             Action<string, StackPanel> addTab = (title, panel) => { sections[title] = (FrameworkElement)panel.Parent; var button = Button(tabs, NativeLanguage.Text(title), () => switchTab(title), false, true); button.FontWeight = FontWeights.SemiBold; };
             var style = studio.style = Card(edit, NativeLanguage.Text(general ? "Thème général" : "Modèle"));
