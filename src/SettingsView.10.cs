@@ -13,9 +13,9 @@ using Microsoft.Win32;
 
 public sealed partial class SettingsView : CabinetPage
 {
-	private sealed partial class adv
+	private sealed partial class ChannelForm
 	{
-		public SettingsView hxv = null!;
+		public SettingsView view = null!;
 
 		public string channel = null!;
 
@@ -29,17 +29,17 @@ public sealed partial class SettingsView : CabinetPage
 
 		public async Task Save()
 		{
-			await hxv.Write(HttpMethod.Put, "messaging/settings/" + channel, new { phone = phone.Text.Trim(), enabled = enabled.IsChecked == true, acceptsAssistantMessages = assistant?.IsChecked == true });
+			await view.Write(HttpMethod.Put, "messaging/settings/" + channel, new { phone = phone.Text.Trim(), enabled = enabled.IsChecked == true, acceptsAssistantMessages = assistant?.IsChecked == true });
 			// Cleared only after the write succeeds; a failed save leaves the view dirty.
-			hxv.Dirty = false;
+			view.Dirty = false;
 			// Reloads messaging settings so the screen reflects what the server stored.
-			await hxv.Messaging();
-			hxv.SetNotice(NativeLanguage.Text("Canal enregistré."));
+			await view.Messaging();
+			view.SetNotice(NativeLanguage.Text("Canal enregistré."));
 		}
 
-		internal sealed partial class adw
+		internal sealed partial class SmsVerification
 		{
-			public adv hxy = null!;
+			public ChannelForm channelForm = null!;
 
 			public string action = null!;
 
@@ -49,50 +49,50 @@ public sealed partial class SettingsView : CabinetPage
 			{
 				// Verification targets the saved number, so unsaved edits would verify a number
 				// the server does not hold.
-				Require(!hxy.hxv.Dirty, NativeLanguage.Text("Enregistrez d’abord vos modifications."));
-				DayRow result = new(await hxy.hxv.Write(HttpMethod.Post, "messaging/sms/" + action, new { target = hxy.phone.Text.Trim(), code = code }));
+				Require(!channelForm.view.Dirty, NativeLanguage.Text("Enregistrez d’abord vos modifications."));
+				DayRow result = new(await channelForm.view.Write(HttpMethod.Post, "messaging/sms/" + action, new { target = channelForm.phone.Text.Trim(), code = code }));
 				// The response carries the updated channel state, which rebuilds this channel's
 				// display.
-				hxy.hxv.Sender(hxy.channel, hxy.name, result.Child("channels").Child(hxy.channel));
+				channelForm.view.Sender(channelForm.channel, channelForm.name, result.Child("channels").Child(channelForm.channel));
 			}
 		}
 	}
 
-	private sealed class adx
+	private sealed class VerificationSteps
 	{
-		public adv hya = null!;
+		public ChannelForm channelForm = null!;
 
 		public Action<string, string?> request = null!;
 
-		public void hyb()
+		public void SendCode()
 		{
 			request("verification/send", null);
 		}
 
-		public void hyc()
+		public void RefreshApproval()
 		{
 			request("approval/refresh", null);
 		}
 	}
 
-	private sealed class ady
+	private sealed class CodeConfirmation
 	{
-		public adx hyd = null!;
+		public VerificationSteps steps = null!;
 
-		public adv hye = null!;
+		public ChannelForm channelForm = null!;
 
 		public TextBox code = null!;
 
-		public void hyf()
+		public void ConfirmCode()
 		{
-			hyd.request("verification/confirm", code.Text.Trim());
+			steps.request("verification/confirm", code.Text.Trim());
 		}
 	}
 
 	/// <summary>
 	/// A stored configuration is sent back wrapped in "value", the shape in which it is read.
 	/// </summary>
-	private sealed class qy<T>(T value)
+	private sealed class ValueEnvelope<T>(T value)
 	{
 		public T value { get; } = value;
 	}
@@ -201,7 +201,7 @@ public sealed partial class SettingsView : CabinetPage
 		SetNotice(NativeLanguage.Text("Configuration exportée."));
 	}
 
-	private sealed partial class aek
+	private sealed partial class DocumentStudioState
 	{
 		public StudioFamily family = null!;
 
@@ -265,18 +265,18 @@ public sealed partial class SettingsView : CabinetPage
 
 		public Dictionary<string, IdentityColorPicker> inputs = null!;
 
-		public SettingsView ibd = null!;
+		public SettingsView view = null!;
 
 		public string kind = null!;
 
 		public string variant = null!;
 
-		public bool ibf(Dictionary<string, string> r)
+		public bool MatchesKind(Dictionary<string, string> r)
 		{
 			return r["kind"] == kind;
 		}
 
-		public void ibg()
+		public void UpdatePageNavigation()
 		{
 			int pages = page.DocumentPaginator.PageCount;
 			// Page numbers are zero-based, so the first page shows as "1 / n".
@@ -287,19 +287,19 @@ public sealed partial class SettingsView : CabinetPage
 			this.pages.Visibility = DashboardView.Show(pages > 1);
 		}
 
-		public void ibh()
+		public void ShowPreviousPage()
 		{
 			page.PageNumber--;
 			updatePages();
 		}
 
-		public void ibi()
+		public void ShowNextPage()
 		{
 			page.PageNumber++;
 			updatePages();
 		}
 
-		public void ibj()
+		public void FitPreviewLayout()
 		{
 			// Side-by-side layout needs at least 680 pixels of width and the preview not enlarged;
 			// otherwise the preview stacks in the single first column.
@@ -319,26 +319,26 @@ public sealed partial class SettingsView : CabinetPage
 			plate.MaxHeight = enlarged ? double.PositiveInfinity : 510;
 		}
 
-		public void ibk(object o, SizeChangedEventArgs e)
+		public void LayoutSizeChanged(object o, SizeChangedEventArgs e)
 		{
 			fitPreview();
 		}
 
-		public void ibl()
+		public void TogglePreviewSize()
 		{
 			enlarged = !enlarged;
 			previewSize.Content = NativeLanguage.Text(enlarged ? "Afficher côte à côte" : "Agrandir l’aperçu");
 			fitPreview();
 		}
 
-		public Dictionary<string, object> ibm()
+		public Dictionary<string, object> ResolveValues()
 		{
 			// The general family edits the stored values directly; other families show the draft
 			// merged with defaults through the template field.
 			return general ? draft : DocumentStudio.Resolve(draft, defaults, family.templateField);
 		}
 
-		public void ibn()
+		public void RefreshPreview()
 		{
 			FlowDocument document = StudioPaper.Example(kind, family, variant, resolved());
 			page.Width = document.PageWidth;
@@ -359,15 +359,15 @@ public sealed partial class SettingsView : CabinetPage
 		/// Every edit records its key, marks the view dirty and redraws the preview, so export and
 		/// verification are blocked until saved.
 		/// </summary>
-		public void ibo(string key, object? value)
+		public void UpdateValue(string key, object? value)
 		{
 			DocumentStudio.Set(draft, key, value);
 			changed.Add(key);
-			ibd.Dirty = true;
+			view.Dirty = true;
 			refresh();
 		}
 
-		public void ibp(string selected)
+		public void ShowTab(string selected)
 		{
 			foreach (var entry in sections)
 			{
