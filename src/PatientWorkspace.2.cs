@@ -122,7 +122,7 @@ namespace CyteRel.Native
         /// The patient's open treatment plans are offered; the consent form then reopens with the
         /// chosen plan's context, so an interventionId is present.
         /// </summary>
-        internal void ChooseConsentPlan(Func<Task> refresh) { RunSheet(NativeLanguage.Text("Choisir le plan de traitement"), new cx { cqr = this, refresh = refresh }.cqt, false); }
+        internal void ChooseConsentPlan(Func<Task> refresh) { RunSheet(NativeLanguage.Text("Choisir le plan de traitement"), new ConsentPlanPicker { workspace = this, refresh = refresh }.BuildForm, false); }
         static void ClinicalField(StackPanel panel, string label, string value) { if (!string.IsNullOrWhiteSpace(value)) panel.Children.Add(Text(label + " · " + value, 14, false)); }
         static Wpf.FlowDocument ConsentPaper(string patient, DayRow payload, DayRow entry)
         {

@@ -10,32 +10,32 @@ using System.Windows.Media.Imaging;
 
 namespace CyteRel.Native {
     public partial class PatientWorkspace {
-        private sealed partial class cp {
-            public async void cpg() {
+        private sealed partial class ClinicalListScope {
+            public async void Retry() {
                 await refresh();
             }
         }
 
         /// <summary>The state of one clinical entry list: where it is drawn, what it lists and how it reloads.</summary>
-        private sealed partial class cp {
+        private sealed partial class ClinicalListScope {
             public StackPanel panel;
             public string filter;
             public IDictionary<string,object> context;
             public bool readOnly;
-            public PatientWorkspace cpd;
+            public PatientWorkspace workspace;
             public CancellationToken token;
             public string path;
             public Func<Task> refresh;
 
-            public Task cpe() {
-                return cpd.LoadClinicalEntries(panel,filter,context,readOnly,false);
+            public Task Reload() {
+                return workspace.LoadClinicalEntries(panel,filter,context,readOnly,false);
             }
 
             /// <summary>
             /// "consent" lists consents and "documents" prescriptions and consents; any other filter
             /// lists every entry. With a context, only the entries tied to it are kept.
             /// </summary>
-            public bool cpf(DayRow entry) {
+            public bool PassesFilter(DayRow entry) {
                 string type=entry.Text("type");
                 if(filter=="consent"&&type!="consent")return false;
                 if(filter=="documents"&&type!="prescription"&&type!="consent")return false;
@@ -45,12 +45,12 @@ namespace CyteRel.Native {
         }
 
         // Text parts are kept only when they have something to show.
-        static readonly Func<string,bool> arw=value=>!string.IsNullOrWhiteSpace(value), arx=arw, arz=arw, asa=arw;
+        static readonly Func<string,bool> NotBlank=value=>!string.IsNullOrWhiteSpace(value), KeepTitlePart=NotBlank, KeepCardPart=NotBlank, KeepHeaderPart=NotBlank;
         // A thumbnail that meets an expired session reports it like any other part of the record.
-        Action ary { get { return ()=>Fail(new UnauthorizedAccessException()); } }
+        Action ReportExpiredSession { get { return ()=>Fail(new UnauthorizedAccessException()); } }
 
         private sealed class ClinicalEntryScope {
-            public cp clinical;
+            public ClinicalListScope clinical;
             public DayRow entry;
             public DayRow payload;
             public string type;
@@ -58,39 +58,39 @@ namespace CyteRel.Native {
             public string title;
 
             public void ShowPrescription() {
-                clinical.cpd.OpenPrescription(payload.Text("medication"), payload.Text("instructions"), entry,clinical.token, null);
+                clinical.workspace.OpenPrescription(payload.Text("medication"), payload.Text("instructions"), entry,clinical.token, null);
             }
 
             public void ShowDetails() {
-                clinical.cpd.Present(title, details);
+                clinical.workspace.Present(title, details);
             }
 
             public void ConfirmFinalize() {
                 var form=new StackPanel();
                 form.Children.Add(Text(NativeLanguage.Text("Après validation, cette pièce clinique est figée."),14));
-                clinical.cpd.Submit(form,NativeLanguage.Text("Confirmer la validation"),FinalizeEntry,AfterFinalize);
-                clinical.cpd.Present(NativeLanguage.Text("Valider la pièce clinique"),form);
+                clinical.workspace.Submit(form,NativeLanguage.Text("Confirmer la validation"),FinalizeEntry,AfterFinalize);
+                clinical.workspace.Present(NativeLanguage.Text("Valider la pièce clinique"),form);
             }
 
             async Task FinalizeEntry() {
-                await clinical.cpd.api.DashboardWriteAsync(HttpMethod.Post,clinical.path+"/"+Uri.EscapeDataString(entry.Id)+"/finalize",new { },clinical.token);
+                await clinical.workspace.api.DashboardWriteAsync(HttpMethod.Post,clinical.path+"/"+Uri.EscapeDataString(entry.Id)+"/finalize",new { },clinical.token);
             }
 
             async void AfterFinalize() {
-                clinical.cpd.Dismiss();
+                clinical.workspace.Dismiss();
                 // The first Dismiss closes the confirmation sheet; if the details sheet is then
                 // showing, it is closed as well so it does not keep stale, pre-finalization
                 // content.
-                if(ReferenceEquals(clinical.cpd.SheetContent.Content,details))clinical.cpd.Dismiss();
+                if(ReferenceEquals(clinical.workspace.SheetContent.Content,details))clinical.workspace.Dismiss();
                 // Reloading with changed set to true invalidates the other document list, so both
                 // views pick up the finalized state.
-                await clinical.cpd.LoadClinicalEntries(clinical.panel,clinical.filter,clinical.context,clinical.readOnly,true);
+                await clinical.workspace.LoadClinicalEntries(clinical.panel,clinical.filter,clinical.context,clinical.readOnly,true);
             }
         }
 
         private sealed class ThumbnailScope {
             public ClinicalEntryScope entryScope;
-            public cp clinical;
+            public ClinicalListScope clinical;
             public string patient;
 
             /// <summary>
@@ -107,12 +107,12 @@ namespace CyteRel.Native {
         }
 
         internal async Task LoadClinicalEntries(StackPanel panel,string filter,IDictionary<string,object> context,bool readOnly,bool changed=false) {
-            var scope=new cp();
+            var scope=new ClinicalListScope();
             scope.panel=panel;
             scope.filter=filter;
             scope.context=context;
             scope.readOnly=readOnly;
-            scope.cpd=this;
+            scope.workspace=this;
             // Without clinical management rights the panel is left untouched, including any
             // previous content.
             if(!access.Can("CLINICAL_MANAGE"))return;
@@ -121,7 +121,7 @@ namespace CyteRel.Native {
             }
             scope.token=lifetime.Token;
             scope.path="patients/"+Uri.EscapeDataString(patientId)+"/clinical";
-            scope.refresh=scope.cpe;
+            scope.refresh=scope.Reload;
             scope.panel.Children.Clear();
             scope.panel.Children.Add(Text(NativeLanguage.Text("Chargement…"),14));
             try {
@@ -132,9 +132,9 @@ namespace CyteRel.Native {
                 // results.
                 scope.token.ThrowIfCancellationRequested();
                 scope.panel.Children.Clear();
-                // The empty message below is chosen from the unfiltered count after cpf, so an
+                // The empty message below is chosen from the unfiltered count after PassesFilter, so an
                 // empty filter result still shows the message that matches the current filter.
-                List<DayRow> entries=DayRow.List(response.Get("items")).Where(scope.cpf).ToList();
+                List<DayRow> entries=DayRow.List(response.Get("items")).Where(scope.PassesFilter).ToList();
                 if(entries.Count == 0) {
                     scope.panel.Children.Add(Text(scope.filter == "consent" ? NativeLanguage.Text("Aucun consentement associé à ce plan.") : (scope.filter == "documents" ? NativeLanguage.Text("Aucune ordonnance ni aucun consentement enregistré.") : NativeLanguage.Text("Aucun acte clinique enregistré.")), 14));
                 }
@@ -166,33 +166,33 @@ namespace CyteRel.Native {
                         "diagnosis",
                         "title"
                     };
-                    // The label comes from the first of these payload keys that passes arw, so a
+                    // The label comes from the first of these payload keys that passes NotBlank, so a
                     // prescription's medication takes priority over a plan title.
-                    string label=keys.Select(entryScope.payload.Text).FirstOrDefault(arw);
+                    string label=keys.Select(entryScope.payload.Text).FirstOrDefault(NotBlank);
                     entryScope.details=new StackPanel {
                         Margin=new Thickness(12,4,0,10)
                     };
                     string date=PatientPaneControls.Date(entryScope.entry.Text("occurredAt"), NativeLanguage.Culture);
-                    entryScope.title=string.Join(" · ", new string[]{EntryName(entryScope.type),label}.Where(arx));
+                    entryScope.title=string.Join(" · ", new string[]{EntryName(entryScope.type),label}.Where(KeepTitlePart));
                     Action open=entryScope.ShowPrescription;
                     if(documents != null) {
                         var thumbnail=new ThumbnailScope();
                         thumbnail.entryScope=entryScope;
                         thumbnail.clinical=scope;
                         thumbnail.patient=PatientName.Text;
-                        var preview=new PatientFileThumbnail(thumbnail.Render, scope.token, ary);
+                        var preview=new PatientFileThumbnail(thumbnail.Render, scope.token, ReportExpiredSession);
                         var card=new StackPanel();
                         Action details=entryScope.ShowDetails;
                         // In card mode a prescription card opens the prescription itself, and a
                         // separate button gives access to its details; other cards open their
                         // details directly.
-                        card.Children.Add(PatientFilesPane.DocumentCard(entryScope.title,string.Join(" · ",new string[]{date,status}.Where(arz)),preview,entryScope.type == "prescription" ? open : details));
+                        card.Children.Add(PatientFilesPane.DocumentCard(entryScope.title,string.Join(" · ",new string[]{date,status}.Where(KeepCardPart)),preview,entryScope.type == "prescription" ? open : details));
                         if(entryScope.type == "prescription")
                             card.Children.Add(ActionButton(NativeLanguage.Text("Détails de l’ordonnance"),details));
                         documents.Children.Add(card);
                     } else {
                         var expander=new Expander();
-                        expander.Header=Text(string.Join("  ·  ",new string[]{entryScope.title,date,status}.Where(asa)),15,true);
+                        expander.Header=Text(string.Join("  ·  ",new string[]{entryScope.title,date,status}.Where(KeepHeaderPart)),15,true);
                         expander.Content=entryScope.details;
                         if(entryScope.type == "prescription") {
                             var row=new DockPanel {
@@ -269,21 +269,21 @@ namespace CyteRel.Native {
                 if(!scope.token.IsCancellationRequested) {
                     scope.panel.Children.Clear();
                     scope.panel.Children.Add(Text(NativeLanguage.Text("L’historique clinique est indisponible."),14));
-                    scope.panel.Children.Add(ActionButton(NativeLanguage.Text("Réessayer"),scope.cpg));
+                    scope.panel.Children.Add(ActionButton(NativeLanguage.Text("Réessayer"),scope.Retry));
                 }
             }
         }
 
-        private sealed class cx {
-            public PatientWorkspace cqr;
+        private sealed class ConsentPlanPicker {
+            public PatientWorkspace workspace;
             public Func<Task> refresh;
 
-            public async Task cqt(StackPanel form,CancellationToken token) {
+            public async Task BuildForm(StackPanel form,CancellationToken token) {
                 var choice=new PlanChoice();
                 choice.scope=this;
                 // Only plans accepted by CanAddConsent are offered; the list comes from the
                 // patient's interventions.
-                var plans=ListOf(await cqr.api.DashboardReadAsync(cqr.PatientPath("interventions"),token));
+                var plans=ListOf(await workspace.api.DashboardReadAsync(workspace.PatientPath("interventions"),token));
                 token.ThrowIfCancellationRequested();
                 var options=new StackPanel();
                 form.Children.Add(options);
@@ -311,21 +311,21 @@ namespace CyteRel.Native {
             }
 
             internal sealed class PlanChoice {
-                public cx scope;
+                public ConsentPlanPicker scope;
                 public IDictionary<string,object> selected;
                 public Button next;
 
                 public void Continue () {
                     // The picker sheet is dismissed before the consent writer opens, so the two
                     // sheets never stack.
-                    this.scope.cqr.Dismiss();
-                    this.scope.cqr.WriteClinicalDocument("consent", this.selected, this.scope.refresh);
+                    this.scope.workspace.Dismiss();
+                    this.scope.workspace.WriteClinicalDocument("consent", this.selected, this.scope.refresh);
                 }
             }
 
             internal sealed class PlanOption {
                 public PlanChoice choice;
-                public cx scope;
+                public ConsentPlanPicker scope;
                 public IDictionary<string, object> plan;
 
                 public void OnChecked (object sender, RoutedEventArgs e) {
