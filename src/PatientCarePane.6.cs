@@ -191,7 +191,7 @@ namespace CyteRel.Native
             }
         }
 
-        private sealed partial class mj
+        private sealed partial class StockUsageForm
         {
             public TextBox term;
             public ComboBox picker;
@@ -215,9 +215,9 @@ namespace CyteRel.Native
             }
         }
 
-        private sealed partial class lp
+        private sealed partial class PlanStepEditor
         {
-            public PatientCarePane eji;
+            public PatientCarePane pane;
             public IDictionary<string, object> @record, pending, step;
             public TextBox title, note, duration;
             public CheckBox linkChart;
@@ -227,8 +227,8 @@ namespace CyteRel.Native
 
             public async Task SaveStepAsync()
             {
-                lq save = new lq();
-                save.ejk = this;
+                StepSave save = new StepSave();
+                save.editor = this;
                 PatientCarePane.Require(!string.IsNullOrWhiteSpace(title.Text), NativeLanguage.Text("Indiquez le nom de la séance."));
                 save.minutes = 0;
                 if (duration != null && duration.Text.Trim() != "")
@@ -243,7 +243,7 @@ namespace CyteRel.Native
                 {
                     // The chart link is resolved before the save, so a missing saved chart version
                     // aborts with a message and nothing is written.
-                    object latest = await eji.Read("patient/" + Uri.EscapeDataString(eji.patientId) + "/odontogram/latest");
+                    object latest = await pane.Read("patient/" + Uri.EscapeDataString(pane.patientId) + "/odontogram/latest");
                     save.linked = PatientCarePane.Map(latest);
                     PatientCarePane.Require(PatientCarePane.Str(save.linked, "id") != "", NativeLanguage.Text("Enregistrez d’abord une version dans l’onglet Odontogramme."));
                 }
@@ -251,35 +251,35 @@ namespace CyteRel.Native
                 // New steps get a fresh id here, outside ApplyStep, so the same id is used if
                 // SaveRecord applies the change more than once.
                 save.stepId = step == null ? Guid.NewGuid().ToString() : PatientCarePane.Str(step, "id");
-                await eji.Change(new Func<Task>(save.SaveStep), null);
-                eji.drafts.Remove(key + "-title");
-                eji.drafts.Remove(key + "-note");
+                await pane.Change(new Func<Task>(save.SaveStep), null);
+                pane.drafts.Remove(key + "-title");
+                pane.drafts.Remove(key + "-note");
             }
 
-            internal sealed partial class lq
+            internal sealed partial class StepSave
             {
-                public lp ejk;
+                public PlanStepEditor editor;
                 public int minutes;
                 public IDictionary<string, object> linked;
                 public string stepId;
 
                 public Task SaveStep()
                 {
-                    return ejk.eji.SaveRecord(ejk.record, new Action<IDictionary<string, object>>(ApplyStep));
+                    return editor.pane.SaveRecord(editor.record, new Action<IDictionary<string, object>>(ApplyStep));
                 }
 
                 public void ApplyStep(IDictionary<string, object> r)
                 {
                     // Planned sessions and performed steps live in separate lists on the record;
                     // the same upsert below works on either.
-                    string a = ejk.planning ? "plannedSessions" : "steps";
+                    string a = editor.planning ? "plannedSessions" : "steps";
                     List<IDictionary<string, object>> b = PatientCarePane.Rows(PatientCarePane.Get(r, a));
                     // Editing starts from a copy of the existing step so fields this form does not
                     // manage are kept.
-                    Dictionary<string, object> c = ejk.step != null ? new Dictionary<string, object>(ejk.step) : new Dictionary<string, object> { { "id", stepId } };
-                    c["title"] = ejk.title.Text.Trim();
-                    c["description"] = ejk.note.Text.Trim();
-                    if (!ejk.planning)
+                    Dictionary<string, object> c = editor.step != null ? new Dictionary<string, object>(editor.step) : new Dictionary<string, object> { { "id", stepId } };
+                    c["title"] = editor.title.Text.Trim();
+                    c["description"] = editor.note.Text.Trim();
+                    if (!editor.planning)
                     {
                         if (minutes > 0)
                         {
@@ -298,25 +298,25 @@ namespace CyteRel.Native
                     }
 
                     // Planned entries get no duration or chart link; performed entries get them.
-                    if (ejk.planning)
+                    if (editor.planning)
                     {
                         c["status"] = "prévue";
-                        DateTime? d = ejk.date.SelectedDate;
+                        DateTime? d = editor.date.SelectedDate;
                         if (d.HasValue)
                         {
-                            c["scheduledAt"] = ejk.date.SelectedDate.Value.ToString("yyyy-MM-dd");
+                            c["scheduledAt"] = editor.date.SelectedDate.Value.ToString("yyyy-MM-dd");
                         }
                     }
-                    else if (ejk.step == null)
+                    else if (editor.step == null)
                     {
                         c["date"] = DateTime.UtcNow.ToString("o");
                         c["quantity"] = 1;
-                        if (ejk.pending != null)
+                        if (editor.pending != null)
                         {
-                            c["plannedSessionId"] = PatientCarePane.Str(ejk.pending, "id");
-                            if (PatientCarePane.Str(ejk.pending, "appointmentId") != "")
+                            c["plannedSessionId"] = PatientCarePane.Str(editor.pending, "id");
+                            if (PatientCarePane.Str(editor.pending, "appointmentId") != "")
                             {
-                                c["appointmentId"] = PatientCarePane.Str(ejk.pending, "appointmentId");
+                                c["appointmentId"] = PatientCarePane.Str(editor.pending, "appointmentId");
                             }
 
                             List<IDictionary<string, object>> l = PatientCarePane.Rows(PatientCarePane.Get(r, "plannedSessions"));
@@ -324,7 +324,7 @@ namespace CyteRel.Native
                             // so the original row dictionaries are not mutated.
                             r["plannedSessions"] = l.Select<IDictionary<string, object>, IDictionary<string, object>>(s =>
                             {
-                                if (PatientCarePane.Str(s, "id") != PatientCarePane.Str(ejk.pending, "id"))
+                                if (PatientCarePane.Str(s, "id") != PatientCarePane.Str(editor.pending, "id"))
                                 {
                                     return s;
                                 }
