@@ -305,7 +305,7 @@ namespace CyteRel.Native
             internal bool Imported { get { return imported; } }
 
             internal event Action SelectionUpdated;
-            Action atx { get { return SelectionUpdated; } }
+            Action SelectionListeners { get { return SelectionUpdated; } }
             internal bool HasFile { get { return selected != null || localFile != null; } }
             internal string DocumentId { get { return selected == null ? "" : selected.Id; } }
 

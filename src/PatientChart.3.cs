@@ -49,7 +49,7 @@ namespace CyteRel.Native
                 summary.Visibility=FileName.Length==0?Visibility.Collapsed:Visibility.Visible;
                 // The remove button is shown only while a file is selected.
                 remove.Visibility=summary.Visibility;
-                if(atx!=null)atx();
+                if(SelectionListeners!=null)SelectionListeners();
             }
 
             async Task ChooseExisting()
