@@ -268,91 +268,91 @@ namespace CyteRel.Native
                     return editor.pane.SaveRecord(editor.record, new Action<IDictionary<string, object>>(ApplyStep));
                 }
 
-                public void ApplyStep(IDictionary<string, object> r)
+                public void ApplyStep(IDictionary<string, object> record)
                 {
                     // Planned sessions and performed steps live in separate lists on the record;
                     // the same upsert below works on either.
-                    string a = editor.planning ? "plannedSessions" : "steps";
-                    List<IDictionary<string, object>> b = PatientCarePane.Rows(PatientCarePane.Get(r, a));
+                    string listName = editor.planning ? "plannedSessions" : "steps";
+                    List<IDictionary<string, object>> entries = PatientCarePane.Rows(PatientCarePane.Get(record, listName));
                     // Editing starts from a copy of the existing step so fields this form does not
                     // manage are kept.
-                    Dictionary<string, object> c = editor.step != null ? new Dictionary<string, object>(editor.step) : new Dictionary<string, object> { { "id", stepId } };
-                    c["title"] = editor.title.Text.Trim();
-                    c["description"] = editor.note.Text.Trim();
+                    Dictionary<string, object> entry = editor.step != null ? new Dictionary<string, object>(editor.step) : new Dictionary<string, object> { { "id", stepId } };
+                    entry["title"] = editor.title.Text.Trim();
+                    entry["description"] = editor.note.Text.Trim();
                     if (!editor.planning)
                     {
                         if (minutes > 0)
                         {
-                            c["durationMinutes"] = minutes;
+                            entry["durationMinutes"] = minutes;
                         }
                         else
                         {
-                            c.Remove("durationMinutes");
+                            entry.Remove("durationMinutes");
                         }
 
                         if (linked != null)
                         {
-                            c["odontogramId"] = PatientCarePane.Str(linked, "id");
-                            c["odontogramVersion"] = PatientCarePane.Get(linked, "version");
+                            entry["odontogramId"] = PatientCarePane.Str(linked, "id");
+                            entry["odontogramVersion"] = PatientCarePane.Get(linked, "version");
                         }
                     }
 
                     // Planned entries get no duration or chart link; performed entries get them.
                     if (editor.planning)
                     {
-                        c["status"] = "prévue";
-                        DateTime? d = editor.date.SelectedDate;
-                        if (d.HasValue)
+                        entry["status"] = "prévue";
+                        DateTime? scheduled = editor.date.SelectedDate;
+                        if (scheduled.HasValue)
                         {
-                            c["scheduledAt"] = editor.date.SelectedDate.Value.ToString("yyyy-MM-dd");
+                            entry["scheduledAt"] = editor.date.SelectedDate.Value.ToString("yyyy-MM-dd");
                         }
                     }
                     else if (editor.step == null)
                     {
-                        c["date"] = DateTime.UtcNow.ToString("o");
-                        c["quantity"] = 1;
+                        entry["date"] = DateTime.UtcNow.ToString("o");
+                        entry["quantity"] = 1;
                         if (editor.pending != null)
                         {
-                            c["plannedSessionId"] = PatientCarePane.Str(editor.pending, "id");
+                            entry["plannedSessionId"] = PatientCarePane.Str(editor.pending, "id");
                             if (PatientCarePane.Str(editor.pending, "appointmentId") != "")
                             {
-                                c["appointmentId"] = PatientCarePane.Str(editor.pending, "appointmentId");
+                                entry["appointmentId"] = PatientCarePane.Str(editor.pending, "appointmentId");
                             }
 
-                            List<IDictionary<string, object>> l = PatientCarePane.Rows(PatientCarePane.Get(r, "plannedSessions"));
+                            List<IDictionary<string, object>> sessions = PatientCarePane.Rows(PatientCarePane.Get(record, "plannedSessions"));
                             // Marks the planned session this step fulfils as done; copies are made
                             // so the original row dictionaries are not mutated.
-                            r["plannedSessions"] = l.Select<IDictionary<string, object>, IDictionary<string, object>>(s =>
+                            record["plannedSessions"] = sessions.Select<IDictionary<string, object>, IDictionary<string, object>>(s =>
                             {
                                 if (PatientCarePane.Str(s, "id") != PatientCarePane.Str(editor.pending, "id"))
                                 {
                                     return s;
                                 }
 
-                                Dictionary<string, object> n = new Dictionary<string, object>(s);
-                                n["status"] = "réalisée";
-                                return n;
+                                Dictionary<string, object> done = new Dictionary<string, object>(s);
+                                done["status"] = "réalisée";
+                                return done;
                             }).ToArray();
                         }
 
                         // Recording a new performed step puts the whole record back into the
                         // in-progress state.
-                        r["statut"] = "en cours";
+                        record["statut"] = "en cours";
                     }
 
                     // Upsert by id: a step whose id is not in the list is appended, an existing
                     // one is replaced in place, keeping its position.
-                    int g = b.FindIndex(s => PatientCarePane.Str(s, "id") == stepId);
-                    if (g < 0)
+                    int index = entries.FindIndex(s => PatientCarePane.Str(s, "id") == stepId);
+                    if (index < 0)
                     {
-                        b.Add(c);
+                        entries.Add(entry);
                     }
                     else
                     {
-                        b[g] = c;
+                        entries[index] = entry;
                     }
 
-                    r[a] = b.ToArray();
+                    record[listName] = entries.ToArray();
                 }
             }
         }
