@@ -196,8 +196,8 @@ public partial class DashboardView : UserControl {
         CapacityBadge.Visibility = Show(Can("PRACTICE_VIEW") && end > Today);
         CapacityValue.Text = "—";
         if (CapacityBadge.Visibility != Visibility.Visible || !appointmentsAvailable) return;
-        var practiceSchedule = ObjectAt(Schedule) as DayRow;
-        var blocks = ObjectAt(CapacityBlocks) as DayRow;
+        var practiceSchedule = ObjectAt(Schedule);
+        var blocks = ObjectAt(CapacityBlocks);
         if (practiceSchedule == null || blocks == null) return;
         var activeStaff = staff.Where(member => member.Status == "active").ToArray();
         var dentists = activeStaff.Where(member => Regex.IsMatch(member.Text("role"),

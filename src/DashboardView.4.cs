@@ -125,7 +125,7 @@ void RenderSetup() {
   Action<bool, string, string, Func<bool>> step = (allowed, label, path, check) => {
     // A null status means the data source never loaded, shown as unavailable. That is different
     // from false, which means not yet configured.
-    if (allowed) steps.Add(new KeyValuePair<string, bool?>(label, data.ContainsKey(path) ? (bool?)check() : null));
+    if (allowed) steps.Add(new KeyValuePair<string, bool?>(label, data.ContainsKey(path) ? check() : null));
   };
   step(Can("PRACTICE_VIEW") && Can("PRACTICE_MANAGE"), "Horaires de rendez-vous", Schedule, HasHours);
   step(Can("PRACTICE_VIEW") && Can("CATALOG_MANAGE") && Can("PATIENT_VIEW"), "Actes médicaux", Acts,
@@ -161,7 +161,7 @@ bool HasHours() {
   var data = stored == null ? settings : new DayRow(stored); var week = data.Get("weeklySchedule");
   // The weekly schedule may come as a map keyed by day or as an array; both are reduced to a
   // sequence of days.
-  var days = week is System.Collections.Generic.IDictionary<string, object> dictionary ? (IEnumerable)dictionary.Values : (IEnumerable)(week as object[] ?? new object[0]);
+  var days = week is System.Collections.Generic.IDictionary<string, object> dictionary ? dictionary.Values : (IEnumerable)(week as object[] ?? new object[0]);
   return days.OfType<IDictionary<string, object>>().Select(x => new DayRow(x)).SelectMany(day => day.Get("hours") as object[] ?? new object[0])
     .OfType<IDictionary<string, object>>().Select(row => new DayRow(row)).Any(range => String.CompareOrdinal(range.Text("start"), range.Text("end")) < 0 && range.Text("start").Length == 5);
 }

@@ -18,7 +18,7 @@ namespace CyteRel.Native {
             /// Patient ids are compared ordinally, so ids that differ only in case or culture count
             /// as different patients.
             /// </summary>
-            private readonly System.Collections.Generic.HashSet<string> selected = new System.Collections.Generic.HashSet<string>((System.Collections.Generic.IEqualityComparer<string>)System.StringComparer.Ordinal);
+            private readonly System.Collections.Generic.HashSet<string> selected = new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal);
             private System.Collections.Generic.List<DayRow> templates = new System.Collections.Generic.List<DayRow>();
             private DayRow metadata;
             private DayRow identity;
@@ -49,7 +49,7 @@ namespace CyteRel.Native {
                 // is one recipient. Groups are ordered by the first visit's patient name, ignoring
                 // case, and each group's first visit supplies the name, time and practitioner
                 // shown.
-                audience = System.Linq.Enumerable.ToArray((System.Collections.Generic.IEnumerable<System.Linq.IGrouping<string, AgendaVisit>>)
+                audience = System.Linq.Enumerable.ToArray(
                     System.Linq.Enumerable.OrderBy(
                         System.Linq.Enumerable.GroupBy(appointments, (AgendaVisit visit) => visit.Data.Text("patientId"), StringComparer.Ordinal),
                         (System.Linq.IGrouping<string, AgendaVisit> patient) => System.Linq.Enumerable.First(patient).Patient,

@@ -285,15 +285,15 @@ namespace CyteRel.Native
             bool filled = theme == "professional", centered = theme == "classic" || theme == "elegant";
             // On the professional theme the title sits on the accent fill, so its colour is chosen
             // by contrast; elsewhere it uses the accent colour itself.
-            Brush headingInk = filled ? On(accent) : (Brush)accent;
+            Brush headingInk = filled ? On(accent) : accent;
             Paragraph heading = Text(title, theme == "elegant" ? 43 : 36, headingInk, theme != "elegant");
             heading.TextAlignment = centered ? TextAlignment.Center : TextAlignment.Left;
             if (theme == "elegant") heading.FontStyle = FontStyles.Italic;
             StudioPaper.ApplyTitleStyle(heading, config);
-            Section band = new Section { Margin = new Thickness(0, gap, 0, gap), BorderBrush = (Brush)primary }; switch (theme)
+            Section band = new Section { Margin = new Thickness(0, gap, 0, gap), BorderBrush = primary }; switch (theme)
             {
-                case "professional": band.Background = (Brush)accent; band.Padding = new Thickness(20, gap, 20, gap); break;
-                case "modern": band.Background = (Brush)tint; band.BorderThickness = new Thickness(0, 4, 0, 0); band.Padding = new Thickness(18, gap, 18, gap); break;
+                case "professional": band.Background = accent; band.Padding = new Thickness(20, gap, 20, gap); break;
+                case "modern": band.Background = tint; band.BorderThickness = new Thickness(0, 4, 0, 0); band.Padding = new Thickness(18, gap, 18, gap); break;
                 case "classic": band.BorderThickness = new Thickness(0, 1, 0, 1); band.Padding = new Thickness(0, 10, 0, 10); break;
                 case "dental": band.BorderThickness = new Thickness(5, 0, 0, 0); band.Padding = new Thickness(16, 2, 0, 3); break;
             } bool sideReference = (filled || theme == "modern") && !string.IsNullOrWhiteSpace(reference) && DocumentStudio.Text(config, "documentOptions.titleStyle.align", "") == "";
@@ -306,7 +306,7 @@ namespace CyteRel.Native
             }
             else band.Blocks.Add(heading);
             if (!sideReference && !string.IsNullOrWhiteSpace(reference)) { Paragraph sub = Text("N° " + reference, 13, headingInk); sub.Margin = new Thickness(0, 3, 0, 0); sub.TextAlignment = heading.TextAlignment; band.Blocks.Add(sub); }
-            if (theme == "elegant") band.Blocks.Add(new BlockUIContainer(new System.Windows.Controls.Border { Width = 45, Height = 2, Background = (Brush)primary, Margin = new Thickness(0, 9, 0, 0), HorizontalAlignment = HorizontalAlignment.Center }));
+            if (theme == "elegant") band.Blocks.Add(new BlockUIContainer(new System.Windows.Controls.Border { Width = 45, Height = 2, Background = primary, Margin = new Thickness(0, 9, 0, 0), HorizontalAlignment = HorizontalAlignment.Center }));
             page.Blocks.Add(band);
         }
         internal FlowDocument Begin(string title, string reference = null)
@@ -323,7 +323,7 @@ namespace CyteRel.Native
         {
             if (string.IsNullOrWhiteSpace(subject)) return;
             Paragraph paragraph = Text(subject, 16, accent, true); paragraph.Margin = new Thickness(0, 0, 0, gap);
-            if (theme == "dental") { paragraph.Background = (Brush)tint; paragraph.Padding = new Thickness(13, 7, 13, 8); }
+            if (theme == "dental") { paragraph.Background = tint; paragraph.Padding = new Thickness(13, 7, 13, 8); }
             page.Blocks.Add(paragraph);
         }
         internal void Finish(FlowDocument page) { StudioPaper.AddFooter(page, config, primary, ink); }

@@ -387,7 +387,7 @@ static class LogoArtwork {
           // Base64 output length is 4 * ceil(bytes / 3), so the size is checked before encoding;
           // for example 44,970 PNG bytes give 59,960 characters, plus the 22-character prefix
           // makes 59,982, which fits under 60,000.
-          if ((long)DataPrefix.Length + 4L * ((stream.Length + 2) / 3) <= MaxDataLength)
+          if (DataPrefix.Length + 4L * ((stream.Length + 2) / 3) <= MaxDataLength)
             return DataPrefix + Convert.ToBase64String(stream.ToArray()); }
       }
       throw new InvalidOperationException("Le logo dépasse la taille disponible. Essayez un texte plus court.");

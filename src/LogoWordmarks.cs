@@ -37,7 +37,7 @@ internal static class LogoWordmarks
         foreach (var word in name.Split((char[])null!, StringSplitOptions.RemoveEmptyEntries))
         {
             var characters = StringInfo.GetTextElementEnumerator(word);
-            while (characters.MoveNext()) { var value = (string)characters.GetTextElement(); if (char.IsLetterOrDigit(value, 0)) { result.Add(value.ToUpperInvariant()); break; } }
+            while (characters.MoveNext()) { var value = characters.GetTextElement(); if (char.IsLetterOrDigit(value, 0)) { result.Add(value.ToUpperInvariant()); break; } }
         }
         // No letter found: fall back to "C" for a blank name, else the first text element of the
         // trimmed name. One initial is kept as is; three or more keep only the first and last.

@@ -101,7 +101,7 @@ namespace CyteRel.Native
                         // top; for 12 stored bits at high bit 11 the shift is 0.
                         if (stored < 1 || stored > allocated || high >= allocated || high + 1 < stored) return null;
                         int bytes = count * samples * (allocated / 8);
-                        if ((long)length < bytes) return null;
+                        if (length < bytes) return null;
                         byte[] data = reader.ReadBytes(bytes);
                         if (samples == 3 && photometric == "RGB" && allocated == 8)
                         {

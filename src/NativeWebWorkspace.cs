@@ -248,7 +248,7 @@ namespace CyteRel.Native
             lastNavigation = e.NavigationId;
             if (!e.IsRedirected)
             {
-                openingEntry = e.Uri == entryToLoad ? (ulong?)e.NavigationId : null;
+                openingEntry = e.Uri == entryToLoad ? e.NavigationId : null;
                 entryToLoad = null;
             }
         }

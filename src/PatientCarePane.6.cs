@@ -78,7 +78,7 @@ namespace CyteRel.Native
             {
                 // SelectionChanged bubbles up from nested selectors such as combo boxes inside the
                 // tab, so only events raised by this TabControl itself count.
-                if (e.OriginalSource != (object)state.tabs || !state.tab.IsSelected || started)
+                if (e.OriginalSource != state.tabs || !state.tab.IsSelected || started)
                 {
                     return;
                 }

@@ -56,7 +56,7 @@ namespace CyteRel.Native
             {
                 if(!choose.IsEnabled||chart.token.IsCancellationRequested)return;
                 // A second press while the list is open only closes it.
-                if(System.Linq.Enumerable.Any(System.Linq.Enumerable.OfType<ScrollViewer>((System.Collections.IEnumerable)choices.Children))){choices.Children.Clear();return;}
+                if(System.Linq.Enumerable.Any(System.Linq.Enumerable.OfType<ScrollViewer>(choices.Children))){choices.Children.Clear();return;}
                 choices.Children.Clear();choose.IsEnabled=false;
                 var loading=PatientWorkspace.Text(NativeLanguage.Text("Chargement…"),14);
                 choices.Children.Add(loading);
@@ -188,7 +188,7 @@ namespace CyteRel.Native
             {
                 try
                 {
-                    var value=await chart.FindRadioInHistory(tooth,chart.token).ConfigureAwait(true)as System.Collections.Generic.IDictionary<string,object>;
+                    var value=await chart.FindRadioInHistory(tooth,chart.token).ConfigureAwait(true);
                     // A choice the user made during the load wins over the restored link.
                     if(value==null||selectionChanged||chart.token.IsCancellationRequested)return;
                     selected=new DayRow(PatientChart.Get(value,"document"));

@@ -62,7 +62,7 @@ public partial class PatientWorkspace : UserControl
         var token=lifetime.Token;
         var path="patients/"+Uri.EscapeDataString(patientId)+"/followups/"+Uri.EscapeDataString(followUpId)+"/"+(complete?"complete":"reopen");
         var createdAt=DateTimeOffset.UtcNow.ToString("O",System.Globalization.CultureInfo.InvariantCulture);
-        await api.DashboardWriteAsync(HttpMethod.Post,path,complete?(object)new{completionNote,idempotencyKey=PatientCarePane.Idempotency(Guid.NewGuid().ToString("D")),createdAt}:new{title=NativeLanguage.Text("Réouverture du suivi"),reason=NativeLanguage.Text("Modifié par l’équipe"),idempotencyKey=PatientCarePane.Idempotency(Guid.NewGuid().ToString("D")),createdAt},token);
+        await api.DashboardWriteAsync(HttpMethod.Post,path,complete?new{completionNote,idempotencyKey=PatientCarePane.Idempotency(Guid.NewGuid().ToString("D")),createdAt}:new{title=NativeLanguage.Text("Réouverture du suivi"),reason=NativeLanguage.Text("Modifié par l’équipe"),idempotencyKey=PatientCarePane.Idempotency(Guid.NewGuid().ToString("D")),createdAt},token);
         if(OverviewTab.Content is ScrollViewer parent&&parent.Content is PatientCarePane pane&&!token.IsCancellationRequested)await pane.LoadAsync(token);
     }
     /// <summary>True while the chart is the one of the record's chart tab or of the sheet on top.</summary>

@@ -69,7 +69,7 @@ namespace CyteRel.Native
             // The summary is still built when a newer load took over; only the badge update is
             // skipped.
             if (feedbackRevision == revision) SetFeedbackBadge(latest);
-            body.Children.Add(latest == null ? (UIElement)Text(NativeLanguage.Text("Aucun retour de satisfaction enregistré."), 14, false) : FeedbackSummary(latest));
+            body.Children.Add(latest == null ? Text(NativeLanguage.Text("Aucun retour de satisfaction enregistré."), 14, false) : FeedbackSummary(latest));
             if (access.Can("PATIENT_MANAGE"))
             {
                 var actions = new WrapPanel{Margin=new Thickness(0,0,0,9)};

@@ -104,7 +104,7 @@ namespace CyteRel.Native {
             // Without billing rights the chip is plain text and its tooltip repeats the caption
             // instead of showing the full insurance details.
             AddStatus("InsuranceMark", focusText, billing ? patient.Insurance : focusText, "PatientAccent",
-                billing ? () => RunSheet(CollectionTitle("insurance"), (list, token) => InsuranceEditor("insurance", list, token)) : (Action)null);
+                billing ? () => RunSheet(CollectionTitle("insurance"), (list, token) => InsuranceEditor("insurance", list, token)) : null);
             if (clinical) {
                 bool hasAlerts = patient.AllergyLabels != null && patient.AllergyLabels.Length > 0;
                 string alerts = hasAlerts

@@ -364,7 +364,7 @@ namespace CyteRel.Native
             {
                 // The field reads its value from a map of its own: the text, or a switch as a boolean.
                 Dictionary<string, object> value = new Dictionary<string, object>();
-                DocumentStudio.Set(value, field.key, field.type == "toggle" ? (object)(read(field.key) == bool.TrueString) : read(field.key));
+                DocumentStudio.Set(value, field.key, field.type == "toggle" ? read(field.key) == bool.TrueString : read(field.key));
                 StudioFieldControl(panel, field, value, update);
             }
             Button(panel, NativeLanguage.Text("Exporter l’aperçu"), export, false, false);

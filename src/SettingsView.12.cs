@@ -113,7 +113,7 @@ namespace CyteRel.Native
             gallery.Draw();
             // Redraws when the Modèle tab becomes visible again, since thumbnails laid out while
             // collapsed may be stale.
-            style.IsVisibleChanged += (sender, args) => { if ((bool)style.IsVisible) { gallery.Enabled = !general; gallery.Draw(); } };
+            style.IsVisibleChanged += (sender, args) => { if (style.IsVisible) { gallery.Enabled = !general; gallery.Draw(); } };
             addTab("Modèle", style);
 
             var identity = Card(edit, NativeLanguage.Text("Identité et couleurs"));

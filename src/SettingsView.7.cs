@@ -91,7 +91,7 @@ namespace CyteRel.Native
                 Style = (Style)FindResource("DashCard"),
                 Padding = new Thickness(15, 12, 15, 12),
                 Margin = new Thickness(3, 0, 3, 12),
-                Child = new StackPanel { Children = { (UIElement)header, valueView } }
+                Child = new StackPanel { Children = { header, valueView } }
             };
             parent.Children.Add(card);
         }
@@ -141,7 +141,7 @@ namespace CyteRel.Native
         {
             // The back action is offered only when the user has PRACTICE_MANAGE. Otherwise null is
             // passed.
-            Screen(WebModule.Find(section.MenuPage).Title, Can("PRACTICE_MANAGE") ? () => Visit(WorkspacePage.Configuration) : (Action)null, NativeLanguage.Text("Réglages"), besideTitle);
+            Screen(WebModule.Find(section.MenuPage).Title, Can("PRACTICE_MANAGE") ? () => Visit(WorkspacePage.Configuration) : null, NativeLanguage.Text("Réglages"), besideTitle);
         }
 
         private static void HomeStatus(Dictionary<WorkspacePage, TextBlock> lookup, WorkspacePage key, bool complete)

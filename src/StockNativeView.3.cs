@@ -95,7 +95,7 @@ namespace CyteRel.Native {
             // Shows progress as counted over total, e.g. 3 of 10 lines with a countedQuantity
             // gives "3 / 10".
             count.Children.Add(Label(rows.Count(r => r.Get("countedQuantity") != null) + " / " + rows.Count + Text(" articles comptés"), 13, false, true));
-            Table(count, rows, new[] { "Produit", "Référence", "Quantité théorique", "Comptée", "Écart" }, r => new object[] { r.Text("itemName"), Missing(r, "itemSku"), r.Text("expectedQuantity"), r.Text("countedQuantity"), r.Get("variance") ?? "—" }, finalized ? (Action<DayRow>)(r => CountInventory(inventory, r)) : null, "Aucun article.", true);
+            Table(count, rows, new[] { "Produit", "Référence", "Quantité théorique", "Comptée", "Écart" }, r => new object[] { r.Text("itemName"), Missing(r, "itemSku"), r.Text("expectedQuantity"), r.Text("countedQuantity"), r.Get("variance") ?? "—" }, finalized ? (r => CountInventory(inventory, r)) : null, "Aucun article.", true);
             if (!finalized) return;
             Button(Actions, Text("Clôturer l’inventaire"), () => Run(async () => {
                 // Closing needs every line counted; an inventory with no lines is also refused,

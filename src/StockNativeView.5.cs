@@ -53,7 +53,7 @@ namespace CyteRel.Native
             // and the loop below and the e-mail check at index 3 depend on this order.
             string[] keys = { "name", "contactName", "phone", "email", "city", "address", "description" };
             string[] labels = { "Nom du fournisseur", "Contact", "Téléphone", "E-mail", "Ville", "Adresse", "Description" };
-            StackPanel form = Form(provider == null ? NativeLanguage.Text("Nouveau fournisseur") : NativeLanguage.Text("Modifier le fournisseur"), delegate { Run(provider == null ? (Func<System.Threading.Tasks.Task>)Providers : () => ProviderDetails(provider)); });
+            StackPanel form = Form(provider == null ? NativeLanguage.Text("Nouveau fournisseur") : NativeLanguage.Text("Modifier le fournisseur"), delegate { Run(provider == null ? Providers : () => ProviderDetails(provider)); });
             TextBox[] inputs = new TextBox[keys.Length];
             // The last two fields, address and description, are the ones passed true.
             for (int i = 0; i < labels.Length; i++) inputs[i] = Input(form, labels[i], provider == null ? "" : provider.Text(keys[i]), i >= 5);

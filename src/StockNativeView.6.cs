@@ -31,7 +31,7 @@ public sealed partial class StockNativeView : CabinetPage
         Fact(body, NativeLanguage.Text("Date de réception prévue"), LocalDate(order.Text("expectedAt")));
         Fact(body, NativeLanguage.Text("Notes"), order.Text("notes"));
         Fact(body, NativeLanguage.Text("Motif d’annulation"), order.Text("cancellationReason"));
-        Table(Card(Body, NativeLanguage.Text("Articles")), lines, new[] { "Produit", "Référence", "Commandé", "Reçu", "Reste à recevoir", "Prix unitaire" }, r => new object[] { r.Text("productName"), r.Text("productSku"), r.Text("orderedQuantity"), r.Text("receivedQuantity"), r.Text("remainingQuantity"), Money(r.Text("unitPrice"), order.Text("currency")) }, Can("STOCK_VIEW") ? (Action<DayRow>)(row => Run(() => StockEvolution(row.Text("productId")))) : null, "Aucun résultat.", false);
+        Table(Card(Body, NativeLanguage.Text("Articles")), lines, new[] { "Produit", "Référence", "Commandé", "Reçu", "Reste à recevoir", "Prix unitaire" }, r => new object[] { r.Text("productName"), r.Text("productSku"), r.Text("orderedQuantity"), r.Text("receivedQuantity"), r.Text("remainingQuantity"), Money(r.Text("unitPrice"), order.Text("currency")) }, Can("STOCK_VIEW") ? (row => Run(() => StockEvolution(row.Text("productId")))) : null, "Aucun résultat.", false);
         Button(Actions, NativeLanguage.Text("Imprimer"), () => Run(() => Print(order, lines)), false);
         if (Can("PURCHASE_ORDER_MANAGE"))
         {
@@ -104,12 +104,12 @@ public sealed partial class StockNativeView : CabinetPage
         var catalog = ActiveProducts(); var providers = ReadList(ProviderPath);
         await Task.WhenAll(catalog, providers);
         var operation = new StockOperation();
-        Screen(creating ? NativeLanguage.Text("Créer une commande fournisseur") : NativeLanguage.Text("Modifier le brouillon"), () => Run(creating ? (Func<Task>)Orders : () => OrderDetails(order.Id)), NativeLanguage.Text("Commandes"));
+        Screen(creating ? NativeLanguage.Text("Créer une commande fournisseur") : NativeLanguage.Text("Modifier le brouillon"), () => Run(creating ? Orders : () => OrderDetails(order.Id)), NativeLanguage.Text("Commandes"));
         var provider = Select(Body, NativeLanguage.Text("Fournisseur"), CabinetPage.Empty(NativeLanguage.Text("Choisir un fournisseur")).Concat(providers.Result.Select(r => Pair(r.Id, r.Text("name")))).ToList(), order == null ? "" : order.Text("providerId"));
         // The order's provider may be missing from the catalog, so it is appended with an archived
         // suffix to keep the saved selection visible.
         if (order != null && provider.Items.Cast<KeyValuePair<string, string>>().All(p => p.Key != order.Text("providerId"))) provider.Items.Add(Pair(order.Text("providerId"), order.Text("providerName") + NativeLanguage.Text(" (archivé)")));
-        var expected = SchedulingDatePicker(Body, NativeLanguage.Text("Date de réception prévue"), order == null || order.Text("expectedAt") == "" ? (DateTime?)null : CabinetPage.IsoDate(order.Text("expectedAt")));
+        var expected = SchedulingDatePicker(Body, NativeLanguage.Text("Date de réception prévue"), order == null || order.Text("expectedAt") == "" ? null : CabinetPage.IsoDate(order.Text("expectedAt")));
         var notes = Input(Body, NativeLanguage.Text("Notes"), order == null ? "" : order.Text("notes"), true);
         Card(Body, NativeLanguage.Text("Lignes de commande"));
         var linePanel = new StackPanel();

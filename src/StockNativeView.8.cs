@@ -31,7 +31,7 @@ namespace CyteRel.Native
     Action click=delegate{if(OpenCatalogue!=null)OpenCatalogue(filter);};
     if(key=="suppliersCount")click=()=>open(WorkspacePage.Providers);
     // Without PURCHASE_ORDER_VIEW the pending-orders tile gets a null click.
-    if(key=="pendingOrders")click=Can("PURCHASE_ORDER_VIEW")?()=>open(WorkspacePage.Orders):(Action)null;
+    if(key=="pendingOrders")click=Can("PURCHASE_ORDER_VIEW")?()=>open(WorkspacePage.Orders):null;
     Metric(metrics,values[i,1],Convert.ToString(v,DayLabels.French),click);
    }
    // The stock value tile needs both a value and a non-empty currency.

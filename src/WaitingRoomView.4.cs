@@ -373,7 +373,7 @@ namespace CyteRel.Native
         /// <summary>
         /// With no back action given, going back returns to the unfiltered overview.
         /// </summary>
-        private void Form(string title, Action back = null) { overview = false; Screen(title, back ?? (Action)delegate { ShowOverview(""); }, NativeLanguage.Text("Salle d’attente"), null); }
+        private void Form(string title, Action back = null) { overview = false; Screen(title, back ?? delegate { ShowOverview(""); }, NativeLanguage.Text("Salle d’attente"), null); }
         private void Commit(HttpMethod method, string path, object payload, string message, bool keepOverview = false)
         {
             // Callers are not required to check permissions first, so this guard blocks every

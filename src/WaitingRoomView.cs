@@ -531,7 +531,7 @@ namespace CyteRel.Native
             {
                 BitmapImage image = WaitingRoomBitmap("Classic/" + source + ".png", 144);
                 // Gray8 conversion makes the muted portrait without a second image file.
-                BitmapSource displayed = muted ? (BitmapSource)new FormatConvertedBitmap(image, System.Windows.Media.PixelFormats.Gray8, null, 0) : image;
+                BitmapSource displayed = muted ? new FormatConvertedBitmap(image, System.Windows.Media.PixelFormats.Gray8, null, 0) : image;
                 fill = new ImageBrush(displayed) { Stretch = Stretch.UniformToFill };
                 // Frozen brushes can be shared by every avatar and every render without copies.
                 fill.Freeze();
