@@ -45,7 +45,7 @@ namespace CyteRel.Native {
         }
 
         // Text parts are kept only when they have something to show.
-        static readonly Func<string,bool> NotBlank=value=>!string.IsNullOrWhiteSpace(value), KeepTitlePart=NotBlank, KeepCardPart=NotBlank, KeepHeaderPart=NotBlank;
+        static readonly Func<string,bool> NotBlank=value=>!string.IsNullOrWhiteSpace(value);
         // A thumbnail that meets an expired session reports it like any other part of the record.
         Action ReportExpiredSession { get { return ()=>Fail(new UnauthorizedAccessException()); } }
 
@@ -173,7 +173,7 @@ namespace CyteRel.Native {
                         Margin=new Thickness(12,4,0,10)
                     };
                     string date=PatientPaneControls.Date(entryScope.entry.Text("occurredAt"), NativeLanguage.Culture);
-                    entryScope.title=string.Join(" · ", new string[]{EntryName(entryScope.type),label}.Where(KeepTitlePart));
+                    entryScope.title=string.Join(" · ", new string[]{EntryName(entryScope.type),label}.Where(NotBlank));
                     Action open=entryScope.ShowPrescription;
                     if(documents != null) {
                         var thumbnail=new ThumbnailScope();
@@ -186,13 +186,13 @@ namespace CyteRel.Native {
                         // In card mode a prescription card opens the prescription itself, and a
                         // separate button gives access to its details; other cards open their
                         // details directly.
-                        card.Children.Add(PatientFilesPane.DocumentCard(entryScope.title,string.Join(" · ",new string[]{date,status}.Where(KeepCardPart)),preview,entryScope.type == "prescription" ? open : details));
+                        card.Children.Add(PatientFilesPane.DocumentCard(entryScope.title,string.Join(" · ",new string[]{date,status}.Where(NotBlank)),preview,entryScope.type == "prescription" ? open : details));
                         if(entryScope.type == "prescription")
                             card.Children.Add(ActionButton(NativeLanguage.Text("Détails de l’ordonnance"),details));
                         documents.Children.Add(card);
                     } else {
                         var expander=new Expander();
-                        expander.Header=Text(string.Join("  ·  ",new string[]{entryScope.title,date,status}.Where(KeepHeaderPart)),15,true);
+                        expander.Header=Text(string.Join("  ·  ",new string[]{entryScope.title,date,status}.Where(NotBlank)),15,true);
                         expander.Content=entryScope.details;
                         if(entryScope.type == "prescription") {
                             var row=new DockPanel {
