@@ -35,6 +35,9 @@ sealed partial class PatientCarePane : StackPanel
   // The key covers record, pending item, step and mode, so planned and actual forms for the same
   // step keep separate drafts.
   var key=Str(record,"id")+Str(pending,"id")+Str(step,"id")+(planning?"-planned":"-actual");
+  // Each opening of the form writes under its own key, so a repeated click resends the same write
+  // while a later session or edit of the same step is stored.
+  var attempt=Guid.NewGuid().ToString("D");
   var title=Input(panel,NativeLanguage.Text("Intitulé"),First(Str(step,"title"),Str(pending,"title")),key+"-title",false);
   var note=Input(panel,NativeLanguage.Text("Description"),Str(step,"description"),key+"-note",true);
   var duration=planning?null:Input(panel,NativeLanguage.Text("Durée réalisée (minutes)"),Str(step,"durationMinutes"),key+"-duration",false);
@@ -66,7 +69,7 @@ sealed partial class PatientCarePane : StackPanel
      var numbering=First(Str(current,"odontogramNumbering"));var chart=Get(current,"chartSnapshot");var from=Map(Get(current,"odontogramVersion"));
      // Chart identifiers and numbering are sent only when linking is ticked. Otherwise they are
      // blank or null.
-     await Write(path,new{clientUpdatedAt=Str(step,"updatedAt"),values.title,values.note,values.status,durationMinutes=duration==null?"":duration.Text,operations=new object[0],linkChart=values.linkChart,odontogramId=values.linkChart?Str(from,"odontogramId"):"",odontogramNumbering=values.linkChart?numbering:"",odontogramVersion=values.linkChart?from:null,changedTeeth=new object[0],changedToothNotes=new System.Dynamic.ExpandoObject(),idempotencyKey=Idempotency(key+"-actual"),createdAt=DateTimeOffset.UtcNow.ToString("O",System.Globalization.CultureInfo.InvariantCulture)});
+     await Write(path,new{clientUpdatedAt=Str(step,"updatedAt"),values.title,values.note,values.status,durationMinutes=duration==null?"":duration.Text,operations=new object[0],linkChart=values.linkChart,odontogramId=values.linkChart?Str(from,"odontogramId"):"",odontogramNumbering=values.linkChart?numbering:"",odontogramVersion=values.linkChart?from:null,changedTeeth=new object[0],changedToothNotes=new System.Dynamic.ExpandoObject(),idempotencyKey=Idempotency(key+"-actual"+attempt),createdAt=DateTimeOffset.UtcNow.ToString("O",System.Globalization.CultureInfo.InvariantCulture)});
     }
     // If the pane was closed during the write, nothing is redrawn. The catch below also swallows
     // errors in that case. Access errors are always rethrown.

@@ -158,9 +158,9 @@ namespace CyteRel.Native
             catch (InvalidOperationException) { return null; }
             Dictionary<string, object> template = null;
             // The first prescription template with a non-empty value is taken, and any later one
-            // flagged isDefault replaces it, so the last default wins. Equals is called on the
-            // isDefault value itself, so the key must be present.
-            foreach (DayRow raw in sheet.List("templates")) { var row = DayRow.From(raw); if (row.Text("kind") == "prescription" && row.Text("value").Length > 0 && (template == null || row.Get("isDefault").Equals(true))) template = row.Values; }
+            // flagged isDefault replaces it, so the last default wins. A template without the
+            // isDefault key is not a default.
+            foreach (DayRow raw in sheet.List("templates")) { var row = DayRow.From(raw); if (row.Text("kind") == "prescription" && row.Text("value").Length > 0 && (template == null || Equals(row.Get("isDefault"), true))) template = row.Values; }
             return DocumentStudio.StableSnapshot(template, DocumentStudio.Map(sheet.Get("presentation")), "Ordonnance");
         }
         internal void WriteClinicalDocument(string type, IDictionary<string, object> context, Func<Task> refresh)

@@ -21,7 +21,7 @@ public partial class PatientWorkspace : UserControl {
         var draft=new Dictionary<string,string>();
         // The draft found under the current scope is edited in place, so typed text outlives the
         // form until a successful submit removes it.
-        clinicalDrafts.TryGetValue(scope, out draft); draft=draft??new Dictionary<string,string>();
+        if(!clinicalDrafts.TryGetValue(scope, out draft)) clinicalDrafts[scope]=draft=new Dictionary<string,string>();
         var titleBox=Box(title, field(draft,"title"));
         titleBox.Text=field(draft,"title"); titleBox.TextChanged+=(_,__)=>draft["title"]=titleBox.Text;
         var instructionsBox=Box(placeholder, field(draft,"instructions"), true);
@@ -57,7 +57,7 @@ public partial class PatientWorkspace : UserControl {
         // A prescription needs medication and instructions; a treatment plan needs a treatment and
         // a chosen decision. The draft is removed, the form dismissed and the caller refreshed
         // only after the write succeeds; any failure keeps the draft.
-        submit.Click+=async(_,__)=>{ try { if(string.IsNullOrWhiteSpace(titleBox.Text)||(prescription? string.IsNullOrWhiteSpace(instructionsBox.Text):decision==null)) throw new InvalidOperationException(prescription?NativeLanguage.Text("Indiquez le médicament et les instructions."):NativeLanguage.Text("Indiquez le traitement et la décision du patient.")); var payload=new Dictionary<string,object>(); if(prescription){payload["medication"]=titleBox.Text.Trim();payload["instructions"]=instructionsBox.Text.Trim();var presentation=await PrescriptionSnapshot(token); if(presentation!=null)payload["presentation"]=presentation;}else{payload["treatment"]=titleBox.Text.Trim(); payload["decision"]=decision;payload["discussedAt"]=DateTime.UtcNow.ToString("o");var practice=await DocumentStudio.PracticeStyle(api,access,token);payload["presentation"]=DocumentStudio.PageIdentity(practice);} if(context!=null) payload["context"]=context; await api.DashboardWriteAsync(HttpMethod.Post,path,new{type,payload},token); clinicalDrafts.Remove(scope); Dismiss(); await refresh();} catch(Exception e){Fail(e);} };
+        submit.Click+=async(_,__)=>{ try { if(string.IsNullOrWhiteSpace(titleBox.Text)||(prescription? string.IsNullOrWhiteSpace(instructionsBox.Text):acceptance&&decision==null)) throw new InvalidOperationException(prescription?NativeLanguage.Text("Indiquez le médicament et les instructions."):NativeLanguage.Text("Indiquez le traitement et la décision du patient.")); var payload=new Dictionary<string,object>(); if(prescription){payload["medication"]=titleBox.Text.Trim();payload["instructions"]=instructionsBox.Text.Trim();var presentation=await PrescriptionSnapshot(token); if(presentation!=null)payload["presentation"]=presentation;}else{payload["treatment"]=titleBox.Text.Trim(); payload["decision"]=decision;payload["discussedAt"]=DateTime.UtcNow.ToString("o");var practice=await DocumentStudio.PracticeStyle(api,access,token);payload["presentation"]=DocumentStudio.PageIdentity(practice);} if(context!=null) payload["context"]=context; await api.DashboardWriteAsync(HttpMethod.Post,path,new{type,payload},token); clinicalDrafts.Remove(scope); Dismiss(); await refresh();} catch(Exception e){Fail(e);} };
         actions.Children.Add(submit); form.Children.Add(actions); legacyPanel.Children.Add(form);
     }
 
