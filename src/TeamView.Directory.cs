@@ -176,28 +176,28 @@ namespace CyteRel.Native
                     // Hire date is added only when one is picked. Clearing the picker does not
                     // remove a stored date.
                     if (hire?.SelectedDate is DateTime joined) body["hireDate"] = Iso(joined);
-                    if (!create)
+                }
+                if (!create)
+                {
+                    // A deactivation reason is sent only while the chosen status is inactive.
+                    // Otherwise the stored reason is left untouched.
+                    if (status.SelectedItem is KeyValuePair<string, string> chosen && chosen.Key == "inactive")
                     {
-                        // A deactivation reason is sent only while the chosen status is inactive.
-                        // Otherwise the stored reason is left untouched.
-                        if (status.SelectedItem is KeyValuePair<string, string> chosen && chosen.Key == "inactive")
-                        {
-                            body["deactivationReason"] = string.IsNullOrWhiteSpace(reason.Text) ? null : reason.Text.Trim();
-                        }
+                        body["deactivationReason"] = string.IsNullOrWhiteSpace(reason.Text) ? null : reason.Text.Trim();
                     }
-                    if (Can("STAFF_PAYROLL_VIEW"))
-                    {
-                        body["rib"] = string.IsNullOrWhiteSpace(fields["rib"].Text) ? null : fields["rib"].Text.Trim();
-                        // A comma is turned into a decimal point, so "1250,5" parses as 1250.5 and
-                        // is sent as "1250.50", the form the members' salary is read in.
-                        string salary = fields["monthlySalary"].Text.Trim().Replace(',', '.');
-                        // An unparsable or blank salary sends nothing on creation but null on
-                        // edit, which clears the stored salary.
-                        if (decimal.TryParse(salary, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal montant))
-                            body["monthlySalary"] = MoneyText(montant);
-                        else if (!create)
-                            body["monthlySalary"] = null;
-                    }
+                }
+                if (Can("STAFF_PAYROLL_VIEW"))
+                {
+                    body["rib"] = string.IsNullOrWhiteSpace(fields["rib"].Text) ? null : fields["rib"].Text.Trim();
+                    // A comma is turned into a decimal point, so "1250,5" parses as 1250.5 and
+                    // is sent as "1250.50", the form the members' salary is read in.
+                    string salary = fields["monthlySalary"].Text.Trim().Replace(',', '.');
+                    // An unparsable or blank salary sends nothing on creation but null on
+                    // edit, which clears the stored salary.
+                    if (decimal.TryParse(salary, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal montant))
+                        body["monthlySalary"] = MoneyText(montant);
+                    else if (!create)
+                        body["monthlySalary"] = null;
                 }
 
                 if (create)

@@ -154,8 +154,8 @@ namespace CyteRel.Native {
 			var preview = Label("", 17, true);
 			panel.Children.Add(preview);
 			// The preview reruns on every keystroke in salary, bonus or deduction. Gross here
-			// means salary + bonus − deduction. Amount rejects bad input, so a half-typed value
-			// raises the same error as on save.
+			// means salary + bonus − deduction. Amount rejects bad input, so a half-typed or blank
+			// value shows the same error notice as on save.
 			Action total = delegate { var gross = Amount(salary.Text) + Amount(bonus.Text) - Amount(deduct.Text); var baseSet = salary.Text.Trim().Replace(" ", "").Replace(',', '.') != "";
 			// The tier choice reads two characters at offset 8 of the scope's professionalProfile,
 			// and only when that text is at least 12 characters long. A null scope, meaning a
@@ -167,9 +167,9 @@ namespace CyteRel.Native {
 			// entered and the percentage branches are not used.
 			var net = baseSet ? Amount(salary.Text) : percent == 0 ? 0 : percent <= 100 ? gross * percent / 100 : percent == 52162 ? 0.52162m * gross - Math.Max(0, gross - 4000) * 0.02162m : percent == 52145 ? 0.52145m * gross - Math.Max(0, gross - 3999) * 0.02145m : gross - gross/(100 - percent) * percent;
 			preview.Text = NativeLanguage.Text("Estimation du") + " · " + NativeLanguage.Text("Salaire de base") + " = " + DayLabels.Money(net, Currency); };
-			salary.TextChanged += delegate { total(); };
-			bonus.TextChanged += delegate { total(); };
-			deduct.TextChanged += delegate { total(); };
+			salary.TextChanged += delegate { Run(delegate { total(); return Task.CompletedTask; }); };
+			bonus.TextChanged += delegate { Run(delegate { total(); return Task.CompletedTask; }); };
+			deduct.TextChanged += delegate { Run(delegate { total(); return Task.CompletedTask; }); };
 			total();
 			Button(panel, NativeLanguage.Text("Enregistrer"), delegate { Run(async delegate {
 				var periodStart = Iso(start); var periodEnd = Iso(end);
