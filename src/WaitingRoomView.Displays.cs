@@ -597,30 +597,35 @@ public sealed partial class WaitingRoomView : CabinetPage
                 var chosenDay = days.FirstOrDefault(row => row.Text("date") == value.ToString("yyyy-MM-dd"));
                 var current = days.FirstOrDefault(row => row.Text("date") == todayDate);
                 var pending = current?.Child("pendingAppointments");
-                // Everything after the card's header is cleared before the day metrics are added
-                // again.
-                day.Children.RemoveRange(1, day.Children.Count - 1);
-                Metric(day, NativeLanguage.Text("Attente moyenne"), Duration(current?.Child("averageWaitSeconds")), NativeLanguage.Text("rendez-vous enregistrés"));
-                Metric(day, NativeLanguage.Text("Soins moyens"), Duration(current?.Child("averageCareSeconds")), NativeLanguage.Text("durée du passage au fauteuil"));
-                Metric(day, NativeLanguage.Text("Patients en retard"), Number(pending?.Get("pastDue")), NativeLanguage.Text("heure passée, encore en attente"));
-                Metric(day, NativeLanguage.Text("Absences"), Number(current?.Get("noShowCount")), NativeLanguage.Text("marquées aujourd’hui"));
-                Metric(day, NativeLanguage.Text("Patients pris en charge"), Number(current?.Get("encounterCount")), NativeLanguage.Text("fauteuil"));
-                var details = current?.Child("rooms").List("rooms").ToList() ?? [];
-                if (details.Count > 0)
+                // Today's card is rebuilt only from a month that holds today's row; any other month
+                // leaves it as it is.
+                if (current is not null)
                 {
-                    var roomSummary = Card(day, NativeLanguage.Text("Détail par salle"));
-                    foreach (var room in details)
-                        Row(roomSummary, room.Text("name"), Duration(room.Child("averageCareSeconds")),
-                            NativeLanguage.Text("Soins moyens") + " — " + NativeLanguage.Text("attente : ") +
-                            Duration(room.Child("averageWaitSeconds")));
+                    // Everything after the card's header is cleared before the day metrics are added
+                    // again.
+                    day.Children.RemoveRange(1, day.Children.Count - 1);
+                    Metric(day, NativeLanguage.Text("Attente moyenne"), Duration(current?.Child("averageWaitSeconds")), NativeLanguage.Text("rendez-vous enregistrés"));
+                    Metric(day, NativeLanguage.Text("Soins moyens"), Duration(current?.Child("averageCareSeconds")), NativeLanguage.Text("durée du passage au fauteuil"));
+                    Metric(day, NativeLanguage.Text("Patients en retard"), Number(pending?.Get("pastDue")), NativeLanguage.Text("heure passée, encore en attente"));
+                    Metric(day, NativeLanguage.Text("Absences"), Number(current?.Get("noShowCount")), NativeLanguage.Text("marquées aujourd’hui"));
+                    Metric(day, NativeLanguage.Text("Patients pris en charge"), Number(current?.Get("encounterCount")), NativeLanguage.Text("fauteuil"));
+                    var details = current?.Child("rooms").List("rooms").ToList() ?? [];
+                    if (details.Count > 0)
+                    {
+                        var roomSummary = Card(day, NativeLanguage.Text("Détail par salle"));
+                        foreach (var room in details)
+                            Row(roomSummary, room.Text("name"), Duration(room.Child("averageCareSeconds")),
+                                NativeLanguage.Text("Soins moyens") + " — " + NativeLanguage.Text("attente : ") +
+                                Duration(room.Child("averageWaitSeconds")));
+                    }
                 }
                 report.Children.Clear();
                 if (days.Count == 0) { report.Children.Add(Label(NativeLanguage.Text("Aucun jour enregistré."))); return; }
                 // Only days with a recorded seconds value count, so days without measures do not
                 // pull the average toward zero.
-                var average = days.Select(row => row.Child("rooms")?.Child("averageWaitSeconds"))
+                var average = days.Select(row => row.Child("averageWaitSeconds"))
                     .Where(value => value is not null && value.Get("seconds") is not null).ToArray();
-                var average2 = days.Select(row => row.Child("rooms")?.Child("averageCareSeconds"))
+                var average2 = days.Select(row => row.Child("averageCareSeconds"))
                     .Where(value => value is not null && value.Get("seconds") is not null).ToArray();
                 // This averages completion rates over all room rows in the month. Max(1, …) avoids
                 // dividing by zero when there are no rooms.

@@ -268,7 +268,7 @@ namespace CyteRel.Native
         void Transfer(DayRow entry)
         {
             OpenActionDrawer(NativeLanguage.Text("Transférer le patient"), entry.Patient);
-            ComboBox staff = Select(drawerFields, NativeLanguage.Text("Praticien destinataire"), new[] { Pair("", NativeLanguage.Text("Choisir un praticien")) }, "");
+            ComboBox staff = Select(drawerFields, NativeLanguage.Text("Praticien destinataire"), new[] { Pair("", NativeLanguage.Text("Choisir un praticien")) }.Concat(RoomTransferOptions(entry)), "");
             TextBox reason = DrawerNote(NativeLanguage.Text("Motif du transfert (facultatif)"));
             Button(drawerFields, NativeLanguage.Text("Confirmer le transfert"), delegate
             {
