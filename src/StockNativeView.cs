@@ -254,7 +254,8 @@ public sealed partial class StockNativeView : CabinetPage
         Button(NativeLanguage.Text("Rechercher"), () => Run(() => ProviderList(search.Text.Trim())));
         Body.Children.Add(Notice("Chargement…"));
         var providers = await api.ReadList(ProviderPath + "?q=" + Uri.EscapeDataString(query));
-        Body.Children.Clear();
+        // Removes the loading notice, which is the last child at this point.
+        Body.Children.RemoveAt(Body.Children.Count - 1);
         if (providers.Count == 0)
         {
             Card(Body, NativeLanguage.Text("Aucun fournisseur."));
@@ -305,13 +306,15 @@ public sealed partial class StockNativeView : CabinetPage
         // FindIndex gives -1 for a state not in the list, which leaves the combo box with no
         // selection. The array must keep the same order as the options above.
         states.SelectedIndex = Array.FindIndex(new[] { "", "requested", "ordered" }, value => value == state);
+        states.SelectionChanged += (_, __) => Run(() => SupplyRequestList(1, (states.SelectedItem as ComboBoxItem)?.Tag as string ?? ""));
         WithField(filters, NativeLanguage.Text("État"), states);
         Track(states);
         Body.Children.Add(Notice("Chargement…"));
         var query = Query(("page", page.ToString(CultureInfo.InvariantCulture)), ("state", state));
         var result = await api.ReadObject(StockNativeView.InventoryPath + "/supplies/requests" + query);
         var items = Items(result);
-        Body.Children.Clear();
+        // Removes the loading notice, which is the last child at this point.
+        Body.Children.RemoveAt(Body.Children.Count - 1);
         var container = new StackPanel();
         Table(container, items, new[] { NativeLanguage.Text("Demandé par"), "Produit", "Quantité", NativeLanguage.Text("État"), NativeLanguage.Text("Motif"), NativeLanguage.Text("Date") },
             Row => new object[] { Row.Text("userName") == "" ? Row.Text("requestedBy") : Row.Text("userName"), Row.Text("productName"), Row.Text("quantity"), Row.Text("state") == "ordered" ? "Commandé" : NativeLanguage.Text("Demandé"), Row.Text("reason"), Timestamp(Row.Text("createdAt")) },
